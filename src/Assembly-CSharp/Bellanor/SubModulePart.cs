@@ -1,0 +1,6 @@
+namespace Bellanor
+{
+	public class SubModulePart : UnityEngine.MonoBehaviour
+	{
+	}
+}

@@ -1,0 +1,22 @@
+using System;
+using UnityEngine;
+using TMPro;
+using UnityEngine.UI;
+using SimpleJSON;
+using Spine;
+using Spine.Unity;
+
+namespace Bellanor
+{
+    public class AllTradesDisciplineControl : Control
+    {
+        [Serializable]
+        public class DisciplineLevel
+        {
+            public string disciplineID;
+            public TextMeshProUGUI disciplineLevel;
+        }
+
+        public DisciplineLevel[] disciplines;
+    }
+}

@@ -1,0 +1,12 @@
+using UnityEngine.UI;
+using UnityEngine;
+using TMPro;
+using Bellanor;
+using DG.Tweening;
+
+namespace Bellanor
+{
+    public class PromotionTemplateLiveOps : PromotionTemplateControl
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using UnityEngine.UI;
+using UnityEngine;
+using TMPro;
+using Bellanor;
+using DG.Tweening;
+
+namespace Bellanor
+{
+    public class PromotionTemplatePatchNotes : PromotionTemplateControl
+    {
+
+    }
+}

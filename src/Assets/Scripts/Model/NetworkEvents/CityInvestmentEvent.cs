@@ -1,0 +1,16 @@
+namespace Bellanor
+{
+    [NetworkEventMetaData]
+    public class CityInvestmentEvent: NetworkEvent
+    {
+
+        public CityInvestmentEvent(): base()
+        {
+        }
+
+        public override NetworkEventExecuteResult Execute()
+        {   
+            return base.Execute();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Bellanor
+{
+	[NetworkObjectMetaData]
+	public class Tutorials : Flags
+	{
+		public bool HasBeenSkipped()
+		{
+			return false;
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Bellanor
+{
+    [NetworkObjectMetaData]
+    public class Id : NetworkObject
+    {
+        [NetworkObjectAttributeAlias("uid")]
+        public string uid;
+    }
+}

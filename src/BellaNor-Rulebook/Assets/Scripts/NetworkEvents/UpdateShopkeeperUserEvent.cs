@@ -1,0 +1,13 @@
+using MiniJSON;
+
+namespace Bellanor
+{
+	[NetworkEventMetaData()]
+	public class UpdateShopkeeperUserEvent : NetworkEvent
+	{
+		public override NetworkEventExecuteResult Execute ()
+		{
+			return base.Execute ();
+		}		
+	}
+}

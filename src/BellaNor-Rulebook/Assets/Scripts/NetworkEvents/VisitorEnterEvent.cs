@@ -1,0 +1,23 @@
+using MiniJSON;
+using UnityEngine;
+
+
+namespace Bellanor
+{
+    [NetworkEventMetaData()]
+    public class VisitorEnterEvent : NetworkEvent
+    {        
+        [NetworkEventAttributeAlias("index")]
+        public long index;
+
+        public override NetworkEventExecuteResult Execute()
+        {
+            var visitor = Game.instance.user.FindVisitorByIndex(index);
+            visitor.Reset();
+
+		    visitor.UpdateFrom(data);
+
+			return base.Execute();
+        }
+    }
+}

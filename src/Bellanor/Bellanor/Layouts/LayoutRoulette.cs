@@ -1,0 +1,9 @@
+namespace Bellanor {
+    public class LayoutRoulette : ViewLayout {
+        public ViewRoulette ViewRoulette;
+        public ViewTopPanel ViewTopPanel;
+        public ViewTutorial Tutorials;
+        public ViewNavigation Navigation;
+
+    }
+}

@@ -1,0 +1,19 @@
+namespace Bellanor {
+    public class ItemUnlockData {
+        public enum Type {
+            Time,
+            Price,
+            Recipe,
+            Quality,
+            Resource,
+            Power
+        }
+
+        public Type type;
+        public string bonus;
+        public long bonusQuantity;
+        public long required;
+
+        public ItemUnlockData() {}
+    }
+}

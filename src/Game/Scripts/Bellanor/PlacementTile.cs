@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+	public class PlacementTile : MonoBehaviour 
+	{
+		public SpriteRenderer spriteRenderer;
+		public bool validPlacement;
+	}
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+	public class VertexAttributeModifier : MonoBehaviour
+	{
+	}
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+	public class WallShadow : MonoBehaviour
+	{
+		public GameObject shadow;
+	}
+
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+	
+namespace Bellanor
+{
+	public class TextureReference : MonoBehaviour
+	{
+		public Texture texture;
+	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+	public class PvPState : State
+	{
+		public new PvPManager manager { get { return (Machine as PvPMachine).manager; } }
+	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+	internal class FontHolder : MonoBehaviour
+	{
+		public Font asianFont;
+	}
+}

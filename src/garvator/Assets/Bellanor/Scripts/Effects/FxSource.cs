@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+    public class FxSource : MonoBehaviour
+    {
+        public Transform fxSource;
+    }
+}

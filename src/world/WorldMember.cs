@@ -1,0 +1,9 @@
+namespace Bellanor
+{
+	[NetworkObjectMetaData]
+	public class WorldMember : CityMember
+	{
+		[NetworkObjectAttributeAlias("cityName")]
+		public string cityName;
+	}
+}
