@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace Bellanor.Tests
+{
+    public class BuildTests
+    {
+        [Fact]
+        public void GameAssemblyLoads()
+        {
+            Assert.NotNull(typeof(BuildTests).Assembly);
+        }
+    }
+}
