@@ -1,4 +1,3 @@
-using Bellanor.UI;
 using UnityEngine;
 using UnityEngine.UI;
 

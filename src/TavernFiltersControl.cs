@@ -1,4 +1,3 @@
-using Bellanor.UI;
 using System;
 using System.Linq;
 using UnityEngine;

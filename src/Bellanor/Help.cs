@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Helpshift;
 using System;
 using Bellanor;
-using HSMiniJSON;
 using Debug = UnityEngine.Debug;
 
 public class Help : MonoBehaviour {

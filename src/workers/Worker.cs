@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using BellanorCommon;
 using System.Collections.Generic;
 using System.Linq;
 

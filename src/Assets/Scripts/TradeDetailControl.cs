@@ -1,7 +1,6 @@
 namespace Bellanor
 {
     using System;
-    using Extensions;
     using UnityEngine;
     using UnityEngine.UI;
     using System.Collections.Generic;

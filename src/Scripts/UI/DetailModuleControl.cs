@@ -1,4 +1,3 @@
-using Hive.Events;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,4 @@
 using System;
-using com.bellanor.websocket.miniJSON;
-using DT.Utils;
 using UnityEngine;
 
 namespace Bellanor

@@ -1,13 +1,10 @@
 using UnityEngine;
 using System.IO;
-using MiniJSON;
-using Spline;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 #if LOCAL_CRYPTO
-using Crypto;
 #endif
 
 using System.Linq;

@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
-using SimpleJSON;
-using Spine;
 using Spine.Unity;
 
 namespace Bellanor

@@ -1,7 +1,6 @@
 using UnityEngine;
 using TMPro;
 using Bellanor;
-using DG.Tweening;
 using UnityEngine.Events;
 using UnityEngine.UI;
 

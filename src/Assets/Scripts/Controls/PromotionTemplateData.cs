@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using TMPro;
 using Bellanor;
-using DG.Tweening;
 using UnityEngine.Events;
 
 namespace Bellanor

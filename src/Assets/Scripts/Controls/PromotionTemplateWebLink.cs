@@ -2,7 +2,6 @@ using UnityEngine.UI;
 using UnityEngine;
 using TMPro;
 using Bellanor;
-using DG.Tweening;
 
 namespace Bellanor
 {

@@ -5,7 +5,6 @@ using System.Collections;
 using TMPro;
 using UnityEngine.UI;
 using Spine.Unity;
-using Shared.Chat;
 using DarkTonic.MasterAudio;
 
 namespace Bellanor

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Bellanor;
 using Bellanor.NPC;
-using MiniJSON;
 using UnityEngine;
 
 namespace Bellanor.NPC

@@ -2,8 +2,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using System;
-using SimpleJson;
-using Opencoding.CommandHandlerSystem;
 using TMPro;
 using UnityEngine.EventSystems;
 using Spine.Unity;

@@ -4,8 +4,6 @@ using UnityEngine.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SimpleJson;
-using Opencoding.CommandHandlerSystem;
 using TMPro;
 
 namespace Bellanor

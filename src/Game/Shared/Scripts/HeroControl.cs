@@ -3,8 +3,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using System;
 using System.Collections.Generic;
-using SimpleJson;
-using Opencoding.CommandHandlerSystem;
 using TMPro;
 
 namespace Bellanor

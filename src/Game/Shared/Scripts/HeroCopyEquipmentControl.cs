@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using TMPro;
-using SimpleJson;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 

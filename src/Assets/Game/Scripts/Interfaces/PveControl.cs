@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Opencoding.CommandHandlers;
 using TMPro;
 using UnityEngine.UI;
 

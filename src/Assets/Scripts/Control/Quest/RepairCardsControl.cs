@@ -1,5 +1,4 @@
 using System;
-using Bellanor.Shared;
 
 namespace Bellanor
 {

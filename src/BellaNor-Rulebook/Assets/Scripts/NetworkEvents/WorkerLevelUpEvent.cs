@@ -1,4 +1,3 @@
-using MiniJSON;
 using System.Collections.Generic;
 
 namespace Bellanor

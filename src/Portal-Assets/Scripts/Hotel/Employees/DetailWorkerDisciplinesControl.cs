@@ -2,8 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using TMPro;
-using UnityEngine.Assertions;
-using Utilities;
 using UnityEngine.UI;
 using UnityEngine.Events;
 

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Spine.Unity;
-using Spine;
 
 namespace Bellanor
 {

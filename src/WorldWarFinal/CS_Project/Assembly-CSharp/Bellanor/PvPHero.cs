@@ -1,10 +1,7 @@
 using System;
-using Bellanor.Framework;
-using Bellanor.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Bellanor.Networking;
 
 namespace Bellanor
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Bellanor.Networking;
 using UnityEngine;
 
 namespace Bellanor

@@ -1,4 +1,3 @@
-using Bellanor.Framework;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,5 +1,4 @@
 using System;
-using Bellanor.Networking;
 using System.Linq;
 
 namespace Bellanor

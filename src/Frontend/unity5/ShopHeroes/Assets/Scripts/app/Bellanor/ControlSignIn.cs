@@ -1,9 +1,7 @@
 using System;
 using UnityEngine;
 using TMPro;
-using Opencoding.CommandHandlers;
 using UnityEngine.UI;
-using App.Common;
 using Opencoding.Console;
 
 namespace Bellanor

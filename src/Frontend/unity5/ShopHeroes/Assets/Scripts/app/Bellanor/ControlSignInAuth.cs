@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using TMPro;
-using Opencoding.CommandHandlers;
 using UnityEngine.UI;
 
 namespace Bellanor
