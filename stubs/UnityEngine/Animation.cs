@@ -1,0 +1,249 @@
+// Stand-in for UnityEngine legacy Animation, AnimationClip, AnimationState and the Mecanim Animator:
+// they keep play state and timing (clip length) and animate nothing.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Motion : Object { }
+
+    public sealed class AnimationClip : Motion
+    {
+        public AnimationClip() { }
+        internal AnimationClip(string name, float length) { this.name = name; this.length = length; }
+        public float length { get; internal set; }
+        public float frameRate { get; set; } = 60f;
+        public WrapMode wrapMode { get; set; }
+        public bool legacy { get; set; } = true;
+    }
+
+    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
+
+    public sealed class AnimationState
+    {
+        internal readonly Animation m_Owner;
+        internal bool m_Enabled;
+        internal float m_StartTime;
+        internal float m_TimeAtStart;
+
+        internal AnimationState(Animation owner, AnimationClip clip)
+        {
+            m_Owner = owner;
+            this.clip = clip;
+            name = clip.name;
+        }
+        public AnimationClip clip { get; }
+        public string name { get; set; }
+        public float speed { get; set; } = 1f;
+        public float weight { get; set; } = 1f;
+        public int layer { get; set; }
+        public WrapMode wrapMode { get; set; }
+        public float length => clip.length;
+        public bool enabled { get { return m_Enabled && !Finished; } set { if (value && !m_Enabled) Begin(time); else m_Enabled = value; } }
+
+        /// <summary>Play time in seconds, advancing with Time.time while the state plays.</summary>
+        public float time
+        {
+            get { return m_Enabled ? m_TimeAtStart + (Time.time - m_StartTime) * speed : m_TimeAtStart; }
+            set { m_TimeAtStart = value; m_StartTime = Time.time; }
+        }
+        public float normalizedTime
+        {
+            get { return length > 0f ? time / length : (m_Enabled || m_TimeAtStart > 0f ? 1f : 0f); }
+            set { time = value * length; }
+        }
+        bool Looping => (wrapMode == WrapMode.Default ? clip.wrapMode : wrapMode) is WrapMode.Loop or WrapMode.PingPong or WrapMode.ClampForever;
+        internal bool Finished
+        {
+            get
+            {
+                if (!m_Enabled || Looping) return false;
+                float t = time;
+                return speed >= 0f ? t >= length : t <= 0f;
+            }
+        }
+        internal void Begin(float fromTime) { m_Enabled = true; m_TimeAtStart = fromTime; m_StartTime = Time.time; }
+    }
+
+    public enum AnimationBlendMode { Blend = 0, Additive = 1 }
+
+    public sealed class Animation : Behaviour, IEnumerable
+    {
+        readonly List<AnimationState> _states = new List<AnimationState>();
+        readonly Queue<string> _queue = new Queue<string>();
+
+        public AnimationClip clip { get; set; }
+        public bool playAutomatically { get; set; } = true;
+        public WrapMode wrapMode { get; set; }
+
+        AnimationState Find(string n) => _states.FirstOrDefault(s => s.name == n);
+
+        /// <summary>The state of a clip; a name with no clip gets a placeholder clip of length 0 (the stand-in ships no animation data).</summary>
+        public AnimationState this[string name]
+        {
+            get
+            {
+                var s = Find(name);
+                if (s == null && name != null) { s = new AnimationState(this, new AnimationClip(name, 0f)); _states.Add(s); }
+                return s;
+            }
+        }
+
+        public void AddClip(AnimationClip c, string newName)
+        {
+            var s = Find(newName);
+            if (s != null) _states.Remove(s);
+            var st = new AnimationState(this, c) { name = newName };
+            _states.Add(st);
+        }
+        public void RemoveClip(string clipName) => _states.RemoveAll(s => s.name == clipName);
+        public AnimationClip GetClip(string name) => Find(name)?.clip;
+        public int GetClipCount() => _states.Count;
+
+        public bool isPlaying { get { Advance(); return _states.Any(s => s.enabled); } }
+        public bool IsPlaying(string name) { Advance(); var s = Find(name); return s != null && s.enabled; }
+
+        public bool Play() => Play(PlayMode.StopSameLayer);
+        public bool Play(PlayMode mode)
+        {
+            var c = clip;
+            if (c == null) return false;
+            if (Find(c.name) == null) _states.Add(new AnimationState(this, c));
+            return Play(c.name, mode);
+        }
+        public bool Play(string animation) => Play(animation, PlayMode.StopSameLayer);
+        public bool Play(string animation, PlayMode mode)
+        {
+            if (animation == null) return false;
+            var s = this[animation];
+            foreach (var o in _states)
+                if (o != s && (mode == PlayMode.StopAll || o.layer == s.layer)) o.m_Enabled = false;
+            _queue.Clear();
+            s.Begin(s.speed >= 0f ? 0f : s.length);
+            return true;
+        }
+        public void CrossFade(string animation) => Play(animation, PlayMode.StopSameLayer);
+        public void CrossFade(string animation, float fadeLength) => Play(animation, PlayMode.StopSameLayer);
+        public void CrossFade(string animation, float fadeLength, PlayMode mode) => Play(animation, mode);
+        public void Blend(string animation) => Blend(animation, 1f, 0.3f);
+        public void Blend(string animation, float targetWeight) => Blend(animation, targetWeight, 0.3f);
+        public void Blend(string animation, float targetWeight, float fadeLength)
+        {
+            var s = this[animation];
+            s.weight = targetWeight;
+            if (!s.enabled) s.Begin(0f);
+        }
+
+        public AnimationState PlayQueued(string animation) => PlayQueued(animation, QueueMode.CompleteOthers, PlayMode.StopSameLayer);
+        public AnimationState PlayQueued(string animation, QueueMode queue) => PlayQueued(animation, queue, PlayMode.StopSameLayer);
+        public AnimationState PlayQueued(string animation, QueueMode queue, PlayMode mode)
+        {
+            var s = this[animation];
+            if (queue == QueueMode.PlayNow || !isPlaying) { Play(animation, mode); return s; }
+            _queue.Enqueue(animation);
+            return s;
+        }
+
+        void Advance()
+        {
+            // a queued clip starts when the others are finished
+            while (_queue.Count > 0 && !_states.Any(s => s.enabled))
+            {
+                var next = _queue.Dequeue();
+                var s = this[next];
+                s.Begin(0f);
+            }
+        }
+
+        public void Stop() { foreach (var s in _states) s.m_Enabled = false; _queue.Clear(); }
+        public void Stop(string name) { var s = Find(name); if (s != null) s.m_Enabled = false; }
+        public void Rewind() { foreach (var s in _states) s.time = 0f; }
+        public void Rewind(string name) { var s = Find(name); if (s != null) s.time = 0f; }
+        public void Sample() { }
+
+        public IEnumerator GetEnumerator() => _states.ToList().GetEnumerator();
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
+        public AnimationClip[] animationClips => new AnimationClip[0];
+    }
+
+    public struct AnimatorStateInfo
+    {
+        internal int m_FullPath;
+        internal int m_ShortName;
+        internal float m_NormalizedTime;
+        internal float m_Length;
+        public int fullPathHash => m_FullPath;
+        public int shortNameHash => m_ShortName;
+        public int nameHash => m_FullPath;
+        public float normalizedTime => m_NormalizedTime;
+        public float length => m_Length;
+        public bool IsName(string name)
+        {
+            int h = Animator.StringToHash(name);
+            return h == m_FullPath || h == m_ShortName;
+        }
+    }
+
+    /// <summary>Mecanim stand-in: no state machine data ships, so the current state only changes through Play(); parameters and triggers are kept.</summary>
+    public class Animator : Behaviour
+    {
+        readonly Dictionary<string, object> _params = new Dictionary<string, object>();
+        readonly HashSet<string> _triggers = new HashSet<string>();
+        string _state = "";
+        float _stateStart;
+
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public float speed { get; set; } = 1f;
+        public bool applyRootMotion { get; set; }
+
+        public static int StringToHash(string name)
+        {
+            // Unity hashes names with CRC32
+            uint crc = 0xFFFFFFFFu;
+            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name ?? ""))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+            }
+            return (int)~crc;
+        }
+
+        public void SetTrigger(string name) => _triggers.Add(name);
+        public void SetTrigger(int id) => _triggers.Add("#" + id);
+        public void ResetTrigger(string name) => _triggers.Remove(name);
+        public void ResetTrigger(int id) => _triggers.Remove("#" + id);
+        public void SetBool(string name, bool value) => _params[name] = value;
+        public bool GetBool(string name) => _params.TryGetValue(name, out var v) && v is bool b && b;
+        public void SetInteger(string name, int value) => _params[name] = value;
+        public int GetInteger(string name) => _params.TryGetValue(name, out var v) && v is int i ? i : 0;
+        public void SetFloat(string name, float value) => _params[name] = value;
+        public float GetFloat(string name) => _params.TryGetValue(name, out var v) && v is float f ? f : 0f;
+
+        public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
+        public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
+        public void Play(string stateName, int layer, float normalizedTime)
+        {
+            _state = stateName ?? "";
+            _stateStart = Time.time - (float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime);
+        }
+        public void Rebind() { _state = ""; _params.Clear(); _triggers.Clear(); }
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            string shortName = _state.Contains(".") ? _state.Substring(_state.LastIndexOf('.') + 1) : _state;
+            string full = _state.Contains(".") ? _state : "Base Layer." + _state;
+            return new AnimatorStateInfo
+            {
+                m_FullPath = StringToHash(full),
+                m_ShortName = StringToHash(shortName),
+                m_NormalizedTime = (Time.time - _stateStart) * speed,
+                m_Length = 1f,
+            };
+        }
+    }
+}
