@@ -18,6 +18,7 @@ namespace UnityEngine
         internal int m_ResumeFrame;
         internal float m_ResumeTime;
         internal Func<bool> m_Wait;
+        internal readonly List<Coroutine> m_Waiters = new List<Coroutine>();
 
         internal Coroutine(MonoBehaviour owner, IEnumerator root)
         {

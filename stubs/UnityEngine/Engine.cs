@@ -307,6 +307,10 @@ namespace UnityEngine
         {
             co.m_Owner.m_Coroutines.Remove(co);
             _coroutines.Remove(co);
+            // a coroutine that yielded this one resumes at once, as in Unity
+            foreach (var w in co.m_Waiters.ToArray())
+                if (!w.m_Done && w.m_Owner.IsAlive && w.m_Owner.m_GameObject.activeInHierarchy) Step(w);
+            co.m_Waiters.Clear();
         }
 
         static void StepCoroutines(bool endOfFrame)
@@ -348,7 +352,7 @@ namespace UnityEngine
                 if (y == null) return;
                 if (y is WaitForSeconds w) { co.m_ResumeTime = Time.time + w.m_Seconds; return; }
                 if (y is WaitForEndOfFrame) { co.m_WaitEndOfFrame = true; co.m_ResumeFrame = 0; return; }
-                if (y is Coroutine other) { co.m_Wait = () => other.m_Done; co.m_ResumeFrame = 0; if (other.m_Done) continue; return; }
+                if (y is Coroutine other) { co.m_Wait = () => other.m_Done; co.m_ResumeFrame = 0; if (other.m_Done) continue; other.m_Waiters.Add(co); return; }
                 if (y is AsyncOperation op) { co.m_Wait = () => op.isDone; co.m_ResumeFrame = 0; if (op.isDone) continue; return; }
                 if (y is IEnumerator nested) { co.m_Stack.Push(nested); continue; }
                 return; // any other value: wait one frame

@@ -207,7 +207,7 @@ namespace UnityEngine
         public int renderQueue { get; set; } = -1;
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-        public Vector2 mainTextureOffset { get { return Get("_MainTex_ST_Offset", Vector2.zero); } set { _props["_MainTex_ST_Offset"] = value; } }
+        public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
         public Vector2 mainTextureScale { get { return Get("_MainTex_ST_Scale", Vector2.one); } set { _props["_MainTex_ST_Scale"] = value; } }
 
         T Get<T>(string key, T dflt) => _props.TryGetValue(key, out var v) && v is T t ? t : dflt;
@@ -224,6 +224,9 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => _props[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public bool HasProperty(string name) => _props.ContainsKey(name);
+        public void SetTextureOffset(string name, Vector2 value) => _props[name + "_ST_Offset"] = value;
+        public Vector2 GetTextureOffset(string name) => Get(name + "_ST_Offset", Vector2.zero);
+        public void SetTextureScale(string name, Vector2 value) => _props[name + "_ST_Scale"] = value;
         public void CopyPropertiesFromMaterial(Material mat)
         {
             foreach (var kv in mat._props) _props[kv.Key] = kv.Value;
