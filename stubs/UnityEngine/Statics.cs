@@ -115,8 +115,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1280;
-        public static int height { get; set; } = 720;
+        public static int width { get; internal set; } = 1280;
+        public static int height { get; internal set; } = 720;
         public static bool fullScreen { get; set; }
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
     }
@@ -146,7 +146,7 @@ namespace UnityEngine
     /// <summary>No pointer in the stand-in: the mouse stays still and no button or key is ever pressed.</summary>
     public static class Input
     {
-        public static Vector3 mousePosition { get; set; }
+        public static Vector3 mousePosition { get; internal set; }
         public static Touch[] touches => new Touch[0];
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
@@ -159,19 +159,58 @@ namespace UnityEngine
         public static bool hideInput { get; set; }
     }
 
+    /// <summary>Unity's JSON serializer: public and [SerializeField] fields, nested [Serializable] objects, arrays and lists.</summary>
     public static class JsonUtility
     {
         public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null) return "";
-            var opts = new System.Text.Json.JsonSerializerOptions { IncludeFields = true, WriteIndented = prettyPrint };
-            return System.Text.Json.JsonSerializer.Serialize(obj, obj.GetType(), opts);
+            var sb = new System.Text.StringBuilder();
+            WriteObject(sb, obj, 0);
+            return sb.ToString();
         }
-        public static T FromJson<T>(string json)
+
+        static void WriteObject(System.Text.StringBuilder sb, object obj, int depth)
         {
-            var opts = new System.Text.Json.JsonSerializerOptions { IncludeFields = true };
-            return System.Text.Json.JsonSerializer.Deserialize<T>(json, opts);
+            sb.Append('{');
+            bool first = true;
+            for (var t = obj.GetType(); t != null && t != typeof(object) && t != typeof(MonoBehaviour) && t != typeof(Object); t = t.BaseType)
+                foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (!Cloner.IsSerialized(f) || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                    var v = f.GetValue(obj);
+                    if (!first) sb.Append(',');
+                    first = false;
+                    sb.Append('"').Append(f.Name).Append("\":");
+                    WriteValue(sb, v, depth + 1);
+                }
+            sb.Append('}');
+        }
+
+        static void WriteValue(System.Text.StringBuilder sb, object v, int depth)
+        {
+            switch (v)
+            {
+                case null: sb.Append("null"); return;
+                case string s: sb.Append(System.Text.Json.JsonSerializer.Serialize(s)); return;
+                case bool b: sb.Append(b ? "true" : "false"); return;
+                case Enum e: sb.Append(Convert.ToInt64(e)); return;
+                case float f: sb.Append(f.ToString("R", System.Globalization.CultureInfo.InvariantCulture)); return;
+                case double d: sb.Append(d.ToString("R", System.Globalization.CultureInfo.InvariantCulture)); return;
+                case Object o: sb.Append("{\"instanceID\":").Append(o.GetInstanceID()).Append('}'); return;
+            }
+            var t = v.GetType();
+            if (t.IsPrimitive || v is decimal) { sb.Append(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)); return; }
+            if (v is System.Collections.IList list)
+            {
+                sb.Append('[');
+                for (int i = 0; i < list.Count; i++) { if (i > 0) sb.Append(','); WriteValue(sb, list[i], depth + 1); }
+                sb.Append(']');
+                return;
+            }
+            if (depth > 10) { sb.Append("{}"); return; }
+            WriteObject(sb, v, depth);
         }
     }
 

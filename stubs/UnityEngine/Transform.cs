@@ -106,11 +106,9 @@ namespace UnityEngine
                 return;
             }
             Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
-            bool wasActive = m_GameObject.activeInHierarchy;
-            var oldParent = m_Parent;
             var affected = Engine.Subtree(m_GameObject);
             var before = new bool[affected.Count];
-            for (int i = 0; i < affected.Count; i++) before[i] = affected[i].activeInHierarchy;
+            for (int i = 0; i < affected.Count; i++) before[i] = affected[i].activeInHierarchy && affected[i].m_InScene;
 
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = p;
@@ -127,7 +125,7 @@ namespace UnityEngine
             }
             for (int i = 0; i < affected.Count; i++)
             {
-                bool now = affected[i].activeInHierarchy;
+                bool now = affected[i].activeInHierarchy && affected[i].m_InScene;
                 if (before[i] == now) continue;
                 if (now) Engine.OnBecameActive(affected[i]);
                 else Engine.OnBecameInactive(affected[i]);
