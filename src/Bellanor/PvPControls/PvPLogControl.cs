@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using Priority = Bellanor.Scheduler.Priority;
 
 namespace Bellanor
 {

@@ -129,9 +129,9 @@ namespace Bellanor
 			}
 			
 			var listener = new NetworkEventListener( priority, eventHandler );
-			if (eventHandler.Target != null && eventHandler.Target is IDisposable)
+			if (eventHandler.Target != null && eventHandler.Target is Disposable)
 			{
-				var target = eventHandler.Target as IDisposable;
+				var target = eventHandler.Target as Disposable;
 				target.onDispose += (sender, e) => this.RemoveAllListeners<T>(sender);
 			}
 			listenerList.SortedInsert( listener );

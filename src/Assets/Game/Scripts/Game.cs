@@ -1,4 +1,5 @@
 using UnityEngine;
+using Opencoding.Console;
 using System.IO;
 using System;
 using System.Collections.Generic;

@@ -6,6 +6,7 @@ using TMPro;
 using UnityEngine.UI;
 using Spine.Unity;
 using DarkTonic.MasterAudio;
+using Priority = Bellanor.Scheduler.Priority;
 
 namespace Bellanor
 {

@@ -4,7 +4,7 @@ namespace Bellanor
 	using System;
 	using UnityEngine;
 
-	public static class Debug
+	public static partial class Debug
 	{
         public class AssertException : Exception 
 		{

@@ -1,0 +1,10 @@
+namespace Bellanor
+{
+	// Animation state of a character (BaseAI).
+	public enum eAnimState
+	{
+		eIdle,
+		eWalking,
+		eOther,
+	}
+}

@@ -1,0 +1,10 @@
+namespace Bellanor
+{
+	// Result of checking a module position on the floor.
+	public enum eValidateTileId
+	{
+		eValid,
+		eInvalid,
+		eOutOfBounds,
+	}
+}

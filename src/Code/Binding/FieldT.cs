@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Bellanor
+{
+	// A Field holding a T. Reads as a T wherever a T is expected (implicit conversion).
+	public class Field<T> : Field
+	{
+		private T _value;
+
+		public Field()
+		{
+		}
+
+		public Field(T value)
+		{
+			_value = value;
+		}
+
+		public T value
+		{
+			get { return _value; }
+			set { Set(value); }
+		}
+
+		public override object boxedValue
+		{
+			get { return _value; }
+		}
+
+		// Sets the value; onChange fires when it differs from the current one.
+		public void Set(T value)
+		{
+			if (EqualityComparer<T>.Default.Equals(_value, value))
+				return;
+			var old = _value;
+			_value = value;
+			Fire(old, value);
+		}
+
+		// Sets the value without reporting a change.
+		public void SilentSet(T value)
+		{
+			_value = value;
+		}
+
+		public override bool TrySetValue(object value)
+		{
+			T converted;
+			if (!TryConvert(value, out converted))
+				return false;
+			Set(converted);
+			return true;
+		}
+
+		internal static bool TryConvert(object value, out T converted)
+		{
+			converted = default(T);
+			if (value == null)
+			{
+				return !typeof(T).IsValueType || Nullable.GetUnderlyingType(typeof(T)) != null;
+			}
+			if (value is T)
+			{
+				converted = (T)value;
+				return true;
+			}
+			var target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+			try
+			{
+				if (target.IsEnum)
+				{
+					if (value is string)
+						converted = (T)Enum.Parse(target, (string)value, true);
+					else
+						converted = (T)Enum.ToObject(target, Convert.ToInt64(value, CultureInfo.InvariantCulture));
+					return true;
+				}
+				if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(target))
+				{
+					converted = (T)Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
+					return true;
+				}
+			}
+			catch (FormatException)
+			{
+			}
+			catch (InvalidCastException)
+			{
+			}
+			catch (OverflowException)
+			{
+			}
+			catch (ArgumentException)
+			{
+			}
+			return false;
+		}
+
+		public static implicit operator T(Field<T> field)
+		{
+			return ReferenceEquals(field, null) ? default(T) : field._value;
+		}
+
+		public override string ToString()
+		{
+			return _value == null ? string.Empty : _value.ToString();
+		}
+	}
+}

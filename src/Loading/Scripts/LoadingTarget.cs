@@ -1,0 +1,12 @@
+namespace Bellanor
+{
+	// Build target: names the bundle folder (bundles/<target>/...).
+	public enum LoadingTarget
+	{
+		android,
+		ios,
+		win,
+		web,
+		webgl,
+	}
+}
