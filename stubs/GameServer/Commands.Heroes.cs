@@ -1,0 +1,298 @@
+// Game server stand-in: commands of heroes (recruit, equip, repair, cooldowns), quests, workers and PvP.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GameServer
+{
+    public partial class Server
+    {
+        void RegisterHeroes()
+        {
+            // ---- heroes
+            Register("RecruitHero", (c, ev) =>
+            {
+                string uid = S(Get(c, "hero"));
+                var hero = Hero(uid);
+                if (hero != null && !B(Get(hero, "locked"))) { Refuse(ev, "hero already recruited"); return; }
+                if (!Gold(-HeroCost(uid), ev)) { Refuse(ev, "not enough gold"); return; }
+                if (hero == null)
+                {
+                    hero = D("uid", uid, "level", 1L, "xp", 0L, "affinity", 0.0, "served", 0L, "story", 0L, "pvpPwr", 0L, "questAt", 0L, "inj", false);
+                    foreach (string k in EquipKeys) { hero[k] = new Dictionary<string, object>(); hero["p_" + k] = new Dictionary<string, object>(); }
+                    List(User, "customers").Add(hero);
+                }
+                hero["locked"] = false;
+                ev.Add(Ev("HeroUpdateEvent", Copy(hero)));
+            });
+            Register("EquipHero", (c, ev) => Equip(c, "", ev));
+            Register("EquipPvpHero", (c, ev) => Equip(c, "p_", ev));
+            Register("UnequipHero", (c, ev) => Unequip(S(Get(c, "hero")), EquipKey(S(Get(c, "equip"))), "", ev));
+            Register("UnequipPvpHero", (c, ev) => Unequip(S(Get(c, "hero")), EquipKey(S(Get(c, "equip"))), "p_", ev));
+            Register("UnequipHeroes", (c, ev) =>
+            {
+                foreach (Dictionary<string, object> d in List(c, "heroes").OfType<Dictionary<string, object>>())
+                    Unequip(S(Get(d, "hero")), EquipKey(S(Get(d, "equip"))), "", ev);
+            });
+            Register("EquipPvpHeroCopyAllSlots", (c, ev) =>
+            {
+                var hero = Hero(S(Get(c, "hero")));
+                if (hero == null) { Refuse(ev, "no such hero"); return; }
+                var changes = D("uid", S(hero["uid"]));
+                foreach (string k in EquipKeys) changes["p_" + k] = CopyEquip(hero, k);
+                ev.Add(Ev("HeroUpdateEvent", changes));
+            });
+            Register("EquipPvpHeroCopySlot", (c, ev) =>
+            {
+                var hero = Hero(S(Get(c, "hero")));
+                string k = EquipKey(S(Get(c, "equip")));
+                if (hero == null || k == null) { Refuse(ev, "no such hero or equipment"); return; }
+                ev.Add(Ev("HeroUpdateEvent", D("uid", S(hero["uid"]), "p_" + k, CopyEquip(hero, k))));
+            });
+            Register("RepairItem", (c, ev) => Repair(c, ev));
+            Register("RepairItems", (c, ev) =>
+            {
+                foreach (Dictionary<string, object> d in List(c, "items").OfType<Dictionary<string, object>>()) Repair(d, ev);
+            });
+            Register("ResetHeroCooldown", (c, ev) =>
+            {
+                var hero = Hero(S(Get(c, "customer")));
+                if (hero == null) { Refuse(ev, "no such hero"); return; }
+                if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
+                hero["questAt"] = 0L;
+                hero["inj"] = false;
+                ev.Add(Ev("HeroUpdateEvent", D("uid", S(hero["uid"]), "questAt", 0L, "inj", false, "secondsToQuest", 0L)));
+            });
+            Register("ResetAllHeroesCooldown", (c, ev) =>
+            {
+                var quest = Find(List(User, "quests"), "index", L(Get(c, "quest")));
+                if (quest == null) { Refuse(ev, "no such quest"); return; }
+                if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
+                foreach (string uid in List(quest, "party").Select(S))
+                {
+                    var hero = Hero(uid);
+                    if (hero == null) continue;
+                    hero["questAt"] = 0L;
+                    hero["inj"] = false;
+                    ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "questAt", 0L, "inj", false, "secondsToQuest", 0L)));
+                }
+            });
+            Register("PvpSetHeroPower", (c, ev) =>
+            {
+                var hero = Hero(S(Get(c, "hero")));
+                if (hero == null) { Refuse(ev, "no such hero"); return; }
+                hero["pvpPwr"] = L(Get(c, "power"));
+                ev.Add(Ev("HeroUpdateEvent", D("uid", S(hero["uid"]), "pvpPwr", L(hero["pvpPwr"]))));
+            });
+
+            // ---- quests (started by the client's quest screen; here they end and are acknowledged)
+            Register("CompleteQuest", (c, ev) =>
+            {
+                var quest = Find(List(User, "quests"), "index", L(Get(c, "quest")));
+                if (quest == null || L(Get(quest, "end")) > Now || string.IsNullOrEmpty(S(Get(quest, "uid")))) { Refuse(ev, "quest not finished"); return; }
+                EndQuest(quest, ev);
+            });
+            Register("FinishQuest", (c, ev) =>
+            {
+                var quest = Find(List(User, "quests"), "index", L(Get(c, "quest")));
+                if (quest == null || string.IsNullOrEmpty(S(Get(quest, "uid")))) { Refuse(ev, "no quest running"); return; }
+                if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
+                quest["end"] = Now;
+                EndQuest(quest, ev);
+            });
+            Register("AcknowledgeQuest", (c, ev) =>
+            {
+                var quest = Find(List(User, "quests"), "index", L(Get(c, "quest")));
+                if (quest == null || S(Get(quest, "state")) != "done") { Refuse(ev, "quest not done"); return; }
+                foreach (Dictionary<string, object> st in List(quest, "status").OfType<Dictionary<string, object>>())
+                    foreach (Dictionary<string, object> loot in List(st, "l").OfType<Dictionary<string, object>>())
+                        Give(S(Get(loot, "t")) ?? "item", S(Get(loot, "u")), Math.Max(1, L(Get(loot, "a"))), L(Get(loot, "q")), ev);
+                foreach (string uid in List(quest, "party").Select(S))
+                {
+                    var hero = Hero(uid);
+                    if (hero == null) continue;
+                    hero["xp"] = L(Get(hero, "xp")) + QuestXp(S(Get(quest, "uid")));
+                    ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "xp", L(hero["xp"]), "level", L(Get(hero, "level")))));
+                }
+                quest["uid"] = "";
+                quest["type"] = "";
+                quest["state"] = "";
+                quest["begin"] = 0L;
+                quest["end"] = 0L;
+                quest["party"] = new List<object>();
+                quest["status"] = new List<object>();
+                ev.Add(Ev("QuestUpdateEvent", QuestState(quest)));
+            });
+
+            // ---- workers
+            Register("HireWorker", (c, ev) =>
+            {
+                string uid = S(Get(c, "worker"));
+                var employees = List(User, "employees").OfType<Dictionary<string, object>>().OrderBy(e => L(Get(e, "index")));
+                var free = employees.FirstOrDefault(e => !B(Get(e, "locked")) && string.IsNullOrEmpty(S(Get(e, "uid"))));
+                if (free == null || employees.Any(e => S(Get(e, "uid")) == uid)) { Refuse(ev, "no free employee slot"); return; }
+                if (!Gold(-WorkerCost(uid), ev)) { Refuse(ev, "not enough gold"); return; }
+                var worker = Find(List(User, "workers"), "uid", uid);
+                if (worker == null)
+                {
+                    worker = D("uid", uid, "level", 1L, "xp", 0L, "free", 0L, "earned", 0L, "pack", false);
+                    List(User, "workers").Add(worker);
+                }
+                free["uid"] = uid;
+                ev.Add(Ev("WorkerUpdateEvent", Copy(worker)));
+                ev.Add(Ev("EmployeeUpdateEvent", D("index", L(free["index"]), "uid", uid, "locked", false, "endsAt", L(Get(free, "endsAt")))));
+            });
+            Register("FireEmployee", (c, ev) =>
+            {
+                var e = Find(List(User, "employees"), "uid", Get(c, "worker"));
+                if (e == null) { Refuse(ev, "no such employee"); return; }
+                e["uid"] = "";
+                ev.Add(Ev("EmployeeUpdateEvent", D("index", L(e["index"]), "uid", "")));
+            });
+            Register("SetWorkerDisciplines", (c, ev) =>
+            {
+                var worker = Find(List(User, "workers"), "uid", Get(c, "worker"));
+                if (worker == null) { Refuse(ev, "no such worker"); return; }
+                var d = Obj(c, "disciplines");
+                long spent = d.Sum(kv => Math.Max(0, L(kv.Value) - L(Get(worker, kv.Key))));
+                if (spent > L(Get(worker, "free"))) { Refuse(ev, "not enough free points"); return; }
+                foreach (var kv in d) worker[kv.Key] = Math.Max(L(Get(worker, kv.Key)), L(kv.Value));
+                worker["free"] = L(Get(worker, "free")) - spent;
+                ev.Add(Ev("WorkerUpdateEvent", Copy(worker)));
+            });
+            Register("ResetWorkerDisciplines", (c, ev) =>
+            {
+                var worker = Find(List(User, "workers"), "uid", Get(c, "worker"));
+                if (worker == null) { Refuse(ev, "no such worker"); return; }
+                if (!Pay(c, WorkerCost(S(worker["uid"])), ev)) { Refuse(ev, "cannot pay the reset"); return; }
+                long back = 0;
+                foreach (string k in Disciplines) { back += L(Get(worker, k)); worker[k] = 0L; }
+                worker["free"] = L(Get(worker, "free")) + back;
+                ev.Add(Ev("WorkerUpdateEvent", Copy(worker)));
+            });
+
+            // ---- PvP
+            Register("PvpFindTarget", (c, ev) =>
+            {
+                bool casual = B(Get(c, "isCasual"));
+                var others = Players().Where(p => S(Get(p, "id")) != S(Get(User, "id"))).ToList();
+                if (others.Count == 0) { Refuse(ev, "nobody to fight"); return; }
+                var p0 = others[random.Next(others.Count)];
+                var target = D("id", S(Get(p0, "id")) ?? "", "name", S(Get(p0, "name")) ?? "", "playerName", S(Get(p0, "playername")) ?? "",
+                    "level", L(Get(p0, "level")), "pvpTeam", List(p0, "pvpTeam"), "city", S(Get(p0, "cityName")) ?? "",
+                    "emblem", L(Get(p0, "emblem")), "pvpElo", L(Get(p0, "pvpElo")), "pvpRank", L(Get(p0, "pvpRank")));
+                string key = casual ? "pvpTrgtC" : "pvpTrgt";
+                User[key] = target;
+                User["pvpSrch"] = L(Get(User, "pvpSrch")) + 1;
+                ev.Add(Ev("UpdateUserEvent", D(key, target, "pvpSrch", L(User["pvpSrch"]))));
+            });
+            Register("PvpAttackTarget", (c, ev) =>
+            {
+                bool casual = B(Get(c, "isCasual"));
+                var target = Get(User, casual ? "pvpTrgtC" : "pvpTrgt") as Dictionary<string, object>;
+                if (target == null || string.IsNullOrEmpty(S(Get(target, "id")))) { Refuse(ev, "no target"); return; }
+                long mine = List(User, "pvpTeam").OfType<Dictionary<string, object>>().Select(m => Hero(S(Get(m, "uid")))).Where(h => h != null).Sum(h => L(Get(h, "level")) + L(Get(h, "pvpPwr")));
+                long theirs = List(target, "pvpTeam").OfType<Dictionary<string, object>>().Sum(h => L(Get(h, "level")) + L(Get(h, "pvpPwr")));
+                bool won = mine >= theirs;
+                long delta = casual ? 0 : (won ? 10 : -10);
+                long elo = Math.Max(0, L(Get(User, "pvpElo")) + delta);
+                User["pvpElo"] = elo;
+                User[won ? "pvpWins" : "pvpLosses"] = L(Get(User, won ? "pvpWins" : "pvpLosses")) + 1;
+                User["pvpStrk"] = won ? L(Get(User, "pvpStrk")) + 1 : 0L;
+                ev.Add(Ev("PvpAttackResultEvent", D("events", new List<object> {
+                    D("event", "fightOver", "data", D("winner", won ? 0L : 1L, "power", mine, "targetPower", theirs)) })));
+                ev.Add(Ev("PvpEloChangeEvent", D("elo", elo, "wins", L(Get(User, "pvpWins")), "losses", L(Get(User, "pvpLosses")), "delta", delta)));
+            });
+            Register("PvpPurchaseRun", (c, ev) =>
+            {
+                User["pvpRuns"] = L(Get(User, "pvpRuns")) + 1;
+                User["pvpLives"] = Math.Max(L(Get(User, "pvpLives")), 3L);
+                ev.Add(Ev("UpdateUserEvent", D("pvpRuns", L(User["pvpRuns"]), "pvpLives", L(User["pvpLives"]))));
+            });
+            Register("PvpSeenChanges", (c, ev) => { User["pvpWins"] = 0L; User["pvpLosses"] = 0L; });
+            Register("PvpSetTeam", (c, ev) =>
+            {
+                var team = new List<object>();
+                long i = 0;
+                foreach (var uid in List(c, "team")) team.Add(D("index", i++, "uid", S(uid) ?? ""));
+                User["pvpTeam"] = team;
+            });
+        }
+
+        static readonly string[] Disciplines = { "metalworking", "woodworking", "textileworking", "alchemy", "channeling", "weaponcrafting",
+            "armormaking", "craftsmanship", "jewelry", "enchanting", "tinkering", "mastery" };
+
+        void Equip(Dictionary<string, object> c, string prefix, List<object> ev)
+        {
+            var hero = Hero(S(Get(c, "hero")));
+            string item = S(Get(c, "item"));
+            long q = L(Get(c, "quality"));
+            string k = EquipKey(ItemType(item)) ?? EquipKey(S(Get(c, "equip")));
+            if (k == null && hero != null) k = EquipKeys.FirstOrDefault(x => string.IsNullOrEmpty(S(Get(Obj(hero, prefix + x), "uid"))));
+            if (hero == null || k == null) { Refuse(ev, "no such hero or equipment slot"); return; }
+            if (!AddItem(item, q, -1, ev)) { Refuse(ev, "item not in inventory"); return; }
+            Unequip(S(hero["uid"]), k, prefix, ev, false);
+            hero[prefix + k] = D("uid", item, "quality", q, "broken", false, "copy", false);
+            ev.Add(Ev("HeroUpdateEvent", D("uid", S(hero["uid"]), prefix + k, Copy((Dictionary<string, object>)hero[prefix + k]))));
+        }
+
+        void Unequip(string heroUid, string k, string prefix, List<object> ev, bool send = true)
+        {
+            var hero = Hero(heroUid);
+            if (hero == null || k == null) { if (send) Refuse(ev, "no such hero or equipment slot"); return; }
+            var eq = Obj(hero, prefix + k);
+            string item = S(Get(eq, "uid"));
+            if (!string.IsNullOrEmpty(item) && !B(Get(eq, "copy"))) AddItem(item, L(Get(eq, "quality")), 1, ev);
+            hero[prefix + k] = new Dictionary<string, object>();
+            if (send) ev.Add(Ev("HeroUpdateEvent", D("uid", heroUid, prefix + k, new Dictionary<string, object>())));
+        }
+
+        Dictionary<string, object> CopyEquip(Dictionary<string, object> hero, string k)
+        {
+            var eq = Obj(hero, k);
+            var copy = string.IsNullOrEmpty(S(Get(eq, "uid"))) ? new Dictionary<string, object>()
+                : D("uid", S(eq["uid"]), "quality", L(Get(eq, "quality")), "broken", false, "copy", true);
+            hero["p_" + k] = copy;
+            return Copy(copy);
+        }
+
+        void Repair(Dictionary<string, object> c, List<object> ev)
+        {
+            var hero = Hero(S(Get(c, "hero")));
+            string k = EquipKey(S(Get(c, "equip")));
+            if (hero == null || k == null) { Refuse(ev, "no such hero or equipment slot"); return; }
+            var eq = Obj(hero, k);
+            long gems = L(Get(c, "gemsPrediction"));
+            if (gems > 0 ? !Gems(-gems, ev) : !Gold(-RepairCost(S(Get(eq, "uid"))), ev)) { Refuse(ev, "cannot pay the repair"); return; }
+            eq["broken"] = false;
+            ev.Add(Ev("HeroUpdateEvent", D("uid", S(hero["uid"]), k, Copy(eq))));
+        }
+
+        static Dictionary<string, object> QuestState(Dictionary<string, object> quest)
+        {
+            var d = Copy(quest);
+            d["index"] = L(Get(quest, "index"));
+            d["secondsCompletedIn"] = Remaining(L(Get(quest, "end")));
+            return d;
+        }
+
+        void EndQuest(Dictionary<string, object> quest, List<object> ev)
+        {
+            quest["state"] = "done";
+            var status = new List<object>();
+            foreach (string uid in List(quest, "party").Select(S))
+            {
+                var hero = Hero(uid);
+                var st = D("liv", true, "us", false, "x", QuestXp(S(Get(quest, "uid"))), "l", new List<object>());
+                foreach (string k in EquipKeys) st[k] = hero != null && !string.IsNullOrEmpty(S(Get(Obj(hero, k), "uid")));
+                status.Add(st);
+            }
+            // the loot of the quest: the world's table for this quest, else none
+            var loot = Pick(Get(Obj(World, "questLoot"), S(Get(quest, "uid")) ?? "") as List<object> ?? new List<object>());
+            if (loot != null && status.Count > 0)
+                List((Dictionary<string, object>)status[0], "l").Add(D("t", S(Get(loot, "t")) ?? "item", "u", S(Get(loot, "u")) ?? "", "q", L(Get(loot, "q")), "a", Math.Max(1, L(Get(loot, "a"))), "s", false));
+            quest["status"] = status;
+            ev.Add(Ev("QuestUpdateEvent", QuestState(quest)));
+        }
+    }
+}

@@ -1,0 +1,584 @@
+// Game server stand-in: commands of the shop itself: crafting, inventory, resources, slots, modules,
+// shop level and looks, settings and flags, roulette, chests, visitors, bulk orders, receipts, cheats.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MiniJSON;
+
+namespace GameServer
+{
+    public partial class Server
+    {
+        // last item stored from each craft slot (for UpgradeLastStoredItem)
+        readonly Dictionary<long, KeyValuePair<string, long>> lastStored = new Dictionary<long, KeyValuePair<string, long>>();
+
+        void RegisterShop()
+        {
+            // ---- crafting
+            Register("CraftItem", (c, ev) =>
+            {
+                var slot = Slot("slots", Get(c, "slot"));
+                string uid = S(Get(c, "object"));
+                if (slot == null || B(Get(slot, "locked")) || !string.IsNullOrEmpty(S(Get(slot, "type"))) || string.IsNullOrEmpty(uid)) { Refuse(ev, "craft slot not free"); return; }
+                // resources: what is missing is paid with gems (1 a unit) when useGems
+                long missing = 0;
+                var resources = CraftResources(uid);
+                foreach (var kv in resources)
+                {
+                    var res = Find(List(User, "resources"), "uid", kv.Key);
+                    missing += Math.Max(0, L(kv.Value) - L(Get(res, "stored")));
+                }
+                if (missing > 0 && !B(Get(c, "useGems"))) { Refuse(ev, "not enough resources"); return; }
+                if (missing > 0 && !Gems(-missing, ev)) { Refuse(ev, "not enough gems"); return; }
+                foreach (var kv in resources)
+                {
+                    var res = Find(List(User, "resources"), "uid", kv.Key);
+                    if (res == null) continue;
+                    res["stored"] = Math.Max(0, L(Get(res, "stored")) - L(kv.Value));
+                    ev.Add(Ev("ResourceChangeEvent", D("uid", kv.Key, "stored", L(res["stored"]))));
+                }
+                long now = Now, end = now + CraftTimeMs(uid);
+                slot["uid"] = uid;
+                slot["type"] = "item";
+                slot["quality"] = 0L;
+                slot["begin"] = now;
+                slot["end"] = end;
+                slot["pausedAt"] = 0L;
+                slot["uAuto"] = B(Get(c, "useAuto"));
+                Item(uid, true)["lastCraft"] = now;
+                ev.Add(Ev("SlotCraftEvent", D("index", L(slot["index"]), "type", "item", "uid", uid, "begin", now, "end", end, "secondsCompletedIn", Remaining(end))));
+            });
+            Register("StoreItem", (c, ev) =>
+            {
+                var slot = Slot("slots", Get(c, "slot"));
+                if (slot == null || S(Get(slot, "type")) != "item" || L(Get(slot, "end")) > Now) { Refuse(ev, "nothing to store"); return; }
+                string uid = S(slot["uid"]);
+                long quality = L(Get(slot, "quality"));
+                var item = Item(uid, true);
+                item[QKey(quality)] = L(Get(item, QKey(quality))) + 1;
+                item["crafted"] = L(Get(item, "crafted")) + 1;
+                item["canCraft"] = true;
+                lastStored[L(slot["index"])] = new KeyValuePair<string, long>(uid, quality);
+                ClearSlot(slot);
+                ev.Add(Ev("StoreItemEvent", D("inventoryItem", item)));
+                ev.Add(Ev("SlotUpdateEvent", SlotState(slot)));
+                Xp(CraftXp(uid), ev);
+            });
+            Register("UpgradeLastStoredItem", (c, ev) =>
+            {
+                KeyValuePair<string, long> last;
+                if (!lastStored.TryGetValue(L(Get(c, "slot")), out last)) { Refuse(ev, "nothing stored from this slot"); return; }
+                if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
+                lastStored.Remove(L(Get(c, "slot")));
+                AddItem(last.Key, last.Value, -1, null);
+                AddItem(last.Key, last.Value + 1, 1, ev);
+            });
+            Register("FinishSlotCraft", (c, ev) =>
+            {
+                string kind = S(Get(c, "kind"));
+                var slot = Slot(kind, Get(c, "slot"));
+                if (slot == null || string.IsNullOrEmpty(S(Get(slot, "type")))) { Refuse(ev, "slot is empty"); return; }
+                if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
+                if (kind == "module") { FinishModuleUpgrade(ev); return; }
+                slot["end"] = Now;
+                slot["pausedAt"] = 0L;
+                ev.Add(Ev("SlotUpdateEvent", SlotState(slot)));
+                if (kind == "fusion") CompleteFusion(slot, ev);
+            });
+            Register("CancelSlotCraft", (c, ev) =>
+            {
+                string kind = S(Get(c, "kind"));
+                var slot = Slot(kind, Get(c, "slot"));
+                if (slot == null || string.IsNullOrEmpty(S(Get(slot, "type")))) { Refuse(ev, "slot is empty"); return; }
+                if (kind == "module")
+                {
+                    var mod = Find(List(User, "modules"), "id", Get(slot, "uid"));
+                    if (mod != null) Gold(ModuleCost(S(Get(mod, "family"))), ev);
+                }
+                else if (kind == "fusion")
+                {
+                    foreach (Dictionary<string, object> f in List(slot, "fItems").OfType<Dictionary<string, object>>())
+                        AddItem(S(Get(f, "u")), L(Get(f, "q")), 1, ev);
+                }
+                else
+                {
+                    foreach (var kv in CraftResources(S(Get(slot, "uid"))))
+                    {
+                        var res = Find(List(User, "resources"), "uid", kv.Key);
+                        if (res == null) continue;
+                        res["stored"] = L(Get(res, "stored")) + L(kv.Value);
+                        ev.Add(Ev("ResourceChangeEvent", D("uid", kv.Key, "stored", L(res["stored"]))));
+                    }
+                }
+                ClearSlot(slot);
+                var state = SlotState(slot);
+                if (kind == "module") state["index"] = -1L;
+                ev.Add(Ev("SlotUpdateEvent", state));
+            });
+
+            // ---- inventory
+            Register("FavoriteItem", (c, ev) =>
+            {
+                var it = Item(S(Get(c, "itemUid")), false);
+                if (it == null) { Refuse(ev, "no such item"); return; }
+                it["fav"] = B(Get(c, "favorite"));
+                ev.Add(Ev("InventoryChangeEvent", it));
+            });
+            Register("DisableItem", (c, ev) =>
+            {
+                var it = Item(S(Get(c, "itemUid")), false);
+                if (it == null) { Refuse(ev, "no such item"); return; }
+                var disabled = List(it, "disabled");
+                long q = L(Get(c, "quality"));
+                disabled.RemoveAll(x => L(x) == q);
+                if (B(Get(c, "disable"))) disabled.Add(q);
+                ev.Add(Ev("InventoryChangeEvent", it));
+            });
+            Register("DeleteInventoryItems", (c, ev) =>
+            {
+                foreach (Dictionary<string, object> d in List(c, "items").OfType<Dictionary<string, object>>())
+                {
+                    string uid = S(Get(d, "uid"));
+                    long q = L(Get(d, "quality")), n = L(Get(d, "quantity"));
+                    var it = Item(uid, false);
+                    if (it == null) continue;
+                    it[QKey(q)] = Math.Max(0, L(Get(it, QKey(q))) - n);
+                    ev.Add(Ev("InventoryChangeEvent", it));
+                }
+            });
+            Register("PurchaseBlueprint", (c, ev) =>
+            {
+                string uid = S(Get(c, "uid"));
+                long cost = BlueprintCost(uid), have = L(Get(User, "bpf"));
+                if (have < cost) { Refuse(ev, "not enough blueprint fragments"); return; }
+                User["bpf"] = have - cost;
+                Item(uid, true)["canCraft"] = true;
+                ev.Add(Ev("UpdateUserEvent", D("bpf", have - cost)));
+                ev.Add(Ev("UnlockNewRecipeEvent", D("uid", uid)));
+            });
+            Register("OpenChest", (c, ev) => OpenLoot(c, ev, "OpenChestEvent"));
+            Register("OpenBag", (c, ev) => OpenLoot(c, ev, "OpenBagEvent"));
+            Register("GetChestChances", (c, ev) =>
+                ev.Add(Ev("GetChestChancesEvent", D("content", LootTable(S(Get(c, "itemUid"))).Select(x => (object)Copy((Dictionary<string, object>)x)).ToList()))));
+
+            // ---- resources
+            Register("StoreResource", (c, ev) =>
+            {
+                var res = Find(List(User, "resources"), "uid", Get(c, "resource"));
+                if (res == null) { Refuse(ev, "no such resource"); return; }
+                long amount = L(Get(c, "amount"));
+                var bin = Find(List(res, "bins"), "id", Get(c, "moduleId"));
+                if (bin != null)
+                {
+                    amount = Math.Min(amount, L(Get(bin, "quantity")));
+                    bin["quantity"] = L(Get(bin, "quantity")) - amount;
+                }
+                res["stored"] = L(Get(res, "stored")) + amount;
+                ev.Add(Ev("ResourceChangeEvent", D("uid", S(res["uid"]), "stored", L(res["stored"]), "bins", List(res, "bins"))));
+            });
+            Register("RefillResource", (c, ev) =>
+            {
+                var res = Find(List(User, "resources"), "uid", Get(c, "resource"));
+                if (res == null) { Refuse(ev, "no such resource"); return; }
+                if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
+                res["stored"] = L(Get(res, "stored")) + L(Get(c, "amount"));
+                ev.Add(Ev("ResourceChangeEvent", D("uid", S(res["uid"]), "stored", L(res["stored"]))));
+            });
+
+            // ---- slots
+            Register("UnlockNextSlot", (c, ev) => UnlockNext(S(Get(c, "kind")), c, ev));
+            Register("UnlockNextFusionSlot", (c, ev) =>
+                UnlockNext("fusions", D("useGems", L(Get(c, "gemsPrediction")) > 0, "gemsPrediction", Get(c, "gemsPrediction")), ev));
+            Register("UnlockPremiumSlot", (c, ev) =>
+            {
+                string kind = S(Get(c, "kind"));
+                var slot = Slot(kind, Get(c, "slot"));
+                if (slot == null || B(Get(slot, "premium"))) { Refuse(ev, "no such slot"); return; }
+                if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
+                slot["premium"] = true;
+                if (kind == "trades") slot["cooldown"] = 0L;
+                ev.Add(Ev("UnlockPremiumSlotEvent", D("index", L(slot["index"]), "kind", kind)));
+            });
+
+            // ---- modules
+            Register("InstallModule", (c, ev) =>
+            {
+                string family = S(Get(c, "module"));
+                if (string.IsNullOrEmpty(family)) { Refuse(ev, "no module"); return; }
+                if (!Pay(c, ModuleCost(family), ev)) { Refuse(ev, "cannot pay the module"); return; }
+                var mods = List(User, "modules");
+                long n = L(Get(World, "nextModuleId")) + 1;
+                World["nextModuleId"] = n;
+                var mod = D("id", "m" + n, "family", family, "level", 1L, "inLimbo", false,
+                    "x", L(Get(c, "x")), "y", L(Get(c, "y")), "o", L(Get(c, "o")));
+                mods.Add(mod);
+                ev.Add(Ev("InstallModuleEvent", D("module", mod, "tryPlace", false)));
+            });
+            Register("MoveModule", (c, ev) =>
+            {
+                var mod = Find(List(User, "modules"), "id", Get(c, "module"));
+                if (mod == null) { Refuse(ev, "no such module"); return; }
+                mod["x"] = L(Get(c, "x"));
+                mod["y"] = L(Get(c, "y"));
+                mod["o"] = L(Get(c, "o"));
+                mod["inLimbo"] = false;
+                ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+            });
+            Register("MoveModuleInLimbo", (c, ev) =>
+            {
+                var mod = Find(List(User, "modules"), "id", Get(c, "module"));
+                if (mod == null) { Refuse(ev, "no such module"); return; }
+                mod["inLimbo"] = true;
+                ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+            });
+            Register("CraftUpgradeModule", (c, ev) =>
+            {
+                var mod = Find(List(User, "modules"), "id", Get(c, "moduleId"));
+                var mu = Obj(User, "mUpgrade");
+                if (mod == null || !string.IsNullOrEmpty(S(Get(mu, "type")))) { Refuse(ev, "cannot upgrade"); return; }
+                string family = S(Get(mod, "family"));
+                double boost = F(Get(Modifier, "boost.upgrade"));
+                if (!Gold(-(long)Math.Floor(ModuleCost(family) * (1 - boost)), ev)) { Refuse(ev, "not enough gold"); return; }
+                long now = Now, end = now + ModuleTimeMs(family);
+                mu["index"] = -1L;
+                mu["uid"] = S(mod["id"]);
+                mu["type"] = "module";
+                mu["begin"] = now;
+                mu["end"] = end;
+                ev.Add(Ev("SlotCraftEvent", D("index", -1L, "type", "module", "uid", S(mod["id"]), "begin", now, "end", end, "secondsCompletedIn", Remaining(end))));
+            });
+            Register("UpgradeModule", (c, ev) =>
+            {
+                var mu = Obj(User, "mUpgrade");
+                if (S(Get(mu, "type")) != "module" || L(Get(mu, "end")) > Now) { Refuse(ev, "no finished upgrade"); return; }
+                var mod = Find(List(User, "modules"), "id", Get(mu, "uid"));
+                if (mod != null && (L(Get(c, "x")) != 0 || L(Get(c, "y")) != 0))
+                {
+                    mod["x"] = L(Get(c, "x"));
+                    mod["y"] = L(Get(c, "y"));
+                    mod["o"] = L(Get(c, "o"));
+                }
+                FinishModuleUpgrade(ev);
+            });
+            Register("InstantUpgradeModule", (c, ev) =>
+            {
+                var mod = Find(List(User, "modules"), "id", Get(c, "moduleId"));
+                if (mod == null) { Refuse(ev, "no such module"); return; }
+                if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
+                mod["level"] = L(Get(mod, "level")) + 1;
+                if (Get(c, "x") != null) { mod["x"] = L(c["x"]); mod["y"] = L(Get(c, "y")); mod["o"] = L(Get(c, "o")); }
+                ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+            });
+
+            // ---- shop level and looks
+            Register("UpgradeShop", (c, ev) =>
+            {
+                long level = L(Get(User, "sLevel"));
+                if (!Pay(c, ShopUpgradeCost(level + 1), ev)) { Refuse(ev, "cannot pay the shop upgrade"); return; }
+                User["sLevel"] = level + 1;
+                var unlocked = new List<object>();
+                var visitor = List(User, "visitors").OfType<Dictionary<string, object>>().FirstOrDefault(v => B(Get(v, "locked")));
+                if (visitor != null)
+                {
+                    visitor["locked"] = false;
+                    unlocked.Add(D("index", L(visitor["index"]), "locked", false));
+                }
+                ev.Add(Ev("UpgradeShopEvent", D("level", level + 1, "unlockedVisitors", unlocked)));
+            });
+            Register("ShopPurchaseCustomization", (c, ev) =>
+            {
+                string uid = S(Get(c, "customization"));
+                if (!Gold(-CustomizationCost(uid), ev)) { Refuse(ev, "not enough gold"); return; }
+                var ctmz = Obj(User, "shopCtmz");
+                string key = uid != null && uid.Contains("wall") ? "wallUnlk" : "floorUnlk";
+                var owned = (S(Get(ctmz, key)) ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                if (!owned.Contains(uid)) owned.Add(uid);
+                ctmz[key] = string.Join(",", owned);
+                ev.Add(Ev("UpdateUserEvent", D("shopCtmz", ctmz)));
+            });
+            Register("ShopEditCustomization", (c, ev) =>
+            {
+                var ctmz = Obj(User, "shopCtmz");
+                object tiles = Get(c, "tiles");
+                ctmz[B(Get(c, "isFloor")) ? "floor" : "wall"] = tiles as string ?? Json.Serialize(tiles);
+                ev.Add(Ev("UpdateUserEvent", D("shopCtmz", ctmz)));
+            });
+            Register("UpdateShopkeeperCustomizations", (c, ev) =>
+            {
+                var sk = Obj(User, "shopkeeper");
+                var changes = Get(c, "customizations");
+                if (changes is Dictionary<string, object> dict)
+                    foreach (var kv in dict) sk[kv.Key] = kv.Value;
+                else
+                    foreach (Dictionary<string, object> d in (changes as List<object> ?? new List<object>()).OfType<Dictionary<string, object>>())
+                        foreach (var kv in d) sk[kv.Key] = kv.Value;
+                ev.Add(Ev("ShopkeeperUpdateEvent", sk));
+            });
+            Register("ChangeShopkeeperGender", (c, ev) =>
+            {
+                var sk = Obj(User, "shopkeeper");
+                sk["gender"] = S(Get(sk, "gender")) == "f" ? "m" : "f";
+                ev.Add(Ev("ShopkeeperUpdateEvent", sk));
+            });
+
+            // ---- settings, flags, promotions, account
+            Register("SaveSetting", (c, ev) => { Obj(User, "settings")[S(Get(c, "name")) ?? ""] = Get(c, "value"); });
+            Register("AddPushToken", (c, ev) => { Obj(Obj(World, "pushTokens"), S(Get(c, "platform")) ?? "")[S(Get(c, "value")) ?? ""] = true; });
+            Register("RemovePushToken", (c, ev) => { Obj(Obj(World, "pushTokens"), S(Get(c, "platform")) ?? "").Remove(S(Get(c, "value")) ?? ""); });
+            Register("SetFlag", (c, ev) => SetBit("flags", c, ev));
+            Register("SetTutorial", (c, ev) => SetBit("tutorials", c, ev));
+            Register("TutorialInvest", (c, ev) =>
+            {
+                User["tutInv"] = L(Get(User, "tutInv")) + 1;
+                ev.Add(Ev("TutorialInvestEvent", D("tutInv", L(User["tutInv"]))));
+            });
+            Register("SeenPromotion", (c, ev) =>
+            {
+                string p = S(Get(c, "promotion"));
+                if (!string.IsNullOrEmpty(p)) Obj(User, "promotions")[p] = L(Get(Obj(User, "promotions"), p)) + 1;
+            });
+            Register("ClaimTutorialPackage", (c, ev) => { Obj(User, "promotions")["tutorial"] = 1L; });
+            Register("InitializeUA", (c, ev) => { User["uaAssigned"] = true; });
+            Register("UpdateAdvertiserId", (c, ev) => { User["advId"] = S(Get(c, "advId")) ?? ""; });
+            Register("CreateWatchId", (c, ev) =>
+            {
+                User["watchId"] = Guid.NewGuid().ToString("N");
+                ev.Add(Ev("UpdateUserEvent", D("watchId", User["watchId"])));
+            });
+            Register("RenamePlayer", (c, ev) =>
+            {
+                string name = (S(Get(c, "name")) ?? "").Trim();
+                string message = name.Length < 3 ? "name_too_short"
+                    : Players().Any(p => S(Get(p, "playername")) == name && S(Get(p, "id")) != S(Get(User, "id"))) ? "name_taken"
+                    : "success";
+                if (message == "success") User["playername"] = name;
+                ev.Add(Ev("PlayerNameEvent", D("message", message, "name", name)));
+                if (message == "success") ev.Add(Ev("UpdateUserEvent", D("playername", name)));
+            });
+            Register("ClaimReward", (c, ev) =>
+            {
+                string uid = S(Get(c, "uid"));
+                var a = Find(List(User, "achievements"), "uid", uid);
+                if (a == null) { Refuse(ev, "no such achievement"); return; }
+                a["claimed"] = true;
+                ev.Add(Ev("AchievementClaimRewardEvent", a));
+            });
+
+            // ---- energy, roulette
+            Register("RefillEnergy", (c, ev) =>
+            {
+                if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
+                Energy(MaxEnergy(), ev);
+            });
+            Register("SpinRoulette", (c, ev) =>
+            {
+                var r = Obj(User, "roulette");
+                if (B(Get(c, "useGems"))) { if (!Gems(-SpinGems(), ev)) { Refuse(ev, "not enough gems"); return; } }
+                else if (L(Get(r, "spins")) <= 0) { Refuse(ev, "no spin left"); return; }
+                else r["spins"] = L(Get(r, "spins")) - 1;
+                var prize = Pick(List(World, "roulette"));
+                string type = S(Get(prize, "type")) ?? "gold", uid = S(Get(prize, "uid")) ?? "";
+                long qty = Math.Max(1, L(Get(prize, "qty"))), qual = L(Get(prize, "qual"));
+                ev.Add(Ev("SpinRouletteEvent", D("type", type, "uid", uid, "qty", qty, "qual", qual)));
+                Give(type, uid, qty, qual, ev);
+                r["cSpins"] = L(Get(r, "cSpins")) + 1;
+                r["last"] = Now;
+                ev.Add(Ev("UpdateRouletteEvent", D("spins", L(Get(r, "spins")), "cSpins", L(r["cSpins"]), "last", L(r["last"]),
+                    "streak", L(Get(r, "streak")), "rSpins", L(Get(r, "rSpins")), "seed", L(Get(r, "seed")), "secondsNextIn", L(Get(r, "secondsNextIn")))));
+            });
+
+            // ---- visitors (selling)
+            Register("VisitorDialog", (c, ev) =>
+            {
+                var v = Find(List(User, "visitors"), "index", L(Get(c, "visitor")));
+                if (v == null || string.IsNullOrEmpty(S(Get(v, "uid")))) { Refuse(ev, "no such visitor"); return; }
+                foreach (Dictionary<string, object> d in List(c, "dialogs").OfType<Dictionary<string, object>>())
+                {
+                    string what = S(Get(d, "d"));
+                    string req = S(Get(v, "reqUid"));
+                    long q = L(Get(v, "reqQual"));
+                    long price = ItemPrice(req) * (100 - L(Get(v, "discount")) + L(Get(v, "surcharge"))) / 100;
+                    switch (what)
+                    {
+                        case "compliment": v["isCom"] = true; break;
+                        case "discount": v["isDis"] = true; v["discount"] = L(Get(d, "o")); break;
+                        case "surcharge": v["isSur"] = true; v["surcharge"] = L(Get(d, "o")); break;
+                        case "bargain": v["bargain"] = L(Get(v, "bargain")) + 1; break;
+                        case "suggest":
+                            var parts = (S(Get(d, "o")) ?? "").Split(':');
+                            v["reqUid"] = parts[0];
+                            v["reqQual"] = parts.Length > 1 ? L(parts[1]) : 0L;
+                            break;
+                        case "sell":
+                            if (!AddItem(req, q, -1, ev)) { Refuse(ev, "item not in inventory"); return; }
+                            var item = Item(req, false);
+                            item["sold"] = L(Get(item, "sold")) + 1;
+                            Gold(price, ev);
+                            Xp(SellXp(req), ev);
+                            VisitorLeaves(v, ev);
+                            return;
+                        case "buy":
+                            if (!Gold(-price, ev)) { Refuse(ev, "not enough gold"); return; }
+                            AddItem(req, q, 1, ev);
+                            VisitorLeaves(v, ev);
+                            return;
+                        case "refuse":
+                            VisitorLeaves(v, ev);
+                            return;
+                    }
+                }
+                ev.Add(Ev("VisitorUpdateEvent", Copy(v)));
+            });
+
+            // ---- bulk orders
+            Register("FulfillBulk", (c, ev) =>
+            {
+                var bulk = Obj(User, "bulk");
+                string key = "item" + L(Get(c, "index"));
+                if (!bulk.ContainsKey(key) && L(Get(c, "index")) == 0) key = "item1";
+                bulk[key] = true;
+                ev.Add(Ev("UpdateBulkEvent", D(key, true)));
+            });
+            Register("CompleteBulk", (c, ev) =>
+            {
+                var bulk = Obj(User, "bulk");
+                bool all = B(Get(bulk, "item1")) && B(Get(bulk, "item2")) && B(Get(bulk, "item3"));
+                if (B(Get(c, "retry")) || all)
+                {
+                    bulk["item1"] = bulk["item2"] = bulk["item3"] = false;
+                    bulk["state"] = 0L;
+                    bulk["start"] = Now;
+                    if (all) Gold(3 * ItemPrice(S(Get(bulk, "uid"))), ev);
+                }
+                ev.Add(Ev("UpdateBulkEvent", Copy(bulk)));
+            });
+
+            // ---- purchases: no receipt is verified here
+            Register("VerifyGooglePlayReceipt", (c, ev) => ev.Add(Ev("VerifyReceiptEvent", D("completed", false, "id", "", "transaction_id", "", "message", "not verified"))));
+            Register("VerifyITunesReceipt", (c, ev) => ev.Add(Ev("VerifyReceiptEvent", D("completed", false, "id", "", "transaction_id", "", "message", "not verified"))));
+
+            // ---- debug cheats: give(gold,N) / give(gems,N) / give(xp,N) / give(energy,N) / give(<item uid>,N)
+            Register("CheatCommand", (c, ev) =>
+            {
+                string text = (S(Get(c, "cheatCommand")) ?? "").Trim();
+                int open = text.IndexOf('('), close = text.LastIndexOf(')');
+                if (open < 0 || close < open) return;
+                string verb = text.Substring(0, open).Trim();
+                var args = text.Substring(open + 1, close - open - 1).Split(',').Select(a => a.Trim()).ToArray();
+                if (verb == "give" && args.Length >= 1) Give(args[0], args[0], args.Length > 1 ? L(args[1]) : 1, args.Length > 2 ? L(args[2]) : 0, ev);
+            });
+        }
+
+        // ---------------------------------------------------------------- shared pieces of the shop commands
+
+        void FinishModuleUpgrade(List<object> ev)
+        {
+            var mu = Obj(User, "mUpgrade");
+            var mod = Find(List(User, "modules"), "id", Get(mu, "uid"));
+            if (mod != null) mod["level"] = L(Get(mod, "level")) + 1;
+            ClearSlot(mu);
+            mu["index"] = -1L;
+            ev.Add(Ev("SlotUpdateEvent", SlotState(mu)));
+            if (mod != null) ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+        }
+
+        void CompleteFusion(Dictionary<string, object> slot, List<object> ev)
+        {
+            ev.Add(Ev("CompleteFusionEvent", D("index", L(slot["index"]), "uid", S(Get(slot, "uid")) ?? "", "quality", L(Get(slot, "quality")), "fItems", List(slot, "fItems"))));
+        }
+
+        void UnlockNext(string kind, Dictionary<string, object> c, List<object> ev)
+        {
+            var entry = List(User, ListKey(kind)).OfType<Dictionary<string, object>>().Where(x => B(Get(x, "locked"))).OrderBy(x => L(Get(x, "index"))).FirstOrDefault();
+            if (entry == null) { Refuse(ev, "no locked " + kind); return; }
+            if (!Pay(c, SlotCost(kind), ev)) { Refuse(ev, "cannot pay the slot"); return; }
+            entry["locked"] = false;
+            ev.Add(Ev("UnlockNextSlotEvent", D("index", L(entry["index"]), "kind", kind)));
+        }
+
+        void SetBit(string key, Dictionary<string, object> c, List<object> ev)
+        {
+            long flag = L(Get(c, "flag"));
+            var flags = Obj(User, key);
+            string name = "flag" + (flag / 32 + 1);
+            int bits = (int)L(Get(flags, name));
+            int mask = 1 << (int)(flag % 32);
+            bits = B(Get(c, "value")) || Get(c, "value") == null ? bits | mask : bits & ~mask;
+            flags[name] = (long)bits;
+            ev.Add(Ev("UpdateUserEvent", D(key, D(name, (long)bits))));
+        }
+
+        IEnumerable<Dictionary<string, object>> LootTable(string chest)
+        {
+            var table = Get(Obj(World, "chests"), chest ?? "") as List<object> ?? Get(Obj(World, "chests"), "default") as List<object> ?? new List<object>();
+            return table.OfType<Dictionary<string, object>>();
+        }
+
+        Dictionary<string, object> Pick(IEnumerable<object> table)
+        {
+            var rows = table.OfType<Dictionary<string, object>>().ToList();
+            double total = rows.Sum(r => Math.Max(0, F(Get(r, "w") ?? 1L)));
+            double x = random.NextDouble() * total;
+            foreach (var r in rows)
+            {
+                x -= Math.Max(0, F(Get(r, "w") ?? 1L));
+                if (x < 0) return r;
+            }
+            return rows.LastOrDefault();
+        }
+
+        void OpenLoot(Dictionary<string, object> c, List<object> ev, string eventName)
+        {
+            string chest = S(Get(c, "itemUid"));
+            if (!AddItem(chest, 0, -1, null)) { Refuse(ev, "no such chest"); return; }
+            var prize = Pick(LootTable(chest));
+            string uid = S(Get(prize, "uid")) ?? "";
+            long count = Math.Max(1, L(Get(prize, "c"))), q = L(Get(prize, "q"));
+            bool recipe = S(Get(prize, "type")) == "recipe";
+            var content = D("u", uid, "c", count, "q", q);
+            if (eventName == "OpenChestEvent") content["r"] = recipe;
+            ev.Add(Ev("InventoryChangeEvent", Item(chest, false)));
+            if (eventName == "OpenBagEvent" && uid == "bpf") User["bpf"] = L(Get(User, "bpf")) + count;
+            else if (recipe) Item(uid, true)["canCraft"] = true;
+            else AddItem(uid, q, count, null);
+            ev.Add(Ev(eventName, D("content", content)));
+        }
+
+        /// <summary>Gives gold, gems, xp, energy or an item (a prize, a cheat).</summary>
+        void Give(string type, string uid, long qty, long quality, List<object> ev)
+        {
+            switch (type)
+            {
+                case "gold": Gold(qty, ev); break;
+                case "gems": Gems(qty, ev); break;
+                case "xp": Xp(qty, ev); break;
+                case "energy": Energy(L(Get(User, "energy")) + qty, ev); break;
+                case "bpf": User["bpf"] = L(Get(User, "bpf")) + qty; ev.Add(Ev("UpdateUserEvent", D("bpf", L(User["bpf"])))); break;
+                default: AddItem(uid, quality, qty, ev); break;
+            }
+        }
+
+        void VisitorLeaves(Dictionary<string, object> v, List<object> ev)
+        {
+            long index = L(v["index"]);
+            bool locked = B(Get(v, "locked"));
+            v.Clear();
+            v["index"] = index;
+            v["locked"] = locked;
+            v["uid"] = "";
+            ev.Add(Ev("VisitorLeaveEvent", D("index", index)));
+        }
+
+        /// <summary>A visitor enters the shop: kept in the user and pushed (isLoop) as VisitorEnterEvent.</summary>
+        public void VisitorEnter(Dictionary<string, object> visitor)
+        {
+            lock (gate)
+            {
+                var v = Find(List(User, "visitors"), "index", L(Get(visitor, "index")));
+                if (v == null) { v = new Dictionary<string, object>(); List(User, "visitors").Add(v); }
+                foreach (var kv in visitor) v[kv.Key] = kv.Value;
+            }
+            Push("VisitorEnterEvent", Copy(visitor));
+        }
+    }
+}
