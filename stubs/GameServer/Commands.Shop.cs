@@ -79,11 +79,11 @@ namespace GameServer
                 var slot = Slot(kind, Get(c, "slot"));
                 if (slot == null || string.IsNullOrEmpty(S(Get(slot, "type")))) { Refuse(ev, "slot is empty"); return; }
                 if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
-                if (kind == "module") { FinishModuleUpgrade(ev); return; }
+                // sped up: done now; collecting it is the next command (StoreItem, UpgradeModule, the fusion view)
                 slot["end"] = Now;
                 slot["pausedAt"] = 0L;
-                ev.Add(Ev("SlotUpdateEvent", SlotState(slot)));
                 if (kind == "fusion") CompleteFusion(slot, ev);
+                else ev.Add(Ev("SlotUpdateEvent", SlotState(slot)));
             });
             Register("CancelSlotCraft", (c, ev) =>
             {
@@ -111,9 +111,8 @@ namespace GameServer
                     }
                 }
                 ClearSlot(slot);
-                var state = SlotState(slot);
-                if (kind == "module") state["index"] = -1L;
-                ev.Add(Ev("SlotUpdateEvent", state));
+                if (kind == "fusion") ev.Add(Ev("UpdateUserEvent", D("fusions", List(User, "fusions").OfType<Dictionary<string, object>>().Select(x => (object)SlotState(x)).ToList())));
+                else ev.Add(Ev("SlotUpdateEvent", SlotState(slot)));
             });
 
             // ---- inventory
@@ -152,9 +151,10 @@ namespace GameServer
                 long cost = BlueprintCost(uid), have = L(Get(User, "bpf"));
                 if (have < cost) { Refuse(ev, "not enough blueprint fragments"); return; }
                 User["bpf"] = have - cost;
-                Item(uid, true)["canCraft"] = true;
+                var item = Item(uid, true);
+                item["canCraft"] = true;
                 ev.Add(Ev("UpdateUserEvent", D("bpf", have - cost)));
-                ev.Add(Ev("UnlockNewRecipeEvent", D("uid", uid)));
+                ev.Add(Ev("UnlockNewRecipeEvent", Copy(item)));
             });
             Register("OpenChest", (c, ev) => OpenLoot(c, ev, "OpenChestEvent"));
             Register("OpenBag", (c, ev) => OpenLoot(c, ev, "OpenBagEvent"));
@@ -207,9 +207,7 @@ namespace GameServer
                 if (string.IsNullOrEmpty(family)) { Refuse(ev, "no module"); return; }
                 if (!Pay(c, ModuleCost(family), ev)) { Refuse(ev, "cannot pay the module"); return; }
                 var mods = List(User, "modules");
-                long n = L(Get(World, "nextModuleId")) + 1;
-                World["nextModuleId"] = n;
-                var mod = D("id", "m" + n, "family", family, "level", 1L, "inLimbo", false,
+                var mod = D("id", NewId("m", x => Find(mods, "id", x) != null), "family", family, "level", 1L, "inLimbo", false,
                     "x", L(Get(c, "x")), "y", L(Get(c, "y")), "o", L(Get(c, "o")));
                 mods.Add(mod);
                 ev.Add(Ev("InstallModuleEvent", D("module", mod, "tryPlace", false)));
@@ -249,8 +247,9 @@ namespace GameServer
             });
             Register("UpgradeModule", (c, ev) =>
             {
-                var mu = Obj(User, "mUpgrade");
-                if (S(Get(mu, "type")) != "module" || L(Get(mu, "end")) > Now) { Refuse(ev, "no finished upgrade"); return; }
+                // the upgrade sits in mUpgrade, or in the craft slot given
+                var mu = Get(c, "slot") != null && L(c["slot"]) >= 0 ? Slot("slots", c["slot"]) : Obj(User, "mUpgrade");
+                if (mu == null || S(Get(mu, "type")) != "module" || L(Get(mu, "end")) > Now) { Refuse(ev, "no finished upgrade"); return; }
                 var mod = Find(List(User, "modules"), "id", Get(mu, "uid"));
                 if (mod != null && (L(Get(c, "x")) != 0 || L(Get(c, "y")) != 0))
                 {
@@ -258,7 +257,7 @@ namespace GameServer
                     mod["y"] = L(Get(c, "y"));
                     mod["o"] = L(Get(c, "o"));
                 }
-                FinishModuleUpgrade(ev);
+                FinishModuleUpgrade(mu, ev);
             });
             Register("InstantUpgradeModule", (c, ev) =>
             {
@@ -441,15 +440,17 @@ namespace GameServer
             });
             Register("CompleteBulk", (c, ev) =>
             {
+                // the order ends: gold for each item delivered; a retry starts the same order again
                 var bulk = Obj(User, "bulk");
-                bool all = B(Get(bulk, "item1")) && B(Get(bulk, "item2")) && B(Get(bulk, "item3"));
-                if (B(Get(c, "retry")) || all)
-                {
-                    bulk["item1"] = bulk["item2"] = bulk["item3"] = false;
-                    bulk["state"] = 0L;
-                    bulk["start"] = Now;
-                    if (all) Gold(3 * ItemPrice(S(Get(bulk, "uid"))), ev);
-                }
+                long delivered = (B(Get(bulk, "item1")) ? 1 : 0) + (B(Get(bulk, "item2")) ? 1 : 0) + (B(Get(bulk, "item3")) ? 1 : 0);
+                if (delivered > 0) Gold(delivered * ItemPrice(S(Get(bulk, "uid"))), ev);
+                bool retry = B(Get(c, "retry"));
+                bulk["item1"] = false;
+                bulk["item2"] = false;
+                bulk["item3"] = false;
+                bulk["state"] = retry ? 1L : 0L;
+                bulk["start"] = retry ? Now : 0L;
+                if (!retry) { bulk["uid"] = ""; bulk["end"] = 0L; }
                 ev.Add(Ev("UpdateBulkEvent", Copy(bulk)));
             });
 
@@ -471,13 +472,11 @@ namespace GameServer
 
         // ---------------------------------------------------------------- shared pieces of the shop commands
 
-        void FinishModuleUpgrade(List<object> ev)
+        void FinishModuleUpgrade(Dictionary<string, object> mu, List<object> ev)
         {
-            var mu = Obj(User, "mUpgrade");
             var mod = Find(List(User, "modules"), "id", Get(mu, "uid"));
             if (mod != null) mod["level"] = L(Get(mod, "level")) + 1;
             ClearSlot(mu);
-            mu["index"] = -1L;
             ev.Add(Ev("SlotUpdateEvent", SlotState(mu)));
             if (mod != null) ev.Add(Ev("MoveModuleEvent", D("module", mod)));
         }
@@ -567,6 +566,58 @@ namespace GameServer
             v["locked"] = locked;
             v["uid"] = "";
             ev.Add(Ev("VisitorLeaveEvent", D("index", index)));
+        }
+
+        /// <summary>Seconds between two visitors the server sends by itself (0: none; world.json "visitorEverySeconds", default 30).</summary>
+        public int VisitorEverySeconds = 30;
+        /// <summary>Seconds a visitor stays before leaving (world.json "visitorStaysSeconds", default 120).</summary>
+        public int VisitorStaysSeconds = 120;
+        long nextVisitorAt;
+        System.Threading.Timer visitorTimer;
+
+        void StartVisitors()
+        {
+            nextVisitorAt = Now + VisitorEverySeconds * 1000L;
+            visitorTimer = new System.Threading.Timer(_ => VisitorsTick(), null, 1000, 1000);
+        }
+
+        void StopVisitors()
+        {
+            if (visitorTimer != null) visitorTimer.Dispose();
+            visitorTimer = null;
+        }
+
+        /// <summary>Once a second: visitors whose time is up leave; every VisitorEverySeconds one enters a free place.</summary>
+        void VisitorsTick()
+        {
+            lock (gate)
+            {
+                if (!sessions.Any(x => x.signedIn)) return;
+                var visitors = List(User, "visitors").OfType<Dictionary<string, object>>().OrderBy(v => L(Get(v, "index"))).ToList();
+                foreach (var v in visitors)
+                {
+                    if (string.IsNullOrEmpty(S(Get(v, "uid"))) || L(Get(v, "leaveAt")) <= 0 || L(Get(v, "leaveAt")) > Now) continue;
+                    var ev = new List<object>();
+                    VisitorLeaves(v, ev);
+                    Push(ev);
+                }
+                if (VisitorEverySeconds <= 0 || Now < nextVisitorAt) return;
+                nextVisitorAt = Now + VisitorEverySeconds * 1000L;
+                var free = visitors.FirstOrDefault(v => !B(Get(v, "locked")) && string.IsNullOrEmpty(S(Get(v, "uid"))));
+                var heroes = List(User, "customers").OfType<Dictionary<string, object>>().ToList();
+                var stock = List(User, "inventory").OfType<Dictionary<string, object>>()
+                    .SelectMany(it => it.Where(kv => kv.Key == "q" || (kv.Key.Length > 1 && kv.Key[0] == 'q' && char.IsDigit(kv.Key[1])))
+                        .Where(kv => L(kv.Value) > 0).Select(kv => new { uid = S(it["uid"]), q = kv.Key == "q" ? 0L : L(kv.Key.Substring(1)) })).ToList();
+                if (free == null || heroes.Count == 0 || stock.Count == 0) return;
+                var hero = heroes[random.Next(heroes.Count)];
+                var want = stock[random.Next(stock.Count)];
+                long leaveAt = Now + VisitorStaysSeconds * 1000L;
+                var visitor = D("index", L(free["index"]), "locked", false, "uid", S(hero["uid"]), "type", random.Next(4) == 0 ? "seller" : "buyer",
+                    "level", Math.Max(1, L(Get(hero, "level"))), "reqUid", want.uid, "reqQual", want.q, "seed", (long)random.Next(1000000),
+                    "isCom", false, "isDis", false, "isSur", false, "bargain", 0L, "surcharge", 0L, "discount", 0L, "cCh", 0L, "racks", "",
+                    "leaveAt", leaveAt, "secondsLeaveIn", (long)VisitorStaysSeconds);
+                VisitorEnter(visitor);
+            }
         }
 
         /// <summary>A visitor enters the shop: kept in the user and pushed (isLoop) as VisitorEnterEvent.</summary>

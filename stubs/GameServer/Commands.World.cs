@@ -114,9 +114,7 @@ namespace GameServer
             long q = L(Get(c, "itemQuality")), n = Math.Max(1, L(Get(c, "itemQuantity"))), gold = L(Get(c, "gold")), gems = L(Get(c, "gems"));
             if (type == "offer" && !AddItem(uid, q, -n, ev)) { Refuse(ev, "item not in inventory"); return; }
             if (type == "request" && !isCity && !Gold(-gold * n, ev)) { Refuse(ev, "not enough gold"); return; }
-            long key = L(Get(World, "nextTradeKey")) + 1;
-            World["nextTradeKey"] = key;
-            string tradeKey = "t" + key;
+            string tradeKey = NewId("t", x => List(World, "market").Concat(List(World, "cityMarket")).OfType<Dictionary<string, object>>().Any(m => S(Get(m, "tradeKey")) == x));
             t["data"] = D("type", type, "userName", S(Get(User, "playername")) ?? "", "userId", S(Get(User, "id")) ?? "", "uid", uid,
                 "gold", gold, "oGold", gold, "gems", gems, "oGems", gems, "quality", q, "quantity", n, "tradeKey", tradeKey);
             t["creation"] = Now;
@@ -162,9 +160,7 @@ namespace GameServer
                 string name = (S(Get(c, "cityName")) ?? "").Trim();
                 if (name.Length < 3 || Cities().Any(x => S(Get(x, "name")) == name)) { ev.Add(Ev("NameCityEvent", D("message", name.Length < 3 ? "name_too_short" : "name_taken", "name", name))); return; }
                 Leave();
-                long n = L(Get(World, "nextCityId")) + 1;
-                World["nextCityId"] = n;
-                string id = "c" + n;
+                string id = NewId("c", x => City(x) != null);
                 List(World, "cities").Add(D("_id", id, "name", name, "emblem", 0L, "minLevel", 0L, "mayorId", S(Get(User, "id")), "mayorMessage", "",
                     "mayorPick", "", "members", new List<object> { S(Get(User, "id")) }, "investments", new Dictionary<string, object>(), "improvements", new List<object>()));
                 User["city"] = id;

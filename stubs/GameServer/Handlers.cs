@@ -159,6 +159,13 @@ namespace GameServer
             return c;
         }
 
+        /// <summary>A new id: the prefix and the first number not taken.</summary>
+        static string NewId(string prefix, Func<string, bool> taken)
+        {
+            for (long n = 1; ; n++)
+                if (!taken(prefix + n)) return prefix + n;
+        }
+
         // ---------------------------------------------------------------- user changes that send their event
 
         /// <summary>Gold moves by delta; false (nothing changed) when the user has too little.</summary>

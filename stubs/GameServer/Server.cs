@@ -76,6 +76,8 @@ namespace GameServer
                 User["modifier"] = Modifier;
                 World = (File.Exists(worldFile) ? Json.Deserialize(File.ReadAllText(worldFile)) as Dictionary<string, object> : null) ?? new Dictionary<string, object>();
                 lastStored.Clear();
+                if (World.ContainsKey("visitorEverySeconds")) VisitorEverySeconds = (int)L(World["visitorEverySeconds"]);
+                if (World.ContainsKey("visitorStaysSeconds")) VisitorStaysSeconds = (int)L(World["visitorStaysSeconds"]);
                 LoadFacts();
             }
         }
@@ -87,10 +89,12 @@ namespace GameServer
             socket = new WebSocketServer(IPAddress.Loopback, Port);
             socket.AddWebSocketService<Session>("/", () => new Session(this));
             socket.Start();
+            StartVisitors();
         }
 
         public void Stop()
         {
+            StopVisitors();
             if (socket != null) socket.Stop();
             socket = null;
             lock (gate) sessions.Clear();
