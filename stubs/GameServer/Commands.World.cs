@@ -329,13 +329,17 @@ namespace GameServer
             // ---- rankings, other players, visits
             Register("GetRankings", (c, ev) =>
             {
-                string ranking = S(Get(c, "ranking")) ?? "xp";
-                var all = Players().Where(p => S(Get(p, "id")) != S(Get(User, "id"))).Concat(new[] { UserAsPlayer() })
-                    .Select(p => new { name = S(Get(p, "playername")) ?? S(Get(p, "name")) ?? "", id = S(Get(p, "id")), score = L(Get(Obj(p, "ranks"), ranking) ?? Get(p, ranking) ?? Get(p, "xp")) })
+                // ranking "Rankings:Users:<Networth|Master|Designer|Honor>" or "Rankings:Cities:<Networth|Fame>"
+                string ranking = S(Get(c, "ranking")) ?? "";
+                string what = ranking.Split(':').Last();
+                bool cities = ranking.Contains(":Cities:");
+                string me = cities ? S(Get(User, "city")) : S(Get(User, "id"));
+                var all = (cities
+                    ? Cities().Select(x => new { name = S(Get(x, "name")) ?? "", id = S(Get(x, "_id")), score = what == "Fame" ? L(Get(x, "fame")) : Obj(x, "investments").Values.Sum(v => L(v)) })
+                    : Players().Where(p => S(Get(p, "id")) != S(Get(User, "id"))).Concat(new[] { UserAsPlayer() })
+                        .Select(p => new { name = S(Get(p, "playername")) ?? "", id = S(Get(p, "id")), score = UserScore(p, what) }))
                     .OrderByDescending(x => x.score).ToList();
-                int from = 0;
-                if (B(Get(c, "nearby"))) from = Math.Max(0, all.FindIndex(x => x.id == S(Get(User, "id"))) - 50);
-                else from = (int)Math.Max(0, L(Get(c, "rank")) - 1);
+                int from = B(Get(c, "nearby")) ? Math.Max(0, all.FindIndex(x => x.id == me)) : (int)Math.Max(0, L(Get(c, "rank")) - 1);
                 from = from / 100 * 100;
                 var ranks = all.Skip(from).Take(100).Select((x, i) => (object)D("name", x.name, "rank", (long)(from + i), "score", x.score)).ToList();
                 ev.Add(Ev("GetRankingsEvent", D("ranks", ranks.Count > 0 ? ranks : null)));
@@ -362,6 +366,22 @@ namespace GameServer
                 data["isArchived"] = B(Get(p, "archived"));
                 ev.Add(Ev("UpdateVisitingUser", data));
             });
+        }
+
+        /// <summary>A player's score in a users ranking: its "ranks" entry, else its achievement stats (nw, mast, apls) or PvP elo.</summary>
+        static long UserScore(Dictionary<string, object> p, string what)
+        {
+            object v = Get(Obj(p, "ranks"), what);
+            if (v != null) return L(v);
+            var ach = Obj(p, "achStats");
+            switch (what)
+            {
+                case "Networth": return L(Get(ach, "nw"));
+                case "Master": return L(Get(ach, "mast"));
+                case "Designer": return L(Get(ach, "apls"));
+                case "Honor": return L(Get(p, "pvpElo"));
+                default: return L(Get(p, "xp"));
+            }
         }
 
         static bool TradeTypeMatches(Dictionary<string, object> m, Dictionary<string, object> c)
