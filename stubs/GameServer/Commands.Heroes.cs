@@ -85,7 +85,28 @@ namespace GameServer
                 ev.Add(Ev("HeroUpdateEvent", D("uid", S(hero["uid"]), "pvpPwr", L(hero["pvpPwr"]))));
             });
 
-            // ---- quests (started by the client's quest screen; here they end and are acknowledged)
+            // ---- quests. Their start has no sender in the first commit; StartQuest {quest, uid, party:[hero uids]} is the stand-in's offer.
+            Register("StartQuest", (c, ev) =>
+            {
+                var quest = Find(List(User, "quests"), "index", L(Get(c, "quest")));
+                var party = List(c, "party").Select(S).ToList();
+                if (quest == null || B(Get(quest, "locked")) || !string.IsNullOrEmpty(S(Get(quest, "uid"))) || party.Count == 0 || party.Any(h => Hero(h) == null)) { Refuse(ev, "cannot start the quest"); return; }
+                string uid = S(Get(c, "uid")) ?? "";
+                long now = Now, end = now + QuestTimeMs(uid);
+                quest["uid"] = uid;
+                quest["type"] = S(Get(c, "type")) ?? "adventure";
+                quest["state"] = "";
+                quest["begin"] = now;
+                quest["end"] = end;
+                quest["party"] = party.Cast<object>().ToList();
+                quest["status"] = new List<object>();
+                foreach (string h in party)
+                {
+                    Hero(h)["questAt"] = end;
+                    ev.Add(Ev("HeroUpdateEvent", D("uid", h, "questAt", end, "secondsToQuest", Remaining(end))));
+                }
+                ev.Add(Ev("QuestUpdateEvent", QuestState(quest)));
+            });
             Register("CompleteQuest", (c, ev) =>
             {
                 var quest = Find(List(User, "quests"), "index", L(Get(c, "quest")));

@@ -82,7 +82,7 @@ namespace GameServer
                 // sped up: done now; collecting it is the next command (StoreItem, UpgradeModule, the fusion view)
                 slot["end"] = Now;
                 slot["pausedAt"] = 0L;
-                if (kind == "fusion") CompleteFusion(slot, ev);
+                if (kind == "fusion") { slot["sentDone"] = true; CompleteFusion(slot, ev); }
                 else ev.Add(Ev("SlotUpdateEvent", SlotState(slot)));
             });
             Register("CancelSlotCraft", (c, ev) =>
@@ -113,6 +113,35 @@ namespace GameServer
                 ClearSlot(slot);
                 if (kind == "fusion") ev.Add(Ev("UpdateUserEvent", D("fusions", List(User, "fusions").OfType<Dictionary<string, object>>().Select(x => (object)SlotState(x)).ToList())));
                 else ev.Add(Ev("SlotUpdateEvent", SlotState(slot)));
+            });
+
+            // ---- fusion (its sender, FusionControl, is not in the first commit; these names are the stand-in's offer):
+            // StartFusion {slot, items:[{u,q}]} -> StartFusionEvent; done: CompleteFusionEvent (pushed at the end time,
+            // or in the FinishSlotCraft reply); CollectFusion {slot} -> InventoryChangeEvent + UpdateUserEvent{fusions}
+            Register("StartFusion", (c, ev) =>
+            {
+                var slot = Slot("fusions", Get(c, "slot"));
+                var items = List(c, "items").OfType<Dictionary<string, object>>().ToList();
+                if (slot == null || B(Get(slot, "locked")) || !string.IsNullOrEmpty(S(Get(slot, "type"))) || items.Count == 0) { Refuse(ev, "fusion slot not free"); return; }
+                foreach (var f in items)
+                    if (!AddItem(S(Get(f, "u")), L(Get(f, "q")), -1, ev)) { Refuse(ev, "item not in inventory"); return; }
+                long now = Now, end = now + CraftTimeMs(S(Get(items[0], "u")));
+                slot["type"] = "fusion";
+                slot["uid"] = S(Get(items[0], "u"));
+                slot["quality"] = items.Max(f => L(Get(f, "q"))) + 1;
+                slot["begin"] = now;
+                slot["end"] = end;
+                slot["fItems"] = items.Select(f => (object)D("u", S(Get(f, "u")), "q", L(Get(f, "q")))).ToList();
+                ev.Add(Ev("StartFusionEvent", D("index", L(slot["index"]), "type", "fusion", "uid", "", "begin", now, "end", end,
+                    "secondsCompletedIn", Remaining(end), "fItems", slot["fItems"])));
+            });
+            Register("CollectFusion", (c, ev) =>
+            {
+                var slot = Slot("fusions", Get(c, "slot"));
+                if (slot == null || S(Get(slot, "type")) != "fusion" || L(Get(slot, "end")) > Now) { Refuse(ev, "fusion not done"); return; }
+                AddItem(S(slot["uid"]), L(Get(slot, "quality")), 1, ev);
+                ClearSlot(slot);
+                ev.Add(Ev("UpdateUserEvent", D("fusions", List(User, "fusions").OfType<Dictionary<string, object>>().Select(x => (object)SlotState(x)).ToList())));
             });
 
             // ---- inventory
@@ -552,6 +581,11 @@ namespace GameServer
                 case "gems": Gems(qty, ev); break;
                 case "xp": Xp(qty, ev); break;
                 case "energy": Energy(L(Get(User, "energy")) + qty, ev); break;
+                case "spin":
+                    var r = Obj(User, "roulette");
+                    r["spins"] = L(Get(r, "spins")) + qty;
+                    ev.Add(Ev("UpdateRouletteEvent", D("spins", L(r["spins"]))));
+                    break;
                 case "bpf": User["bpf"] = L(Get(User, "bpf")) + qty; ev.Add(Ev("UpdateUserEvent", D("bpf", L(User["bpf"])))); break;
                 default: AddItem(uid, quality, qty, ev); break;
             }
@@ -587,7 +621,8 @@ namespace GameServer
             visitorTimer = null;
         }
 
-        /// <summary>Once a second: visitors whose time is up leave; every VisitorEverySeconds one enters a free place.</summary>
+        /// <summary>Once a second: visitors whose time is up leave; fusions whose time is up are done;
+        /// every VisitorEverySeconds a visitor enters a free place.</summary>
         void VisitorsTick()
         {
             lock (gate)
@@ -599,6 +634,14 @@ namespace GameServer
                     if (string.IsNullOrEmpty(S(Get(v, "uid"))) || L(Get(v, "leaveAt")) <= 0 || L(Get(v, "leaveAt")) > Now) continue;
                     var ev = new List<object>();
                     VisitorLeaves(v, ev);
+                    Push(ev);
+                }
+                foreach (var f in List(User, "fusions").OfType<Dictionary<string, object>>())
+                {
+                    if (S(Get(f, "type")) != "fusion" || L(Get(f, "end")) > Now || B(Get(f, "sentDone"))) continue;
+                    f["sentDone"] = true;
+                    var ev = new List<object>();
+                    CompleteFusion(f, ev);
                     Push(ev);
                 }
                 if (VisitorEverySeconds <= 0 || Now < nextVisitorAt) return;

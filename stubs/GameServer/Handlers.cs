@@ -293,6 +293,7 @@ namespace GameServer
             slot["uAuto"] = false;
             slot["secondsCompletedIn"] = 0L;
             if (slot.ContainsKey("fItems")) slot["fItems"] = new List<object>();
+            slot.Remove("sentDone");
         }
 
         // ---------------------------------------------------------------- customers (heroes)
