@@ -23,7 +23,7 @@ namespace GameServer
                     List(User, "customers").Add(hero);
                 }
                 hero["locked"] = false;
-                ev.Add(Ev("HeroUpdateEvent", Copy(hero)));
+                ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "locked", false, "level", L(Get(hero, "level")), "xp", L(Get(hero, "xp")))));
             });
             Register("EquipHero", (c, ev) => Equip(c, "", ev));
             Register("EquipPvpHero", (c, ev) => Equip(c, "p_", ev));
