@@ -37,7 +37,7 @@ namespace Bellanor
 	[AttributeUsage(AttributeTargets.Field)]
 	public class NetworkEventAttributeAlias : Attribute
 	{
-		private string _Name;
+		protected string _Name;
 		
 		/// <summary>
 		/// Associates an alias with the field which should be used by Json..

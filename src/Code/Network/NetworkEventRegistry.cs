@@ -142,6 +142,7 @@ namespace Bellanor
 			Register(typeof(PvpSeasonEndEvent));
 			Register(typeof(GetPvPRanksEvent));
 			Register(typeof(GetChestChancesEvent));
+			Register(typeof(UpdateLiveOps));
 		}
 		
 		private static void Register( Type type )

@@ -956,7 +956,7 @@ namespace Bellanor
                 decryptString = Crypto.Crypto.DecryptText(msg.data);
 
                 // string verssion of data
-                Dictionary<string, object> msgDictionary = (Json.Deserialize(decryptString)) as Dictionary<string, object>;
+                Dictionary<string, object> msgDictionary = (MiniJSON.Json.Deserialize(decryptString)) as Dictionary<string, object>;
 
                 if (msgDictionary == null)
                 {

@@ -53,7 +53,7 @@ namespace Bellanor
 
         public void Update()
         {
-            if (LoadingManager.instance.state == LoadingManager.State.Hide)
+            if (LoadingManager.instance.state == LoadingManager.ManagerState.UnInitialized)
             {
                 _cancel = true;
             }

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Bellanor
+{
+	public interface INetworkEvent
+	{
+		Dictionary<string, object> data { get; set; }
+
+		NetworkEventExecuteResult Execute();
+	}
+}

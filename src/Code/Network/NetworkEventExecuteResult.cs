@@ -1,0 +1,8 @@
+namespace Bellanor
+{
+	public enum NetworkEventExecuteResult
+	{
+		Stop,
+		Continue
+	}
+}
