@@ -18,7 +18,7 @@ namespace GameServer
                 if (!Gold(-HeroCost(uid), ev)) { Refuse(ev, "not enough gold"); return; }
                 if (hero == null)
                 {
-                    hero = D("uid", uid, "level", 1L, "xp", 0L, "affinity", 0.0, "served", 0L, "story", 0L, "pvpPwr", 0L, "questAt", 0L, "inj", false);
+                    hero = D("uid", uid, "level", 1L, "xp", 0L, "served", 0L, "story", 0L, "pvpPwr", 0L, "questAt", 0L, "inj", false);
                     foreach (string k in EquipKeys) { hero[k] = new Dictionary<string, object>(); hero["p_" + k] = new Dictionary<string, object>(); }
                     List(User, "customers").Add(hero);
                 }
@@ -249,11 +249,11 @@ namespace GameServer
             string item = S(Get(c, "item"));
             long q = L(Get(c, "quality"));
             string k = EquipKey(ItemType(item)) ?? EquipKey(S(Get(c, "equip")));
-            if (k == null && hero != null) k = EquipKeys.FirstOrDefault(x => string.IsNullOrEmpty(S(Get(Obj(hero, prefix + x), "uid"))));
+            if (k == null && hero != null) k = EquipKeys.FirstOrDefault(x => string.IsNullOrEmpty(S(Get(Obj(hero, prefix + x), "u"))));
             if (hero == null || k == null) { Refuse(ev, "no such hero or equipment slot"); return; }
             if (!AddItem(item, q, -1, ev)) { Refuse(ev, "item not in inventory"); return; }
             Unequip(S(hero["uid"]), k, prefix, ev, false);
-            hero[prefix + k] = D("uid", item, "quality", q, "broken", false, "copy", false);
+            hero[prefix + k] = D("u", item, "q", q, "b", false, "c", false);
             ev.Add(Ev("HeroUpdateEvent", D("uid", S(hero["uid"]), prefix + k, Copy((Dictionary<string, object>)hero[prefix + k]))));
         }
 
@@ -262,8 +262,8 @@ namespace GameServer
             var hero = Hero(heroUid);
             if (hero == null || k == null) { if (send) Refuse(ev, "no such hero or equipment slot"); return; }
             var eq = Obj(hero, prefix + k);
-            string item = S(Get(eq, "uid"));
-            if (!string.IsNullOrEmpty(item) && !B(Get(eq, "copy"))) AddItem(item, L(Get(eq, "quality")), 1, ev);
+            string item = S(Get(eq, "u"));
+            if (!string.IsNullOrEmpty(item) && !B(Get(eq, "c"))) AddItem(item, L(Get(eq, "q")), 1, ev);
             hero[prefix + k] = new Dictionary<string, object>();
             if (send) ev.Add(Ev("HeroUpdateEvent", D("uid", heroUid, prefix + k, new Dictionary<string, object>())));
         }
@@ -271,8 +271,8 @@ namespace GameServer
         Dictionary<string, object> CopyEquip(Dictionary<string, object> hero, string k)
         {
             var eq = Obj(hero, k);
-            var copy = string.IsNullOrEmpty(S(Get(eq, "uid"))) ? new Dictionary<string, object>()
-                : D("uid", S(eq["uid"]), "quality", L(Get(eq, "quality")), "broken", false, "copy", true);
+            var copy = string.IsNullOrEmpty(S(Get(eq, "u"))) ? new Dictionary<string, object>()
+                : D("u", S(eq["u"]), "q", L(Get(eq, "q")), "b", false, "c", true);
             hero["p_" + k] = copy;
             return Copy(copy);
         }
@@ -284,8 +284,8 @@ namespace GameServer
             if (hero == null || k == null) { Refuse(ev, "no such hero or equipment slot"); return; }
             var eq = Obj(hero, k);
             long gems = L(Get(c, "gemsPrediction"));
-            if (gems > 0 ? !Gems(-gems, ev) : !Gold(-RepairCost(S(Get(eq, "uid"))), ev)) { Refuse(ev, "cannot pay the repair"); return; }
-            eq["broken"] = false;
+            if (gems > 0 ? !Gems(-gems, ev) : !Gold(-RepairCost(S(Get(eq, "u"))), ev)) { Refuse(ev, "cannot pay the repair"); return; }
+            eq["b"] = false;
             ev.Add(Ev("HeroUpdateEvent", D("uid", S(hero["uid"]), k, Copy(eq))));
         }
 
@@ -305,7 +305,7 @@ namespace GameServer
             {
                 var hero = Hero(uid);
                 var st = D("liv", true, "us", false, "x", QuestXp(S(Get(quest, "uid"))), "l", new List<object>());
-                foreach (string k in EquipKeys) st[k] = hero != null && !string.IsNullOrEmpty(S(Get(Obj(hero, k), "uid")));
+                foreach (string k in EquipKeys) st[k] = hero != null && !string.IsNullOrEmpty(S(Get(Obj(hero, k), "u")));
                 status.Add(st);
             }
             // the loot of the quest: the world's table for this quest, else none

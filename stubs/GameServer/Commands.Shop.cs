@@ -149,17 +149,16 @@ namespace GameServer
             {
                 var it = Item(S(Get(c, "itemUid")), false);
                 if (it == null) { Refuse(ev, "no such item"); return; }
-                it["fav"] = B(Get(c, "favorite"));
+                it["favorite"] = B(Get(c, "favorite"));
                 ev.Add(Ev("InventoryChangeEvent", it));
             });
             Register("DisableItem", (c, ev) =>
             {
                 var it = Item(S(Get(c, "itemUid")), false);
                 if (it == null) { Refuse(ev, "no such item"); return; }
-                var disabled = List(it, "disabled");
-                long q = L(Get(c, "quality"));
-                disabled.RemoveAll(x => L(x) == q);
-                if (B(Get(c, "disable"))) disabled.Add(q);
+                // "disabled": a bit per quality
+                long bit = 1L << (int)L(Get(c, "quality"));
+                it["disabled"] = B(Get(c, "disable")) ? L(Get(it, "disabled")) | bit : L(Get(it, "disabled")) & ~bit;
                 ev.Add(Ev("InventoryChangeEvent", it));
             });
             Register("DeleteInventoryItems", (c, ev) =>

@@ -231,7 +231,7 @@ namespace GameServer
             var it = Find(inv, "uid", uid);
             if (it == null && create && !string.IsNullOrEmpty(uid))
             {
-                it = D("uid", uid, "q", 0L, "crafted", 0L, "canCraft", false, "fav", false, "lastCraft", 0L);
+                it = D("uid", uid, "q", 0L, "crafted", 0L, "canCraft", false, "favorite", false, "disabled", 0L, "lastCraft", 0L);
                 inv.Add(it);
             }
             return it;
