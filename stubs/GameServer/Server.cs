@@ -26,8 +26,10 @@ namespace GameServer
         public Dictionary<string, object> Modifier { get; private set; }
         /// <summary>The server's own world: other players, cities, market, rankings, chat.</summary>
         public Dictionary<string, object> World { get; private set; }
-        /// <summary>Every frame sent and received, for a test to look at ("&lt; " in, "&gt; " out).</summary>
-        public readonly List<string> Frames = new List<string>();
+        readonly List<string> frames = new List<string>();
+
+        /// <summary>A copy of every frame received ("&lt; " + text) and sent ("&gt; " + text) so far, in order.</summary>
+        public List<string> Frames() { lock (gate) return new List<string>(frames); }
 
         public Server(int port, string userFile, string worldFile = null)
         {
@@ -130,7 +132,7 @@ namespace GameServer
         {
             lock (gate)
             {
-                Frames.Add("< " + frame);
+                frames.Add("< " + frame);
                 var events = new List<object>();
                 var cmd = Json.Deserialize(frame) as Dictionary<string, object>;
                 string name = cmd != null && cmd.ContainsKey("command") ? cmd["command"] as string : null;
@@ -160,7 +162,7 @@ namespace GameServer
             if (handlers.TryGetValue(name, out handler)) handler(cmd, events);
         }
 
-        internal void Sent(string frame) { Frames.Add("> " + frame); }
+        internal void Sent(string frame) { lock (gate) frames.Add("> " + frame); }
 
         internal class Session : WebSocketBehavior
         {
