@@ -361,8 +361,14 @@ namespace GameServer
             {
                 var p = Player(S(Get(c, "playername")));
                 if (p == null) { ev.Add(Ev("UpdateVisitingUser", D("isArchived", true))); return; }
+                // the visited shop: every key the user has (lists and objects empty, scalars zero), then the player's own
+                var data = new Dictionary<string, object>();
+                foreach (var kv in User)
+                    data[kv.Key] = kv.Value is List<object> ? new List<object>() : kv.Value is Dictionary<string, object> ? new Dictionary<string, object>()
+                        : kv.Value is string ? "" : kv.Value is bool ? (object)false : kv.Value is double ? (object)0.0 : 0L;
+                foreach (var kv in Member(p)) data[kv.Key] = kv.Value;
                 var shown = Get(p, "user") as Dictionary<string, object>;
-                var data = shown != null ? Copy(shown) : Member(p);
+                if (shown != null) foreach (var kv in Copy(shown)) data[kv.Key] = kv.Value;
                 data["isArchived"] = B(Get(p, "archived"));
                 ev.Add(Ev("UpdateVisitingUser", data));
             });
