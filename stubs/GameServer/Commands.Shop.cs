@@ -375,8 +375,8 @@ namespace GameServer
             Register("RenamePlayer", (c, ev) =>
             {
                 string name = (S(Get(c, "name")) ?? "").Trim();
-                string message = name.Length < 3 ? "name_too_short"
-                    : Players().Any(p => S(Get(p, "playername")) == name && S(Get(p, "id")) != S(Get(User, "id"))) ? "name_taken"
+                string message = name.Length < 3 ? "invalid"
+                    : Players().Any(p => S(Get(p, "playername")) == name && S(Get(p, "id")) != S(Get(User, "id"))) ? "nameAlreadyTaken"
                     : "success";
                 if (message == "success") User["playername"] = name;
                 ev.Add(Ev("PlayerNameEvent", D("message", message, "name", name)));

@@ -67,7 +67,9 @@ namespace GameServer
             var city = City(cityId);
             if (city == null) { ev.Add(Ev("CityActionEvent", D("msg", "city_no_longer_exists"))); return; }
             var members = List(city, "members");
-            if (members.Count >= Math.Max(1, L(Get(city, "maxMembers")) == 0 ? 20 : L(Get(city, "maxMembers")))) { ev.Add(Ev("CityActionEvent", D("msg", "city_full"))); return; }
+            long max = L(Get(city, "maxMembers"));
+            if (members.Count >= (max > 0 ? max : 20)) { ev.Add(Ev("CityActionEvent", D("msg", "city_full"))); return; }
+            if (L(Get(User, "level")) < L(Get(city, "minLevel"))) { ev.Add(Ev("CityActionEvent", D("msg", "city_unknown_error"))); return; }
             Leave();
             members.Add(S(Get(User, "id")));
             User["city"] = cityId;
@@ -158,7 +160,7 @@ namespace GameServer
             Register("CreateCity", (c, ev) =>
             {
                 string name = (S(Get(c, "cityName")) ?? "").Trim();
-                if (name.Length < 3 || Cities().Any(x => S(Get(x, "name")) == name)) { ev.Add(Ev("NameCityEvent", D("message", name.Length < 3 ? "name_too_short" : "name_taken", "name", name))); return; }
+                if (name.Length < 3 || Cities().Any(x => S(Get(x, "name")) == name)) { ev.Add(Ev("NameCityEvent", D("message", name.Length < 3 ? "invalid" : "nameAlreadyTaken", "name", name))); return; }
                 Leave();
                 string id = NewId("c", x => City(x) != null);
                 List(World, "cities").Add(D("_id", id, "name", name, "emblem", 0L, "minLevel", 0L, "mayorId", S(Get(User, "id")), "mayorMessage", "",
@@ -173,12 +175,16 @@ namespace GameServer
                 string name = (S(Get(c, "cityName")) ?? "").Trim();
                 var city = City(S(Get(User, "city")));
                 if (city == null || !IsMayor()) { Refuse(ev, "not the mayor"); return; }
-                if (name.Length < 3 || Cities().Any(x => x != city && S(Get(x, "name")) == name)) { ev.Add(Ev("NameCityEvent", D("message", name.Length < 3 ? "name_too_short" : "name_taken", "name", name))); return; }
+                if (name.Length < 3 || Cities().Any(x => x != city && S(Get(x, "name")) == name)) { ev.Add(Ev("NameCityEvent", D("message", name.Length < 3 ? "invalid" : "nameAlreadyTaken", "name", name))); return; }
                 city["name"] = name;
                 ev.Add(Ev("NameCityEvent", D("message", "success", "name", name)));
             });
             Register("JoinCity", (c, ev) => Join(S(Get(c, "cityId")), ev));
-            Register("AcceptCityInvite", (c, ev) => Join(S(Get(c, "cityId")), ev));
+            Register("AcceptCityInvite", (c, ev) =>
+            {
+                if (!List(User, "invitations").Select(S).Contains(S(Get(c, "cityId")))) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_invalid_or_expired"))); return; }
+                Join(S(Get(c, "cityId")), ev);
+            });
             Register("RefuseInvitation", (c, ev) =>
             {
                 var inv = List(User, "invitations");
@@ -190,10 +196,11 @@ namespace GameServer
             {
                 var p = Player(S(Get(c, "memberName")));
                 string cityId = S(Get(User, "city"));
-                if (p == null || City(cityId) == null) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_unknown_player"))); return; }
+                if (p == null || City(cityId) == null) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_invalid_user"))); return; }
+                if (S(Get(p, "city")) == cityId) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_own_member"))); return; }
                 var inv = List(p, "invitations");
                 if (!inv.Select(S).Contains(cityId)) inv.Add(cityId);
-                ev.Add(Ev("CityActionEvent", D("msg", "city_invite_sent")));
+                ev.Add(Ev("CityActionEvent", D("msg", "city_invite_success")));
             });
             Register("KickCityMember", (c, ev) =>
             {
