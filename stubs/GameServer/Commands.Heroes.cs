@@ -132,8 +132,11 @@ namespace GameServer
                 {
                     var hero = Hero(uid);
                     if (hero == null) continue;
-                    hero["xp"] = L(Get(hero, "xp")) + QuestXp(S(Get(quest, "uid")));
-                    ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "xp", L(hero["xp"]), "level", L(Get(hero, "level")))));
+                    long xp = L(Get(hero, "xp")) + QuestXp(S(Get(quest, "uid"))), level = Math.Max(1, L(Get(hero, "level")));
+                    while (xp >= HeroXpForLevel(level)) { xp -= HeroXpForLevel(level); level++; }
+                    hero["xp"] = xp;
+                    hero["level"] = level;
+                    ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "xp", xp, "level", level)));
                 }
                 quest["uid"] = "";
                 quest["type"] = "";
@@ -308,10 +311,16 @@ namespace GameServer
                 foreach (string k in EquipKeys) st[k] = hero != null && !string.IsNullOrEmpty(S(Get(Obj(hero, k), "u")));
                 status.Add(st);
             }
-            // the loot of the quest: the world's table for this quest, else none
-            var loot = Pick(Get(Obj(World, "questLoot"), S(Get(quest, "uid")) ?? "") as List<object> ?? new List<object>());
-            if (loot != null && status.Count > 0)
-                List((Dictionary<string, object>)status[0], "l").Add(D("t", S(Get(loot, "t")) ?? "item", "u", S(Get(loot, "u")) ?? "", "q", L(Get(loot, "q")), "a", Math.Max(1, L(Get(loot, "a"))), "s", false));
+            // the reward of the quest row: "gold:100", "item:chest_wood,1", "recipe:handaxe"
+            string reward = S(Get(Row("quests", S(Get(quest, "uid"))), "reward"));
+            if (!string.IsNullOrEmpty(reward) && status.Count > 0)
+            {
+                var parts = reward.Split(new[] { ':' }, 2);
+                string t = parts[0], rest = parts.Length > 1 ? parts[1] : "";
+                string u = t == "gold" || t == "gems" || t == "xp" ? "" : rest.Split(',')[0];
+                long a = t == "gold" || t == "gems" || t == "xp" ? L(rest) : (rest.Contains(",") ? L(rest.Split(',')[1]) : 1);
+                List((Dictionary<string, object>)status[0], "l").Add(D("t", t, "u", u, "q", 0L, "a", Math.Max(1, a), "s", false));
+            }
             quest["status"] = status;
             ev.Add(Ev("QuestUpdateEvent", QuestState(quest)));
         }

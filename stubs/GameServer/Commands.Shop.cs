@@ -93,7 +93,7 @@ namespace GameServer
                 if (kind == "module")
                 {
                     var mod = Find(List(User, "modules"), "id", Get(slot, "uid"));
-                    if (mod != null) Gold(ModuleCost(S(Get(mod, "family"))), ev);
+                    if (mod != null) Gold(ModuleCost(S(Get(mod, "family")), L(Get(mod, "level")) + 1), ev);
                 }
                 else if (kind == "fusion")
                 {
@@ -233,7 +233,7 @@ namespace GameServer
             {
                 string family = S(Get(c, "module"));
                 if (string.IsNullOrEmpty(family)) { Refuse(ev, "no module"); return; }
-                if (!Pay(c, ModuleCost(family), ev)) { Refuse(ev, "cannot pay the module"); return; }
+                if (!Pay(c, ModuleCost(family, 1), ev)) { Refuse(ev, "cannot pay the module"); return; }
                 var mods = List(User, "modules");
                 var mod = D("id", NewId("m", x => Find(mods, "id", x) != null), "family", family, "level", 1L, "inLimbo", false,
                     "x", L(Get(c, "x")), "y", L(Get(c, "y")), "o", L(Get(c, "o")));
@@ -264,8 +264,9 @@ namespace GameServer
                 if (mod == null || !string.IsNullOrEmpty(S(Get(mu, "type")))) { Refuse(ev, "cannot upgrade"); return; }
                 string family = S(Get(mod, "family"));
                 double boost = F(Get(Modifier, "boost.upgrade"));
-                if (!Gold(-(long)Math.Floor(ModuleCost(family) * (1 - boost)), ev)) { Refuse(ev, "not enough gold"); return; }
-                long now = Now, end = now + ModuleTimeMs(family);
+                long next = L(Get(mod, "level")) + 1;
+                if (!Gold(-(long)Math.Floor(ModuleCost(family, next) * (1 - boost)), ev)) { Refuse(ev, "not enough gold"); return; }
+                long now = Now, end = now + ModuleTimeMs(family, next);
                 mu["index"] = -1L;
                 mu["uid"] = S(mod["id"]);
                 mu["type"] = "module";
@@ -317,7 +318,7 @@ namespace GameServer
                 string uid = S(Get(c, "customization"));
                 if (!Gold(-CustomizationCost(uid), ev)) { Refuse(ev, "not enough gold"); return; }
                 var ctmz = Obj(User, "shopCtmz");
-                string key = uid != null && uid.Contains("wall") ? "wallUnlk" : "floorUnlk";
+                string key = CustomizationFamily(uid) == "wall" ? "wallUnlk" : "floorUnlk";
                 var owned = (S(Get(ctmz, key)) ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 if (!owned.Contains(uid)) owned.Add(uid);
                 ctmz[key] = string.Join(",", owned);
@@ -518,7 +519,7 @@ namespace GameServer
         {
             var entry = List(User, ListKey(kind)).OfType<Dictionary<string, object>>().Where(x => B(Get(x, "locked"))).OrderBy(x => L(Get(x, "index"))).FirstOrDefault();
             if (entry == null) { Refuse(ev, "no locked " + kind); return; }
-            if (!Pay(c, SlotCost(kind), ev)) { Refuse(ev, "cannot pay the slot"); return; }
+            if (!Pay(c, SlotCost(ListKey(kind), L(entry["index"])), ev)) { Refuse(ev, "cannot pay the slot"); return; }
             entry["locked"] = false;
             ev.Add(Ev("UnlockNextSlotEvent", D("index", L(entry["index"]), "kind", kind)));
         }
@@ -535,10 +536,15 @@ namespace GameServer
             ev.Add(Ev("UpdateUserEvent", D(key, D(name, (long)bits))));
         }
 
+        /// <summary>A chest's loot: world.json "chests"[chest], else every item of the static data up to the chest's level (one each, same weight).</summary>
         IEnumerable<Dictionary<string, object>> LootTable(string chest)
         {
-            var table = Get(Obj(World, "chests"), chest ?? "") as List<object> ?? Get(Obj(World, "chests"), "default") as List<object> ?? new List<object>();
-            return table.OfType<Dictionary<string, object>>();
+            var table = Get(Obj(World, "chests"), chest ?? "") as List<object>;
+            if (table != null && table.Count > 0) return table.OfType<Dictionary<string, object>>();
+            long level = Math.Max(1, L(Get(Row("items", chest), "level")));
+            var items = Get(facts, "items") as Dictionary<string, object> ?? new Dictionary<string, object>();
+            return items.Where(kv => S(Get(kv.Value as Dictionary<string, object>, "type")) != "ch" && L(Get(kv.Value as Dictionary<string, object>, "level")) <= level)
+                .Select(kv => D("uid", kv.Key, "type", "item", "c", 1L, "q", 0L, "w", 1L)).ToList();
         }
 
         Dictionary<string, object> Pick(IEnumerable<object> table)
@@ -558,6 +564,7 @@ namespace GameServer
         {
             string chest = S(Get(c, "itemUid"));
             if (!AddItem(chest, 0, -1, null)) { Refuse(ev, "no such chest"); return; }
+            if (eventName == "OpenChestEvent") AddItem("key_" + chest, 0, -1, ev);
             var prize = Pick(LootTable(chest));
             string uid = S(Get(prize, "uid")) ?? "";
             long count = Math.Max(1, L(Get(prize, "c"))), q = L(Get(prize, "q"));
@@ -586,6 +593,11 @@ namespace GameServer
                     ev.Add(Ev("UpdateRouletteEvent", D("spins", L(r["spins"]))));
                     break;
                 case "bpf": User["bpf"] = L(Get(User, "bpf")) + qty; ev.Add(Ev("UpdateUserEvent", D("bpf", L(User["bpf"])))); break;
+                case "recipe":
+                    var recipe = Item(uid, true);
+                    recipe["canCraft"] = true;
+                    ev.Add(Ev("UnlockNewRecipeEvent", Copy(recipe)));
+                    break;
                 default: AddItem(uid, quality, qty, ev); break;
             }
         }

@@ -1,58 +1,105 @@
-// Game server stand-in: the item/module facts the commands need (craft times, prices, costs).
-// Plain flat values, no game balance; a "facts" object in world.json may override any of them:
-// {"craftTime":{"<item uid>":ms}, "price":{"<item uid>":gold}, "itemType":{"<item uid>":"w..."},
-//  "moduleCost":{"<family>":gold}, "moduleTime":{"<family>":ms}, "xpPerLevel":n, ...}.
+// Game server stand-in: the item/module/slot facts the commands need (costs, times, prices), read from the
+// readable static data rows the client's static data is built from (tools/staticdata/staticdata.json, or
+// world.json "staticData": path); a plain flat value where a row says nothing. No game balance of its own.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MiniJSON;
 
 namespace GameServer
 {
     public partial class Server
     {
-        Dictionary<string, object> facts;
+        Dictionary<string, object> facts = new Dictionary<string, object>();
 
         void LoadFacts()
         {
-            facts = Get(World, "facts") as Dictionary<string, object> ?? new Dictionary<string, object>();
+            string path = S(Get(World, "staticData"));
+            if (path != null && !Path.IsPathRooted(path)) path = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(worldFile)), path);
+            if (path == null || !File.Exists(path))
+            {
+                path = null;
+                foreach (string start in new[] { Path.GetDirectoryName(Path.GetFullPath(userFile)), AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+                    for (string dir = start; dir != null && path == null; dir = Path.GetDirectoryName(dir))
+                    {
+                        string p = Path.Combine(dir, "tools", "staticdata", "staticdata.json");
+                        if (File.Exists(p)) path = p;
+                    }
+            }
+            facts = (path != null ? Json.Deserialize(File.ReadAllText(path)) as Dictionary<string, object> : null) ?? new Dictionary<string, object>();
         }
 
-        long Fact(string table, string key, long flat)
+        Dictionary<string, object> Row(string table, string uid) { return Get(Get(facts, table) as Dictionary<string, object>, uid ?? "") as Dictionary<string, object>; }
+
+        Dictionary<string, object> Level(string table, long index)
         {
-            var t = Get(facts, table) as Dictionary<string, object>;
-            object v = Get(t, key);
-            if (v != null) return L(v);
-            v = Get(facts, table);
-            return v != null && !(v is Dictionary<string, object>) ? L(v) : flat;
+            var rows = Get(facts, table) as List<object>;
+            return rows != null && index >= 0 && index < rows.Count ? rows[(int)index] as Dictionary<string, object> : null;
         }
 
-        long CraftTimeMs(string item) { return Fact("craftTime", item, 30000); }
-        long ItemPrice(string item) { return Fact("price", item, 10); }
-        long CraftXp(string item) { return Fact("craftXp", item, 10); }
-        long SellXp(string item) { return Fact("sellXp", item, 10); }
-        long ModuleCost(string family) { return Fact("moduleCost", family, 100); }
-        long ModuleTimeMs(string family) { return Fact("moduleTime", family, 60000); }
-        long SlotCost(string kind) { return Fact("slotCost", kind, 100); }
-        long HeroCost(string hero) { return Fact("heroCost", hero, 100); }
-        long WorkerCost(string worker) { return Fact("workerCost", worker, 100); }
-        long RepairCost(string item) { return Fact("repairCost", item, 10); }
-        long ShopUpgradeCost(long level) { return Fact("shopUpgradeCost", level.ToString(), 100); }
-        long CustomizationCost(string uid) { return Fact("customizationCost", uid, 0); }
-        long BlueprintCost(string uid) { return Fact("blueprintCost", uid, 1); }
-        long MaxEnergy() { return Fact("maxEnergy", "", 100); }
-        long XpForLevel(long level) { return Fact("xpForLevel", level.ToString(), 1000 * level); }
-        long QuestTimeMs(string quest) { return Fact("questTime", quest, 60000); }
-        long QuestXp(string quest) { return Fact("questXp", quest, 10); }
-        long SpinGems() { return Fact("spinGems", "", 10); }
+        long Constant(string name, long flat) { object v = Get(Get(facts, "constants") as Dictionary<string, object>, name); return v != null ? L(v) : flat; }
 
-        string ItemType(string item)
+        static readonly HashSet<string> ItemNotResources = new HashSet<string> { "level", "price", "power", "xp", "rare" };
+
+        // ---- items
+        long ItemPrice(string item) { return L(Get(Row("items", item), "price") ?? 10L); }
+        long CraftXp(string item) { return L(Get(Row("items", item), "xp") ?? 10L); }
+        long SellXp(string item) { return CraftXp(item); }
+        string ItemType(string item) { return S(Get(Row("items", item), "type")) ?? ""; }
+
+        /// <summary>Craft time in ms: the item's own "craftingTime", else 30 s a level of the item (at least the minimum).</summary>
+        long CraftTimeMs(string item)
         {
-            return S(Get(Get(facts, "itemType") as Dictionary<string, object>, item)) ?? "";
+            object own = Get(Item(item, false), "craftingTime");
+            if (own != null && L(own) > 0) return L(own);
+            long level = Math.Max(1, L(Get(Row("items", item), "level")));
+            return Math.Max(Constant("minimumCraftTimeSeconds", 5), 30 * level) * 1000;
         }
 
-        /// <summary>What crafting one item takes: {"<resource uid>":amount} (none by default).</summary>
+        /// <summary>What crafting one item takes: {"&lt;resource uid&gt;":amount}, the item row's whole-number keys that are no property or discipline.</summary>
         Dictionary<string, object> CraftResources(string item)
         {
-            return Get(Get(facts, "craftResources") as Dictionary<string, object>, item) as Dictionary<string, object>
-                   ?? new Dictionary<string, object>();
+            var res = new Dictionary<string, object>();
+            var row = Row("items", item);
+            if (row == null) return res;
+            foreach (var kv in row)
+                if ((kv.Value is long) && !ItemNotResources.Contains(kv.Key) && !Disciplines.Contains(kv.Key)
+                    && !(kv.Key.Length == 2 && kv.Key[0] == 'l' && char.IsDigit(kv.Key[1])))
+                    res[kv.Key] = kv.Value;
+            return res;
         }
+
+        // ---- modules: the row of that family and level
+        Dictionary<string, object> ModuleRow(string family, long level)
+        {
+            var all = Get(facts, "modules") as Dictionary<string, object>;
+            return all == null ? null : all.Values.OfType<Dictionary<string, object>>().FirstOrDefault(m => S(Get(m, "family")) == family && L(Get(m, "level")) == level);
+        }
+        long ModuleCost(string family, long level) { return L(Get(ModuleRow(family, level), "costGold") ?? 100L); }
+        long ModuleTimeMs(string family, long level) { return L(Get(ModuleRow(family, level), "time") ?? 60000L); }
+
+        // ---- slots: the level row of the slot being unlocked
+        long SlotCost(string kind, long index)
+        {
+            string table = kind == "fusions" ? "fusionSlotLevels" : kind == "quests" ? "questSlotLevels" : kind == "employees" ? "employeeSlotLevels"
+                : kind == "trades" ? "tradeSlotLevels" : "craftSlotLevels";
+            return L(Get(Level(table, index), "gold") ?? 100L);
+        }
+
+        long HeroCost(string hero) { return L(Get(Row("customers", hero), "recruit") ?? 100L); }
+        long WorkerCost(string worker) { return L(Get(Row("workers", worker), "payBase") ?? 100L); }
+        long RepairCost(string item) { return Math.Max(1, ItemPrice(item) / 10); }
+        long ShopUpgradeCost(long level) { return L(Get(Level("shopLevels", level), "cost") ?? 100L); }
+        long CustomizationCost(string uid) { return L(Get(Row("shopCustomizations", uid), "costGold") ?? 0L); }
+        string CustomizationFamily(string uid) { return S(Get(Row("shopCustomizations", uid), "family")) ?? (uid != null && uid.Contains("wall") ? "wall" : "floor"); }
+        long BlueprintCost(string uid) { return 1; }
+        long MaxEnergy() { return Constant("defaultEnergyCapacity", 100); }
+        // xp is the progress within a level; going from level n to n+1 takes fameLevels[n].xp (the client's GetFameLevel(n + 1))
+        long XpForLevel(long level) { return L(Get(Level("fameLevels", level), "xp") ?? 1000L * level); }
+        long HeroXpForLevel(long level) { return L(Get(Level("heroLevels", level), "xp") ?? 100L * level); }
+        long QuestTimeMs(string quest) { return Math.Max(Constant("minimumQuestTimeSeconds", 10), L(Get(Row("quests", quest), "duration") ?? 60L)) * 1000; }
+        long QuestXp(string quest) { return 10L * Math.Max(1, L(Get(Row("quests", quest), "difficulty"))); }
+        long SpinGems() { return L(Get(Level("rouletteLevels", 0), "priceSpin") ?? 10L); }
     }
 }

@@ -39,6 +39,7 @@ namespace GameServer
             var ach = Obj(User, "achStats");
             ach["lc"] = L(Get(ach, "lc")) + 1;
             RefreshTimers();
+            foreach (Dictionary<string, object> item in List(User, "inventory").OfType<Dictionary<string, object>>()) ItemFacts(item);
             ev.Add(Ev("SignInEvent", D(
                 "user", User,
                 "modifier", Modifier,
@@ -232,9 +233,18 @@ namespace GameServer
             if (it == null && create && !string.IsNullOrEmpty(uid))
             {
                 it = D("uid", uid, "q", 0L, "crafted", 0L, "canCraft", false, "favorite", false, "disabled", 0L, "lastCraft", 0L);
+                ItemFacts(it);
                 inv.Add(it);
             }
             return it;
+        }
+
+        /// <summary>The item's craft time (ms) and base price, which the client reads from the inventory item.</summary>
+        void ItemFacts(Dictionary<string, object> item)
+        {
+            string uid = S(Get(item, "uid"));
+            if (L(Get(item, "craftingTime")) <= 0) item["craftingTime"] = CraftTimeMs(uid);
+            if (L(Get(item, "price")) <= 0) item["price"] = ItemPrice(uid);
         }
 
         /// <summary>Adds delta of the item at this quality; false when there are too few.</summary>
