@@ -373,6 +373,19 @@ namespace GameServer
                 User["watchId"] = Guid.NewGuid().ToString("N");
                 ev.Add(Ev("UpdateUserEvent", D("watchId", User["watchId"])));
             });
+            Register("LinkAccount", (c, ev) =>
+            {
+                // the auth's id goes into the user's field for that auth; outside services have no id here
+                string auth = S(Get(c, "auth")) ?? "", id = S(Get(c, "authId")) ?? "";
+                string field = auth == "device" ? "deviceId" : auth == "facebook" ? "facebookId" : auth == "gamecenter" ? "gamecenterId"
+                    : auth == "steam" ? "steamId" : auth == "googleplay" ? "googleplayId" : auth == "kongregate" ? "kongregateId"
+                    : auth == "miniclip" ? "miniclipId" : auth == "u77" ? "u77Id" : auth == "armorgames" ? "armorgamesId" : null;
+                string error = field == null || id == "" ? "cannot_create" : "";
+                if (error == "") User[field] = id;
+                ev.Add(Ev("LinkAccountResultEvent", D("error", error, "result", error == "" ? "completed" : "failed",
+                    "facebookId", S(Get(User, "facebookId")) ?? "", "deviceId", S(Get(User, "deviceId")) ?? "", "gamecenterId", S(Get(User, "gamecenterId")) ?? "",
+                    "steamId", S(Get(User, "steamId")) ?? "", "googleplayId", S(Get(User, "googleplayId")) ?? "")));
+            });
             Register("RenamePlayer", (c, ev) =>
             {
                 string name = (S(Get(c, "name")) ?? "").Trim();

@@ -41,6 +41,9 @@ namespace GameServer
             var v = Copy(city);
             v["id"] = S(Get(city, "_id"));
             v["members"] = List(city, "members").Select(S).Select(Player).Where(p => p != null).Select(p => (object)Member(p)).ToList();
+            v["pop"] = (long)List(city, "members").Count;
+            long cap = L(Get(city, "maxMembers"));
+            v["cap"] = cap > 0 ? cap : 20L;
             foreach (string k in new[] { "investments", "boosts", "improvements", "notifications" })
                 if (!v.ContainsKey(k)) v[k] = k == "investments" ? (object)new Dictionary<string, object>() : new List<object>();
             return v;
@@ -245,7 +248,23 @@ namespace GameServer
                 if (claimed.Select(L).Contains(i)) { Refuse(ev, "reward already claimed"); return; }
                 claimed.Add(i);
             });
-            Register("ChatUpdate", (c, ev) => ev.Add(Ev("ChatEvent", D("messages", List(World, "chat")))));
+            // ---- chat over the game connection: ChatMessage {text, target} -> ChatEvent to the sender (and kept in the world);
+            // ChatUpdate -> the population of the world (0) and city (1) channels
+            Register("ChatMessage", (c, ev) =>
+            {
+                long target = L(Get(c, "target"));
+                var msg = D("target", target, "senderId", S(Get(User, "id")) ?? "", "senderName", S(Get(User, "playername")) ?? "",
+                    "text", S(Get(c, "text")) ?? "", "cityId", target == 1 ? S(Get(User, "city")) ?? "" : "",
+                    "level", L(Get(User, "level")), "pvpRank", L(Get(User, "pvpRank")), "time", Now);
+                List(World, "chat").Add(msg);
+                ev.Add(Ev("ChatEvent", Copy(msg)));
+            });
+            Register("ChatUpdate", (c, ev) =>
+            {
+                var city = City(S(Get(User, "city")));
+                ev.Add(Ev("ChatChannelEvent", D("type", 0L, "pop", (long)Players().Count() + 1)));
+                ev.Add(Ev("ChatChannelEvent", D("type", 1L, "pop", city != null ? (long)List(city, "members").Count : 0L)));
+            });
 
             // ---- the market and trade slots
             Register("GetTradeItems", (c, ev) =>
