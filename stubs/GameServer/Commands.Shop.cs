@@ -380,7 +380,7 @@ namespace GameServer
                 string field = auth == "device" ? "deviceId" : auth == "facebook" ? "facebookId" : auth == "gamecenter" ? "gamecenterId"
                     : auth == "steam" ? "steamId" : auth == "googleplay" ? "googleplayId" : auth == "kongregate" ? "kongregateId"
                     : auth == "miniclip" ? "miniclipId" : auth == "u77" ? "u77Id" : auth == "armorgames" ? "armorgamesId" : null;
-                string error = field == null || id == "" ? "cannot_create" : "";
+                string error = field == null || id == "" ? "not_available" : "";
                 if (error == "") User[field] = id;
                 ev.Add(Ev("LinkAccountResultEvent", D("error", error, "result", error == "" ? "completed" : "failed",
                     "facebookId", S(Get(User, "facebookId")) ?? "", "deviceId", S(Get(User, "deviceId")) ?? "", "gamecenterId", S(Get(User, "gamecenterId")) ?? "",
