@@ -307,6 +307,11 @@ namespace GameServer
             foreach (string uid in List(quest, "party").Select(S))
             {
                 var hero = Hero(uid);
+                if (hero != null && L(Get(hero, "questAt")) > Now)
+                {
+                    hero["questAt"] = Now;
+                    ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "questAt", Now, "secondsToQuest", 0L)));
+                }
                 var st = D("liv", true, "us", false, "x", QuestXp(S(Get(quest, "uid"))), "l", new List<object>());
                 foreach (string k in EquipKeys) st[k] = hero != null && !string.IsNullOrEmpty(S(Get(Obj(hero, k), "u")));
                 status.Add(st);
