@@ -24,6 +24,7 @@ namespace GameServer
                 }
                 hero["locked"] = false;
                 ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "locked", false, "level", L(Get(hero, "level")), "xp", L(Get(hero, "xp")))));
+                SendModifier(ev);
             });
             Register("EquipHero", (c, ev) => Equip(c, "", ev));
             Register("EquipPvpHero", (c, ev) => Equip(c, "p_", ev));
@@ -165,6 +166,7 @@ namespace GameServer
                 free["uid"] = uid;
                 ev.Add(Ev("WorkerUpdateEvent", Copy(worker)));
                 ev.Add(Ev("EmployeeUpdateEvent", D("index", L(free["index"]), "uid", uid, "locked", false, "endsAt", L(Get(free, "endsAt")))));
+                SendModifier(ev);
             });
             Register("FireEmployee", (c, ev) =>
             {

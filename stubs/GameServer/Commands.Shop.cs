@@ -239,6 +239,7 @@ namespace GameServer
                     "x", L(Get(c, "x")), "y", L(Get(c, "y")), "o", L(Get(c, "o")));
                 mods.Add(mod);
                 ev.Add(Ev("InstallModuleEvent", D("module", mod, "tryPlace", false)));
+                SendModifier(ev);
             });
             Register("MoveModule", (c, ev) =>
             {
@@ -256,6 +257,7 @@ namespace GameServer
                 if (mod == null) { Refuse(ev, "no such module"); return; }
                 mod["inLimbo"] = true;
                 ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+                SendModifier(ev);
             });
             Register("CraftUpgradeModule", (c, ev) =>
             {
@@ -296,6 +298,7 @@ namespace GameServer
                 mod["level"] = L(Get(mod, "level")) + 1;
                 if (Get(c, "x") != null) { mod["x"] = L(c["x"]); mod["y"] = L(Get(c, "y")); mod["o"] = L(Get(c, "o")); }
                 ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+                SendModifier(ev);
             });
 
             // ---- shop level and looks
@@ -521,6 +524,7 @@ namespace GameServer
             ClearSlot(mu);
             ev.Add(Ev("SlotUpdateEvent", SlotState(mu)));
             if (mod != null) ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+            SendModifier(ev);
         }
 
         void CompleteFusion(Dictionary<string, object> slot, List<object> ev)

@@ -87,6 +87,41 @@ namespace GameServer
             return L(Get(Level(table, index), "gold") ?? 100L);
         }
 
+        /// <summary>The modifier the client reads (what the user owns and what the shop's modules give), computed from the user:
+        /// energy/storage capacity, fusion level and appeal from the module rows; owned heroes, workers, adventures; boosts kept.</summary>
+        void ComputeModifier()
+        {
+            long energy = 0, storage = Constant("defaultStorageCapacity", 20), fusion = 0, appeal = 0;
+            foreach (Dictionary<string, object> m in List(User, "modules").OfType<Dictionary<string, object>>())
+            {
+                if (B(Get(m, "inLimbo"))) continue;
+                var row = ModuleRow(S(Get(m, "family")), Math.Max(1, L(Get(m, "level"))));
+                energy += L(Get(row, "energyCapacity"));
+                storage += L(Get(row, "storage"));
+                fusion = Math.Max(fusion, L(Get(row, "fusionMax")));
+                appeal += L(Get(row, "appealScore"));
+            }
+            var heroes = List(User, "customers").OfType<Dictionary<string, object>>().Where(h => !B(Get(h, "locked"))).Select(h => (object)S(Get(h, "uid"))).ToList();
+            Modifier["energy_capacity"] = energy > 0 ? energy : Constant("defaultEnergyCapacity", 100);
+            Modifier["storage_capacity"] = storage;
+            Modifier["fusion_max"] = fusion;
+            Modifier["appeal_score"] = appeal;
+            Modifier["heroes"] = heroes;
+            Modifier["pvp_hero"] = heroes.ToList();
+            Modifier["workers"] = List(User, "workers").OfType<Dictionary<string, object>>().Select(w => (object)S(Get(w, "uid"))).ToList();
+            Modifier["adventures"] = List(User, "advStatuses").OfType<Dictionary<string, object>>().Select(a => (object)S(Get(a, "uid"))).ToList();
+            if (!Modifier.ContainsKey("pve_max")) Modifier["pve_max"] = 1L;
+            foreach (string k in new[] { "quest_multiplier", "boost.upgrade", "boost.quest", "boost.operation" })
+                if (!Modifier.ContainsKey(k)) Modifier[k] = 0.0;
+        }
+
+        /// <summary>Recomputes the modifier and sends it whole (UpdateFullModifierEvent).</summary>
+        void SendModifier(List<object> ev)
+        {
+            ComputeModifier();
+            ev.Add(Ev("UpdateFullModifierEvent", Copy(Modifier)));
+        }
+
         long HeroCost(string hero) { return L(Get(Row("customers", hero), "recruit") ?? 100L); }
         long WorkerCost(string worker) { return L(Get(Row("workers", worker), "payBase") ?? 100L); }
         long RepairCost(string item) { return Math.Max(1, ItemPrice(item) / 10); }

@@ -40,6 +40,7 @@ namespace GameServer
             ach["lc"] = L(Get(ach, "lc")) + 1;
             RefreshTimers();
             foreach (Dictionary<string, object> item in List(User, "inventory").OfType<Dictionary<string, object>>()) ItemFacts(item);
+            ComputeModifier();
             ev.Add(Ev("SignInEvent", D(
                 "user", User,
                 "modifier", Modifier,

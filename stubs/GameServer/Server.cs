@@ -61,6 +61,8 @@ namespace GameServer
         {
             lock (gate)
             {
+                Modifier = null;
+                startCity = null;
                 var root = Json.Deserialize(File.ReadAllText(userFile)) as Dictionary<string, object>;
                 if (root == null) throw new InvalidDataException("user file is not a JSON object: " + userFile);
                 if (root.ContainsKey("user") && root["user"] is Dictionary<string, object> u)
@@ -81,6 +83,7 @@ namespace GameServer
                 if (World.ContainsKey("visitorEverySeconds")) VisitorEverySeconds = (int)L(World["visitorEverySeconds"]);
                 if (World.ContainsKey("visitorStaysSeconds")) VisitorStaysSeconds = (int)L(World["visitorStaysSeconds"]);
                 LoadFacts();
+                ComputeModifier();
             }
         }
 
