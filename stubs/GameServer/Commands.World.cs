@@ -41,6 +41,9 @@ namespace GameServer
             var v = Copy(city);
             v["id"] = S(Get(city, "_id"));
             v["members"] = List(city, "members").Select(S).Select(Player).Where(p => p != null).Select(p => (object)Member(p)).ToList();
+            v["pop"] = (long)List(city, "members").Count;
+            long cap = L(Get(city, "maxMembers"));
+            v["cap"] = cap > 0 ? cap : 20L;
             foreach (string k in new[] { "investments", "boosts", "improvements", "notifications" })
                 if (!v.ContainsKey(k)) v[k] = k == "investments" ? (object)new Dictionary<string, object>() : new List<object>();
             return v;
@@ -67,7 +70,9 @@ namespace GameServer
             var city = City(cityId);
             if (city == null) { ev.Add(Ev("CityActionEvent", D("msg", "city_no_longer_exists"))); return; }
             var members = List(city, "members");
-            if (members.Count >= Math.Max(1, L(Get(city, "maxMembers")) == 0 ? 20 : L(Get(city, "maxMembers")))) { ev.Add(Ev("CityActionEvent", D("msg", "city_full"))); return; }
+            long max = L(Get(city, "maxMembers"));
+            if (members.Count >= (max > 0 ? max : 20)) { ev.Add(Ev("CityActionEvent", D("msg", "city_full"))); return; }
+            if (L(Get(User, "level")) < L(Get(city, "minLevel"))) { ev.Add(Ev("CityActionEvent", D("msg", "city_unknown_error"))); return; }
             Leave();
             members.Add(S(Get(User, "id")));
             User["city"] = cityId;
@@ -158,7 +163,7 @@ namespace GameServer
             Register("CreateCity", (c, ev) =>
             {
                 string name = (S(Get(c, "cityName")) ?? "").Trim();
-                if (name.Length < 3 || Cities().Any(x => S(Get(x, "name")) == name)) { ev.Add(Ev("NameCityEvent", D("message", name.Length < 3 ? "name_too_short" : "name_taken", "name", name))); return; }
+                if (name.Length < 3 || Cities().Any(x => S(Get(x, "name")) == name)) { ev.Add(Ev("NameCityEvent", D("message", name.Length < 3 ? "invalid" : "nameAlreadyTaken", "name", name))); return; }
                 Leave();
                 string id = NewId("c", x => City(x) != null);
                 List(World, "cities").Add(D("_id", id, "name", name, "emblem", 0L, "minLevel", 0L, "mayorId", S(Get(User, "id")), "mayorMessage", "",
@@ -173,12 +178,16 @@ namespace GameServer
                 string name = (S(Get(c, "cityName")) ?? "").Trim();
                 var city = City(S(Get(User, "city")));
                 if (city == null || !IsMayor()) { Refuse(ev, "not the mayor"); return; }
-                if (name.Length < 3 || Cities().Any(x => x != city && S(Get(x, "name")) == name)) { ev.Add(Ev("NameCityEvent", D("message", name.Length < 3 ? "name_too_short" : "name_taken", "name", name))); return; }
+                if (name.Length < 3 || Cities().Any(x => x != city && S(Get(x, "name")) == name)) { ev.Add(Ev("NameCityEvent", D("message", name.Length < 3 ? "invalid" : "nameAlreadyTaken", "name", name))); return; }
                 city["name"] = name;
                 ev.Add(Ev("NameCityEvent", D("message", "success", "name", name)));
             });
             Register("JoinCity", (c, ev) => Join(S(Get(c, "cityId")), ev));
-            Register("AcceptCityInvite", (c, ev) => Join(S(Get(c, "cityId")), ev));
+            Register("AcceptCityInvite", (c, ev) =>
+            {
+                if (!List(User, "invitations").Select(S).Contains(S(Get(c, "cityId")))) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_invalid_or_expired"))); return; }
+                Join(S(Get(c, "cityId")), ev);
+            });
             Register("RefuseInvitation", (c, ev) =>
             {
                 var inv = List(User, "invitations");
@@ -190,10 +199,11 @@ namespace GameServer
             {
                 var p = Player(S(Get(c, "memberName")));
                 string cityId = S(Get(User, "city"));
-                if (p == null || City(cityId) == null) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_unknown_player"))); return; }
+                if (p == null || City(cityId) == null) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_invalid_user"))); return; }
+                if (S(Get(p, "city")) == cityId) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_own_member"))); return; }
                 var inv = List(p, "invitations");
                 if (!inv.Select(S).Contains(cityId)) inv.Add(cityId);
-                ev.Add(Ev("CityActionEvent", D("msg", "city_invite_sent")));
+                ev.Add(Ev("CityActionEvent", D("msg", "city_invite_success")));
             });
             Register("KickCityMember", (c, ev) =>
             {
@@ -238,7 +248,23 @@ namespace GameServer
                 if (claimed.Select(L).Contains(i)) { Refuse(ev, "reward already claimed"); return; }
                 claimed.Add(i);
             });
-            Register("ChatUpdate", (c, ev) => ev.Add(Ev("ChatEvent", D("messages", List(World, "chat")))));
+            // ---- chat over the game connection: ChatMessage {text, target} -> ChatEvent to the sender (and kept in the world);
+            // ChatUpdate -> the population of the world (0) and city (1) channels
+            Register("ChatMessage", (c, ev) =>
+            {
+                long target = L(Get(c, "target"));
+                var msg = D("target", target, "senderId", S(Get(User, "id")) ?? "", "senderName", S(Get(User, "playername")) ?? "",
+                    "text", S(Get(c, "text")) ?? "", "cityId", target == 1 ? S(Get(User, "city")) ?? "" : "",
+                    "level", L(Get(User, "level")), "pvpRank", L(Get(User, "pvpRank")), "time", Now);
+                List(World, "chat").Add(msg);
+                ev.Add(Ev("ChatEvent", Copy(msg)));
+            });
+            Register("ChatUpdate", (c, ev) =>
+            {
+                var city = City(S(Get(User, "city")));
+                ev.Add(Ev("ChatChannelEvent", D("type", 0L, "pop", (long)Players().Count() + 1)));
+                ev.Add(Ev("ChatChannelEvent", D("type", 1L, "pop", city != null ? (long)List(city, "members").Count : 0L)));
+            });
 
             // ---- the market and trade slots
             Register("GetTradeItems", (c, ev) =>
