@@ -61,6 +61,7 @@ namespace UnityEngine
     {
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
+        public float bounceIntensity { get; set; } = 1f;
     }
 
     // ---- renderers ----
