@@ -1,4 +1,5 @@
 using UnityEngine;
+using Opencoding.Console;
 using System.IO;
 using System;
 using System.Collections.Generic;
@@ -956,7 +957,7 @@ namespace Bellanor
                 decryptString = Crypto.Crypto.DecryptText(msg.data);
 
                 // string verssion of data
-                Dictionary<string, object> msgDictionary = (Json.Deserialize(decryptString)) as Dictionary<string, object>;
+                Dictionary<string, object> msgDictionary = (MiniJSON.Json.Deserialize(decryptString)) as Dictionary<string, object>;
 
                 if (msgDictionary == null)
                 {
