@@ -130,6 +130,18 @@ namespace UnityEngine
         public static string operatingSystem => Environment.OSVersion.ToString();
         public static string processorType => Environment.Is64BitProcess ? "x64" : "x86";
         public static int systemMemorySize => 4096;
+        /// <summary>A stable identifier of this machine (Unity: a hash of hardware ids).</summary>
+        public static string deviceUniqueIdentifier
+        {
+            get
+            {
+                using (var sha = System.Security.Cryptography.SHA1.Create())
+                {
+                    var h = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + "/" + Environment.UserName));
+                    return BitConverter.ToString(h).Replace("-", "").ToLowerInvariant();
+                }
+            }
+        }
     }
 
     public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Minus = 45 }
