@@ -37,7 +37,7 @@ namespace Bellanor
 			bool userVictory = false;
 			if (logData.victoryTarget != null) {
 				hasVictory = true;
-				if (logData.victoryTarget.heroType == HeroType.Ally) {
+				if ((int)logData.victoryTarget.heroType == (int)HeroType.Ally) {
 					_userVictoryCounter += 1;
 					userVictory = true;
 				} else

@@ -131,7 +131,7 @@ namespace Bellanor
 
                     case "ViewBulk":
                         if (Game.instance.user.Quests.Where(x => x.State == "done").Count() > 0 ||
-                            (Game.instance.user.Bulk != null && Game.instance.user.Bulk.localCompleteAt > DateTime.Now && Game.instance.user.Bulk.currentState != BulkState.None))
+                            (Game.instance.user.Bulk != null && Game.instance.user.Bulk.localCompleteAt > DateTime.Now && Game.instance.user.Bulk.currentState != Bulk.State.None))
                         {
                             var view = Game.instance.views.ViewCreate(type);
                             view.ViewShow();
