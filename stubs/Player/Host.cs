@@ -1,0 +1,366 @@
+// Stand-in for the Unity player: starts the game the way the player does (one GameObject "Bootstrap"
+// holding Bellanor.Bootstrap), runs frames, and is the screen and the touch (tree, click, type).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Player
+{
+    public static class Host
+    {
+        // Real time left to the network and other threads after each frame.
+        public static int frameSleepMs = 2;
+
+        static IDisposable _logger;
+
+        public static bool started { get; private set; }
+
+        // Arguments: --server <ws url>, --data <folder or file:// URL>, --data-root <game data root (src/Assets)>,
+        // --persistent <folder for PlayerPrefs>, --log (game log on the console).
+        public static void Start(string[] args)
+        {
+            if (started)
+            {
+                Stop();
+            }
+
+            Dictionary<string, string> options = ParseArgs(args);
+
+            string dataRoot;
+            if (!options.TryGetValue("--data-root", out dataRoot))
+            {
+                dataRoot = FindDataRoot(AppContext.BaseDirectory);
+            }
+
+            string persistent;
+            if (!options.TryGetValue("--persistent", out persistent))
+            {
+                persistent = Path.Combine(Path.GetTempPath(), "bellanor-player-" + Guid.NewGuid().ToString("N"));
+            }
+            Directory.CreateDirectory(persistent);
+
+            Engine.Reset();
+            Engine.Configure(Path.GetFullPath(dataRoot), Path.GetFullPath(persistent));
+
+            // The addresses are settings of the game (the cookies its dev options store), written through
+            // the game's own Cookie (which also keeps its version).
+            object cookie = Activator.CreateInstance(GameType("Bellanor.Cookie"));
+            string server;
+            if (options.TryGetValue("--server", out server))
+            {
+                SetCookie(cookie, "server", server);
+            }
+            string data;
+            if (options.TryGetValue("--data", out data))
+            {
+                SetCookie(cookie, "dataServer", ToDataUrl(data));
+            }
+            PlayerPrefs.Save();
+
+            if (options.ContainsKey("--log"))
+            {
+                _logger = (IDisposable)Activator.CreateInstance(GameType("Bellanor.OutputDebugLogger"));
+            }
+
+            started = true;
+            GameObject bootstrap = new GameObject("Bootstrap");
+            bootstrap.AddComponent(GameType("Bellanor.Bootstrap"));
+        }
+
+        // The game's scripts are found by name in Assembly-CSharp, as the Unity player does.
+        static Type GameType(string name)
+        {
+            Assembly game = Assembly.Load("Assembly-CSharp");
+            Type type = game.GetType(name);
+            if (type == null)
+            {
+                throw new TypeLoadException(name + " is not in Assembly-CSharp");
+            }
+            return type;
+        }
+
+        static void SetCookie(object cookie, string keyConstant, string value)
+        {
+            string key = (string)cookie.GetType().GetField(keyConstant).GetValue(null);
+            cookie.GetType().GetMethod("SetString").Invoke(cookie, new object[] { key, value });
+        }
+
+        public static void Stop()
+        {
+            if (!started)
+            {
+                return;
+            }
+            started = false;
+
+            try
+            {
+                GameType("Bellanor.Game").GetMethod("Shutdown", BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
+            }
+            finally
+            {
+                Engine.Reset();
+                if (_logger != null)
+                {
+                    _logger.Dispose();
+                    _logger = null;
+                }
+            }
+        }
+
+        public static void Frames(int n)
+        {
+            for (int i = 0; i < n; ++i)
+            {
+                Frame();
+            }
+        }
+
+        public static void Frame()
+        {
+            Engine.Frame();
+            if (frameSleepMs > 0)
+            {
+                Thread.Sleep(frameSleepMs);
+            }
+        }
+
+        // Runs frames until cond is true (checked before each frame); false if maxFrames ran out.
+        public static bool RunUntil(Func<bool> cond, int maxFrames)
+        {
+            for (int i = 0; i < maxFrames; ++i)
+            {
+                if (cond())
+                {
+                    return true;
+                }
+                Frame();
+            }
+            return cond();
+        }
+
+        // The active hierarchy: one object a line, indented, with its controls and visible texts.
+        public static string Tree()
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (GameObject root in Engine.AllRoots)
+            {
+                AppendTree(sb, root.transform, 0);
+            }
+            return sb.ToString();
+        }
+
+        static void AppendTree(StringBuilder sb, Transform t, int depth)
+        {
+            GameObject go = t.gameObject;
+            if (!go.activeSelf)
+            {
+                return;
+            }
+
+            sb.Append(' ', depth * 2);
+            sb.Append(go.name);
+
+            Button button = go.GetComponent<Button>();
+            if (button != null)
+            {
+                sb.Append(button.interactable ? " [button]" : " [button, disabled]");
+            }
+            Toggle toggle = go.GetComponent<Toggle>();
+            if (toggle != null)
+            {
+                sb.Append(toggle.isOn ? " [toggle on]" : " [toggle off]");
+            }
+            if (go.GetComponent<InputField>() != null)
+            {
+                sb.Append(" [input]");
+            }
+
+            foreach (Component component in go.GetComponents<Component>())
+            {
+                string text = VisibleText(component);
+                if (!string.IsNullOrEmpty(text))
+                {
+                    sb.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
+                }
+            }
+            sb.Append('\n');
+
+            for (int i = 0; i < t.childCount; ++i)
+            {
+                AppendTree(sb, t.GetChild(i), depth + 1);
+            }
+        }
+
+        static string VisibleText(Component component)
+        {
+            if (component == null || component is InputField)
+            {
+                return null;
+            }
+            PropertyInfo property = component.GetType().GetProperty("text", BindingFlags.Public | BindingFlags.Instance);
+            if (property == null || property.PropertyType != typeof(string) || property.GetIndexParameters().Length != 0)
+            {
+                return null;
+            }
+            return property.GetValue(component) as string;
+        }
+
+        // The active object at path "Root/child/child" (names as the tree shows them).
+        public static GameObject Find(string path)
+        {
+            string[] names = path.Trim('/').Split('/');
+            foreach (GameObject root in Engine.AllRoots)
+            {
+                GameObject found = Find(root.transform, names, 0);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        static GameObject Find(Transform t, string[] names, int index)
+        {
+            if (!t.gameObject.activeSelf || t.gameObject.name != names[index])
+            {
+                return null;
+            }
+            if (index == names.Length - 1)
+            {
+                return t.gameObject;
+            }
+            for (int i = 0; i < t.childCount; ++i)
+            {
+                GameObject found = Find(t.GetChild(i), names, index + 1);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        // Presses the button (or flips the toggle) at path; false if there is none that can be pressed.
+        public static bool Click(string path)
+        {
+            GameObject go = Find(path);
+            if (go == null || !go.activeInHierarchy)
+            {
+                return false;
+            }
+
+            Button button = go.GetComponent<Button>();
+            if (button != null)
+            {
+                if (!button.interactable)
+                {
+                    return false;
+                }
+                button.onClick.Invoke();
+                return true;
+            }
+
+            Toggle toggle = go.GetComponent<Toggle>();
+            if (toggle != null)
+            {
+                if (!toggle.interactable)
+                {
+                    return false;
+                }
+                toggle.isOn = !toggle.isOn;
+                return true;
+            }
+
+            return false;
+        }
+
+        // Types text into the input field at path; false if there is none.
+        public static bool Type(string path, string text)
+        {
+            GameObject go = Find(path);
+            if (go == null || !go.activeInHierarchy)
+            {
+                return false;
+            }
+
+            InputField field = go.GetComponent<InputField>();
+            if (field == null)
+            {
+                return false;
+            }
+            field.text = text;
+            field.onValueChanged.Invoke(text);
+            field.onEndEdit.Invoke(text);
+            return true;
+        }
+
+        static Dictionary<string, string> ParseArgs(string[] args)
+        {
+            Dictionary<string, string> options = new Dictionary<string, string>();
+            for (int i = 0; i < args.Length; ++i)
+            {
+                string arg = args[i];
+                if (!arg.StartsWith("--"))
+                {
+                    throw new ArgumentException("unknown argument: " + arg);
+                }
+                int eq = arg.IndexOf('=');
+                if (eq > 0)
+                {
+                    options[arg.Substring(0, eq)] = arg.Substring(eq + 1);
+                }
+                else if (arg == "--log")
+                {
+                    options[arg] = "true";
+                }
+                else if (i + 1 < args.Length)
+                {
+                    options[arg] = args[++i];
+                }
+                else
+                {
+                    throw new ArgumentException("missing value for " + arg);
+                }
+            }
+            return options;
+        }
+
+        // The game data root (Application.dataPath): the repository's src/Assets, found above the executable.
+        static string FindDataRoot(string start)
+        {
+            DirectoryInfo dir = new DirectoryInfo(start);
+            while (dir != null)
+            {
+                string candidate = Path.Combine(dir.FullName, "src", "Assets");
+                if (Directory.Exists(candidate))
+                {
+                    return candidate;
+                }
+                dir = dir.Parent;
+            }
+            throw new DirectoryNotFoundException("src/Assets not found above " + start + "; give --data-root");
+        }
+
+        // The data server as the game expects it: a URL ending with '/', under which <target>/<quality>/ lies.
+        static string ToDataUrl(string data)
+        {
+            string url = data;
+            if (!data.Contains("://"))
+            {
+                url = "file://" + Path.GetFullPath(data).Replace('\\', '/');
+            }
+            if (!url.EndsWith("/"))
+            {
+                url += "/";
+            }
+            return url;
+        }
+    }
+}
