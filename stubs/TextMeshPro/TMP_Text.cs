@@ -41,6 +41,21 @@ namespace TMPro
 
     public abstract class TMP_Text : MaskableGraphic
     {
+        static Material s_DefaultFontMaterial;
+
+        /// <summary>The material of TextMeshPro's default font (used when neither a material nor a font asset was set).</summary>
+        static Material defaultFontMaterial
+        {
+            get
+            {
+                if (s_DefaultFontMaterial == null)
+                {
+                    s_DefaultFontMaterial = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "LiberationSans SDF Material" };
+                }
+                return s_DefaultFontMaterial;
+            }
+        }
+
         [SerializeField] protected string m_text = string.Empty;
         [SerializeField] protected TMP_FontAsset m_fontAsset;
         [SerializeField] protected Material m_sharedMaterial;
@@ -76,14 +91,14 @@ namespace TMPro
             set { m_fontAsset = value; }
         }
 
-        /// <summary>The material shared by the texts using it (the font asset's material when none was set).</summary>
+        /// <summary>The material shared by the texts using it (the font asset's material, or the default font's, when none was set).</summary>
         public virtual Material fontSharedMaterial
         {
             get
             {
-                if (m_sharedMaterial == null && m_fontAsset != null)
+                if (m_sharedMaterial == null)
                 {
-                    m_sharedMaterial = m_fontAsset.material;
+                    m_sharedMaterial = m_fontAsset != null && m_fontAsset.material != null ? m_fontAsset.material : defaultFontMaterial;
                 }
                 return m_sharedMaterial;
             }
@@ -106,8 +121,7 @@ namespace TMPro
             {
                 if (m_fontMaterial == null)
                 {
-                    Material shared = fontSharedMaterial;
-                    m_fontMaterial = shared != null ? new Material(shared) : new Material(Shader.Find("TextMeshPro/Distance Field"));
+                    m_fontMaterial = new Material(fontSharedMaterial);
                     m_sharedMaterial = m_fontMaterial;
                 }
                 return m_fontMaterial;
