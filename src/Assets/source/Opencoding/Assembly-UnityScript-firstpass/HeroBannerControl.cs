@@ -40,9 +40,9 @@ namespace Bellanor
                     questScore *= ((advStatus != null) ? advStatus.GetDifficultyMultiplier(isBoss) : 1);
                     questScore = Utils.roundToNiceNumber(questScore);
                     
-                    questRecommendedPower.text = Max.Core.Utils.FormatNumber(questScore);
+                    questRecommendedPower.text = Utils.FormatNumber(questScore);
                 }else if (this.pveInfo != null) {
-                    questRecommendedPower.text = Max.Core.Utils.FormatNumber( this.pveInfo.recommendedPower );
+                    questRecommendedPower.text = Utils.FormatNumber( this.pveInfo.recommendedPower );
                 }
 
             } else {

@@ -114,7 +114,7 @@ namespace Bellanor
                     TutInvestButton.onClick.RemoveListener(OnTutInvestClick);
                     TutInvestButton.onClick.AddListener(OnTutInvestClick);
                     topLabel.text = Game.instance.text.GetText("tutorial_invest_label");
-                    btnLabel.text = Max.Core.Utils.FormatNumber(Game.instance.data.Constants.cityUnlockInvestStep);
+                    btnLabel.text = Utils.FormatNumber(Game.instance.data.Constants.cityUnlockInvestStep);
                     progressLabel.text = string.Format("{0}/{1}", Game.instance.user.TutorialInvest, Game.instance.data.Constants.cityUnlockInvestTotal);
                     TutInvestButton.interactable = Game.instance.user.Gold >= Game.instance.data.Constants.cityUnlockInvestStep;
                 }

@@ -45,7 +45,7 @@ namespace Bellanor
 
         void OnspecialItemChange(object sender, CallbackArgs e) {
             specialItemQuantity.fontSharedMaterial = specialItem.TotalQuantity() < Game.instance.user.StorageCapacity ? specialItemRecharging : specialItemQuantity.fontSharedMaterial;
-            _tweener.TweenTo(specialItem.TotalQuantity(), 0.5f, Max.Core.TweenerEasing.Linear, () => {
+            _tweener.TweenTo(specialItem.TotalQuantity(), 0.5f, TweenerEasing.Linear, () => {
                 if(specialItemQuantity != null) {
                     long itemQuantity = specialItem.TotalQuantity();
                     specialItemQuantity.fontSharedMaterial = (itemQuantity >= Game.instance.user.StorageCapacity && itemQuantity == _tweener.Current) ? specialItemFull : specialItemRecharging;
@@ -99,7 +99,7 @@ namespace Bellanor
             }
 
             sortedList = unsortedList.ToArray();
-            Max.Core.Utils.Quicksort(sortedList, SortingUtils.SortItemByLastCraft);
+            Utils.Quicksort(sortedList, SortingUtils.SortItemByLastCraft);
 
             for (int i = 0; i < sortedList.Length && i < maxItems; i++)
             {
@@ -114,7 +114,7 @@ namespace Bellanor
                     newcontrol.SetParent(content);
                 }
             }
-            Max.Core.Utils.DestroyChildren(tempContent, true);
+            Utils.DestroyChildren(tempContent, true);
         }
 
         void OnInventoryChange(object sender, CallbackArg e)
