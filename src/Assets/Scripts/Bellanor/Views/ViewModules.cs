@@ -1,0 +1,29 @@
+namespace Bellanor
+{
+	/// <summary>
+	/// Opens ModuleControl as a fullscreen window; the view closes with it.
+	/// </summary>
+	public class ViewModules : View
+	{
+		public ModuleControl modulePrefab;
+
+		ModuleControl _control;
+
+		protected override void OnViewShow()
+		{
+			_control = Control.Clone<ModuleControl>(modulePrefab, false);
+			WindowManager.instance.SetFullScreenWindow(_control);
+		}
+
+		protected override void OnViewShutdown()
+		{
+			// closed from elsewhere than its window: take the window away too
+			if (_control != null && WindowManager.instance != null
+				&& WindowManager.instance.stacksManager.fullscreenStack.current == _control)
+			{
+				WindowManager.instance.RemoveCurrentFullScreenWindow();
+			}
+			_control = null;
+		}
+	}
+}

@@ -1,0 +1,21 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+	/// <summary>
+	/// Layout view of the PvP arena: the ground the heroes fight on, and the arena's own UI that the player hud can hide.
+	/// </summary>
+	public class ViewPvP : View
+	{
+		public PvPGround ground;
+		public RectTransform uiPanel;
+
+		public void ActivateUI(bool value)
+		{
+			if (uiPanel != null)
+			{
+				uiPanel.gameObject.SetActive(value);
+			}
+		}
+	}
+}

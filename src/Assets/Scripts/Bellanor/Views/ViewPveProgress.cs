@@ -1,0 +1,34 @@
+namespace Bellanor
+{
+	/// <summary>
+	/// Opens PveProgressControl as a fullscreen window; the view closes with it.
+	/// </summary>
+	public class ViewPveProgress : View
+	{
+		public PveProgressControl pveProgressPrefab;
+
+		PveProgressControl _control;
+
+		public long itemsGathered { get; set; }
+
+		public bool isPrediction { get; set; }
+
+		protected override void OnViewShow()
+		{
+			_control = Control.Clone<PveProgressControl>(pveProgressPrefab, false);
+			_control.data = new PveProgressControl.Info(itemsGathered, isPrediction);
+			WindowManager.instance.SetFullScreenWindow(_control);
+		}
+
+		protected override void OnViewShutdown()
+		{
+			// closed from elsewhere than its window: take the window away too
+			if (_control != null && WindowManager.instance != null
+				&& WindowManager.instance.stacksManager.fullscreenStack.current == _control)
+			{
+				WindowManager.instance.RemoveCurrentFullScreenWindow();
+			}
+			_control = null;
+		}
+	}
+}

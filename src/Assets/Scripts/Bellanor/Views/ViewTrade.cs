@@ -1,0 +1,29 @@
+namespace Bellanor
+{
+	/// <summary>
+	/// Opens TradeControl as a fullscreen window; the view closes with it.
+	/// </summary>
+	public class ViewTrade : View
+	{
+		public TradeControl tradePrefab;
+
+		TradeControl _control;
+
+		protected override void OnViewShow()
+		{
+			_control = Control.Clone<TradeControl>(tradePrefab, false);
+			WindowManager.instance.SetFullScreenWindow(_control);
+		}
+
+		protected override void OnViewShutdown()
+		{
+			// closed from elsewhere than its window: take the window away too
+			if (_control != null && WindowManager.instance != null
+				&& WindowManager.instance.stacksManager.fullscreenStack.current == _control)
+			{
+				WindowManager.instance.RemoveCurrentFullScreenWindow();
+			}
+			_control = null;
+		}
+	}
+}

@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+
+namespace Bellanor
+{
+	/// <summary>
+	/// Layout view that runs the tutorials: triggers wait in line; the first one that can start becomes currentTutorial
+	/// until it reports finished.
+	/// </summary>
+	public class ViewTutorial : View
+	{
+		readonly List<TutorialChecker> _triggers = new List<TutorialChecker>();
+		bool _firstOfSession = true;
+
+		public TutorialChecker currentTutorial { get; private set; }
+
+		/// <summary>
+		/// Kept between layouts so that waiting tutorials are not lost.
+		/// </summary>
+		public override bool poolView
+		{
+			get { return true; }
+		}
+
+		/// <summary>
+		/// Queues a tutorial after the others.
+		/// </summary>
+		public void AddTutorialTrigger(TutorialChecker trigger)
+		{
+			if (trigger != null && !_triggers.Contains(trigger))
+			{
+				_triggers.Add(trigger);
+			}
+		}
+
+		/// <summary>
+		/// Queues a tutorial before the others.
+		/// </summary>
+		public void InsertTutorial(TutorialChecker trigger)
+		{
+			if (trigger != null)
+			{
+				_triggers.Remove(trigger);
+				_triggers.Insert(0, trigger);
+			}
+		}
+
+		void Update()
+		{
+			if (Game.instance == null || Game.instance.user == null)
+			{
+				return;
+			}
+
+			if (currentTutorial != null)
+			{
+				if (currentTutorial.TutorialFinished())
+				{
+					currentTutorial.Destroy();
+					currentTutorial = null;
+				}
+				return;
+			}
+
+			for (int i = 0; i < _triggers.Count; i++)
+			{
+				TutorialChecker trigger = _triggers[i];
+				if (trigger.StartTutorial(_firstOfSession))
+				{
+					_triggers.RemoveAt(i);
+					_firstOfSession = false;
+					currentTutorial = trigger;
+					break;
+				}
+			}
+		}
+
+		protected override void OnViewShutdown()
+		{
+			if (currentTutorial != null)
+			{
+				currentTutorial.Destroy();
+				currentTutorial = null;
+			}
+			_triggers.Clear();
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+	/// <summary>
+	/// The camera that films the chest being opened (ViewChest hands it to ChestControl).
+	/// </summary>
+	public class ChestCamera : MonoBehaviour
+	{
+	}
+}
