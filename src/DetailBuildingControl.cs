@@ -1415,7 +1415,7 @@ namespace Bellanor
                 confirmControl.gameObject.SetActive(true);
                 confirmControl.Init(result =>
                 {
-                    if (result == ConfirmGemsPurchaseControl.DialogResult.Ok)
+                    if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
                     {
                         _command.Send(new object[] { "command", "CityInvestment", "improvement", improvementData.uid, "amount", Convert.ToInt64(investmentSlider.value), "useGems", true, "gemsPrediction", City.GemsCostForGoldInvestment(Convert.ToInt64(investmentSlider.value)), "isMaxed", isMaxed });
                         Game.instance.fxManager.BuildingDetailInvest(buildingImage.gameObject);

@@ -242,7 +242,7 @@ namespace Bellanor
                         {
                             switch (result)
                             {
-                                case ConfirmGemsPurchaseControl.DialogResult.OK:
+                                case ConfirmGemsPurchaseControl.DialogResult.Confirm:
                                     _buyChest = true;
                                     break;
                                 case ConfirmGemsPurchaseControl.DialogResult.Cancel:

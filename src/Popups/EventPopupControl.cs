@@ -298,7 +298,7 @@ namespace Bellanor
 							this.gemsConfirm.gameObject.SetActive(true);
 							this.gemsConfirm.Init(result =>
 							{
-								if (result == ConfirmGemsPurchaseControl.DialogResult.YES && btn.action != null)
+								if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm && btn.action != null)
 								{
 									this._hasInteracted = true;
 

@@ -228,7 +228,7 @@ namespace Bellanor
                 confirmControl.gameObject.SetActive(true);
 				confirmControl.Init(result =>
 				{
-					if(result == ConfirmGemsPurchaseControl.DialogResult.Accept)
+					if(result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
 				    {
 				        Game.instance.user.PvPStreak.Set(0);
 				        Game.instance.ServerSend("command", "PvpPurchaseRun");

@@ -214,7 +214,7 @@ namespace Bellanor
 					confirmControl.gameObject.SetActive(true);
 					confirmControl.Init(result =>
 						{ // call backs. If yes, then start spinning
-							if( result ==  ConfirmGemsPurchaseControl.DialogResult.Yes )
+							if( result ==  ConfirmGemsPurchaseControl.DialogResult.Confirm )
 							{
 								rollButtonGems.fontSharedMaterial = rollButton.textDisabled;
 								_roulette.TransitionTo( new StartSpin( this, true ) );

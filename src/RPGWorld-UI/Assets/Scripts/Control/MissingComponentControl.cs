@@ -228,7 +228,7 @@ namespace Bellanor
                         refillConfirm.exitButton.gameObject.SetActive(true);
                         refillConfirm.Init(result =>
                             {
-                                if (result == ConfirmGemsPurchaseControl.DialogResult.Yes)
+                                if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
                                 {
                                     refillButton.interactable = false;
                                     _command.onServerResponseEvent += OnRefillResponse;

@@ -313,7 +313,7 @@ namespace Bellanor
                         this.confirmControl.gameObject.SetActive(true);
                         this.confirmControl.Init((result) =>
                         {
-                            if (result == ConfirmGemsPurchaseControl.DialogResult.Yes)
+                            if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
                                 this.TradePurchase(true);
                         });
                     }
