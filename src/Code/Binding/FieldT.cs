@@ -24,6 +24,17 @@ namespace Bellanor
 			set { Set(value); }
 		}
 
+		// The value read as a bool or as an int.
+		public bool Bool
+		{
+			get { return Convert.ToBoolean(_value, CultureInfo.InvariantCulture); }
+		}
+
+		public int Int
+		{
+			get { return Convert.ToInt32(_value, CultureInfo.InvariantCulture); }
+		}
+
 		public override object boxedValue
 		{
 			get { return _value; }

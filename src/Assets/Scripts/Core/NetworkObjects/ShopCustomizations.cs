@@ -15,7 +15,7 @@ namespace Bellanor
 
 		public bool IsUnlocked(ShopCustomizationData cData)
 		{
-			if (cData.type == ShopCustomizationData.Type.FLOOR)
+			if (cData.type == ShopCustomizationData.Type.Floor)
 			{
 				return UnlockedFloors.value.Contains(cData.identifier);
 			}
