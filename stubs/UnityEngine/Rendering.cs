@@ -91,7 +91,7 @@ namespace UnityEngine
             get
             {
                 if (_materials.Length == 0 || _materials[0] == null) return null;
-                if (!_materials[0].m_IsInstance) { _materials[0] = new Material(_materials[0]) { m_IsInstance = true }; }
+                if (!_materials[0].m_IsInstance) { _materials[0] = new Material(_materials[0]) { m_IsInstance = true, name = _materials[0].name + " (Instance)" }; }
                 return _materials[0];
             }
             set { sharedMaterial = value; }
