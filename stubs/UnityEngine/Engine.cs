@@ -318,7 +318,7 @@ namespace UnityEngine
             foreach (var co in _coroutines.ToArray())
             {
                 if (co.m_Done) continue;
-                if (!co.m_Owner.IsAlive || !co.m_Owner.m_GameObject.activeInHierarchy) continue;
+                if (!co.m_Owner.IsAlive || !co.m_Owner.m_GameObject.m_InScene || !co.m_Owner.m_GameObject.activeInHierarchy) continue;
                 if (endOfFrame != co.m_WaitEndOfFrame) continue;
                 if (!co.Ready()) continue;
                 Step(co);
