@@ -91,7 +91,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static string dataPath { get; internal set; } = System.IO.Path.GetFullPath("Assets");
         public static string streamingAssetsPath { get; internal set; } = System.IO.Path.GetFullPath("Assets/StreamingAssets");
-        public static string persistentDataPath { get; internal set; } = System.IO.Path.GetFullPath("persistent");
+        public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Bellanor", "persistent").Replace('\\', '/');
         public static string identifier => "com.bellanor.shopheroes";
         public static string version => "1.0";
         public static SystemLanguage systemLanguage => SystemLanguage.English;
