@@ -12,7 +12,6 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> _behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> _coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float due)> _destroyQueue = new List<(Object, float)>();
-        static bool _inFrame;
 
         /// <summary>Set when the game called Application.Quit().</summary>
         public static bool QuitRequested { get; private set; }
@@ -32,21 +31,16 @@ namespace UnityEngine
         /// <summary>One frame: time, Start, Update, Invoke, coroutines, LateUpdate, end-of-frame coroutines, deferred Destroy.</summary>
         public static void Frame(float deltaTime = 1f / 30f)
         {
-            _inFrame = true;
-            try
-            {
-                Time.Advance(deltaTime);
-                RunStarts();
-                foreach (var mb in _behaviours.ToArray())
-                    if (mb.m_Started && Ready(mb)) Messages.Call(mb, "Update");
-                RunInvokes();
-                StepCoroutines(false);
-                foreach (var mb in _behaviours.ToArray())
-                    if (mb.m_Started && Ready(mb)) Messages.Call(mb, "LateUpdate");
-                StepCoroutines(true);
-                ProcessDestroys();
-            }
-            finally { _inFrame = false; }
+            Time.Advance(deltaTime);
+            RunStarts();
+            foreach (var mb in _behaviours.ToArray())
+                if (mb.m_Started && Ready(mb)) Messages.Call(mb, "Update");
+            RunInvokes();
+            StepCoroutines(false);
+            foreach (var mb in _behaviours.ToArray())
+                if (mb.m_Started && Ready(mb)) Messages.Call(mb, "LateUpdate");
+            StepCoroutines(true);
+            ProcessDestroys();
         }
 
         /// <summary>Destroys every object and clears the engine's statics, so a test can start again.</summary>
@@ -63,7 +57,6 @@ namespace UnityEngine
             Time.Reset();
             Random.Reset();
             Caching.Reset();
-            Application.Reset();
             PlayerPrefs.Reload();
             Resources.Reset();
             AssetBundle.ResetAll();

@@ -110,7 +110,6 @@ namespace UnityEngine
             var h = logMessageReceived;
             if (h != null) h(condition, stackTrace, type);
         }
-        internal static void Reset() { logMessageReceived = null; }
     }
 
     public static class Screen
