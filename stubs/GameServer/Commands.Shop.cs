@@ -93,7 +93,7 @@ namespace GameServer
                 if (kind == "module")
                 {
                     var mod = Find(List(User, "modules"), "id", Get(slot, "uid"));
-                    if (mod != null) Gold(ModuleCost(S(Get(mod, "family"))), ev);
+                    if (mod != null) Gold(ModuleCost(S(Get(mod, "family")), L(Get(mod, "level")) + 1), ev);
                 }
                 else if (kind == "fusion")
                 {
@@ -233,12 +233,13 @@ namespace GameServer
             {
                 string family = S(Get(c, "module"));
                 if (string.IsNullOrEmpty(family)) { Refuse(ev, "no module"); return; }
-                if (!Pay(c, ModuleCost(family), ev)) { Refuse(ev, "cannot pay the module"); return; }
+                if (!Pay(c, ModuleCost(family, 1), ev)) { Refuse(ev, "cannot pay the module"); return; }
                 var mods = List(User, "modules");
                 var mod = D("id", NewId("m", x => Find(mods, "id", x) != null), "family", family, "level", 1L, "inLimbo", false,
                     "x", L(Get(c, "x")), "y", L(Get(c, "y")), "o", L(Get(c, "o")));
                 mods.Add(mod);
                 ev.Add(Ev("InstallModuleEvent", D("module", mod, "tryPlace", false)));
+                SendModifier(ev);
             });
             Register("MoveModule", (c, ev) =>
             {
@@ -256,6 +257,7 @@ namespace GameServer
                 if (mod == null) { Refuse(ev, "no such module"); return; }
                 mod["inLimbo"] = true;
                 ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+                SendModifier(ev);
             });
             Register("CraftUpgradeModule", (c, ev) =>
             {
@@ -264,8 +266,9 @@ namespace GameServer
                 if (mod == null || !string.IsNullOrEmpty(S(Get(mu, "type")))) { Refuse(ev, "cannot upgrade"); return; }
                 string family = S(Get(mod, "family"));
                 double boost = F(Get(Modifier, "boost.upgrade"));
-                if (!Gold(-(long)Math.Floor(ModuleCost(family) * (1 - boost)), ev)) { Refuse(ev, "not enough gold"); return; }
-                long now = Now, end = now + ModuleTimeMs(family);
+                long next = L(Get(mod, "level")) + 1;
+                if (!Gold(-(long)Math.Floor(ModuleCost(family, next) * (1 - boost)), ev)) { Refuse(ev, "not enough gold"); return; }
+                long now = Now, end = now + ModuleTimeMs(family, next);
                 mu["index"] = -1L;
                 mu["uid"] = S(mod["id"]);
                 mu["type"] = "module";
@@ -295,6 +298,7 @@ namespace GameServer
                 mod["level"] = L(Get(mod, "level")) + 1;
                 if (Get(c, "x") != null) { mod["x"] = L(c["x"]); mod["y"] = L(Get(c, "y")); mod["o"] = L(Get(c, "o")); }
                 ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+                SendModifier(ev);
             });
 
             // ---- shop level and looks
@@ -317,7 +321,7 @@ namespace GameServer
                 string uid = S(Get(c, "customization"));
                 if (!Gold(-CustomizationCost(uid), ev)) { Refuse(ev, "not enough gold"); return; }
                 var ctmz = Obj(User, "shopCtmz");
-                string key = uid != null && uid.Contains("wall") ? "wallUnlk" : "floorUnlk";
+                string key = CustomizationFamily(uid) == "wall" ? "wallUnlk" : "floorUnlk";
                 var owned = (S(Get(ctmz, key)) ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 if (!owned.Contains(uid)) owned.Add(uid);
                 ctmz[key] = string.Join(",", owned);
@@ -371,6 +375,19 @@ namespace GameServer
             {
                 User["watchId"] = Guid.NewGuid().ToString("N");
                 ev.Add(Ev("UpdateUserEvent", D("watchId", User["watchId"])));
+            });
+            Register("LinkAccount", (c, ev) =>
+            {
+                // the auth's id goes into the user's field for that auth; outside services have no id here
+                string auth = S(Get(c, "auth")) ?? "", id = S(Get(c, "authId")) ?? "";
+                string field = auth == "device" ? "deviceId" : auth == "facebook" ? "facebookId" : auth == "gamecenter" ? "gamecenterId"
+                    : auth == "steam" ? "steamId" : auth == "googleplay" ? "googleplayId" : auth == "kongregate" ? "kongregateId"
+                    : auth == "miniclip" ? "miniclipId" : auth == "u77" ? "u77Id" : auth == "armorgames" ? "armorgamesId" : null;
+                string error = field == null || id == "" ? "not_available" : "";
+                if (error == "") User[field] = id;
+                ev.Add(Ev("LinkAccountResultEvent", D("error", error, "result", error == "" ? "completed" : "failed",
+                    "facebookId", S(Get(User, "facebookId")) ?? "", "deviceId", S(Get(User, "deviceId")) ?? "", "gamecenterId", S(Get(User, "gamecenterId")) ?? "",
+                    "steamId", S(Get(User, "steamId")) ?? "", "googleplayId", S(Get(User, "googleplayId")) ?? "")));
             });
             Register("RenamePlayer", (c, ev) =>
             {
@@ -507,6 +524,7 @@ namespace GameServer
             ClearSlot(mu);
             ev.Add(Ev("SlotUpdateEvent", SlotState(mu)));
             if (mod != null) ev.Add(Ev("MoveModuleEvent", D("module", mod)));
+            SendModifier(ev);
         }
 
         void CompleteFusion(Dictionary<string, object> slot, List<object> ev)
@@ -518,7 +536,7 @@ namespace GameServer
         {
             var entry = List(User, ListKey(kind)).OfType<Dictionary<string, object>>().Where(x => B(Get(x, "locked"))).OrderBy(x => L(Get(x, "index"))).FirstOrDefault();
             if (entry == null) { Refuse(ev, "no locked " + kind); return; }
-            if (!Pay(c, SlotCost(kind), ev)) { Refuse(ev, "cannot pay the slot"); return; }
+            if (!Pay(c, SlotCost(ListKey(kind), L(entry["index"])), ev)) { Refuse(ev, "cannot pay the slot"); return; }
             entry["locked"] = false;
             ev.Add(Ev("UnlockNextSlotEvent", D("index", L(entry["index"]), "kind", kind)));
         }
@@ -535,10 +553,15 @@ namespace GameServer
             ev.Add(Ev("UpdateUserEvent", D(key, D(name, (long)bits))));
         }
 
+        /// <summary>A chest's loot: world.json "chests"[chest], else every item of the static data up to the chest's level (one each, same weight).</summary>
         IEnumerable<Dictionary<string, object>> LootTable(string chest)
         {
-            var table = Get(Obj(World, "chests"), chest ?? "") as List<object> ?? Get(Obj(World, "chests"), "default") as List<object> ?? new List<object>();
-            return table.OfType<Dictionary<string, object>>();
+            var table = Get(Obj(World, "chests"), chest ?? "") as List<object>;
+            if (table != null && table.Count > 0) return table.OfType<Dictionary<string, object>>();
+            long level = Math.Max(1, L(Get(Row("items", chest), "level")));
+            var items = Get(facts, "items") as Dictionary<string, object> ?? new Dictionary<string, object>();
+            return items.Where(kv => S(Get(kv.Value as Dictionary<string, object>, "type")) != "ch" && L(Get(kv.Value as Dictionary<string, object>, "level")) <= level)
+                .Select(kv => D("uid", kv.Key, "type", "item", "c", 1L, "q", 0L, "w", 1L)).ToList();
         }
 
         Dictionary<string, object> Pick(IEnumerable<object> table)
@@ -558,6 +581,7 @@ namespace GameServer
         {
             string chest = S(Get(c, "itemUid"));
             if (!AddItem(chest, 0, -1, null)) { Refuse(ev, "no such chest"); return; }
+            if (eventName == "OpenChestEvent") AddItem("key_" + chest, 0, -1, ev);
             var prize = Pick(LootTable(chest));
             string uid = S(Get(prize, "uid")) ?? "";
             long count = Math.Max(1, L(Get(prize, "c"))), q = L(Get(prize, "q"));
@@ -586,6 +610,11 @@ namespace GameServer
                     ev.Add(Ev("UpdateRouletteEvent", D("spins", L(r["spins"]))));
                     break;
                 case "bpf": User["bpf"] = L(Get(User, "bpf")) + qty; ev.Add(Ev("UpdateUserEvent", D("bpf", L(User["bpf"])))); break;
+                case "recipe":
+                    var recipe = Item(uid, true);
+                    recipe["canCraft"] = true;
+                    ev.Add(Ev("UnlockNewRecipeEvent", Copy(recipe)));
+                    break;
                 default: AddItem(uid, quality, qty, ev); break;
             }
         }
