@@ -12,7 +12,7 @@ namespace Bellanor
 		{
 			_webSocket = new WebSocketSharp.WebSocket (url);
 			_webSocket.Log.Level = LogLevel.Trace;
-			_webSocket.Log.SetOutput (Log);
+			_webSocket.Log.Output = Log;
 			_webSocket.OnOpen += WebSocketOnOpen;
 			_webSocket.OnClose += WebSocketOnClose;
 			_webSocket.OnMessage += WebSocketOnMessage;
