@@ -470,6 +470,19 @@ namespace Bellanor
 			list.Add(value);
 		}
 
+		// Position of the first element matching the predicate, -1 when none.
+		public static int IndexOf<T>(this IEnumerable<T> source, Func<T, bool> predicate)
+		{
+			int index = 0;
+			foreach (var item in source)
+			{
+				if (predicate(item))
+					return index;
+				++index;
+			}
+			return -1;
+		}
+
 		// Fisher-Yates shuffle in place.
 		public static void FastShuffle<T>(this List<T> list)
 		{

@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 
 namespace Bellanor
@@ -55,6 +58,84 @@ namespace Bellanor
 				arg.obj = this;
 				DispatchCallback(arg);
 			}
+		}
+
+		// Converts server data (MiniJSON: long, double, bool, string, null, List<object>,
+		// Dictionary<string, object>) to the given type: numbers and strings by Convert, enums by name or
+		// number, List<V> and Dictionary<string, V> element by element.
+		internal static bool TryConvert(object value, Type type, out object result)
+		{
+			result = null;
+			var target = Nullable.GetUnderlyingType(type) ?? type;
+			if (value == null)
+			{
+				if (type.IsValueType && target == type)
+					return false;
+				return true;
+			}
+			if (type.IsInstanceOfType(value))
+			{
+				result = value;
+				return true;
+			}
+			try
+			{
+				if (target.IsEnum)
+				{
+					if (value is string)
+						result = Enum.Parse(target, (string)value, true);
+					else
+						result = Enum.ToObject(target, Convert.ToInt64(value, CultureInfo.InvariantCulture));
+					return true;
+				}
+				if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(target))
+				{
+					result = Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
+					return true;
+				}
+				if (target.IsGenericType && target.GetGenericTypeDefinition() == typeof(List<>) && value is IList)
+				{
+					var elementType = target.GetGenericArguments()[0];
+					var list = (IList)Activator.CreateInstance(target);
+					foreach (var item in (IList)value)
+					{
+						object element;
+						if (!TryConvert(item, elementType, out element))
+							return false;
+						list.Add(element);
+					}
+					result = list;
+					return true;
+				}
+				if (target.IsGenericType && target.GetGenericTypeDefinition() == typeof(Dictionary<,>)
+					&& target.GetGenericArguments()[0] == typeof(string) && value is IDictionary<string, object>)
+				{
+					var elementType = target.GetGenericArguments()[1];
+					var dictionary = (IDictionary)Activator.CreateInstance(target);
+					foreach (var entry in (IDictionary<string, object>)value)
+					{
+						object element;
+						if (!TryConvert(entry.Value, elementType, out element))
+							return false;
+						dictionary[entry.Key] = element;
+					}
+					result = dictionary;
+					return true;
+				}
+			}
+			catch (FormatException)
+			{
+			}
+			catch (InvalidCastException)
+			{
+			}
+			catch (OverflowException)
+			{
+			}
+			catch (ArgumentException)
+			{
+			}
+			return false;
 		}
 
 		void ICallbackSource.DispatchCallback(CallbackArg arg)

@@ -67,45 +67,13 @@ namespace Bellanor
 
 		internal static bool TryConvert(object value, out T converted)
 		{
-			converted = default(T);
-			if (value == null)
+			object result;
+			if (Field.TryConvert(value, typeof(T), out result))
 			{
-				return !typeof(T).IsValueType || Nullable.GetUnderlyingType(typeof(T)) != null;
-			}
-			if (value is T)
-			{
-				converted = (T)value;
+				converted = (T)result;
 				return true;
 			}
-			var target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-			try
-			{
-				if (target.IsEnum)
-				{
-					if (value is string)
-						converted = (T)Enum.Parse(target, (string)value, true);
-					else
-						converted = (T)Enum.ToObject(target, Convert.ToInt64(value, CultureInfo.InvariantCulture));
-					return true;
-				}
-				if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(target))
-				{
-					converted = (T)Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
-					return true;
-				}
-			}
-			catch (FormatException)
-			{
-			}
-			catch (InvalidCastException)
-			{
-			}
-			catch (OverflowException)
-			{
-			}
-			catch (ArgumentException)
-			{
-			}
+			converted = default(T);
 			return false;
 		}
 
