@@ -226,7 +226,7 @@ namespace Bellanor
       return assetBundleRequest;
     }
 
-    internal void IncrementRefCount( LoadingHandle handle )
+    internal void IncrementRefCount( LoadingHandle handle = null )
     {
       LoadingDebug.Assert( _refCount >= 0 );
       ++_refCount;

@@ -375,7 +375,7 @@ namespace Bellanor
 						Dictionary<string, object> promotionDict = null;
 						try
 						{
-							promotionDict = Json.Deserialize(www.text) as Dictionary<string, object>;
+							promotionDict = MiniJSON.Json.Deserialize(www.text) as Dictionary<string, object>;
 						}
 						catch
 						{

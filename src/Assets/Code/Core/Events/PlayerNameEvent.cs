@@ -27,7 +27,7 @@ namespace Bellanor
 			{
 				Game.instance.infoPanel.PushMessage(Game.instance.text.GetText("name_contains_invalid_character"), InfoPanel.MessageType.Error);
 			}
-            else if (Bootstrap.instance.buildSettings.storefront != BuildSettings.Storefront.Default)
+            else if (Bootstrap.instance.buildSettings.storefront != eStorefront.Default)
             {
                 XiguaUtils.CreateRole();
             }

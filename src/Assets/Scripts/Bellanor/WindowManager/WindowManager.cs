@@ -157,7 +157,7 @@ namespace Bellanor
       }
 
       Game.instance.inputManager.mode = (stacksManager.currentLayer == WindowStacksManager.UILayer.None) ? 
-        InputManager.Mode.Game : InputManager.Mode.UI; 
+        InputManager.Mode.Game : InputManager.Mode.UIExclusive; 
       baseCamera.enabled = (Game.instance.inputManager.mode == InputManager.Mode.Game);
       
       UpdateAspectRatio ();

@@ -308,7 +308,7 @@ namespace Bellanor
                 LoadingBundle.BundleLocation location = fatBundle.embedded ? LoadingBundle.BundleLocation.Embedded : LoadingBundle.BundleLocation.Server;
 
 
-                LoadingBundle bundle = new LoadingBundle(fatBundle.name, fatBundle.version, fatBundle.crc, type, location, fatBundle.level);
+                LoadingBundle bundle = new LoadingBundle(fatBundle.name, (int)fatBundle.version, (uint)fatBundle.crc, type, location, (int)fatBundle.level);
                 _bundles.Add(bundle);
 
                 if (fatBundle.dynamic == false)

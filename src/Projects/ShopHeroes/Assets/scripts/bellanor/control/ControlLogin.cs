@@ -41,7 +41,7 @@ public class ControlLogin : Control
 		splashRequest = Resources.LoadAsync<Sprite>("Textures/Splash" + Random.Range(1, spashCount));
 
 		tipsButton.onClick.AddListener(OnTips);
-		copyRightText.text = Application.identifier.Equals(BuildSettings.GetStorefrontBundleId(BuildSettings.EStorefront.Huawei)) ? "著作权人：示例游戏工作室" : string.Empty;
+		copyRightText.text = Application.identifier.Equals(BuildSettings.GetStorefrontBundleId(eStorefront.Huawei)) ? "著作权人：示例游戏工作室" : string.Empty;
 		
 	}
 

@@ -1,0 +1,18 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+	public class StateTavern : StateShopstory {
+
+		protected override void TransitionIn(State previous)
+		{
+			Game.instance.views.SetLayout<LayoutTavern>();
+			Game.instance.KeepAlive();
+		}
+
+		protected override Result Update()
+		{
+			return Result.Continue;
+		}
+	}
+}
