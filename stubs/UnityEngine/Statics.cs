@@ -91,7 +91,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static string dataPath { get; internal set; } = System.IO.Path.GetFullPath("Assets");
         public static string streamingAssetsPath { get; internal set; } = System.IO.Path.GetFullPath("Assets/StreamingAssets");
-        public static string persistentDataPath { get; internal set; } = System.IO.Path.GetFullPath("persistent");
+        public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Bellanor", "persistent").Replace('\\', '/');
         public static string identifier => "com.bellanor.shopheroes";
         public static string version => "1.0";
         public static SystemLanguage systemLanguage => SystemLanguage.English;
@@ -110,7 +110,6 @@ namespace UnityEngine
             var h = logMessageReceived;
             if (h != null) h(condition, stackTrace, type);
         }
-        internal static void Reset() { logMessageReceived = null; }
     }
 
     public static class Screen
@@ -130,6 +129,18 @@ namespace UnityEngine
         public static string operatingSystem => Environment.OSVersion.ToString();
         public static string processorType => Environment.Is64BitProcess ? "x64" : "x86";
         public static int systemMemorySize => 4096;
+        /// <summary>A stable identifier of this machine (Unity: a hash of hardware ids).</summary>
+        public static string deviceUniqueIdentifier
+        {
+            get
+            {
+                using (var sha = System.Security.Cryptography.SHA1.Create())
+                {
+                    var h = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + "/" + Environment.UserName));
+                    return BitConverter.ToString(h).Replace("-", "").ToLowerInvariant();
+                }
+            }
+        }
     }
 
     public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Minus = 45 }
