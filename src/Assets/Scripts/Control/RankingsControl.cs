@@ -483,7 +483,7 @@ namespace Bellanor
 
         protected override object GetBlockIdentifier(Direction dir)
         {
-            if (dir == Direction.Down)
+            if (dir == Direction.Forward)
             {
                 int nextBlock = Math.Max(0, Convert.ToInt32(Math.Floor((float)(_topRank + dataBlockSize - 1) / dataBlockSize) * dataBlockSize));
                 if (nextBlock >= _bottomRank)
@@ -501,7 +501,7 @@ namespace Bellanor
         protected override List<Item> AddItems(Direction dir)
         {
             var items = new List<Item>();
-            if (dir == Direction.Down)
+            if (dir == Direction.Forward)
             {
                 for (int i = 0; i < dataBlockSize; i++)
                 {

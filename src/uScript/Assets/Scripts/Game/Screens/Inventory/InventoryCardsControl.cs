@@ -488,7 +488,7 @@ namespace Bellanor
             }
             else
             {
-                listView.SwapData(listViewData, refresh: false);
+                listView.SwapData(listViewData, forceUpdate: false);
             }
 
             Game.instance.detailsArray = detailsArray;
@@ -527,7 +527,7 @@ namespace Bellanor
                 }
             }
 
-            listView.SwapData(items, refresh: false);
+            listView.SwapData(items, forceUpdate: false);
         }
 
         private int SortByPower(object a, object b)
