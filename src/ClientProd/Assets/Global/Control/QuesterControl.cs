@@ -280,7 +280,7 @@ namespace Bellanor {
 
 		void OnSelectHero() {
 			ViewHeroes view = Game.instance.views.ViewCreate<ViewHeroes>();
-			view.mode = questerIndex == 0 ? HeroControl.Mode.AdventureLeader : HeroControl.Mode.AdventureFollower;
+			view.mode = questerIndex == 0 ? HeroControl.Mode.LeaderSelector : HeroControl.Mode.FollowerSelector;
 			view.onHeroSelected += OnHeroSelected;
 			// exclude heroes in the current quest from the list.
 			view.excludedHeroes = questInfo.questers.Select(x => (string)x.Uid).ToList();
