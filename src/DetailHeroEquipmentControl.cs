@@ -177,7 +177,7 @@ namespace Bellanor
                         int j = 0;
                         foreach (string i in Customer.PROFICIENCIES)
                         {
-                            string[] heroProficiencies = hero.GetWeaponsProficiencies(i);
+                            string[] heroProficiencies = hero.GetWeaponsProficiencies(i).ToArray();
 
                             foreach (string j2 in heroProficiencies)
                             {

@@ -324,7 +324,7 @@ namespace Bellanor
                     emptyContent.gameObject.SetActive(true);
                     selectionButton.spriteState = cardNormalSS;
                     background.sprite = cardNormalUp;
-                    emptyCallToActionText.text = Game.instance.text.GetText("call_to_action_invite", capitalize: true, descriptive: true);
+                    emptyCallToActionText.text = Game.instance.text.GetText("call_to_action_invite", isUpper: true);
                     emptyExtraInfoText.text = string.Empty;
                 }
             }

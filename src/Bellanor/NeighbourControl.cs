@@ -105,11 +105,11 @@ namespace Bellanor
 						else
 						{
 							AlertPopupControl popup = PopupUtils.TextInputPopupShow(
-								Game.instance.text.GetText("invite_a_friend", capitalize: true, descriptive: true),
-                                Game.instance.text.GetText("invite_ask_friend_name", capitalize: true, descriptive: false),
-                                Game.instance.text.GetText("invite_need_id", capitalize: true, descriptive: true),
+								Game.instance.text.GetText("invite_a_friend", isUpper: true),
+                                Game.instance.text.GetText("invite_ask_friend_name", isUpper: true),
+                                Game.instance.text.GetText("invite_need_id", isUpper: true),
 								string.Empty,
-                                Game.instance.text.GetText("invite", capitalize: true, descriptive: true));
+                                Game.instance.text.GetText("invite", isUpper: true));
 
 							popup.positiveButton.onClick.AddListener(() => 
 							{ 

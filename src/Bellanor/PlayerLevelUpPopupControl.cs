@@ -45,8 +45,8 @@ namespace Bellanor
 
             levelUp.text		= Game.instance.text.GetText("level_up", true, true, true);
 			playerLevel.text	= (Game.instance.user.Level - 1).ToString();
-			reward1.text		= Game.instance.text.GetText("level_up_reward_decoration", capitalize: true, descriptive: true);
-			reward2.text		= string.Format(Game.instance.text.GetText("level_up_reward_gems", capitalize: true, descriptive: true),
+			reward1.text		= Game.instance.text.GetText("level_up_reward_decoration", isUpper: true);
+			reward2.text		= string.Format(Game.instance.text.GetText("level_up_reward_gems", isUpper: true),
 			                            _fData.gems);
 			gemsAmountText.text = String.Format("x{0}", _fData.gems);
 
@@ -103,7 +103,7 @@ namespace Bellanor
 				LoadDeco(data3,decoration3);
 			}
             
-			OkButton.text = Game.instance.text.GetText("ok", capitalize: true, descriptive: true);
+			OkButton.text = Game.instance.text.GetText("ok", isUpper: true);
 			OkButton.onClick.AddListener(OnExit);
 			exitPanel.onClick.AddListener(OnExit);
 			

@@ -8,7 +8,8 @@ namespace Bellanor {
             Population,
             Building,
             Pve,
-            Pvp
+            Pvp,
+            Customer,
         }
 
         public Type type;

@@ -6,7 +6,8 @@ namespace Bellanor {
             Recipe,
             Quality,
             Resource,
-            Power
+            Power,
+            None,
         }
 
         public Type type;

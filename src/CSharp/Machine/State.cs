@@ -64,6 +64,11 @@ namespace Bellanor
             }
         }
 
+        protected static Result TransitionTo<T>() where T : State, new()
+        {
+            return Result.TransitionTo<T>();
+        }
+
         public class EventArgs : System.EventArgs
         {
             State _State;

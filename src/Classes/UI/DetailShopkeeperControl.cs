@@ -10,6 +10,7 @@ public class DetailShopkeeperControl : Control {
     public enum Mode {
         User,
         CityMember,
+        _Self,
     }
     public Mode mode {get; set;}
     public CityMember cMember {

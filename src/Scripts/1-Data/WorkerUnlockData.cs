@@ -5,7 +5,8 @@ namespace Bellanor
 	public class WorkerUnlockData {
 		public enum Type {
 			City,
-			Achievement
+			Achievement,
+			Improvement,
 		}
 
 		public Type type;

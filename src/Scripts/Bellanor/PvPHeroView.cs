@@ -30,7 +30,11 @@ namespace Bellanor
 			BreakEnd,
 			Die,
 			Win,
-			End
+			End,
+			Success,
+			Miss,
+			BuffIntro,
+			DebuffIntro,
 		};
 
 		public enum EditMode

@@ -641,12 +641,12 @@ namespace Bellanor {
 
                 var attackerPower = new Dictionary<string, long>();
                 foreach(var a in ground._heroA) {
-                    attackerPower[a.hero.Uid] = a.hero.GetHeroPowerInfo(headQuarters: true).pvpPower;
+                    attackerPower[a.hero.Uid] = a.hero.GetHeroPowerInfo(isPvp: true).pvpPower;
                     a.heroFx.textPower.text = Utils.FormatNumber(attackerPower[a.hero.Uid]);
                 }
                 var defenderPower = new Dictionary<string, long>();
                 foreach(var d in ground._heroD) {
-                    defenderPower[d.hero.Uid] = d.hero.GetHeroPowerInfo(headQuarters: true).pvpPower;
+                    defenderPower[d.hero.Uid] = d.hero.GetHeroPowerInfo(isPvp: true).pvpPower;
                     d.heroFx.textPower.text = Utils.FormatNumber(defenderPower[d.hero.Uid]);
                 }
 

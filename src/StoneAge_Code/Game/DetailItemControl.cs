@@ -321,7 +321,7 @@ namespace Bellanor
                             long crafingCost = 0;
                             if (ii.ModifiedResources.value.ContainsKey(kvp.Key))
                             {
-                                crafingCost += ii.ModifiedResources.value[kvp.Key];
+                                crafingCost += (long)ii.ModifiedResources.value[kvp.Key];
                             }
 
                             if (crafingCost + kvp.Value > 0)

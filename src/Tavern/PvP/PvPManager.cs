@@ -12,7 +12,8 @@ namespace Bellanor
 		public enum Mode
 		{
 			Ranked,
-			Casual
+			Casual,
+			None
 		}
 
 		public enum SpeedMultiplier

@@ -68,7 +68,7 @@ namespace Bellanor {
 					return false;
 
 				// already defeated level 2, now challenge 3
-				if (Game.instance.user.Modifier.value[adventureData.uid + "_max_boss"] < boss)
+				if ((long)Game.instance.user.Modifier.value[adventureData.uid + "_max_boss"] < boss)
 					return false;
 
 				return true;

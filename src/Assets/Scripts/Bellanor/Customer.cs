@@ -199,7 +199,7 @@ namespace Bellanor
       {
       }
 
-      public Powers(Customer hero, bool isLeader)
+      public Powers(Customer hero, bool isLeader = false)
       {
         this.heroUid = hero.Uid;
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -183,7 +184,7 @@ namespace Bellanor
                 PowerData powerData = data as PowerData;
                 uid = powerData.uid;
                 description = string.Format("{0}\n{1}", Game.instance.text.GetPowerName(powerData), Game.instance.text.GetPowerDescription(powerData));
-                value = powerData.modifierValue;
+                value = (float)powerData.modifierValue;
             }
             DetailHeroSkillTooltipControl tooltip = Clone<DetailHeroSkillTooltipControl>(powerPrefab);
             tooltip.SetParent(isPvpSkill ? pvpPowersContent : powersContent);
@@ -201,7 +202,7 @@ namespace Bellanor
             proficiencyText.text = Game.instance.text.GetText("proficiency_title");
             foreach(string score in Customer.PROFICIENCIES)
             {
-                List<string> prof = hero.GetWeaponsProficiencies(score);
+                List<string> prof = hero.GetWeaponsProficiencies(score).ToList();
                 foreach(string itemtype in prof)
                 {
                     DetailHeroItemTypeControl proficiency = Clone<DetailHeroItemTypeControl>(proficiencyPrefab);

@@ -23,6 +23,7 @@ namespace Bellanor
             Honor,
             CityFame,
             CityInvestment,
+            Players,
         }
         private RankingType _rankingType = RankingType.City;
         public RankingType rankingType

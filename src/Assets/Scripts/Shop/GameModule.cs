@@ -15,6 +15,7 @@ namespace Bellanor
             New,
             NewLimbo,
             Normal,
+            PurchasePreview,
         }
         public enum SelectionMode
         {

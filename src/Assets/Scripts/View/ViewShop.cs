@@ -305,7 +305,7 @@ namespace Bellanor
 
                 for (int j = 0; j < LayoutData.ShopSizeInGraphicsTile * LayoutData.SubTilesInGraphicsTiles - 1; ++j)
                 {
-                    if (_currentFloor.ValidateModulePos(new Vector2i(i, j), gameModule) == Floor.ePlacementResult.eValid)
+                    if (_currentFloor.ValidateModulePos(new Vector2i(i, j), gameModule) == eValidateTileId.eValid)
                     {
                         gameModule.IsoPosition = new Vector2i(i, j);
                         found = true;
@@ -761,7 +761,7 @@ namespace Bellanor
                 gameModule.Flip();
             }
 
-            if (_currentFloor.ValidateModulePos(gameModule.IsoPosition, gameModule) != Floor.ePlacementResult.eValid)
+            if (_currentFloor.ValidateModulePos(gameModule.IsoPosition, gameModule) != eValidateTileId.eValid)
             {
                 bool found = false;
                 for (int i = (LayoutData.ShopSizeInGraphicsTile * LayoutData.SubTilesInGraphicsTiles) - 1; i > 0; --i)
@@ -773,7 +773,7 @@ namespace Bellanor
 
                     for (int j = (LayoutData.ShopSizeInGraphicsTile * LayoutData.SubTilesInGraphicsTiles) - 1; j > 0; --j)
                     {
-                        if (_currentFloor.ValidateModulePos(new Vector2i(i, j), gameModule) == Floor.ePlacementResult.eValid)
+                        if (_currentFloor.ValidateModulePos(new Vector2i(i, j), gameModule) == eValidateTileId.eValid)
                         {
                             gameModule.IsoPosition = new Vector2i(i, j);
                             found = true;
@@ -1011,7 +1011,7 @@ namespace Bellanor
             IsoWorldPath isoPath = GetIsoWorldPath();
             ai.goOutPos = isoPath.endPos;
 
-            if (npc.DefaultBehaviour.EnterSceneInstruction.EntryType == NPCBehaviour.EnterSceneInstruction.EEntryType.AtStartPosition)
+            if (npc.DefaultBehaviour.EnterSceneInstruction.EntryType == NPCSequenceItem_EnterScene.EEntryType.AtStartPosition)
             {
                 ai.Teleport(isoPath.startPos);
             }

@@ -154,7 +154,7 @@ namespace Bellanor.NPC
 
         public void RebuildFrom(string json)
         {
-            var schematic = Json.Deserialize(json);
+            var schematic = MiniJSON.Json.Deserialize(json);
         }
     }
 
@@ -167,6 +167,7 @@ namespace Bellanor.NPC
         {
             CHOOSE_RANDOM_ENTRANCE,
             TARGET_LOCATION,
+            AtStartPosition,
         };
 
         public EEntryType EntryType;

@@ -14,7 +14,9 @@ namespace Bellanor
             Inspector,
             LeaderSelector,
             FollowerSelector,
-            PvPSelector
+            PvPSelector,
+            Selector,
+            Ranking,
         }
 
         public CardsListShortControl cardsListPrefab;

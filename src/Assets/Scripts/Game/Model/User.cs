@@ -482,7 +482,7 @@ namespace Bellanor
             return Inventory.SingleOrDefault(x => x.Uid == itemUid);
         }
 
-		public InventoryItemProxy FindInventoryItemProxyByUid(string itemUid, long quality)
+		public InventoryItemProxy FindInventoryItemProxyByUid(string itemUid, long quality = 0)
 		{
             var key = new KeyValuePair< string, long >( itemUid, quality );
             if( InventoryProxyIndex.ContainsKey( key ) )

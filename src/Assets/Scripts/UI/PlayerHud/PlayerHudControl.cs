@@ -572,7 +572,7 @@ namespace Bellanor
 
 		void OnButtonEnergy()
 		{
-			if ((long)Game.instance.user.Energy < Game.instance.user.Modifier.value["energy_capacity"]) 
+			if ((long)Game.instance.user.Energy < (long)Game.instance.user.Modifier.value["energy_capacity"]) 
 			{
 				if( PopupUtils.energyRefillRef == 0) // Protect form double click
 				{

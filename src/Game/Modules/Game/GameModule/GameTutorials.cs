@@ -837,7 +837,7 @@ namespace Bellanor
                                     Game.instance.text.GetText("yes", true, true, false),
                                     (result) => 
                                     {
-                                        if (result == PushNotificationPopupControl.DialogResult.OK)
+                                        if (result == PushNotificationPopupControl.DialogResult.Confirm)
                                         {
                                             Game.instance.user.Settings.SetSetting<bool>("craft_push_notifications", true);
                                             Game.instance.user.Settings.SetSetting<bool>("quest_push_notifications", true);

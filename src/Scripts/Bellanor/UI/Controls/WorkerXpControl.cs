@@ -10,7 +10,8 @@ public class WorkerXpControl : Control {
         FadeIn,
         Progress,
         ProgressEndTime,
-        FadeOut
+        FadeOut,
+        StandBy,
     }
 
     public Action OnStateChange { get; set; }

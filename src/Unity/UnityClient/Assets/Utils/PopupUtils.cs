@@ -677,7 +677,7 @@ namespace Bellanor
 		}
 
 		public static EventPopupControl OpenChestItemPopup(ItemData iData,
-			int quantity, int quality, System.Action onExit)
+			int quantity, int quality, System.Action onExit = null)
 		{
 			var config = new EventPopupControl.Config();
 			config.layer = WindowStacksManager.UILayer.Fullscreen;

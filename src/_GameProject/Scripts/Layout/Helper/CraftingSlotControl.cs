@@ -509,7 +509,7 @@ namespace Bellanor
 
         void OnCollectItem()
         {
-            if (Game.instance.user.InventoryCount >= Game.instance.user.Modifier.value["storage_capacity"])
+            if (Game.instance.user.InventoryCount >= (long)Game.instance.user.Modifier.value["storage_capacity"])
             {
                 Game.instance.infoPanel.PushMessage(Game.instance.text.GetText("warning_inventory_full"), InfoPanel.MessageType.Error);
             }

@@ -13,6 +13,7 @@ namespace Bellanor
             EditorModeImmediate = 0,
             EditorModeLocalBundle = 1,
             EditorModeServerBundle = 2,
+            Embedded = 3,
         };
 
         public enum ManagerState

@@ -260,7 +260,7 @@ namespace Bellanor
                 }
                 else if (mode == InventoryControl.Mode.Fusion)
                 {
-                    var fusionMax = Game.instance.user.Modifier.value["fusion_max"];
+                    var fusionMax = (long)Game.instance.user.Modifier.value["fusion_max"];
                     if (qualityMaximum > 0)
                     {
                         items.AddRange(Game.instance.user.InventoryProxy.Where(x => x.InventoryItem.itemData.level <= fusionMax && x.Quality <= qualityMaximum && x.Quantity > 0 && x.InventoryItem.itemData.type != "ch" && x.InventoryItem.itemData.type != "si").Select(x => x));
@@ -298,7 +298,7 @@ namespace Bellanor
                     }
                     else
                     {
-                        var fusionMax = Game.instance.user.Modifier.value["fusion_max"];
+                        var fusionMax = (long)Game.instance.user.Modifier.value["fusion_max"];
                         if (qualityMaximum > 0)
                         {
                             items.AddRange(Game.instance.user.InventoryProxy.Where(x => x.InventoryItem.IsFavorite && x.InventoryItem.itemData.level <= fusionMax && x.Quality <= qualityMaximum && x.Quantity > 0 && x.InventoryItem.itemData.type != "ch" && x.InventoryItem.itemData.type != "si").Select(x => x));
@@ -444,7 +444,7 @@ namespace Bellanor
                     }
                     else if (mode == InventoryControl.Mode.Fusion)
                     {
-                        var fusionMax = Game.instance.user.Modifier.value["fusion_max"];
+                        var fusionMax = (long)Game.instance.user.Modifier.value["fusion_max"];
                         if (qualityMaximum > 0)
                         {
                             items.AddRange(Game.instance.user.InventoryProxy.Where(x => x.InventoryItem.itemData.level <= fusionMax && x.Quality <= qualityMaximum && x.Quantity > 0 && x.InventoryItem.itemData.type == filter).Select(x => x));
