@@ -98,18 +98,27 @@ namespace Player
             }
             started = false;
 
+            // As the Unity player does, an exception of the game's shutdown is logged, not fatal.
             try
             {
                 GameType("Bellanor.Game").GetMethod("Shutdown", BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
             }
-            finally
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("[Exception] " + (e.InnerException ?? e));
+            }
+            try
             {
                 Engine.Reset();
-                if (_logger != null)
-                {
-                    _logger.Dispose();
-                    _logger = null;
-                }
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("[Exception] " + e);
+            }
+            if (_logger != null)
+            {
+                _logger.Dispose();
+                _logger = null;
             }
         }
 
@@ -204,11 +213,19 @@ namespace Player
                 return null;
             }
             PropertyInfo property = component.GetType().GetProperty("text", BindingFlags.Public | BindingFlags.Instance);
-            if (property == null || property.PropertyType != typeof(string) || property.GetIndexParameters().Length != 0)
+            if (property == null || property.PropertyType != typeof(string) || property.GetIndexParameters().Length != 0
+                || property.GetGetMethod() == null)
             {
                 return null;
             }
-            return property.GetValue(component) as string;
+            try
+            {
+                return property.GetValue(component) as string;
+            }
+            catch (TargetInvocationException)
+            {
+                return null;
+            }
         }
 
         // The active object at path "Root/child/child" (names as the tree shows them).

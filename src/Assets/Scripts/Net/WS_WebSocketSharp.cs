@@ -28,7 +28,8 @@ namespace Bellanor
 		public override void
 		Connect ()
 		{
-			_webSocket.ConnectAsync ();
+			WebSocketSharp.WebSocket webSocket = _webSocket;
+			System.Threading.ThreadPool.QueueUserWorkItem (delegate { webSocket.Connect (); });
 		}
 		
 		public override void
