@@ -83,6 +83,8 @@ namespace Bellanor
 
 						if (Game.instance.relogging)
 						{
+							// One silent attempt: if it fails, the next login screen shows the start options.
+							Game.instance.relogging = false;
 							_step = Step.Connect;
 						}
 						else
@@ -116,7 +118,6 @@ namespace Bellanor
 						Bootstrap.instance.SetLoadingProgress(1.0f);
 						Game.instance.user.Init();
 						Game.instance.ServerProcessMessage = true;
-						Game.instance.relogging = false;
 						return Result.TransitionTo<StateWorkshop>();
 					}
 					break;
