@@ -176,6 +176,11 @@ namespace Bellanor
         {
             string title = GetText("connection_error_title", "Connection error");
             string body = GetText("disconnected_" + code, null);
+            if (body == null && code >= Game.ServerDisconnectedEvent.DISCONNECTED_SETTING_FILE_ERROR
+                && code <= Game.ServerDisconnectedEvent.DISCONNECTED_SERVER_LOCATION_ERROR)
+            {
+                body = GetText("loading_error", "The game data could not be loaded.");
+            }
             if (body == null)
             {
                 body = previousState == Game.ServerSocketState.Connected
