@@ -22,8 +22,8 @@ namespace Bellanor
 			LoadingData,
 		}
 
-		// The first login screen since the program started signs in by itself.
-		static bool _booted;
+		// The first login screen since the program (its Bootstrap) started signs in by itself.
+		static Bootstrap _bootedBy;
 
 		private Step _step;
 		private ViewLogin _view;
@@ -78,8 +78,8 @@ namespace Bellanor
 				case Step.ShowLogin:
 					if (_view.IsLoaded)
 					{
-						bool booting = !_booted;
-						_booted = true;
+						bool booting = _bootedBy != Bootstrap.instance;
+						_bootedBy = Bootstrap.instance;
 
 						if (Game.instance.relogging)
 						{
