@@ -4,15 +4,24 @@ using UnityEngine;
 
 namespace Bellanor
 {
-	// Coroutines that play an Animation clip and call back when it is over.
+	// Coroutines that play an Animation clip and call back when it is over (also as extension methods
+	// on Animation: anim.PlayWithOptions(clip, onComplete)).
 	public static class AnimationUtils
 	{
-		public static IEnumerator PlayWithOptions(Animation animation, string clipName, Action onComplete)
+		public static IEnumerator PlayWithOptions(this Animation animation, string clipName, Action onComplete)
 		{
 			return PlayWithOptions(animation, PlayMode.StopSameLayer, clipName, null, onComplete);
 		}
 
-		public static IEnumerator PlayWithOptions(Animation animation, PlayMode mode, string clipName, Action onStart, Action onComplete)
+		// Plays the clip at the given speed (1: normal).
+		public static IEnumerator PlayWithOptions(this Animation animation, string clipName, float speed, Action onComplete)
+		{
+			if (animation != null && animation[clipName] != null)
+				animation[clipName].speed = speed;
+			return PlayWithOptions(animation, PlayMode.StopSameLayer, clipName, null, onComplete);
+		}
+
+		public static IEnumerator PlayWithOptions(this Animation animation, PlayMode mode, string clipName, Action onStart, Action onComplete)
 		{
 			if (animation != null)
 			{
@@ -24,6 +33,25 @@ namespace Bellanor
 			else
 			{
 				Utils.Fire(onStart);
+			}
+			Utils.Fire(onComplete);
+		}
+
+		// Plays the clip after the ones playing now.
+		public static IEnumerator PlayQueueWithOptions(this Animation animation, string clipName, Action onComplete)
+		{
+			if (animation != null)
+			{
+				var state = animation.PlayQueued(clipName, QueueMode.CompleteOthers);
+				bool started = false;
+				while (animation != null && state != null)
+				{
+					if (state.enabled)
+						started = true;
+					else if (started || !animation.isPlaying)
+						break;
+					yield return null;
+				}
 			}
 			Utils.Fire(onComplete);
 		}

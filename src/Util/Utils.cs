@@ -511,7 +511,7 @@ namespace Bellanor
 
 		#region Unity
 		// Destroys every child of the transform; immediate also detaches them at once (childCount is 0 on return).
-		public static void DestroyChildren(Transform parent, bool immediate = false)
+		public static void DestroyChildren(this Transform parent, bool immediate = false)
 		{
 			if (parent == null)
 				return;
