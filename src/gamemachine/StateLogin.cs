@@ -22,8 +22,8 @@ namespace Bellanor
 			LoadingData,
 		}
 
-		// The first login screen since the program started signs in by itself.
-		static bool _booted;
+		// The first login screen since the program (its Bootstrap) started signs in by itself.
+		static Bootstrap _bootedBy;
 
 		private Step _step;
 		private ViewLogin _view;
@@ -78,11 +78,13 @@ namespace Bellanor
 				case Step.ShowLogin:
 					if (_view.IsLoaded)
 					{
-						bool booting = !_booted;
-						_booted = true;
+						bool booting = _bootedBy != Bootstrap.instance;
+						_bootedBy = Bootstrap.instance;
 
 						if (Game.instance.relogging)
 						{
+							// One silent attempt: if it fails, the next login screen shows the start options.
+							Game.instance.relogging = false;
 							_step = Step.Connect;
 						}
 						else
@@ -116,7 +118,6 @@ namespace Bellanor
 						Bootstrap.instance.SetLoadingProgress(1.0f);
 						Game.instance.user.Init();
 						Game.instance.ServerProcessMessage = true;
-						Game.instance.relogging = false;
 						return Result.TransitionTo<StateWorkshop>();
 					}
 					break;
