@@ -198,7 +198,7 @@ namespace Bellanor
 			return items[uid];
 		}
 
-		public ModuleData FindModule(string uid, long level)
+		public ModuleData FindModule(string uid, long level = 1)
 		{
 			if (!_FamilyModuleMap.ContainsKey(uid))
 				return null;

@@ -536,7 +536,7 @@ namespace Bellanor
 			{
 				ViewShop shop = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop;
 				GameModule module = shop.FindGameModule(this.module.Id);
-				module.StopMove(revert: false);
+				module.StopMove(forceDestroy: false);
 			}
 		}
 

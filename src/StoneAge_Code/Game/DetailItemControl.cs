@@ -340,7 +340,7 @@ namespace Bellanor
                             long crafingCost = 0;
                             if (ii.ModifiedResources.value.ContainsKey(ii.itemData.item1))
                             {
-                                crafingCost += ii.ModifiedResources.value[ii.itemData.item1];
+                                crafingCost += (long)ii.ModifiedResources.value[ii.itemData.item1];
                             }
 
                             if (crafingCost + ii.itemData.i1c > 0)
@@ -372,7 +372,7 @@ namespace Bellanor
                             long crafingCost = 0;
                             if (ii.ModifiedResources.value.ContainsKey(ii.itemData.item2))
                             {
-                                crafingCost += ii.ModifiedResources.value[ii.itemData.item2];
+                                crafingCost += (long)ii.ModifiedResources.value[ii.itemData.item2];
                             }
 
                             if (crafingCost + ii.itemData.i2c > 0)

@@ -651,7 +651,7 @@ namespace Bellanor
             LoadLanguage(s);
         }
 
-        public void ChangeLanguage(string lang, bool force, bool relog)
+        public void ChangeLanguage(string lang, bool force = true, bool relog = true)
         {
             if (force)
             {

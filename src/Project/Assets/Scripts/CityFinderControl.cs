@@ -253,7 +253,7 @@ namespace Bellanor
             if (evt.candidates != null && evt.candidates.Count > 0)
             {
                 emptyJoinCityListText.text = string.Empty;
-                foreach (var c in evt.candidates)
+                foreach (System.Collections.Generic.Dictionary<string, object> c in evt.candidates)
                 {
                     var city = new City();
                     city.UpdateFrom(c);

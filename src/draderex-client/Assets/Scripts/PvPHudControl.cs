@@ -238,7 +238,7 @@ namespace Bellanor
             }
             else
             {
-                PopupUtils.MissingGemsShow(showShop: false);
+                PopupUtils.MissingGemsShow();
             }
         }
 

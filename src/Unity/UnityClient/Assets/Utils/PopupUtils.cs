@@ -582,10 +582,10 @@ namespace Bellanor
             string info,
             string inputRules,
 			string confirm,
-			int characterLimit,
-			InputField.CharacterValidation validation,
-			bool showExit,
-			bool canExit,
+			int characterLimit = 0,
+			InputField.CharacterValidation validation = InputField.CharacterValidation.None,
+			bool showExit = true,
+			bool canExit = true,
 			bool isFullscreen = true
 		)
 		{

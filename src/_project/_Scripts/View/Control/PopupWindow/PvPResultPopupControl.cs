@@ -410,7 +410,7 @@ namespace Bellanor
             {
                 PvPRankingsControl rankingsPopup = Clone(pvpRankingsPrefab, true);
 
-                WindowManager.instance.SetPopupWindow(rankingsPopup, removeOnExit: false);
+                WindowManager.instance.SetPopupWindow(rankingsPopup);
             }
         }
 
