@@ -37,8 +37,8 @@ namespace Bellanor
 			Utils.Fire(onComplete);
 		}
 
-		// Plays the clip after the ones playing now.
-		public static IEnumerator PlayQueueWithOptions(this Animation animation, string clipName, Action onComplete)
+		// Plays the clip after the ones playing now; onStart when it starts, onComplete when it is over.
+		public static IEnumerator PlayQueueWithOptions(this Animation animation, string clipName, Action onComplete, Action onStart = null)
 		{
 			if (animation != null)
 			{
@@ -47,11 +47,21 @@ namespace Bellanor
 				while (animation != null && state != null)
 				{
 					if (state.enabled)
+					{
+						if (!started)
+							Utils.Fire(onStart);
 						started = true;
+					}
 					else if (started || !animation.isPlaying)
 						break;
 					yield return null;
 				}
+				if (!started)
+					Utils.Fire(onStart);
+			}
+			else
+			{
+				Utils.Fire(onStart);
 			}
 			Utils.Fire(onComplete);
 		}
