@@ -65,12 +65,5 @@ namespace Bellanor
 			}
 			Utils.Fire(onComplete);
 		}
-
-		// As above, then a second step once the clip is over.
-		public static IEnumerator PlayQueueWithOptions(this Animation animation, string clipName, Action onComplete, Action onNext)
-		{
-			yield return PlayQueueWithOptions(animation, clipName, onComplete);
-			Utils.Fire(onNext);
-		}
 	}
 }
