@@ -1,0 +1,99 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using Bellanor;
+using Player;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Bellanor.Tests
+{
+    // The program as a player runs it: the server stand-in on a free loopback port, then the game
+    // started from Bootstrap by the player stand-in, frame by frame.
+    public sealed class GameSession : IDisposable
+    {
+        public readonly GameServer.Server server;
+
+        GameSession(bool startServer)
+        {
+            int port = FreePort();
+            if (startServer)
+            {
+                server = new GameServer.Server(port, null);
+                server.Start();
+            }
+            Host.Start(new[] { "--server", "ws://127.0.0.1:" + port });
+        }
+
+        // Starts the game and signs in up to the shop.
+        public static GameSession InShop()
+        {
+            var session = new GameSession(true);
+            Assert.True(session.RunUntil(() => session.InShopNow, 3000), "the shop was not reached");
+            return session;
+        }
+
+        // Starts the game pointed at a port where nothing listens.
+        public static GameSession WithoutServer()
+        {
+            return new GameSession(false);
+        }
+
+        public bool InShopNow
+        {
+            get
+            {
+                return Bellanor.Game.instance != null && Bellanor.Game.instance.user != null
+                    && Bellanor.Game.instance.gameMachine.InIn<StateWorkshop>()
+                    && !Bellanor.Game.instance.views.IsInTransition();
+            }
+        }
+
+        public User user { get { return Bellanor.Game.instance.user; } }
+
+        public bool RunUntil(Func<bool> condition, int maxFrames = 600)
+        {
+            return Host.RunUntil(condition, maxFrames);
+        }
+
+        public void Frames(int n)
+        {
+            Host.Frames(n);
+        }
+
+        public string Tree()
+        {
+            return Host.Tree();
+        }
+
+        // Presses the button at the path (as the player's `click`), then lets the game answer.
+        public void Click(string path)
+        {
+            Assert.True(Host.Click(path), "no active button at " + path + "\n" + Host.Tree());
+        }
+
+        public void Type(string path, string text)
+        {
+            Assert.True(Host.Type(path, text), "no input field at " + path);
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            Host.Stop();
+            if (server != null)
+            {
+                server.Stop();
+            }
+        }
+    }
+}
