@@ -112,7 +112,7 @@ namespace UnityEngine
                 if (result != null) break;
             }
             if (result == null && (systemTypeInstance == typeof(GameObject) || systemTypeInstance == typeof(Object)))
-                result = Prefabs.Get(path);
+                result = Prefabs.Get(path, systemTypeInstance == typeof(GameObject));
             if (result != null) lock (_cache) _cache[key] = result;
             return result;
         }
@@ -219,7 +219,7 @@ namespace UnityEngine
                 result = AssetFiles.Read(f, type);
                 if (result != null) break;
             }
-            if (result == null && (type == typeof(GameObject) || type == typeof(Object))) result = Prefabs.Get(stem);
+            if (result == null && (type == typeof(GameObject) || type == typeof(Object))) result = Prefabs.Get(stem, type == typeof(GameObject));
             if (result == null && type == typeof(Sprite)) result = Sprite.Placeholder(stem);
             if (result != null) _assets[key] = result;
             return result;
