@@ -70,6 +70,8 @@ namespace UnityEngine
             string name = Path.GetFileNameWithoutExtension(file);
             if (IsText(file) && type.IsAssignableFrom(typeof(TextAsset)))
                 return new TextAsset(File.ReadAllBytes(file), name);
+            if (file.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase) && (type == typeof(GameObject) || type == typeof(Object)))
+                return Prefabs.FromFile(file);
             if (IsImage(file))
             {
                 var tex = new Texture2D(4, 4) { name = name };
