@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Bellanor;
 using Xunit;
 
@@ -6,6 +7,30 @@ namespace Bellanor.Tests
     // P01 / issue 6: from Bootstrap to the shop, and the connection error when no server answers.
     public class StartTests
     {
+        // The number a HUD text of the tree shows ("5,000" -> "5000").
+        static string Shown(string tree, string name)
+        {
+            Match m = Regex.Match(tree, "\\b" + name + " \"([^\"]*)\"");
+            Assert.True(m.Success, name + " is not shown\n" + tree);
+            return Regex.Replace(m.Groups[1].Value, "[^0-9]", "");
+        }
+
+        [Fact]
+        public void SignsInAndShowsTheShopWithTheServersGoldAndGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.Equal((long)game.server.User["gold"], (long)game.user.Gold);
+                Assert.Equal((long)game.server.User["gems"], (long)game.user.Gems);
+                LayoutWorkshop layout = Bellanor.Game.instance.views.GetLayout<LayoutWorkshop>();
+                Assert.NotNull(layout.ViewShop);
+                Assert.True(layout.ViewShop.gameObject.activeInHierarchy);
+                string tree = game.Tree();
+                Assert.Equal(game.user.Gold.value.ToString(), Shown(tree, "textGold"));
+                Assert.Equal(game.user.Gems.value.ToString(), Shown(tree, "textGems"));
+            }
+        }
+
         [Fact]
         public void NoServerEndsOnTheConnectionErrorPopup()
         {
