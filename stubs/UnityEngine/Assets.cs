@@ -70,6 +70,8 @@ namespace UnityEngine
             string name = Path.GetFileNameWithoutExtension(file);
             if (IsText(file) && type.IsAssignableFrom(typeof(TextAsset)))
                 return new TextAsset(File.ReadAllBytes(file), name);
+            if (file.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase) && (type == typeof(GameObject) || type == typeof(Object)))
+                return Prefabs.FromFile(file);
             if (IsImage(file))
             {
                 var tex = new Texture2D(4, 4) { name = name };
@@ -112,7 +114,7 @@ namespace UnityEngine
                 if (result != null) break;
             }
             if (result == null && (systemTypeInstance == typeof(GameObject) || systemTypeInstance == typeof(Object)))
-                result = Prefabs.Get(path);
+                result = Prefabs.Get(path, systemTypeInstance == typeof(GameObject));
             if (result != null) lock (_cache) _cache[key] = result;
             return result;
         }
@@ -219,7 +221,7 @@ namespace UnityEngine
                 result = AssetFiles.Read(f, type);
                 if (result != null) break;
             }
-            if (result == null && (type == typeof(GameObject) || type == typeof(Object))) result = Prefabs.Get(stem);
+            if (result == null && (type == typeof(GameObject) || type == typeof(Object))) result = Prefabs.Get(stem, type == typeof(GameObject));
             if (result == null && type == typeof(Sprite)) result = Sprite.Placeholder(stem);
             if (result != null) _assets[key] = result;
             return result;
