@@ -92,6 +92,8 @@ namespace GameServer
         void ComputeModifier()
         {
             long energy = 0, storage = Constant("defaultStorageCapacity", 20), fusion = 0, appeal = 0;
+            var resCapacity = new Dictionary<string, long>();
+            var resStorage = new Dictionary<string, long>();
             foreach (Dictionary<string, object> m in List(User, "modules").OfType<Dictionary<string, object>>())
             {
                 if (B(Get(m, "inLimbo"))) continue;
@@ -100,6 +102,23 @@ namespace GameServer
                 storage += L(Get(row, "storage"));
                 fusion = Math.Max(fusion, L(Get(row, "fusionMax")));
                 appeal += L(Get(row, "appealScore"));
+                string res = S(Get(row, "resource"));
+                if (!string.IsNullOrEmpty(res))
+                {
+                    resCapacity[res] = (resCapacity.TryGetValue(res, out long c) ? c : 0L) + L(Get(row, "capacity"));
+                    resStorage[res] = (resStorage.TryGetValue(res, out long st) ? st : 0L) + L(Get(row, "resStorage"));
+                }
+            }
+            // each resource the user holds or whose bins it owns: its capacity and storage from the bins' rows
+            foreach (Dictionary<string, object> r in List(User, "resources").OfType<Dictionary<string, object>>())
+            {
+                string uid = S(Get(r, "uid"));
+                if (uid != null && !resCapacity.ContainsKey(uid)) { resCapacity[uid] = 0L; resStorage[uid] = 0L; }
+            }
+            foreach (var kv in resCapacity)
+            {
+                Modifier[kv.Key + "_capacity"] = kv.Value;
+                Modifier[kv.Key + "_storage"] = resStorage[kv.Key];
             }
             var heroes = List(User, "customers").OfType<Dictionary<string, object>>().Where(h => !B(Get(h, "locked"))).Select(h => (object)S(Get(h, "uid"))).ToList();
             Modifier["energy_capacity"] = energy > 0 ? energy : Constant("defaultEnergyCapacity", 100);
