@@ -1,5 +1,8 @@
+using System;
+using System.IO;
 using System.Text.RegularExpressions;
 using Bellanor;
+using Player;
 using Xunit;
 
 namespace Bellanor.Tests
@@ -37,6 +40,24 @@ namespace Bellanor.Tests
             using (var game = GameSession.WithoutServer())
             {
                 Assert.True(game.RunUntil(() => game.Tree().Contains("Connection error"), 1500), game.Tree());
+            }
+        }
+
+        // Issue 7: a data server without settings.json ends on the client's own code for it (4100) and its popup.
+        [Fact]
+        public void MissingSettingsFileEndsOnItsLoadingErrorCode()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "bellanor-nodata-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            try
+            {
+                Host.Start(new[] { "--server", "ws://127.0.0.1:1", "--data", data });
+                Assert.True(Host.RunUntil(() => Host.Tree().Contains("(" + Bellanor.Game.ServerDisconnectedEvent.DISCONNECTED_SETTING_FILE_ERROR + ")"), 600), Host.Tree());
+            }
+            finally
+            {
+                Host.Stop();
+                Directory.Delete(data, true);
             }
         }
     }
