@@ -92,10 +92,22 @@ namespace GameServer
         void ComputeModifier()
         {
             long energy = 0, storage = Constant("defaultStorageCapacity", 20), fusion = 0, appeal = 0;
+            // per resource: what its bins hold (<uid>_capacity) and what can be stored beside them (<uid>_storage)
+            foreach (Dictionary<string, object> r in List(User, "resources").OfType<Dictionary<string, object>>())
+            {
+                Modifier[S(Get(r, "uid")) + "_capacity"] = 0L;
+                Modifier[S(Get(r, "uid")) + "_storage"] = 0L;
+            }
             foreach (Dictionary<string, object> m in List(User, "modules").OfType<Dictionary<string, object>>())
             {
                 if (B(Get(m, "inLimbo"))) continue;
                 var row = ModuleRow(S(Get(m, "family")), Math.Max(1, L(Get(m, "level"))));
+                string resource = S(Get(row, "resource"));
+                if (!string.IsNullOrEmpty(resource))
+                {
+                    Modifier[resource + "_capacity"] = L(Get(Modifier, resource + "_capacity")) + L(Get(row, "capacity"));
+                    Modifier[resource + "_storage"] = L(Get(Modifier, resource + "_storage")) + L(Get(row, "resStorage"));
+                }
                 energy += L(Get(row, "energyCapacity"));
                 storage += L(Get(row, "storage"));
                 fusion = Math.Max(fusion, L(Get(row, "fusionMax")));
