@@ -284,7 +284,7 @@ namespace GameServer
 
         static Dictionary<string, object> SlotState(Dictionary<string, object> slot)
         {
-            var d = D("index", L(Get(slot, "index")), "uid", S(Get(slot, "uid")) ?? "", "type", S(Get(slot, "type")) ?? "",
+            var d = D("index", L(Get(slot, "index")), "uid", S(Get(slot, "uid")), "type", S(Get(slot, "type")),
                 "quality", L(Get(slot, "quality")), "begin", L(Get(slot, "begin")), "end", L(Get(slot, "end")),
                 "pausedAt", L(Get(slot, "pausedAt")), "uAuto", B(Get(slot, "uAuto")),
                 "secondsCompletedIn", Remaining(L(Get(slot, "end"))),
@@ -293,10 +293,11 @@ namespace GameServer
             return d;
         }
 
+        // a free slot has no uid and no type (null), as the client's Slot.IsFree reads it
         static void ClearSlot(Dictionary<string, object> slot)
         {
-            slot["uid"] = "";
-            slot["type"] = "";
+            slot["uid"] = null;
+            slot["type"] = null;
             slot["quality"] = 0L;
             slot["begin"] = 0L;
             slot["end"] = 0L;
