@@ -12,6 +12,7 @@ namespace Bellanor.Tests
     {
         const string Slots = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content";
         const string Popup = "WindowManager/stacksManager/popupStack/stack/AlertPopupControl";
+        const string FullPopup = "WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl";
 
         // The shop hud's control of crafting slot `index` (the slots share one name in the tree); the player presses its button.
         static CraftingSlotControl SlotControl(int index)
@@ -48,6 +49,48 @@ namespace Bellanor.Tests
                 Assert.False((bool)ServerSlot(game, 2)["locked"]);
                 Assert.Equal(gold - 500, (long)game.server.User["gold"]);
                 Assert.DoesNotContain("Slot add craft", game.Tree());
+            }
+        }
+    
+        // Starts crafting `item` in slot `index` the way a card press in the crafting inventory does (ViewInventory.CraftItem).
+        // The inventory screen itself cannot be shown: its filters read toggles and filter controls that only its prefab held.
+        static void StartCraft(GameSession game, int index, string item)
+        {
+            ViewInventory inventory = Game.instance.views.ViewCreate<ViewInventory>();
+            inventory.contextObject = game.user.FindSlotByIndex(index);
+            inventory.CraftItem(game.user.FindInventoryItemByUid(item));
+            Assert.True(game.RunUntil(() => (string)ServerSlot(game, index)["type"] == "item", 120), "CraftItem was not taken");
+            game.Frames(5);
+        }
+
+        [Fact]
+        public void CraftSpeedUpWithGemsAndCollectIntoTheInventory()
+        {
+            using (var game = GameSession.InShop())
+            {
+                long gems = game.user.Gems;
+                long stored = game.user.FindInventoryItemByUid("shortsword").Q;
+                StartCraft(game, 0, "shortsword");
+                Assert.Equal("shortsword", (string)game.user.FindSlotByIndex(0).Uid);
+                Assert.False(game.user.FindSlotByIndex(0).Done);
+
+                PressSlot(0);
+                game.Frames(5);
+                Assert.Contains("Speed up item", game.Tree());
+                game.Click(FullPopup + "/gemsButton");
+                game.Click(FullPopup + "/gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(0).Done, 120));
+                game.Frames(30); // the server's answer
+                Assert.True((long)game.user.Gems < gems);
+                Assert.Equal((long)game.user.Gems, (long)game.server.User["gems"]);
+
+                PressSlot(0);
+                Assert.True(game.RunUntil(() => game.user.FindInventoryItemByUid("shortsword").Q == stored + 1, 120), game.Tree());
+                Assert.True(string.IsNullOrEmpty((string)ServerSlot(game, 0)["type"]));
+                Assert.Equal(stored + 1, (long)((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == "shortsword")["q"]);
+                game.Frames(5);
+                Assert.True(SlotControl(0).idleText.gameObject.activeInHierarchy);
+                Assert.True(game.user.FindSlotByIndex(0).IsFree);
             }
         }
     }
