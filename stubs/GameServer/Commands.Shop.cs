@@ -194,14 +194,17 @@ namespace GameServer
             {
                 var res = Find(List(User, "resources"), "uid", Get(c, "resource"));
                 if (res == null) { Refuse(ev, "no such resource"); return; }
-                long amount = L(Get(c, "amount"));
+                // from the bin named, else from every bin (the hud's collect), up to what the storage still holds
+                long amount = Math.Min(L(Get(c, "amount")), Math.Max(0, L(Get(Modifier, S(res["uid"]) + "_storage")) - L(Get(res, "stored"))));
                 var bin = Find(List(res, "bins"), "id", Get(c, "moduleId"));
-                if (bin != null)
+                long taken = 0;
+                foreach (Dictionary<string, object> b in (bin != null ? new List<object> { bin } : List(res, "bins")).OfType<Dictionary<string, object>>())
                 {
-                    amount = Math.Min(amount, L(Get(bin, "quantity")));
-                    bin["quantity"] = L(Get(bin, "quantity")) - amount;
+                    long take = Math.Min(amount - taken, L(Get(b, "quantity")));
+                    b["quantity"] = L(Get(b, "quantity")) - take;
+                    taken += take;
                 }
-                res["stored"] = L(Get(res, "stored")) + amount;
+                res["stored"] = L(Get(res, "stored")) + taken;
                 ev.Add(Ev("ResourceChangeEvent", D("uid", S(res["uid"]), "stored", L(res["stored"]), "bins", List(res, "bins"))));
             });
             Register("RefillResource", (c, ev) =>
