@@ -93,5 +93,30 @@ namespace Bellanor.Tests
                 Assert.True(game.user.FindSlotByIndex(0).IsFree);
             }
         }
+    
+        static Dictionary<string, object> ServerResource(GameSession game, string uid)
+        {
+            return ((List<object>)game.server.User["resources"]).Cast<Dictionary<string, object>>().First(r => (string)r["uid"] == uid);
+        }
+
+        [Fact]
+        public void CollectResourcesFromTheBinsIntoStorage()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Resource iron = game.user.FindResourceByUid("iron");
+                long stored = iron.Stored, inBins = iron.TotalAmount;
+                Assert.True(inBins > 0);
+                // the hud's resource counter: Unity calls OnMouseDown when the player presses it
+                ResourceQuantityControl counter = Host.Find("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl")
+                    .GetComponentsInChildren<ResourceQuantityControl>().First(r => ((Resource)r.data).Uid == "iron");
+                counter.OnMouseDown();
+                Assert.True(game.RunUntil(() => iron.Stored == stored + inBins, 120), game.Tree());
+                Assert.Equal(0, iron.TotalAmount);
+                Assert.Equal(stored + inBins, (long)ServerResource(game, "iron")["stored"]);
+                game.Frames(30);
+                Assert.Equal((stored + inBins).ToString(), counter.resourceQuantity.text);
+            }
+        }
     }
 }
