@@ -102,11 +102,12 @@ namespace GameServer
                 }
                 else
                 {
+                    // an item's cancel gives back half its resources (the client's cancel popup: slot_cancel with 50; fusions 100)
                     foreach (var kv in CraftResources(S(Get(slot, "uid"))))
                     {
                         var res = Find(List(User, "resources"), "uid", kv.Key);
                         if (res == null) continue;
-                        res["stored"] = L(Get(res, "stored")) + L(kv.Value);
+                        res["stored"] = L(Get(res, "stored")) + L(kv.Value) / 2;
                         ev.Add(Ev("ResourceChangeEvent", D("uid", kv.Key, "stored", L(res["stored"]))));
                     }
                 }

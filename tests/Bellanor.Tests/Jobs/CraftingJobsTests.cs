@@ -118,5 +118,26 @@ namespace Bellanor.Tests
                 Assert.Equal((stored + inBins).ToString(), counter.resourceQuantity.text);
             }
         }
+    
+        [Fact]
+        public void CancelACraftGivesBackHalfItsResources()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Resource iron = game.user.FindResourceByUid("iron");
+                long ironBefore = iron.Stored;
+                StartCraft(game, 1, "shortsword");
+                Assert.Equal(ironBefore - 3, (long)iron.Stored);
+
+                PressSlot(1);
+                game.Frames(5);
+                game.Click(FullPopup + "/negativeButton");
+                game.Frames(5);
+                game.Click(Popup + "/positiveButton");
+                Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).IsFree && iron.Stored == ironBefore - 2, 120), game.Tree());
+                Assert.Null(ServerSlot(game, 1)["type"]);
+                Assert.Equal(ironBefore - 2, (long)ServerResource(game, "iron")["stored"]);
+            }
+        }
     }
 }
