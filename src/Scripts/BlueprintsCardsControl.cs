@@ -5,6 +5,7 @@ namespace Bellanor {
 	public class BlueprintsCardsControl : Control {
 
 		public ListView listView;
+		public InventoryItemCardControl cardPrefab; // the list's card, as the prefab set listView.itemPrefab
 		public System.Action<InventoryItemCardControl.CardInfo> onCardSelected;
 
 		private List<ItemData> _heavy;
@@ -17,6 +18,10 @@ namespace Bellanor {
 		{
 			base.Start();
 
+			if (listView.itemPrefab == null)
+			{
+				listView.itemPrefab = cardPrefab;
+			}
 			RefreshItems();
 			listView.onObjectSelected += OnSelectedObjectChange;
 		}
