@@ -139,5 +139,25 @@ namespace Bellanor.Tests
                 Assert.Equal(ironBefore - 2, (long)ServerResource(game, "iron")["stored"]);
             }
         }
+
+        [Fact]
+        public void UnlockARecipeWithABlueprintFragment()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.Null(game.user.FindInventoryItemByUid("handaxe"));
+                long fragments = game.user.bluePrintFragments;
+                // what the player's press on the bartender does (BartenderAI.OnInputMouseUpAsButton); the shop world is not drawn
+                Game.instance.views.ViewCreate<ViewBlueprints>().ViewShow();
+                game.Frames(10);
+                const string Cards = "WindowManager/stacksManager/fullscreenStack/stack/BlueprintsControl/CardsListShortControl/cardsPanel/BlueprintsCardsControl/listView/Content";
+                game.Click(Cards + "/handaxeCard/selectionButton");
+                game.Frames(5);
+                game.Click(Popup + "/positiveButton");
+                Assert.True(game.RunUntil(() => game.user.FindInventoryItemByUid("handaxe") != null && game.user.FindInventoryItemByUid("handaxe").CanCraft, 120), game.Tree());
+                Assert.Equal(fragments - 1, (long)game.user.bluePrintFragments);
+                Assert.Equal(fragments - 1, (long)game.server.User["bpf"]);
+            }
+        }
     }
 }
