@@ -159,5 +159,31 @@ namespace Bellanor.Tests
                 Assert.Equal(fragments - 1, (long)game.server.User["bpf"]);
             }
         }
+    
+        [Fact]
+        public void TooLittleGoldLeavesTheSlotToGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // the player has spent nearly all gold elsewhere
+                game.server.User["gold"] = 100L;
+                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 100L } });
+                Assert.True(game.RunUntil(() => game.user.Gold == 100, 60));
+                long gems = game.user.Gems;
+
+                PressSlot(2);
+                game.Frames(5);
+                Assert.Contains("goldAdvanced [button, disabled]", game.Tree());
+                Assert.False(Host.Click(Popup + "/goldAdvanced"));
+
+                game.Click(Popup + "/BuyWithGemsCraftSlotButton");
+                game.Click(Popup + "/gemsAdvancedCurrency");
+                Assert.True(game.RunUntil(() => !game.user.FindSlotByIndex(2).Locked.value, 120), game.Tree());
+                Assert.Equal(gems - 10, (long)game.user.Gems);
+                Assert.Equal(gems - 10, (long)game.server.User["gems"]);
+                Assert.Equal(100L, (long)game.server.User["gold"]);
+                Assert.True(game.user.FindSlotByIndex(3).Locked.value);
+            }
+        }
     }
 }
