@@ -1,0 +1,189 @@
+using System.Collections.Generic;
+using System.Linq;
+using Bellanor;
+using UnityEngine;
+using Xunit;
+using Player;
+
+namespace Bellanor.Tests
+{
+    // Issue 9: crafting (P02), recipes (P03), item detail (P04), resources (P16), slots (P20), fusion (P21).
+    public class CraftingJobsTests
+    {
+        const string Slots = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content";
+        const string Popup = "WindowManager/stacksManager/popupStack/stack/AlertPopupControl";
+        const string FullPopup = "WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl";
+
+        // The shop hud's control of crafting slot `index` (the slots share one name in the tree); the player presses its button.
+        static CraftingSlotControl SlotControl(int index)
+        {
+            GameObject content = Host.Find(Slots);
+            return content.GetComponentsInChildren<CraftingSlotControl>().First(c => ((Slot)c.data).Index == index);
+        }
+
+        static void PressSlot(int index)
+        {
+            CraftingSlotControl slot = SlotControl(index);
+            Assert.True(slot.button.interactable && slot.button.gameObject.activeInHierarchy);
+            slot.button.onClick.Invoke();
+        }
+
+        static Dictionary<string, object> ServerSlot(GameSession game, int index)
+        {
+            return ((List<object>)game.server.User["slots"]).Cast<Dictionary<string, object>>().First(s => (long)s["index"] == index);
+        }
+
+        [Fact]
+        public void UnlockTheNextCraftingSlotWithGold()
+        {
+            using (var game = GameSession.InShop())
+            {
+                long gold = game.user.Gold;
+                PressSlot(2);
+                game.Frames(5);
+                Assert.Contains("Slot add craft", game.Tree());
+
+                game.Click(Popup + "/goldAdvanced");
+                Assert.True(game.RunUntil(() => !game.user.FindSlotByIndex(2).Locked.value, 300), game.Tree());
+                Assert.Equal(gold - 500, (long)game.user.Gold);
+                Assert.False((bool)ServerSlot(game, 2)["locked"]);
+                Assert.Equal(gold - 500, (long)game.server.User["gold"]);
+                Assert.DoesNotContain("Slot add craft", game.Tree());
+            }
+        }
+    
+        // Starts crafting `item` in slot `index` the way a card press in the crafting inventory does (ViewInventory.CraftItem).
+        // The inventory screen itself cannot be shown: its filters read toggles and filter controls that only its prefab held.
+        static void StartCraft(GameSession game, int index, string item)
+        {
+            ViewInventory inventory = Game.instance.views.ViewCreate<ViewInventory>();
+            inventory.contextObject = game.user.FindSlotByIndex(index);
+            inventory.CraftItem(game.user.FindInventoryItemByUid(item));
+            Assert.True(game.RunUntil(() => (string)ServerSlot(game, index)["type"] == "item", 120), "CraftItem was not taken");
+            game.Frames(5);
+        }
+
+        [Fact]
+        public void CraftSpeedUpWithGemsAndCollectIntoTheInventory()
+        {
+            using (var game = GameSession.InShop())
+            {
+                long gems = game.user.Gems;
+                long stored = game.user.FindInventoryItemByUid("shortsword").Q;
+                StartCraft(game, 0, "shortsword");
+                Assert.Equal("shortsword", (string)game.user.FindSlotByIndex(0).Uid);
+                Assert.False(game.user.FindSlotByIndex(0).Done);
+
+                PressSlot(0);
+                game.Frames(5);
+                Assert.Contains("Speed up item", game.Tree());
+                game.Click(FullPopup + "/gemsButton");
+                game.Click(FullPopup + "/gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(0).Done, 120));
+                game.Frames(30); // the server's answer
+                Assert.True((long)game.user.Gems < gems);
+                Assert.Equal((long)game.user.Gems, (long)game.server.User["gems"]);
+
+                PressSlot(0);
+                Assert.True(game.RunUntil(() => game.user.FindInventoryItemByUid("shortsword").Q == stored + 1, 120), game.Tree());
+                Assert.True(string.IsNullOrEmpty((string)ServerSlot(game, 0)["type"]));
+                Assert.Equal(stored + 1, (long)((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == "shortsword")["q"]);
+                game.Frames(5);
+                Assert.True(SlotControl(0).idleText.gameObject.activeInHierarchy);
+                Assert.True(game.user.FindSlotByIndex(0).IsFree);
+            }
+        }
+    
+        static Dictionary<string, object> ServerResource(GameSession game, string uid)
+        {
+            return ((List<object>)game.server.User["resources"]).Cast<Dictionary<string, object>>().First(r => (string)r["uid"] == uid);
+        }
+
+        [Fact]
+        public void CollectResourcesFromTheBinsIntoStorage()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Resource iron = game.user.FindResourceByUid("iron");
+                long stored = iron.Stored, inBins = iron.TotalAmount;
+                Assert.True(inBins > 0);
+                // the hud's resource counter: Unity calls OnMouseDown when the player presses it
+                ResourceQuantityControl counter = Host.Find("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl")
+                    .GetComponentsInChildren<ResourceQuantityControl>().First(r => ((Resource)r.data).Uid == "iron");
+                counter.OnMouseDown();
+                Assert.True(game.RunUntil(() => iron.Stored == stored + inBins, 120), game.Tree());
+                Assert.Equal(0, iron.TotalAmount);
+                Assert.Equal(stored + inBins, (long)ServerResource(game, "iron")["stored"]);
+                game.Frames(30);
+                Assert.Equal((stored + inBins).ToString(), counter.resourceQuantity.text);
+            }
+        }
+    
+        [Fact]
+        public void CancelACraftGivesBackHalfItsResources()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Resource iron = game.user.FindResourceByUid("iron");
+                long ironBefore = iron.Stored;
+                StartCraft(game, 1, "shortsword");
+                Assert.Equal(ironBefore - 3, (long)iron.Stored);
+
+                PressSlot(1);
+                game.Frames(5);
+                game.Click(FullPopup + "/negativeButton");
+                game.Frames(5);
+                game.Click(Popup + "/positiveButton");
+                Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).IsFree && iron.Stored == ironBefore - 2, 120), game.Tree());
+                Assert.Null(ServerSlot(game, 1)["type"]);
+                Assert.Equal(ironBefore - 2, (long)ServerResource(game, "iron")["stored"]);
+            }
+        }
+
+        [Fact]
+        public void UnlockARecipeWithABlueprintFragment()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.Null(game.user.FindInventoryItemByUid("handaxe"));
+                long fragments = game.user.bluePrintFragments;
+                // what the player's press on the bartender does (BartenderAI.OnInputMouseUpAsButton); the shop world is not drawn
+                Game.instance.views.ViewCreate<ViewBlueprints>().ViewShow();
+                game.Frames(10);
+                const string Cards = "WindowManager/stacksManager/fullscreenStack/stack/BlueprintsControl/CardsListShortControl/cardsPanel/BlueprintsCardsControl/listView/Content";
+                game.Click(Cards + "/handaxeCard/selectionButton");
+                game.Frames(5);
+                game.Click(Popup + "/positiveButton");
+                Assert.True(game.RunUntil(() => game.user.FindInventoryItemByUid("handaxe") != null && game.user.FindInventoryItemByUid("handaxe").CanCraft, 120), game.Tree());
+                Assert.Equal(fragments - 1, (long)game.user.bluePrintFragments);
+                Assert.Equal(fragments - 1, (long)game.server.User["bpf"]);
+            }
+        }
+    
+        [Fact]
+        public void TooLittleGoldLeavesTheSlotToGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // the player has spent nearly all gold elsewhere
+                game.server.User["gold"] = 100L;
+                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 100L } });
+                Assert.True(game.RunUntil(() => game.user.Gold == 100, 60));
+                long gems = game.user.Gems;
+
+                PressSlot(2);
+                game.Frames(5);
+                Assert.Contains("goldAdvanced [button, disabled]", game.Tree());
+                Assert.False(Host.Click(Popup + "/goldAdvanced"));
+
+                game.Click(Popup + "/BuyWithGemsCraftSlotButton");
+                game.Click(Popup + "/gemsAdvancedCurrency");
+                Assert.True(game.RunUntil(() => !game.user.FindSlotByIndex(2).Locked.value, 120), game.Tree());
+                Assert.Equal(gems - 10, (long)game.user.Gems);
+                Assert.Equal(gems - 10, (long)game.server.User["gems"]);
+                Assert.Equal(100L, (long)game.server.User["gold"]);
+                Assert.True(game.user.FindSlotByIndex(3).Locked.value);
+            }
+        }
+    }
+}
