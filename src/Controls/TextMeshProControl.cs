@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Bellanor
 {
+	[RequireComponent(typeof(TextMeshProUGUI))]
 	public class TextMeshProControl : Control
 	{
 		[Serializable]
