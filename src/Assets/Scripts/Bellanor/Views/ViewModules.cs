@@ -12,6 +12,7 @@ namespace Bellanor
 		protected override void OnViewShow()
 		{
 			_control = Control.Clone<ModuleControl>(modulePrefab, false);
+			_control.Attach();
 			WindowManager.instance.SetFullScreenWindow(_control);
 		}
 

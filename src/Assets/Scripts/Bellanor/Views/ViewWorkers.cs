@@ -12,6 +12,7 @@ namespace Bellanor
 		protected override void OnViewShow()
 		{
 			_control = Control.Clone<WorkerControl>(workerPrefab, false);
+			_control.Attach();
 			WindowManager.instance.SetFullScreenWindow(_control);
 		}
 
