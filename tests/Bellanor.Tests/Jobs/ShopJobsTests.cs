@@ -66,5 +66,48 @@ namespace Bellanor.Tests
                 Assert.Equal(game.user.Shopkeeper.gender.value, ServerGender(game));
             }
         }
+            // P06 rules: a slot above the player's level has no gold price to press; it is bought with gems.
+        [Fact]
+        public void WorkerSlotAboveThePlayersLevelIsBoughtOnlyWithGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600), "the start-up popups did not end\n" + game.Tree());
+                Press(game, Nav + "workers");
+                Press(game, Fullscreen + "WorkerControl/CardsListShortControl/WorkerBannerControl/addButton");
+                Press(game, Popup + "AlertPopupControl/goldAdvanced");
+                Assert.True(game.RunUntil(() => !game.user.Employees[2].Locked, 200), game.Tree());
+                long gems = game.user.Gems;
+
+                Press(game, Fullscreen + "WorkerControl/CardsListShortControl/WorkerBannerControl/addButton");
+                Assert.False(Player.Host.Click(Popup + "AlertPopupControl/goldAdvanced"), "the gold price of a level 10 slot was pressed");
+                Press(game, Popup + "AlertPopupControl/BuyWithGemsWorkerSlotButton");
+                Assert.Equal(gems, game.user.Gems);
+                Press(game, Popup + "AlertPopupControl/gemsAdvancedCurrency"); // the gems price asks for a second press
+
+                Assert.True(game.RunUntil(() => !game.user.Employees[3].Locked, 200), game.Tree());
+                Assert.Equal(gems - 80, (long)game.server.User["gems"]);
+                Assert.True(game.RunUntil(() => game.user.Gems == gems - 80, 300), "gems shown: " + game.user.Gems);
+                Assert.False((bool)ServerEmployee(game, 3)["locked"]);
+            }
+        }
+
+        // P06 error path: the server refuses a slot the player cannot pay; the slot stays locked on both sides.
+        [Fact]
+        public void WorkerSlotRefusedByTheServerStaysLocked()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.server.User["gold"] = 0L;
+                Press(game, Nav + "workers");
+                Press(game, Fullscreen + "WorkerControl/CardsListShortControl/WorkerBannerControl/addButton");
+                Press(game, Popup + "AlertPopupControl/goldAdvanced");
+                game.Frames(60);
+
+                Assert.True((bool)game.user.Employees[2].Locked);
+                Assert.True((bool)ServerEmployee(game, 2)["locked"]);
+                Assert.Equal(0L, (long)game.server.User["gold"]);
+            }
+        }
     }
 }
