@@ -109,5 +109,33 @@ namespace Bellanor.Tests
                 Assert.Equal(0L, (long)game.server.User["gold"]);
             }
         }
+            // P14: the bulk merchant visits the shop; once his three items are delivered (the server's Ack), pressing him completes the order.
+        [Fact]
+        public void DeliveredBulkOrderIsCompleted()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                var bulk = new Dictionary<string, object> { { "uid", "smith01" }, { "state", (long)Bulk.State.Visit }, { "start", now }, { "end", now + 3600000L },
+                    { "item1", false }, { "item2", false }, { "item3", false }, { "secondsEndsIn", 3600L } };
+                game.server.User["bulk"] = bulk;
+                game.server.Push("UpdateBulkEvent", new Dictionary<string, object>(bulk));
+                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the shop");
+
+                bulk["state"] = (long)Bulk.State.Ack;
+                bulk["item1"] = bulk["item2"] = bulk["item3"] = true;
+                game.server.Push("UpdateBulkEvent", new Dictionary<string, object>(bulk));
+                Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Ack, 100));
+                long gold = game.user.Gold;
+
+                // the player's press on the merchant reaches its InputBehaviour, as the input manager's would
+                UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+
+                Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.Bulk.uid.value) && game.user.Gold > gold, 300), "gold " + game.user.Gold + " bulk " + game.user.Bulk.uid.value + "\n" + game.Tree());
+                Assert.Equal(0L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
+                Assert.Equal(game.user.Gold, (long)game.server.User["gold"]);
+            }
+        }
     }
 }
