@@ -485,10 +485,21 @@ namespace GameServer
             });
             Register("CompleteBulk", (c, ev) =>
             {
-                // the order ends: gold for each item delivered; a retry starts the same order again
+                // the order ends: the row's reward<i> for each item<i> delivered ("gold,N", "gems,N", "<item>:<quality>,N";
+                // gold at the order's price without a row); a retry starts the same order again
                 var bulk = Obj(User, "bulk");
+                var row = Row("bulks", S(Get(bulk, "uid")));
                 long delivered = (B(Get(bulk, "item1")) ? 1 : 0) + (B(Get(bulk, "item2")) ? 1 : 0) + (B(Get(bulk, "item3")) ? 1 : 0);
-                if (delivered > 0) Gold(delivered * ItemPrice(S(Get(bulk, "uid"))), ev);
+                if (row == null && delivered > 0) Gold(delivered * ItemPrice(S(Get(bulk, "uid"))), ev);
+                for (int i = 1; row != null && i <= 3; i++)
+                {
+                    var reward = (S(Get(row, "reward" + i)) ?? "").Split(',');
+                    if (!B(Get(bulk, "item" + i)) || reward.Length < 2) continue;
+                    var what = reward[0].Split(':');
+                    if (what[0] == "gold") Gold(L(reward[1]), ev);
+                    else if (what[0] == "gems") Gems(L(reward[1]), ev);
+                    else AddItem(what[0], what.Length > 1 ? L(what[1]) : 0L, L(reward[1]), ev);
+                }
                 bool retry = B(Get(c, "retry"));
                 bulk["item1"] = false;
                 bulk["item2"] = false;
