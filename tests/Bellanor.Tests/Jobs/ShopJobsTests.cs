@@ -127,7 +127,7 @@ namespace Bellanor.Tests
                 bulk["item1"] = bulk["item2"] = bulk["item3"] = true;
                 game.server.Push("UpdateBulkEvent", new Dictionary<string, object>(bulk));
                 Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Ack, 100));
-                long gold = game.user.Gold;
+                long gold = game.user.Gold, gems = (long)game.server.User["gems"];
 
                 // the player's press on the merchant reaches its InputBehaviour, as the input manager's would
                 UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
@@ -135,6 +135,9 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.Bulk.uid.value) && game.user.Gold > gold, 300), "gold " + game.user.Gold + " bulk " + game.user.Bulk.uid.value + "\n" + game.Tree());
                 Assert.Equal(0L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
                 Assert.Equal(game.user.Gold, (long)game.server.User["gold"]);
+                // smith01's rewards: gold,500 / gems,5 / chest_wood:0,1
+                Assert.Equal(gold + 500, game.user.Gold);
+                Assert.Equal(gems + 5, (long)game.server.User["gems"]);
             }
         }
     }
