@@ -101,16 +101,20 @@ namespace GameServer
                 fusion = Math.Max(fusion, L(Get(row, "fusionMax")));
                 appeal += L(Get(row, "appealScore"));
             }
-            var heroes = List(User, "customers").OfType<Dictionary<string, object>>().Where(h => !B(Get(h, "locked"))).Select(h => (object)S(Get(h, "uid"))).ToList();
+            // heroes: every hero the tavern offers (owned or to recruit: Customer.isRecruitable = locked and listed); pvp_hero: the owned ones
+            var heroes = List(User, "customers").OfType<Dictionary<string, object>>().Select(h => (object)S(Get(h, "uid"))).ToList();
+            var owned = List(User, "customers").OfType<Dictionary<string, object>>().Where(h => !B(Get(h, "locked"))).Select(h => (object)S(Get(h, "uid"))).ToList();
             Modifier["energy_capacity"] = energy > 0 ? energy : Constant("defaultEnergyCapacity", 100);
             Modifier["storage_capacity"] = storage;
             Modifier["fusion_max"] = fusion;
             Modifier["appeal_score"] = appeal;
             Modifier["heroes"] = heroes;
-            Modifier["pvp_hero"] = heroes.ToList();
+            Modifier["pvp_hero"] = owned;
             Modifier["workers"] = List(User, "workers").OfType<Dictionary<string, object>>().Select(w => (object)S(Get(w, "uid"))).ToList();
             Modifier["adventures"] = List(User, "advStatuses").OfType<Dictionary<string, object>>().Select(a => (object)S(Get(a, "uid"))).ToList();
             if (!Modifier.ContainsKey("pve_max")) Modifier["pve_max"] = 1L;
+            foreach (object h in heroes)
+                if (!Modifier.ContainsKey("boost." + h)) Modifier["boost." + h] = 0.0;
             foreach (string k in new[] { "quest_multiplier", "boost.upgrade", "boost.quest", "boost.operation" })
                 if (!Modifier.ContainsKey(k)) Modifier[k] = 0.0;
         }
