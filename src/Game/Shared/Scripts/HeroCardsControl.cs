@@ -11,6 +11,7 @@ namespace Bellanor
     public class HeroCardsControl : Control
     {
         public ListView listView;
+        public HeroCardControl heroCardPrefab;
         public System.Action<HeroCardControl.CardInfo> onHeroCardSelected;
 
         public HeroControl heroControl { get; set; }
@@ -20,6 +21,7 @@ namespace Bellanor
         public override void Attach()
         {
             base.Attach();
+            listView.itemPrefab = heroCardPrefab;
             
             listView.onObjectSelected += OnSelectedObjectChange;
         }
