@@ -360,7 +360,10 @@ namespace GameServer
             Register("SetTutorial", (c, ev) => SetBit("tutorials", c, ev));
             Register("TutorialInvest", (c, ev) =>
             {
-                User["tutInv"] = L(Get(User, "tutInv")) + 1;
+                // one step of gold (ShopHudControl shows tutInv against cityUnlockInvestTotal and asks for cityUnlockInvestStep gold)
+                long step = Constant("cityUnlockInvestStep", 1000);
+                if (!Gold(-step, ev)) { Refuse(ev, "not enough gold"); return; }
+                User["tutInv"] = L(Get(User, "tutInv")) + step;
                 ev.Add(Ev("TutorialInvestEvent", D("tutInv", L(User["tutInv"]))));
             });
             Register("SeenPromotion", (c, ev) =>
