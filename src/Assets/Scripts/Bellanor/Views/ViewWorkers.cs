@@ -12,6 +12,7 @@ namespace Bellanor
 		protected override void OnViewShow()
 		{
 			_control = Control.Clone<WorkerControl>(workerPrefab, false);
+			_control.onWorkerSelected += OnWorkerSelected;
 			_control.Attach();
 			WindowManager.instance.SetFullScreenWindow(_control);
 		}
@@ -24,7 +25,23 @@ namespace Bellanor
 			{
 				WindowManager.instance.RemoveCurrentFullScreenWindow();
 			}
+			if (_control != null)
+			{
+				_control.onWorkerSelected -= OnWorkerSelected;
+			}
 			_control = null;
+		}
+
+		// a selected worker card shows the worker's detail (as WorkerCardControl's info does)
+		void OnWorkerSelected(object selected)
+		{
+			Worker worker = selected as Worker;
+			if (worker != null)
+			{
+				ViewDetail viewDetail = Game.instance.views.ViewCreate<ViewDetail>();
+				viewDetail.worker = worker;
+				viewDetail.ViewShow();
+			}
 		}
 	}
 }

@@ -8,6 +8,7 @@ namespace Bellanor
 	public class WorkerCardsControl : Control
 	{
 		public ListView listView;
+		public WorkerCardControl workerCardPrefab;
 		public System.Action<object> onWorkerCardSelected;
 
 		public Worker focusedWorker 
@@ -18,6 +19,7 @@ namespace Bellanor
 		public override void Attach()
 		{
 			base.Attach();
+			listView.itemPrefab = workerCardPrefab;
 
 			listView.onObjectSelected += OnSelectedObjectChange;
 			if (Game.instance.user != null) { Game.instance.user.Employees.onChildChange += OnEmployeeChange; }
