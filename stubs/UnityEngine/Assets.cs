@@ -183,6 +183,15 @@ namespace UnityEngine
         }
         internal static void ResetAll() { lock (_loaded) _loaded.Clear(); }
 
+        /// <summary>The path of a file of that name in a loaded bundle folder, or null.</summary>
+        internal static string FindFile(string fileName)
+        {
+            lock (_loaded)
+                foreach (var folder in _loaded)
+                    if (File.Exists(Path.Combine(folder, fileName))) return Path.Combine(folder, fileName);
+            return null;
+        }
+
         public static AssetBundle LoadFromFile(string path) => Open(path);
 
         static string AssetKey(string name)
