@@ -131,6 +131,14 @@ namespace GameServer
             Modifier["pvp_hero"] = owned;
             Modifier["workers"] = List(User, "workers").OfType<Dictionary<string, object>>().Select(w => (object)S(Get(w, "uid"))).ToList();
             Modifier["adventures"] = List(User, "advStatuses").OfType<Dictionary<string, object>>().Select(a => (object)S(Get(a, "uid"))).ToList();
+            // each discipline: the points of the employed workers, and the capacity the installed modules give (their row's discipline value)
+            var employed = List(User, "employees").OfType<Dictionary<string, object>>().Select(e => S(Get(e, "uid"))).Where(u => !string.IsNullOrEmpty(u)).ToList();
+            foreach (string d in Disciplines)
+            {
+                Modifier[d] = List(User, "workers").OfType<Dictionary<string, object>>().Where(w => employed.Contains(S(Get(w, "uid")))).Sum(w => L(Get(w, d)));
+                Modifier[d + "_capacity"] = List(User, "modules").OfType<Dictionary<string, object>>().Where(m => !B(Get(m, "inLimbo")))
+                    .Sum(m => L(Get(ModuleRow(S(Get(m, "family")), Math.Max(1, L(Get(m, "level")))), d)));
+            }
             if (!Modifier.ContainsKey("pve_max")) Modifier["pve_max"] = 1L;
             foreach (object h in heroes)
                 if (!Modifier.ContainsKey("boost." + h)) Modifier["boost." + h] = 0.0;
