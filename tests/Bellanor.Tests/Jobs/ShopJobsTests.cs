@@ -140,5 +140,24 @@ namespace Bellanor.Tests
                 Assert.Equal(gems + 5, (long)game.server.User["gems"]);
             }
         }
+            // P06: the workers' screen, the blacksmith's card, its detail's "fire" and the confirmation fire the blacksmith.
+        [Fact]
+        public void WorkerIsFired()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                Assert.Equal("blacksmith", (string)game.user.Employees[0].Uid);
+
+                Press(game, Nav + "workers");
+                Press(game, Fullscreen + "WorkerControl/CardsListShortControl/cardsPanel/WorkerCardsControl/listView/Content/blacksmithCardControl/selectionButton");
+                Press(game, Fullscreen + "DetailWorkerControl/fireButton");
+                Press(game, Popup + "AlertPopupControl/positiveButton");
+
+                Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.Employees[0].Uid), 200), game.Tree());
+                Assert.Equal("", (string)ServerEmployee(game, 0)["uid"]);
+                Assert.Equal("carpenter", (string)game.user.Employees[1].Uid);
+            }
+        }
     }
 }
