@@ -1,18 +1,34 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Bellanor;
 using Xunit;
 
 namespace Bellanor.Tests
 {
-	// Issues 12 and 13: heroes, quests, repairs, PvP. What runs from the start so far: the tavern and its heroes list.
+	// Issues 12 and 13: heroes, quests, repairs, PvP, from the shop through the tavern.
 	public class HeroJobsTests
 	{
 		const string TavernButton = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton";
-		const string HeroesButton = "ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes";
+		const string Navigation = "ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/";
+		const string Detail = "WindowManager/stacksManager/fullscreenStack/stack/DetailHeroControl/";
+		const string PvPHud = "ViewManager/LayoutPvP/ViewPvPHud/hudPanel/PvPHudControl/";
 
-		static bool InTavern(GameSession game)
+		static void GoToTavern(GameSession game)
 		{
-			return Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle();
+			game.Click(TavernButton);
+			Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
+		}
+
+		static void OpenHeroes(GameSession game)
+		{
+			game.Click(Navigation + "buttonsLayout/heroes");
+			Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
+		}
+
+		static Dictionary<string, object> ServerHero(GameSession game, string uid)
+		{
+			return ((List<object>)game.server.User["customers"]).Cast<Dictionary<string, object>>().First(h => (string)h["uid"] == uid);
 		}
 
 		// P07/P08 entry: shop -> tavern -> heroes: the owned heroes are listed as cards; the hero the tavern offers for
@@ -22,11 +38,8 @@ namespace Bellanor.Tests
 		{
 			using (var game = GameSession.InShop())
 			{
-				game.Click(TavernButton);
-				Assert.True(game.RunUntil(() => InTavern(game), 300), game.Tree());
-
-				game.Click(HeroesButton);
-				Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
+				GoToTavern(game);
+				OpenHeroes(game);
 				string tree = game.Tree();
 				Assert.Contains("heroName \"Theor", tree);
 				Assert.DoesNotContain("minhCard", tree);
@@ -36,6 +49,59 @@ namespace Bellanor.Tests
 				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
 				Assert.False(theor.isLocked);
 				Assert.False(theor.isRecruitable);
+			}
+		}
+
+		// P08: a hero's detail, PvP powers tab, pick the first PvP power (PvpSetHeroPower): the server and the game hold it.
+		[Fact]
+		public void HeroDetailPicksAPvpPower()
+		{
+			using (var game = GameSession.InShop())
+			{
+				GoToTavern(game);
+				OpenHeroes(game);
+				Assert.Equal(2L, (long)ServerHero(game, "theor")["pvpPwr"]);
+
+				// the player holds the hero's card (a long press): HeroCardControl's onLongPress handler, OnInfo
+				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
+				typeof(HeroCardControl).GetMethod("OnInfo", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(card, null);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
+				Assert.Contains("heroName \"Theor\"", game.Tree());
+
+				game.Click(Detail + "pvpPowersButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroPvpSkillControl1"), 60), game.Tree());
+				game.Frames(2);
+				game.Click(Detail + "pvpPowersList/Content/DetailHeroPvpSkillControl1/selectionButton");
+
+				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
+				Assert.True(game.RunUntil(() => (long)theor.PvpPower == 1, 120), "the PvP power was not set: server " + ServerHero(game, "theor")["pvpPwr"] + " game " + (long)theor.PvpPower + " story " + (long)theor.Story);
+				Assert.Equal(1L, (long)ServerHero(game, "theor")["pvpPwr"]);
+			}
+		}
+
+		// P11: tavern -> PvP arena -> ranked match (PvpFindTarget) -> start the fight (PvpAttackTarget): the honour
+		// (elo) the server gives is held by the game and shown on the hud.
+		[Fact]
+		public void PvpBattleFindsAnOpponentAndFights()
+		{
+			using (var game = GameSession.InShop())
+			{
+				GoToTavern(game);
+				long elo = (long)game.user.PvPElo;
+
+				game.Click(Navigation + "pvp");
+				Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StatePvP>() && Game.instance.views.IsIdle(), 300), game.Tree());
+				game.Frames(2);
+
+				long searches = (long)game.server.User["pvpSrch"];
+				game.Click(PvPHud + "rankedFreeMatchButton");
+				Assert.True(game.RunUntil(() => (long)game.server.User["pvpSrch"] == searches + 1 && game.user.PvPTarget != null, 120), game.Tree());
+
+				game.Frames(90); // the opponent is shown (DisplayOpponent) before the fight can start
+				game.Click(PvPHud + "startFightButton");
+				long serverElo = 0;
+				Assert.True(game.RunUntil(() => (serverElo = (long)game.server.User["pvpElo"]) != elo && (long)game.user.PvPElo == serverElo, 300), game.Tree());
+				Assert.True(game.RunUntil(() => game.Tree().Contains("trophiesAmount \"" + serverElo + "\""), 120), game.Tree());
 			}
 		}
 	}

@@ -53,6 +53,7 @@ namespace Bellanor
 		public RectTransform pvpPowersPanel;
 		public RectTransform pvpPowersContent;
 		public ListView pvpPowersList;
+		public DetailHeroPvpSkillControl pvpPowerPrefab;
 
         public TextMeshProUGUI pvpPowersText;
         public Image pvpPowerIcon;
@@ -149,6 +150,8 @@ namespace Bellanor
 		protected override void Start()
 		{
 			base.Start();
+			powersList.itemPrefab = powerPrefab;
+			pvpPowersList.itemPrefab = pvpPowerPrefab;
 
 			_randomAnimTimerInterval = UnityEngine.Random.Range(5, 15);
 			_command = new ServerCommand();
