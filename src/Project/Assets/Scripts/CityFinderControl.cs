@@ -47,6 +47,7 @@ namespace Bellanor
         public ButtonController createCityButton;
         public Image invitesNotification;
         public Font defaultFont;
+        public CityFinderItemControl cityFinderItemPrefab;
 
         private bool _isTutorial;
         private ServerCommand _command;
@@ -139,6 +140,8 @@ namespace Bellanor
         protected override void Start()
         {
             base.Start();
+            // the rows of both lists, as the prefab set them
+            joinCityListView.itemPrefab = invitationsListView.itemPrefab = cityFinderItemPrefab;
             Game.instance.soundManager.PlaySound(eSoundId.eSFX_MenuOpen);
             Game.instance.serverEventDispatcher.AddListener<GetCitiesEvent>(OnCitiesEvent);
             _command = new ServerCommand();

@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using System.Linq;
+using Bellanor;
+using Xunit;
+
+namespace Bellanor.Tests
+{
+    // P13 trade market, P22 chests, P23 roulette, P24-P29 the city (issues 14 and 15).
+    public class WorldJobsTests
+    {
+        const string Shop = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
+        const string Nav = "ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/";
+        const string CityNav = "ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/";
+        const string Window = "WindowManager/stacksManager/fullscreenStack/stack/";
+        const string Finder = Window + "CityFinderControl/";
+
+        static string Log = "";
+
+        // The server hands the player gold (as a sale would), pushed like its other gold changes.
+        static void GiveGold(GameSession game, long gold)
+        {
+            game.server.User["gold"] = gold;
+            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", gold } });
+            Assert.True(game.RunUntil(() => game.user.Gold == gold, 100));
+        }
+
+        // The shop's tutorial invest button, pressed until the city opens (cityUnlockInvestTotal).
+        static void UnlockCity(GameSession game)
+        {
+            GiveGold(game, 20000);
+            while (!game.user.UnlockedCity())
+            {
+                long before = game.user.TutorialInvest;
+                game.Click(Shop + "TutInvestButton");
+                Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100), "no TutorialInvestEvent");
+            }
+        }
+
+        static void GoToCity(GameSession game)
+        {
+            UnlockCity(game);
+            game.Frames(2);
+            game.Click(Shop + "CityButton");
+            Assert.True(game.RunUntil(() => Bellanor.Game.instance.gameMachine.InIn<StateCity>() && !Bellanor.Game.instance.views.IsInTransition(), 600), "the city was not reached");
+        }
+
+        static void OpenCityFinder(GameSession game)
+        {
+            GoToCity(game);
+            game.Click(CityNav + "cityFinder");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200), game.Tree());
+            game.Frames(2);
+        }
+
+        [Fact]
+        public void TutorialInvestmentsUnlockTheCity()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.DoesNotContain("CityButton", game.Tree());
+                UnlockCity(game);
+                game.Frames(2);
+
+                Assert.Equal(10000L, game.user.TutorialInvest.value);
+                Assert.Equal(10000L, game.user.Gold.value);
+                Assert.Equal(10000L, (long)game.server.User["tutInv"]);
+                Assert.Equal(10000L, (long)game.server.User["gold"]);
+                Assert.Contains("CityButton [button]", game.Tree());
+            }
+        }
+
+        [Fact]
+        public void JoinACityFromTheCityFinder()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenCityFinder(game);
+                Assert.Contains("\"Rivermoor\"", game.Tree());
+
+                game.Click(Finder + "joinCityListView/Content/CityFinderItemControl/joinButton");
+                Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 6)));
+
+                Assert.Equal("c1", (string)game.server.User["city"]);
+                var rivermoor = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
+                Assert.Contains((object)game.server.User["id"], (List<object>)rivermoor["members"]);
+            }
+        }
+    }
+}
