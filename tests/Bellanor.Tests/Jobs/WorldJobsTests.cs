@@ -85,5 +85,41 @@ namespace Bellanor.Tests
                 Assert.Contains((object)game.server.User["id"], (List<object>)rivermoor["members"]);
             }
         }
+
+        [Fact]
+        public void CreateACity()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenCityFinder(game);
+                game.Click(Finder + "createCityTabButton");
+                game.Type(Finder + "createCityNameInput", "Stonebridge");
+                game.Click(Finder + "createCityButton");
+                Assert.True(game.RunUntil(() => game.user.City.name == "Stonebridge", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+
+                var city = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().Single(c => (string)c["name"] == "Stonebridge");
+                Assert.Equal(game.server.User["id"], city["mayorId"]);
+                Assert.Equal(city["_id"], game.server.User["city"]);
+                Assert.True(game.user.lastJoin > 0);
+            }
+        }
+
+        [Fact]
+        public void ACityNameAlreadyTakenIsRefused()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenCityFinder(game);
+                game.Click(Finder + "createCityTabButton");
+                game.Type(Finder + "createCityNameInput", "Rivermoor");
+                game.Click(Finder + "createCityButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("nameAlreadyTaken")), 200));
+                game.Frames(5);
+
+                Assert.Equal(2, ((List<object>)game.server.World["cities"]).Count);
+                Assert.Equal("", (string)game.server.User["city"]);
+                Assert.True(string.IsNullOrEmpty(game.user.City.name));
+            }
+        }
     }
 }
