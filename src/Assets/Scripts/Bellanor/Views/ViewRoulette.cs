@@ -9,6 +9,8 @@ namespace Bellanor
 	{
 		public RouletteControl roulettePrefab;
 		public RectTransform roulettePanel;
+		// the wheel in the scene, with one slot per roulette item (the view's prefab held twelve)
+		public RouletteObjControl rouletteWheel;
 
 		RouletteControl _control;
 
@@ -21,6 +23,18 @@ namespace Bellanor
 		{
 			_control = Control.Clone<RouletteControl>(roulettePrefab, false);
 			_control.SetParent(roulettePanel != null ? roulettePanel : (Transform)transform);
+			if (rouletteWheel.itemContent.Length == 0)
+			{
+				int count = Game.instance.user.Roulette.Items.Count;
+				rouletteWheel.itemContent = new RectTransform[count];
+				for (int i = 0; i < count; i++)
+				{
+					GameObject slot = new GameObject("item" + i, typeof(RectTransform));
+					slot.transform.SetParent(rouletteWheel.transform, false);
+					rouletteWheel.itemContent[i] = (RectTransform)slot.transform;
+				}
+			}
+			_control.rouletteObjControl = rouletteWheel;
 		}
 
 		protected override void OnViewShutdown()

@@ -125,6 +125,8 @@ namespace Bellanor
 		{
 			get
 			{
+				// counted while the streaks reached so far are collected
+				RouletteStreaks collected = streaks;
 				return _streaksAt;
 			}
 		}
