@@ -332,6 +332,8 @@ namespace Bellanor
 			buttonPlayer.onClick.AddListener( OnButtonPlayer);
 			exitScreenshotButton.onClick.AddListener(OnExitScreenshot);
 			shareScreenshotButton.onClick.AddListener(OnShareScreenshot);
+			buttonSettings.onClick.AddListener(OnSettings);
+			buttonRankings.onClick.AddListener(OnRankings);
 
 			Game.instance.user.Flags.callbackContext.onChanges += UpdateSpecialOffer;
 			Game.instance.user.Promotions.starter.onChange += UpdateOffer;
