@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Bellanor;
+using Xunit;
+
+namespace Bellanor.Tests
+{
+    // Issues 16 and 17: rankings, profiles, settings, level-up and navigation, run from Bootstrap against the server stand-in.
+    public class SocialJobsTests
+    {
+        const string Hud = "ViewManager/LayoutWorkshop/ViewTopPanel/topPanel/PlayerHudControl/";
+        const string Nav = "ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/";
+        const string Window = "WindowManager/stacksManager/fullscreenStack/stack/";
+
+        // The lines of the tree under the first node named so (the node included).
+        static string Sub(GameSession game, string name)
+        {
+            var lines = game.Tree().Split('\n');
+            int i = Array.FindIndex(lines, l => l.Trim() == name || l.Trim().StartsWith(name + " "));
+            if (i < 0) return "";
+            int indent = lines[i].Length - lines[i].TrimStart().Length;
+            var sub = new List<string> { lines[i] };
+            for (int j = i + 1; j < lines.Length && lines[j].Length - lines[j].TrimStart().Length > indent; j++) sub.Add(lines[j]);
+            return string.Join("\n", sub);
+        }
+
+        // P40: the shop HUD's tavern button, then the navigation bar's PvP button.
+        [Fact]
+        public void NavigationGoesFromTheShopToTheTavernAndOnToPvP()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && !Game.instance.views.IsInTransition(), 300), game.Tree());
+                string nav = Sub(game, "NavigationControl");
+                Assert.Contains("chests [button]", nav);
+                Assert.Contains("pvp [button]", nav);
+                Assert.DoesNotContain("workers [button]", nav);
+
+                game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/pvp");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StatePvP>(), 300), game.Tree());
+                game.Frames(30);
+                Assert.Contains("PvPHudControl", game.Tree());
+            }
+        }
+
+        // P40: each button of the HUD and of the shop's navigation bar opens its screen.
+        [Theory]
+        [InlineData(Nav + "workers", "WorkerControl")]
+        [InlineData(Nav + "modules", "ModuleControl")]
+        [InlineData(Nav + "tradeHouse", "TradeControl")]
+        [InlineData(Hud + "buttonSettings", "SettingsControl")]
+        [InlineData(Hud + "buttonRankings", "RankingsControl")]
+        [InlineData(Hud + "buttonPlayer", "DetailShopkeeperControl")]
+        public void HudAndNavigationButtonsOpenTheirScreens(string button, string screen)
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.DoesNotContain(screen, game.Tree());
+                game.Click(button);
+                Assert.True(game.RunUntil(() => Sub(game, "fullscreenStack").Contains(screen), 60), game.Tree());
+            }
+        }
+
+        // P40 / P30: the chat button stays disabled while the player has no city (the chat connects with a city).
+        [Fact]
+        public void ChatIsUnavailableWithoutACity()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.Equal("", (string)game.user.City.name);
+                Assert.False(Game.instance.chat.isConnected);
+                Assert.Contains("chat [button, disabled]", Sub(game, "NavigationControl"));
+                Assert.False(Player.Host.Click(Nav + "buttonsLayout/chat"));
+                Assert.Null(Game.instance.views.GetView<ViewChat>());
+            }
+        }
+
+        // P33: the world tab of the rankings lists the players by networth, from the server's GetRankings.
+        [Fact]
+        public void RankingsListThePlayersOfTheWorldByNetworth()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.Click(Hud + "buttonRankings");
+                game.Frames(30);
+                game.Click(Window + "RankingsControl/worldTab");
+                Assert.True(game.RunUntil(() => Sub(game, "worldListView").Contains("nameTxt \"Ava\""), 120), game.Tree());
+                string list = Sub(game, "worldListView");
+                Assert.Contains("Ranking networth", Sub(game, "RankingsControl"));
+                int ana = list.IndexOf("nameTxt \"Ana\""), bram = list.IndexOf("nameTxt \"Bram\""), ava = list.IndexOf("nameTxt \"Ava\"");
+                Assert.True(ana >= 0 && ana < bram && bram < ava, list);
+                Assert.Contains("rankTxt \"3.\"", list);
+            }
+        }
+
+        // P37: a game option pressed in the settings is shown switched and kept by the server (SaveSetting).
+        [Fact]
+        public void GameOptionIsSwitchedAndSavedOnTheServer()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.Equal(false, ((Dictionary<string, object>)game.server.User["settings"])["multicraft"]);
+                game.Click(Hud + "buttonSettings");
+                game.Frames(30);
+                string option = Window + "SettingsControl/gameOptionsControl/content/SettingsGameOptionControl/button";
+                Assert.Contains("Settings multicraft description", Sub(game, "gameOptionsControl"));
+                game.Click(option);
+                Assert.True(game.RunUntil(() => Equals(((Dictionary<string, object>)game.server.User["settings"])["multicraft"], true), 120));
+                game.Frames(5);
+                var first = Sub(game, "SettingsGameOptionControl");
+                Assert.Contains("buttonText \"Enabled\"", first);
+                Assert.True(Game.instance.settingsManager.gameOptionToggles[SettingsManager.GameOption.Multicraft]);
+            }
+        }
+
+        // P38: the server's XpChangeEvent with a level gained shows the level-up popup and its gems reward.
+        [Fact]
+        public void LevelGainedShowsTheLevelUpPopup()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.Equal(5L, (long)game.user.Level);
+                game.server.Push("XpChangeEvent", new Dictionary<string, object> { { "xp", 10L }, { "level", 6L }, { "levelDelta", 1L } });
+                Assert.True(game.RunUntil(() => Sub(game, "fullscreenStack").Contains("PlayerLevelUpPopupControl"), 120), game.Tree());
+                game.Frames(5);
+                Assert.Equal(6L, (long)game.user.Level);
+                string popup = Sub(game, "PlayerLevelUpPopupControl");
+                Assert.Contains("LEVEL UP!", popup);
+                Assert.Contains("gemsAmountText \"x1\"", popup);
+            }
+        }
+
+        // P38: XP without a level gained changes the HUD's model but shows no popup.
+        [Fact]
+        public void XpWithoutALevelShowsNoPopup()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.server.Push("XpChangeEvent", new Dictionary<string, object> { { "xp", 2600L }, { "level", 5L }, { "levelDelta", 0L } });
+                Assert.True(game.RunUntil(() => (long)game.user.Xp == 2600L, 120));
+                game.Frames(30);
+                Assert.DoesNotContain("PlayerLevelUpPopupControl", game.Tree());
+                Assert.Equal(5L, (long)game.user.Level);
+            }
+        }
+    }
+}
