@@ -13,8 +13,9 @@ namespace GameServer
 
         Dictionary<string, object> Player(string idOrName)
         {
-            if (idOrName == S(Get(User, "id")) || idOrName == S(Get(User, "playername"))) return UserAsPlayer();
-            return Players().FirstOrDefault(p => S(Get(p, "id")) == idOrName || S(Get(p, "playername")) == idOrName);
+            // the client asks by the player's name in lower case (RankingsControl, ChatPlayerControl)
+            if (idOrName == S(Get(User, "id")) || string.Equals(idOrName, S(Get(User, "playername")), StringComparison.OrdinalIgnoreCase)) return UserAsPlayer();
+            return Players().FirstOrDefault(p => S(Get(p, "id")) == idOrName || string.Equals(S(Get(p, "playername")), idOrName, StringComparison.OrdinalIgnoreCase));
         }
 
         Dictionary<string, object> UserAsPlayer()
@@ -380,8 +381,15 @@ namespace GameServer
             Register("GetUserInfo", (c, ev) =>
             {
                 var p = Player(S(Get(c, "playername")));
-                ev.Add(Ev("GetUserInfoEvent", D("_id", S(Get(p, "id")) ?? "", "signin", S(Get(p, "signin")) ?? "", "signout", S(Get(p, "signout")) ?? "",
-                    "achStats", Get(p, "achStats") ?? new Dictionary<string, object>(), "shopkeeper", Get(p, "shopkeeper") ?? new Dictionary<string, object>())));
+                // the event's own keys, and the member's (RankingsControl / ChatPlayerControl read the whole data as a WorldMember)
+                var info = p != null ? Member(p) : new Dictionary<string, object>();
+                if (p != null) info["cityName"] = S(Get(City(S(Get(p, "city"))), "name")) ?? "";
+                info["_id"] = S(Get(p, "id")) ?? "";
+                info["signin"] = S(Get(p, "signin")) ?? "";
+                info["signout"] = S(Get(p, "signout")) ?? "";
+                info["achStats"] = Get(p, "achStats") ?? new Dictionary<string, object>();
+                info["shopkeeper"] = Get(p, "shopkeeper") ?? new Dictionary<string, object>();
+                ev.Add(Ev("GetUserInfoEvent", info));
             });
             Register("VisitUser", (c, ev) =>
             {
