@@ -28,7 +28,7 @@ namespace UnityEngine
             PlayerPrefs.Reload();
         }
 
-        /// <summary>One frame: time, Start, Update, Invoke, coroutines, LateUpdate, end-of-frame coroutines, deferred Destroy.</summary>
+        /// <summary>One frame: time, Start, Update, Invoke, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, deferred Destroy.</summary>
         public static void Frame(float deltaTime = 1f / 30f)
         {
             Time.Advance(deltaTime);
@@ -39,6 +39,9 @@ namespace UnityEngine
             StepCoroutines(false);
             foreach (var mb in _behaviours.ToArray())
                 if (mb.m_Started && Ready(mb)) Messages.Call(mb, "LateUpdate");
+            // immediate-mode GUI pass (OnGUI), after LateUpdate as in Unity; nothing is drawn
+            foreach (var mb in _behaviours.ToArray())
+                if (mb.m_Started && Ready(mb)) Messages.Call(mb, "OnGUI");
             StepCoroutines(true);
             ProcessDestroys();
         }
@@ -61,7 +64,12 @@ namespace UnityEngine
             Resources.Reset();
             AssetBundle.ResetAll();
             Prefabs.Reset();
+            var resetting = Resetting;
+            if (resetting != null) resetting();
         }
+
+        /// <summary>Raised by Reset(), for plug-in stand-ins that keep state outside the scene (a new process for them too).</summary>
+        public static event System.Action Resetting;
 
         internal static void RequestQuit()
         {

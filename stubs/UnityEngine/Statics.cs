@@ -108,7 +108,13 @@ namespace UnityEngine
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             var h = logMessageReceived;
-            if (h != null) h(condition, stackTrace, type);
+            if (h == null) return;
+            // as in Unity, a log handler that throws does not stop the code that logged
+            foreach (LogCallback handler in h.GetInvocationList())
+            {
+                try { handler(condition, stackTrace, type); }
+                catch (Exception e) { Console.Error.WriteLine("[Exception in log handler] " + e); }
+            }
         }
     }
 
