@@ -1,5 +1,7 @@
-// Stand-in for Opencoding's in-game debug console (Opencoding.Console.DebugConsole). It is never
-// activated (no cheat gesture or key exists here); when shown it keeps the messages logged to it.
+// Stand-in for Opencoding's in-game debug console (Opencoding.Console.DebugConsole). The game shows it
+// (instance.Active, from its own gesture in the settings); once shown, its user may activate it there
+// (Activate(), the console's own activation), which is what DebugConsole.Activated reports: no key,
+// setting or date activates it. The activation lasts for the run (until the engine is reset).
 // It is a plain object here (the game only reaches it through `instance`), so logging from any
 // thread never creates scene objects.
 using System.Collections.Generic;
@@ -11,11 +13,33 @@ namespace Opencoding.Console
     {
         static readonly DebugConsole s_Instance = new DebugConsole();
         readonly List<string> _messages = new List<string>();
+        bool _activated;
 
-        /// <summary>Whether the console has been activated for this build (cheat commands allowed); it is not.</summary>
+        static DebugConsole()
+        {
+            Engine.Resetting += () =>
+            {
+                s_Instance._activated = false;
+                s_Instance.Active = false;
+                lock (s_Instance._messages) s_Instance._messages.Clear();
+            };
+        }
+
+        /// <summary>Whether the console's user has activated it (cheat commands allowed).</summary>
         public static bool Activated
         {
-            get { return false; }
+            get { return s_Instance._activated; }
+        }
+
+        /// <summary>The console's own activation, offered to its user while it is shown; false when it is not shown.</summary>
+        public bool Activate()
+        {
+            if (!Active)
+            {
+                return false;
+            }
+            _activated = true;
+            return true;
         }
 
         public static DebugConsole instance
