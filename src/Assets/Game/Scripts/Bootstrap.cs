@@ -61,6 +61,8 @@ namespace Bellanor
 
             Game.Init(soundManager);
 
+            CreateManager<CrashHandler>();
+
             ReadServerSettings();
 
             LoadingManager.instance.Initialize(Game.instance.dataServerAddress, quality, Game.instance.clearBundlesCache);
@@ -203,9 +205,26 @@ namespace Bellanor
             Logger.Log(LogCategory.Game, "Bootstrap.GetAppsFlyerConversionData: no attribution SDK");
         }
 
+        // The debug display: the frame rate that FpsDisplay measures, drawn over the game.
         public void ToggleDebugDisplay()
         {
             debugDisplay = !debugDisplay;
+
+            FpsDisplay fps = GetComponent<FpsDisplay>();
+            if (fps == null)
+            {
+                fps = gameObject.AddComponent<FpsDisplay>();
+            }
+            fps.enabled = debugDisplay;
+        }
+
+        void OnGUI()
+        {
+            if (debugDisplay)
+            {
+                FpsDisplay fps = GetComponent<FpsDisplay>();
+                GUILayout.Label(string.Format("{0:0.0} fps (worst {1:0} ms)", fps.averagefps, fps.worseTime * 1000f));
+            }
         }
 
         static List<object> GetList(ObjectCacheType type)
