@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Bellanor
 {
@@ -6,9 +7,29 @@ namespace Bellanor
     {
         ServerCommand _command = new ServerCommand();
 
+        // The cheat buttons of the view's prefab, each calling the method it was set to call there.
+        public Button buttonAddGold;
+        public Button buttonAddGems;
+        public InputField cheatText;
+        public Button buttonAddPackage;
+        public Button buttonExecuteCheat;
+        public Button buttonPvpFindTarget;
+        public Button buttonPvpAttackTarget;
+        public Button buttonShowHideFps;
+        public Button buttonCrash;
+        public Button buttonClose;
+
         protected override void OnViewInit()
         {
-            
+            buttonAddGold.onClick.AddListener(() => AddGold(1000));
+            buttonAddGems.onClick.AddListener(() => AddGems(100));
+            buttonAddPackage.onClick.AddListener(() => AddPackage(cheatText.text));
+            buttonExecuteCheat.onClick.AddListener(() => ExecuteCheat(cheatText.text));
+            buttonPvpFindTarget.onClick.AddListener(PvPFindTarget);
+            buttonPvpAttackTarget.onClick.AddListener(PvPAttackTarget);
+            buttonShowHideFps.onClick.AddListener(ShowHideFps);
+            buttonCrash.onClick.AddListener(Crash);
+            buttonClose.onClick.AddListener(CloseWindow);
         }
 
         protected override void OnViewShutdown()
