@@ -44,7 +44,28 @@ namespace UnityEngine
             string text = message == null ? "Null" : message.ToString();
             var prefix = type == LogType.Log ? "" : "[" + type + "] ";
             Console.Error.WriteLine(prefix + text);
-            Application.RaiseLog(text, type == LogType.Log ? "" : Environment.StackTrace, type);
+            if (message is Exception exception)
+            {
+                // as Unity: "Type: message" and the exception's own stack
+                Application.RaiseLog(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", type);
+                return;
+            }
+            Application.RaiseLog(text, type == LogType.Log ? "" : CallerStack(), type);
+        }
+
+        // The stack of the code that logged: from the caller of Debug up to the engine's frame (what Unity shows).
+        static string CallerStack()
+        {
+            var lines = Environment.StackTrace.Split('\n');
+            var sb = new System.Text.StringBuilder();
+            foreach (var raw in lines)
+            {
+                string line = raw.TrimEnd('\r');
+                if (line.Contains("System.Environment.get_StackTrace") || line.Contains("UnityEngine.Debug.")) continue;
+                sb.Append(line).Append('\n');
+                if (line.Contains("UnityEngine.Engine.Frame")) break;
+            }
+            return sb.ToString();
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
