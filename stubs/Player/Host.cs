@@ -280,7 +280,15 @@ namespace Player
                 {
                     return false;
                 }
-                button.onClick.Invoke();
+                // as the event system does, an exception of the press is logged, not thrown at the player
+                try
+                {
+                    button.onClick.Invoke();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
                 return true;
             }
 
