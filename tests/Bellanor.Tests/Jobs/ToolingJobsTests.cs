@@ -1,0 +1,268 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Bellanor;
+using Opencoding.Console;
+using Player;
+using Xunit;
+
+namespace Bellanor.Tests
+{
+    // Issue 18: the dev options and cheats (N02), the crash handler (N03), the tutorials (N05) and the
+    // static data tooling (N01), each from the start as the player runs the program.
+    public class ToolingJobsTests
+    {
+        [Fact]
+        public void DevOptionsChooseTheServerAndSignInAsDeveloper()
+        {
+            using (var run = new Run(development: false, userFile: null, connectToServer: false))
+            {
+                // the sign-in panel's hidden gesture: advance x5, play, advance x2
+                Assert.True(run.RunUntil(() => run.Has("ControlSignIn/buttonAdvance"), 300), run.Tree());
+                run.Frames(2);
+                for (int i = 0; i < 5; i++) run.Click("ControlSignIn/buttonAdvance");
+                run.Click("ControlSignIn/buttonStart");
+                run.Click("ControlSignIn/buttonAdvance");
+                run.Click("ControlSignIn/buttonAdvance");
+                Assert.True(run.RunUntil(() => run.Has("ControlDevOptions/buttonDev"), 60), run.Tree());
+                run.Frames(2);
+
+                run.Type("ControlDevOptions/textServer", "ws://127.0.0.1:" + run.server.Port);
+                run.Type("ControlDevOptions/textUser", "tester");
+                run.Type("ControlDevOptions/textPassword", "secret");
+                run.Click("ControlDevOptions/buttonDev");
+
+                Assert.True(run.RunUntil(() => run.Received("SignIn") != null, 600), run.Tree());
+                var signIn = run.Received("SignIn");
+                Assert.Equal("dev", signIn["auth"]);
+                Assert.Equal("tester", signIn["authId"]);
+                Assert.Equal(Md5.Hash("secret"), signIn["authToken"]);
+                Assert.Equal("ws://127.0.0.1:" + run.server.Port, Game.instance.gameCookie.GetString("ccserver"));
+                Assert.True(run.RunUntil(() => run.InShop, 3000), "the shop was not reached");
+            }
+        }
+
+        [Fact]
+        public void CheatsOfADevBuildGiveGoldOnceTheConsoleIsActivated()
+        {
+            using (var run = new Run(development: true, userFile: null, connectToServer: true))
+            {
+                Assert.True(run.RunUntil(() => run.InShop, 3000), "the shop was not reached");
+                run.SkipErrors(null);
+
+                // not activated yet: the cheat button only toggles the debug display
+                run.Click("buttonCheat");
+                run.Frames(2);
+                Assert.Null(Game.instance.views.GetView<ViewCheats>());
+                Assert.True(Bootstrap.instance.debugDisplay);
+
+                OpenCheats(run);
+                long gold = Game.instance.user.Gold.value;
+                run.Click("ViewCheats/buttonAddGold");
+                Assert.True(run.RunUntil(() => Game.instance.user.Gold.value == gold + 1000, 300), "gold " + Game.instance.user.Gold.value);
+                Assert.Equal("give(gold,1000)", run.Received("CheatCommand")["cheatCommand"]);
+                Assert.Equal(gold + 1000, Convert.ToInt64(run.server.User["gold"]));
+
+                run.Click("ViewCheats/buttonClose");
+                Assert.True(run.RunUntil(() => Game.instance.views.GetView<ViewCheats>() == null, 60));
+            }
+        }
+
+        // The settings' hidden gesture shows the console (left x5, exit, left x2); its user activates it there
+        // (the console's own activation); then the HUD's cheat button opens the cheats.
+        static void OpenCheats(Run run)
+        {
+            // the settings' hidden gesture shows the console: left x5, exit, left x2
+            run.SkipErrors(null);
+            run.Click("buttonSettings");
+            Assert.True(run.RunUntil(() => run.Has("SettingsControl/leftButton"), 120), run.Tree());
+            run.Frames(2);
+            // (exit first closes the language panel when it is shown)
+            if (run.Has("SettingsControl/languageChangeControl")) run.Click("SettingsControl/exitButton");
+            for (int i = 0; i < 5; i++) run.Click("SettingsControl/leftButton");
+            run.Click("SettingsControl/exitButton");
+            run.Click("SettingsControl/leftButton");
+            run.Click("SettingsControl/leftButton");
+            Assert.True(DebugConsole.instance.Active);
+            Assert.False(DebugConsole.Activated);
+            // the console's user activates it there (the console's own activation)
+            Assert.True(DebugConsole.instance.Activate());
+            Assert.True(Game.instance.allowCheats);
+
+            run.Click("SettingsControl/exitButton");
+            run.SkipErrors(null);
+            run.Click("buttonCheat");
+            Assert.True(run.RunUntil(() => run.Has("ViewCheats/buttonAddGold"), 60), run.Tree());
+            run.Frames(2);
+}
+
+        [Fact]
+        public void ACrashOfAFinalBuildIsReportedOnceToTheServer()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.False(Bootstrap.instance.buildSettings.IsDevVersion());
+                // the server sends an event the game cannot read (no event name): the game's update throws
+                var malformed = new List<object> { new Dictionary<string, object> { { "data", new Dictionary<string, object>() } } };
+                game.server.Push(malformed);
+                Func<List<Dictionary<string, object>>> reports = () => game.server.Frames()
+                    .Where(f => f.StartsWith("< ", StringComparison.Ordinal) && f.Contains("\"ReportError\""))
+                    .Select(f => MiniJSON.Json.Deserialize(f.Substring(2)) as Dictionary<string, object>).ToList();
+                Assert.True(game.RunUntil(() => reports().Count > 0, 300), "no ReportError");
+
+                var err = (Dictionary<string, object>)reports()[0]["err"];
+                Assert.Equal("1.0.00000", err["version"]);
+                Assert.Equal("win", err["platform"]);
+                Assert.Equal("0.0.00000", err["serverVersion"]);
+                Assert.False(string.IsNullOrEmpty((string)err["clientHash"]));
+                Assert.False(string.IsNullOrEmpty((string)err["message"]));
+
+                // later crashes are not sent again, and a final build shows none of them
+                game.server.Push(malformed);
+                game.Frames(30);
+                Assert.Single(reports());
+                Assert.DoesNotContain("title \"Error: ", game.Tree());
+                Assert.True(game.InShopNow);
+            }
+        }
+
+        [Fact]
+        public void ACrashOfADevBuildIsShownAndCanBeSkipped()
+        {
+            using (var run = new Run(development: true, userFile: null, connectToServer: true))
+            {
+                Assert.True(run.RunUntil(() => run.InShop, 3000), "the shop was not reached");
+                run.SkipErrors(null);
+                OpenCheats(run);
+                Assert.True(run.RunUntil(() => run.Has("ViewCheats/buttonCrash"), 60), run.Tree());
+                run.Frames(2);
+
+                run.Click("ViewCheats/buttonCrash");
+                string body = run.SkipErrors("ViewCheats.Crash");
+                Assert.NotNull(body);
+                Assert.StartsWith("NullReferenceException", body);
+                run.Click("systemStack/stack/AlertPopupControl/negativeButton");
+
+                // the same crash again: not shown again; a dev build reports nothing to the server
+                run.Click("ViewCheats/buttonCrash");
+                Assert.Null(run.SkipErrors("ViewCheats.Crash"));
+                Assert.Null(run.Received("ReportError"));
+            }
+        }
+
+        // The server stand-in (its own starting user file if given) and the game from Bootstrap, either
+        // pointed at that server or at a port where nothing listens; a development build when asked.
+        sealed class Run : IDisposable
+        {
+            public readonly GameServer.Server server;
+
+            public Run(bool development, string userFile, bool connectToServer)
+            {
+                server = new GameServer.Server(FreePort(), userFile);
+                server.Start();
+                Host.Start(new[] { "--server", "ws://127.0.0.1:" + (connectToServer ? server.Port : FreePort()) });
+                // the build's own setting (Unity's development build), as its scene holds it before the first frame
+                Bootstrap.instance.buildSettings.development = development;
+            }
+
+            public bool InShop
+            {
+                get
+                {
+                    return Game.instance != null && Game.instance.user != null
+                        && Game.instance.gameMachine.InIn<StateWorkshop>() && !Game.instance.views.IsInTransition();
+                }
+            }
+
+            public bool RunUntil(Func<bool> condition, int maxFrames) { return Host.RunUntil(condition, maxFrames); }
+            public void Frames(int n) { Host.Frames(n); }
+            public string Tree() { return Host.Tree(); }
+
+            // The full path of the active object whose path ends with this one.
+            public string PathOf(string tail)
+            {
+                var stack = new List<string>();
+                foreach (string line in Tree().Split('\n'))
+                {
+                    if (line.Trim().Length == 0) continue;
+                    int depth = (line.Length - line.TrimStart(' ').Length) / 2;
+                    string rest = line.TrimStart(' ');
+                    int cut = rest.IndexOf(" [", StringComparison.Ordinal);
+                    int quote = rest.IndexOf(" \"", StringComparison.Ordinal);
+                    if (cut < 0 || (quote >= 0 && quote < cut)) cut = quote;
+                    string name = cut >= 0 ? rest.Substring(0, cut) : rest;
+                    while (stack.Count > depth) stack.RemoveAt(stack.Count - 1);
+                    stack.Add(name);
+                    string path = string.Join("/", stack);
+                    if (path == tail || path.EndsWith("/" + tail, StringComparison.Ordinal)) return path;
+                }
+                return null;
+            }
+
+            // A development build shows each error logged so far in its own popup: press "Don't show again"
+            // on each, up to the first whose text has this part (left shown; its text given back).
+            public string SkipErrors(string stopAt)
+            {
+                int quiet = 0;
+                for (int i = 0; i < 60 && quiet < 3; i++)
+                {
+                    Frames(1);
+                    string popup = PathOf("systemStack/stack/AlertPopupControl");
+                    if (popup == null || !Tree().Contains("title \"Error: "))
+                    {
+                        quiet++;
+                        continue;
+                    }
+                    quiet = 0;
+                    string body = Host.Find(popup + "/body").GetComponent<TMPro.TextMeshProUGUI>().text;
+                    if (stopAt != null && body.Contains(stopAt))
+                    {
+                        return body;
+                    }
+                    Click(popup + "/negativeButton");
+                }
+                return null;
+            }
+
+            public bool Has(string tail) { return PathOf(tail) != null; }
+
+            public void Click(string tail)
+            {
+                string path = PathOf(tail);
+                Assert.True(path != null && Host.Click(path), "no active button at " + tail + "\n" + Tree());
+            }
+
+            public void Type(string tail, string text)
+            {
+                string path = PathOf(tail);
+                Assert.True(path != null && Host.Type(path, text), "no input field at " + tail + "\n" + Tree());
+            }
+
+            // The last command of this name that the server received, or null.
+            public Dictionary<string, object> Received(string command)
+            {
+                return server.Frames().Where(f => f.StartsWith("< ", StringComparison.Ordinal))
+                    .Select(f => MiniJSON.Json.Deserialize(f.Substring(2)) as Dictionary<string, object>)
+                    .LastOrDefault(c => c != null && command.Equals(c["command"]));
+            }
+
+            static int FreePort()
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                return port;
+            }
+
+            public void Dispose()
+            {
+                Host.Stop();
+                server.Stop();
+            }
+        }
+    }
+}
