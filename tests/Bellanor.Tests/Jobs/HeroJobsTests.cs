@@ -12,6 +12,7 @@ namespace Bellanor.Tests
 		const string TavernButton = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton";
 		const string Navigation = "ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/";
 		const string Detail = "WindowManager/stacksManager/fullscreenStack/stack/DetailHeroControl/";
+		const string Popups = "WindowManager/stacksManager/popupStack/stack/";
 		const string PvPHud = "ViewManager/LayoutPvP/ViewPvPHud/hudPanel/PvPHudControl/";
 
 		static void GoToTavern(GameSession game)
@@ -102,6 +103,39 @@ namespace Bellanor.Tests
 				long serverElo = 0;
 				Assert.True(game.RunUntil(() => (serverElo = (long)game.server.User["pvpElo"]) != elo && (long)game.user.PvPElo == serverElo, 300), game.Tree());
 				Assert.True(game.RunUntil(() => game.Tree().Contains("trophiesAmount \"" + serverElo + "\""), 120), game.Tree());
+			}
+		}
+
+		static void GoToPvP(GameSession game)
+		{
+			GoToTavern(game);
+			game.Click(Navigation + "pvp");
+			Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StatePvP>() && Game.instance.views.IsIdle(), 300), game.Tree());
+			game.Frames(2);
+		}
+
+		// P12: the arena's league -> the ranks (honour held) -> the season (GetPvPRanks: the top players are listed);
+		// then the season ends (PvpSeasonEndEvent pushed): the new honour and season are held.
+		[Fact]
+		public void PvpSeasonShowsRanksAndItsEnd()
+		{
+			using (var game = GameSession.InShop())
+			{
+				GoToPvP(game);
+				game.Click(PvPHud + "leagueImageButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("playerHonor \"" + (long)game.user.PvPElo + "\""), 60), game.Tree());
+
+				game.Click(Popups + "PvPRankingsControl/infoButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("PvpSeasonRankingControl"), 120), game.Tree());
+				Assert.Contains("rank \"1.\"", game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "PvpSeasonControl/okButton");
+				game.Click(Popups + "PvPRankingsControl/exitButton");
+				Assert.True(game.RunUntil(() => !game.Tree().Contains("PvPRankingsControl"), 60), game.Tree());
+
+				game.server.Push("PvpSeasonEndEvent", new Dictionary<string, object> { { "elo", 800L }, { "season", 2L } });
+				Assert.True(game.RunUntil(() => (long)game.user.PvPElo == 800, 120), "honour not changed: " + (long)game.user.PvPElo);
+				Assert.Equal(2L, (long)game.user.PvPSeason);
 			}
 		}
 	}

@@ -31,6 +31,7 @@ namespace Bellanor
 		protected override void Start ()
 		{
 			base.Start();
+			this.topPlayers.itemPrefab = this.seasonRankingPrefab;
 
 			this.rewardsButton.onClick.AddListener(this.OnInfo);
 			this.okButton.onClick.AddListener(this.OnExit);
