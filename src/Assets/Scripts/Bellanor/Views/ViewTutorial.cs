@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Bellanor
@@ -10,6 +11,7 @@ namespace Bellanor
 	{
 		readonly List<TutorialChecker> _triggers = new List<TutorialChecker>();
 		bool _firstOfSession = true;
+		bool _queued;
 
 		public TutorialChecker currentTutorial { get; private set; }
 
@@ -51,6 +53,11 @@ namespace Bellanor
 				return;
 			}
 
+			if (!_queued && Game.instance.data != null)
+			{
+				QueueTutorials();
+			}
+
 			if (currentTutorial != null)
 			{
 				if (currentTutorial.TutorialFinished())
@@ -74,6 +81,37 @@ namespace Bellanor
 			}
 		}
 
+		/// <summary>
+		/// The tutorials of the static data that the player has not done yet and has the level for, in their order:
+		/// each one's checker is the class named after it (as Tutorial.InstantiateOutroTutorial finds them).
+		/// </summary>
+		void QueueTutorials()
+		{
+			_queued = true;
+
+			List<TutorialData> tutorials = new List<TutorialData>(Game.instance.data.tutorials.Values);
+			tutorials.Sort((a, b) => a.order.CompareTo(b.order));
+
+			foreach (TutorialData data in tutorials)
+			{
+				if (Game.instance.user.Tutorials.HasFlag(data.index) || Game.instance.user.Level.value < data.level)
+				{
+					continue;
+				}
+
+				Type type = Type.GetType("Bellanor." + data.uid);
+				if (type == null || type.IsAbstract || !typeof(TutorialChecker).IsAssignableFrom(type) || type.GetConstructor(Type.EmptyTypes) == null)
+				{
+					continue;
+				}
+
+				TutorialChecker trigger = (TutorialChecker)Activator.CreateInstance(type);
+				trigger.data = data;
+				trigger.name = data.uid;
+				AddTutorialTrigger(trigger);
+			}
+		}
+
 		protected override void OnViewShutdown()
 		{
 			if (currentTutorial != null)
@@ -82,6 +120,7 @@ namespace Bellanor
 				currentTutorial = null;
 			}
 			_triggers.Clear();
+			_queued = false;
 		}
 	}
 }
