@@ -153,6 +153,57 @@ namespace Bellanor.Tests
             }
         }
 
+        [Fact]
+        public void ANewPlayerIsAskedForANameByTheTutorialThatThenIsDone()
+        {
+            // the starting user, without a name and with the tutorial name_player not done
+            var user = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(UserFile()));
+            user["playername"] = "";
+            user["level"] = 8L;
+            ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue; // bit 31 (name_player) clear
+            string file = Path.Combine(Path.GetTempPath(), "bellanor-user-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, MiniJSON.Json.Serialize(user));
+            try
+            {
+                using (var run = new Run(development: false, userFile: file, connectToServer: true))
+                {
+                    Assert.True(run.RunUntil(() => run.InShop, 3000), "the shop was not reached");
+                    int index = Game.instance.data.tutorials["name_player"].index;
+                    Assert.False(Game.instance.user.Tutorials.HasFlag(index));
+
+                    // the tutorial asks for a name
+                    Assert.True(run.RunUntil(() => run.Has("AlertPopupControl/inputField"), 300), run.Tree());
+                    run.Frames(2);
+                    run.Type("AlertPopupControl/inputField", "Bjorn");
+                    run.Click("AlertPopupControl/positiveButton");
+
+                    Assert.True(run.RunUntil(() => Game.instance.user.Tutorials.HasFlag(index), 300), run.Tree());
+                    Assert.Equal("Bjorn", Game.instance.user.PlayerName.value);
+                    Assert.Equal("Bjorn", run.server.User["playername"]);
+                    var setTutorial = run.Received("SetTutorial");
+                    Assert.Equal((long)index, Convert.ToInt64(setTutorial["flag"]));
+                    long flag1 = Convert.ToInt64(((Dictionary<string, object>)run.server.User["tutorials"])["flag1"]);
+                    Assert.NotEqual(0L, flag1 & (1L << index));
+                    Assert.True(run.RunUntil(() => Game.instance.views.GetLayoutView<ViewTutorial>().currentTutorial == null, 120));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        static string UserFile()
+        {
+            string dir = AppContext.BaseDirectory;
+            for (int i = 0; i < 8 && dir != null; i++, dir = Path.GetDirectoryName(dir))
+            {
+                string p = Path.Combine(dir, "stubs", "GameServer", "Data", "user.json");
+                if (File.Exists(p)) return p;
+            }
+            throw new FileNotFoundException("stubs/GameServer/Data/user.json");
+        }
+
         // The server stand-in (its own starting user file if given) and the game from Bootstrap, either
         // pointed at that server or at a port where nothing listens; a development build when asked.
         sealed class Run : IDisposable
