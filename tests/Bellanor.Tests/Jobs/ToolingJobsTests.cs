@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using Bellanor;
 using Opencoding.Console;
 using Player;
+using UnityEngine;
 using Xunit;
 
 namespace Bellanor.Tests
@@ -157,12 +158,12 @@ namespace Bellanor.Tests
         public void ANewPlayerIsAskedForANameByTheTutorialThatThenIsDone()
         {
             // the starting user, without a name and with the tutorial name_player not done
-            var user = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(UserFile()));
-            user["playername"] = "";
-            user["level"] = 8L;
-            ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue; // bit 31 (name_player) clear
-            string file = Path.Combine(Path.GetTempPath(), "bellanor-user-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(file, MiniJSON.Json.Serialize(user));
+            string file = UserFileWith(user =>
+            {
+                user["playername"] = "";
+                user["level"] = 8L;
+                ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue; // bit 31 (name_player) clear
+            });
             try
             {
                 using (var run = new Run(development: false, userFile: file, connectToServer: true))
@@ -191,6 +192,82 @@ namespace Bellanor.Tests
             {
                 File.Delete(file);
             }
+        }
+
+        [Fact]
+        public void ATutorialWhoseGoalIsAlreadyMetIsDoneWithoutBeingShown()
+        {
+            // name_player not done, but the player has a name already
+            string file = UserFileWith(user =>
+            {
+                user["level"] = 8L;
+                ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue;
+            });
+            try
+            {
+                using (var run = new Run(development: false, userFile: file, connectToServer: true))
+                {
+                    Assert.True(run.RunUntil(() => run.InShop, 3000), "the shop was not reached");
+                    int index = Game.instance.data.tutorials["name_player"].index;
+                    Assert.True(run.RunUntil(() => run.Received("SetTutorial") != null, 300), run.Tree());
+                    Assert.Equal((long)index, Convert.ToInt64(run.Received("SetTutorial")["flag"]));
+                    Assert.True(Game.instance.user.Tutorials.HasFlag(index));
+                    Assert.False(run.Has("AlertPopupControl/inputField"));
+                    Assert.Null(run.Received("RenamePlayer"));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void TheStaticDataTablesHoldWhatTheJobsRead()
+        {
+            using (var game = GameSession.InShop())
+            {
+                StaticData data = Game.instance.data;
+                Assert.NotEmpty(data.items);
+                Assert.NotEmpty(data.modules);
+                Assert.NotEmpty(data.customers);
+                Assert.NotEmpty(data.workers);
+                Assert.NotEmpty(data.shopLevels);
+                Assert.NotEmpty(data.tutorials);
+
+                // each tutorial: its own flag in the range Flags keeps, its checker class and that checker's prefab;
+                // the server stand-in's starting user has done every one
+                var tutorials = (Dictionary<string, object>)game.server.User["tutorials"];
+                var seen = new HashSet<int>();
+                foreach (TutorialData tutorial in data.tutorials.Values)
+                {
+                    Assert.InRange(tutorial.index, 0, 254);
+                    Assert.True(seen.Add(tutorial.index), "two tutorials share flag " + tutorial.index);
+                    Type checker = typeof(Game).Assembly.GetType("Bellanor." + tutorial.uid);
+                    Assert.True(checker != null && typeof(TutorialChecker).IsAssignableFrom(checker), "no checker for " + tutorial.uid);
+                    var instance = Activator.CreateInstance(checker);
+                    var nameField = typeof(TimeDelayTutorial).GetField("_tutorialName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                    if (instance is TimeDelayTutorial)
+                    {
+                        string prefab = (string)nameField.GetValue(instance);
+                        GameObject go = Game.instance.assets.LoadGameObject(prefab);
+                        Assert.True(go != null && go.GetComponent<Tutorial>() != null, "no tutorial prefab " + prefab);
+                    }
+                    long bits = Convert.ToInt64(tutorials["flag" + (tutorial.index / 32 + 1)]);
+                    Assert.NotEqual(0L, bits & (1L << (tutorial.index % 32)));
+                    Assert.True(game.user.Tutorials.HasFlag(tutorial.index));
+                }
+            }
+        }
+
+        // A copy of the server stand-in's starting user, changed.
+        static string UserFileWith(Action<Dictionary<string, object>> change)
+        {
+            var user = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(UserFile()));
+            change(user);
+            string file = Path.Combine(Path.GetTempPath(), "bellanor-user-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, MiniJSON.Json.Serialize(user));
+            return file;
         }
 
         static string UserFile()
