@@ -43,6 +43,8 @@ namespace Bellanor.Tests
                 Assert.Equal(Md5.Hash("secret"), signIn["authToken"]);
                 Assert.Equal("ws://127.0.0.1:" + run.server.Port, Game.instance.gameCookie.GetString("ccserver"));
                 Assert.True(run.RunUntil(() => run.InShop, 3000), "the shop was not reached");
+                // a final build has no cheat button
+                Assert.False(run.Has("PlayerHudControl/buttonCheat"));
             }
         }
 
@@ -59,6 +61,10 @@ namespace Bellanor.Tests
                 run.Frames(2);
                 Assert.Null(Game.instance.views.GetView<ViewCheats>());
                 Assert.True(Bootstrap.instance.debugDisplay);
+                run.Frames(125);
+                Assert.True(Bootstrap.instance.GetComponent<FpsDisplay>().averagefps > 0);
+                // the console cannot be activated while it is not shown
+                Assert.False(DebugConsole.instance.Activate());
 
                 OpenCheats(run);
                 long gold = Game.instance.user.Gold.value;
