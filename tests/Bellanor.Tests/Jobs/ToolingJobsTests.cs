@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using Bellanor;
 using Opencoding.Console;
 using Player;
+using UnityEngine;
 using Xunit;
 
 namespace Bellanor.Tests
@@ -42,6 +43,8 @@ namespace Bellanor.Tests
                 Assert.Equal(Md5.Hash("secret"), signIn["authToken"]);
                 Assert.Equal("ws://127.0.0.1:" + run.server.Port, Game.instance.gameCookie.GetString("ccserver"));
                 Assert.True(run.RunUntil(() => run.InShop, 3000), "the shop was not reached");
+                // a final build has no cheat button
+                Assert.False(run.Has("PlayerHudControl/buttonCheat"));
             }
         }
 
@@ -58,6 +61,10 @@ namespace Bellanor.Tests
                 run.Frames(2);
                 Assert.Null(Game.instance.views.GetView<ViewCheats>());
                 Assert.True(Bootstrap.instance.debugDisplay);
+                run.Frames(125);
+                Assert.True(Bootstrap.instance.GetComponent<FpsDisplay>().averagefps > 0);
+                // the console cannot be activated while it is not shown
+                Assert.False(DebugConsole.instance.Activate());
 
                 OpenCheats(run);
                 long gold = Game.instance.user.Gold.value;
@@ -151,6 +158,133 @@ namespace Bellanor.Tests
                 Assert.Null(run.SkipErrors("ViewCheats.Crash"));
                 Assert.Null(run.Received("ReportError"));
             }
+        }
+
+        [Fact]
+        public void ANewPlayerIsAskedForANameByTheTutorialThatThenIsDone()
+        {
+            // the starting user, without a name and with the tutorial name_player not done
+            string file = UserFileWith(user =>
+            {
+                user["playername"] = "";
+                user["level"] = 8L;
+                ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue; // bit 31 (name_player) clear
+            });
+            try
+            {
+                using (var run = new Run(development: false, userFile: file, connectToServer: true))
+                {
+                    Assert.True(run.RunUntil(() => run.InShop, 3000), "the shop was not reached");
+                    int index = Game.instance.data.tutorials["name_player"].index;
+                    Assert.False(Game.instance.user.Tutorials.HasFlag(index));
+
+                    // the tutorial asks for a name
+                    Assert.True(run.RunUntil(() => run.Has("AlertPopupControl/inputField"), 300), run.Tree());
+                    run.Frames(2);
+                    run.Type("AlertPopupControl/inputField", "Bjorn");
+                    run.Click("AlertPopupControl/positiveButton");
+
+                    Assert.True(run.RunUntil(() => Game.instance.user.Tutorials.HasFlag(index), 300), run.Tree());
+                    Assert.Equal("Bjorn", Game.instance.user.PlayerName.value);
+                    Assert.Equal("Bjorn", run.server.User["playername"]);
+                    var setTutorial = run.Received("SetTutorial");
+                    Assert.Equal((long)index, Convert.ToInt64(setTutorial["flag"]));
+                    long flag1 = Convert.ToInt64(((Dictionary<string, object>)run.server.User["tutorials"])["flag1"]);
+                    Assert.NotEqual(0L, flag1 & (1L << index));
+                    Assert.True(run.RunUntil(() => Game.instance.views.GetLayoutView<ViewTutorial>().currentTutorial == null, 120));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void ATutorialWhoseGoalIsAlreadyMetIsDoneWithoutBeingShown()
+        {
+            // name_player not done, but the player has a name already
+            string file = UserFileWith(user =>
+            {
+                user["level"] = 8L;
+                ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue;
+            });
+            try
+            {
+                using (var run = new Run(development: false, userFile: file, connectToServer: true))
+                {
+                    Assert.True(run.RunUntil(() => run.InShop, 3000), "the shop was not reached");
+                    int index = Game.instance.data.tutorials["name_player"].index;
+                    Assert.True(run.RunUntil(() => run.Received("SetTutorial") != null, 300), run.Tree());
+                    Assert.Equal((long)index, Convert.ToInt64(run.Received("SetTutorial")["flag"]));
+                    Assert.True(Game.instance.user.Tutorials.HasFlag(index));
+                    Assert.False(run.Has("AlertPopupControl/inputField"));
+                    Assert.Null(run.Received("RenamePlayer"));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void TheStaticDataTablesHoldWhatTheJobsRead()
+        {
+            using (var game = GameSession.InShop())
+            {
+                StaticData data = Game.instance.data;
+                Assert.NotEmpty(data.items);
+                Assert.NotEmpty(data.modules);
+                Assert.NotEmpty(data.customers);
+                Assert.NotEmpty(data.workers);
+                Assert.NotEmpty(data.shopLevels);
+                Assert.NotEmpty(data.tutorials);
+
+                // each tutorial: its own flag in the range Flags keeps, its checker class and that checker's prefab;
+                // the server stand-in's starting user has done every one
+                var tutorials = (Dictionary<string, object>)game.server.User["tutorials"];
+                var seen = new HashSet<int>();
+                foreach (TutorialData tutorial in data.tutorials.Values)
+                {
+                    Assert.InRange(tutorial.index, 0, 254);
+                    Assert.True(seen.Add(tutorial.index), "two tutorials share flag " + tutorial.index);
+                    Type checker = typeof(Game).Assembly.GetType("Bellanor." + tutorial.uid);
+                    Assert.True(checker != null && typeof(TutorialChecker).IsAssignableFrom(checker), "no checker for " + tutorial.uid);
+                    var instance = Activator.CreateInstance(checker);
+                    var nameField = typeof(TimeDelayTutorial).GetField("_tutorialName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                    if (instance is TimeDelayTutorial)
+                    {
+                        string prefab = (string)nameField.GetValue(instance);
+                        GameObject go = Game.instance.assets.LoadGameObject(prefab);
+                        Assert.True(go != null && go.GetComponent<Tutorial>() != null, "no tutorial prefab " + prefab);
+                    }
+                    long bits = Convert.ToInt64(tutorials["flag" + (tutorial.index / 32 + 1)]);
+                    Assert.NotEqual(0L, bits & (1L << (tutorial.index % 32)));
+                    Assert.True(game.user.Tutorials.HasFlag(tutorial.index));
+                }
+            }
+        }
+
+        // A copy of the server stand-in's starting user, changed.
+        static string UserFileWith(Action<Dictionary<string, object>> change)
+        {
+            var user = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(UserFile()));
+            change(user);
+            string file = Path.Combine(Path.GetTempPath(), "bellanor-user-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, MiniJSON.Json.Serialize(user));
+            return file;
+        }
+
+        static string UserFile()
+        {
+            string dir = AppContext.BaseDirectory;
+            for (int i = 0; i < 8 && dir != null; i++, dir = Path.GetDirectoryName(dir))
+            {
+                string p = Path.Combine(dir, "stubs", "GameServer", "Data", "user.json");
+                if (File.Exists(p)) return p;
+            }
+            throw new FileNotFoundException("stubs/GameServer/Data/user.json");
         }
 
         // The server stand-in (its own starting user file if given) and the game from Bootstrap, either
