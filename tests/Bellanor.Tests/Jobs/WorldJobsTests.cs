@@ -13,6 +13,7 @@ namespace Bellanor.Tests
         const string CityNav = "ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/";
         const string Window = "WindowManager/stacksManager/fullscreenStack/stack/";
         const string Finder = Window + "CityFinderControl/";
+        const string Roulette = "ViewManager/LayoutRoulette/ViewRoulette/roulettePanel/RouletteControl/";
 
         static string Log = "";
 
@@ -119,6 +120,41 @@ namespace Bellanor.Tests
                 Assert.Equal(2, ((List<object>)game.server.World["cities"]).Count);
                 Assert.Equal("", (string)game.server.User["city"]);
                 Assert.True(string.IsNullOrEmpty(game.user.City.name));
+            }
+        }
+
+        // The shopkeeper's card (the player button of the top panel) leads to the roulette.
+        static void OpenRoulette(GameSession game)
+        {
+            game.Click("ViewManager/LayoutWorkshop/ViewTopPanel/topPanel/PlayerHudControl/buttonPlayer");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 100), game.Tree());
+            game.Frames(2);
+            game.Click(Window + "DetailShopkeeperControl/rouletteButton");
+            Assert.True(game.RunUntil(() => Bellanor.Game.instance.gameMachine.InIn<StateRoulette>() && !Bellanor.Game.instance.views.IsInTransition(), 600), "the roulette was not reached");
+            game.Frames(2);
+        }
+
+        [Fact]
+        public void SpinTheRoulette()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenRoulette(game);
+                Assert.Contains("freeSpinsText \"Spin x1\"", game.Tree());
+
+                game.Click(Roulette + "rollButton");
+                Assert.True(game.RunUntil(() => (long)game.user.Roulette.ConsecutiveSpins == 1, 200), "no UpdateRouletteEvent");
+                // the wheel turns and stops on the slot of the reward the server chose
+                var wheel = UnityEngine.Object.FindObjectOfType<RouletteControl>().rouletteObjControl;
+                Assert.True(game.RunUntil(() => wheel.items.Any(i => i.mode == RouletteItemControl.Mode.Won), 600), game.Tree());
+                var won = wheel.items.Single(i => i.mode == RouletteItemControl.Mode.Won).reward;
+                Assert.Contains("\"type\":\"" + won.type.ToString().ToLower() + "\"", game.server.Frames().Last(f => f.Contains("SpinRouletteEvent")));
+
+                // the stand-in's roulette gives 100 gold or 5 gems; the free spin is used up
+                Assert.True(game.user.Gold == 5100 || game.user.Gems == 105);
+                var roulette = (Dictionary<string, object>)game.server.User["roulette"];
+                Assert.Equal(0L, (long)roulette["spins"]);
+                Assert.Equal(0L, (long)game.user.Roulette.TotalSpins);
             }
         }
     }
