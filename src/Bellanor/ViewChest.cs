@@ -67,6 +67,34 @@ namespace Bellanor
 			this._chestControl.openChestText = this.openChestText;
 			this._chestControl.confirmControl = this.confirmControl;
 			this._chestControl.confirmBubble = this.keyAnim.gameObject;
+			AddChestButtons();
+		}
+
+		// The chest room's prefab held one button (count, glow, key icon) per chest of the static data.
+		private void AddChestButtons()
+		{
+			int count = Game.instance.data.Chests.Count;
+			if (this._chestControl.chestsButtons.Length != 0)
+			{
+				return;
+			}
+			this._chestControl.chestsButtons = new ButtonToggleController[count];
+			this._chestControl.chestsQuantity = new TextMeshProUGUI[count];
+			this._chestControl.chestsGlow = new UIGlow[count];
+			this._chestControl.keyIcons = new Image[count];
+			for (int i = 0; i < count; i++)
+			{
+				GameObject button = new GameObject(Game.instance.data.Chests[i].uid, typeof(RectTransform), typeof(Button));
+				button.transform.SetParent(this._chestControl.chestsButtonsPanel, false);
+				this._chestControl.chestsButtons[i] = button.AddComponent<ButtonToggleController>();
+				this._chestControl.chestsGlow[i] = button.AddComponent<UIGlow>();
+				GameObject quantity = new GameObject("quantity", typeof(RectTransform));
+				quantity.transform.SetParent(button.transform, false);
+				this._chestControl.chestsQuantity[i] = quantity.AddComponent<TextMeshProUGUI>();
+				GameObject key = new GameObject("keyIcon", typeof(RectTransform));
+				key.transform.SetParent(button.transform, false);
+				this._chestControl.keyIcons[i] = key.AddComponent<Image>();
+			}
 		}
 
 		protected override void OnViewHide()

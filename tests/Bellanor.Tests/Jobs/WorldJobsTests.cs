@@ -157,5 +157,46 @@ namespace Bellanor.Tests
                 Assert.Equal(0L, (long)game.user.Roulette.TotalSpins);
             }
         }
+
+        // The chest room is reached from the tavern's navigation bar.
+        static void OpenChestRoom(GameSession game)
+        {
+            game.Click(Shop + "TavernButton");
+            Assert.True(game.RunUntil(() => Bellanor.Game.instance.gameMachine.InIn<StateTavern>() && !Bellanor.Game.instance.views.IsInTransition(), 600), "the tavern was not reached");
+            game.Frames(2);
+            game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/chests");
+            Assert.True(game.RunUntil(() => Bellanor.Game.instance.gameMachine.InIn<StateChest>() && !Bellanor.Game.instance.views.IsInTransition(), 600), "the chest room was not reached");
+            game.Frames(5);
+        }
+
+        static long Quantity(Dictionary<string, object> server, string uid)
+        {
+            var item = ((List<object>)server["inventory"]).Cast<Dictionary<string, object>>().FirstOrDefault(i => (string)i["uid"] == uid);
+            return item == null ? 0 : (long)item["q"];
+        }
+
+        [Fact]
+        public void OpenAChestWithItsKey()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenChestRoom(game);
+                var chest = game.user.FindInventoryItemProxyByUid("chest_wood");
+                var key = game.user.FindInventoryItemProxyByUid("key_chest_wood");
+                Assert.Equal(1L, chest.Quantity);
+                Assert.Equal(1L, key.Quantity);
+                long gems = game.user.Gems;
+
+                // with a key the open button uses it (no gems)
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("OpenChestEvent")), 200), "no OpenChest");
+                Assert.True(game.RunUntil(() => chest.Quantity == 0 && key.Quantity == 0, 100));
+
+                Assert.Equal(gems, game.user.Gems.value);
+                Assert.Equal(0L, Quantity(game.server.User, "chest_wood"));
+                Assert.Equal(0L, Quantity(game.server.User, "key_chest_wood"));
+                Assert.Contains("{\"command\":\"OpenChest\",\"itemUid\":\"chest_wood\"}", game.server.Frames().Select(f => f.Substring(2)));
+            }
+        }
     }
 }
