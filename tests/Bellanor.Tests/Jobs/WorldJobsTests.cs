@@ -198,5 +198,25 @@ namespace Bellanor.Tests
                 Assert.Contains("{\"command\":\"OpenChest\",\"itemUid\":\"chest_wood\"}", game.server.Frames().Select(f => f.Substring(2)));
             }
         }
+
+        [Fact]
+        public void VisitACityFromTheCityFinder()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenCityFinder(game);
+                game.Click(Finder + "joinCityListView/Content/CityFinderItemControl/visitButton");
+                Assert.True(game.RunUntil(() => Bellanor.Game.instance.views.IsInReadyLayout<LayoutVisitCity>(), 600), game.Tree());
+
+                Assert.Equal("Rivermoor", (string)Bellanor.Game.instance.currentCity.name);
+                Assert.True(string.IsNullOrEmpty(game.user.City.name));
+                Assert.Contains(game.server.Frames(), f => f.Contains("GetCityInfoEvent") && f.Contains("Rivermoor"));
+
+                // the visit's back button returns to the player's own city view
+                game.Frames(2);
+                game.Click("ViewManager/LayoutVisitCity/ViewVisit/backButton");
+                Assert.True(game.RunUntil(() => Bellanor.Game.instance.views.IsInReadyLayout<LayoutCity>(), 600), game.Tree());
+            }
+        }
     }
 }
