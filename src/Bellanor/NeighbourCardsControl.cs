@@ -10,6 +10,7 @@ namespace Bellanor
 	public class NeighbourCardsControl : Control
 	{
 		public ListView listView;
+		public NeighbourCardControl neighbourCardPrefab;
 		// -----------------------------------------------
 		// -----------------------------------------------
 		public Action<object>							onNeighbourCardSelected;
@@ -19,6 +20,8 @@ namespace Bellanor
 		protected override void Start()
 		{
 			base.Start();
+			// the list's rows, as the prefab set them
+			listView.itemPrefab = neighbourCardPrefab;
 
 			listView.onObjectSelected += OnSelectedObjectChange;
 
