@@ -185,5 +185,23 @@ namespace Bellanor.Tests
                 Assert.True(game.user.FindSlotByIndex(3).Locked.value);
             }
         }
+    
+        [Fact]
+        public void ACraftTheServerRefusesEndsOutOfSync()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // the server's iron is gone (spent on another device); the client still shows its old stock
+                ServerResource(game, "iron")["stored"] = 0L;
+                ViewInventory inventory = Game.instance.views.ViewCreate<ViewInventory>();
+                inventory.contextObject = game.user.FindSlotByIndex(0);
+                inventory.CraftItem(game.user.FindInventoryItemByUid("shortsword"));
+                Assert.Equal("shortsword", (string)game.user.FindSlotByIndex(0).Uid);
+
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Out of sync\""), 120), game.Tree());
+                Assert.True(string.IsNullOrEmpty((string)ServerSlot(game, 0)["type"]));
+                Assert.Equal(0L, (long)ServerResource(game, "iron")["stored"]);
+            }
+        }
     }
 }
