@@ -90,7 +90,6 @@ namespace UnityEngine
         public Component GetComponent(Type type)
         {
             foreach (var c in m_Components) if (Fits(c, type)) return c;
-            if (Prefabs.IsBlank(this) && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface) return AddComponent(type);
             return null;
         }
         public Component GetComponent(string type)
