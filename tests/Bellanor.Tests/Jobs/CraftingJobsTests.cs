@@ -51,7 +51,7 @@ namespace Bellanor.Tests
                 Assert.DoesNotContain("Slot add craft", game.Tree());
             }
         }
-    
+
         // Starts crafting `item` in slot `index` the way a card press in the crafting inventory does (ViewInventory.CraftItem).
         // The inventory screen itself cannot be shown: its filters read toggles and filter controls that only its prefab held.
         static void StartCraft(GameSession game, int index, string item)
@@ -93,7 +93,7 @@ namespace Bellanor.Tests
                 Assert.True(game.user.FindSlotByIndex(0).IsFree);
             }
         }
-    
+
         static Dictionary<string, object> ServerResource(GameSession game, string uid)
         {
             return ((List<object>)game.server.User["resources"]).Cast<Dictionary<string, object>>().First(r => (string)r["uid"] == uid);
@@ -118,7 +118,7 @@ namespace Bellanor.Tests
                 Assert.Equal((stored + inBins).ToString(), counter.resourceQuantity.text);
             }
         }
-    
+
         [Fact]
         public void CancelACraftGivesBackHalfItsResources()
         {
@@ -159,7 +159,7 @@ namespace Bellanor.Tests
                 Assert.Equal(fragments - 1, (long)game.server.User["bpf"]);
             }
         }
-    
+
         [Fact]
         public void TooLittleGoldLeavesTheSlotToGems()
         {
@@ -185,7 +185,7 @@ namespace Bellanor.Tests
                 Assert.True(game.user.FindSlotByIndex(3).Locked.value);
             }
         }
-    
+
         [Fact]
         public void ACraftTheServerRefusesEndsOutOfSync()
         {
