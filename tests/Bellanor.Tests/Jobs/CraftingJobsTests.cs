@@ -51,7 +51,7 @@ namespace Bellanor.Tests
                 Assert.DoesNotContain("Slot add craft", game.Tree());
             }
         }
-    
+
         // Starts crafting `item` in slot `index` the way a card press in the crafting inventory does (ViewInventory.CraftItem).
         // The inventory screen itself cannot be shown: its filters read toggles and filter controls that only its prefab held.
         static void StartCraft(GameSession game, int index, string item)
@@ -93,7 +93,7 @@ namespace Bellanor.Tests
                 Assert.True(game.user.FindSlotByIndex(0).IsFree);
             }
         }
-    
+
         static Dictionary<string, object> ServerResource(GameSession game, string uid)
         {
             return ((List<object>)game.server.User["resources"]).Cast<Dictionary<string, object>>().First(r => (string)r["uid"] == uid);
@@ -118,7 +118,7 @@ namespace Bellanor.Tests
                 Assert.Equal((stored + inBins).ToString(), counter.resourceQuantity.text);
             }
         }
-    
+
         [Fact]
         public void CancelACraftGivesBackHalfItsResources()
         {
@@ -159,7 +159,7 @@ namespace Bellanor.Tests
                 Assert.Equal(fragments - 1, (long)game.server.User["bpf"]);
             }
         }
-    
+
         [Fact]
         public void TooLittleGoldLeavesTheSlotToGems()
         {
@@ -183,6 +183,24 @@ namespace Bellanor.Tests
                 Assert.Equal(gems - 10, (long)game.server.User["gems"]);
                 Assert.Equal(100L, (long)game.server.User["gold"]);
                 Assert.True(game.user.FindSlotByIndex(3).Locked.value);
+            }
+        }
+
+        [Fact]
+        public void ACraftTheServerRefusesEndsOutOfSync()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // the server's iron is gone (spent on another device); the client still shows its old stock
+                ServerResource(game, "iron")["stored"] = 0L;
+                ViewInventory inventory = Game.instance.views.ViewCreate<ViewInventory>();
+                inventory.contextObject = game.user.FindSlotByIndex(0);
+                inventory.CraftItem(game.user.FindInventoryItemByUid("shortsword"));
+                Assert.Equal("shortsword", (string)game.user.FindSlotByIndex(0).Uid);
+
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Out of sync\""), 120), game.Tree());
+                Assert.True(string.IsNullOrEmpty((string)ServerSlot(game, 0)["type"]));
+                Assert.Equal(0L, (long)ServerResource(game, "iron")["stored"]);
             }
         }
     }
