@@ -159,5 +159,24 @@ namespace Bellanor.Tests
                 Assert.Equal("carpenter", (string)game.user.Employees[1].Uid);
             }
         }
+            // P17: the furniture screen's banner "upgrade shop", then the detail's gold price expand the shop.
+        [Fact]
+        public void ShopIsExpandedWithGold()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                long level = game.user.ShopLevel.value, gold = game.user.Gold;
+
+                Press(game, Nav + "modules");
+                Press(game, Fullscreen + "ModuleControl/CardsListHalfControl/ModuleBannerControl/addModuleButton");
+                Press(game, Fullscreen + "DetailUpgradeShopControl/goldButton");
+
+                Assert.True(game.RunUntil(() => game.user.ShopLevel.value == level + 1, 200), game.Tree());
+                Assert.True(game.user.Gold < gold);
+                Assert.Equal(level + 1, (long)game.server.User["sLevel"]);
+                Assert.Equal(game.user.Gold, (long)game.server.User["gold"]);
+            }
+        }
     }
 }
