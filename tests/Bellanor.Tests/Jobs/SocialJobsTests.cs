@@ -95,6 +95,28 @@ namespace Bellanor.Tests
             }
         }
 
+        // P31: a row of the rankings opens that player's profile (GetUserInfo): name, level, xp and city.
+        [Fact]
+        public void RankingRowOpensThatPlayersProfile()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.Click(Hud + "buttonRankings");
+                game.Frames(30);
+                game.Click(Window + "RankingsControl/worldTab");
+                Assert.True(game.RunUntil(() => Sub(game, "worldListView").Contains("nameTxt \"Ana\""), 120), game.Tree());
+                // the rows share one name, so a path reaches only the first: press Ana's row's button as the player's touch would
+                var content = Player.Host.Find(Window + "RankingsControl/worldListView/Content");
+                var row = content.GetComponentsInChildren<RankingControl>().First(r => r.nameTxt.text == "Ana");
+                row.selectionButton.button.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Sub(game, "DetailShopkeeperControl").Contains("playerNameTag \"Ana\""), 120), game.Tree());
+                string profile = Sub(game, "DetailShopkeeperControl");
+                Assert.Contains("worldMemberCityName \"Rivermoor\"", profile);
+                Assert.Contains("progressText \"1,200", profile);
+                Assert.Contains("Big>5\"", profile);
+            }
+        }
+
         // P37: a game option pressed in the settings is shown switched and kept by the server (SaveSetting).
         [Fact]
         public void GameOptionIsSwitchedAndSavedOnTheServer()
