@@ -13,7 +13,8 @@ namespace GameServer
 
         Dictionary<string, object> Player(string idOrName)
         {
-            // the client asks by the player's name in lower case (RankingsControl, ChatPlayerControl)
+            // the client asks by the player's name in lower case (RankingsControl), or by the chat's "<name>#<tag>" (ChatPlayerControl)
+            if (idOrName != null && idOrName.IndexOf('#') > 0) idOrName = idOrName.Substring(0, idOrName.IndexOf('#'));
             if (idOrName == S(Get(User, "id")) || string.Equals(idOrName, S(Get(User, "playername")), StringComparison.OrdinalIgnoreCase)) return UserAsPlayer();
             return Players().FirstOrDefault(p => S(Get(p, "id")) == idOrName || string.Equals(S(Get(p, "playername")), idOrName, StringComparison.OrdinalIgnoreCase));
         }
@@ -254,7 +255,8 @@ namespace GameServer
             Register("ChatMessage", (c, ev) =>
             {
                 long target = L(Get(c, "target"));
-                var msg = D("target", target, "senderId", S(Get(User, "id")) ?? "", "senderName", S(Get(User, "playername")) ?? "",
+                // the sender's name as the chat shows it: "<playername>#<tag>" (ChatPlayerControl cuts at '#')
+            var msg = D("target", target, "senderId", S(Get(User, "id")) ?? "", "senderName", (S(Get(User, "playername")) ?? "") + "#" + (S(Get(User, "id")) ?? ""),
                     "text", S(Get(c, "text")) ?? "", "cityId", target == 1 ? S(Get(User, "city")) ?? "" : "",
                     "level", L(Get(User, "level")), "pvpRank", L(Get(User, "pvpRank")), "time", Now);
                 List(World, "chat").Add(msg);
