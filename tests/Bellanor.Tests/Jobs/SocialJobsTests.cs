@@ -77,6 +77,48 @@ namespace Bellanor.Tests
             }
         }
 
+        // P30: with a city joined (the tutorial investments open the city, its finder joins Rivermoor) the chat
+        // connects; the navigation bar's chat opens it with the channels' populations (ChatUpdate), and a typed
+        // message goes to the server's world channel.
+        [Fact]
+        public void ChatOpensOnceInACityAndSendsAMessage()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.server.User["gold"] = 20000L;
+                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 20000L } });
+                Assert.True(game.RunUntil(() => game.user.Gold == 20000, 100));
+                while (!game.user.UnlockedCity())
+                {
+                    long before = game.user.TutorialInvest;
+                    game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TutInvestButton");
+                    Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100));
+                }
+                game.Frames(2);
+                game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CityButton");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600));
+                const string cityNav = "ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/";
+                game.Click(cityNav + "cityFinder");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200));
+                game.Frames(2);
+                game.Click(Window + "CityFinderControl/joinCityListView/Content/CityFinderItemControl/joinButton");
+                Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200));
+                Assert.True(Game.instance.chat.isConnected);
+                game.Frames(5);
+
+                game.Click(cityNav + "buttonsLayout/chat");
+                Assert.True(game.RunUntil(() => Sub(game, "ChatControl").Contains("Chat city title (3)"), 120), game.Tree());
+                Assert.Contains("Chat world title (4)", Sub(game, "ChatControl"));
+
+                game.Type("WindowManager/UIHudContent/ChatControl/chatInput", "Hello Rivermoor");
+                var chat = (List<object>)game.server.World["chat"];
+                Assert.True(game.RunUntil(() => chat.Cast<Dictionary<string, object>>().Any(m => (string)m["text"] == "Hello Rivermoor"), 120));
+                var sent = chat.Cast<Dictionary<string, object>>().Last();
+                Assert.Equal(0L, sent["target"]);
+                Assert.Equal(game.server.User["id"], sent["senderId"]);
+            }
+        }
+
         // P33: the world tab of the rankings lists the players by networth, from the server's GetRankings.
         [Fact]
         public void RankingsListThePlayersOfTheWorldByNetworth()
