@@ -8,6 +8,7 @@ reads   tools/staticdata/staticdata.json  (rows of every StaticData table)
 writes  src/Assets/StreamingAssets/bundles/win/high/staticdata/staticdata.bytes
         src/Assets/StreamingAssets/bundles/win/high/staticdata/staticdata_hash.txt
         src/Assets/Resources/Languages/en.bytes
+        src/Assets/Resources/Languages/<lang>.bytes for each texts.<lang>.json
 
 The files are in the .NET BinaryReader form that StaticData.DeSerialize
 (src/CodeSmith/StaticData.cs) and TextData.DeSerialize
@@ -1266,7 +1267,17 @@ def main():
     staticdata = build_staticdata(load(os.path.join(HERE, "staticdata.json")))
     write(os.path.join(STATICDATA_DIR, "staticdata.bytes"), staticdata)
     write(os.path.join(STATICDATA_DIR, "staticdata_hash.txt"), hashlib.md5(staticdata).hexdigest().encode("ascii"))
-    write(os.path.join(LANGUAGES_DIR, "en.bytes"), build_texts(load(os.path.join(HERE, "texts.json"))))
+    english = load(os.path.join(HERE, "texts.json"))
+    write(os.path.join(LANGUAGES_DIR, "en.bytes"), build_texts(english))
+    # texts.<lang>.json: the texts translated into <lang>, written over the English ones
+    for name in sorted(os.listdir(HERE)):
+        parts = name.split(".")
+        if len(parts) == 3 and parts[0] == "texts" and parts[2] == "json":
+            translated = json.loads(json.dumps(english))
+            for dictionary, texts in load(os.path.join(HERE, name)).items():
+                if not dictionary.startswith("_"):
+                    translated.setdefault(dictionary, {}).update(texts)
+            write(os.path.join(LANGUAGES_DIR, parts[1] + ".bytes"), build_texts(translated))
     return 0
 
 
