@@ -179,6 +179,31 @@ namespace Bellanor.Tests
             }
         }
 
+        // P37: a language chosen in the settings is confirmed; the game takes its texts and signs in again.
+        [Fact]
+        public void LanguageChosenInTheSettingsChangesTheTexts()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.Equal("en", Game.instance.currentLanguage);
+                game.Click(Hud + "buttonSettings");
+                game.Frames(30);
+                game.Click(Window + "SettingsControl/languageButton");
+                game.Frames(5);
+                // one row a language, all named alike: press the French row's button as the player's touch would
+                var list = Player.Host.Find(Window + "SettingsControl/languageChangeControl/contentPanel");
+                list.GetComponentsInChildren<LanguageButtonControl>().Single(l => l.language == "fr").languageButton.button.onClick.Invoke();
+                game.Frames(5);
+                Assert.Contains("The game needs to restart.", Sub(game, "AlertPopupControl"));
+                game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
+                Assert.True(game.RunUntil(() => !game.InShopNow, 300), "the game did not sign in again");
+                Assert.Equal("fr", Game.instance.currentLanguage);
+                Assert.Equal("fr", Game.instance.gameCookie.GetString("language"));
+                Assert.Equal("Paramètres", Game.instance.text.GetText("settings_title"));
+                // (the relogged game does not come back to the shop yet: the views stay in transition after a Relog)
+            }
+        }
+
         // P38: the server's XpChangeEvent with a level gained shows the level-up popup and its gems reward.
         [Fact]
         public void LevelGainedShowsTheLevelUpPopup()
