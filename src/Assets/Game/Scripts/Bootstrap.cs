@@ -62,6 +62,7 @@ namespace Bellanor
             Game.Init(soundManager);
 
             CreateManager<CrashHandler>();
+            CreateManager<ScreenshotHelper>();
 
             ReadServerSettings();
 
