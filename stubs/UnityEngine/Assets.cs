@@ -96,6 +96,8 @@ namespace UnityEngine
 
         internal static void Reset() { lock (_cache) _cache.Clear(); }
 
+        internal static string FindFile(string fileName) => File.Exists(Path.Combine(Root, fileName)) ? Path.Combine(Root, fileName) : null;
+
         public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
         public static Object Load(string path, Type systemTypeInstance)
