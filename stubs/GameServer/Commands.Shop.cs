@@ -62,6 +62,7 @@ namespace GameServer
                 ClearSlot(slot);
                 ev.Add(Ev("StoreItemEvent", D("inventoryItem", item)));
                 ev.Add(Ev("SlotUpdateEvent", SlotState(slot)));
+                if (quality > 0) ev.Add(Ev("CraftHighQualityEvent", D("uid", uid, "qual", quality, "slot", L(slot["index"]))));
                 Xp(CraftXp(uid), ev);
             });
             Register("UpgradeLastStoredItem", (c, ev) =>
