@@ -51,5 +51,41 @@ namespace Bellanor.Tests
                 Assert.DoesNotContain("InventoryControl", game.Tree());
             }
         }
+
+        [Fact]
+        public void UpgradeTheLastStoredItemOfExceptionalQuality()
+        {
+            using (var game = GameSession.InShop())
+            {
+                long great = game.user.FindInventoryItemByUid("shortsword").Q1;
+                PressSlot(1);
+                game.Frames(10);
+                game.Click(Cards + "/shortswordCard/selectionButton");
+                Assert.True(game.RunUntil(() => (string)ServerSlot(game, 1)["type"] == "item", 120), game.Tree());
+                ServerSlot(game, 1)["quality"] = 1L; // the server's roll: this craft came out of a better quality
+                game.Frames(5);
+                PressSlot(1);
+                game.Frames(5);
+                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsButton");
+                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).Done, 120));
+                game.Frames(30);
+                PressSlot(1);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("gemsBannerTitle \"Upgrade to\""), 120), game.Tree());
+                long gems = game.user.Gems;
+                Assert.Equal(great + 1, (long)ServerItem(game, "shortsword")["q1"]);
+                game.Click(Event + "/gemsButton");
+                game.Frames(3);
+                if (Host.Find(Event + "/gemsConfirm/confirmButton").activeInHierarchy) game.Click(Event + "/gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => (long)game.user.FindInventoryItemByUid("shortsword").Q2 == 1, 120), game.Tree());
+                InventoryItem sword = game.user.FindInventoryItemByUid("shortsword");
+                Assert.Equal(great, (long)sword.Q1);
+                Assert.Equal(gems - 1, (long)game.server.User["gems"]); // a Great level-1 item: 1 gem
+                Assert.True(game.RunUntil(() => Host.Find(Event + "/positiveButton1") != null && Host.Find(Event + "/positiveButton1").activeInHierarchy, 300), game.Tree());
+                game.Click(Event + "/positiveButton1"); // OK: the popup ends, the events after it are read
+                Assert.Equal(1L, (long)ServerItem(game, "shortsword")["q2"]);
+                Assert.Equal(great, (long)ServerItem(game, "shortsword")["q1"]);
+            }
+        }
     }
 }
