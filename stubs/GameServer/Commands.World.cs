@@ -230,11 +230,13 @@ namespace GameServer
                 string imp = S(Get(c, "improvement")) ?? "";
                 long amount = L(Get(c, "amount"));
                 if (!Pay(c, amount, ev)) { Refuse(ev, "cannot pay the investment"); return; }
+                // the city keeps its investments and investors per building family (City.Investments, GetTopInvestors {family})
+                string family = S(Get(Row("improvements", imp), "family")) ?? imp;
                 var inv = Obj(city, "investments");
-                inv[imp] = L(Get(inv, imp)) + amount;
-                var mine = Obj(Obj(city, "investors"), imp);
+                inv[family] = L(Get(inv, family)) + amount;
+                var mine = Obj(Obj(city, "investors"), family);
                 mine[S(Get(User, "id"))] = L(Get(mine, S(Get(User, "id")))) + amount;
-                ev.Add(Ev("CityInvestmentEvent", D("improvement", imp, "amount", amount, "total", L(inv[imp]))));
+                ev.Add(Ev("CityInvestmentEvent", D("improvement", imp, "amount", amount, "total", L(inv[family]))));
                 ev.Add(Ev("UpdateCityEvent", D("investments", inv)));
             });
             Register("GetTopInvestors", (c, ev) =>
