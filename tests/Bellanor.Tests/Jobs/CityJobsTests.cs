@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.Linq;
+using Bellanor;
+using Xunit;
+
+namespace Bellanor.Tests
+{
+    // P25 city investments, P26 governing the city, P28 city PvE (issue 15).
+    public class CityJobsTests
+    {
+        const string Shop = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
+        const string CityNav = "ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/";
+        const string Window = "WindowManager/stacksManager/fullscreenStack/stack/";
+        const string Finder = Window + "CityFinderControl/";
+
+        static void GiveGold(GameSession game, long gold)
+        {
+            game.server.User["gold"] = gold;
+            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", gold } });
+            Assert.True(game.RunUntil(() => game.user.Gold == gold, 100));
+        }
+
+        // As WorldJobsTests: the tutorial invest button opens the city, the city finder joins Rivermoor.
+        static void JoinRivermoor(GameSession game)
+        {
+            GiveGold(game, 20000);
+            while (!game.user.UnlockedCity())
+            {
+                long before = game.user.TutorialInvest;
+                game.Click(Shop + "TutInvestButton");
+                Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100), "no TutorialInvestEvent");
+            }
+            game.Frames(2);
+            game.Click(Shop + "CityButton");
+            Assert.True(game.RunUntil(() => Bellanor.Game.instance.gameMachine.InIn<StateCity>() && !Bellanor.Game.instance.views.IsInTransition(), 600), "the city was not reached");
+            game.Click(CityNav + "cityFinder");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200), game.Tree());
+            game.Frames(2);
+            game.Click(Finder + "joinCityListView/Content/CityFinderItemControl/joinButton");
+            Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200));
+            game.Frames(30);
+        }
+
+        // A tap on a building of the city map: the InputManager calls the building's InputBehaviour.OnMouseUpWithThreshold.
+        static void PressBuilding(GameSession game, string family)
+        {
+            UnityEngine.Object.FindObjectsOfType<GameCityObject>().First(o => o.name == "building_" + family).OnMouseUpWithThreshold();
+            Assert.True(game.RunUntil(() => game.Tree().Contains("DetailBuildingControl"), 100), game.Tree());
+            game.Frames(5);
+        }
+
+        const string Detail = Window + "DetailBuildingControl/";
+
+        [Fact]
+        public void InvestInACityBuildingAndSeeTheTopInvestors()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                Assert.Contains("building_sawmill", game.Tree());
+
+                PressBuilding(game, "sawmill");
+                Assert.Contains("buildingNameTxt \"Sawmill\"", game.Tree());
+                Assert.Contains("buildingLevel \"1\"", game.Tree());
+                // the top investors tab asks the server (none yet); then the player invests what the next level needs
+                game.Click(Detail + "buildingTopInvestorsButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("\"GetTopInvestors\"")), 100));
+                long gold = game.user.Gold;
+                game.Click(Detail + "investmentGoldButton");
+                Assert.True(game.RunUntil(() => Game.instance.currentCity.investments.GetInvestment("sawmill") == 1000, 100), "no UpdateCityEvent");
+                game.Frames(5);
+
+                Assert.Equal(gold - 1000, game.user.Gold.value);
+                Assert.Equal(gold - 1000, (long)game.server.User["gold"]);
+                Assert.Null(Game.instance.currentCity.GetNextFamilyImprovementData("sawmill")); // the last level is paid
+                var rivermoor = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
+                Assert.Equal(1000L, (long)((Dictionary<string, object>)rivermoor["investments"])["sawmill"]);
+            }
+        }
+    }
+}
