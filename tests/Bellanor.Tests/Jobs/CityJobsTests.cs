@@ -62,7 +62,7 @@ namespace Bellanor.Tests
                 PressBuilding(game, "sawmill");
                 Assert.Contains("buildingNameTxt \"Sawmill\"", game.Tree());
                 Assert.Contains("buildingLevel \"1\"", game.Tree());
-                // the top investors tab asks the server (none yet); then the player invests what the next level needs
+                // the top investors tab asks the server (none yet); it asks again once the player invested
                 game.Click(Detail + "buildingTopInvestorsButton");
                 Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("\"GetTopInvestors\"")), 100));
                 long gold = game.user.Gold;
@@ -75,6 +75,13 @@ namespace Bellanor.Tests
                 Assert.Null(Game.instance.currentCity.GetNextFamilyImprovementData("sawmill")); // the last level is paid
                 var rivermoor = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
                 Assert.Equal(1000L, (long)((Dictionary<string, object>)rivermoor["investments"])["sawmill"]);
+
+                // the list now ranks the player (the top investors tab stays open)
+                Assert.True(game.RunUntil(() => game.Tree().Contains("DetailBuildingInvestorControl"), 100), game.Tree());
+                game.Frames(2);
+                Assert.Contains("rank \"1. \"", game.Tree());
+                Assert.Contains("username \"player1\"", game.Tree());
+                Assert.Contains("amount \"1K\"", game.Tree());
             }
         }
     }
