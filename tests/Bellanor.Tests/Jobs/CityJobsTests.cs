@@ -84,5 +84,31 @@ namespace Bellanor.Tests
                 Assert.Contains("amount \"1K\"", game.Tree());
             }
         }
+
+        const string Members = Window + "NeighbourControl/CardsListShortControl/cardsPanel/NeighbourCardsControl/listView/Content/";
+
+        [Fact]
+        public void TheMembersWindowListsTheNeighboursAndTheirCardVotesForMayor()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                game.Click(CityNav + "cityMembers");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl"), 200), game.Tree());
+                game.Frames(5);
+                var tree = game.Tree();
+                Assert.Contains("playerName \"ana\"", tree);
+                Assert.Contains("playerName \"bram\"", tree);
+                Assert.Contains("descText2 \"3/20\"", tree);
+
+                // the first card is Ana's, the mayor's
+                game.Click(Members + "NeighbourCardControl/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
+                game.Frames(5);
+                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/voteButton");
+                Assert.True(game.RunUntil(() => (string)game.user.vote == "p2", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                Assert.Equal("p2", (string)game.server.User["vote"]);
+            }
+        }
     }
 }
