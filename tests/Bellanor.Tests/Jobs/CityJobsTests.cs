@@ -85,6 +85,31 @@ namespace Bellanor.Tests
             }
         }
 
+        [Fact]
+        public void TooLittleGoldLeavesTheInvestButtonDisabledAndTheServerRefusesAnInvestmentItCannotTake()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                GiveGold(game, 500);
+                PressBuilding(game, "sawmill");
+                Assert.False(UnityEngine.Object.FindObjectOfType<DetailBuildingControl>().investmentGoldButton.interactable);
+                game.Frames(10);
+                Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"CityInvestment\""));
+                Assert.Equal(0L, Game.instance.currentCity.investments.GetInvestment("sawmill"));
+                Assert.Equal(500L, game.user.Gold.value);
+
+                // a command the server cannot pay leaves the city and the gold as they were
+                Game.instance.ServerSend("command", "CityInvestment", "improvement", "sawmill02", "amount", 1000L, "useGems", false, "gemsPrediction", 0, "isMaxed", false);
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("\"CityInvestment\"")), 100));
+                game.Frames(10);
+                Assert.Equal(500L, (long)game.server.User["gold"]);
+                var rivermoor = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
+                Assert.False(((Dictionary<string, object>)rivermoor["investments"]).ContainsKey("sawmill"));
+                Assert.Equal(0L, Game.instance.currentCity.investments.GetInvestment("sawmill"));
+            }
+        }
+
         const string Members = Window + "NeighbourControl/CardsListShortControl/cardsPanel/NeighbourCardsControl/listView/Content/";
 
         [Fact]
