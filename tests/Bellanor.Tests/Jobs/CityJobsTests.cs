@@ -135,5 +135,30 @@ namespace Bellanor.Tests
                 Assert.Equal("p2", (string)game.server.User["vote"]);
             }
         }
+
+        [Fact]
+        public void TheMayorKicksAMemberFromTheirCard()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // the server's Rivermoor has the player as its mayor
+                var rivermoor = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
+                rivermoor["mayorId"] = game.server.User["id"];
+                JoinRivermoor(game);
+                game.Click(CityNav + "cityMembers");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl"), 200), game.Tree());
+                game.Frames(5);
+                game.Click(Members + "NeighbourCardControl/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
+                game.Frames(5);
+                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/kickButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("AlertPopupControl"), 100), game.Tree());
+                game.Frames(2);
+                game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
+                Assert.True(game.RunUntil(() => !game.user.City.members.Any(m => m.id == "p2"), 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+
+                Assert.DoesNotContain((object)"p2", (List<object>)rivermoor["members"]);
+            }
+        }
     }
 }
