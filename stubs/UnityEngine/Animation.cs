@@ -189,12 +189,13 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Mecanim stand-in: no state machine data ships, so the current state only changes through Play(); parameters and triggers are kept.</summary>
+    /// <summary>Mecanim stand-in: no state machine data ships, so the animator rests in its entry state "None"; a state reached by a trigger
+    /// plays a blank clip, which ends at once and leads back to "None"; Play() holds the state it names. Parameters and triggers are kept.</summary>
     public class Animator : Behaviour
     {
         readonly Dictionary<string, object> _params = new Dictionary<string, object>();
         readonly HashSet<string> _triggers = new HashSet<string>();
-        string _state = "";
+        string _state = "None";
         float _stateStart;
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
@@ -213,8 +214,9 @@ namespace UnityEngine
             return (int)~crc;
         }
 
-        public void SetTrigger(string name) => _triggers.Add(name);
-        public void SetTrigger(int id) => _triggers.Add("#" + id);
+        public void SetTrigger(string name) { _triggers.Add(name); Rest(); }
+        public void SetTrigger(int id) { _triggers.Add("#" + id); Rest(); }
+        void Rest() { _state = "None"; _stateStart = Time.time; }
         public void ResetTrigger(string name) => _triggers.Remove(name);
         public void ResetTrigger(int id) => _triggers.Remove("#" + id);
         public void SetBool(string name, bool value) => _params[name] = value;
@@ -231,7 +233,7 @@ namespace UnityEngine
             _state = stateName ?? "";
             _stateStart = Time.time - (float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime);
         }
-        public void Rebind() { _state = ""; _params.Clear(); _triggers.Clear(); }
+        public void Rebind() { _state = "None"; _params.Clear(); _triggers.Clear(); }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
