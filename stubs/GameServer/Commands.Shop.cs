@@ -598,8 +598,11 @@ namespace GameServer
         void OpenLoot(Dictionary<string, object> c, List<object> ev, string eventName)
         {
             string chest = S(Get(c, "itemUid"));
-            if (!AddItem(chest, 0, -1, null)) { Refuse(ev, "no such chest"); return; }
-            if (eventName == "OpenChestEvent") AddItem("key_" + chest, 0, -1, ev);
+            var have = Item(chest, false);
+            if (have == null || L(Get(have, "q")) <= 0) { Refuse(ev, "no such chest"); return; }
+            // a chest opens with its key, else for its price in gems
+            if (eventName == "OpenChestEvent" && !AddItem("key_" + chest, 0, -1, ev) && !Gems(-ItemPrice(chest), ev)) { Refuse(ev, "not enough gems"); return; }
+            AddItem(chest, 0, -1, null);
             var prize = Pick(LootTable(chest));
             string uid = S(Get(prize, "uid")) ?? "";
             long count = Math.Max(1, L(Get(prize, "c"))), q = L(Get(prize, "q"));
