@@ -15,11 +15,14 @@ namespace Bellanor
         public ImageLoader HeaderImage;
 
         public ListView listView;
+        public DetailLootDropRowControl rowPrefab;
         private string _chestId;
 
         protected override void Start()
         {
             base.Start();
+            // the list's rows, as the prefab set them
+            listView.itemPrefab = rowPrefab;
 
             exitButton.onClick.AddListener(OnExit);
             closeButton.onClick.AddListener(OnExit);
