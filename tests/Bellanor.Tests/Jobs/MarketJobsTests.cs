@@ -36,5 +36,94 @@ namespace Bellanor.Tests
                 Assert.False(string.IsNullOrEmpty(control.rewardWon.text));
             }
         }
+            // The chest room is reached from the tavern's navigation bar.
+        static void OpenChestRoom(GameSession game)
+        {
+            game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+            Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && !Game.instance.views.IsInTransition(), 600), "the tavern was not reached");
+            game.Frames(2);
+            game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/chests");
+            Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateChest>() && !Game.instance.views.IsInTransition(), 600), "the chest room was not reached");
+            game.Frames(5);
+        }
+
+        const string ChestPanel = "ViewManager/LayoutChest/ViewChest/chestPanel/ChestControl/";
+
+        static Dictionary<string, object> ServerItem(GameSession game, string uid)
+        {
+            return ((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == uid);
+        }
+
+        // The server takes the player's key away (as a use elsewhere would), pushed like its other inventory changes.
+        static void DropKey(GameSession game)
+        {
+            var key = ServerItem(game, "key_chest_wood");
+            key["q"] = 0L;
+            game.server.Push("InventoryChangeEvent", key);
+            Assert.True(game.RunUntil(() => game.user.FindInventoryItemProxyByUid("key_chest_wood").Quantity == 0, 100));
+        }
+
+        [Fact]
+        public void SeeTheLootChancesOfAChest()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenChestRoom(game);
+                game.Click(ChestPanel + "lootDropInfoButton");
+                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<DetailLootDropRowControl>().Length > 0, 200), game.Tree());
+                Assert.Contains("{\"command\":\"GetChestChances\",\"itemUid\":\"chest_wood\"}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.Contains("DetailLootDropRateControl", game.Tree());
+                Assert.Contains("\"Wooden chest\"", game.Tree());
+            }
+        }
+
+        [Fact]
+        public void OpenAChestWithGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenChestRoom(game);
+                DropKey(game);
+                game.Frames(5);
+                var chest = game.user.FindInventoryItemProxyByUid("chest_wood");
+                Assert.Equal(10L, chest.Price);
+
+                // without a key the open button asks to confirm the gems, then opens
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                game.Frames(2);
+                game.Click("ViewManager/LayoutChest/ViewChest/confirmControl/confirmButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("OpenChestEvent")), 200), game.Tree());
+                Assert.True(game.RunUntil(() => chest.Quantity == 0, 100));
+                Assert.Contains(game.server.Frames(), f => f.Contains("GemsChangeEvent") && f.Contains("\"gems\":90"));
+                Assert.Equal(90L, (long)game.server.User["gems"]);
+                Assert.Equal(0L, (long)ServerItem(game, "chest_wood")["q"]);
+            }
+        }
+
+        [Fact]
+        public void AChestIsNotOpenedWithTooFewGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenChestRoom(game);
+                DropKey(game);
+                // the player has spent all but 5 gems (both sides hold it)
+                game.server.User["gems"] = 5L;
+                game.user.Gems.value = 5;
+
+                // the game shows the missing gems popup and sends nothing
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                game.Frames(5);
+                Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"OpenChest\""));
+                Assert.Contains("AlertPopupControl", game.Tree());
+
+                // the server refuses a chest it would have to give away
+                Game.instance.ServerSend("command", "OpenChest", "itemUid", "chest_wood");
+                game.Frames(10);
+                Assert.Equal(1L, (long)ServerItem(game, "chest_wood")["q"]);
+                Assert.Equal(5L, (long)game.server.User["gems"]);
+                Assert.Equal(1L, game.user.FindInventoryItemProxyByUid("chest_wood").Quantity);
+            }
+        }
     }
 }
