@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using System.Linq;
+using Bellanor;
+using UnityEngine;
+using Xunit;
+using Player;
+
+namespace Bellanor.Tests
+{
+    // Issue 9 through the inventory screen: P02 craft from a free slot, the exceptional-quality upgrade; P04 the item detail.
+    public class InventoryJobsTests
+    {
+        const string Slots = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content";
+        const string Inventory = "WindowManager/stacksManager/fullscreenStack/stack/InventoryControl";
+        const string Cards = Inventory + "/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content";
+        const string Event = "WindowManager/stacksManager/popupStack/stack/EventPopupControl";
+
+        // The player presses crafting slot `index` in the shop hud (the slots share one name in the tree).
+        static void PressSlot(int index)
+        {
+            CraftingSlotControl slot = Host.Find(Slots).GetComponentsInChildren<CraftingSlotControl>().First(c => ((Slot)c.data).Index == index);
+            slot.button.onClick.Invoke();
+        }
+
+        static Dictionary<string, object> ServerSlot(GameSession game, int index)
+        {
+            return ((List<object>)game.server.User["slots"]).Cast<Dictionary<string, object>>().First(s => (long)s["index"] == index);
+        }
+
+        static Dictionary<string, object> ServerItem(GameSession game, string uid)
+        {
+            return ((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == uid);
+        }
+
+        [Fact]
+        public void CraftFromAFreeSlotThroughTheInventoryScreen()
+        {
+            using (var game = GameSession.InShop())
+            {
+                PressSlot(1);
+                game.Frames(10);
+                string tree = game.Tree();
+                Assert.Contains(Cards.Split('/').Last(), tree);
+                Assert.Contains("\"Short sword\"", tree);
+
+                game.Click(Cards + "/shortswordCard/selectionButton");
+                Assert.True(game.RunUntil(() => (string)ServerSlot(game, 1)["type"] == "item", 120), game.Tree());
+                game.Frames(5);
+                Assert.Equal("shortsword", (string)game.user.FindSlotByIndex(1).Uid);
+                Assert.Equal("shortsword", (string)ServerSlot(game, 1)["uid"]);
+                Assert.DoesNotContain("InventoryControl", game.Tree());
+            }
+        }
+
+        [Fact]
+        public void UpgradeTheLastStoredItemOfExceptionalQuality()
+        {
+            using (var game = GameSession.InShop())
+            {
+                long great = game.user.FindInventoryItemByUid("shortsword").Q1;
+                PressSlot(1);
+                game.Frames(10);
+                game.Click(Cards + "/shortswordCard/selectionButton");
+                Assert.True(game.RunUntil(() => (string)ServerSlot(game, 1)["type"] == "item", 120), game.Tree());
+                ServerSlot(game, 1)["quality"] = 1L; // the server's roll: this craft came out of a better quality
+                game.Frames(5);
+                PressSlot(1);
+                game.Frames(5);
+                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsButton");
+                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).Done, 120));
+                game.Frames(30);
+                PressSlot(1);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("gemsBannerTitle \"Upgrade to\""), 120), game.Tree());
+                long gems = game.user.Gems;
+                Assert.Equal(great + 1, (long)ServerItem(game, "shortsword")["q1"]);
+                game.Click(Event + "/gemsButton");
+                game.Frames(3);
+                if (Host.Find(Event + "/gemsConfirm/confirmButton").activeInHierarchy) game.Click(Event + "/gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => (long)game.user.FindInventoryItemByUid("shortsword").Q2 == 1, 120), game.Tree());
+                InventoryItem sword = game.user.FindInventoryItemByUid("shortsword");
+                Assert.Equal(great, (long)sword.Q1);
+                Assert.Equal(gems - 1, (long)game.server.User["gems"]); // a Great level-1 item: 1 gem
+                Assert.True(game.RunUntil(() => Host.Find(Event + "/positiveButton1") != null && Host.Find(Event + "/positiveButton1").activeInHierarchy, 300), game.Tree());
+                game.Click(Event + "/positiveButton1"); // OK: the popup ends, the events after it are read
+                Assert.Equal(1L, (long)ServerItem(game, "shortsword")["q2"]);
+                Assert.Equal(great, (long)ServerItem(game, "shortsword")["q1"]);
+            }
+        }
+    }
+}
