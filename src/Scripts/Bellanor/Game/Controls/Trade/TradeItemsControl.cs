@@ -8,6 +8,7 @@ namespace Bellanor
 		public delegate void OnItems(int amount);
 
 		public ListView listView;
+		public TradeItemControl tradeItemPrefab;
 
 		private List<object> _tradeItems;
 
@@ -38,6 +39,8 @@ namespace Bellanor
 		protected override void Start ()
 		{
 			base.Start ();
+			// the list's rows, as the prefab set them
+			listView.itemPrefab = tradeItemPrefab;
 
 			listView.onObjectSelected += OnObjectSelected;
 			tradeControl.tradeFilters.refreshTradeFilters += FilterTradeItems;
