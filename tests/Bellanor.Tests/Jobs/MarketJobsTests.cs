@@ -125,5 +125,38 @@ namespace Bellanor.Tests
                 Assert.Equal(1L, game.user.FindInventoryItemProxyByUid("chest_wood").Quantity);
             }
         }
+            const string Trade = Window + "TradeControl/";
+        const string FirstTrade = Trade + "mainContent/TradeItemsControl/listView/Content/TradeItemControl/";
+        const string Confirmation = "WindowManager/stacksManager/popupStack/stack/TradeConfirmation/";
+
+        // The trade house of the shop's navigation bar, on its offers.
+        static void OpenOffers(GameSession game)
+        {
+            game.Click("ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/tradeHouse");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("TradeControl"), 100), game.Tree());
+            game.Frames(5);
+            game.Click(Trade + "offerButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("TradeItemControl"), 200), game.Tree());
+        }
+
+        [Fact]
+        public void BrowseTheOffersAndOpenOne()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenOffers(game);
+                // the world's offers are listed: Ana's two short swords for 40 gold or 4 gems, and no request
+                Assert.Contains("{\"command\":\"GetTradeItems\",\"trade\":\"recent\",\"tradeType\":\"offer\"}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<TradeItemControl>().Length);
+                Assert.Contains("goldPrice \"40\"", game.Tree());
+                Assert.Contains("itemQuantity \"x2\"", game.Tree());
+
+                // a row opens its purchase confirmation
+                game.Click(FirstTrade + "selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradeConfirmation"), 100), game.Tree());
+                Assert.Contains("itemName \"Short Sword\"", game.Tree());
+                Assert.Equal(TradeControl.Mode.Offer, UnityEngine.Object.FindObjectOfType<TradeConfirmation>().tradeMode);
+            }
+        }
     }
 }
