@@ -87,5 +87,31 @@ namespace Bellanor.Tests
                 Assert.Equal(great, (long)ServerItem(game, "shortsword")["q1"]);
             }
         }
+
+        [Fact]
+        public void FavouriteAndDisableAnItemFromItsDetail()
+        {
+            using (var game = GameSession.InShop())
+            {
+                PressSlot(1);
+                game.Frames(10);
+                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
+                game.Frames(10);
+                Assert.Contains("\"Inventory\"", game.Tree());
+                game.Click(Cards + "/shortswordCard/selectionButton");
+                game.Frames(10);
+                Assert.Contains("itemNameTxt \"Short Sword\"", game.Tree());
+
+                game.Click("DetailItemControl/favButton");
+                Assert.True(game.RunUntil(() => (bool)ServerItem(game, "shortsword")["favorite"], 120), game.Tree());
+                game.Frames(10);
+                Assert.True((bool)game.user.FindInventoryItemByUid("shortsword").IsFavorite.value);
+
+                game.Click("DetailItemControl/disableButton");
+                Assert.True(game.RunUntil(() => System.Convert.ToInt64(ServerItem(game, "shortsword")["disabled"]) != 0, 120), game.Tree());
+                game.Frames(10);
+                Assert.NotEqual(0L, (long)game.user.FindInventoryItemByUid("shortsword").DisabledQualities);
+            }
+        }
     }
 }
