@@ -145,5 +145,15 @@ namespace Bellanor
 		protected virtual void OnViewShutdown()
 		{
 		}
+
+		// A view closed from elsewhere than its fullscreen window takes that window away too.
+		protected static void RemoveFullScreenWindow(Control control)
+		{
+			if (control != null && WindowManager.instance != null
+				&& WindowManager.instance.stacksManager.fullscreenStack.current == control)
+			{
+				WindowManager.instance.RemoveCurrentFullScreenWindow();
+			}
+		}
 	}
 }

@@ -43,11 +43,7 @@ namespace Bellanor
 
 		protected override void OnViewShutdown()
 		{
-			if (_control != null && WindowManager.instance != null
-				&& WindowManager.instance.stacksManager.fullscreenStack.current == _control)
-			{
-				WindowManager.instance.RemoveCurrentFullScreenWindow();
-			}
+			RemoveFullScreenWindow(_control);
 			_control = null;
 		}
 

@@ -19,12 +19,7 @@ namespace Bellanor
 
 		protected override void OnViewShutdown()
 		{
-			// closed from elsewhere than its window: take the window away too
-			if (_control != null && WindowManager.instance != null
-				&& WindowManager.instance.stacksManager.fullscreenStack.current == _control)
-			{
-				WindowManager.instance.RemoveCurrentFullScreenWindow();
-			}
+			RemoveFullScreenWindow(_control);
 			if (_control != null)
 			{
 				_control.onWorkerSelected -= OnWorkerSelected;
