@@ -28,7 +28,7 @@ namespace UnityEngine
             PlayerPrefs.Reload();
         }
 
-        /// <summary>One frame: time, Start, Update, Invoke, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, deferred Destroy.</summary>
+        /// <summary>One frame: time, Start, Update, Invoke, coroutines, LateUpdate, OnWillRenderObject, OnGUI, end-of-frame coroutines, deferred Destroy.</summary>
         public static void Frame(float deltaTime = 1f / 30f)
         {
             Time.Advance(deltaTime);
@@ -39,6 +39,9 @@ namespace UnityEngine
             StepCoroutines(false);
             foreach (var mb in _behaviours.ToArray())
                 if (mb.m_Started && Ready(mb)) Messages.Call(mb, "LateUpdate");
+            // rendering: every enabled renderer is in a camera's view, so its object's behaviours hear OnWillRenderObject
+            foreach (var mb in _behaviours.ToArray())
+                if (mb.m_Started && Ready(mb) && mb.GetComponent<Renderer>() is Renderer r && r.enabled) Messages.Call(mb, "OnWillRenderObject");
             // immediate-mode GUI pass (OnGUI), after LateUpdate as in Unity; nothing is drawn
             foreach (var mb in _behaviours.ToArray())
                 if (mb.m_Started && Ready(mb)) Messages.Call(mb, "OnGUI");
