@@ -55,6 +55,7 @@ namespace Bellanor
             CreateManager<WindowManager>();
             CreateInfoPanel();
             CreateManager<LoadingManager>();
+            CreateManager<Pool>();
             SoundManager soundManager = CreateManager<SoundManager>();
 
             RegisterCore.Initialize();
