@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using UnityEngine;
@@ -67,9 +68,69 @@ namespace Player
                 _logger = (IDisposable)Activator.CreateInstance(GameType("Bellanor.OutputDebugLogger"));
             }
 
+            StartGameStatics();
             started = true;
             GameObject bootstrap = new GameObject("Bootstrap");
             bootstrap.AddComponent(GameType("Bellanor.Bootstrap"));
+        }
+
+        // The game's static fields as a new process has them (its classes initialized, nothing run yet), taken at the
+        // first start; each later start is a new process to the game, so they are put back (and collections that
+        // started empty emptied): nothing of one run (a singleton, a counter, a registration) is left to the next.
+        static List<KeyValuePair<FieldInfo, object>> _statics;
+        static HashSet<object> _emptyAtStart;
+
+        static void StartGameStatics()
+        {
+            if (_statics == null)
+            {
+                _statics = new List<KeyValuePair<FieldInfo, object>>();
+                _emptyAtStart = new HashSet<object>(ReferenceEqualityComparer.Instance);
+                foreach (System.Type type in Assembly.Load("Assembly-CSharp").GetTypes())
+                {
+                    if (type.ContainsGenericParameters)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+                    }
+                    catch (TypeInitializationException)
+                    {
+                        continue;
+                    }
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        if (field.IsLiteral)
+                        {
+                            continue;
+                        }
+                        object value = field.GetValue(null);
+                        _statics.Add(new KeyValuePair<FieldInfo, object>(field, value));
+                        if (value is System.Collections.IEnumerable items && !(value is string) && !(value is Array) && !items.GetEnumerator().MoveNext())
+                        {
+                            _emptyAtStart.Add(value);
+                        }
+                    }
+                }
+                return;
+            }
+            foreach (KeyValuePair<FieldInfo, object> entry in _statics)
+            {
+                if (!entry.Key.IsInitOnly)
+                {
+                    entry.Key.SetValue(null, entry.Value);
+                }
+                if (entry.Value != null && _emptyAtStart.Contains(entry.Value))
+                {
+                    MethodInfo clear = entry.Value.GetType().GetMethod("Clear", System.Type.EmptyTypes);
+                    if (clear != null)
+                    {
+                        clear.Invoke(entry.Value, null);
+                    }
+                }
+            }
         }
 
         // The game's scripts are found by name in Assembly-CSharp, as the Unity player does.
