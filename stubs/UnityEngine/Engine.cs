@@ -32,6 +32,7 @@ namespace UnityEngine
         public static void Frame(float deltaTime = 1f / 30f)
         {
             Time.Advance(deltaTime);
+            Input.BeginFrame();
             RunStarts();
             foreach (var mb in _behaviours.ToArray())
                 if (mb.m_Started && Ready(mb)) Messages.Call(mb, "Update");
@@ -49,6 +50,9 @@ namespace UnityEngine
             ProcessDestroys();
         }
 
+        /// <summary>The player's mouse: where it is and whether its left button is held, from the next frame on.</summary>
+        public static void SetMouse(Vector3 position, bool pressed) { Input.Set(position, pressed); }
+
         /// <summary>Destroys every object and clears the engine's statics, so a test can start again.</summary>
         public static void Reset()
         {
@@ -61,6 +65,7 @@ namespace UnityEngine
             _destroyQueue.Clear();
             QuitRequested = false;
             Time.Reset();
+            Input.Reset();
             Random.Reset();
             Caching.Reset();
             PlayerPrefs.Reload();

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine static services: Time, Debug, Application, Screen, SystemInfo, Input, TouchScreenKeyboard, JsonUtility, Physics2D, Caching, LightmapSettings, Gizmos.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -181,15 +182,21 @@ namespace UnityEngine
         public TouchPhase phase { get; set; }
     }
 
-    /// <summary>No pointer in the stand-in: the mouse stays still and no button or key is ever pressed.</summary>
+    /// <summary>The mouse as the player stand-in moves and presses it (Engine.SetMouse): the left button only; no key is ever pressed.</summary>
     public static class Input
     {
+        static bool _pressed, _held, _down, _up;
         public static Vector3 mousePosition { get; internal set; }
         public static Touch[] touches => new Touch[0];
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
+        public static bool GetMouseButton(int button) => button == 0 && _held;
+        public static bool GetMouseButtonDown(int button) => button == 0 && _down;
+        public static bool GetMouseButtonUp(int button) => button == 0 && _up;
         public static bool GetKeyUp(KeyCode key) => false;
+
+        internal static void Set(Vector3 position, bool pressed) { mousePosition = position; _pressed = pressed; }
+        // at a frame's start, as Unity does: down (or up) for the one frame in which the button went down (or up)
+        internal static void BeginFrame() { _down = _pressed && !_held; _up = !_pressed && _held; _held = _pressed; }
+        internal static void Reset() { mousePosition = Vector3.zero; _pressed = _held = _down = _up = false; }
     }
 
     public class TouchScreenKeyboard
@@ -259,11 +266,26 @@ namespace UnityEngine
         public Vector2 point { get; set; }
     }
 
-    /// <summary>No physics in the stand-in: rays hit nothing.</summary>
+    /// <summary>Picking only: a ray (along z, as an orthographic camera casts it) hits each active, enabled 2D collider whose bounds hold its x,y; nearest first.</summary>
     public static class Physics2D
     {
-        public static RaycastHit2D[] GetRayIntersectionAll(Ray ray) => new RaycastHit2D[0];
-        public static RaycastHit2D[] GetRayIntersectionAll(Ray ray, float distance) => new RaycastHit2D[0];
+        public static RaycastHit2D[] GetRayIntersectionAll(Ray ray) => GetRayIntersectionAll(ray, float.PositiveInfinity);
+        public static RaycastHit2D[] GetRayIntersectionAll(Ray ray, float distance)
+        {
+            var hits = new List<(float d, RaycastHit2D hit)>();
+            foreach (var go in Engine.SceneObjects())
+            {
+                if (!go.activeInHierarchy) continue;
+                foreach (var c in go.GetComponents<Collider2D>())
+                {
+                    var b = c.bounds;
+                    if (!c.enabled || ray.origin.x < b.min.x || ray.origin.x > b.max.x || ray.origin.y < b.min.y || ray.origin.y > b.max.y) continue;
+                    float d = Vector3.Dot(c.transform.position - ray.origin, ray.direction);
+                    if (d <= distance) hits.Add((d, new RaycastHit2D { collider = c, point = new Vector2(ray.origin.x, ray.origin.y) }));
+                }
+            }
+            return hits.OrderBy(h => h.d).Select(h => h.hit).ToArray();
+        }
     }
 
     public static class Caching
