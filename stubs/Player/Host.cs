@@ -1,5 +1,5 @@
 // Stand-in for the Unity player: starts the game the way the player does (one GameObject "Bootstrap"
-// holding Bellanor.Bootstrap), runs frames, and is the screen and the touch (tree, click, type).
+// holding Bellanor.Bootstrap), runs frames, and is the screen and the touch (tree, click, tap, type).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -365,6 +365,31 @@ namespace Player
             }
 
             return false;
+        }
+
+        // Taps the world object at path as a finger does: the mouse on the screen point of its collider's centre (as the
+        // iso world's camera, the game's IsoCamera.currentIsoCam, shows it), a frame with the button down, a frame with it
+        // up; false if there is no active object with an enabled collider on the screen there.
+        public static bool Tap(string path)
+        {
+            GameObject go = Find(path);
+            Collider2D collider = go != null && go.activeInHierarchy ? go.GetComponent<Collider2D>() : null;
+            Component isoCamera = (Component)GameType("Bellanor.IsoCamera").GetProperty("currentIsoCam").GetValue(null);
+            if (collider == null || !collider.enabled || isoCamera == null)
+            {
+                return false;
+            }
+            Camera camera = isoCamera.GetComponent<Camera>();
+            Vector3 point = camera.WorldToScreenPoint(collider.bounds.center);
+            if (point.x < 0 || point.y < 0 || point.x > camera.pixelWidth || point.y > camera.pixelHeight)
+            {
+                return false;
+            }
+            Engine.SetMouse(new Vector3(point.x, point.y, 0f), true);
+            Frame();
+            Engine.SetMouse(new Vector3(point.x, point.y, 0f), false);
+            Frame();
+            return true;
         }
 
         // Types text into the input field at path; false if there is none.

@@ -1,5 +1,5 @@
 // Stand-in for the Unity player (console): starts the game and runs it at 30 frames a second, reading
-// typed lines: tree, click <path>, type <path> <text>, frames <n>, quit.
+// typed lines: tree, click <path>, tap <path>, type <path> <text>, frames <n>, quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -123,6 +123,17 @@ namespace Player
                     }
                     break;
 
+                case "tap":
+                    if (parts.Length < 2)
+                    {
+                        Console.WriteLine("usage: tap <path>");
+                    }
+                    else
+                    {
+                        Console.WriteLine(Host.Tap(line.Substring(line.IndexOf(' ') + 1).Trim()) ? "ok" : "not tappable");
+                    }
+                    break;
+
                 case "type":
                     if (parts.Length < 3)
                     {
@@ -147,7 +158,7 @@ namespace Player
                     break;
 
                 default:
-                    Console.WriteLine("commands: tree, click <path>, type <path> <text>, frames <n>, quit");
+                    Console.WriteLine("commands: tree, click <path>, tap <path>, type <path> <text>, frames <n>, quit");
                     break;
             }
             return true;

@@ -73,6 +73,12 @@ namespace Bellanor.Tests
             Assert.True(Host.Click(path), "no active button at " + path + "\n" + Host.Tree());
         }
 
+        // Taps the world object at the path (as the player's `tap`: a press and a release on it through the game's input).
+        public void Tap(string path)
+        {
+            Assert.True(Host.Tap(path), "nothing tappable at " + path + "\n" + Host.Tree());
+        }
+
         public void Type(string path, string text)
         {
             Assert.True(Host.Type(path, text), "no input field at " + path);
