@@ -147,8 +147,12 @@ namespace Bellanor.Tests
             {
                 Assert.Null(game.user.FindInventoryItemByUid("handaxe"));
                 long fragments = game.user.bluePrintFragments;
-                // what the player's press on the bartender does (BartenderAI.OnInputMouseUpAsButton); the shop world is not drawn
-                Game.instance.views.ViewCreate<ViewBlueprints>().ViewShow();
+                // the bartender in the tavern shows the blueprints
+                game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
+                const string Barman = "ViewManager/LayoutTavern/ViewTavern/WorldRoot/NPCsRoot/barman";
+                Assert.True(game.RunUntil(() => Host.Find(Barman) != null, 120), game.Tree());
+                game.Tap(Barman);
                 game.Frames(10);
                 const string Cards = "WindowManager/stacksManager/fullscreenStack/stack/BlueprintsControl/CardsListShortControl/cardsPanel/BlueprintsCardsControl/listView/Content";
                 game.Click(Cards + "/handaxeCard/selectionButton");

@@ -10,6 +10,7 @@ namespace Bellanor.Tests.Jobs
 	public class ShopWorldJobsTests
 	{
 		const string Dialog = "WindowManager/stacksManager/fullscreenStack/stack/DialogControl/";
+		const string Npcs = "ViewManager/LayoutWorkshop/ViewShop/WorldRoot/NPCsRoot/";
 
 		static VisitorAI Visitor(string uid)
 		{
@@ -27,13 +28,13 @@ namespace Bellanor.Tests.Jobs
 		}
 
 		// The server stand-in sends a customer in (VisitorEnterEvent, as its visitor timer does); the customer walks into
-		// the shop; the player presses the customer (the press reaches VisitorAI.OnInputMouseUpAsButton), which opens the dialog.
+		// the shop; the player taps the customer, which opens the dialog.
 		static void CustomerWalksInAndIsPressed(GameSession game)
 		{
 			game.server.VisitorEnter(new Dictionary<string, object> { { "index", 0L }, { "locked", false }, { "uid", "theor" }, { "type", "buyer" },
 				{ "level", 1L }, { "reqUid", "shortsword" }, { "reqQual", 0L }, { "seed", 7L }, { "leaveAt", 0L }, { "secondsLeaveIn", 600L } });
 			Assert.True(game.RunUntil(() => Arrived(Visitor("theor")), 900), "the customer did not walk into the shop");
-			typeof(VisitorAI).GetMethod("OnInputMouseUpAsButton", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Visitor("theor"), null);
+			game.Tap(Npcs + "theor");
 			game.Frames(30);
 			Assert.Contains("itemName \"Short Sword\"", game.Tree());
 		}

@@ -10,6 +10,7 @@ namespace Bellanor.Tests
 	{
 		const string TavernButton = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton";
 		const string Description = "WindowManager/stacksManager/fullscreenStack/stack/HeroDescriptionControl/";
+		const string Npcs = "ViewManager/LayoutTavern/ViewTavern/WorldRoot/NPCsRoot/";
 
 		static void GoToTavern(GameSession game)
 		{
@@ -27,13 +28,8 @@ namespace Bellanor.Tests
 		static void OpenRecruit(GameSession game, string uid)
 		{
 			GoToTavern(game);
-			HeroRecruitAI recruit = null;
-			Assert.True(game.RunUntil(() => (recruit = UnityEngine.Object.FindObjectsOfType<HeroRecruitAI>().FirstOrDefault(r => r.hero.Uid == uid)) != null, 120), game.Tree());
-			// what the recruit's tap handler (HeroRecruitAI.OnInputMouseUpAsButton) does; the walker's art is not drawn
-			// here, so it never turns tappable by itself
-			ViewHeroDescription description = Game.instance.views.ViewCreate<ViewHeroDescription>();
-			description.hero = recruit.hero;
-			description.ViewShow();
+			Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<HeroRecruitAI>().Any(r => r.hero.Uid == uid && r.CanClick()), 300), game.Tree());
+			game.Tap(Npcs + uid);
 			Assert.True(game.RunUntil(() => game.Tree().Contains("HeroDescriptionControl"), 60), game.Tree());
 			game.Frames(2);
 		}
