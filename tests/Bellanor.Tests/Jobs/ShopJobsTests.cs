@@ -129,8 +129,9 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Ack, 100));
                 long gold = game.user.Gold, gems = (long)game.server.User["gems"];
 
-                // the player's press on the merchant reaches its InputBehaviour, as the input manager's would
-                UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+                // the merchant has walked in (his bubble shows); the player taps him
+                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>().GetComponentInChildren<AiBubble>() != null, 600), "the merchant did not walk in");
+                game.Tap("ViewManager/LayoutWorkshop/ViewShop/WorldRoot/NPCsRoot/smith01");
 
                 Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.Bulk.uid.value) && game.user.Gold > gold, 300), "gold " + game.user.Gold + " bulk " + game.user.Bulk.uid.value + "\n" + game.Tree());
                 Assert.Equal(0L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
