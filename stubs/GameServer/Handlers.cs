@@ -240,12 +240,13 @@ namespace GameServer
             return it;
         }
 
-        /// <summary>The item's craft time (ms) and base price, which the client reads from the inventory item.</summary>
+        /// <summary>The item's craft time (ms), base price and resource modifiers (none), which the client reads from the inventory item.</summary>
         void ItemFacts(Dictionary<string, object> item)
         {
             string uid = S(Get(item, "uid"));
             if (L(Get(item, "craftingTime")) <= 0) item["craftingTime"] = CraftTimeMs(uid);
             if (L(Get(item, "price")) <= 0) item["price"] = ItemPrice(uid);
+            if (!(Get(item, "modRes") is Dictionary<string, object>)) item["modRes"] = new Dictionary<string, object>();
         }
 
         /// <summary>Adds delta of the item at this quality; false when there are too few.</summary>
