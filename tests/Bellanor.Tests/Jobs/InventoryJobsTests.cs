@@ -13,6 +13,7 @@ namespace Bellanor.Tests
         const string Slots = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content";
         const string Inventory = "WindowManager/stacksManager/fullscreenStack/stack/InventoryControl";
         const string Cards = Inventory + "/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content";
+        const string Detail = "WindowManager/stacksManager/fullscreenStack/stack/DetailItemControl";
         const string Event = "WindowManager/stacksManager/popupStack/stack/EventPopupControl";
 
         // The player presses crafting slot `index` in the shop hud (the slots share one name in the tree).
@@ -102,15 +103,76 @@ namespace Bellanor.Tests
                 game.Frames(10);
                 Assert.Contains("itemNameTxt \"Short Sword\"", game.Tree());
 
-                game.Click("DetailItemControl/favButton");
+                game.Click(Detail + "/favButton");
                 Assert.True(game.RunUntil(() => (bool)ServerItem(game, "shortsword")["favorite"], 120), game.Tree());
                 game.Frames(10);
                 Assert.True((bool)game.user.FindInventoryItemByUid("shortsword").IsFavorite.value);
 
-                game.Click("DetailItemControl/disableButton");
+                game.Click(Detail + "/disableButton");
                 Assert.True(game.RunUntil(() => System.Convert.ToInt64(ServerItem(game, "shortsword")["disabled"]) != 0, 120), game.Tree());
                 game.Frames(10);
                 Assert.NotEqual(0L, (long)game.user.FindInventoryItemByUid("shortsword").DisabledQualities);
+            }
+        }
+
+        [Fact]
+        public void TrashAnItemFromItsDetail()
+        {
+            using (var game = GameSession.InShop())
+            {
+                long stored = game.user.FindInventoryItemByUid("shortsword").Q;
+                PressSlot(1);
+                game.Frames(10);
+                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
+                game.Frames(10);
+                game.Click(Cards + "/shortswordCard/selectionButton");
+                game.Frames(10);
+                game.Click(Detail + "/trashButton");
+                game.Frames(5);
+                game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
+                game.Frames(5);
+                game.Click(Detail + "/trashButton"); // a second press trashes one more without asking
+                game.Frames(5);
+                Assert.Equal(stored - 2, (long)game.user.FindInventoryItemByUid("shortsword").Q);
+                Assert.Equal(stored, (long)ServerItem(game, "shortsword")["q"]);
+                game.Click(Detail + "/exitButton");
+                Assert.True(game.RunUntil(() => (long)ServerItem(game, "shortsword")["q"] == stored - 2, 120), game.Tree());
+                game.Frames(10);
+                Assert.Equal(stored - 2, (long)game.user.FindInventoryItemByUid("shortsword").Q);
+                Assert.DoesNotContain("DetailItemControl", game.Tree());
+            }
+        }
+
+        [Fact]
+        public void TrashAsksUntilConfirmedAndStopsAtTheLastItem()
+        {
+            using (var game = GameSession.InShop())
+            {
+                const string Confirm = "WindowManager/stacksManager/popupStack/stack/AlertPopupControl";
+                PressSlot(1);
+                game.Frames(10);
+                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
+                game.Frames(10);
+                game.Click(Cards + "/ironcapCard/selectionButton");
+                game.Frames(10);
+
+                // a cancelled confirmation trashes nothing, and the next press asks again
+                game.Click(Detail + "/trashButton");
+                game.Frames(5);
+                game.Click(Confirm + "/negativeButton");
+                game.Frames(5);
+                Assert.Equal(1L, (long)game.user.FindInventoryItemByUid("ironcap").Q);
+                game.Click(Detail + "/trashButton");
+                game.Frames(5);
+                game.Click(Confirm + "/positiveButton");
+                game.Frames(5);
+
+                // the last one is gone: the button no longer trashes
+                Assert.Equal(0L, (long)game.user.FindInventoryItemByUid("ironcap").Q);
+                Assert.Contains("trashButton [button, disabled]", game.Tree());
+                Assert.False(Host.Click(Detail + "/trashButton"));
+                game.Click(Detail + "/exitButton");
+                Assert.True(game.RunUntil(() => (long)ServerItem(game, "ironcap")["q"] == 0, 120), game.Tree());
             }
         }
     }
