@@ -203,5 +203,103 @@ namespace Bellanor.Tests
                 Assert.Equal(0L, (long)ServerResource(game, "iron")["stored"]);
             }
         }
+
+        const string Options = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/ModuleOptionsControl";
+
+        // the player has bought gems (both sides hold them)
+        static void GiveGems(GameSession game, long gems)
+        {
+            game.server.User["gems"] = gems;
+            game.user.Gems.value = gems;
+        }
+
+        // The player presses a module of the shop (once its bin bubble is gone, a press selects it): its options show in the hud.
+        static void SelectModule(GameSession game, string id)
+        {
+            GameModule module = WorldModule(id);
+            for (int i = 0; i < 3 && !Shown(Options); i++)
+            {
+                module.OnMouseUpWithThreshold(); // what the player's tap on the module reaches
+                game.Frames(30);
+            }
+            Assert.True(Shown(Options), game.Tree());
+        }
+
+        static bool Shown(string path)
+        {
+            GameObject go = Host.Find(path);
+            return go != null && go.activeInHierarchy;
+        }
+
+        // The shop's game module `id` in the iso world.
+        static GameModule WorldModule(string id)
+        {
+            ViewShop shop = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop;
+            Assert.True(Host.RunUntil(() => shop.FindGameModule(id) != null, 1200), "the module " + id + " was not placed in the shop");
+            return shop.FindGameModule(id);
+        }
+
+        [Fact]
+        public void RefillAResourceBinWithGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                GiveGems(game, 1000);
+                Resource iron = game.user.FindResourceByUid("iron");
+                long storage = iron.Storage;
+                Assert.True(iron.Stored < storage);
+                SelectModule(game, "module_3");
+                Assert.Contains("nameTxt \"Iron bin\"", game.Tree());
+                long cost = iron.GemCost(storage - iron.Stored);
+                Assert.Contains("refillGemsTxt \"" + cost + "\"", game.Tree());
+
+                game.Click(Options + "/refillBtn");
+                game.Frames(3);
+                Assert.Contains("titleText \"Confirm\"", game.Tree());
+                Assert.Equal(1000L, (long)game.user.Gems);
+                game.Click(Options + "/refillBtn");
+                Assert.True(game.RunUntil(() => (long)ServerResource(game, "iron")["stored"] == storage, 120), game.Tree());
+                Assert.True(game.RunUntil(() => iron.Stored == storage && game.user.Gems == 1000 - cost, 120), game.Tree());
+                Assert.Equal(1000 - cost, (long)game.server.User["gems"]);
+                game.Frames(5);
+                Assert.DoesNotContain("refillBtn", game.Tree()); // a full storage has nothing to refill
+            }
+        }
+
+        [Fact]
+        public void RefillNeedsTheGemsItCostsAndCanBeCancelled()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Resource iron = game.user.FindResourceByUid("iron");
+                long stored = iron.Stored, gems = game.user.Gems;
+                SelectModule(game, "module_3");
+                Assert.True(iron.GemCost(iron.Storage - stored) > gems);
+
+                // too few gems: the game offers to buy some and sends nothing
+                game.Click(Options + "/refillBtn");
+                game.Frames(5);
+                Assert.Contains("title \"Not enough gems\"", game.Tree());
+                game.Frames(30);
+                Assert.Equal(stored, (long)ServerResource(game, "iron")["stored"]);
+                Assert.Equal(gems, (long)game.server.User["gems"]);
+            }
+            using (var game = GameSession.InShop())
+            {
+                GiveGems(game, 1000);
+                Resource iron = game.user.FindResourceByUid("iron");
+                long stored = iron.Stored;
+                SelectModule(game, "module_3");
+                // the confirmation's cancel: the button is back to a first press
+                game.Click(Options + "/refillBtn");
+                game.Frames(3);
+                game.Click(Options + "/refillBtn/cancelButton");
+                game.Frames(3);
+                Assert.DoesNotContain("titleText \"Confirm\"", game.Tree());
+                game.Frames(30);
+                Assert.Equal(stored, (long)ServerResource(game, "iron")["stored"]);
+                Assert.Equal(1000L, (long)game.server.User["gems"]);
+            }
+        }
     }
 }
