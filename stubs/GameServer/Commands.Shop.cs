@@ -449,7 +449,6 @@ namespace GameServer
                     string what = S(Get(d, "d"));
                     string req = S(Get(v, "reqUid"));
                     long q = L(Get(v, "reqQual"));
-                    long price = ItemPrice(req) * (100 - L(Get(v, "discount")) + L(Get(v, "surcharge"))) / 100;
                     switch (what)
                     {
                         case "compliment": v["isCom"] = true; break;
@@ -465,12 +464,12 @@ namespace GameServer
                             if (!AddItem(req, q, -1, ev)) { Refuse(ev, "item not in inventory"); return; }
                             var item = Item(req, false);
                             item["sold"] = L(Get(item, "sold")) + 1;
-                            Gold(price, ev);
+                            Gold(VisitorSellPrice(v), ev);
                             Xp(SellXp(req), ev);
                             VisitorLeaves(v, ev);
                             return;
                         case "buy":
-                            if (!Gold(-price, ev)) { Refuse(ev, "not enough gold"); return; }
+                            if (!Gold(-VisitorBuyPrice(v), ev)) { Refuse(ev, "not enough gold"); return; }
                             AddItem(req, q, 1, ev);
                             VisitorLeaves(v, ev);
                             return;

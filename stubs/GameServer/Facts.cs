@@ -39,6 +39,7 @@ namespace GameServer
         }
 
         long Constant(string name, long flat) { object v = Get(Get(facts, "constants") as Dictionary<string, object>, name); return v != null ? L(v) : flat; }
+        double Ratio(string name, double flat) { object v = Get(Get(facts, "constants") as Dictionary<string, object>, name); return v != null ? F(v) : flat; }
 
         static readonly HashSet<string> ItemNotResources = new HashSet<string> { "level", "price", "power", "xp", "rare" };
 
@@ -46,6 +47,23 @@ namespace GameServer
         long ItemPrice(string item) { return L(Get(Row("items", item), "price") ?? 10L); }
         long CraftXp(string item) { return L(Get(Row("items", item), "xp") ?? 10L); }
         long SellXp(string item) { return CraftXp(item); }
+        /// <summary>What a visitor pays for an item (constants surchargeRatio / discountRatio / impatientRatio), as the client's Visitor.GetSellPrice.</summary>
+        long VisitorSellPrice(Dictionary<string, object> v)
+        {
+            double price = ItemPrice(S(Get(v, "reqUid")));
+            if (B(Get(v, "isSur"))) price = Math.Round(price * Ratio("surchargeRatio", 1.25), MidpointRounding.AwayFromZero);
+            else if (B(Get(v, "isDis"))) price = Math.Round(price * Ratio("discountRatio", 0.5), MidpointRounding.AwayFromZero);
+            if (L(Get(v, "leaveAt")) > 0) price = Math.Round(price * Ratio("impatientRatio", 0.5), MidpointRounding.AwayFromZero);
+            return (long)price;
+        }
+        /// <summary>What a seller asks (constants sellerBaseRatio / sellerBargainRatio), as the client's Visitor.GetBuyPrice.</summary>
+        long VisitorBuyPrice(Dictionary<string, object> v)
+        {
+            double price = Math.Floor(ItemPrice(S(Get(v, "reqUid"))) * Ratio("sellerBaseRatio", 0.5));
+            for (long i = 0; i < L(Get(v, "bargain")); i++)
+                price -= Math.Max(1, price - Math.Round(price * Ratio("sellerBargainRatio", 0.1), MidpointRounding.AwayFromZero));
+            return (long)price;
+        }
         string ItemType(string item) { return S(Get(Row("items", item), "type")) ?? ""; }
 
         /// <summary>Craft time in ms: the item's own "craftingTime", else 30 s a level of the item (at least the minimum).</summary>
