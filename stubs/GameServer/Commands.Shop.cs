@@ -482,13 +482,32 @@ namespace GameServer
             });
 
             // ---- bulk orders
+            Register("AcceptBulk", (c, ev) =>
+            {
+                // the visiting bulk merchant's order is taken (now or later): he waits at the tavern (state Wait)
+                var bulk = Obj(User, "bulk");
+                if (L(Get(bulk, "state")) != 1L) { Refuse(ev, "no bulk order visiting"); return; }
+                bulk["state"] = 2L;
+                ev.Add(Ev("UpdateBulkEvent", Copy(bulk)));
+            });
             Register("FulfillBulk", (c, ev) =>
             {
+                // the order's item<i> ("<item>:<quality>,N") is taken from the inventory (that quality or a higher one);
+                // once the three are delivered the order waits to be completed (state Ack)
                 var bulk = Obj(User, "bulk");
                 string key = "item" + L(Get(c, "index"));
                 if (!bulk.ContainsKey(key) && L(Get(c, "index")) == 0) key = "item1";
+                var want = (S(Get(Row("bulks", S(Get(bulk, "uid"))), key)) ?? "").Split(',');
+                if (want.Length == 2)
+                {
+                    var what = want[0].Split(':');
+                    bool taken = false;
+                    for (long q = what.Length > 1 ? L(what[1]) : 0L; q <= 16 && !taken; q++) taken = AddItem(what[0], q, -L(want[1]), ev);
+                    if (!taken) { Refuse(ev, "not enough items for the bulk order"); return; }
+                }
                 bulk[key] = true;
-                ev.Add(Ev("UpdateBulkEvent", D(key, true)));
+                if (B(Get(bulk, "item1")) && B(Get(bulk, "item2")) && B(Get(bulk, "item3"))) bulk["state"] = 3L;
+                ev.Add(Ev("UpdateBulkEvent", D(key, true, "state", L(Get(bulk, "state")))));
             });
             Register("CompleteBulk", (c, ev) =>
             {
