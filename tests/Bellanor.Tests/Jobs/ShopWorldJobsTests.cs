@@ -181,5 +181,80 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(game.RunUntil(() => Visitor("theor") == null, 900), "the customer is still in the shop's world");
 			}
 		}
+		const string BulkObjectives = "WindowManager/stacksManager/fullscreenStack/stack/BulkControl/tavernControl/";
+
+		// A bulk order (smith01: 3 short swords, 3 knives, 2 iron caps) in the given state, held by the server stand-in and pushed.
+		static void BulkOrder(GameSession game, Bulk.State state)
+		{
+			Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+			long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+			var bulk = new Dictionary<string, object> { { "uid", "smith01" }, { "state", (long)state }, { "start", now }, { "end", now + 3600000L },
+				{ "item1", false }, { "item2", false }, { "item3", false }, { "secondsEndsIn", 3600L } };
+			game.server.User["bulk"] = bulk;
+			game.server.Push("UpdateBulkEvent", new Dictionary<string, object>(bulk));
+			Assert.True(game.RunUntil(() => game.user.Bulk.currentState == state, 100));
+		}
+
+		// P14: the bulk merchant waits in the tavern; the player presses him and delivers the short swords of the order's first line.
+		[Fact]
+		public void BulkOrderItemIsDeliveredInTheTavern()
+		{
+			using (var game = GameSession.InShop())
+			{
+				BulkOrder(game, Bulk.State.Wait);
+				game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+				Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the tavern");
+
+				// the player's press on the merchant reaches its InputBehaviour, as the input manager's would
+				UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+				game.Frames(30);
+				game.Click(BulkObjectives + "objective1/deliverButton");
+
+				Assert.True(game.RunUntil(() => (bool)game.user.Bulk.item1, 300), "the first line was not delivered\n" + game.Tree());
+				Assert.Equal(0L, ServerQuantity(game, "shortsword"));
+				Assert.True((bool)((Dictionary<string, object>)game.server.User["bulk"])["item1"]);
+				Assert.Equal(Bulk.State.Wait, game.user.Bulk.currentState);
+				game.Frames(10);
+				Assert.False(Player.Host.Click(BulkObjectives + "objective1/deliverButton"), "a delivered line can be delivered again");
+			}
+		}
+
+		// P14 rules: a line the inventory cannot fill (3 knives, 2 held; 2 iron caps, 1 held) has no deliver to press.
+		[Fact]
+		public void BulkOrderLineWithoutTheItemsIsNotDelivered()
+		{
+			using (var game = GameSession.InShop())
+			{
+				BulkOrder(game, Bulk.State.Wait);
+				game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 600), "no bulk merchant in the tavern");
+				UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+				game.Frames(30);
+
+				Assert.False(Player.Host.Click(BulkObjectives + "objective2/deliverButton"), "the knives' line was pressed with 2 of 3 knives");
+				Assert.False(Player.Host.Click(BulkObjectives + "objective3/deliverButton"), "the iron caps' line was pressed with 1 of 2 caps");
+				game.Frames(30);
+				Assert.False((bool)((Dictionary<string, object>)game.server.User["bulk"])["item2"]);
+				Assert.Equal(2L, ServerQuantity(game, "knife"));
+			}
+		}
+		// P14: the bulk merchant visits the shop; the player presses him and takes the order (AcceptBulk): he then waits in the tavern.
+		[Fact]
+		public void BulkOrderIsAcceptedInTheShop()
+		{
+			using (var game = GameSession.InShop())
+			{
+				BulkOrder(game, Bulk.State.Visit);
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the shop");
+				// the player's press on the merchant reaches its InputBehaviour, as the input manager's would
+				UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+				game.Frames(30);
+				game.Click("WindowManager/stacksManager/fullscreenStack/stack/BulkControl/visitorControl/okButton");
+
+				Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Wait, 300), game.Tree());
+				Assert.Equal(2L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
+			}
+		}
 	}
 }
