@@ -167,6 +167,31 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
+		// P05: out of energy, a surcharge asks to refill energy with gems; the gems button refills it (RefillEnergy).
+		[Fact]
+		public void EnergyIsRefilledWithGemsFromTheDialog()
+		{
+			using (var game = GameSession.InShop())
+			{
+				game.server.User["energy"] = 0L;
+				game.server.Push("EnergyChangeEvent", new Dictionary<string, object> { { "energy", 0L } });
+				Assert.True(game.RunUntil(() => game.user.Energy == 0L, 100));
+				long gems = game.user.Gems;
+				CustomerWalksInAndIsPressed(game);
+
+				game.Click(Dialog + "surchargePanel/surchargeButton");
+				game.Frames(30);
+				Assert.False(game.user.FindVisitorByIndex(0).HasBeenSurcharged);
+				game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/gemsButton");
+				game.Frames(10);
+				game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/gemsConfirm/confirmButton");
+
+				Assert.True(game.RunUntil(() => game.user.Energy == 100L, 300), "energy " + game.user.Energy + " server " + game.server.User["energy"] + " gems " + game.server.User["gems"]);
+				Assert.Equal(100L, (long)game.server.User["energy"]);
+				Assert.True((long)game.server.User["gems"] < gems);
+			}
+		}
+
 		// P05: a customer whose time is up leaves by himself (the server's VisitorLeaveEvent): out of the game's shop and its world.
 		[Fact]
 		public void CustomerWhoseTimeIsUpLeaves()
