@@ -17,6 +17,9 @@ namespace Bellanor.Tests
 
 		static void GoToTavern(GameSession game)
 		{
+			// the player looks at the shop until the start's own popups are through (StartUpManager): until then the game
+			// keeps gem changes and the season's end for that sequence instead of applying and showing them
+			Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 300), game.Tree());
 			game.Click(TavernButton);
 			Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
 		}

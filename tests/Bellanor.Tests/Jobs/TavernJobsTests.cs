@@ -10,9 +10,15 @@ namespace Bellanor.Tests
 	{
 		const string TavernButton = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton";
 		const string Description = "WindowManager/stacksManager/fullscreenStack/stack/HeroDescriptionControl/";
+		const string Slot0 = "ViewManager/LayoutTavern/ViewTavernHud/contentPanel/TavernHudControl/QuestSlotsControl/content/QuestSlotControl0/button";
+		const string Fullscreen = "WindowManager/stacksManager/fullscreenStack/stack/";
+		const string Quest = Fullscreen + "QuestControl/";
 
 		static void GoToTavern(GameSession game)
 		{
+			// the player looks at the shop until the start's own popups are through (StartUpManager): until then the game
+			// keeps gem changes and the season's end for that sequence instead of applying and showing them
+			Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 300), game.Tree());
 			game.Click(TavernButton);
 			Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
 		}
@@ -76,6 +82,63 @@ namespace Bellanor.Tests
 				Assert.True(game.user.Customers.First(c => (string)c.Uid == "minh").isLocked);
 				Assert.True((bool)ServerHero(game, "minh")["locked"]);
 				Assert.Equal(900L, (long)game.server.User["gold"]);
+			}
+		}
+
+		// tavern -> the free quest slot -> the quests it can start (an adventure card) -> the quest screen -> leader: a hero
+		// -> go (StartQuest): the hero is away on the quest, on the server and in the game, and the list closes
+		static void StartForestQuest(GameSession game)
+		{
+			GoToTavern(game);
+			game.Click(Slot0);
+			Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
+			game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/forestCard/selectionButton");
+			Assert.True(game.RunUntil(() => game.Tree().Contains("QuestControl"), 60), game.Tree());
+			game.Frames(2);
+			game.Click(Quest + "questersContent/QuestersControl/questersContent/QuesterControl/heroSelectionButton");
+			Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 60), game.Tree());
+			game.Click(Fullscreen + "HeroControl/CardsListShortControl/cardsPanel/HeroCardsControl/listView/Content/theorCard/selectionButton");
+			Assert.True(game.RunUntil(() => game.Tree().Contains("QuestControl") && !game.Tree().Contains("HeroControl"), 60), game.Tree());
+			game.Frames(2);
+			game.Click(Quest + "actionButton");
+
+			Quest quest = game.user.Quests[0];
+			Assert.True(game.RunUntil(() => (string)quest.Uid == "forest" && quest.Party.Contains("theor"), 120), game.Tree());
+			Assert.Equal("forest", (string)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["uid"]);
+			Assert.True(game.RunUntil(() => !game.Tree().Contains("TavernControl") && !game.Tree().Contains("QuestControl"), 60), game.Tree());
+		}
+
+		// P09: start a quest with a hero, speed it up with gems (FinishQuest), collect it (CompleteQuest): its result is shown;
+		// continue (AcknowledgeQuest): the hero is back with the quest's xp and the slot is free again
+		[Fact]
+		public void SendsAHeroOnAQuestAndCollectsIt()
+		{
+			using (var game = GameSession.InShop())
+			{
+				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
+				long xp = (long)theor.Xp, level = (long)theor.Level, gems = (long)game.user.Gems;
+				StartForestQuest(game);
+				Quest quest = game.user.Quests[0];
+
+				// the running slot: speed up for gems
+				game.Click(Slot0);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Speed up quest\""), 60), game.Tree());
+				game.Click(Fullscreen + "AlertPopupControl/gemsButton");
+				game.Click(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
+				Assert.True(game.RunUntil(() => (string)quest.State == "done", 120), game.Tree());
+				Assert.True((long)game.server.User["gems"] < gems);
+
+				// the finished slot: collect, the result shows the hero
+				game.Click(Slot0);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("titleText \"Quest success\""), 120), game.Tree());
+				Assert.Contains("QuesterResultControl", game.Tree());
+
+				game.Click(Fullscreen + "QuestResultControl/continueButton");
+				Assert.True(game.RunUntil(() => string.IsNullOrEmpty((string)quest.Uid) && !game.Tree().Contains("QuestResultControl"), 300), game.Tree());
+				Assert.True((long)theor.Level > level || (long)theor.Xp > xp, "no quest xp: " + (long)theor.Xp);
+				Assert.Equal((long)theor.Xp, (long)ServerHero(game, "theor")["xp"]);
+				Assert.Empty((List<object>)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["party"]);
+				Assert.True(game.RunUntil(() => (long)game.user.Gems == (long)game.server.User["gems"], 120), "gems " + (long)game.user.Gems);
 			}
 		}
 	}

@@ -3,14 +3,17 @@ using System.Collections.Generic;
 namespace Bellanor
 {
 	/// <summary>
-	/// The quest screen: opens QuestControl on a quest type (story quest, adventure, pve) or on a running quest, and sends the
-	/// heroes the player picked (StartQuest {quest: free quest slot index, uid, type, party: hero uids}).
+	/// The quest screen: opens QuestControl on a quest type (story quest, adventure, pve) and sends the heroes the player
+	/// picked (StartQuest {quest: free quest slot index, uid, type, party: hero uids}); on a quest back from its run
+	/// (collected), opens its result (QuestResultControl).
 	/// </summary>
 	public class ViewQuest : View
 	{
 		public QuestControl questPrefab;
+		public QuestResultControl questResultPrefab;
 
 		QuestControl _control;
+		QuestResultControl _resultControl;
 
 		public Quest quest { get; set; }
 		public QuestData questData { get; set; }
@@ -33,6 +36,14 @@ namespace Bellanor
 
 		protected override void OnViewShow()
 		{
+			if (isQuestReturn)
+			{
+				_resultControl = Control.Clone<QuestResultControl>(questResultPrefab, false);
+				_resultControl.quest = quest;
+				WindowManager.instance.SetFullScreenWindow(_resultControl);
+				return;
+			}
+
 			_control = Control.Clone<QuestControl>(questPrefab, false);
 			_control.quest = quest;
 			_control.questData = questData;
@@ -44,7 +55,9 @@ namespace Bellanor
 		protected override void OnViewShutdown()
 		{
 			RemoveFullScreenWindow(_control);
+			RemoveFullScreenWindow(_resultControl);
 			_control = null;
+			_resultControl = null;
 		}
 
 		public void StartQuest(QuestData data, List<Dictionary<string, object>> heroes)
@@ -97,6 +110,13 @@ namespace Bellanor
 				"party", party);
 
 			ViewClose();
+
+			// the quest list it was picked from closes too: the heroes are away
+			ViewTavernPatron patron = Game.instance.views.GetView<ViewTavernPatron>();
+			if (patron != null)
+			{
+				patron.ViewClose();
+			}
 		}
 	}
 }
