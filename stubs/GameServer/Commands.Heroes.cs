@@ -231,6 +231,10 @@ namespace GameServer
             });
             Register("PvpPurchaseRun", (c, ev) =>
             {
+                // a run costs the runCost gems of the player's honour level (the last pvpEloLevels row at or under the honour)
+                var levels = (Get(facts, "pvpEloLevels") as List<object> ?? new List<object>()).OfType<Dictionary<string, object>>().ToList();
+                var level = levels.LastOrDefault(r => L(Get(r, "elo")) <= L(Get(User, "pvpElo"))) ?? levels.FirstOrDefault();
+                if (!Gems(-L(Get(level, "runCost")), ev)) { Refuse(ev, "not enough gems"); return; }
                 User["pvpRuns"] = L(Get(User, "pvpRuns")) + 1;
                 User["pvpLives"] = Math.Max(L(Get(User, "pvpLives")), 3L);
                 ev.Add(Ev("UpdateUserEvent", D("pvpRuns", L(User["pvpRuns"]), "pvpLives", L(User["pvpLives"]))));
