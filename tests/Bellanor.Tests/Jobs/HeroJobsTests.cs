@@ -139,6 +139,38 @@ namespace Bellanor.Tests
 				game.server.Push("PvpSeasonEndEvent", new Dictionary<string, object> { { "elo", 800L }, { "season", 2L } });
 				Assert.True(game.RunUntil(() => (long)game.user.PvPElo == 800, 120), "honour not changed: " + (long)game.user.PvPElo);
 				Assert.Equal(2L, (long)game.user.PvPSeason);
+				// the season's end is shown (PvpHonorChangedControl) with the new honour; continue closes it
+				Assert.True(game.RunUntil(() => game.Tree().Contains("PvpHonorChangedControl"), 60), game.Tree());
+				Assert.Contains("amountText \"800\"", game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "PvpHonorChangedControl/continueButton");
+				Assert.True(game.RunUntil(() => !game.Tree().Contains("PvpHonorChangedControl"), 60), game.Tree());
+			}
+		}
+
+		// P11: out of free runs (no lives) the arena offers a run for gems: confirm (PvpPurchaseRun): the gems of the honour
+		// level's run cost are paid, the lives are back, and the search for an opponent starts
+		[Fact]
+		public void PvpBuysAnExtraRunForGems()
+		{
+			using (var game = GameSession.InShop())
+			{
+				game.server.User["pvpLives"] = 0L;
+				game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "pvpLives", 0L } });
+				Assert.True(game.RunUntil(() => (long)game.user.PvPLives == 0, 60));
+				long gems = (long)game.user.Gems, searches = (long)game.server.User["pvpSrch"];
+				GoToPvP(game);
+
+				Assert.Contains("rankedMatchButton [button]", game.Tree());
+				Assert.DoesNotContain("rankedFreeMatchButton [button]", game.Tree());
+				game.Click(PvPHud + "rankedMatchButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("confirmControl"), 30), game.Tree());
+				game.Frames(2);
+				game.Click(PvPHud + "confirmControl/confirmButton");
+
+				Assert.True(game.RunUntil(() => (long)game.server.User["pvpRuns"] == 1 && (long)game.user.PvPLives == 3, 120), game.Tree());
+				Assert.Equal(gems - 5, (long)game.server.User["gems"]);
+				Assert.True(game.RunUntil(() => (long)game.user.Gems == gems - 5 && (long)game.server.User["pvpSrch"] == searches + 1, 120), "gems " + (long)game.user.Gems);
 			}
 		}
 	}
