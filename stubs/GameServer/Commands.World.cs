@@ -345,6 +345,8 @@ namespace GameServer
                 var m = Market(false).FirstOrDefault(x => S(Get(x, "type")) == "request" && S(Get(x, "itemUid")) == uid && L(Get(x, "quality")) <= used && S(Get(x, "userId")) != S(Get(User, "id")));
                 if (m == null) { ev.Add(Ev("TradeAlreadyGoneEvent", D("isMyTrade", false))); return; }
                 if (!AddItem(uid, used, -1, ev)) { Refuse(ev, "item not in inventory"); return; }
+                var item = Item(uid, false);
+                item["traded"] = L(Get(item, "traded")) + 1;
                 m["count"] = L(m["count"]) - 1;
                 Gold(L(Get(m, "gold")), ev);
             });
