@@ -158,5 +158,132 @@ namespace Bellanor.Tests
                 Assert.Equal(TradeControl.Mode.Offer, UnityEngine.Object.FindObjectOfType<TradeConfirmation>().tradeMode);
             }
         }
-    }
+    
+        const string Detail = Trade + "mainContent/TradeDetailControl/";
+        const string Cards = Window + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/";
+
+        static Dictionary<string, object> MarketEntry(GameSession game, string tradeKey)
+        {
+            return ((List<object>)game.server.World["market"]).Cast<Dictionary<string, object>>().First(m => (string)m["tradeKey"] == tradeKey);
+        }
+
+        // The trade house opens on the player's own trade slots; a list tab's first row opens its confirmation.
+        static void OpenTradeHouse(GameSession game)
+        {
+            game.Click("ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/tradeHouse");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("TradeControl"), 100), game.Tree());
+            game.Frames(5);
+        }
+
+        static TradeConfirmation OpenFirstOf(GameSession game, string tab)
+        {
+            OpenTradeHouse(game);
+            game.Click(Trade + tab);
+            Assert.True(game.RunUntil(() => game.Tree().Contains("TradeItemControl"), 200), game.Tree());
+            game.Click(FirstTrade + "selectionButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("TradeConfirmation"), 100), game.Tree());
+            game.Frames(5);
+            return UnityEngine.Object.FindObjectOfType<TradeConfirmation>();
+        }
+
+        [Fact]
+        public void BuyAnOfferWithGold()
+        {
+            using (var game = GameSession.InShop())
+            {
+                var confirmation = OpenFirstOf(game, "offerButton");
+                var sword = game.user.FindInventoryItemProxyByUid("shortsword");
+                Assert.Equal(3L, sword.Quantity);
+
+                game.Click(Confirmation + "goldButton");
+                Assert.True(game.RunUntil(() => game.user.Gold == 4960 && sword.Quantity == 4, 100), game.Tree());
+                // the confirmation asks the market again and shows the one sword left
+                Assert.True(game.RunUntil(() => confirmation.tradeQuantityLeft.text == "1", 100), game.Tree());
+                Assert.Contains("{\"command\":\"TradePurchase\",\"itemUid\":\"shortsword\",\"itemQuality\":0,\"useGems\":false,\"cost\":40}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.Equal(1L, (long)MarketEntry(game, "t_m1")["count"]);
+                Assert.Equal(4L, (long)ServerItem(game, "shortsword")["q"]);
+                Assert.Equal(4960L, (long)game.server.User["gold"]);
+            }
+        }
+
+        [Fact]
+        public void FulfilARequest()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // Ana asks for three knives at 30 gold each; the player has two
+                var confirmation = OpenFirstOf(game, "requestButton");
+                Assert.Equal(TradeControl.Mode.Request, confirmation.tradeMode);
+                Assert.Contains("itemName \"Knife\"", game.Tree());
+                var knife = game.user.FindInventoryItemProxyByUid("knife");
+
+                game.Click(Confirmation + "goldFulfillButton");
+                Assert.True(game.RunUntil(() => game.user.Gold == 5030 && knife.Quantity == 1, 100), game.Tree());
+                Assert.True(game.RunUntil(() => confirmation.tradeQuantityLeft.text == "2", 100), game.Tree());
+                Assert.Equal(2L, (long)MarketEntry(game, "t_m4")["count"]);
+                Assert.Equal(1L, (long)ServerItem(game, "knife")["q"]);
+                Assert.Equal(5030L, (long)game.server.User["gold"]);
+                Assert.Equal(1L, (long)knife.InventoryItem.TradedCount);
+            }
+        }
+
+        // The player's own trade slot: an inventory item picked from the inventory, priced, put up, then taken back.
+        [Fact]
+        public void CreateAnOfferAndCancelIt()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenTradeHouse(game);
+                game.Click(Detail + "creationOfferButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("knifeCard"), 100), game.Tree());
+                game.Click(Cards + "knifeCard/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Watch create offer\""), 100), game.Tree());
+                Assert.Contains("amount \"25\"", game.Tree());
+
+                game.Click(Detail + "createButton");
+                var trade = game.user.Trades[0];
+                Assert.True(game.RunUntil(() => (long)trade.Creation > 0, 100), game.Tree());
+                Assert.Equal("offer", trade.Data.Type);
+                Assert.Equal(1L, game.user.FindInventoryItemProxyByUid("knife").Quantity);
+                var offer = ((List<object>)game.server.World["market"]).Cast<Dictionary<string, object>>().Single(m => (string)m["userId"] == "u1");
+                Assert.Equal("knife", offer["itemUid"]);
+                Assert.Equal(25L, offer["gold"]);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("cancelButton [button]"), 50), game.Tree());
+
+                game.Click(Detail + "cancelButton");
+                game.Frames(2);
+                game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
+                Assert.True(game.RunUntil(() => (long)trade.Creation == 0, 100), game.Tree());
+                Assert.Equal(2L, game.user.FindInventoryItemProxyByUid("knife").Quantity);
+                Assert.Equal(2L, (long)ServerItem(game, "knife")["q"]);
+                Assert.Equal(0L, (long)offer["count"]);
+                Assert.Contains("creationOfferButton [button]", game.Tree());
+            }
+        }
+
+        [Fact]
+        public void CreateARequest()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenTradeHouse(game);
+                game.Click(Detail + "creationRequestButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
+                game.Click(Cards + "longswordCard/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
+                long price = long.Parse(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().amount.text.Replace(",", ""));
+
+                // the request's gold is held by the server from the player's gold
+                game.Click(Detail + "createButton");
+                var trade = game.user.Trades[0];
+                Assert.True(game.RunUntil(() => (long)trade.Creation > 0 && game.user.Gold == 5000 - price, 100), game.Tree());
+                Assert.Equal("request", trade.Data.Type);
+                Assert.Equal("longsword", trade.Data.Uid);
+                Assert.Equal(5000L - price, (long)game.server.User["gold"]);
+                var request = ((List<object>)game.server.World["market"]).Cast<Dictionary<string, object>>().Single(m => (string)m["userId"] == "u1");
+                Assert.Equal("request", request["type"]);
+                Assert.Equal(price, (long)request["gold"]);
+            }
+        }
+}
 }
