@@ -125,6 +125,40 @@ namespace Bellanor.Tests
                 Assert.Equal(1L, game.user.FindInventoryItemProxyByUid("chest_wood").Quantity);
             }
         }
+        const string Inventory = Window + "InventoryControl/CardsListControl/";
+
+        // A bag from the inventory: the crafting slot opens the inventory, its inventory tab lists the bag, whose card leads to the chest room.
+        [Fact]
+        public void OpenABagFromTheInventory()
+        {
+            using (var game = GameSession.InShop())
+            {
+                var slot = Player.Host.Find("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content")
+                    .GetComponentsInChildren<CraftingSlotControl>().First(c => ((Slot)c.data).Index == 1);
+                slot.button.onClick.Invoke(); // the slot's own button (the slots share one name in the tree)
+                game.Frames(10);
+                game.Click(Inventory + "contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
+                game.Frames(10);
+                game.Click(Inventory + "cardsPanel/InventoryCardsControl/listView/Content/bag_treasureCard/selectionButton");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateChest>() && !Game.instance.views.IsInTransition(), 600), "the chest room was not reached");
+                game.Frames(5);
+                Assert.Contains("bannerChestTypeText \"Treasure bag (1)\"", game.Tree());
+                Assert.DoesNotContain("lootDropInfoButton", game.Tree());
+
+                // a bag has no price: it opens without key or gems, and its prize is shown
+                long gems = game.user.Gems;
+                game.Click(ChestPanel + "openBagButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("EventPopupControl"), 600), game.Tree());
+                var opened = game.server.Frames().Last(f => f.Contains("OpenBagEvent"));
+                var prize = ((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => opened.Contains("\"u\":\"" + (string)i["uid"] + "\""));
+                Assert.Equal(0L, game.user.FindInventoryItemProxyByUid("bag_treasure").Quantity);
+                Assert.Equal(0L, (long)ServerItem(game, "bag_treasure")["q"]);
+                Assert.Equal((long)prize["q"], game.user.FindInventoryItemByUid((string)prize["uid"]).Q.value);
+                Assert.Equal(gems, game.user.Gems.value);
+                Assert.Contains("{\"command\":\"OpenBag\",\"itemUid\":\"bag_treasure\"}", game.server.Frames().Select(f => f.Substring(2)));
+            }
+        }
+
             const string Trade = Window + "TradeControl/";
         const string FirstTrade = Trade + "mainContent/TradeItemsControl/listView/Content/TradeItemControl/";
         const string Confirmation = "WindowManager/stacksManager/popupStack/stack/TradeConfirmation/";
