@@ -319,5 +319,77 @@ namespace Bellanor.Tests
                 Assert.Equal(price, (long)request["gold"]);
             }
         }
+
+        // As CityJobsTests: the tutorial invest button opens the city, the city finder joins Rivermoor; its navigation bar has the trade house.
+        static void JoinRivermoor(GameSession game)
+        {
+            const string Shop = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
+            game.server.User["gold"] = 20000L;
+            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 20000L } });
+            Assert.True(game.RunUntil(() => game.user.Gold == 20000, 100));
+            while (!game.user.UnlockedCity())
+            {
+                long before = game.user.TutorialInvest;
+                game.Click(Shop + "TutInvestButton");
+                Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100), "no TutorialInvestEvent");
+            }
+            game.Frames(2);
+            game.Click(Shop + "CityButton");
+            Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600), "the city was not reached");
+            game.Click(CityNav + "cityFinder");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200), game.Tree());
+            game.Frames(2);
+            game.Click(Window + "CityFinderControl/joinCityListView/Content/CityFinderItemControl/joinButton");
+            Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200));
+            game.Frames(30);
+        }
+
+        const string CityNav = "ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/";
+
+        // The city tab lists the city-mates' requests (Ana asks Rivermoor for two knives); the player fulfils one, then asks the city for an iron cap.
+        [Fact]
+        public void TradeWithTheCity()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                game.Click(CityNav + "tradeHouse");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradeControl"), 100), game.Tree());
+                game.Frames(5);
+                game.Click(Trade + "cityButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradeItemControl"), 200), game.Tree());
+                Assert.Contains("{\"command\":\"GetCityTradeItems\"}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.Contains("requesterName \"ana\"", game.Tree());
+
+                game.Click(FirstTrade + "selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradeConfirmation"), 100), game.Tree());
+                game.Frames(5);
+                Assert.Equal(TradeControl.Mode.City, UnityEngine.Object.FindObjectOfType<TradeConfirmation>().tradeMode);
+                var knife = game.user.FindInventoryItemProxyByUid("knife");
+                game.Click(Confirmation + "fulfillButton");
+                Assert.True(game.RunUntil(() => knife.Quantity == 1, 100), game.Tree());
+                var cityMarket = ((List<object>)game.server.World["cityMarket"]).Cast<Dictionary<string, object>>();
+                Assert.True(game.RunUntil(() => game.Tree().Contains("tradeQuantityLeft \"1\""), 100), game.Tree());
+                Assert.Equal(1L, (long)cityMarket.First(m => (string)m["tradeKey"] == "t_c1")["count"]);
+                Assert.Equal(1L, (long)ServerItem(game, "knife")["q"]);
+                game.Click(Confirmation + "exitButton");
+                game.Frames(10);
+
+                // the player's own city trade slot asks the city for an item of the static data
+                game.Click(Trade + "contextContent/TradingSlotsControl/cityContent/TradingSlotControl/button");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("ironcapCard"), 100), game.Tree());
+                game.Click(Cards + "ironcapCard/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("cityCreateButton [button]"), 100), game.Tree());
+                game.Click(Detail + "cityCreateButton");
+                var trade = game.user.CityTrades[0];
+                Assert.True(game.RunUntil(() => (long)trade.Creation > 0, 100), game.Tree());
+                Assert.Equal("ironcap", trade.Data.Uid);
+                Assert.True((bool)trade.IsCity);
+                var request = cityMarket.Single(m => (string)m["userId"] == "u1");
+                Assert.Equal("c1", request["city"]);
+                Assert.Equal("ironcap", request["itemUid"]);
+                Assert.Contains("cityCancelButton [button]", game.Tree());
+            }
+        }
 }
 }
