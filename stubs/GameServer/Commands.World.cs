@@ -46,6 +46,7 @@ namespace GameServer
             v["pop"] = (long)List(city, "members").Count;
             long cap = L(Get(city, "maxMembers"));
             v["cap"] = cap > 0 ? cap : 20L;
+            v["free"] = Math.Max(0L, L(v["cap"]) - L(v["pop"]));
             foreach (string k in new[] { "investments", "boosts", "improvements", "notifications" })
                 if (!v.ContainsKey(k)) v[k] = k == "investments" ? (object)new Dictionary<string, object>() : new List<object>();
             return v;
@@ -65,6 +66,8 @@ namespace GameServer
             ev.Add(Ev("UpdateCityEvent", UserCity()));
         }
 
+        static string InvitationCity(object invitation) { return (S(invitation) ?? "").Split(':')[0]; }
+
         bool IsMayor() { var city = City(S(Get(User, "city"))); return city != null && S(Get(city, "mayorId")) == S(Get(User, "id")); }
 
         void Join(string cityId, List<object> ev)
@@ -79,7 +82,7 @@ namespace GameServer
             members.Add(S(Get(User, "id")));
             User["city"] = cityId;
             User["lastJoin"] = Now;
-            List(User, "invitations").RemoveAll(x => S(x) == cityId);
+            List(User, "invitations").RemoveAll(x => InvitationCity(x) == cityId);
             ev.Add(Ev("UpdateUserEvent", D("city", cityId, "lastJoin", L(User["lastJoin"]))));
             ev.Add(Ev("UpdateCityInvitationsEvent", D("invitations", List(User, "invitations"))));
             SendCity(ev);
@@ -187,14 +190,15 @@ namespace GameServer
             Register("JoinCity", (c, ev) => Join(S(Get(c, "cityId")), ev));
             Register("AcceptCityInvite", (c, ev) =>
             {
-                if (!List(User, "invitations").Select(S).Contains(S(Get(c, "cityId")))) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_invalid_or_expired"))); return; }
+                if (!List(User, "invitations").Any(x => InvitationCity(x) == S(Get(c, "cityId")))) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_invalid_or_expired")));
+                    ev.Add(Ev("UpdateCityInvitationsEvent", D("invitations", List(User, "invitations")))); return; }
                 Join(S(Get(c, "cityId")), ev);
             });
             Register("RefuseInvitation", (c, ev) =>
             {
+                // an invitation reads "<cityId>:<cityName>:<inviter>:<score>" (CityFinderItemControl); the score names it
                 var inv = List(User, "invitations");
-                long i = L(Get(c, "score"));
-                if (i >= 0 && i < inv.Count) inv.RemoveAt((int)i);
+                inv.RemoveAll(x => S(x).Split(':').Last() == S(Get(c, "score")));
                 ev.Add(Ev("UpdateCityInvitationsEvent", D("invitations", inv)));
             });
             Register("InviteCityMember", (c, ev) =>
@@ -204,7 +208,7 @@ namespace GameServer
                 if (p == null || City(cityId) == null) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_invalid_user"))); return; }
                 if (S(Get(p, "city")) == cityId) { ev.Add(Ev("CityActionEvent", D("msg", "city_invite_own_member"))); return; }
                 var inv = List(p, "invitations");
-                if (!inv.Select(S).Contains(cityId)) inv.Add(cityId);
+                if (!inv.Any(x => InvitationCity(x) == cityId)) inv.Add(cityId + ":" + S(Get(City(cityId), "name")) + ":" + S(Get(User, "name")) + ":" + Now);
                 ev.Add(Ev("CityActionEvent", D("msg", "city_invite_success")));
             });
             Register("KickCityMember", (c, ev) =>
