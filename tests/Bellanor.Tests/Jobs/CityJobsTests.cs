@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // P25 city investments, P26 governing the city, P28 city PvE (issue 15).
+    // P24 invitations, P25 city investments, P26 governing the city, P27 the city editor, P28 city PvE, P29 visits (issue 15).
     public class CityJobsTests
     {
         const string Shop = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
@@ -158,6 +158,152 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => !game.user.City.members.Any(m => m.id == "p2"), 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
 
                 Assert.DoesNotContain((object)"p2", (List<object>)rivermoor["members"]);
+            }
+        }
+
+        // The shop's tutorial invest button until the city opens, then the city finder from the city's navigation bar.
+        static void OpenCityFinder(GameSession game)
+        {
+            GiveGold(game, 20000);
+            while (!game.user.UnlockedCity())
+            {
+                long before = game.user.TutorialInvest;
+                game.Click(Shop + "TutInvestButton");
+                Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100), "no TutorialInvestEvent");
+            }
+            game.Frames(2);
+            game.Click(Shop + "CityButton");
+            Assert.True(game.RunUntil(() => Bellanor.Game.instance.gameMachine.InIn<StateCity>() && !Bellanor.Game.instance.views.IsInTransition(), 600), "the city was not reached");
+            game.Click(CityNav + "cityFinder");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200), game.Tree());
+            game.Frames(2);
+        }
+
+        // Another player (Cira, of Highgate) invites the player: the server pushes the player's invitations.
+        static void InvitedToHighgate(GameSession game)
+        {
+            game.server.User["invitations"] = new List<object> { "c2:Highgate:Cira:1765000000" };
+            game.server.Push("UpdateCityInvitationsEvent", new Dictionary<string, object> { { "invitations", new List<object> { "c2:Highgate:Cira:1765000000" } } });
+            Assert.True(game.RunUntil(() => game.user.invitations.Count == 1, 100));
+        }
+
+        const string Popup = "WindowManager/stacksManager/popupStack/stack/AlertPopupControl/";
+        const string Invitation = Finder + "invitationsListView/Content/CityFinderItemControl/";
+
+        [Fact]
+        public void AcceptAnInvitationToACity()
+        {
+            using (var game = GameSession.InShop())
+            {
+                InvitedToHighgate(game);
+                OpenCityFinder(game);
+                game.Click(Finder + "invitationTabButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("acceptButton"), 100), game.Tree());
+                game.Frames(2);
+                game.Click(Invitation + "acceptButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("AlertPopupControl"), 100), game.Tree());
+                game.Frames(2);
+                game.Click(Popup + "positiveButton");
+                Assert.True(game.RunUntil(() => game.user.City.name == "Highgate", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                game.Frames(5);
+
+                Assert.Equal("c2", (string)game.server.User["city"]);
+                Assert.Empty((List<object>)game.server.User["invitations"]);
+                Assert.Equal(0, game.user.invitations.Count);
+                Assert.DoesNotContain("CityFinderControl", game.Tree());
+            }
+        }
+
+        [Fact]
+        public void RefuseAnInvitationAndAcceptingOneTheServerNoLongerHoldsJoinsNothing()
+        {
+            using (var game = GameSession.InShop())
+            {
+                InvitedToHighgate(game);
+                OpenCityFinder(game);
+                game.Click(Finder + "invitationTabButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("acceptButton"), 100), game.Tree());
+                game.Frames(2);
+                game.Click(Invitation + "refuseButton");
+                Assert.True(game.RunUntil(() => game.user.invitations.Count == 0, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                game.Frames(5);
+                Assert.Empty((List<object>)game.server.User["invitations"]);
+                Assert.DoesNotContain("acceptButton", game.Tree());
+                Assert.True(string.IsNullOrEmpty(game.user.City.name));
+
+                // an invitation that expired on the server: accepting it is refused and joins no city
+                game.server.Push("UpdateCityInvitationsEvent", new Dictionary<string, object> { { "invitations", new List<object> { "c2:Highgate:Cira:1765000000" } } });
+                Assert.True(game.RunUntil(() => game.Tree().Contains("acceptButton"), 100), game.Tree());
+                game.Frames(2);
+                game.Click(Invitation + "acceptButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("AlertPopupControl"), 100), game.Tree());
+                game.Frames(2);
+                game.Click(Popup + "positiveButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("city_invite_invalid_or_expired")), 200));
+                game.Frames(5);
+                Assert.Contains("\"Error city invite invalid or expired\"", game.Tree());
+                Assert.Equal("", (string)game.server.User["city"]);
+                Assert.True(string.IsNullOrEmpty(game.user.City.name));
+                Assert.Equal(0, game.user.invitations.Count);
+            }
+        }
+
+        const string InviteWindow = "WindowManager/stacksManager/popupStack/stack/CityFacebookInviteControl/";
+
+        // The members window's first empty card opens the invite window (the player is signed in with no Facebook account).
+        static void OpenInviteWindow(GameSession game)
+        {
+            game.Click(CityNav + "cityMembers");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl_Invite"), 200), game.Tree());
+            game.Frames(5);
+            game.Click(Members + "NeighbourCardControl_Invite/selectionButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFacebookInviteControl"), 100), game.Tree());
+            game.Frames(2);
+        }
+
+        static List<object> Invitations(GameSession game, string playerId)
+        {
+            return (List<object>)((List<object>)game.server.World["players"]).Cast<Dictionary<string, object>>().First(p => (string)p["id"] == playerId)["invitations"];
+        }
+
+        [Fact]
+        public void InviteAPlayerToTheCity()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                OpenInviteWindow(game);
+                game.Type(InviteWindow + "inputField", "Cira");
+                game.Click(InviteWindow + "inviteButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("CityFacebookInviteControl"), 200), game.Tree());
+
+                Assert.Contains("{\"command\":\"InviteCityMember\",\"memberName\":\"cira\"}", game.server.Frames().Select(f => f.Substring(2)));
+                var invitation = (string)Assert.Single(Invitations(game, "p4"));
+                Assert.StartsWith("c1:Rivermoor:player1:", invitation);
+            }
+        }
+
+        [Fact]
+        public void InvitingAnUnknownPlayerOrAMemberIsRefusedAndTheInviteWindowStays()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                OpenInviteWindow(game);
+                game.Type(InviteWindow + "inputField", "Nobody");
+                game.Click(InviteWindow + "inviteButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("city_invite_invalid_user")), 200));
+                game.Frames(5);
+                Assert.Contains("line1 \"Error city invite invalid\"", game.Tree());
+                Assert.Contains("CityFacebookInviteControl", game.Tree());
+
+                game.Type(InviteWindow + "inputField", "Bram");
+                game.Click(InviteWindow + "inviteButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("city_invite_own_member")), 200));
+                game.Frames(5);
+                Assert.Contains("line2 \"Error city invite already in city\"", game.Tree());
+                Assert.Contains("CityFacebookInviteControl", game.Tree());
+                Assert.Empty(Invitations(game, "p3"));
             }
         }
     }

@@ -22,6 +22,7 @@ namespace Bellanor {
 		private bool _isUp;
 
 		public void SetAuth(Auth fbAuth) {
+			_facebookAuth = fbAuth;
 		}
 
 		protected override void Start ()
