@@ -306,5 +306,109 @@ namespace Bellanor.Tests
                 Assert.Empty(Invitations(game, "p3"));
             }
         }
+
+        static Dictionary<string, object> Rivermoor(GameSession game)
+        {
+            return ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
+        }
+
+        const string Chat = "WindowManager/UIHudContent/ChatControl/";
+        const string Mayor = Window + "DetailShopkeeperControl/mayorTab/DetailShopkeeperMayorControl/";
+
+        // The mayor's own card (the player button of the top panel), its mayor tab.
+        static void OpenMayorTab(GameSession game)
+        {
+            Rivermoor(game)["mayorId"] = game.server.User["id"];
+            JoinRivermoor(game);
+            game.Click("ViewManager/LayoutCity/ViewTopPanel/topPanel/PlayerHudControl/buttonPlayer");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 100), game.Tree());
+            game.Frames(2);
+            game.Click(Window + "DetailShopkeeperControl/mayorTabButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperMayorControl"), 100), game.Tree());
+            game.Frames(2);
+        }
+
+        [Fact]
+        public void TheMayorPicksABuildingAndAnEmblem()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenMayorTab(game);
+                Assert.Contains("preferredBuilding \"Townhall\"", game.Tree());
+                game.Click(Mayor + "rightArrowButton");
+                game.Frames(2);
+                game.Click(Mayor + "confirmButton");
+                Assert.True(game.RunUntil(() => !string.IsNullOrEmpty(game.user.City.mayorPick), 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                Assert.Equal((string)game.user.City.mayorPick, (string)Rivermoor(game)["mayorPick"]);
+                Assert.NotEqual("townhall", (string)game.user.City.mayorPick);
+                // a new pick waits for the cooldown
+                game.Frames(2);
+                Assert.False(UnityEngine.Object.FindObjectOfType<DetailShopkeeperMayorControl>().confirmButton.interactable);
+
+                // the emblem after Rivermoor's (1)
+                game.Click(Mayor + "emblemRightArrowButton");
+                game.Click(Mayor + "cityEmblemApplyButton");
+                Assert.True(game.RunUntil(() => game.user.City.emblem == 2, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                Assert.Equal(2L, (long)Rivermoor(game)["emblem"]);
+
+                // no longer private: a minimum level of 3, sent as the window closes
+                game.Click(Mayor + "privateButton");
+                game.Click(Mayor + "addButton");
+                game.Click(Mayor + "addButton");
+                Assert.Contains("minPlayerLevelText \"3\"", game.Tree());
+                game.Click(Window + "DetailShopkeeperControl/exitButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("SetCityMinLevel")), 200), game.Tree());
+                game.Frames(5);
+                Assert.Equal(3L, (long)Rivermoor(game)["minLevel"]);
+                Assert.Equal(3L, game.user.City.minLevel.value);
+            }
+        }
+
+        [Fact]
+        public void TheMayorWritesTheCityAnnouncementInTheChat()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Rivermoor(game)["mayorId"] = game.server.User["id"];
+                JoinRivermoor(game);
+                game.Click(CityNav + "buttonsLayout/chat");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("ChatControl"), 120), game.Tree());
+                game.Frames(2);
+                game.Click(Chat + "cityAnnouncementButton");
+                game.Frames(2);
+                Assert.Contains("mayorMessage \"Welcome\"", game.Tree());
+                game.Type(Chat + "mayorInput", "Invest in the sawmill");
+                game.Click(Chat + "mayorInputButton");
+                Assert.True(game.RunUntil(() => game.user.City.mayorMessage == "Invest in the sawmill", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                game.Frames(2);
+                Assert.Equal("Invest in the sawmill", (string)Rivermoor(game)["mayorMessage"]);
+                Assert.Contains("mayorMessage \"Invest in the sawmill\"", game.Tree());
+            }
+        }
+
+        [Fact]
+        public void AMemberWhoIsNotTheMayorHasNoMayorTabAndTheServerRefusesTheirMayorCommands()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                game.Click("ViewManager/LayoutCity/ViewTopPanel/topPanel/PlayerHudControl/buttonPlayer");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 100), game.Tree());
+                game.Frames(2);
+                Assert.Contains("mayorTabButton [button, disabled]", game.Tree());
+
+                // the commands a mayor's controls send, from a member: the city stays as it was
+                Game.instance.ServerSend("command", "SetCityMayorPick", "family", "sawmill");
+                Game.instance.ServerSend("command", "ChangeCityEmblem", "emblem", 5L);
+                Game.instance.ServerSend("command", "SetMayorMessage", "message", "Hello");
+                Assert.True(game.RunUntil(() => game.server.Frames().Count(f => f.Contains("not the mayor")) == 3, 200));
+                game.Frames(5);
+                Assert.Equal("", (string)Rivermoor(game)["mayorPick"]);
+                Assert.Equal(1L, (long)Rivermoor(game)["emblem"]);
+                Assert.Equal("Welcome", (string)Rivermoor(game)["mayorMessage"]);
+                Assert.Equal(1L, game.user.City.emblem.value);
+                Assert.Equal("Welcome", (string)game.user.City.mayorMessage);
+            }
+        }
     }
 }
