@@ -179,7 +179,8 @@ namespace Bellanor.Tests
             }
         }
 
-        // P37: a language chosen in the settings is confirmed; the game takes its texts and signs in again.
+        // P37: a language chosen in the settings is confirmed; the game takes its texts, signs in again and
+        // comes back to the shop, where the settings show the chosen language's texts.
         [Fact]
         public void LanguageChosenInTheSettingsChangesTheTexts()
         {
@@ -200,7 +201,11 @@ namespace Bellanor.Tests
                 Assert.Equal("fr", Game.instance.currentLanguage);
                 Assert.Equal("fr", Game.instance.gameCookie.GetString("language"));
                 Assert.Equal("Paramètres", Game.instance.text.GetText("settings_title"));
-                // (the relogged game does not come back to the shop yet: the views stay in transition after a Relog)
+                Assert.True(game.RunUntil(() => game.InShopNow, 1500), "the game did not come back to the shop");
+                game.Frames(10);
+                game.Click(Hud + "buttonSettings");
+                Assert.True(game.RunUntil(() => Sub(game, "SettingsControl").Contains("topTitle \"Paramètres\""), 60), game.Tree());
+                Assert.Contains("languageText \"Langue\"", Sub(game, "SettingsControl"));
             }
         }
 

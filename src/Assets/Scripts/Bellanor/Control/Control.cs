@@ -108,7 +108,7 @@ namespace Bellanor
 				return;
 			}
 
-			UnityEngine.Object.Destroy(control.gameObject);
+			Game.Destroy(control.gameObject);
 		}
 
 		/// <summary>

@@ -111,7 +111,7 @@ namespace Bellanor
 
 			if (this != null)
 			{
-				Destroy(gameObject);
+				Game.Destroy(gameObject);
 			}
 
 			EventHandler handler = onDispose;

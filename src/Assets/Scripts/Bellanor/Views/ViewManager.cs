@@ -342,7 +342,7 @@ namespace Bellanor
 				}
 			}
 
-			Destroy(old.gameObject);
+			Game.Destroy(old.gameObject);
 
 			if (OnViewLayoutUnloaded != null)
 			{
