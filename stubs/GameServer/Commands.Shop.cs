@@ -724,5 +724,26 @@ namespace GameServer
             }
             Push("VisitorEnterEvent", Copy(visitor));
         }
+
+        /// <summary>A day's share of the gems bought through the daily bonus (dGems) is paid and pushed as DailyGemsEvent
+        /// (the client adds the gems itself when it shows them: PopupUtils.DailyGemsPopup).</summary>
+        public void DailyGems(long gems)
+        {
+            lock (gate)
+            {
+                gems = Math.Min(gems, L(Get(User, "dGems")));
+                User["dGems"] = L(Get(User, "dGems")) - gems;
+                User["gems"] = L(Get(User, "gems")) + gems;
+            }
+            Push("DailyGemsEvent", D("gems", gems));
+        }
+
+        /// <summary>The daily goal changes (a new goal, progress, or done: uid ""): kept in the user and pushed as DailyGoalUpdateEvent.</summary>
+        public void DailyGoalUpdate(Dictionary<string, object> daily)
+        {
+            lock (gate)
+                foreach (var kv in daily) Obj(User, "daily")[kv.Key] = kv.Value;
+            Push("DailyGoalUpdateEvent", Copy(daily));
+        }
     }
 }
