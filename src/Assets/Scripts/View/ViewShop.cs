@@ -200,6 +200,7 @@ namespace Bellanor
                 testNPC.SpawnTrigger = InteractiveNPC.ESpawnTrigger.Timer;
                 testNPC.SpawnDelay = 60f * 3f;
                 testNPC.LastSpawnTime = -60f * 3f;
+                s_interactiveNPCs.Add(testNPC);
 
                 List<string> testAnimationList = new List<string>();
                 testAnimationList.Add("idle_staff_ground_pound");

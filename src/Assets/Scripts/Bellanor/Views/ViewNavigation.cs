@@ -14,6 +14,8 @@ namespace Bellanor
 
 		public NotificationsControl notificationsControl;
 		public TutorialController tutorialController;
+		public LiveOpsHudControl liveOpsHud;
+		public DailyHudControl dailyHud;
 
 		public NavigationControl GetNavigationControl()
 		{
