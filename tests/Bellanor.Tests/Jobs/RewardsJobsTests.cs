@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Bellanor;
+using Player;
+using Xunit;
+
+namespace Bellanor.Tests.Jobs
+{
+	// Issue 17: gems and packages (P34), promotions and live-ops (P35), daily rewards (P36), the story NPC (P39),
+	// each from Bootstrap against the server stand-in.
+	public class RewardsJobsTests
+	{
+		const string TopPanel = "ViewManager/LayoutWorkshop/ViewTopPanel/topPanel/PlayerHudControl/";
+		const string Navigation = "ViewManager/LayoutWorkshop/ViewNavigation/";
+		const string Fullscreen = "WindowManager/stacksManager/fullscreenStack/stack/";
+		const string Popup = "WindowManager/stacksManager/popupStack/stack/";
+
+		static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		// The game started against a server stand-in whose starting user is first changed by `prepare`
+		// (what the server holds for the player at sign-in), run up to the shop.
+		static void Play(Action<Dictionary<string, object>> prepare, Action<GameServer.Server> body)
+		{
+			int port = FreePort();
+			var server = new GameServer.Server(port, null);
+			try
+			{
+				prepare(server.User);
+				server.Start();
+				Host.Start(new[] { "--server", "ws://127.0.0.1:" + port });
+				Assert.True(Host.RunUntil(() => Game.instance != null && Game.instance.user != null && Game.instance.gameMachine.InIn<StateWorkshop>()
+					&& !Game.instance.views.IsInTransition(), 3000), "the shop was not reached");
+				body(server);
+			}
+			finally
+			{
+				Host.Stop();
+				server.Stop();
+			}
+		}
+
+		static void Press(string path)
+		{
+			Assert.True(Host.Click(path), "no active button at " + path + "\n" + Host.Tree());
+			Host.Frames(30);
+		}
+
+		static bool NoWindow()
+		{
+			return WindowManager.instance.currentLayer == WindowStacksManager.UILayer.None;
+		}
+
+		static Dictionary<string, object> News(string text)
+		{
+			return new Dictionary<string, object> { { "name", "PatchNotes" }, { "order", 1L }, { "region", "" }, { "platform", "android" },
+				{ "begin", DateTime.UtcNow.AddDays(-1).ToString("o") }, { "end", DateTime.UtcNow.AddDays(1).ToString("o") },
+				{ "texts", new List<object> { new Dictionary<string, object> { { "EN", text } } } }, { "images", new List<object>() }, { "actions", new List<object>() } };
+		}
+
+		static Dictionary<string, object> Bonus(Dictionary<string, object> user, string name)
+		{
+			return (Dictionary<string, object>)((Dictionary<string, object>)((Dictionary<string, object>)user["liveOps"])["bonuses"])[name];
+		}
+
+		// P34: the gems button of the HUD, then the shop's fountain and its offer's pay button: the purchase goes to
+		// Payments.Purchase, which answers with its notice popup; nothing is paid for and nothing is given.
+		[Fact]
+		public void GemsButtonAndFountainOfferGiveNothingUnpaid()
+		{
+			using (var game = GameSession.InShop())
+			{
+				Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600), game.Tree());
+				long gems = game.user.Gems;
+				int requests = XGSDK2.instance.payRequests.Count;
+
+				Press(TopPanel + "buttonGems");
+				Assert.Contains("body \"锦鲤活动火热进行。快来参与吧！\"", game.Tree());
+				Press(Popup + "AlertPopupControl/positiveButton");
+				Assert.True(NoWindow(), game.Tree());
+
+				// the player presses the fountain in the shop (the press reaches its OnMouseUpWithThreshold)
+				UnityEngine.Object.FindObjectOfType<ShopFountain>().OnMouseUpWithThreshold();
+				game.Frames(30);
+				Assert.Contains("packageName \"Handful of gems\"", game.Tree());
+				Press(Popup + "Package_offer0(Clone)/payButton");
+				Assert.Contains("锦鲤活动火热进行。快来参与吧！", game.Tree());
+				game.Frames(60);
+
+				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
+				Assert.Equal(gems, (long)game.user.Gems);
+				Assert.Equal(gems, (long)game.server.User["gems"]);
+				Assert.Equal(0L, (long)game.user.dailyGems);
+				Assert.Equal(0L, (long)game.server.User["dGems"]);
+				Assert.False(game.user.HasBoughtGems);
+			}
+		}
+
+		// P35: the news the server holds for the player are shown after sign-in; the live-ops event under way is on the
+		// HUD, and its button shows what it is about.
+		[Fact]
+		public void NewsAndLiveOpsEventAreShownAfterSignIn()
+		{
+			Play(user =>
+			{
+				user["whatsNew"] = new List<object> { News("The fountain is open") };
+				var bonus = Bonus(user, "craft_time_mult");
+				bonus["value"] = 0.5;
+				bonus["begin"] = -3600L;
+				bonus["end"] = 86400L;
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("PromotionsControl"), 600), Host.Tree());
+				Host.Frames(10);
+				Assert.Contains("\"The fountain is open\"", Host.Tree());
+				Press(Fullscreen + "PromotionsControl/exitButton");
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+
+				Press(Navigation + "liveOpsHud/button");
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("LiveopsPopupControl"), 60), Host.Tree());
+				Assert.Contains("craft_time_mult", Host.Tree());
+				Press(Popup + "LiveopsPopupControl/okButton");
+				Assert.True(NoWindow(), Host.Tree());
+			});
+		}
+
+		// P36: the server pays a day's share of the gems bought through the daily bonus: the game shows it, the fountain
+		// holds what is left; a new daily goal comes in and the HUD's daily button shows it.
+		[Fact]
+		public void DailyGemsAndDailyGoalArrive()
+		{
+			Play(user =>
+			{
+				user["dGems"] = 300L;
+				user["level"] = 6L;
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				long gems = Game.instance.user.Gems;
+				server.DailyGems(100);
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("middleDescription \"x100\""), 300), Host.Tree());
+				Assert.Equal(200L, (long)Game.instance.user.dailyGems);
+				Press(Popup + "EventPopupControl/positiveButton1");
+				Assert.True(Host.RunUntil(() => Game.instance.user.Gems == gems + 100, 300), "gems: " + Game.instance.user.Gems.value);
+				Assert.Equal(gems + 100, (long)server.User["gems"]);
+				Assert.Equal(200L, (long)server.User["dGems"]);
+
+				server.DailyGoalUpdate(new Dictionary<string, object> { { "uid", "sell_items" }, { "type", "si" }, { "what", "shortsword" }, { "quan", 3L },
+					{ "ext", 0L }, { "curr", 1L }, { "streak", 2L }, { "secondsEndsIn", 3600L } });
+				Assert.True(Host.RunUntil(() => Game.instance.user.dailyGoal.uid == "sell_items", 300));
+				Press(Navigation + "dailyHud/button");
+				string tree = Host.Tree();
+				Assert.Contains("dailyGoalText \"[daily_sell_items]\"", tree); // the goal's text key (no text for it in the language file)
+				Assert.Contains("bottomTimer \"Next goal in <sprite=0> 59m", tree);
+				Press(Popup + "DailyStreakPopupControl/collectButton");
+				Assert.True(NoWindow(), Host.Tree());
+				Assert.Equal("sell_items", (string)((Dictionary<string, object>)server.User["daily"])["uid"]);
+			});
+		}
+
+		// P39: the story NPC walks into the shop; the player presses her and talks to her; she leaves.
+		[Fact]
+		public void StoryNpcIsTalkedTo()
+		{
+			using (var game = GameSession.InShop())
+			{
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Any(x => x.CanClick), 3000), game.Tree());
+				var npc = UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Single();
+				npc.OnMouseUpWithThreshold(); // the player presses her in the shop
+				game.Frames(30);
+				string tree = game.Tree();
+				Assert.Contains("InteractiveNPCControl", tree);
+				Assert.Contains("visitorLevel \"55\"", tree);
+				Press(Fullscreen + "InteractiveNPCControl/okButton");
+				Assert.True(NoWindow(), game.Tree());
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Length == 0, 3000), "she did not leave the shop");
+			}
+		}
+	}
+}
