@@ -185,5 +185,95 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Length == 0, 3000), "she did not leave the shop");
 			}
 		}
+
+		// P34 rule: while the fountain still holds daily gems, its offer asks for a confirmation before the purchase;
+		// confirmed, the purchase reaches no payment and gives nothing.
+		[Fact]
+		public void FountainOfferWithDailyGemsLeftIsConfirmedFirstAndGivesNothing()
+		{
+			Play(user => { user["dGems"] = 300L; }, server =>
+			{
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				long gems = Game.instance.user.Gems;
+				var fountain = UnityEngine.Object.FindObjectOfType<ShopFountain>();
+				Assert.True(fountain.visualFull.gameObject.activeSelf);
+				fountain.OnMouseUpWithThreshold(); // the player presses the fountain
+				Host.Frames(30);
+				Press(Popup + "Package_offer0(Clone)/payButton");
+				Assert.DoesNotContain("锦鲤活动火热进行", Host.Tree());
+				Assert.Contains("AlertPopupControl", Host.Tree());
+				int requests = XGSDK2.instance.payRequests.Count;
+				Press(Popup + "AlertPopupControl/positiveButton");
+				Host.Frames(60);
+				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
+				Assert.Equal(gems, (long)Game.instance.user.Gems);
+				Assert.Equal(300L, (long)Game.instance.user.dailyGems);
+				Assert.Equal(300L, (long)server.User["dGems"]);
+			});
+		}
+
+		// P35 rule: news whose time is over are not shown; the start-up goes on to its end without the news window.
+		[Fact]
+		public void NewsWhoseTimeIsOverAreNotShown()
+		{
+			Play(user =>
+			{
+				var old = News("Last month's news");
+				old["begin"] = DateTime.UtcNow.AddDays(-30).ToString("o");
+				old["end"] = DateTime.UtcNow.AddDays(-1).ToString("o");
+				user["whatsNew"] = new List<object> { old };
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				Assert.DoesNotContain("PromotionsControl", Host.Tree());
+				Assert.DoesNotContain("liveOpsHud/", Host.Tree());
+			});
+		}
+
+		// P36 rules: the day's share that empties the fountain shows the fountain empty and offers its package again;
+		// a daily goal done (no goal uid) shows the fragment popup.
+		[Fact]
+		public void LastDailyGemsEmptyTheFountainAndADoneGoalShowsItsFragment()
+		{
+			Play(user =>
+			{
+				user["dGems"] = 100L;
+				user["level"] = 6L;
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				var fountain = UnityEngine.Object.FindObjectOfType<ShopFountain>();
+				server.DailyGems(100);
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("middleDescription \"x100\""), 300), Host.Tree());
+				Assert.True(fountain.visualEmpty.gameObject.activeSelf);
+				Assert.False(fountain.visualFull.gameObject.activeSelf);
+				Press(Popup + "EventPopupControl/positiveButton1");
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("Package_offer0(Clone)"), 300), Host.Tree());
+				Assert.Contains("alternativeBody", Host.Tree()); // the exclusive form of the offer
+				Press(Popup + "Package_offer0(Clone)/exitButton");
+				Assert.True(NoWindow(), Host.Tree());
+				Assert.Equal(0L, (long)server.User["dGems"]);
+
+				server.DailyGoalUpdate(new Dictionary<string, object> { { "uid", "" }, { "curr", 5L }, { "streak", 1L }, { "secondsEndsIn", 7200L } });
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("topText \"Fragment popup title\""), 300), Host.Tree());
+				Assert.Equal(1L, Game.instance.user.dailyGoal.streak);
+				Assert.Equal("", (string)((Dictionary<string, object>)server.User["daily"])["uid"]);
+			});
+		}
+
+		// P39 rule: the story NPC cannot be talked to while a window is open.
+		[Fact]
+		public void StoryNpcIsNotTalkedToWhileAWindowIsOpen()
+		{
+			using (var game = GameSession.InShop())
+			{
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Any(x => x.CanClick), 3000), game.Tree());
+				Press(TopPanel + "buttonGems");
+				UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Single().OnMouseUpWithThreshold();
+				game.Frames(30);
+				Assert.DoesNotContain("InteractiveNPCControl", game.Tree());
+				Assert.Single(UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>());
+			}
+		}
 	}
 }
