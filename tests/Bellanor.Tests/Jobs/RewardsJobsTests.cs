@@ -60,11 +60,13 @@ namespace Bellanor.Tests.Jobs
 			return WindowManager.instance.currentLayer == WindowStacksManager.UILayer.None;
 		}
 
+		// A news entry of the PatchNotes template (its text, one button that opens the gem shop), shown for a day either side of now.
 		static Dictionary<string, object> News(string text)
 		{
 			return new Dictionary<string, object> { { "name", "PatchNotes" }, { "order", 1L }, { "region", "" }, { "platform", "android" },
 				{ "begin", DateTime.UtcNow.AddDays(-1).ToString("o") }, { "end", DateTime.UtcNow.AddDays(1).ToString("o") },
-				{ "texts", new List<object> { new Dictionary<string, object> { { "EN", text } } } }, { "images", new List<object>() }, { "actions", new List<object>() } };
+				{ "texts", new List<object> { new Dictionary<string, object> { { "EN", text } } } }, { "images", new List<object>() },
+				{ "actions", new List<object> { new Dictionary<string, object> { { "id", (long)PromotionAction.Action.OpenMenu }, { "data", "ViewGemPackages" } } } } };
 		}
 
 		static Dictionary<string, object> Bonus(Dictionary<string, object> user, string name)
@@ -212,6 +214,28 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
+		// P35/P34: a news' button opens the menu it names, here the gem shop (PromotionTemplateControl.OpenMenu); closed,
+		// the news are shown again, and closing them ends the start-up.
+		[Fact]
+		public void NewsButtonOpensTheGemShop()
+		{
+			Play(user =>
+			{
+				user["whatsNew"] = new List<object> { News("Gems for you") };
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("title \"Gems for you\""), 600), Host.Tree());
+				Host.Frames(10);
+				Press(Fullscreen + "PromotionsControl/listView/Content/PromotionControl/PromotionTemplatePatchNotes(Clone)/actionButton");
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("GemPackagesBannerControl"), 120), Host.Tree());
+				Press(Fullscreen + "GemPackagesControl/CardsListHalfControl/exitButton");
+				Assert.Contains("PromotionsControl", Host.Tree());
+				Assert.DoesNotContain("GemPackagesControl", Host.Tree());
+				Press(Fullscreen + "PromotionsControl/exitButton");
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+			});
+		}
+
 		// P35 rule: news whose time is over are not shown; the start-up goes on to its end without the news window.
 		[Fact]
 		public void NewsWhoseTimeIsOverAreNotShown()
@@ -258,6 +282,9 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("topText \"Fragment popup title\""), 300), Host.Tree());
 				Assert.Equal(1L, Game.instance.user.dailyGoal.streak);
 				Assert.Equal("", (string)((Dictionary<string, object>)server.User["daily"])["uid"]);
+				Host.Frames(10);
+				Press(Popup + "EventPopupControl/positiveButton1");
+				Assert.True(NoWindow(), Host.Tree());
 			});
 		}
 
