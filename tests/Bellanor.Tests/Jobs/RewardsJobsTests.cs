@@ -163,6 +163,7 @@ namespace Bellanor.Tests.Jobs
 				string tree = Host.Tree();
 				Assert.Contains("dailyGoalText \"[daily_sell_items]\"", tree); // the goal's text key (no text for it in the language file)
 				Assert.Contains("bottomTimer \"Next goal in <sprite=0> 59m", tree);
+				Assert.Equal(2, tree.Split('\n').Count(l => l.Trim() == "check")); // a login streak of two days: two days checked
 				Press(Popup + "DailyStreakPopupControl/collectButton");
 				Assert.True(NoWindow(), Host.Tree());
 				Assert.Equal("sell_items", (string)((Dictionary<string, object>)server.User["daily"])["uid"]);
