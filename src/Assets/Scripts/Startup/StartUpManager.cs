@@ -585,6 +585,7 @@ namespace Bellanor
 					{
 						PopupUtils.TransactionPopup(evt.gems, evt.txType, null, null, null );
 					}
+					Game.instance.user.Gems.value = evt.gems;
 				}
 			}
 						
