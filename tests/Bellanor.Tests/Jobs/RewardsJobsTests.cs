@@ -237,6 +237,26 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
+		// P35/P34 rule: gems given while the start-up runs (here a gift from support) are shown by the start-up's transaction
+		// popup, and the game then holds the server's total (StartUpManager.TransactionCompleteState).
+		[Fact]
+		public void GemsGivenDuringTheStartUpAreShownAndKept()
+		{
+			Play(user => { }, server =>
+			{
+				Assert.False(Game.instance.startUpManager.isFinished);
+				long gems = Game.instance.user.Gems;
+				server.User["gems"] = gems + 50;
+				server.Push("GemsChangeEvent", new Dictionary<string, object> { { "gems", gems + 50 }, { "package", "" }, { "platform", "support" } });
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("EventPopupControl"), 600), Host.Tree());
+				Host.Frames(10);
+				Assert.Contains("topText \"Gems received\"", Host.Tree());
+				Press(Popup + "EventPopupControl/positiveButton1");
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				Assert.Equal(gems + 50, (long)Game.instance.user.Gems);
+			});
+		}
+
 		// P35 rule: news whose time is over are not shown; the start-up goes on to its end without the news window.
 		[Fact]
 		public void NewsWhoseTimeIsOverAreNotShown()
