@@ -215,6 +215,26 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
+		// P35: a player of level 10 whose starter offer is over and who never bought gems is offered the first-gems bonus
+		// once after sign-in (the server is told it was seen: SeenPromotion); its button opens the gem shop.
+		[Fact]
+		public void FirstGemsOfferIsShownOnceAfterSignIn()
+		{
+			Play(user =>
+			{
+				user["level"] = 10L;
+				user["secondsSinceCreation"] = -5 * 86400L; // made five days ago: the three days' starter offer is over
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("Package_firstGems(Clone)"), 600), Host.Tree());
+				Assert.True(Host.RunUntil(() => (long)((Dictionary<string, object>)server.User["promotions"])["firstGems"] == 1L, 300), "SeenPromotion did not reach the server");
+				Assert.Equal(1L, Game.instance.user.Promotions.firstGems);
+				Host.Frames(10);
+				Press(Popup + "Package_firstGems(Clone)/showButton");
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("GemPackagesControl"), 120), Host.Tree());
+			});
+		}
+
 		// P35/P34: a news' button opens the menu it names, here the gem shop (PromotionTemplateControl.OpenMenu); closed,
 		// the news are shown again, and closing them ends the start-up.
 		[Fact]
