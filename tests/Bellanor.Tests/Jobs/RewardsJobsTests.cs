@@ -163,6 +163,7 @@ namespace Bellanor.Tests.Jobs
 				string tree = Host.Tree();
 				Assert.Contains("dailyGoalText \"[daily_sell_items]\"", tree); // the goal's text key (no text for it in the language file)
 				Assert.Contains("bottomTimer \"Next goal in <sprite=0> 59m", tree);
+				Assert.Equal(2, tree.Split('\n').Count(l => l.Trim() == "check")); // a login streak of two days: two days checked
 				Press(Popup + "DailyStreakPopupControl/collectButton");
 				Assert.True(NoWindow(), Host.Tree());
 				Assert.Equal("sell_items", (string)((Dictionary<string, object>)server.User["daily"])["uid"]);
@@ -214,6 +215,26 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
+		// P35: a player of level 10 whose starter offer is over and who never bought gems is offered the first-gems bonus
+		// once after sign-in (the server is told it was seen: SeenPromotion); its button opens the gem shop.
+		[Fact]
+		public void FirstGemsOfferIsShownOnceAfterSignIn()
+		{
+			Play(user =>
+			{
+				user["level"] = 10L;
+				user["secondsSinceCreation"] = -5 * 86400L; // made five days ago: the three days' starter offer is over
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("Package_firstGems(Clone)"), 600), Host.Tree());
+				Assert.True(Host.RunUntil(() => (long)((Dictionary<string, object>)server.User["promotions"])["firstGems"] == 1L, 300), "SeenPromotion did not reach the server");
+				Assert.Equal(1L, Game.instance.user.Promotions.firstGems);
+				Host.Frames(10);
+				Press(Popup + "Package_firstGems(Clone)/showButton");
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("GemPackagesControl"), 120), Host.Tree());
+			});
+		}
+
 		// P35/P34: a news' button opens the menu it names, here the gem shop (PromotionTemplateControl.OpenMenu); closed,
 		// the news are shown again, and closing them ends the start-up.
 		[Fact]
@@ -233,6 +254,26 @@ namespace Bellanor.Tests.Jobs
 				Assert.DoesNotContain("GemPackagesControl", Host.Tree());
 				Press(Fullscreen + "PromotionsControl/exitButton");
 				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+			});
+		}
+
+		// P35/P34 rule: gems given while the start-up runs (here a gift from support) are shown by the start-up's transaction
+		// popup, and the game then holds the server's total (StartUpManager.TransactionCompleteState).
+		[Fact]
+		public void GemsGivenDuringTheStartUpAreShownAndKept()
+		{
+			Play(user => { }, server =>
+			{
+				Assert.False(Game.instance.startUpManager.isFinished);
+				long gems = Game.instance.user.Gems;
+				server.User["gems"] = gems + 50;
+				server.Push("GemsChangeEvent", new Dictionary<string, object> { { "gems", gems + 50 }, { "package", "" }, { "platform", "support" } });
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("EventPopupControl"), 600), Host.Tree());
+				Host.Frames(10);
+				Assert.Contains("topText \"Gems received\"", Host.Tree());
+				Press(Popup + "EventPopupControl/positiveButton1");
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				Assert.Equal(gems + 50, (long)Game.instance.user.Gems);
 			});
 		}
 
