@@ -391,5 +391,131 @@ namespace Bellanor.Tests
                 Assert.Contains("cityCancelButton [button]", game.Tree());
             }
         }
+
+        static bool Sent(GameSession game, string command)
+        {
+            return game.server.Frames().Any(f => f.StartsWith("< ") && f.Contains("\"command\":\"" + command + "\""));
+        }
+
+        // The player has spent gold and gems elsewhere: the server pushes the gold; both sides hold the gems.
+        static void SetMoney(GameSession game, long gold, long gems)
+        {
+            game.server.User["gold"] = gold;
+            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", gold } });
+            Assert.True(game.RunUntil(() => game.user.Gold == gold, 100));
+            game.server.User["gems"] = gems;
+            game.user.Gems.value = gems;
+        }
+
+        [Fact]
+        public void AnOfferIsNotBoughtWithTooLittleGoldOrGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // Ana's swords cost 40 gold or 4 gems; the player has 30 gold and 3 gems
+                SetMoney(game, 30, 3);
+                var confirmation = OpenFirstOf(game, "offerButton");
+                Assert.False(confirmation.goldButton.interactable);
+                Assert.True(confirmation.gemsButton.interactable);
+                game.Click(Confirmation + "gemsButton");
+                game.Frames(5);
+                Assert.Contains("title \"Not enough gems\"", game.Tree());
+                Assert.False(Sent(game, "TradePurchase"));
+
+                // the server refuses a purchase the player cannot pay
+                Game.instance.ServerSend("command", "TradePurchase", "itemUid", "shortsword", "itemQuality", 0L, "useGems", false, "cost", 40L);
+                Assert.True(game.RunUntil(() => Sent(game, "TradePurchase"), 100));
+                game.Frames(10);
+                Assert.Equal(2L, (long)MarketEntry(game, "t_m1")["count"]);
+                Assert.Equal(30L, (long)game.server.User["gold"]);
+                Assert.Equal(3L, (long)ServerItem(game, "shortsword")["q"]);
+                Assert.Equal(3L, game.user.FindInventoryItemProxyByUid("shortsword").Quantity);
+                Assert.Equal(30L, game.user.Gold.value);
+            }
+        }
+
+        [Fact]
+        public void AnOfferSoldOutMeanwhileIsGone()
+        {
+            using (var game = GameSession.InShop())
+            {
+                var confirmation = OpenFirstOf(game, "offerButton");
+                // other buyers take Ana's two swords while the confirmation is open
+                MarketEntry(game, "t_m1")["count"] = 0L;
+                game.Click(Confirmation + "goldButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("Warning trade gone"), 100), game.Tree());
+                Assert.Contains(game.server.Frames(), f => f.Contains("TradeAlreadyGoneEvent") && f.Contains("\"isMyTrade\":false"));
+                Assert.Equal(5000L, game.user.Gold.value);
+                Assert.Equal(5000L, (long)game.server.User["gold"]);
+                Assert.Equal(3L, game.user.FindInventoryItemProxyByUid("shortsword").Quantity);
+                // the confirmation asks the market again
+                Assert.True(game.RunUntil(() => game.server.Frames().Count(f => f.Contains("\"command\":\"GetTradeItem\"")) > 0, 100));
+            }
+        }
+
+        [Fact]
+        public void ARequestIsFulfilledOnlyUnderTheNetworthCapAndWithTheItem()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // Ana pays 30 gold a knife: more than half the networth of a player worth 50
+                var confirmation = OpenFirstOf(game, "requestButton");
+                game.user.AchievementStats.nw.value = 50;
+                game.Click(Confirmation + "goldFulfillButton");
+                game.Frames(5);
+                Assert.Contains("Warning trade networth", game.Tree());
+                Assert.False(Sent(game, "TradeFulfill"));
+                Assert.Equal(2L, game.user.FindInventoryItemProxyByUid("knife").Quantity);
+                game.user.AchievementStats.nw.value = 1000;
+
+                // without a knife the request cannot be fulfilled
+                var knife = ServerItem(game, "knife");
+                knife["q"] = 0L;
+                game.server.Push("InventoryChangeEvent", knife);
+                Assert.True(game.RunUntil(() => game.user.FindInventoryItemProxyByUid("knife") == null || game.user.FindInventoryItemProxyByUid("knife").Quantity == 0, 100));
+                game.Click(Confirmation + "exitButton");
+                game.Frames(5);
+                confirmation = OpenFirstOf(game, "requestButton");
+                Assert.Contains("inventoryQuantity \"0\"", game.Tree());
+                Assert.False(confirmation.goldFulfillButton.interactable);
+
+                // and the server refuses it
+                Game.instance.ServerSend("command", "TradeFulfill", "itemUid", "knife", "itemQuality", 0L, "useGems", false, "cost", 30L, "usedItemQuality", 0L);
+                Assert.True(game.RunUntil(() => Sent(game, "TradeFulfill"), 100));
+                game.Frames(10);
+                Assert.Equal(3L, (long)MarketEntry(game, "t_m4")["count"]);
+                Assert.Equal(5000L, (long)game.server.User["gold"]);
+                Assert.Equal(5000L, game.user.Gold.value);
+            }
+        }
+
+        [Fact]
+        public void ARequestIsNotCreatedWithMoreGoldThanThePlayerHas()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenTradeHouse(game);
+                game.Click(Detail + "creationRequestButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
+                game.Click(Cards + "longswordCard/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
+                long price = long.Parse(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().amount.text.Replace(",", ""));
+
+                // the player's gold falls below the price before the request is made
+                SetMoney(game, price - 1, 100);
+                game.Click(Detail + "createButton");
+                game.Frames(5);
+                Assert.Contains("Not enough gold", game.Tree());
+                Assert.False(Sent(game, "TradeCreateRequest"));
+
+                // the server refuses a request whose gold it cannot hold
+                Game.instance.ServerSend("command", "TradeCreateRequest", "trade", 0L, "itemQuantity", 1L, "itemUid", "longsword", "itemQuality", 0L, "gold", price, "gems", 0L);
+                Assert.True(game.RunUntil(() => Sent(game, "TradeCreateRequest"), 100));
+                game.Frames(10);
+                Assert.Equal(0L, (long)game.user.Trades[0].Creation);
+                Assert.Equal(price - 1, (long)game.server.User["gold"]);
+                Assert.DoesNotContain(((List<object>)game.server.World["market"]).Cast<Dictionary<string, object>>(), m => (string)m["userId"] == "u1");
+            }
+        }
 }
 }
