@@ -229,7 +229,7 @@ namespace Bellanor.Tests
                 var sword = game.user.FindInventoryItemProxyByUid("shortsword");
                 Assert.Equal(3L, sword.Quantity);
 
-                game.Click(Confirmation + "goldButton");
+                game.Click(Confirmation + "offerContent/goldButton");
                 Assert.True(game.RunUntil(() => game.user.Gold == 4960 && sword.Quantity == 4, 100), game.Tree());
                 // the confirmation asks the market again and shows the one sword left
                 Assert.True(game.RunUntil(() => confirmation.tradeQuantityLeft.text == "1", 100), game.Tree());
@@ -248,10 +248,11 @@ namespace Bellanor.Tests
                 // Ana asks for three knives at 30 gold each; the player has two
                 var confirmation = OpenFirstOf(game, "requestButton");
                 Assert.Equal(TradeControl.Mode.Request, confirmation.tradeMode);
+                Assert.False(confirmation.goldButton.gameObject.activeInHierarchy); // the offer's purchase buttons are hidden
                 Assert.Contains("itemName \"Knife\"", game.Tree());
                 var knife = game.user.FindInventoryItemProxyByUid("knife");
 
-                game.Click(Confirmation + "goldFulfillButton");
+                game.Click(Confirmation + "requestContent/goldContent/goldFulfillButton");
                 Assert.True(game.RunUntil(() => game.user.Gold == 5030 && knife.Quantity == 1, 100), game.Tree());
                 Assert.True(game.RunUntil(() => confirmation.tradeQuantityLeft.text == "2", 100), game.Tree());
                 Assert.Equal(2L, (long)MarketEntry(game, "t_m4")["count"]);
@@ -366,7 +367,7 @@ namespace Bellanor.Tests
                 game.Frames(5);
                 Assert.Equal(TradeControl.Mode.City, UnityEngine.Object.FindObjectOfType<TradeConfirmation>().tradeMode);
                 var knife = game.user.FindInventoryItemProxyByUid("knife");
-                game.Click(Confirmation + "fulfillButton");
+                game.Click(Confirmation + "cityTradeContent/fulfillButton");
                 Assert.True(game.RunUntil(() => knife.Quantity == 1, 100), game.Tree());
                 var cityMarket = ((List<object>)game.server.World["cityMarket"]).Cast<Dictionary<string, object>>();
                 Assert.True(game.RunUntil(() => game.Tree().Contains("tradeQuantityLeft \"1\""), 100), game.Tree());
@@ -417,7 +418,7 @@ namespace Bellanor.Tests
                 var confirmation = OpenFirstOf(game, "offerButton");
                 Assert.False(confirmation.goldButton.interactable);
                 Assert.True(confirmation.gemsButton.interactable);
-                game.Click(Confirmation + "gemsButton");
+                game.Click(Confirmation + "offerContent/gemsButton");
                 game.Frames(5);
                 Assert.Contains("title \"Not enough gems\"", game.Tree());
                 Assert.False(Sent(game, "TradePurchase"));
@@ -442,7 +443,7 @@ namespace Bellanor.Tests
                 var confirmation = OpenFirstOf(game, "offerButton");
                 // other buyers take Ana's two swords while the confirmation is open
                 MarketEntry(game, "t_m1")["count"] = 0L;
-                game.Click(Confirmation + "goldButton");
+                game.Click(Confirmation + "offerContent/goldButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("Warning trade gone"), 100), game.Tree());
                 Assert.Contains(game.server.Frames(), f => f.Contains("TradeAlreadyGoneEvent") && f.Contains("\"isMyTrade\":false"));
                 Assert.Equal(5000L, game.user.Gold.value);
@@ -461,7 +462,7 @@ namespace Bellanor.Tests
                 // Ana pays 30 gold a knife: more than half the networth of a player worth 50
                 var confirmation = OpenFirstOf(game, "requestButton");
                 game.user.AchievementStats.nw.value = 50;
-                game.Click(Confirmation + "goldFulfillButton");
+                game.Click(Confirmation + "requestContent/goldContent/goldFulfillButton");
                 game.Frames(5);
                 Assert.Contains("Warning trade networth", game.Tree());
                 Assert.False(Sent(game, "TradeFulfill"));
