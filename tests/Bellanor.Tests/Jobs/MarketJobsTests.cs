@@ -269,13 +269,13 @@ namespace Bellanor.Tests
             using (var game = GameSession.InShop())
             {
                 OpenTradeHouse(game);
-                game.Click(Detail + "creationOfferButton");
+                game.Click(Detail + "creationPanel/creationOfferButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("knifeCard"), 100), game.Tree());
                 game.Click(Cards + "knifeCard/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Watch create offer\""), 100), game.Tree());
                 Assert.Contains("amount \"25\"", game.Tree());
 
-                game.Click(Detail + "createButton");
+                game.Click(Detail + "detailPanel/createButton");
                 var trade = game.user.Trades[0];
                 Assert.True(game.RunUntil(() => (long)trade.Creation > 0, 100), game.Tree());
                 Assert.Equal("offer", trade.Data.Type);
@@ -284,8 +284,9 @@ namespace Bellanor.Tests
                 Assert.Equal("knife", offer["itemUid"]);
                 Assert.Equal(25L, offer["gold"]);
                 Assert.True(game.RunUntil(() => game.Tree().Contains("cancelButton [button]"), 50), game.Tree());
+                Assert.DoesNotContain("creationOfferButton", game.Tree());
 
-                game.Click(Detail + "cancelButton");
+                game.Click(Detail + "detailPanel/cancelButton");
                 game.Frames(2);
                 game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
                 Assert.True(game.RunUntil(() => (long)trade.Creation == 0, 100), game.Tree());
@@ -302,14 +303,14 @@ namespace Bellanor.Tests
             using (var game = GameSession.InShop())
             {
                 OpenTradeHouse(game);
-                game.Click(Detail + "creationRequestButton");
+                game.Click(Detail + "creationPanel/creationRequestButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
                 game.Click(Cards + "longswordCard/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
                 long price = long.Parse(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().amount.text.Replace(",", ""));
 
                 // the request's gold is held by the server from the player's gold
-                game.Click(Detail + "createButton");
+                game.Click(Detail + "detailPanel/createButton");
                 var trade = game.user.Trades[0];
                 Assert.True(game.RunUntil(() => (long)trade.Creation > 0 && game.user.Gold == 5000 - price, 100), game.Tree());
                 Assert.Equal("request", trade.Data.Type);
@@ -381,7 +382,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.Tree().Contains("ironcapCard"), 100), game.Tree());
                 game.Click(Cards + "ironcapCard/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("cityCreateButton [button]"), 100), game.Tree());
-                game.Click(Detail + "cityCreateButton");
+                game.Click(Detail + "detailPanel/cityCreateButton");
                 var trade = game.user.CityTrades[0];
                 Assert.True(game.RunUntil(() => (long)trade.Creation > 0, 100), game.Tree());
                 Assert.Equal("ironcap", trade.Data.Uid);
@@ -496,7 +497,7 @@ namespace Bellanor.Tests
             using (var game = GameSession.InShop())
             {
                 OpenTradeHouse(game);
-                game.Click(Detail + "creationRequestButton");
+                game.Click(Detail + "creationPanel/creationRequestButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
                 game.Click(Cards + "longswordCard/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
@@ -504,7 +505,7 @@ namespace Bellanor.Tests
 
                 // the player's gold falls below the price before the request is made
                 SetMoney(game, price - 1, 100);
-                game.Click(Detail + "createButton");
+                game.Click(Detail + "detailPanel/createButton");
                 game.Frames(5);
                 Assert.Contains("Not enough gold", game.Tree());
                 Assert.False(Sent(game, "TradeCreateRequest"));
