@@ -390,7 +390,15 @@ namespace Bellanor.Tests
                 var request = cityMarket.Single(m => (string)m["userId"] == "u1");
                 Assert.Equal("c1", request["city"]);
                 Assert.Equal("ironcap", request["itemUid"]);
-                Assert.Contains("cityCancelButton [button]", game.Tree());
+
+                // and takes it back: the detail gives way to the city's list again
+                game.Click(Detail + "detailPanel/cityCancelButton");
+                game.Frames(2);
+                game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
+                Assert.True(game.RunUntil(() => (long)trade.Creation == 0, 100), game.Tree());
+                Assert.Equal(0L, (long)request["count"]);
+                Assert.Contains("{\"command\":\"TradeCancel\",\"trade\":0,\"isCity\":true}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradeItemControl") && !game.Tree().Contains("TradeDetailControl"), 100), game.Tree());
             }
         }
 
