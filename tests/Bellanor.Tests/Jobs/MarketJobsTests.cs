@@ -229,7 +229,7 @@ namespace Bellanor.Tests
                 var sword = game.user.FindInventoryItemProxyByUid("shortsword");
                 Assert.Equal(3L, sword.Quantity);
 
-                game.Click(Confirmation + "goldButton");
+                game.Click(Confirmation + "offerContent/goldButton");
                 Assert.True(game.RunUntil(() => game.user.Gold == 4960 && sword.Quantity == 4, 100), game.Tree());
                 // the confirmation asks the market again and shows the one sword left
                 Assert.True(game.RunUntil(() => confirmation.tradeQuantityLeft.text == "1", 100), game.Tree());
@@ -248,10 +248,11 @@ namespace Bellanor.Tests
                 // Ana asks for three knives at 30 gold each; the player has two
                 var confirmation = OpenFirstOf(game, "requestButton");
                 Assert.Equal(TradeControl.Mode.Request, confirmation.tradeMode);
+                Assert.False(confirmation.goldButton.gameObject.activeInHierarchy); // the offer's purchase buttons are hidden
                 Assert.Contains("itemName \"Knife\"", game.Tree());
                 var knife = game.user.FindInventoryItemProxyByUid("knife");
 
-                game.Click(Confirmation + "goldFulfillButton");
+                game.Click(Confirmation + "requestContent/goldContent/goldFulfillButton");
                 Assert.True(game.RunUntil(() => game.user.Gold == 5030 && knife.Quantity == 1, 100), game.Tree());
                 Assert.True(game.RunUntil(() => confirmation.tradeQuantityLeft.text == "2", 100), game.Tree());
                 Assert.Equal(2L, (long)MarketEntry(game, "t_m4")["count"]);
@@ -268,13 +269,13 @@ namespace Bellanor.Tests
             using (var game = GameSession.InShop())
             {
                 OpenTradeHouse(game);
-                game.Click(Detail + "creationOfferButton");
+                game.Click(Detail + "creationPanel/creationOfferButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("knifeCard"), 100), game.Tree());
                 game.Click(Cards + "knifeCard/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Watch create offer\""), 100), game.Tree());
                 Assert.Contains("amount \"25\"", game.Tree());
 
-                game.Click(Detail + "createButton");
+                game.Click(Detail + "detailPanel/createButton");
                 var trade = game.user.Trades[0];
                 Assert.True(game.RunUntil(() => (long)trade.Creation > 0, 100), game.Tree());
                 Assert.Equal("offer", trade.Data.Type);
@@ -283,8 +284,9 @@ namespace Bellanor.Tests
                 Assert.Equal("knife", offer["itemUid"]);
                 Assert.Equal(25L, offer["gold"]);
                 Assert.True(game.RunUntil(() => game.Tree().Contains("cancelButton [button]"), 50), game.Tree());
+                Assert.DoesNotContain("creationOfferButton", game.Tree());
 
-                game.Click(Detail + "cancelButton");
+                game.Click(Detail + "detailPanel/cancelButton");
                 game.Frames(2);
                 game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
                 Assert.True(game.RunUntil(() => (long)trade.Creation == 0, 100), game.Tree());
@@ -301,14 +303,14 @@ namespace Bellanor.Tests
             using (var game = GameSession.InShop())
             {
                 OpenTradeHouse(game);
-                game.Click(Detail + "creationRequestButton");
+                game.Click(Detail + "creationPanel/creationRequestButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
                 game.Click(Cards + "longswordCard/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
                 long price = long.Parse(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().amount.text.Replace(",", ""));
 
                 // the request's gold is held by the server from the player's gold
-                game.Click(Detail + "createButton");
+                game.Click(Detail + "detailPanel/createButton");
                 var trade = game.user.Trades[0];
                 Assert.True(game.RunUntil(() => (long)trade.Creation > 0 && game.user.Gold == 5000 - price, 100), game.Tree());
                 Assert.Equal("request", trade.Data.Type);
@@ -366,7 +368,7 @@ namespace Bellanor.Tests
                 game.Frames(5);
                 Assert.Equal(TradeControl.Mode.City, UnityEngine.Object.FindObjectOfType<TradeConfirmation>().tradeMode);
                 var knife = game.user.FindInventoryItemProxyByUid("knife");
-                game.Click(Confirmation + "fulfillButton");
+                game.Click(Confirmation + "cityTradeContent/fulfillButton");
                 Assert.True(game.RunUntil(() => knife.Quantity == 1, 100), game.Tree());
                 var cityMarket = ((List<object>)game.server.World["cityMarket"]).Cast<Dictionary<string, object>>();
                 Assert.True(game.RunUntil(() => game.Tree().Contains("tradeQuantityLeft \"1\""), 100), game.Tree());
@@ -380,7 +382,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.Tree().Contains("ironcapCard"), 100), game.Tree());
                 game.Click(Cards + "ironcapCard/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("cityCreateButton [button]"), 100), game.Tree());
-                game.Click(Detail + "cityCreateButton");
+                game.Click(Detail + "detailPanel/cityCreateButton");
                 var trade = game.user.CityTrades[0];
                 Assert.True(game.RunUntil(() => (long)trade.Creation > 0, 100), game.Tree());
                 Assert.Equal("ironcap", trade.Data.Uid);
@@ -388,7 +390,141 @@ namespace Bellanor.Tests
                 var request = cityMarket.Single(m => (string)m["userId"] == "u1");
                 Assert.Equal("c1", request["city"]);
                 Assert.Equal("ironcap", request["itemUid"]);
-                Assert.Contains("cityCancelButton [button]", game.Tree());
+
+                // and takes it back: the detail gives way to the city's list again
+                game.Click(Detail + "detailPanel/cityCancelButton");
+                game.Frames(2);
+                game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
+                Assert.True(game.RunUntil(() => (long)trade.Creation == 0, 100), game.Tree());
+                Assert.Equal(0L, (long)request["count"]);
+                Assert.Contains("{\"command\":\"TradeCancel\",\"trade\":0,\"isCity\":true}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradeItemControl") && !game.Tree().Contains("TradeDetailControl"), 100), game.Tree());
+            }
+        }
+
+        static bool Sent(GameSession game, string command)
+        {
+            return game.server.Frames().Any(f => f.StartsWith("< ") && f.Contains("\"command\":\"" + command + "\""));
+        }
+
+        // The player has spent gold and gems elsewhere: the server pushes the gold; both sides hold the gems.
+        static void SetMoney(GameSession game, long gold, long gems)
+        {
+            game.server.User["gold"] = gold;
+            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", gold } });
+            Assert.True(game.RunUntil(() => game.user.Gold == gold, 100));
+            game.server.User["gems"] = gems;
+            game.user.Gems.value = gems;
+        }
+
+        [Fact]
+        public void AnOfferIsNotBoughtWithTooLittleGoldOrGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // Ana's swords cost 40 gold or 4 gems; the player has 30 gold and 3 gems
+                SetMoney(game, 30, 3);
+                var confirmation = OpenFirstOf(game, "offerButton");
+                Assert.False(confirmation.goldButton.interactable);
+                Assert.True(confirmation.gemsButton.interactable);
+                game.Click(Confirmation + "offerContent/gemsButton");
+                game.Frames(5);
+                Assert.Contains("title \"Not enough gems\"", game.Tree());
+                Assert.False(Sent(game, "TradePurchase"));
+
+                // the server refuses a purchase the player cannot pay
+                Game.instance.ServerSend("command", "TradePurchase", "itemUid", "shortsword", "itemQuality", 0L, "useGems", false, "cost", 40L);
+                Assert.True(game.RunUntil(() => Sent(game, "TradePurchase"), 100));
+                game.Frames(10);
+                Assert.Equal(2L, (long)MarketEntry(game, "t_m1")["count"]);
+                Assert.Equal(30L, (long)game.server.User["gold"]);
+                Assert.Equal(3L, (long)ServerItem(game, "shortsword")["q"]);
+                Assert.Equal(3L, game.user.FindInventoryItemProxyByUid("shortsword").Quantity);
+                Assert.Equal(30L, game.user.Gold.value);
+            }
+        }
+
+        [Fact]
+        public void AnOfferSoldOutMeanwhileIsGone()
+        {
+            using (var game = GameSession.InShop())
+            {
+                var confirmation = OpenFirstOf(game, "offerButton");
+                // other buyers take Ana's two swords while the confirmation is open
+                MarketEntry(game, "t_m1")["count"] = 0L;
+                game.Click(Confirmation + "offerContent/goldButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("Warning trade gone"), 100), game.Tree());
+                Assert.Contains(game.server.Frames(), f => f.Contains("TradeAlreadyGoneEvent") && f.Contains("\"isMyTrade\":false"));
+                Assert.Equal(5000L, game.user.Gold.value);
+                Assert.Equal(5000L, (long)game.server.User["gold"]);
+                Assert.Equal(3L, game.user.FindInventoryItemProxyByUid("shortsword").Quantity);
+                // the confirmation asks the market again
+                Assert.True(game.RunUntil(() => game.server.Frames().Count(f => f.Contains("\"command\":\"GetTradeItem\"")) > 0, 100));
+            }
+        }
+
+        [Fact]
+        public void ARequestIsFulfilledOnlyUnderTheNetworthCapAndWithTheItem()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // Ana pays 30 gold a knife: more than half the networth of a player worth 50
+                var confirmation = OpenFirstOf(game, "requestButton");
+                game.user.AchievementStats.nw.value = 50;
+                game.Click(Confirmation + "requestContent/goldContent/goldFulfillButton");
+                game.Frames(5);
+                Assert.Contains("Warning trade networth", game.Tree());
+                Assert.False(Sent(game, "TradeFulfill"));
+                Assert.Equal(2L, game.user.FindInventoryItemProxyByUid("knife").Quantity);
+                game.user.AchievementStats.nw.value = 1000;
+
+                // without a knife the request cannot be fulfilled
+                var knife = ServerItem(game, "knife");
+                knife["q"] = 0L;
+                game.server.Push("InventoryChangeEvent", knife);
+                Assert.True(game.RunUntil(() => game.user.FindInventoryItemProxyByUid("knife") == null || game.user.FindInventoryItemProxyByUid("knife").Quantity == 0, 100));
+                game.Click(Confirmation + "exitButton");
+                game.Frames(5);
+                confirmation = OpenFirstOf(game, "requestButton");
+                Assert.Contains("inventoryQuantity \"0\"", game.Tree());
+                Assert.False(confirmation.goldFulfillButton.interactable);
+
+                // and the server refuses it
+                Game.instance.ServerSend("command", "TradeFulfill", "itemUid", "knife", "itemQuality", 0L, "useGems", false, "cost", 30L, "usedItemQuality", 0L);
+                Assert.True(game.RunUntil(() => Sent(game, "TradeFulfill"), 100));
+                game.Frames(10);
+                Assert.Equal(3L, (long)MarketEntry(game, "t_m4")["count"]);
+                Assert.Equal(5000L, (long)game.server.User["gold"]);
+                Assert.Equal(5000L, game.user.Gold.value);
+            }
+        }
+
+        [Fact]
+        public void ARequestIsNotCreatedWithMoreGoldThanThePlayerHas()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenTradeHouse(game);
+                game.Click(Detail + "creationPanel/creationRequestButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
+                game.Click(Cards + "longswordCard/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
+                long price = long.Parse(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().amount.text.Replace(",", ""));
+
+                // the player's gold falls below the price before the request is made
+                SetMoney(game, price - 1, 100);
+                game.Click(Detail + "detailPanel/createButton");
+                game.Frames(5);
+                Assert.Contains("Not enough gold", game.Tree());
+                Assert.False(Sent(game, "TradeCreateRequest"));
+
+                // the server refuses a request whose gold it cannot hold
+                Game.instance.ServerSend("command", "TradeCreateRequest", "trade", 0L, "itemQuantity", 1L, "itemUid", "longsword", "itemQuality", 0L, "gold", price, "gems", 0L);
+                Assert.True(game.RunUntil(() => Sent(game, "TradeCreateRequest"), 100));
+                game.Frames(10);
+                Assert.Equal(0L, (long)game.user.Trades[0].Creation);
+                Assert.Equal(price - 1, (long)game.server.User["gold"]);
+                Assert.DoesNotContain(((List<object>)game.server.World["market"]).Cast<Dictionary<string, object>>(), m => (string)m["userId"] == "u1");
             }
         }
 }
