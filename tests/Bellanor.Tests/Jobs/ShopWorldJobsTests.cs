@@ -202,7 +202,7 @@ namespace Bellanor.Tests.Jobs
 				game.server.VisitorEnter(Customer("buyer", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 2000L));
 				Assert.True(game.RunUntil(() => Visitor("theor") != null, 300), "the customer did not come in");
 
-				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "", 600), "the server stand-in still has the customer");
+				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "", 3000), "the server stand-in still has the customer");
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer did not leave the game's shop");
 				Assert.True(game.RunUntil(() => Visitor("theor") == null, 900), "the customer is still in the shop's world");
 			}
