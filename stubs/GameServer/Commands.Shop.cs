@@ -412,8 +412,12 @@ namespace GameServer
                 string uid = S(Get(c, "uid"));
                 var a = Find(List(User, "achievements"), "uid", uid);
                 if (a == null) { Refuse(ev, "no such achievement"); return; }
+                if (B(Get(a, "claimed"))) { Refuse(ev, "reward already claimed"); return; }
                 a["claimed"] = true;
-                ev.Add(Ev("AchievementClaimRewardEvent", a));
+                ev.Add(Ev("AchievementClaimRewardEvent", Copy(a)));
+                // the reward its static data row names: "<type>,<qty>" (AchievementCardControl shows the qty of "gems,<qty>")
+                var reward = (S(Get(Row("achievements", uid), "reward")) ?? "").Split(',');
+                if (reward.Length == 2) Give(reward[0], "", L(reward[1]), 0, ev);
             });
 
             // ---- energy, roulette
