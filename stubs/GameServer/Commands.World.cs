@@ -264,6 +264,10 @@ namespace GameServer
                 List(World, "chat").Add(msg);
                 ev.Add(Ev("ChatEvent", Copy(msg)));
             });
+            // ReportChatMessage {senderId, senderName, text} (ChatReportPopupControl): the report is kept in the world's "reports"
+            Register("ReportChatMessage", (c, ev) =>
+                List(World, "reports").Add(D("reporterId", S(Get(User, "id")) ?? "", "senderId", S(Get(c, "senderId")) ?? "",
+                    "senderName", S(Get(c, "senderName")) ?? "", "text", S(Get(c, "text")) ?? "", "time", Now)));
             Register("ChatUpdate", (c, ev) =>
             {
                 var city = City(S(Get(User, "city")));
