@@ -77,45 +77,135 @@ namespace Bellanor.Tests
             }
         }
 
-        // P30: with a city joined (the tutorial investments open the city, its finder joins Rivermoor) the chat
-        // connects; the navigation bar's chat opens it with the channels' populations (ChatUpdate), and a typed
-        // message goes to the server's world channel.
+        const string CityNav = "ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/";
+        const string ChatPanel = "WindowManager/UIHudContent/ChatControl/";
+        const string Row = ChatPanel + "chatContent/ChatPlayerControl/";
+
+        // Joins the city Rivermoor as the player does (the tutorial investments open the city, its finder joins it); the chat connects.
+        static void JoinCity(GameSession game)
+        {
+            game.server.User["gold"] = 20000L;
+            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 20000L } });
+            Assert.True(game.RunUntil(() => game.user.Gold == 20000, 100));
+            while (!game.user.UnlockedCity())
+            {
+                long before = game.user.TutorialInvest;
+                game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TutInvestButton");
+                Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100));
+            }
+            game.Frames(2);
+            game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CityButton");
+            Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600));
+            game.Click(CityNav + "cityFinder");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200));
+            game.Frames(2);
+            game.Click(Window + "CityFinderControl/joinCityListView/Content/CityFinderItemControl/joinButton");
+            Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200));
+            Assert.True(Game.instance.chat.isConnected);
+            game.Frames(5);
+        }
+
+        // A message of another player, as the server relays it to the chat (ChatEvent).
+        static void PushMessage(GameSession game, long target, string text)
+        {
+            game.server.Push("ChatEvent", new Dictionary<string, object> { { "target", target }, { "senderId", "p2" }, { "senderName", "Ana#p2" },
+                { "text", text }, { "cityId", target == 1 ? "c1" : "" }, { "level", 7L }, { "pvpRank", 0L }, { "time", GameServer.Server.Now } });
+        }
+
+        static void OpenChat(GameSession game)
+        {
+            game.Click(CityNav + "buttonsLayout/chat");
+            Assert.True(game.RunUntil(() => Sub(game, "ChatControl").Contains("Chat city title (3)"), 120), game.Tree());
+        }
+
+        // P30: with a city joined the chat connects; the navigation bar's chat opens it with the channels' populations
+        // (ChatUpdate), and a typed message goes to the server's world channel and comes back as a row of the chat.
         [Fact]
         public void ChatOpensOnceInACityAndSendsAMessage()
         {
             using (var game = GameSession.InShop())
             {
-                game.server.User["gold"] = 20000L;
-                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 20000L } });
-                Assert.True(game.RunUntil(() => game.user.Gold == 20000, 100));
-                while (!game.user.UnlockedCity())
-                {
-                    long before = game.user.TutorialInvest;
-                    game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TutInvestButton");
-                    Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100));
-                }
-                game.Frames(2);
-                game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CityButton");
-                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600));
-                const string cityNav = "ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/";
-                game.Click(cityNav + "cityFinder");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200));
-                game.Frames(2);
-                game.Click(Window + "CityFinderControl/joinCityListView/Content/CityFinderItemControl/joinButton");
-                Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200));
-                Assert.True(Game.instance.chat.isConnected);
-                game.Frames(5);
-
-                game.Click(cityNav + "buttonsLayout/chat");
-                Assert.True(game.RunUntil(() => Sub(game, "ChatControl").Contains("Chat city title (3)"), 120), game.Tree());
+                JoinCity(game);
+                OpenChat(game);
                 Assert.Contains("Chat world title (4)", Sub(game, "ChatControl"));
 
-                game.Type("WindowManager/UIHudContent/ChatControl/chatInput", "Hello Rivermoor");
+                game.Type(ChatPanel + "chatInput", "Hello Rivermoor");
                 var chat = (List<object>)game.server.World["chat"];
                 Assert.True(game.RunUntil(() => chat.Cast<Dictionary<string, object>>().Any(m => (string)m["text"] == "Hello Rivermoor"), 120));
                 var sent = chat.Cast<Dictionary<string, object>>().Last();
                 Assert.Equal(0L, sent["target"]);
                 Assert.Equal(game.server.User["id"], sent["senderId"]);
+                Assert.True(game.RunUntil(() => Sub(game, "chatContent").Contains("text \"Hello Rivermoor\""), 60), game.Tree());
+                game.Frames(2);
+                string row = Sub(game, "ChatPlayerControl");
+                Assert.Contains("playerName \"Ava\"", row);
+                Assert.Contains("timestamp \"0s ago\"", row);
+                // the player's own row offers no profile or report
+                game.Click(Row + "selectionButton");
+                Assert.DoesNotContain("optionsPanel", Sub(game, "ChatPlayerControl"));
+            }
+        }
+
+        // P30: another player's message is a row of its channel; pressing it offers the profile, which opens that
+        // player's profile (GetUserInfo) in place of the chat.
+        [Fact]
+        public void ChatRowOpensTheSendersProfile()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinCity(game);
+                OpenChat(game);
+                PushMessage(game, 0, "Hello Ava");
+                Assert.True(game.RunUntil(() => Sub(game, "chatContent").Contains("text \"Hello Ava\""), 60), game.Tree());
+                game.Frames(2);
+                Assert.Contains("playerName \"Ana\"", Sub(game, "ChatPlayerControl"));
+                Assert.DoesNotContain("profileButton", Sub(game, "ChatPlayerControl"));
+
+                game.Click(Row + "selectionButton");
+                Assert.Contains("profileButton [button]", Sub(game, "optionsPanel"));
+                game.Click(Row + "optionsPanel/profileButton");
+                Assert.True(game.RunUntil(() => Sub(game, "DetailShopkeeperControl").Contains("playerNameTag \"Ana\""), 120), game.Tree());
+                Assert.Null(Game.instance.views.GetView<ViewChat>());
+                Assert.Contains("worldMemberCityName \"Rivermoor\"", Sub(game, "DetailShopkeeperControl"));
+            }
+        }
+
+        // P30: a message is reported from its row: the report popup shows it; Cancel sends nothing, Report sends it to the
+        // server (ReportChatMessage) and the sender can no longer be reported from the chat.
+        [Fact]
+        public void ChatMessageIsReported()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinCity(game);
+                OpenChat(game);
+                PushMessage(game, 0, "Buy gold at example dot com");
+                Assert.True(game.RunUntil(() => Sub(game, "chatContent").Contains("Buy gold"), 60), game.Tree());
+                game.Frames(2);
+                game.Click(Row + "selectionButton");
+                const string popup = "WindowManager/stacksManager/systemStack/stack/ChatReportPopupControl/";
+
+                game.Click(Row + "optionsPanel/reportButton");
+                Assert.True(game.RunUntil(() => Sub(game, "ChatReportPopupControl").Contains("messageText \"Buy gold at example dot com\""), 30), game.Tree());
+                game.Click(popup + "cancelButton");
+                game.Frames(10);
+                Assert.DoesNotContain("ChatReportPopupControl", game.Tree());
+                Assert.False(game.server.World.ContainsKey("reports"));
+                Assert.Contains("reportButton [button]", Sub(game, "optionsPanel"));
+
+                game.Click(Row + "optionsPanel/reportButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("ChatReportPopupControl"), 30));
+                game.Click(popup + "reportButton");
+                Assert.True(game.RunUntil(() => game.server.World.ContainsKey("reports"), 60));
+                var report = ((List<object>)game.server.World["reports"]).Cast<Dictionary<string, object>>().Single();
+                Assert.Equal("p2", report["senderId"]);
+                Assert.Equal("Buy gold at example dot com", report["text"]);
+                Assert.DoesNotContain("ChatReportPopupControl", game.Tree());
+                Assert.Contains("reportButton [button, disabled]", Sub(game, "optionsPanel"));
+                // pressed again, the row still keeps the sender reported
+                game.Click(Row + "selectionButton");
+                game.Click(Row + "selectionButton");
+                Assert.Contains("reportButton [button, disabled]", Sub(game, "optionsPanel"));
             }
         }
 
@@ -156,6 +246,37 @@ namespace Bellanor.Tests
                 Assert.Contains("worldMemberCityName \"Rivermoor\"", profile);
                 Assert.Contains("progressText \"1,200", profile);
                 Assert.Contains("Big>5\"", profile);
+            }
+        }
+
+        // P32: the player's profile (HUD) shows its achievements tab with the unlocked achievements' rewards; claiming one
+        // (ClaimReward) gives its gems, marks it claimed, and its card moves on to the family's next achievement.
+        [Fact]
+        public void AchievementRewardIsClaimedFromTheProfile()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                Assert.Equal(100L, (long)game.user.Gems);
+                game.Click(Hud + "buttonPlayer");
+                game.Frames(30);
+                game.Click(Window + "DetailShopkeeperControl/achievementsTabButton");
+                const string card = Window + "DetailShopkeeperControl/achievementTab/achievementsControl/listView/Content/DetailShopkeeperAchievementControl";
+                Assert.True(game.RunUntil(() => Sub(game, "DetailShopkeeperAchievementControl").Contains("claimButton [button]"), 30), game.Tree());
+                string first = Sub(game, "DetailShopkeeperAchievementControl");
+                Assert.Contains("achievementName \"Blade Master\"", first);
+                Assert.Contains("gemsReward \"5\"", first);
+                Assert.Contains("totalStars \"2 / 4\"", Sub(game, "achievementsControl"));
+
+                game.Click(card + "/claimButton");
+                Assert.True(game.RunUntil(() => (long)game.user.Gems == 105L, 120), game.Tree());
+                Assert.True(game.user.FindAchievementByUid("blades01").claimed);
+                Assert.Equal(105L, game.server.User["gems"]);
+                game.Frames(2);
+                string next = Sub(game, "DetailShopkeeperAchievementControl");
+                Assert.Contains("claimButton [button, disabled]", next);
+                Assert.Contains("achievementProgressText \"0/50\"", next);
+                Assert.Contains("gemsReward \"10\"", next);
             }
         }
 

@@ -5,7 +5,7 @@ namespace Bellanor
 {
 	/// <summary>
 	/// Asks whether to report a chat message; reporting sends ReportChatMessage {senderId, senderName, text}.
-	/// onClose tells whether the message was reported.
+	/// onClose tells whether the message was reported; a reported sender is kept in Chat.reportedPlayers.
 	/// </summary>
 	public class ChatReportPopupControl : Control
 	{
@@ -51,6 +51,7 @@ namespace Bellanor
 					"senderId", broadcast.senderId,
 					"senderName", broadcast.senderName,
 					"text", broadcast.text);
+				Game.instance.chat.reportedPlayers[broadcast.senderId] = Utils.NowUnixTime();
 				_reported = true;
 			}
 			WindowManager.instance.RemovePopupWindow(this);
