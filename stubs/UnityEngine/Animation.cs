@@ -169,6 +169,26 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         public AnimationClip[] animationClips => new AnimationClip[0];
+
+        /// <summary>Stand-in only: the controller's states as a prefab file describes them ({"states":[{"name","length","events":[{"functionName","time"}],"next"}]});
+        /// the first is the entry state; a state with "next" goes there when its clip has played. Without states the animator rests in "None".</summary>
+        [System.Text.Json.Serialization.JsonInclude] internal AnimatorStateData[] states;
+    }
+
+    /// <summary>Stand-in only: a state of an animator controller, its clip's length and animation events, and the state it goes to at the clip's end.</summary>
+    internal sealed class AnimatorStateData
+    {
+        [System.Text.Json.Serialization.JsonInclude] internal string name;
+        [System.Text.Json.Serialization.JsonInclude] internal float length;
+        [System.Text.Json.Serialization.JsonInclude] internal AnimationEventData[] events;
+        [System.Text.Json.Serialization.JsonInclude] internal string next;
+    }
+
+    /// <summary>Stand-in only: an animation event of a clip: the method called on the animator's GameObject at that time of the clip.</summary>
+    internal sealed class AnimationEventData
+    {
+        [System.Text.Json.Serialization.JsonInclude] internal string functionName;
+        [System.Text.Json.Serialization.JsonInclude] internal float time;
     }
 
     public struct AnimatorStateInfo
@@ -190,15 +210,20 @@ namespace UnityEngine
     }
 
     /// <summary>Mecanim stand-in: no state machine data ships, so the animator rests in its entry state "None"; a state reached by a trigger
-    /// plays a blank clip, which ends at once and leads back to "None"; Play() holds the state it names. Parameters and triggers are kept.</summary>
+    /// plays a blank clip, which ends at once and leads back to "None"; Play() holds the state it names. Parameters and triggers are kept.
+    /// A controller whose states a prefab file describes starts in its first state; as its time passes (seen when the animator is asked
+    /// for its state) each state's animation events are sent to the GameObject, and a state goes to its next one at its clip's end.</summary>
     public class Animator : Behaviour
     {
         readonly Dictionary<string, object> _params = new Dictionary<string, object>();
         readonly HashSet<string> _triggers = new HashSet<string>();
         string _state = "None";
         float _stateStart;
+        int _eventsSent;
 
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        [SerializeField] RuntimeAnimatorController m_Controller;
+
+        public RuntimeAnimatorController runtimeAnimatorController { get { return m_Controller; } set { m_Controller = value; } }
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
 
@@ -235,8 +260,30 @@ namespace UnityEngine
         }
         public void Rebind() { _state = "None"; _params.Clear(); _triggers.Clear(); }
 
+        /// <summary>Plays the described states up to now: sends the events their clips reach, goes on to the next states.</summary>
+        void Advance()
+        {
+            var states = m_Controller != null ? m_Controller.states : null;
+            if (states == null || states.Length == 0) return;
+            if (_state == "None") { _state = states[0].name ?? ""; _stateStart = Time.time; _eventsSent = 0; }
+            for (int guard = 0; guard < states.Length + 1; guard++)
+            {
+                var st = states.FirstOrDefault(x => x.name == _state);
+                if (st == null) return;
+                float t = (Time.time - _stateStart) * speed;
+                var events = (st.events ?? new AnimationEventData[0]).OrderBy(e => e.time).ToArray();
+                while (_eventsSent < events.Length && events[_eventsSent].time <= t)
+                    gameObject.SendMessage(events[_eventsSent++].functionName, null, SendMessageOptions.DontRequireReceiver);
+                if (string.IsNullOrEmpty(st.next) || t < st.length) return;
+                _stateStart += speed > 0f ? st.length / speed : 0f;
+                _state = st.next;
+                _eventsSent = 0;
+            }
+        }
+
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
+            Advance();
             string shortName = _state.Contains(".") ? _state.Substring(_state.LastIndexOf('.') + 1) : _state;
             string full = _state.Contains(".") ? _state : "Base Layer." + _state;
             return new AnimatorStateInfo
