@@ -209,6 +209,37 @@ namespace Bellanor.Tests
             }
         }
 
+        // P30: back in the shop, a city member's message and a city notification (UpdateNotificationsEvent) show as
+        // notifications over the navigation bar; a world message does not. The chat's announcements tab lists the notification.
+        [Fact]
+        public void CityMessagesAndNotificationsShowInTheShop()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinCity(game);
+                game.Click("ViewManager/LayoutCity/ViewCity/cityPanel/CityHudControl/back");
+                Assert.True(game.RunUntil(() => game.InShopNow, 600));
+                game.Frames(5);
+                PushMessage(game, 0, "Hello world");
+                PushMessage(game, 1, "Hello city");
+                Assert.True(game.RunUntil(() => Sub(game, "notificationsControl").Contains("Hello city"), 60), game.Tree());
+                string toasts = Sub(game, "notificationsControl");
+                Assert.Contains("Ana : ", toasts);
+                Assert.DoesNotContain("Hello world", toasts);
+
+                game.server.Push("UpdateNotificationsEvent", new Dictionary<string, object> { { "notifications", new List<object> {
+                    new Dictionary<string, object> { { "name", "Ana#p2" }, { "type", "city_trade_fulfill" }, { "score", GameServer.Server.Now }, { "data", new Dictionary<string, object>() } } } } });
+                Assert.True(game.RunUntil(() => Sub(game, "notificationsControl").Contains("City trade fulfill"), 60), game.Tree());
+                Assert.Single(game.user.City.notifications);
+
+                game.Click(Nav + "buttonsLayout/chat");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("ChatControl"), 60));
+                game.Frames(2);
+                game.Click(ChatPanel + "cityAnnouncementButton");
+                Assert.True(game.RunUntil(() => Sub(game, "notificationContent").Contains("City trade fulfill"), 30), game.Tree());
+            }
+        }
+
         // P33: the world tab of the rankings lists the players by networth, from the server's GetRankings.
         [Fact]
         public void RankingsListThePlayersOfTheWorldByNetworth()
@@ -344,6 +375,33 @@ namespace Bellanor.Tests
                 string popup = Sub(game, "PlayerLevelUpPopupControl");
                 Assert.Contains("LEVEL UP!", popup);
                 Assert.Contains("gemsAmountText \"x1\"", popup);
+            }
+        }
+
+        // P38: the level-up popup counts up to the new level as its animation plays, and offers OK only once the
+        // animation has ended; OK closes it.
+        [Fact]
+        public void LevelUpPopupClosesWithOkOnceItsAnimationEnded()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.server.Push("XpChangeEvent", new Dictionary<string, object> { { "xp", 10L }, { "level", 6L }, { "levelDelta", 1L } });
+                Assert.True(game.RunUntil(() => Sub(game, "fullscreenStack").Contains("PlayerLevelUpPopupControl"), 120), game.Tree());
+                game.Frames(2);
+                string popup = Sub(game, "PlayerLevelUpPopupControl");
+                Assert.Contains("playerLevel \"5\"", popup);
+                Assert.DoesNotContain("OkButton", popup);
+                // the player presses beside the popup before the animation ends: it stays
+                game.Click(Window + "PlayerLevelUpPopupControl/exitPanel");
+                Assert.Contains("PlayerLevelUpPopupControl", Sub(game, "fullscreenStack"));
+
+                Assert.True(game.RunUntil(() => Sub(game, "PlayerLevelUpPopupControl").Contains("OkButton [button]"), 150), game.Tree());
+                popup = Sub(game, "PlayerLevelUpPopupControl");
+                Assert.Contains("playerLevel \"6\"", popup);
+                Assert.DoesNotContain("exitPanel", popup);
+                game.Click(Window + "PlayerLevelUpPopupControl/OkButton");
+                Assert.True(game.RunUntil(() => !Sub(game, "fullscreenStack").Contains("PlayerLevelUpPopupControl"), 60), game.Tree());
+                Assert.Equal(6L, (long)game.user.Level);
             }
         }
 
