@@ -16,7 +16,7 @@ namespace Bellanor.Tests
         // The lines of the tree under the first node named so (the node included).
         static string Sub(GameSession game, string name)
         {
-            var lines = game.Tree().Split('\n');
+            var lines = (game != null ? game.Tree() : Player.Host.Tree()).Split('\n');
             int i = Array.FindIndex(lines, l => l.Trim() == name || l.Trim().StartsWith(name + " "));
             if (i < 0) return "";
             int indent = lines[i].Length - lines[i].TrimStart().Length;
@@ -402,6 +402,53 @@ namespace Bellanor.Tests
                 game.Click(Window + "PlayerLevelUpPopupControl/OkButton");
                 Assert.True(game.RunUntil(() => !Sub(game, "fullscreenStack").Contains("PlayerLevelUpPopupControl"), 60), game.Tree());
                 Assert.Equal(6L, (long)game.user.Level);
+            }
+        }
+
+        // P38: a player the server knows without a name yet (level 8, the name_player tutorial not done) is asked for one in the
+        // shop: a name too short or taken by another player is not accepted; a free one is sent (RenamePlayer) and becomes theirs.
+        [Fact]
+        public void PlayerWithoutANameNamesThemself()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            // GameSession's start, with the server's starting user changed first
+            var server = new GameServer.Server(port, null);
+            server.User["playername"] = "";
+            server.User["level"] = 8L;
+            ((Dictionary<string, object>)server.User["tutorials"])["flag1"] = (long)int.MaxValue; // tutorial 31, name_player, not done
+            server.Start();
+            try
+            {
+                Player.Host.Start(new[] { "--server", "ws://127.0.0.1:" + port });
+                const string popup = Window + "AlertPopupControl/";
+                Assert.True(Player.Host.RunUntil(() => Sub(null, "AlertPopupControl").Contains("title \"Ask name title\""), 3000), Player.Host.Tree());
+                Assert.Equal("", (string)Game.instance.user.PlayerName);
+                Assert.Contains("positiveButton [button, disabled]", Sub(null, "AlertPopupControl"));
+
+                Assert.True(Player.Host.Type(popup + "inputField", "Al"));
+                Assert.Contains("positiveButton [button, disabled]", Sub(null, "AlertPopupControl"));
+                Assert.Contains("inputRules \"Ask name 3char\"", Sub(null, "AlertPopupControl"));
+
+                Assert.True(Player.Host.Type(popup + "inputField", "Ana"));
+                Assert.True(Player.Host.Click(popup + "positiveButton"));
+                Assert.True(Player.Host.RunUntil(() => Sub(null, "AlertPopupControl").Contains("positiveButton [button, disabled]"), 120), Player.Host.Tree());
+                Assert.Equal("", (string)server.User["playername"]);
+                Assert.Equal("", Game.instance.user.PlayerName.value);
+
+                Assert.True(Player.Host.Type(popup + "inputField", "Rowan"));
+                Assert.True(Player.Host.Click(popup + "positiveButton"));
+                Assert.True(Player.Host.RunUntil(() => Game.instance.user.PlayerName.value == "Rowan", 120), Player.Host.Tree());
+                Assert.Equal("Rowan", server.User["playername"]);
+                Player.Host.Frames(5);
+                Assert.DoesNotContain("AlertPopupControl", Player.Host.Tree());
+            }
+            finally
+            {
+                Player.Host.Stop();
+                server.Stop();
             }
         }
 
