@@ -241,7 +241,7 @@ namespace UnityEngine
 
         public void SetTrigger(string name) { _triggers.Add(name); Rest(); }
         public void SetTrigger(int id) { _triggers.Add("#" + id); Rest(); }
-        void Rest() { _state = "None"; _stateStart = Time.time; }
+        void Rest() { _state = "None"; _stateStart = Time.time; _eventsSent = 0; }
         public void ResetTrigger(string name) => _triggers.Remove(name);
         public void ResetTrigger(int id) => _triggers.Remove("#" + id);
         public void SetBool(string name, bool value) => _params[name] = value;
@@ -257,6 +257,7 @@ namespace UnityEngine
         {
             _state = stateName ?? "";
             _stateStart = Time.time - (float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime);
+            _eventsSent = 0;
         }
         public void Rebind() { _state = "None"; _params.Clear(); _triggers.Clear(); }
 
