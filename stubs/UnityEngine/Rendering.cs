@@ -112,6 +112,8 @@ namespace UnityEngine
 
     public sealed class SpriteRenderer : Renderer
     {
+        /// <summary>As in Unity, a sprite renderer draws with the built-in Sprites-Default material until another is set.</summary>
+        public SpriteRenderer() { sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "Sprites-Default" }; }
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
