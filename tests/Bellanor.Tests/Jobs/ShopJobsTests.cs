@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Bellanor;
 using Xunit;
 
@@ -176,6 +177,52 @@ namespace Bellanor.Tests
                 Assert.True(game.user.Gold < gold);
                 Assert.Equal(level + 1, (long)game.server.User["sLevel"]);
                 Assert.Equal(game.user.Gold, (long)game.server.User["gold"]);
+            }
+        }
+        const string ModuleCards = Fullscreen + "ModuleControl/CardsListHalfControl/cardsPanel/ModuleCardsControl/listView/Content/";
+
+        // A free place on the shop's floor for the module (where the player's drag would leave it).
+        static Vector2i FreePlace(GameModule gm)
+        {
+            Floor floor = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.currentFloor;
+            for (int y = 1; y < 12; y++)
+                for (int x = 1; x < 12; x++)
+                    if (floor.ValidateModulePos(new Vector2i(x, y), gm) == eValidateTileId.eValid)
+                        return new Vector2i(x, y);
+            throw new Xunit.Sdk.XunitException("no free place in the shop");
+        }
+
+        // P15: the furniture screen, the workbench's card, its gold price; the new workbench is dragged to a free place and
+        // the player taps the ground: it is installed (InstallModule) and paid.
+        [Fact]
+        public void ModuleIsBoughtAndPlaced()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                long gold = game.user.Gold;
+                int modules = game.user.Modules.Count;
+
+                Press(game, Nav + "modules");
+                Press(game, ModuleCards + "workbench01Card/selectionButton");
+                Press(game, Fullscreen + "DetailModuleControl/goldButton");
+                GameModule gm = null;
+                Assert.True(game.RunUntil(() => (gm = UnityEngine.Object.FindObjectsOfType<GameModule>().FirstOrDefault(m => m.state == GameModule.State.New)) != null, 100), game.Tree());
+
+                // the player's drag moves it where the floor takes it (the input manager's drag sets its position); then the
+                // player taps the ground outside, which reaches the ground's InputBehaviour
+                Vector2i place = FreePlace(gm);
+                gm.IsoPosition = place;
+                gm.UpdatePos();
+                UnityEngine.Object.FindObjectOfType<Grass>().OnMouseUpWithThreshold();
+
+                Assert.True(game.RunUntil(() => game.user.Modules.Count == modules + 1 && (game.user.Modules.Last().Id ?? "").StartsWith("m"), 300), game.Tree());
+                var server = ((List<object>)game.server.User["modules"]).Cast<Dictionary<string, object>>().Last();
+                Assert.Equal("workbench", (string)server["family"]);
+                Assert.Equal((long)place.x, (long)server["x"]);
+                Assert.Equal((long)place.y, (long)server["y"]);
+                Assert.True(game.RunUntil(() => game.user.Gold == gold - 200, 100), "gold " + game.user.Gold);
+                Assert.Equal(gold - 200, (long)game.server.User["gold"]);
             }
         }
     }
