@@ -225,5 +225,90 @@ namespace Bellanor.Tests
                 Assert.Equal(gold - 200, (long)game.server.User["gold"]);
             }
         }
+
+        const string ModuleOptions = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/ModuleOptionsControl/";
+
+        static Dictionary<string, object> ServerModule(GameSession game, string id)
+        {
+            return ((List<object>)game.server.User["modules"]).Cast<Dictionary<string, object>>().First(m => (string)m["id"] == id);
+        }
+
+        // P15: the player taps the plant (the tap reaches its InputBehaviour), flips it with the options' flip (MoveModule o=1),
+        // then drags it to a free place and taps the ground outside (MoveModule x, y).
+        [Fact]
+        public void ModuleIsFlippedAndMoved()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                GameModule plant = null;
+                Assert.True(game.RunUntil(() => (plant = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_7")) != null, 300));
+
+                plant.OnMouseUpWithThreshold();
+                game.Frames(10);
+                Press(game, ModuleOptions + "flipBtn");
+                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_7")["o"] == 1L, 200), game.Tree());
+
+                plant.OnMouseUpWithThreshold();
+                game.Frames(10);
+                // the player's drag moves it (the input manager's drag sets its position); the tap on the ground reaches the grass's InputBehaviour
+                Vector2i place = FreePlace(plant);
+                Assert.False(place.x == 1 && place.y == 9, "the plant's own place");
+                plant.IsoPosition = place;
+                plant.UpdatePos();
+                UnityEngine.Object.FindObjectOfType<Grass>().OnMouseUpWithThreshold();
+
+                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_7")["x"] == place.x && (long)ServerModule(game, "module_7")["y"] == place.y, 200), game.Tree());
+                Assert.True(game.RunUntil(() => (long)game.user.FindModuleById("module_7").X.value == place.x, 100));
+                Assert.Equal(1L, (long)ServerModule(game, "module_7")["o"]);
+            }
+        }
+
+        // P15: the player taps the workbench, its options' upgrade, then the detail's gold price: the upgrade is crafted (CraftUpgradeModule).
+        [Fact]
+        public void ModuleUpgradeIsStartedWithGold()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                GameModule bench = null;
+                Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
+                long gold = game.user.Gold;
+
+                bench.OnMouseUpWithThreshold();
+                game.Frames(10);
+                Press(game, ModuleOptions + "upgradeBtn");
+                Press(game, Fullscreen + "DetailModuleControl/goldButton");
+
+                Assert.True(game.RunUntil(() => (string)((Dictionary<string, object>)game.server.User["mUpgrade"])["uid"] == "module_2", 200), game.Tree());
+                Assert.Equal("module_2", (string)game.user.ModuleUpgrade.Uid);
+                Assert.True(game.RunUntil(() => game.user.Gold < gold && game.user.Gold == (long)game.server.User["gold"], 200), "gold " + game.user.Gold + " server " + game.server.User["gold"]);
+            }
+        }
+
+        // P15: the same upgrade bought at once with gems: the detail's gems price, then its confirmation (InstantUpgradeModule).
+        [Fact]
+        public void ModuleIsUpgradedAtOnceWithGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                GameModule bench = null;
+                Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
+                long gems = game.user.Gems;
+
+                bench.OnMouseUpWithThreshold();
+                game.Frames(10);
+                Press(game, ModuleOptions + "upgradeBtn");
+                Press(game, Fullscreen + "DetailModuleControl/gemsButton");
+                Assert.Equal(1L, (long)ServerModule(game, "module_2")["level"]);
+                Press(game, Fullscreen + "DetailModuleControl/confirmControl");
+
+                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_2")["level"] == 2L, 200), game.Tree());
+                Assert.True(game.RunUntil(() => game.user.FindModuleById("module_2").Level == 2L, 200));
+                Assert.True((long)game.server.User["gems"] < gems);
+                Assert.True(game.RunUntil(() => game.user.Gems == (long)game.server.User["gems"], 200), "gems " + game.user.Gems + " server " + game.server.User["gems"]);
+            }
+        }
     }
 }
