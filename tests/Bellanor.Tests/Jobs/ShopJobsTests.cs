@@ -310,5 +310,37 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.user.Gems == (long)game.server.User["gems"], 200), "gems " + game.user.Gems + " server " + game.server.User["gems"]);
             }
         }
+
+        // P15: a module upgrade whose time is up: the player taps the module, then the options' upgrade slot: the upgrade is
+        // deployed (UpgradeModule) and the module is one level up on both sides.
+        [Fact]
+        public void FinishedModuleUpgradeIsDeployed()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                GameModule bench = null;
+                Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
+                bench.OnMouseUpWithThreshold();
+                game.Frames(10);
+                Press(game, ModuleOptions + "upgradeBtn");
+                Press(game, Fullscreen + "DetailModuleControl/goldButton");
+                Assert.True(game.RunUntil(() => (string)((Dictionary<string, object>)game.server.User["mUpgrade"])["uid"] == "module_2", 200));
+
+                // the upgrade's time is up (the server stand-in's craft ends now)
+                long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1000L;
+                var mu = (Dictionary<string, object>)game.server.User["mUpgrade"];
+                mu["begin"] = now - 60000L;
+                mu["end"] = now;
+                game.server.Push("SlotCraftEvent", new Dictionary<string, object> { { "index", -1L }, { "type", "module" }, { "uid", "module_2" }, { "begin", now - 60000L }, { "end", now }, { "secondsCompletedIn", 0L } });
+                Assert.True(game.RunUntil(() => game.user.ModuleUpgrade.Done, 200), "the upgrade is not done");
+
+                Press(game, ModuleOptions + "upgradeSlot/button");
+
+                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_2")["level"] == 2L, 200), game.Tree());
+                Assert.Equal(2L, (long)game.user.FindModuleById("module_2").Level);
+                Assert.True(string.IsNullOrEmpty((string)((Dictionary<string, object>)game.server.User["mUpgrade"])["type"]));
+            }
+        }
     }
 }
