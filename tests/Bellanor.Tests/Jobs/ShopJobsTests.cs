@@ -342,5 +342,29 @@ namespace Bellanor.Tests
                 Assert.True(string.IsNullOrEmpty((string)((Dictionary<string, object>)game.server.User["mUpgrade"])["type"]));
             }
         }
+
+        // P15 rules: with less gold than the workbench's price its gold button cannot be pressed, and nothing is placed or sent.
+        [Fact]
+        public void ModuleAboveThePlayersGoldCannotBeBoughtWithGold()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                game.server.User["gold"] = 100L;
+                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 100L } });
+                Assert.True(game.RunUntil(() => game.user.Gold == 100L, 100));
+                int modules = ((List<object>)game.server.User["modules"]).Count;
+
+                Press(game, Nav + "modules");
+                Press(game, ModuleCards + "workbench01Card/selectionButton");
+                Assert.Contains("goldButton [button, disabled]", game.Tree());
+                Assert.False(Player.Host.Click(Fullscreen + "DetailModuleControl/goldButton"));
+                game.Frames(30);
+
+                Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<GameModule>(), m => m.state == GameModule.State.New);
+                Assert.Equal(modules, ((List<object>)game.server.User["modules"]).Count);
+                Assert.Equal(100L, (long)game.server.User["gold"]);
+            }
+        }
     }
 }

@@ -201,7 +201,10 @@ namespace Bellanor.Tests.Jobs
 				game.server.VisitorEnter(Customer("buyer", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 2000L));
 				Assert.True(game.RunUntil(() => Visitor("theor") != null, 300), "the customer did not come in");
 
-				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "", 600), "the server stand-in still has the customer");
+				// the server stand-in's timer sends him away in real time (once a second): frames run until then, at most 10 s
+				var deadline = System.DateTime.UtcNow.AddSeconds(10);
+				game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "" || System.DateTime.UtcNow > deadline, 100000);
+				Assert.True((string)ServerVisitor(game, 0)["uid"] == "", "the server stand-in still has the customer");
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer did not leave the game's shop");
 				Assert.True(game.RunUntil(() => Visitor("theor") == null, 900), "the customer is still in the shop's world");
 			}
