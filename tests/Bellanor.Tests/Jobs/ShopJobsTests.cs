@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Bellanor;
 using Xunit;
 
@@ -177,6 +178,193 @@ namespace Bellanor.Tests
                 Assert.True(game.user.Gold < gold);
                 Assert.Equal(level + 1, (long)game.server.User["sLevel"]);
                 Assert.Equal(game.user.Gold, (long)game.server.User["gold"]);
+            }
+        }
+        const string ModuleCards = Fullscreen + "ModuleControl/CardsListHalfControl/cardsPanel/ModuleCardsControl/listView/Content/";
+
+        // A free place on the shop's floor for the module (where the player's drag would leave it).
+        static Vector2i FreePlace(GameModule gm)
+        {
+            Floor floor = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.currentFloor;
+            for (int y = 1; y < 12; y++)
+                for (int x = 1; x < 12; x++)
+                    if (floor.ValidateModulePos(new Vector2i(x, y), gm) == eValidateTileId.eValid)
+                        return new Vector2i(x, y);
+            throw new Xunit.Sdk.XunitException("no free place in the shop");
+        }
+
+        // P15: the furniture screen, the workbench's card, its gold price; the new workbench is dragged to a free place and
+        // the player taps the ground: it is installed (InstallModule) and paid.
+        [Fact]
+        public void ModuleIsBoughtAndPlaced()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                long gold = game.user.Gold;
+                int modules = game.user.Modules.Count;
+
+                Press(game, Nav + "modules");
+                Press(game, ModuleCards + "workbench01Card/selectionButton");
+                Press(game, Fullscreen + "DetailModuleControl/goldButton");
+                GameModule gm = null;
+                Assert.True(game.RunUntil(() => (gm = UnityEngine.Object.FindObjectsOfType<GameModule>().FirstOrDefault(m => m.state == GameModule.State.New)) != null, 100), game.Tree());
+
+                // the player's drag moves it where the floor takes it (the input manager's drag sets its position); then the
+                // player taps the ground outside, which reaches the ground's InputBehaviour
+                Vector2i place = FreePlace(gm);
+                gm.IsoPosition = place;
+                gm.UpdatePos();
+                UnityEngine.Object.FindObjectOfType<Grass>().OnMouseUpWithThreshold();
+
+                Assert.True(game.RunUntil(() => game.user.Modules.Count == modules + 1 && (game.user.Modules.Last().Id ?? "").StartsWith("m"), 300), game.Tree());
+                var server = ((List<object>)game.server.User["modules"]).Cast<Dictionary<string, object>>().Last();
+                Assert.Equal("workbench", (string)server["family"]);
+                Assert.Equal((long)place.x, (long)server["x"]);
+                Assert.Equal((long)place.y, (long)server["y"]);
+                Assert.True(game.RunUntil(() => game.user.Gold == gold - 200, 100), "gold " + game.user.Gold);
+                Assert.Equal(gold - 200, (long)game.server.User["gold"]);
+            }
+        }
+
+        const string ModuleOptions = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/ModuleOptionsControl/";
+
+        static Dictionary<string, object> ServerModule(GameSession game, string id)
+        {
+            return ((List<object>)game.server.User["modules"]).Cast<Dictionary<string, object>>().First(m => (string)m["id"] == id);
+        }
+
+        // P15: the player taps the plant (the tap reaches its InputBehaviour), flips it with the options' flip (MoveModule o=1),
+        // then drags it to a free place and taps the ground outside (MoveModule x, y).
+        [Fact]
+        public void ModuleIsFlippedAndMoved()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                GameModule plant = null;
+                Assert.True(game.RunUntil(() => (plant = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_7")) != null, 300));
+
+                plant.OnMouseUpWithThreshold();
+                game.Frames(10);
+                Press(game, ModuleOptions + "flipBtn");
+                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_7")["o"] == 1L, 200), game.Tree());
+
+                plant.OnMouseUpWithThreshold();
+                game.Frames(10);
+                // the player's drag moves it (the input manager's drag sets its position); the tap on the ground reaches the grass's InputBehaviour
+                Vector2i place = FreePlace(plant);
+                Assert.False(place.x == 1 && place.y == 9, "the plant's own place");
+                plant.IsoPosition = place;
+                plant.UpdatePos();
+                UnityEngine.Object.FindObjectOfType<Grass>().OnMouseUpWithThreshold();
+
+                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_7")["x"] == place.x && (long)ServerModule(game, "module_7")["y"] == place.y, 200), game.Tree());
+                Assert.True(game.RunUntil(() => (long)game.user.FindModuleById("module_7").X.value == place.x, 100));
+                Assert.Equal(1L, (long)ServerModule(game, "module_7")["o"]);
+            }
+        }
+
+        // P15: the player taps the workbench, its options' upgrade, then the detail's gold price: the upgrade is crafted (CraftUpgradeModule).
+        [Fact]
+        public void ModuleUpgradeIsStartedWithGold()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                GameModule bench = null;
+                Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
+                long gold = game.user.Gold;
+
+                bench.OnMouseUpWithThreshold();
+                game.Frames(10);
+                Press(game, ModuleOptions + "upgradeBtn");
+                Press(game, Fullscreen + "DetailModuleControl/goldButton");
+
+                Assert.True(game.RunUntil(() => (string)((Dictionary<string, object>)game.server.User["mUpgrade"])["uid"] == "module_2", 200), game.Tree());
+                Assert.Equal("module_2", (string)game.user.ModuleUpgrade.Uid);
+                Assert.True(game.RunUntil(() => game.user.Gold < gold && game.user.Gold == (long)game.server.User["gold"], 200), "gold " + game.user.Gold + " server " + game.server.User["gold"]);
+            }
+        }
+
+        // P15: the same upgrade bought at once with gems: the detail's gems price, then its confirmation (InstantUpgradeModule).
+        [Fact]
+        public void ModuleIsUpgradedAtOnceWithGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                GameModule bench = null;
+                Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
+                long gems = game.user.Gems;
+
+                bench.OnMouseUpWithThreshold();
+                game.Frames(10);
+                Press(game, ModuleOptions + "upgradeBtn");
+                Press(game, Fullscreen + "DetailModuleControl/gemsButton");
+                Assert.Equal(1L, (long)ServerModule(game, "module_2")["level"]);
+                Press(game, Fullscreen + "DetailModuleControl/confirmControl");
+
+                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_2")["level"] == 2L, 200), game.Tree());
+                Assert.True(game.RunUntil(() => game.user.FindModuleById("module_2").Level == 2L, 200));
+                Assert.True((long)game.server.User["gems"] < gems);
+                Assert.True(game.RunUntil(() => game.user.Gems == (long)game.server.User["gems"], 200), "gems " + game.user.Gems + " server " + game.server.User["gems"]);
+            }
+        }
+
+        // P15: a module upgrade whose time is up: the player taps the module, then the options' upgrade slot: the upgrade is
+        // deployed (UpgradeModule) and the module is one level up on both sides.
+        [Fact]
+        public void FinishedModuleUpgradeIsDeployed()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                GameModule bench = null;
+                Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
+                bench.OnMouseUpWithThreshold();
+                game.Frames(10);
+                Press(game, ModuleOptions + "upgradeBtn");
+                Press(game, Fullscreen + "DetailModuleControl/goldButton");
+                Assert.True(game.RunUntil(() => (string)((Dictionary<string, object>)game.server.User["mUpgrade"])["uid"] == "module_2", 200));
+
+                // the upgrade's time is up (the server stand-in's craft ends now)
+                long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1000L;
+                var mu = (Dictionary<string, object>)game.server.User["mUpgrade"];
+                mu["begin"] = now - 60000L;
+                mu["end"] = now;
+                game.server.Push("SlotCraftEvent", new Dictionary<string, object> { { "index", -1L }, { "type", "module" }, { "uid", "module_2" }, { "begin", now - 60000L }, { "end", now }, { "secondsCompletedIn", 0L } });
+                Assert.True(game.RunUntil(() => game.user.ModuleUpgrade.Done, 200), "the upgrade is not done");
+
+                Press(game, ModuleOptions + "upgradeSlot/button");
+
+                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_2")["level"] == 2L, 200), game.Tree());
+                Assert.Equal(2L, (long)game.user.FindModuleById("module_2").Level);
+                Assert.True(string.IsNullOrEmpty((string)((Dictionary<string, object>)game.server.User["mUpgrade"])["type"]));
+            }
+        }
+
+        // P15 rules: with less gold than the workbench's price its gold button cannot be pressed, and nothing is placed or sent.
+        [Fact]
+        public void ModuleAboveThePlayersGoldCannotBeBoughtWithGold()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                game.server.User["gold"] = 100L;
+                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 100L } });
+                Assert.True(game.RunUntil(() => game.user.Gold == 100L, 100));
+                int modules = ((List<object>)game.server.User["modules"]).Count;
+
+                Press(game, Nav + "modules");
+                Press(game, ModuleCards + "workbench01Card/selectionButton");
+                Assert.Contains("goldButton [button, disabled]", game.Tree());
+                Assert.False(Player.Host.Click(Fullscreen + "DetailModuleControl/goldButton"));
+                game.Frames(30);
+
+                Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<GameModule>(), m => m.state == GameModule.State.New);
+                Assert.Equal(modules, ((List<object>)game.server.User["modules"]).Count);
+                Assert.Equal(100L, (long)game.server.User["gold"]);
             }
         }
     }

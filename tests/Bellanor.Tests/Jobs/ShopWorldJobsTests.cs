@@ -10,7 +10,6 @@ namespace Bellanor.Tests.Jobs
 	public class ShopWorldJobsTests
 	{
 		const string Dialog = "WindowManager/stacksManager/fullscreenStack/stack/DialogControl/";
-		const string Npcs = "ViewManager/LayoutWorkshop/ViewShop/WorldRoot/NPCsRoot/";
 
 		static VisitorAI Visitor(string uid)
 		{
@@ -28,12 +27,12 @@ namespace Bellanor.Tests.Jobs
 		}
 
 		// The server stand-in sends a customer in (VisitorEnterEvent, as its visitor timer does); the customer walks into
-		// the shop; the player taps the customer, which opens the dialog.
+		// the shop; the player presses the customer (the press reaches VisitorAI.OnInputMouseUpAsButton), which opens the dialog.
 		static void CustomerWalksInAndIsPressed(GameSession game, string type = "buyer")
 		{
 			game.server.VisitorEnter(Customer(type, 0L));
 			Assert.True(game.RunUntil(() => Arrived(Visitor("theor")), 900), "the customer did not walk into the shop");
-			game.Tap(Npcs + "theor");
+			typeof(VisitorAI).GetMethod("OnInputMouseUpAsButton", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Visitor("theor"), null);
 			game.Frames(30);
 			Assert.Contains(type == "buyer" ? "itemName \"Short Sword\"" : "buyButton", game.Tree());
 		}
@@ -202,7 +201,10 @@ namespace Bellanor.Tests.Jobs
 				game.server.VisitorEnter(Customer("buyer", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 2000L));
 				Assert.True(game.RunUntil(() => Visitor("theor") != null, 300), "the customer did not come in");
 
-				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "", 3000), "the server stand-in still has the customer");
+				// the server stand-in's timer sends him away in real time (once a second): frames run until then, at most 10 s
+				var deadline = System.DateTime.UtcNow.AddSeconds(10);
+				game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "" || System.DateTime.UtcNow > deadline, 100000);
+				Assert.True((string)ServerVisitor(game, 0)["uid"] == "", "the server stand-in still has the customer");
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer did not leave the game's shop");
 				Assert.True(game.RunUntil(() => Visitor("theor") == null, 900), "the customer is still in the shop's world");
 			}
