@@ -301,5 +301,58 @@ namespace Bellanor.Tests
                 Assert.Equal(1000L, (long)game.server.User["gems"]);
             }
         }
+
+        static void GoToTavern(GameSession game)
+        {
+            game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+            Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
+        }
+
+        const string QuestSlots = "ViewManager/LayoutTavern/ViewTavernHud/contentPanel/TavernHudControl/QuestSlotsControl/content/";
+
+        static Dictionary<string, object> ServerQuest(GameSession game, int index)
+        {
+            return ((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First(s => (long)s["index"] == index);
+        }
+
+        [Fact]
+        public void UnlockTheNextQuestSlotWithGold()
+        {
+            using (var game = GameSession.InShop())
+            {
+                long gold = game.user.Gold;
+                GoToTavern(game);
+                game.Click(QuestSlots + "QuestSlotControl1/button");
+                game.Frames(5);
+                Assert.Contains("Slot add quest", game.Tree());
+                game.Click(Popup + "/goldAdvanced");
+                Assert.True(game.RunUntil(() => !(bool)ServerQuest(game, 1)["locked"], 120), game.Tree());
+                Assert.True(game.RunUntil(() => !game.user.FindQuestByIndex(1).Locked.value && game.user.Gold == gold - 1000, 120), game.Tree());
+                Assert.Equal(gold - 1000, (long)game.server.User["gold"]);
+            }
+        }
+
+        [Fact]
+        public void AQuestSlotAboveThePlayersLevelIsBoughtWithGems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // the second slot is open already; the third needs level 8 for gold (the player is 5)
+                ServerQuest(game, 1)["locked"] = false;
+                game.user.FindQuestByIndex(1).Locked.value = false;
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 1200));
+                long gems = game.user.Gems, gold = game.user.Gold;
+                GoToTavern(game);
+                game.Click(QuestSlots + "QuestSlotControl2/button");
+                game.Frames(5);
+                Assert.Contains("goldAdvanced [button, disabled]", game.Tree());
+                Assert.False(Host.Click(Popup + "/goldAdvanced"));
+                game.Click(Popup + "/BuyWithGemsButton");
+                game.Click(Popup + "/gemsAdvancedCurrency");
+                Assert.True(game.RunUntil(() => !game.user.FindQuestByIndex(2).Locked.value && game.user.Gems == gems - 50, 300), game.Tree());
+                Assert.Equal(gems - 50, (long)game.server.User["gems"]);
+                Assert.Equal(gold, (long)game.server.User["gold"]);
+            }
+        }
     }
 }

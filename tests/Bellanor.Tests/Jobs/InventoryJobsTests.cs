@@ -23,6 +23,12 @@ namespace Bellanor.Tests
             slot.button.onClick.Invoke();
         }
 
+        static bool Shown(string path)
+        {
+            GameObject go = Host.Find(path);
+            return go != null && go.activeInHierarchy;
+        }
+
         static Dictionary<string, object> ServerSlot(GameSession game, int index)
         {
             return ((List<object>)game.server.User["slots"]).Cast<Dictionary<string, object>>().First(s => (long)s["index"] == index);
@@ -173,6 +179,33 @@ namespace Bellanor.Tests
                 Assert.False(Host.Click(Detail + "/trashButton"));
                 game.Click(Detail + "/exitButton");
                 Assert.True(game.RunUntil(() => (long)ServerItem(game, "ironcap")["q"] == 0, 120), game.Tree());
+            }
+        }
+
+        [Fact]
+        public void MakeACraftingSlotPremiumFromTheInventoryBanner()
+        {
+            using (var game = GameSession.InShop())
+            {
+                const string Premium = "WindowManager/stacksManager/popupStack/stack/PremiumSlotsPopupControl(Clone)";
+                long gems = game.user.Gems, cost = game.user.GetNextAutoSlotPrice("slots");
+                Assert.True(cost > 0);
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 1200)); // the start's own gem changes are read until then
+                PressSlot(0);
+                game.Frames(10);
+                game.Click(Inventory + "/CardsListControl/InventoryBannerControl/upgradeButton");
+                game.Frames(5);
+                Assert.Contains("buttonText \"" + cost + "\"", game.Tree());
+                game.Click(Premium + "/payButton");
+                game.Frames(3);
+                game.Click(Premium + "/payButton");
+                Assert.True(game.RunUntil(() => (bool)ServerSlot(game, 0)["premium"], 120), game.Tree());
+                game.Frames(10);
+                Assert.True((bool)game.user.FindSlotByIndex(0).Premium.value);
+                Assert.Equal(gems - cost, (long)game.server.User["gems"]);
+                Assert.False(Shown(Inventory + "/CardsListControl/InventoryBannerControl/upgradeButton")); // the slot is premium now
+                game.Click(Inventory + "/CardsListControl/CardsListExitButton");
+                Assert.True(game.RunUntil(() => game.user.Gems == gems - cost, 300), "gems " + (long)game.user.Gems); // read once back in the shop
             }
         }
     }
