@@ -333,24 +333,49 @@ namespace Bellanor.Tests
         }
 
         [Fact]
-        public void AQuestSlotAboveThePlayersLevelIsBoughtWithGems()
+        public void TooFewGemsForAQuestSlotSendNothing()
         {
             using (var game = GameSession.InShop())
             {
-                // the second slot is open already; the third needs level 8 for gold (the player is 5)
-                ServerQuest(game, 1)["locked"] = false;
-                game.user.FindQuestByIndex(1).Locked.value = false;
+                // the player has spent all but 5 gems (both sides hold it)
+                game.server.User["gems"] = 5L;
+                game.user.Gems.value = 5;
+                GoToTavern(game);
+                game.Click(QuestSlots + "QuestSlotControl1/button");
+                game.Frames(5);
+                game.Click(Popup + "/BuyWithGemsButton");
+                game.Frames(3);
+                Assert.Contains("title \"Not enough gems\"", game.Tree());
+                game.Frames(30);
+                Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"UnlockNextSlot\""));
+                Assert.True((bool)ServerQuest(game, 1)["locked"]);
+                Assert.True(game.user.FindQuestByIndex(1).Locked.value);
+            }
+        }
+
+        [Fact]
+        public void UnlockTheNextTradeSlotWithGemsBelowItsLevel()
+        {
+            using (var game = GameSession.InShop())
+            {
                 Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 1200));
                 long gems = game.user.Gems, gold = game.user.Gold;
-                GoToTavern(game);
-                game.Click(QuestSlots + "QuestSlotControl2/button");
+                game.Click("ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/tradeHouse");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradingSlotControl"), 100), game.Tree());
                 game.Frames(5);
+                // the market's second trade slot, locked (the slots share one name in the tree); the player presses it
+                TradingSlotControl slot = Host.Find("WindowManager/stacksManager/fullscreenStack/stack/TradeControl/contextContent/TradingSlotsControl/userContent")
+                    .GetComponentsInChildren<TradingSlotControl>().First(t => ((Trade)t.data).Index == 1);
+                slot.button.onClick.Invoke();
+                game.Frames(5);
+                Assert.Contains("Slot add trade", game.Tree());
+                // its gold price waits for level 8 (the player is 5)
                 Assert.Contains("goldAdvanced [button, disabled]", game.Tree());
-                Assert.False(Host.Click(Popup + "/goldAdvanced"));
                 game.Click(Popup + "/BuyWithGemsButton");
                 game.Click(Popup + "/gemsAdvancedCurrency");
-                Assert.True(game.RunUntil(() => !game.user.FindQuestByIndex(2).Locked.value && game.user.Gems == gems - 50, 300), game.Tree());
-                Assert.Equal(gems - 50, (long)game.server.User["gems"]);
+                Assert.True(game.RunUntil(() => !game.user.findTradeByIndex(1).Locked.value && game.user.Gems == gems - 20, 300), game.Tree());
+                Assert.False((bool)((List<object>)game.server.User["trades"]).Cast<Dictionary<string, object>>().First(t => (long)t["index"] == 1)["locked"]);
+                Assert.Equal(gems - 20, (long)game.server.User["gems"]);
                 Assert.Equal(gold, (long)game.server.User["gold"]);
             }
         }
