@@ -4,13 +4,16 @@ using TMPro;
 namespace Bellanor
 {
 	/// <summary>
-	/// Fusion window of a fusion slot: the player picks items from the inventory (ViewInventory in fusion mode) and fuses them:
-	/// StartFusion {slot: slot index, items: [{u: item uid, q: quality}]}. The window closes when the fusion starts or on exit.
+	/// Fusion window of a fusion slot: the player picks items from the inventory (ViewInventory in fusion mode: items below the
+	/// highest quality, which a fusion raises) and fuses them: StartFusion {slot: slot index, items: [{u: item uid, q: quality}]}.
+	/// A finished fusion (the slot's collect, the fusion complete popup) is collected here: CollectFusion {slot}.
+	/// The window closes when the fusion starts, when it is collected, or on exit.
 	/// </summary>
 	public class FusionControl : Control
 	{
 		public ButtonController addButton;
 		public ButtonController fuseButton;
+		public ButtonController collectButton;
 		public ButtonController exitButton;
 		public TextMeshProUGUI itemsText;
 
@@ -23,7 +26,15 @@ namespace Bellanor
 			base.Initialize();
 			addButton.onClick.AddListener(OnAdd);
 			fuseButton.onClick.AddListener(OnFuse);
+			collectButton.onClick.AddListener(OnCollect);
 			exitButton.onClick.AddListener(OnExit);
+			UpdateUI();
+		}
+
+		// the slot is set after the window is made
+		protected override void Start()
+		{
+			base.Start();
 			UpdateUI();
 		}
 
@@ -31,6 +42,7 @@ namespace Bellanor
 		{
 			addButton.onClick.RemoveListener(OnAdd);
 			fuseButton.onClick.RemoveListener(OnFuse);
+			collectButton.onClick.RemoveListener(OnCollect);
 			exitButton.onClick.RemoveListener(OnExit);
 
 			ViewFusion view = Game.instance.views.GetView<ViewFusion>();
@@ -45,6 +57,7 @@ namespace Bellanor
 		{
 			ViewInventory inventory = Game.instance.views.ViewCreate<ViewInventory>();
 			inventory.isFusion = true;
+			inventory.qualityMaximum = InventoryItem.QUALITIES.Length - 2;
 			inventory.onInventoryItemProxySelected = OnItemSelected;
 			inventory.ViewShow();
 		}
@@ -80,6 +93,22 @@ namespace Bellanor
 			WindowManager.instance.RemoveCurrentFullScreenWindow();
 		}
 
+		void OnCollect()
+		{
+			if (!IsCollectable)
+			{
+				return;
+			}
+
+			Game.instance.ServerSend("command", "CollectFusion", "slot", slot.Index);
+			WindowManager.instance.RemoveCurrentFullScreenWindow();
+		}
+
+		bool IsCollectable
+		{
+			get { return slot != null && (string)slot.Type == "fusion" && slot.Done; }
+		}
+
 		void OnExit()
 		{
 			WindowManager.instance.RemoveCurrentFullScreenWindow();
@@ -87,6 +116,9 @@ namespace Bellanor
 
 		void UpdateUI()
 		{
+			addButton.gameObject.SetActive(!IsCollectable);
+			fuseButton.gameObject.SetActive(!IsCollectable);
+			collectButton.gameObject.SetActive(IsCollectable);
 			fuseButton.interactable = _items.Count > 0;
 			if (itemsText != null)
 			{
