@@ -379,5 +379,106 @@ namespace Bellanor.Tests
                 Assert.Equal(gold, (long)game.server.User["gold"]);
             }
         }
+
+        static Dictionary<string, object> ServerFusion(GameSession game, int index)
+        {
+            return ((List<object>)game.server.User["fusions"]).Cast<Dictionary<string, object>>().First(s => (long)s["index"] == index);
+        }
+
+        static void PressFusionSlot(int index)
+        {
+            CraftingSlotControl slot = Host.Find(Options).GetComponentsInChildren<CraftingSlotControl>().First(c => ((Slot)c.data).Index == index);
+            slot.button.onClick.Invoke();
+        }
+
+        const string Fusion = "WindowManager/stacksManager/fullscreenStack/stack/FusionControl";
+
+        static Dictionary<string, object> ServerItem(GameSession game, string uid)
+        {
+            return ((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == uid);
+        }
+
+        // The player presses the free fusion slot `index`, adds a short sword of great quality from the inventory and fuses it.
+        static void StartFusion(GameSession game, int index)
+        {
+            PressFusionSlot(index);
+            game.Frames(10);
+            game.Click(Fusion + "/addButton");
+            game.Frames(10);
+            Assert.Contains("\"Short sword\"", game.Tree());
+            game.Click("WindowManager/stacksManager/fullscreenStack/stack/InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/shortswordCard/selectionButton");
+            game.Frames(10);
+            game.Click(Fusion + "/fuseButton");
+            Assert.True(game.RunUntil(() => (string)ServerFusion(game, index)["type"] == "fusion", 120), game.Tree());
+            Assert.True(game.RunUntil(() => (string)game.user.FindFusionByIndex(index).Type == "fusion", 120), game.Tree());
+            game.Frames(5);
+        }
+
+        // The player selects the shop's fusion module and unlocks its first fusion slot (its price: no gems).
+        static void UnlockTheFirstFusionSlot(GameSession game)
+        {
+            SelectModule(game, "module_8");
+            PressFusionSlot(0);
+            game.Frames(5);
+            Assert.Contains("Slot add fusion", game.Tree());
+            game.Click(Popup + "/gemsAdvanced");
+            Host.Click(Popup + "/gemsAdvancedCurrency");
+            Assert.True(game.RunUntil(() => !game.user.FindFusionByIndex(0).Locked.value, 120), game.Tree());
+            Assert.False((bool)ServerFusion(game, 0)["locked"]);
+            game.Frames(10);
+        }
+
+        [Fact]
+        public void UnlockAFusionSlotAndFuseItems()
+        {
+            using (var game = GameSession.InShop())
+            {
+                UnlockTheFirstFusionSlot(game);
+
+                InventoryItem sword = game.user.FindInventoryItemByUid("shortsword");
+                long total = sword.TotalQuantity();
+                StartFusion(game, 0);
+                long q = (long)((Dictionary<string, object>)((List<object>)ServerFusion(game, 0)["fItems"])[0])["q"];
+                Assert.True(game.RunUntil(() => sword.TotalQuantity() == total - 1, 60));
+
+                // speed it up with gems, then collect it from the slot: a short sword of the next quality
+                long better = sword.GetQuantityField(q + 1);
+                PressFusionSlot(0);
+                game.Frames(5);
+                game.Click(FullPopup + "/gemsButton");
+                game.Click(FullPopup + "/gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => game.user.FindFusionByIndex(0).Done, 120), game.Tree());
+                game.Frames(30);
+                PressFusionSlot(0);
+                game.Frames(10);
+                game.Click(Fusion + "/collectButton");
+                Assert.True(game.RunUntil(() => string.IsNullOrEmpty((string)ServerFusion(game, 0)["type"]), 120), game.Tree());
+                Assert.True(game.RunUntil(() => sword.GetQuantityField(q + 1) == better + 1, 120), game.Tree());
+                Assert.Equal(better + 1, (long)ServerItem(game, "shortsword")["q" + (q + 1)]);
+                Assert.Equal(total, sword.TotalQuantity());
+            }
+        }
+
+        [Fact]
+        public void CancelAFusionGivesItsItemsBack()
+        {
+            using (var game = GameSession.InShop())
+            {
+                UnlockTheFirstFusionSlot(game);
+                InventoryItem sword = game.user.FindInventoryItemByUid("shortsword");
+                long total = sword.TotalQuantity();
+                StartFusion(game, 0);
+                Assert.Equal(total - 1, sword.TotalQuantity());
+
+                PressFusionSlot(0);
+                game.Frames(5);
+                game.Click(FullPopup + "/negativeButton");
+                game.Frames(5);
+                game.Click(Popup + "/positiveButton");
+                Assert.True(game.RunUntil(() => string.IsNullOrEmpty((string)ServerFusion(game, 0)["type"]), 120), game.Tree());
+                Assert.True(game.RunUntil(() => game.user.FindFusionByIndex(0).IsFree && sword.TotalQuantity() == total, 120), game.Tree());
+                Assert.Equal(0, ((List<object>)ServerFusion(game, 0)["fItems"]).Count);
+            }
+        }
     }
 }
