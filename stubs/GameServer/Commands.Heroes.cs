@@ -146,7 +146,8 @@ namespace GameServer
                 quest["end"] = 0L;
                 quest["party"] = new List<object>();
                 quest["status"] = new List<object>();
-                ev.Add(Ev("QuestUpdateEvent", QuestState(quest)));
+                // the slot is free here; the client holds the quest as acknowledged until its result closes (Quest.Reset)
+                ev.Add(Ev("QuestUpdateEvent", D("index", L(Get(quest, "index")), "state", "ack")));
             });
 
             // ---- workers
@@ -318,8 +319,18 @@ namespace GameServer
                     hero["questAt"] = Now;
                     ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "questAt", Now, "secondsToQuest", 0L)));
                 }
+                // the equipment a hero took on the quest comes back broken (its status flag and the hero's item)
                 var st = D("liv", true, "us", false, "x", QuestXp(S(Get(quest, "uid"))), "l", new List<object>());
-                foreach (string k in EquipKeys) st[k] = hero != null && !string.IsNullOrEmpty(S(Get(Obj(hero, k), "u")));
+                var broken = D("uid", uid);
+                foreach (string k in EquipKeys)
+                {
+                    var eq = hero != null ? Obj(hero, k) : null;
+                    st[k] = eq != null && !string.IsNullOrEmpty(S(Get(eq, "u")));
+                    if (!(bool)st[k]) continue;
+                    eq["b"] = true;
+                    broken[k] = Copy(eq);
+                }
+                if (broken.Count > 1) ev.Add(Ev("HeroUpdateEvent", broken));
                 status.Add(st);
             }
             // the reward of the quest row: "gold:100", "item:chest_wood,1", "recipe:handaxe"
