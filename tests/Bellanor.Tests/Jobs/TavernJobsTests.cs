@@ -13,6 +13,7 @@ namespace Bellanor.Tests
 		const string Slot0 = "ViewManager/LayoutTavern/ViewTavernHud/contentPanel/TavernHudControl/QuestSlotsControl/content/QuestSlotControl0/button";
 		const string Fullscreen = "WindowManager/stacksManager/fullscreenStack/stack/";
 		const string Quest = Fullscreen + "QuestControl/";
+		const string Popups = "WindowManager/stacksManager/popupStack/stack/";
 
 		static void GoToTavern(GameSession game)
 		{
@@ -87,9 +88,12 @@ namespace Bellanor.Tests
 
 		// tavern -> the free quest slot -> the quests it can start (an adventure card) -> the quest screen -> leader: a hero
 		// -> go (StartQuest): the hero is away on the quest, on the server and in the game, and the list closes
-		static void StartForestQuest(GameSession game)
+		static void StartForestQuest(GameSession game, bool inTavern = false)
 		{
-			GoToTavern(game);
+			if (!inTavern)
+			{
+				GoToTavern(game);
+			}
 			game.Click(Slot0);
 			Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
 			game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/forestCard/selectionButton");
@@ -103,9 +107,23 @@ namespace Bellanor.Tests
 			game.Click(Quest + "actionButton");
 
 			Quest quest = game.user.Quests[0];
-			Assert.True(game.RunUntil(() => (string)quest.Uid == "forest" && quest.Party.Contains("theor"), 120), game.Tree());
+			Assert.True(game.RunUntil(() => (string)quest.Uid == "forest" && quest.Party.Contains("theor"), 120), string.Join("\n", game.Tree()));
 			Assert.Equal("forest", (string)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["uid"]);
 			Assert.True(game.RunUntil(() => !game.Tree().Contains("TavernControl") && !game.Tree().Contains("QuestControl"), 60), game.Tree());
+		}
+
+		// the running slot: speed up for gems (FinishQuest); the finished slot: collect (CompleteQuest): its result shows
+		static void SpeedUpAndCollect(GameSession game)
+		{
+			Quest quest = game.user.Quests[0];
+			game.Click(Slot0);
+			Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Speed up quest\""), 60), game.Tree());
+			game.Click(Fullscreen + "AlertPopupControl/gemsButton");
+			game.Click(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
+			Assert.True(game.RunUntil(() => (string)quest.State == "done", 120), game.Tree());
+			game.Click(Slot0);
+			Assert.True(game.RunUntil(() => game.Tree().Contains("titleText \"Quest success\""), 120), game.Tree());
+			game.Frames(2);
 		}
 
 		// P09: start a quest with a hero, speed it up with gems (FinishQuest), collect it (CompleteQuest): its result is shown;
@@ -120,17 +138,8 @@ namespace Bellanor.Tests
 				StartForestQuest(game);
 				Quest quest = game.user.Quests[0];
 
-				// the running slot: speed up for gems
-				game.Click(Slot0);
-				Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Speed up quest\""), 60), game.Tree());
-				game.Click(Fullscreen + "AlertPopupControl/gemsButton");
-				game.Click(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
-				Assert.True(game.RunUntil(() => (string)quest.State == "done", 120), game.Tree());
+				SpeedUpAndCollect(game);
 				Assert.True((long)game.server.User["gems"] < gems);
-
-				// the finished slot: collect, the result shows the hero
-				game.Click(Slot0);
-				Assert.True(game.RunUntil(() => game.Tree().Contains("titleText \"Quest success\""), 120), game.Tree());
 				Assert.Contains("QuesterResultControl", game.Tree());
 
 				game.Click(Fullscreen + "QuestResultControl/continueButton");
@@ -139,6 +148,69 @@ namespace Bellanor.Tests
 				Assert.Equal((long)theor.Xp, (long)ServerHero(game, "theor")["xp"]);
 				Assert.Empty((List<object>)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["party"]);
 				Assert.True(game.RunUntil(() => (long)game.user.Gems == (long)game.server.User["gems"], 120), "gems " + (long)game.user.Gems);
+			}
+		}
+
+		// tavern -> heroes -> hold Theor's card (its detail) -> weapon slot -> the inventory -> a short sword (EquipHero) -> back
+		static void EquipTheorWithAShortSword(GameSession game)
+		{
+			GoToTavern(game);
+			game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
+			Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
+			// the player holds the hero's card (a long press): HeroCardControl's onLongPress handler, OnInfo
+			HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
+			typeof(HeroCardControl).GetMethod("OnInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(card, null);
+			Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
+			game.Frames(2);
+			game.Click(Fullscreen + "DetailHeroControl/equipmentsContent/DetailHeroEquipmentControl0/EquipButtonwp");
+			Assert.True(game.RunUntil(() => game.Tree().Contains("shortswordCard"), 60), game.Tree());
+			game.Frames(2);
+			game.Click(Fullscreen + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/shortswordCard/selectionButton");
+			Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
+			Assert.True(game.RunUntil(() => (string)theor.Weapon.uid == "shortsword", 120), game.Tree());
+			game.Click(Fullscreen + "DetailHeroControl/exitButton");
+			Assert.True(game.RunUntil(() => !game.Tree().Contains("DetailHeroControl") && game.Tree().Contains("CardsListShortExitButton"), 60), game.Tree());
+			game.Frames(2);
+			game.Click(Fullscreen + "HeroControl/CardsListShortControl/CardsListShortExitButton");
+			Assert.True(game.RunUntil(() => !game.Tree().Contains("HeroControl"), 60), game.Tree());
+		}
+
+		// P10: a hero's weapon breaks on a quest; collecting it offers the repair (RepairControl): the broken weapon is
+		// picked and repaired for gems (RepairItems): it is whole again, on the server and in the game
+		[Fact]
+		public void RepairsEquipmentBrokenOnAQuest()
+		{
+			using (var game = GameSession.InShop())
+			{
+				EquipTheorWithAShortSword(game);
+				StartForestQuest(game, true);
+				SpeedUpAndCollect(game);
+				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
+				Assert.True(theor.Weapon.broken);
+				Assert.True((bool)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["b"]);
+				Assert.Contains("brokenAmountText \"1\"", game.Tree());
+
+				game.Click(Fullscreen + "QuestResultControl/continueButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("RepairDetailControl"), 60), game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "AlertPopupControl/positiveButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("RepairControl"), 120), game.Tree());
+				game.Frames(2);
+				long gems = (long)game.server.User["gems"];
+				game.Click(Fullscreen + "RepairControl/CardsListHalfControl/cardsPanel/RepairCardsControl/listView/Content/shortswordCard/selectionButton");
+				game.Frames(2);
+				game.Click(Fullscreen + "RepairControl/CardsListHalfControl/contextButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("body \"Repair selected\""), 60), game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "AlertPopupControl/gemsButton");
+				game.Click(Popups + "AlertPopupControl/gemsConfirm/confirmButton");
+
+				Assert.True(game.RunUntil(() => !theor.Weapon.broken, 120), game.Tree());
+				Assert.False((bool)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["b"]);
+				Assert.Equal("shortsword", (string)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["u"]);
+				Assert.Equal(gems - 1, (long)game.server.User["gems"]);
+				Assert.True(game.RunUntil(() => !game.Tree().Contains("RepairControl") && !game.Tree().Contains("QuestResultControl"), 120), game.Tree());
+				Assert.True(string.IsNullOrEmpty((string)game.user.Quests[0].Uid));
 			}
 		}
 	}
