@@ -410,5 +410,59 @@ namespace Bellanor.Tests
                 Assert.Equal("Welcome", (string)game.user.City.mayorMessage);
             }
         }
+
+        [Fact]
+        public void VisitAMembersShopFromTheirCard()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                game.Click(CityNav + "cityMembers");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl"), 200), game.Tree());
+                game.Frames(5);
+                // the first card is Ana's
+                game.Click(Members + "NeighbourCardControl/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
+                game.Frames(5);
+                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/visitButton");
+                Assert.True(game.RunUntil(() => Game.instance.views.IsInReadyLayout<LayoutVisit>(), 600), game.Tree());
+                game.Frames(5);
+
+                Assert.Contains("{\"command\":\"VisitUser\",\"playername\":\"Ana\"}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.True(Game.instance.gameMachine.InIn<StateVisit>());
+                Assert.Equal("p2", Game.instance.visitingUser.Id);
+                Assert.Same(Game.instance.visitingUser, Game.instance.currentShopUser);
+
+                // the visit's back button returns to the player's own shop
+                game.Click("ViewManager/LayoutVisit/ViewVisit/backButton");
+                Assert.True(game.RunUntil(() => game.InShopNow, 600), game.Tree());
+                Assert.Null(Game.instance.visitingUser);
+                Assert.Same(game.user, Game.instance.currentShopUser);
+            }
+        }
+
+        [Fact]
+        public void AnArchivedPlayersShopCannotBeVisited()
+        {
+            using (var game = GameSession.InShop())
+            {
+                ((List<object>)game.server.World["players"]).Cast<Dictionary<string, object>>().First(p => (string)p["id"] == "p2")["archived"] = true;
+                JoinRivermoor(game);
+                game.Click(CityNav + "cityMembers");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl"), 200), game.Tree());
+                game.Frames(5);
+                game.Click(Members + "NeighbourCardControl/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
+                game.Frames(5);
+                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/visitButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("UpdateVisitingUser")), 200));
+                game.Frames(30);
+
+                Assert.Contains("line1 \"Visit inactive\"", game.Tree());
+                Assert.False(Game.instance.gameMachine.InIn<StateVisit>());
+                Assert.Null(Game.instance.visitingUser);
+                Assert.True(Game.instance.views.IsInReadyLayout<LayoutCity>());
+            }
+        }
     }
 }
