@@ -312,6 +312,7 @@ namespace Bellanor.Tests
             return ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
         }
 
+        const string Editor = Window + "CityEditorControl/";
         const string Chat = "WindowManager/UIHudContent/ChatControl/";
         const string Mayor = Window + "DetailShopkeeperControl/mayorTab/DetailShopkeeperMayorControl/";
 
@@ -462,6 +463,38 @@ namespace Bellanor.Tests
                 Assert.False(Game.instance.gameMachine.InIn<StateVisit>());
                 Assert.Null(Game.instance.visitingUser);
                 Assert.True(Game.instance.views.IsInReadyLayout<LayoutCity>());
+            }
+        }
+
+        [Fact]
+        public void TheCityEditorListsTheCustomizationsOfTheCitysBuildings()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // Rivermoor has built its town hall and tavern
+                Rivermoor(game)["improvements"] = new List<object> { "townhall01", "tavern01" };
+                JoinRivermoor(game);
+                game.Click(CityNav + "cityUpgrade");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("CityEditorCardControl"), 200), game.Tree());
+                game.Frames(5);
+                Assert.True(CityEditorControl.IS_VISIBLE);
+                // the first customization of each building, cheapest first: the town hall's (100), the tavern's (150)
+                var cards = UnityEngine.Object.FindObjectOfType<CityEditorCardsControl>().listView;
+                Assert.Equal(new[] { "statue01", "fountain01" }, cards.Items.Cast<CityCustomizationData>().Select(c => c.uid));
+                Assert.Contains("coinCostText \"100\"", game.Tree());
+
+                // the town filter keeps the town hall's
+                game.Click(Editor + "filters/toggleGroup/filter_town");
+                game.Frames(2);
+                Assert.Equal(new[] { "statue01" }, cards.Items.Cast<CityCustomizationData>().Select(c => c.uid));
+                Assert.DoesNotContain("coinCostText \"150\"", game.Tree());
+                game.Click(Editor + "cards/listView/Content/CityEditorCardControl/selectionButton");
+                game.Frames(2);
+                Assert.Equal("statue01", ((CityCustomizationData)cards.SelectedObject).uid);
+
+                game.Click(Editor + "exitButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("CityEditorControl"), 100), game.Tree());
+                Assert.False(CityEditorControl.IS_VISIBLE);
             }
         }
     }
