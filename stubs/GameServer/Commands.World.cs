@@ -251,10 +251,18 @@ namespace GameServer
             });
             Register("ClaimCityReward", (c, ev) =>
             {
-                var claimed = List(User, "cityRewards");
+                // the raid's member keeps its claimed tiers as bits (CityPveMember.claimed); the tier's reward is "<gold|gems|item>,<quantity>" (PveData)
+                var city = City(S(Get(User, "city")));
+                var member = city == null ? null : List(city, "pveMembers").OfType<Dictionary<string, object>>().FirstOrDefault(m => S(Get(m, "id")) == S(Get(User, "id")));
                 long i = L(Get(c, "index"));
-                if (claimed.Select(L).Contains(i)) { Refuse(ev, "reward already claimed"); return; }
-                claimed.Add(i);
+                if (member == null || i < 0 || i >= L(Get(member, "rewardMax"))) { Refuse(ev, "no reward to claim"); return; }
+                if ((L(Get(member, "claimed")) & (1L << (int)i)) != 0) { Refuse(ev, "reward already claimed"); return; }
+                member["claimed"] = L(Get(member, "claimed")) | (1L << (int)i);
+                var reward = (S(Get(Row("pve", S(Get(city, "pveUid"))), "reward" + (i + 1))) ?? "").Split('|').Last().Split(',');
+                long quantity = reward.Length > 1 ? long.Parse(reward[1]) : 1;
+                if (reward[0] == "gold") Gold(quantity, ev);
+                else if (reward[0] == "gems") Gems(quantity, ev);
+                else if (reward[0] != "") AddItem(reward[0], 0, quantity, ev);
             });
             // ---- chat over the game connection: ChatMessage {text, target} -> ChatEvent to the sender (and kept in the world);
             // ChatUpdate -> the population of the world (0) and city (1) channels
