@@ -497,5 +497,56 @@ namespace Bellanor.Tests
                 Assert.False(CityEditorControl.IS_VISIBLE);
             }
         }
+
+        const string CityHud = "ViewManager/LayoutCity/ViewCity/cityPanel/CityHudControl/";
+
+        // The server starts a goblin raid in Rivermoor after the player joined; the player's parties brought 1200 of its 1000 + 1000 loot.
+        static void StartGoblinRaid(GameSession game)
+        {
+            long now = GameServer.Server.Now;
+            var member = new Dictionary<string, object> { { "id", game.server.User["id"] }, { "items", 1200L }, { "rewardMax", 1L }, { "claimed", 0L } };
+            var pve = new Dictionary<string, object> { { "pveUid", "goblin" }, { "pveStart", now }, { "pveEnd", now + 86400000L }, { "pveEnded", false },
+                { "pveItem", 1200L }, { "pveMembers", new List<object> { member } } };
+            foreach (var kv in pve) Rivermoor(game)[kv.Key] = kv.Value;
+            game.server.Push("UpdateCityEvent", pve);
+        }
+
+        [Fact]
+        public void TakePartInACityPveEventAndClaimItsReward()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.server.User["level"] = 6L;
+                game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "level", 6L } });
+                Assert.True(game.RunUntil(() => game.user.Level == 6, 100));
+                JoinRivermoor(game);
+                Assert.False(UnityEngine.Object.FindObjectOfType<PveHudControl>().content.gameObject.activeSelf); // no raid yet
+                StartGoblinRaid(game);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"City raid\""), 100), game.Tree());
+                game.Click(CityHud + "PveHudControl/content/button");
+                // the raid's progress since the player last looked, then its window
+                Assert.True(game.RunUntil(() => game.Tree().Contains("PveProgressControl"), 100), game.Tree());
+                game.Frames(2);
+                Assert.Contains("pveItemsGathered \"1200\"", game.Tree());
+                game.Click(Window + "PveProgressControl/continueButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("PveControl"), 200), game.Tree());
+                game.Frames(5);
+                Assert.Contains("pveName \"Goblin raid\"", game.Tree());
+                game.Click(Window + "PveControl/toggles/rewardsTab");
+                game.Frames(5);
+
+                // the first tier's 1000 are gathered: its 100 gold can be claimed; the second tier waits for the town hall's next level
+                Assert.Contains("lockedText \"Pve locked invest\"", game.Tree());
+                long gold = game.user.Gold;
+                game.Click(Window + "PveControl/rewardsControl/listView/Content/PveRewardControl/claimButton");
+                Assert.True(game.RunUntil(() => game.user.Gold == gold + 100, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                game.Frames(2);
+                Assert.Equal(gold + 100, (long)game.server.User["gold"]);
+                var member = ((List<object>)Rivermoor(game)["pveMembers"]).Cast<Dictionary<string, object>>().Single();
+                Assert.Equal(1L, (long)member["claimed"]);
+                Assert.True(game.user.City.pveMembers.Single().IsRewardClaimed(0));
+                Assert.DoesNotContain("claimButton", game.Tree());
+            }
+        }
     }
 }
