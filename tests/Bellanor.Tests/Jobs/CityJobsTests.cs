@@ -548,5 +548,46 @@ namespace Bellanor.Tests
                 Assert.DoesNotContain("claimButton", game.Tree());
             }
         }
+
+        [Fact]
+        public void ARaidRewardIsPaidOnceAndOnlyForATierTheMemberReached()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                StartGoblinRaid(game);
+                Assert.True(game.RunUntil(() => game.user.City.pveItem == 1200, 100));
+                long gold = game.user.Gold;
+                Game.instance.ServerSend("command", "ClaimCityReward", "index", 0);
+                Game.instance.ServerSend("command", "ClaimCityReward", "index", 0);
+                Game.instance.ServerSend("command", "ClaimCityReward", "index", 1);
+                Assert.True(game.RunUntil(() => game.server.Frames().Count(f => f.Contains("OutOfSyncEvent")) == 2, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 6)));
+                game.Frames(5);
+                Assert.Contains(game.server.Frames(), f => f.Contains("reward already claimed"));
+                Assert.Contains(game.server.Frames(), f => f.Contains("no reward to claim"));
+                Assert.Equal(gold + 100, (long)game.server.User["gold"]);
+                Assert.Equal(gold + 100, game.user.Gold.value);
+            }
+        }
+
+        [Fact]
+        public void ARaidThatBeganBeforeThePlayerJoinedIsNotShownToThem()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.server.User["level"] = 6L;
+                game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "level", 6L } });
+                Assert.True(game.RunUntil(() => game.user.Level == 6, 100));
+                var rivermoor = Rivermoor(game);
+                rivermoor["pveUid"] = "goblin";
+                rivermoor["pveStart"] = GameServer.Server.Now - 3600000L;
+                rivermoor["pveEnd"] = GameServer.Server.Now + 3600000L;
+                rivermoor["pveItem"] = 500L;
+                JoinRivermoor(game);
+                Assert.Equal("goblin", (string)game.user.City.pveUid);
+                Assert.False(game.user.CanSeePve);
+                Assert.False(UnityEngine.Object.FindObjectOfType<PveHudControl>().content.gameObject.activeSelf);
+            }
+        }
     }
 }
