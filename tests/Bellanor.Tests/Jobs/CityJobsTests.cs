@@ -312,6 +312,7 @@ namespace Bellanor.Tests
             return ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
         }
 
+        const string Editor = Window + "CityEditorControl/";
         const string Chat = "WindowManager/UIHudContent/ChatControl/";
         const string Mayor = Window + "DetailShopkeeperControl/mayorTab/DetailShopkeeperMayorControl/";
 
@@ -408,6 +409,184 @@ namespace Bellanor.Tests
                 Assert.Equal("Welcome", (string)Rivermoor(game)["mayorMessage"]);
                 Assert.Equal(1L, game.user.City.emblem.value);
                 Assert.Equal("Welcome", (string)game.user.City.mayorMessage);
+            }
+        }
+
+        [Fact]
+        public void VisitAMembersShopFromTheirCard()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                game.Click(CityNav + "cityMembers");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl"), 200), game.Tree());
+                game.Frames(5);
+                // the first card is Ana's
+                game.Click(Members + "NeighbourCardControl/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
+                game.Frames(5);
+                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/visitButton");
+                Assert.True(game.RunUntil(() => Game.instance.views.IsInReadyLayout<LayoutVisit>(), 600), game.Tree());
+                game.Frames(5);
+
+                Assert.Contains("{\"command\":\"VisitUser\",\"playername\":\"Ana\"}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.True(Game.instance.gameMachine.InIn<StateVisit>());
+                Assert.Equal("p2", Game.instance.visitingUser.Id);
+                Assert.Same(Game.instance.visitingUser, Game.instance.currentShopUser);
+
+                // the visit's back button returns to the player's own shop
+                game.Click("ViewManager/LayoutVisit/ViewVisit/backButton");
+                Assert.True(game.RunUntil(() => game.InShopNow, 600), game.Tree());
+                Assert.Null(Game.instance.visitingUser);
+                Assert.Same(game.user, Game.instance.currentShopUser);
+            }
+        }
+
+        [Fact]
+        public void AnArchivedPlayersShopCannotBeVisited()
+        {
+            using (var game = GameSession.InShop())
+            {
+                ((List<object>)game.server.World["players"]).Cast<Dictionary<string, object>>().First(p => (string)p["id"] == "p2")["archived"] = true;
+                JoinRivermoor(game);
+                game.Click(CityNav + "cityMembers");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl"), 200), game.Tree());
+                game.Frames(5);
+                game.Click(Members + "NeighbourCardControl/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
+                game.Frames(5);
+                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/visitButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("UpdateVisitingUser")), 200));
+                game.Frames(30);
+
+                Assert.Contains("line1 \"Visit inactive\"", game.Tree());
+                Assert.False(Game.instance.gameMachine.InIn<StateVisit>());
+                Assert.Null(Game.instance.visitingUser);
+                Assert.True(Game.instance.views.IsInReadyLayout<LayoutCity>());
+            }
+        }
+
+        [Fact]
+        public void TheCityEditorListsTheCustomizationsOfTheCitysBuildings()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // Rivermoor has built its town hall and tavern
+                Rivermoor(game)["improvements"] = new List<object> { "townhall01", "tavern01" };
+                JoinRivermoor(game);
+                game.Click(CityNav + "cityUpgrade");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("CityEditorCardControl"), 200), game.Tree());
+                game.Frames(5);
+                Assert.True(CityEditorControl.IS_VISIBLE);
+                // the first customization of each building, cheapest first: the town hall's (100), the tavern's (150)
+                var cards = UnityEngine.Object.FindObjectOfType<CityEditorCardsControl>().listView;
+                Assert.Equal(new[] { "statue01", "fountain01" }, cards.Items.Cast<CityCustomizationData>().Select(c => c.uid));
+                Assert.Contains("coinCostText \"100\"", game.Tree());
+
+                // the town filter keeps the town hall's
+                game.Click(Editor + "filters/toggleGroup/filter_town");
+                game.Frames(2);
+                Assert.Equal(new[] { "statue01" }, cards.Items.Cast<CityCustomizationData>().Select(c => c.uid));
+                Assert.DoesNotContain("coinCostText \"150\"", game.Tree());
+                game.Click(Editor + "cards/listView/Content/CityEditorCardControl/selectionButton");
+                game.Frames(2);
+                Assert.Equal("statue01", ((CityCustomizationData)cards.SelectedObject).uid);
+
+                game.Click(Editor + "exitButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("CityEditorControl"), 100), game.Tree());
+                Assert.False(CityEditorControl.IS_VISIBLE);
+            }
+        }
+
+        const string CityHud = "ViewManager/LayoutCity/ViewCity/cityPanel/CityHudControl/";
+
+        // The server starts a goblin raid in Rivermoor after the player joined; the player's parties brought 1200 of its 1000 + 1000 loot.
+        static void StartGoblinRaid(GameSession game)
+        {
+            long now = GameServer.Server.Now;
+            var member = new Dictionary<string, object> { { "id", game.server.User["id"] }, { "items", 1200L }, { "rewardMax", 1L }, { "claimed", 0L } };
+            var pve = new Dictionary<string, object> { { "pveUid", "goblin" }, { "pveStart", now }, { "pveEnd", now + 86400000L }, { "pveEnded", false },
+                { "pveItem", 1200L }, { "pveMembers", new List<object> { member } } };
+            foreach (var kv in pve) Rivermoor(game)[kv.Key] = kv.Value;
+            game.server.Push("UpdateCityEvent", pve);
+        }
+
+        [Fact]
+        public void TakePartInACityPveEventAndClaimItsReward()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.server.User["level"] = 6L;
+                game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "level", 6L } });
+                Assert.True(game.RunUntil(() => game.user.Level == 6, 100));
+                JoinRivermoor(game);
+                Assert.False(UnityEngine.Object.FindObjectOfType<PveHudControl>().content.gameObject.activeSelf); // no raid yet
+                StartGoblinRaid(game);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"City raid\""), 100), game.Tree());
+                game.Click(CityHud + "PveHudControl/content/button");
+                // the raid's progress since the player last looked, then its window
+                Assert.True(game.RunUntil(() => game.Tree().Contains("PveProgressControl"), 100), game.Tree());
+                game.Frames(2);
+                Assert.Contains("pveItemsGathered \"1200\"", game.Tree());
+                game.Click(Window + "PveProgressControl/continueButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("PveControl"), 200), game.Tree());
+                game.Frames(5);
+                Assert.Contains("pveName \"Goblin raid\"", game.Tree());
+                game.Click(Window + "PveControl/toggles/rewardsTab");
+                game.Frames(5);
+
+                // the first tier's 1000 are gathered: its 100 gold can be claimed; the second tier waits for the town hall's next level
+                Assert.Contains("lockedText \"Pve locked invest\"", game.Tree());
+                long gold = game.user.Gold;
+                game.Click(Window + "PveControl/rewardsControl/listView/Content/PveRewardControl/claimButton");
+                Assert.True(game.RunUntil(() => game.user.Gold == gold + 100, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                game.Frames(2);
+                Assert.Equal(gold + 100, (long)game.server.User["gold"]);
+                var member = ((List<object>)Rivermoor(game)["pveMembers"]).Cast<Dictionary<string, object>>().Single();
+                Assert.Equal(1L, (long)member["claimed"]);
+                Assert.True(game.user.City.pveMembers.Single().IsRewardClaimed(0));
+                Assert.DoesNotContain("claimButton", game.Tree());
+            }
+        }
+
+        [Fact]
+        public void ARaidRewardIsPaidOnceAndOnlyForATierTheMemberReached()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                StartGoblinRaid(game);
+                Assert.True(game.RunUntil(() => game.user.City.pveItem == 1200, 100));
+                long gold = game.user.Gold;
+                Game.instance.ServerSend("command", "ClaimCityReward", "index", 0);
+                Game.instance.ServerSend("command", "ClaimCityReward", "index", 0);
+                Game.instance.ServerSend("command", "ClaimCityReward", "index", 1);
+                Assert.True(game.RunUntil(() => game.server.Frames().Count(f => f.Contains("OutOfSyncEvent")) == 2, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 6)));
+                game.Frames(5);
+                Assert.Contains(game.server.Frames(), f => f.Contains("reward already claimed"));
+                Assert.Contains(game.server.Frames(), f => f.Contains("no reward to claim"));
+                Assert.Equal(gold + 100, (long)game.server.User["gold"]);
+                Assert.Equal(gold + 100, game.user.Gold.value);
+            }
+        }
+
+        [Fact]
+        public void ARaidThatBeganBeforeThePlayerJoinedIsNotShownToThem()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.server.User["level"] = 6L;
+                game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "level", 6L } });
+                Assert.True(game.RunUntil(() => game.user.Level == 6, 100));
+                var rivermoor = Rivermoor(game);
+                rivermoor["pveUid"] = "goblin";
+                rivermoor["pveStart"] = GameServer.Server.Now - 3600000L;
+                rivermoor["pveEnd"] = GameServer.Server.Now + 3600000L;
+                rivermoor["pveItem"] = 500L;
+                JoinRivermoor(game);
+                Assert.Equal("goblin", (string)game.user.City.pveUid);
+                Assert.False(game.user.CanSeePve);
+                Assert.False(UnityEngine.Object.FindObjectOfType<PveHudControl>().content.gameObject.activeSelf);
             }
         }
     }
