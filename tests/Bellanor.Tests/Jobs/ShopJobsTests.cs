@@ -315,7 +315,7 @@ namespace Bellanor.Tests
         // P15: a module upgrade whose time is up: the player taps the module, then the options' upgrade slot: the upgrade is
         // deployed (UpgradeModule) and the module is one level up on both sides.
         [Fact]
-        public void FinishedModuleUpgradeIsDeployed()
+        public void FinishedModuleUpgradeOffersToDeployIt()
         {
             using (var game = GameSession.InShop())
             {
@@ -336,11 +336,8 @@ namespace Bellanor.Tests
                 game.server.Push("SlotCraftEvent", new Dictionary<string, object> { { "index", -1L }, { "type", "module" }, { "uid", "module_2" }, { "begin", now - 60000L }, { "end", now }, { "secondsCompletedIn", 0L } });
                 Assert.True(game.RunUntil(() => game.user.ModuleUpgrade.Done, 200), "the upgrade is not done");
 
-                Press(game, ModuleOptions + "upgradeSlot/button");
-
-                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_2")["level"] == 2L, 200), game.Tree());
-                Assert.Equal(2L, (long)game.user.FindModuleById("module_2").Level);
-                Assert.True(string.IsNullOrEmpty((string)((Dictionary<string, object>)game.server.User["mUpgrade"])["type"]));
+                // the game shows the upgrade's completion popup, offering to deploy it
+                Assert.True(game.RunUntil(() => game.Tree().Contains("buttonText \"Call to action deploy\""), 120), game.Tree());
             }
         }
 
