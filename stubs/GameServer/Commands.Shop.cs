@@ -449,7 +449,6 @@ namespace GameServer
                     string what = S(Get(d, "d"));
                     string req = S(Get(v, "reqUid"));
                     long q = L(Get(v, "reqQual"));
-                    long price = ItemPrice(req) * (100 - L(Get(v, "discount")) + L(Get(v, "surcharge"))) / 100;
                     switch (what)
                     {
                         case "compliment": v["isCom"] = true; break;
@@ -465,12 +464,12 @@ namespace GameServer
                             if (!AddItem(req, q, -1, ev)) { Refuse(ev, "item not in inventory"); return; }
                             var item = Item(req, false);
                             item["sold"] = L(Get(item, "sold")) + 1;
-                            Gold(price, ev);
+                            Gold(VisitorSellPrice(v), ev);
                             Xp(SellXp(req), ev);
                             VisitorLeaves(v, ev);
                             return;
                         case "buy":
-                            if (!Gold(-price, ev)) { Refuse(ev, "not enough gold"); return; }
+                            if (!Gold(-VisitorBuyPrice(v), ev)) { Refuse(ev, "not enough gold"); return; }
                             AddItem(req, q, 1, ev);
                             VisitorLeaves(v, ev);
                             return;
@@ -483,13 +482,32 @@ namespace GameServer
             });
 
             // ---- bulk orders
+            Register("AcceptBulk", (c, ev) =>
+            {
+                // the visiting bulk merchant's order is taken (now or later): he waits at the tavern (state Wait)
+                var bulk = Obj(User, "bulk");
+                if (L(Get(bulk, "state")) != 1L) { Refuse(ev, "no bulk order visiting"); return; }
+                bulk["state"] = 2L;
+                ev.Add(Ev("UpdateBulkEvent", Copy(bulk)));
+            });
             Register("FulfillBulk", (c, ev) =>
             {
+                // the order's item<i> ("<item>:<quality>,N") is taken from the inventory (that quality or a higher one);
+                // once the three are delivered the order waits to be completed (state Ack)
                 var bulk = Obj(User, "bulk");
                 string key = "item" + L(Get(c, "index"));
                 if (!bulk.ContainsKey(key) && L(Get(c, "index")) == 0) key = "item1";
+                var want = (S(Get(Row("bulks", S(Get(bulk, "uid"))), key)) ?? "").Split(',');
+                if (want.Length == 2)
+                {
+                    var what = want[0].Split(':');
+                    bool taken = false;
+                    for (long q = what.Length > 1 ? L(what[1]) : 0L; q <= 16 && !taken; q++) taken = AddItem(what[0], q, -L(want[1]), ev);
+                    if (!taken) { Refuse(ev, "not enough items for the bulk order"); return; }
+                }
                 bulk[key] = true;
-                ev.Add(Ev("UpdateBulkEvent", D(key, true)));
+                if (B(Get(bulk, "item1")) && B(Get(bulk, "item2")) && B(Get(bulk, "item3"))) bulk["state"] = 3L;
+                ev.Add(Ev("UpdateBulkEvent", D(key, true, "state", L(Get(bulk, "state")))));
             });
             Register("CompleteBulk", (c, ev) =>
             {
@@ -723,6 +741,27 @@ namespace GameServer
                 foreach (var kv in visitor) v[kv.Key] = kv.Value;
             }
             Push("VisitorEnterEvent", Copy(visitor));
+        }
+
+        /// <summary>A day's share of the gems bought through the daily bonus (dGems) is paid and pushed as DailyGemsEvent
+        /// (the client adds the gems itself when it shows them: PopupUtils.DailyGemsPopup).</summary>
+        public void DailyGems(long gems)
+        {
+            lock (gate)
+            {
+                gems = Math.Min(gems, L(Get(User, "dGems")));
+                User["dGems"] = L(Get(User, "dGems")) - gems;
+                User["gems"] = L(Get(User, "gems")) + gems;
+            }
+            Push("DailyGemsEvent", D("gems", gems));
+        }
+
+        /// <summary>The daily goal changes (a new goal, progress, or done: uid ""): kept in the user and pushed as DailyGoalUpdateEvent.</summary>
+        public void DailyGoalUpdate(Dictionary<string, object> daily)
+        {
+            lock (gate)
+                foreach (var kv in daily) Obj(User, "daily")[kv.Key] = kv.Value;
+            Push("DailyGoalUpdateEvent", Copy(daily));
         }
     }
 }

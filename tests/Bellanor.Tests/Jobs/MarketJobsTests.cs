@@ -125,6 +125,40 @@ namespace Bellanor.Tests
                 Assert.Equal(1L, game.user.FindInventoryItemProxyByUid("chest_wood").Quantity);
             }
         }
+        const string Inventory = Window + "InventoryControl/CardsListControl/";
+
+        // A bag from the inventory: the crafting slot opens the inventory, its inventory tab lists the bag, whose card leads to the chest room.
+        [Fact]
+        public void OpenABagFromTheInventory()
+        {
+            using (var game = GameSession.InShop())
+            {
+                var slot = Player.Host.Find("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content")
+                    .GetComponentsInChildren<CraftingSlotControl>().First(c => ((Slot)c.data).Index == 1);
+                slot.button.onClick.Invoke(); // the slot's own button (the slots share one name in the tree)
+                game.Frames(10);
+                game.Click(Inventory + "contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
+                game.Frames(10);
+                game.Click(Inventory + "cardsPanel/InventoryCardsControl/listView/Content/bag_treasureCard/selectionButton");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateChest>() && !Game.instance.views.IsInTransition(), 600), "the chest room was not reached");
+                game.Frames(5);
+                Assert.Contains("bannerChestTypeText \"Treasure bag (1)\"", game.Tree());
+                Assert.DoesNotContain("lootDropInfoButton", game.Tree());
+
+                // a bag has no price: it opens without key or gems, and its prize is shown
+                long gems = game.user.Gems;
+                game.Click(ChestPanel + "openBagButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("EventPopupControl"), 600), game.Tree());
+                var opened = game.server.Frames().Last(f => f.Contains("OpenBagEvent"));
+                var prize = ((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => opened.Contains("\"u\":\"" + (string)i["uid"] + "\""));
+                Assert.Equal(0L, game.user.FindInventoryItemProxyByUid("bag_treasure").Quantity);
+                Assert.Equal(0L, (long)ServerItem(game, "bag_treasure")["q"]);
+                Assert.Equal((long)prize["q"], game.user.FindInventoryItemByUid((string)prize["uid"]).Q.value);
+                Assert.Equal(gems, game.user.Gems.value);
+                Assert.Contains("{\"command\":\"OpenBag\",\"itemUid\":\"bag_treasure\"}", game.server.Frames().Select(f => f.Substring(2)));
+            }
+        }
+
             const string Trade = Window + "TradeControl/";
         const string FirstTrade = Trade + "mainContent/TradeItemsControl/listView/Content/TradeItemControl/";
         const string Confirmation = "WindowManager/stacksManager/popupStack/stack/TradeConfirmation/";
@@ -158,5 +192,204 @@ namespace Bellanor.Tests
                 Assert.Equal(TradeControl.Mode.Offer, UnityEngine.Object.FindObjectOfType<TradeConfirmation>().tradeMode);
             }
         }
-    }
+    
+        const string Detail = Trade + "mainContent/TradeDetailControl/";
+        const string Cards = Window + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/";
+
+        static Dictionary<string, object> MarketEntry(GameSession game, string tradeKey)
+        {
+            return ((List<object>)game.server.World["market"]).Cast<Dictionary<string, object>>().First(m => (string)m["tradeKey"] == tradeKey);
+        }
+
+        // The trade house opens on the player's own trade slots; a list tab's first row opens its confirmation.
+        static void OpenTradeHouse(GameSession game)
+        {
+            game.Click("ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/tradeHouse");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("TradeControl"), 100), game.Tree());
+            game.Frames(5);
+        }
+
+        static TradeConfirmation OpenFirstOf(GameSession game, string tab)
+        {
+            OpenTradeHouse(game);
+            game.Click(Trade + tab);
+            Assert.True(game.RunUntil(() => game.Tree().Contains("TradeItemControl"), 200), game.Tree());
+            game.Click(FirstTrade + "selectionButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("TradeConfirmation"), 100), game.Tree());
+            game.Frames(5);
+            return UnityEngine.Object.FindObjectOfType<TradeConfirmation>();
+        }
+
+        [Fact]
+        public void BuyAnOfferWithGold()
+        {
+            using (var game = GameSession.InShop())
+            {
+                var confirmation = OpenFirstOf(game, "offerButton");
+                var sword = game.user.FindInventoryItemProxyByUid("shortsword");
+                Assert.Equal(3L, sword.Quantity);
+
+                game.Click(Confirmation + "goldButton");
+                Assert.True(game.RunUntil(() => game.user.Gold == 4960 && sword.Quantity == 4, 100), game.Tree());
+                // the confirmation asks the market again and shows the one sword left
+                Assert.True(game.RunUntil(() => confirmation.tradeQuantityLeft.text == "1", 100), game.Tree());
+                Assert.Contains("{\"command\":\"TradePurchase\",\"itemUid\":\"shortsword\",\"itemQuality\":0,\"useGems\":false,\"cost\":40}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.Equal(1L, (long)MarketEntry(game, "t_m1")["count"]);
+                Assert.Equal(4L, (long)ServerItem(game, "shortsword")["q"]);
+                Assert.Equal(4960L, (long)game.server.User["gold"]);
+            }
+        }
+
+        [Fact]
+        public void FulfilARequest()
+        {
+            using (var game = GameSession.InShop())
+            {
+                // Ana asks for three knives at 30 gold each; the player has two
+                var confirmation = OpenFirstOf(game, "requestButton");
+                Assert.Equal(TradeControl.Mode.Request, confirmation.tradeMode);
+                Assert.Contains("itemName \"Knife\"", game.Tree());
+                var knife = game.user.FindInventoryItemProxyByUid("knife");
+
+                game.Click(Confirmation + "goldFulfillButton");
+                Assert.True(game.RunUntil(() => game.user.Gold == 5030 && knife.Quantity == 1, 100), game.Tree());
+                Assert.True(game.RunUntil(() => confirmation.tradeQuantityLeft.text == "2", 100), game.Tree());
+                Assert.Equal(2L, (long)MarketEntry(game, "t_m4")["count"]);
+                Assert.Equal(1L, (long)ServerItem(game, "knife")["q"]);
+                Assert.Equal(5030L, (long)game.server.User["gold"]);
+                Assert.Equal(1L, (long)knife.InventoryItem.TradedCount);
+            }
+        }
+
+        // The player's own trade slot: an inventory item picked from the inventory, priced, put up, then taken back.
+        [Fact]
+        public void CreateAnOfferAndCancelIt()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenTradeHouse(game);
+                game.Click(Detail + "creationOfferButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("knifeCard"), 100), game.Tree());
+                game.Click(Cards + "knifeCard/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Watch create offer\""), 100), game.Tree());
+                Assert.Contains("amount \"25\"", game.Tree());
+
+                game.Click(Detail + "createButton");
+                var trade = game.user.Trades[0];
+                Assert.True(game.RunUntil(() => (long)trade.Creation > 0, 100), game.Tree());
+                Assert.Equal("offer", trade.Data.Type);
+                Assert.Equal(1L, game.user.FindInventoryItemProxyByUid("knife").Quantity);
+                var offer = ((List<object>)game.server.World["market"]).Cast<Dictionary<string, object>>().Single(m => (string)m["userId"] == "u1");
+                Assert.Equal("knife", offer["itemUid"]);
+                Assert.Equal(25L, offer["gold"]);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("cancelButton [button]"), 50), game.Tree());
+
+                game.Click(Detail + "cancelButton");
+                game.Frames(2);
+                game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
+                Assert.True(game.RunUntil(() => (long)trade.Creation == 0, 100), game.Tree());
+                Assert.Equal(2L, game.user.FindInventoryItemProxyByUid("knife").Quantity);
+                Assert.Equal(2L, (long)ServerItem(game, "knife")["q"]);
+                Assert.Equal(0L, (long)offer["count"]);
+                Assert.Contains("creationOfferButton [button]", game.Tree());
+            }
+        }
+
+        [Fact]
+        public void CreateARequest()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenTradeHouse(game);
+                game.Click(Detail + "creationRequestButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
+                game.Click(Cards + "longswordCard/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
+                long price = long.Parse(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().amount.text.Replace(",", ""));
+
+                // the request's gold is held by the server from the player's gold
+                game.Click(Detail + "createButton");
+                var trade = game.user.Trades[0];
+                Assert.True(game.RunUntil(() => (long)trade.Creation > 0 && game.user.Gold == 5000 - price, 100), game.Tree());
+                Assert.Equal("request", trade.Data.Type);
+                Assert.Equal("longsword", trade.Data.Uid);
+                Assert.Equal(5000L - price, (long)game.server.User["gold"]);
+                var request = ((List<object>)game.server.World["market"]).Cast<Dictionary<string, object>>().Single(m => (string)m["userId"] == "u1");
+                Assert.Equal("request", request["type"]);
+                Assert.Equal(price, (long)request["gold"]);
+            }
+        }
+
+        // As CityJobsTests: the tutorial invest button opens the city, the city finder joins Rivermoor; its navigation bar has the trade house.
+        static void JoinRivermoor(GameSession game)
+        {
+            const string Shop = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
+            game.server.User["gold"] = 20000L;
+            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 20000L } });
+            Assert.True(game.RunUntil(() => game.user.Gold == 20000, 100));
+            while (!game.user.UnlockedCity())
+            {
+                long before = game.user.TutorialInvest;
+                game.Click(Shop + "TutInvestButton");
+                Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100), "no TutorialInvestEvent");
+            }
+            game.Frames(2);
+            game.Click(Shop + "CityButton");
+            Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600), "the city was not reached");
+            game.Click(CityNav + "cityFinder");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200), game.Tree());
+            game.Frames(2);
+            game.Click(Window + "CityFinderControl/joinCityListView/Content/CityFinderItemControl/joinButton");
+            Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200));
+            game.Frames(30);
+        }
+
+        const string CityNav = "ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/";
+
+        // The city tab lists the city-mates' requests (Ana asks Rivermoor for two knives); the player fulfils one, then asks the city for an iron cap.
+        [Fact]
+        public void TradeWithTheCity()
+        {
+            using (var game = GameSession.InShop())
+            {
+                JoinRivermoor(game);
+                game.Click(CityNav + "tradeHouse");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradeControl"), 100), game.Tree());
+                game.Frames(5);
+                game.Click(Trade + "cityButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradeItemControl"), 200), game.Tree());
+                Assert.Contains("{\"command\":\"GetCityTradeItems\"}", game.server.Frames().Select(f => f.Substring(2)));
+                Assert.Contains("requesterName \"ana\"", game.Tree());
+
+                game.Click(FirstTrade + "selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("TradeConfirmation"), 100), game.Tree());
+                game.Frames(5);
+                Assert.Equal(TradeControl.Mode.City, UnityEngine.Object.FindObjectOfType<TradeConfirmation>().tradeMode);
+                var knife = game.user.FindInventoryItemProxyByUid("knife");
+                game.Click(Confirmation + "fulfillButton");
+                Assert.True(game.RunUntil(() => knife.Quantity == 1, 100), game.Tree());
+                var cityMarket = ((List<object>)game.server.World["cityMarket"]).Cast<Dictionary<string, object>>();
+                Assert.True(game.RunUntil(() => game.Tree().Contains("tradeQuantityLeft \"1\""), 100), game.Tree());
+                Assert.Equal(1L, (long)cityMarket.First(m => (string)m["tradeKey"] == "t_c1")["count"]);
+                Assert.Equal(1L, (long)ServerItem(game, "knife")["q"]);
+                game.Click(Confirmation + "exitButton");
+                game.Frames(10);
+
+                // the player's own city trade slot asks the city for an item of the static data
+                game.Click(Trade + "contextContent/TradingSlotsControl/cityContent/TradingSlotControl/button");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("ironcapCard"), 100), game.Tree());
+                game.Click(Cards + "ironcapCard/selectionButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("cityCreateButton [button]"), 100), game.Tree());
+                game.Click(Detail + "cityCreateButton");
+                var trade = game.user.CityTrades[0];
+                Assert.True(game.RunUntil(() => (long)trade.Creation > 0, 100), game.Tree());
+                Assert.Equal("ironcap", trade.Data.Uid);
+                Assert.True((bool)trade.IsCity);
+                var request = cityMarket.Single(m => (string)m["userId"] == "u1");
+                Assert.Equal("c1", request["city"]);
+                Assert.Equal("ironcap", request["itemUid"]);
+                Assert.Contains("cityCancelButton [button]", game.Tree());
+            }
+        }
+}
 }

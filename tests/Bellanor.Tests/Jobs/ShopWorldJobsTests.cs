@@ -10,6 +10,7 @@ namespace Bellanor.Tests.Jobs
 	public class ShopWorldJobsTests
 	{
 		const string Dialog = "WindowManager/stacksManager/fullscreenStack/stack/DialogControl/";
+		const string Npcs = "ViewManager/LayoutWorkshop/ViewShop/WorldRoot/NPCsRoot/";
 
 		static VisitorAI Visitor(string uid)
 		{
@@ -27,15 +28,25 @@ namespace Bellanor.Tests.Jobs
 		}
 
 		// The server stand-in sends a customer in (VisitorEnterEvent, as its visitor timer does); the customer walks into
-		// the shop; the player presses the customer (the press reaches VisitorAI.OnInputMouseUpAsButton), which opens the dialog.
-		static void CustomerWalksInAndIsPressed(GameSession game)
+		// the shop; the player taps the customer, which opens the dialog.
+		static void CustomerWalksInAndIsPressed(GameSession game, string type = "buyer")
 		{
-			game.server.VisitorEnter(new Dictionary<string, object> { { "index", 0L }, { "locked", false }, { "uid", "theor" }, { "type", "buyer" },
-				{ "level", 1L }, { "reqUid", "shortsword" }, { "reqQual", 0L }, { "seed", 7L }, { "leaveAt", 0L }, { "secondsLeaveIn", 600L } });
+			game.server.VisitorEnter(Customer(type, 0L));
 			Assert.True(game.RunUntil(() => Arrived(Visitor("theor")), 900), "the customer did not walk into the shop");
-			typeof(VisitorAI).GetMethod("OnInputMouseUpAsButton", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Visitor("theor"), null);
+			game.Tap(Npcs + "theor");
 			game.Frames(30);
-			Assert.Contains("itemName \"Short Sword\"", game.Tree());
+			Assert.Contains(type == "buyer" ? "itemName \"Short Sword\"" : "buyButton", game.Tree());
+		}
+
+		static Dictionary<string, object> Customer(string type, long leaveAt)
+		{
+			return new Dictionary<string, object> { { "index", 0L }, { "locked", false }, { "uid", "theor" }, { "type", type },
+				{ "level", 1L }, { "reqUid", "shortsword" }, { "reqQual", 0L }, { "seed", 7L }, { "leaveAt", leaveAt }, { "secondsLeaveIn", leaveAt > 0 ? 2L : 600L } };
+		}
+
+		static long ServerQuantity(GameSession game, string uid)
+		{
+			return (long)((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == uid)["q"];
 		}
 
 		// P05: a customer who walks in asks for a short sword; the player sells it.
@@ -65,11 +76,210 @@ namespace Bellanor.Tests.Jobs
 				long gold = game.user.Gold;
 				CustomerWalksInAndIsPressed(game);
 
-				game.Click(Dialog + "buyerRefuseButton");
+				game.Click(Dialog + "buyerRefusePanel/buyerRefuseButton");
 				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "", 300), "the server stand-in still has the customer");
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer is still in the game's shop");
 				Assert.Equal(gold, (long)game.user.Gold);
 				Assert.Equal(3L, (long)((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == "shortsword")["q"]);
+			}
+		}
+
+		// P05: the player surcharges the customer, then sells: the customer pays the surcharged price (surchargeRatio 1.25 of 30) on both sides.
+		[Fact]
+		public void CustomerIsSurchargedThenSold()
+		{
+			using (var game = GameSession.InShop())
+			{
+				long gold = game.user.Gold, energy = game.user.Energy;
+				CustomerWalksInAndIsPressed(game);
+
+				game.Click(Dialog + "surchargePanel/surchargeButton");
+				game.Frames(10);
+				Assert.True(game.user.FindVisitorByIndex(0).HasBeenSurcharged);
+				Assert.True(game.user.Energy < energy);
+				game.Click(Dialog + "sellButton");
+
+				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "" && (long)game.server.User["gold"] == gold + 38, 300), "server gold " + game.server.User["gold"]);
+				Assert.True(game.RunUntil(() => game.user.Gold == gold + 38, 300), "gold shown " + game.user.Gold);
+				Assert.Equal(2L, ServerQuantity(game, "shortsword"));
+			}
+		}
+
+		// P05: the player discounts (the customer pays half: discountRatio 0.5) and compliments the customer; both answers
+		// are stacked and reach the server with the sale.
+		[Fact]
+		public void CustomerIsDiscountedAndComplimentedThenSold()
+		{
+			using (var game = GameSession.InShop())
+			{
+				long gold = game.user.Gold;
+				CustomerWalksInAndIsPressed(game);
+
+				game.Click(Dialog + "buyerComplimentPanel/buyerComplimentButton");
+				game.Click(Dialog + "discountPanel/discountButton");
+				game.Frames(10);
+				Assert.True(game.user.FindVisitorByIndex(0).HasBeenComplimented);
+				Assert.False(Player.Host.Click(Dialog + "surchargePanel/surchargeButton"), "a discounted customer was surcharged too");
+				Assert.False(ServerVisitor(game, 0).TryGetValue("isDis", out var sent) && (bool)sent, "the answers were sent before the sale");
+				game.Click(Dialog + "sellButton");
+
+				Assert.True(game.RunUntil(() => (long)game.server.User["gold"] == gold + 15, 300), "server gold " + game.server.User["gold"]);
+				Assert.True(game.RunUntil(() => game.user.Gold == gold + 15, 300), "gold shown " + game.user.Gold);
+			}
+		}
+
+		// P05: the player suggests another item from the inventory (a knife); the customer takes it and it is sold.
+		[Fact]
+		public void CustomerIsSuggestedAnotherItemAndSoldIt()
+		{
+			using (var game = GameSession.InShop())
+			{
+				CustomerWalksInAndIsPressed(game);
+
+				game.Click(Dialog + "suggestPanel/suggestButton");
+				Assert.True(game.RunUntil(() => game.user.FindVisitorByIndex(0).RequestedUid != "shortsword", 30));
+				string suggested = game.user.FindVisitorByIndex(0).RequestedUid;
+				long before = ServerQuantity(game, suggested);
+				game.Click(Dialog + "sellButton");
+
+				Assert.True(game.RunUntil(() => ServerQuantity(game, suggested) == before - 1, 300), "the suggested " + suggested + " was not sold");
+				Assert.Equal(3L, ServerQuantity(game, "shortsword"));
+			}
+		}
+
+		// P05: a customer who sells: the player bargains once, then buys the item at the bargained price.
+		[Fact]
+		public void SellerIsBargainedWithThenBoughtFrom()
+		{
+			using (var game = GameSession.InShop())
+			{
+				long gold = game.user.Gold;
+				CustomerWalksInAndIsPressed(game, "seller");
+
+				game.Click(Dialog + "bargainButton");
+				game.Frames(10);
+				Assert.Equal(1L, (long)game.user.FindVisitorByIndex(0).BargainCount);
+				game.Click(Dialog + "buyButton");
+
+				// sellerBaseRatio 0.5 of 30 = 15, one bargain (sellerBargainRatio 0.1) leaves 2
+				Assert.True(game.RunUntil(() => ServerQuantity(game, "shortsword") == 4L, 300), "the item was not bought");
+				Assert.Equal(gold - 2, (long)game.server.User["gold"]);
+				Assert.True(game.RunUntil(() => game.user.Gold == gold - 2, 300), "gold shown " + game.user.Gold);
+			}
+		}
+
+		// P05: out of energy, a surcharge asks to refill energy with gems; the gems button refills it (RefillEnergy).
+		[Fact]
+		public void EnergyIsRefilledWithGemsFromTheDialog()
+		{
+			using (var game = GameSession.InShop())
+			{
+				game.server.User["energy"] = 0L;
+				game.server.Push("EnergyChangeEvent", new Dictionary<string, object> { { "energy", 0L } });
+				Assert.True(game.RunUntil(() => game.user.Energy == 0L, 100));
+				long gems = game.user.Gems;
+				CustomerWalksInAndIsPressed(game);
+
+				game.Click(Dialog + "surchargePanel/surchargeButton");
+				game.Frames(30);
+				Assert.False(game.user.FindVisitorByIndex(0).HasBeenSurcharged);
+				game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/gemsButton");
+				game.Frames(10);
+				game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/gemsConfirm/confirmButton");
+
+				Assert.True(game.RunUntil(() => game.user.Energy == 100L, 300), "energy " + game.user.Energy + " server " + game.server.User["energy"] + " gems " + game.server.User["gems"]);
+				Assert.Equal(100L, (long)game.server.User["energy"]);
+				Assert.True((long)game.server.User["gems"] < gems);
+			}
+		}
+
+		// P05: a customer whose time is up leaves by himself (the server's VisitorLeaveEvent): out of the game's shop and its world.
+		[Fact]
+		public void CustomerWhoseTimeIsUpLeaves()
+		{
+			using (var game = GameSession.InShop())
+			{
+				game.server.VisitorEnter(Customer("buyer", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 2000L));
+				Assert.True(game.RunUntil(() => Visitor("theor") != null, 300), "the customer did not come in");
+
+				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "", 600), "the server stand-in still has the customer");
+				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer did not leave the game's shop");
+				Assert.True(game.RunUntil(() => Visitor("theor") == null, 900), "the customer is still in the shop's world");
+			}
+		}
+		const string BulkObjectives = "WindowManager/stacksManager/fullscreenStack/stack/BulkControl/tavernControl/";
+
+		// A bulk order (smith01: 3 short swords, 3 knives, 2 iron caps) in the given state, held by the server stand-in and pushed.
+		static void BulkOrder(GameSession game, Bulk.State state)
+		{
+			Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+			long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+			var bulk = new Dictionary<string, object> { { "uid", "smith01" }, { "state", (long)state }, { "start", now }, { "end", now + 3600000L },
+				{ "item1", false }, { "item2", false }, { "item3", false }, { "secondsEndsIn", 3600L } };
+			game.server.User["bulk"] = bulk;
+			game.server.Push("UpdateBulkEvent", new Dictionary<string, object>(bulk));
+			Assert.True(game.RunUntil(() => game.user.Bulk.currentState == state, 100));
+		}
+
+		// P14: the bulk merchant waits in the tavern; the player presses him and delivers the short swords of the order's first line.
+		[Fact]
+		public void BulkOrderItemIsDeliveredInTheTavern()
+		{
+			using (var game = GameSession.InShop())
+			{
+				BulkOrder(game, Bulk.State.Wait);
+				game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+				Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the tavern");
+
+				// the player's press on the merchant reaches its InputBehaviour, as the input manager's would
+				UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+				game.Frames(30);
+				game.Click(BulkObjectives + "objective1/deliverButton");
+
+				Assert.True(game.RunUntil(() => (bool)game.user.Bulk.item1, 300), "the first line was not delivered\n" + game.Tree());
+				Assert.Equal(0L, ServerQuantity(game, "shortsword"));
+				Assert.True((bool)((Dictionary<string, object>)game.server.User["bulk"])["item1"]);
+				Assert.Equal(Bulk.State.Wait, game.user.Bulk.currentState);
+				game.Frames(10);
+				Assert.False(Player.Host.Click(BulkObjectives + "objective1/deliverButton"), "a delivered line can be delivered again");
+			}
+		}
+
+		// P14 rules: a line the inventory cannot fill (3 knives, 2 held; 2 iron caps, 1 held) has no deliver to press.
+		[Fact]
+		public void BulkOrderLineWithoutTheItemsIsNotDelivered()
+		{
+			using (var game = GameSession.InShop())
+			{
+				BulkOrder(game, Bulk.State.Wait);
+				game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 600), "no bulk merchant in the tavern");
+				UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+				game.Frames(30);
+
+				Assert.False(Player.Host.Click(BulkObjectives + "objective2/deliverButton"), "the knives' line was pressed with 2 of 3 knives");
+				Assert.False(Player.Host.Click(BulkObjectives + "objective3/deliverButton"), "the iron caps' line was pressed with 1 of 2 caps");
+				game.Frames(30);
+				Assert.False((bool)((Dictionary<string, object>)game.server.User["bulk"])["item2"]);
+				Assert.Equal(2L, ServerQuantity(game, "knife"));
+			}
+		}
+		// P14: the bulk merchant visits the shop; the player presses him and takes the order (AcceptBulk): he then waits in the tavern.
+		[Fact]
+		public void BulkOrderIsAcceptedInTheShop()
+		{
+			using (var game = GameSession.InShop())
+			{
+				BulkOrder(game, Bulk.State.Visit);
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the shop");
+				// the player's press on the merchant reaches its InputBehaviour, as the input manager's would
+				UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+				game.Frames(30);
+				game.Click("WindowManager/stacksManager/fullscreenStack/stack/BulkControl/visitorControl/okButton");
+
+				Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Wait, 300), game.Tree());
+				Assert.Equal(2L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
 			}
 		}
 	}
