@@ -173,5 +173,64 @@ namespace Bellanor.Tests
 				Assert.True(game.RunUntil(() => (long)game.user.Gems == gems - 5 && (long)game.server.User["pvpSrch"] == searches + 1, 120), "gems " + (long)game.user.Gems);
 			}
 		}
+
+		static void OpenTheorDetail(GameSession game)
+		{
+			GoToTavern(game);
+			OpenHeroes(game);
+			// the player holds the hero's card (a long press): HeroCardControl's onLongPress handler, OnInfo
+			HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
+			typeof(HeroCardControl).GetMethod("OnInfo", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(card, null);
+			Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
+			game.Frames(2);
+		}
+
+		// P08: the hero's quest set: weapon slot -> the inventory -> a short sword (EquipHero); press it again (UnequipHero):
+		// back in the inventory; equip it again, then the PvP set: copy the quest weapon (EquipPvpHeroCopySlot)
+		[Fact]
+		public void HeroDetailEquipsUnequipsAndCopiesToThePvpSet()
+		{
+			using (var game = GameSession.InShop())
+			{
+				OpenTheorDetail(game);
+				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
+				long swords = (long)game.user.FindInventoryItemByUid("shortsword").TotalQuantity();
+				const string Slot = Detail + "equipmentsContent/DetailHeroEquipmentControl0/";
+				const string Sword = "WindowManager/stacksManager/fullscreenStack/stack/InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/shortswordCard/selectionButton";
+
+				game.Click(Slot + "EquipButtonwp");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("shortswordCard"), 60), game.Tree());
+				game.Frames(2);
+				game.Click(Sword);
+				Assert.True(game.RunUntil(() => (string)theor.Weapon.uid == "shortsword", 120), game.Tree());
+				Assert.Equal("shortsword", (string)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["u"]);
+				Assert.True(game.RunUntil(() => game.user.FindInventoryItemByUid("shortsword").TotalQuantity() == swords - 1, 60));
+
+				// the slot's button is named after what it holds
+				game.Frames(2);
+				game.Click(Slot + "Equipshortsword");
+				Assert.True(game.RunUntil(() => string.IsNullOrEmpty((string)theor.Weapon.uid), 120), game.Tree());
+				Assert.Empty((Dictionary<string, object>)ServerHero(game, "theor")["wp"]);
+				Assert.True(game.RunUntil(() => game.user.FindInventoryItemByUid("shortsword").TotalQuantity() == swords, 60));
+
+				game.Frames(2);
+				game.Click(Slot + (game.Tree().Contains("EquipButtonwp") ? "EquipButtonwp" : "Equipshortsword"));
+				Assert.True(game.RunUntil(() => game.Tree().Contains("shortswordCard"), 60), game.Tree());
+				game.Frames(2);
+				game.Click(Sword);
+				Assert.True(game.RunUntil(() => (string)theor.Weapon.uid == "shortsword", 120), game.Tree());
+
+				game.Click(Detail + "pvpEquipmentButton");
+				game.Frames(2);
+				game.Click(Detail + "pvpEquipmentsContent/DetailHeroEquipmentControl0/copyButton1");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("HeroCopyEquipmentControl"), 60), game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "HeroCopyEquipmentControl/positiveButton");
+				Assert.True(game.RunUntil(() => (bool)theor.PvpWeapon.copy && (string)theor.PvpWeapon.uid == "shortsword", 120), game.Tree());
+				Dictionary<string, object> pvpWeapon = (Dictionary<string, object>)ServerHero(game, "theor")["p_wp"];
+				Assert.True((bool)pvpWeapon["c"]);
+				Assert.Equal("shortsword", (string)pvpWeapon["u"]);
+			}
+		}
 	}
 }
