@@ -313,11 +313,13 @@ namespace GameServer
             var status = new List<object>();
             foreach (string uid in List(quest, "party").Select(S))
             {
+                // back from the quest, a hero rests as long as the quest takes
                 var hero = Hero(uid);
-                if (hero != null && L(Get(hero, "questAt")) > Now)
+                if (hero != null)
                 {
-                    hero["questAt"] = Now;
-                    ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "questAt", Now, "secondsToQuest", 0L)));
+                    long rest = Now + QuestTimeMs(S(Get(quest, "uid")) ?? "");
+                    hero["questAt"] = rest;
+                    ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "questAt", rest, "secondsToQuest", Remaining(rest))));
                 }
                 // the equipment a hero took on the quest comes back broken (its status flag and the hero's item)
                 var st = D("liv", true, "us", false, "x", QuestXp(S(Get(quest, "uid"))), "l", new List<object>());
