@@ -211,6 +211,22 @@ namespace Bellanor.Tests
 				Assert.Equal(gems - 1, (long)game.server.User["gems"]);
 				Assert.True(game.RunUntil(() => !game.Tree().Contains("RepairControl") && !game.Tree().Contains("QuestResultControl"), 120), game.Tree());
 				Assert.True(string.IsNullOrEmpty((string)game.user.Quests[0].Uid));
+
+				// P08: back from the quest the hero rests; its detail heals it for gems (ResetHeroCooldown), pressed twice to confirm
+				Assert.False(theor.IsReady);
+				game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
+				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
+				typeof(HeroCardControl).GetMethod("OnInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(card, null);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("healButton [button]"), 60), game.Tree());
+				gems = (long)game.server.User["gems"];
+				game.Frames(2);
+				game.Click(Fullscreen + "DetailHeroControl/healButton");
+				game.Frames(2);
+				game.Click(Fullscreen + "DetailHeroControl/confirmHeal");
+				Assert.True(game.RunUntil(() => (bool)theor.IsReady, 120), game.Tree());
+				Assert.Equal(0L, (long)ServerHero(game, "theor")["questAt"]);
+				Assert.True((long)game.server.User["gems"] < gems);
 			}
 		}
 	}
