@@ -115,15 +115,20 @@ namespace Bellanor.Tests
 		// the running slot: speed up for gems (FinishQuest); the finished slot: collect (CompleteQuest): its result shows
 		static void SpeedUpAndCollect(GameSession game)
 		{
+			SpeedUp(game);
+			game.Click(Slot0);
+			Assert.True(game.RunUntil(() => game.Tree().Contains("titleText \"Quest success\""), 120), game.Tree());
+			game.Frames(2);
+		}
+
+		static void SpeedUp(GameSession game)
+		{
 			Quest quest = game.user.Quests[0];
 			game.Click(Slot0);
 			Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Speed up quest\""), 60), game.Tree());
 			game.Click(Fullscreen + "AlertPopupControl/gemsButton");
 			game.Click(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
 			Assert.True(game.RunUntil(() => (string)quest.State == "done", 120), game.Tree());
-			game.Click(Slot0);
-			Assert.True(game.RunUntil(() => game.Tree().Contains("titleText \"Quest success\""), 120), game.Tree());
-			game.Frames(2);
 		}
 
 		// P09: start a quest with a hero, speed it up with gems (FinishQuest), collect it (CompleteQuest): its result is shown;
@@ -227,6 +232,41 @@ namespace Bellanor.Tests
 				Assert.True(game.RunUntil(() => (bool)theor.IsReady, 120), game.Tree());
 				Assert.Equal(0L, (long)ServerHero(game, "theor")["questAt"]);
 				Assert.True((long)game.server.User["gems"] < gems);
+			}
+		}
+
+		// P08: a weapon broken on a quest (the quest done, not yet collected): the hero's detail, the broken weapon's slot
+		// -> repair for gems (RepairItem): whole again, on the server and in the game
+		[Fact]
+		public void RepairsABrokenWeaponFromTheHeroDetail()
+		{
+			using (var game = GameSession.InShop())
+			{
+				EquipTheorWithAShortSword(game);
+				StartForestQuest(game, true);
+				SpeedUp(game);
+				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
+				Assert.True(game.RunUntil(() => (bool)theor.Weapon.broken, 60));
+
+				game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
+				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
+				typeof(HeroCardControl).GetMethod("OnInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(card, null);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
+				game.Frames(2);
+				// the slot's button is named after its slot, or after what it holds once that changed
+				game.Click(Fullscreen + "DetailHeroControl/equipmentsContent/DetailHeroEquipmentControl0/" + (game.Tree().Contains("Equipshortsword [button]") ? "Equipshortsword" : "EquipButtonwp"));
+				Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Broken items top\""), 60), game.Tree());
+				long gems = (long)game.server.User["gems"];
+				game.Frames(2);
+				game.Click(Popups + "RepairButton/gemsButton");
+				game.Click(Popups + "RepairButton/gemsConfirm/confirmButton");
+
+				Assert.True(game.RunUntil(() => !(bool)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["b"], 120), game.Tree());
+				Assert.Equal(gems - 1, (long)game.server.User["gems"]);
+				Assert.Equal("shortsword", (string)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["u"]);
+				Assert.False((bool)theor.Weapon.broken);
+				Assert.Equal("shortsword", (string)theor.Weapon.uid);
 			}
 		}
 	}
