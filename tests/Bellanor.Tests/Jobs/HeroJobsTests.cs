@@ -232,5 +232,29 @@ namespace Bellanor.Tests
 				Assert.Equal("shortsword", (string)pvpWeapon["u"]);
 			}
 		}
+
+		// P11 rule: with fewer gems than the run costs, the extra run is not offered for confirmation: the missing-gems
+		// popup shows and nothing is bought
+		[Fact]
+		public void PvpExtraRunNeedsItsGems()
+		{
+			using (var game = GameSession.InShop())
+			{
+				Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 300), game.Tree());
+				game.server.User["pvpLives"] = 0L;
+				game.server.User["gems"] = 4L;
+				game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "pvpLives", 0L } });
+				game.server.Push("GemsChangeEvent", new Dictionary<string, object> { { "gems", 4L } });
+				Assert.True(game.RunUntil(() => (long)game.user.PvPLives == 0 && (long)game.user.Gems == 4, 60));
+				GoToPvP(game);
+
+				game.Click(PvPHud + "rankedMatchButton");
+				game.Frames(10);
+				Assert.Contains("title \"Not enough gems\"", game.Tree());
+				Assert.Equal(0L, (long)game.server.User["pvpRuns"]);
+				Assert.Equal(4L, (long)game.server.User["gems"]);
+				Assert.Equal(0L, (long)game.user.PvPLives);
+			}
+		}
 	}
 }
