@@ -269,5 +269,24 @@ namespace Bellanor.Tests
 				Assert.Equal("shortsword", (string)theor.Weapon.uid);
 			}
 		}
+
+		// P09 rule: a quest cannot start without a hero (the go button is off): nothing is sent
+		[Fact]
+		public void AQuestNeedsAFreeHero()
+		{
+			using (var game = GameSession.InShop())
+			{
+				GoToTavern(game);
+				game.Click(Slot0);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
+				game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/forestCard/selectionButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("QuestControl"), 60), game.Tree());
+				game.Frames(2);
+				Assert.Contains("actionButton [button, disabled]", game.Tree());
+				Assert.ThrowsAny<System.Exception>(() => game.Click(Quest + "actionButton"));
+				game.Frames(10);
+				Assert.True(string.IsNullOrEmpty((string)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["uid"]));
+			}
+		}
 	}
 }
