@@ -111,15 +111,20 @@ namespace Bellanor.Tests
 		// the running slot: speed up for gems (FinishQuest); the finished slot: collect (CompleteQuest): its result shows
 		static void SpeedUpAndCollect(GameSession game)
 		{
+			SpeedUp(game);
+			game.Click(Slot0);
+			Assert.True(game.RunUntil(() => game.Tree().Contains("titleText \"Quest success\""), 120), game.Tree());
+			game.Frames(2);
+		}
+
+		static void SpeedUp(GameSession game)
+		{
 			Quest quest = game.user.Quests[0];
 			game.Click(Slot0);
 			Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Speed up quest\""), 60), game.Tree());
 			game.Click(Fullscreen + "AlertPopupControl/gemsButton");
 			game.Click(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
 			Assert.True(game.RunUntil(() => (string)quest.State == "done", 120), game.Tree());
-			game.Click(Slot0);
-			Assert.True(game.RunUntil(() => game.Tree().Contains("titleText \"Quest success\""), 120), game.Tree());
-			game.Frames(2);
 		}
 
 		// P09: start a quest with a hero, speed it up with gems (FinishQuest), collect it (CompleteQuest): its result is shown;
@@ -207,6 +212,76 @@ namespace Bellanor.Tests
 				Assert.Equal(gems - 1, (long)game.server.User["gems"]);
 				Assert.True(game.RunUntil(() => !game.Tree().Contains("RepairControl") && !game.Tree().Contains("QuestResultControl"), 120), game.Tree());
 				Assert.True(string.IsNullOrEmpty((string)game.user.Quests[0].Uid));
+
+				// P08: back from the quest the hero rests; its detail heals it for gems (ResetHeroCooldown), pressed twice to confirm
+				Assert.False(theor.IsReady);
+				game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
+				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
+				typeof(HeroCardControl).GetMethod("OnInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(card, null);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("healButton [button]"), 60), game.Tree());
+				gems = (long)game.server.User["gems"];
+				game.Frames(2);
+				game.Click(Fullscreen + "DetailHeroControl/healButton");
+				game.Frames(2);
+				game.Click(Fullscreen + "DetailHeroControl/confirmHeal");
+				Assert.True(game.RunUntil(() => (bool)theor.IsReady, 120), game.Tree());
+				Assert.Equal(0L, (long)ServerHero(game, "theor")["questAt"]);
+				Assert.True((long)game.server.User["gems"] < gems);
+			}
+		}
+
+		// P08: a weapon broken on a quest (the quest done, not yet collected): the hero's detail, the broken weapon's slot
+		// -> repair for gems (RepairItem): whole again, on the server and in the game
+		[Fact]
+		public void RepairsABrokenWeaponFromTheHeroDetail()
+		{
+			using (var game = GameSession.InShop())
+			{
+				EquipTheorWithAShortSword(game);
+				StartForestQuest(game, true);
+				SpeedUp(game);
+				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
+				Assert.True(game.RunUntil(() => (bool)theor.Weapon.broken, 60));
+
+				game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
+				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
+				typeof(HeroCardControl).GetMethod("OnInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(card, null);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
+				game.Frames(2);
+				// the slot's button is named after its slot, or after what it holds once that changed
+				game.Click(Fullscreen + "DetailHeroControl/equipmentsContent/DetailHeroEquipmentControl0/" + (game.Tree().Contains("Equipshortsword [button]") ? "Equipshortsword" : "EquipButtonwp"));
+				Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Broken items top\""), 60), game.Tree());
+				long gems = (long)game.server.User["gems"];
+				game.Frames(2);
+				game.Click(Popups + "RepairButton/gemsButton");
+				game.Click(Popups + "RepairButton/gemsConfirm/confirmButton");
+
+				Assert.True(game.RunUntil(() => !(bool)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["b"], 120), game.Tree());
+				Assert.Equal(gems - 1, (long)game.server.User["gems"]);
+				Assert.Equal("shortsword", (string)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["u"]);
+				Assert.False((bool)theor.Weapon.broken);
+				Assert.Equal("shortsword", (string)theor.Weapon.uid);
+			}
+		}
+
+		// P09 rule: a quest cannot start without a hero (the go button is off): nothing is sent
+		[Fact]
+		public void AQuestNeedsAFreeHero()
+		{
+			using (var game = GameSession.InShop())
+			{
+				GoToTavern(game);
+				game.Click(Slot0);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
+				game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/forestCard/selectionButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("QuestControl"), 60), game.Tree());
+				game.Frames(2);
+				Assert.Contains("actionButton [button, disabled]", game.Tree());
+				Assert.ThrowsAny<System.Exception>(() => game.Click(Quest + "actionButton"));
+				game.Frames(10);
+				Assert.True(string.IsNullOrEmpty((string)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["uid"]));
 			}
 		}
 	}
