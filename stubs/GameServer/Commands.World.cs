@@ -390,7 +390,7 @@ namespace GameServer
                     .OrderByDescending(x => x.score).ToList();
                 int from = B(Get(c, "nearby")) ? Math.Max(0, all.FindIndex(x => x.id == me)) : (int)Math.Max(0, L(Get(c, "rank")) - 1);
                 from = from / 100 * 100;
-                var ranks = all.Skip(from).Take(100).Select((x, i) => (object)D("name", x.name, "rank", (long)(from + i), "score", x.score)).ToList();
+                var ranks = all.Skip(from).Take(100).Select((x, i) => (object)D("name", x.name, "rank", (long)(from + i + 1), "score", x.score)).ToList();
                 ev.Add(Ev("GetRankingsEvent", D("ranks", ranks.Count > 0 ? ranks : null)));
             });
             Register("GetPvPRanks", (c, ev) =>
