@@ -10,6 +10,7 @@ namespace Bellanor.Tests.Jobs
 	public class ShopWorldJobsTests
 	{
 		const string Dialog = "WindowManager/stacksManager/fullscreenStack/stack/DialogControl/";
+		const string Npcs = "ViewManager/LayoutWorkshop/ViewShop/WorldRoot/NPCsRoot/";
 
 		static VisitorAI Visitor(string uid)
 		{
@@ -26,13 +27,23 @@ namespace Bellanor.Tests.Jobs
 			return ((List<object>)game.server.User["visitors"]).Cast<Dictionary<string, object>>().First(v => (long)v["index"] == index);
 		}
 
+		// the bulk merchant has walked in (his bubble shows); the player taps him
+		static void TapMerchant(GameSession game)
+		{
+			BulkAI ai = null;
+			Assert.True(game.RunUntil(() => (ai = UnityEngine.Object.FindObjectOfType<BulkAI>()) != null && ai.GetComponentInChildren<AiBubble>() != null, 600), "the merchant did not walk in");
+			string path = ai.name;
+			for (var t = ai.transform.parent; t != null; t = t.parent) path = t.name + "/" + path;
+			game.Tap(path);
+		}
+
 		// The server stand-in sends a customer in (VisitorEnterEvent, as its visitor timer does); the customer walks into
-		// the shop; the player presses the customer (the press reaches VisitorAI.OnInputMouseUpAsButton), which opens the dialog.
+		// the shop; the player taps the customer, which opens the dialog.
 		static void CustomerWalksInAndIsPressed(GameSession game, string type = "buyer")
 		{
 			game.server.VisitorEnter(Customer(type, 0L));
 			Assert.True(game.RunUntil(() => Arrived(Visitor("theor")), 900), "the customer did not walk into the shop");
-			typeof(VisitorAI).GetMethod("OnInputMouseUpAsButton", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Visitor("theor"), null);
+			game.Tap(Npcs + "theor");
 			game.Frames(30);
 			Assert.Contains(type == "buyer" ? "itemName \"Short Sword\"" : "buyButton", game.Tree());
 		}
@@ -234,8 +245,7 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the tavern");
 
-				// the player's press on the merchant reaches its InputBehaviour, as the input manager's would
-				UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+				TapMerchant(game);
 				game.Frames(30);
 				game.Click(BulkObjectives + "objective1/deliverButton");
 
@@ -257,7 +267,7 @@ namespace Bellanor.Tests.Jobs
 				BulkOrder(game, Bulk.State.Wait);
 				game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 600), "no bulk merchant in the tavern");
-				UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+				TapMerchant(game);
 				game.Frames(30);
 
 				Assert.False(Player.Host.Click(BulkObjectives + "objective2/deliverButton"), "the knives' line was pressed with 2 of 3 knives");
@@ -275,8 +285,7 @@ namespace Bellanor.Tests.Jobs
 			{
 				BulkOrder(game, Bulk.State.Visit);
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the shop");
-				// the player's press on the merchant reaches its InputBehaviour, as the input manager's would
-				UnityEngine.Object.FindObjectOfType<BulkAI>().OnMouseUpWithThreshold();
+				TapMerchant(game);
 				game.Frames(30);
 				game.Click("WindowManager/stacksManager/fullscreenStack/stack/BulkControl/visitorControl/okButton");
 
