@@ -445,13 +445,23 @@ namespace Bellanor.Tests
                 long q = (long)((Dictionary<string, object>)((List<object>)ServerFusion(game, 0)["fItems"])[0])["q"];
                 Assert.True(game.RunUntil(() => sword.TotalQuantity() == total - 1, 60));
 
-                // speed it up with gems: the fusion is done and the game shows its completion popup
+                // speed it up with gems: the fusion is done and the game shows its completion popup; its collect opens the
+                // fusion, whose collect gives a short sword of the next quality
+                long better = sword.GetQuantityField(q + 1);
                 PressFusionSlot(0);
                 game.Frames(5);
                 game.Click(FullPopup + "/gemsButton");
                 game.Click(FullPopup + "/gemsConfirm/confirmButton");
                 Assert.True(game.RunUntil(() => game.user.FindFusionByIndex(0).Done, 120), game.Tree());
-                Assert.True(game.RunUntil(() => game.Tree().Contains("topText \"Fusion complete title\"") || game.Tree().Contains("EventPopupControl"), 120), game.Tree());
+                // (the popup's buttons are wired at its Start: wait for their texts, as the player waits to see them)
+                Assert.True(game.RunUntil(() => game.Tree().Contains("buttonText \"Call to action collect\""), 120), game.Tree());
+                game.Click("WindowManager/stacksManager/popupStack/stack/EventPopupControl/positiveButton2");
+                game.Frames(10);
+                game.Click(Fusion + "/collectButton");
+                Assert.True(game.RunUntil(() => string.IsNullOrEmpty((string)ServerFusion(game, 0)["type"]), 120), game.Tree());
+                Assert.True(game.RunUntil(() => sword.GetQuantityField(q + 1) == better + 1, 120), game.Tree());
+                Assert.Equal(better + 1, (long)ServerItem(game, "shortsword")["q" + (q + 1)]);
+                Assert.Equal(total, sword.TotalQuantity());
             }
         }
 

@@ -315,7 +315,7 @@ namespace Bellanor.Tests
         // P15: a module upgrade whose time is up: the player taps the module, then the options' upgrade slot: the upgrade is
         // deployed (UpgradeModule) and the module is one level up on both sides.
         [Fact]
-        public void FinishedModuleUpgradeOffersToDeployIt()
+        public void FinishedModuleUpgradeIsDeployed()
         {
             using (var game = GameSession.InShop())
             {
@@ -338,6 +338,11 @@ namespace Bellanor.Tests
 
                 // the game shows the upgrade's completion popup, offering to deploy it
                 Assert.True(game.RunUntil(() => game.Tree().Contains("buttonText \"Call to action deploy\""), 120), game.Tree());
+                Press(game, "WindowManager/stacksManager/popupStack/stack/EventPopupControl/positiveButton1");
+
+                Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_2")["level"] == 2L, 200), game.Tree());
+                Assert.Equal(2L, (long)game.user.FindModuleById("module_2").Level);
+                Assert.True(string.IsNullOrEmpty((string)((Dictionary<string, object>)game.server.User["mUpgrade"])["type"]));
             }
         }
 
