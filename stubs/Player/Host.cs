@@ -314,6 +314,24 @@ namespace Player
             {
                 return t.gameObject;
             }
+            // "name#k": the k-th (from 0) active child of that name, where rows of a list share one name
+            string next = names[index + 1];
+            int hash = next.LastIndexOf('#');
+            int nth;
+            if (hash > 0 && int.TryParse(next.Substring(hash + 1), out nth))
+            {
+                string[] rest = (string[])names.Clone();
+                rest[index + 1] = next.Substring(0, hash);
+                for (int i = 0; i < t.childCount; ++i)
+                {
+                    Transform child = t.GetChild(i);
+                    if (child.gameObject.activeSelf && child.gameObject.name == rest[index + 1] && nth-- == 0)
+                    {
+                        return Find(child, rest, index + 1);
+                    }
+                }
+                return null;
+            }
             for (int i = 0; i < t.childCount; ++i)
             {
                 GameObject found = Find(t.GetChild(i), names, index + 1);

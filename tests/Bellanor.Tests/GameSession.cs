@@ -50,6 +50,30 @@ namespace Bellanor.Tests
             }
         }
 
+        // The player's path of a part: "name#k" where k same-named active siblings come before it (rows of a list).
+        public static string PathOf(UnityEngine.Component part)
+        {
+            string path = null;
+            for (UnityEngine.Transform t = part.transform; t != null; t = t.parent)
+            {
+                string name = t.name;
+                if (t.parent != null)
+                {
+                    int before = 0, same = 0;
+                    for (int i = 0; i < t.parent.childCount; i++)
+                    {
+                        UnityEngine.Transform s = t.parent.GetChild(i);
+                        if (s.name != name || !s.gameObject.activeSelf) continue;
+                        if (i < t.GetSiblingIndex()) before++;
+                        same++;
+                    }
+                    if (same > 1) name += "#" + before;
+                }
+                path = path == null ? name : name + "/" + path;
+            }
+            return path;
+        }
+
         public User user { get { return Bellanor.Game.instance.user; } }
 
         public bool RunUntil(Func<bool> condition, int maxFrames = 600)

@@ -24,8 +24,7 @@ namespace Bellanor.Tests
         static void PressSlot(int index)
         {
             CraftingSlotControl slot = SlotControl(index);
-            Assert.True(slot.button.interactable && slot.button.gameObject.activeInHierarchy);
-            slot.button.onClick.Invoke();
+            Assert.True(Host.Click(GameSession.PathOf(slot.button)), "slot " + index + " cannot be pressed");
         }
 
         static Dictionary<string, object> ServerSlot(GameSession game, int index)

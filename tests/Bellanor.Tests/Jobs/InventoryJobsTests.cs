@@ -20,7 +20,7 @@ namespace Bellanor.Tests
         static void PressSlot(int index)
         {
             CraftingSlotControl slot = Host.Find(Slots).GetComponentsInChildren<CraftingSlotControl>().First(c => ((Slot)c.data).Index == index);
-            slot.button.onClick.Invoke();
+            Assert.True(Host.Click(GameSession.PathOf(slot.button)), "slot " + index + " cannot be pressed");
         }
 
         static bool Shown(string path)

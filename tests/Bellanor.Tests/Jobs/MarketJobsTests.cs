@@ -135,7 +135,7 @@ namespace Bellanor.Tests
             {
                 var slot = Player.Host.Find("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content")
                     .GetComponentsInChildren<CraftingSlotControl>().First(c => ((Slot)c.data).Index == 1);
-                slot.button.onClick.Invoke(); // the slot's own button (the slots share one name in the tree)
+                game.Click(GameSession.PathOf(slot.button)); // the slots share one name in the tree: "name#k"
                 game.Frames(10);
                 game.Click(Inventory + "contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
                 game.Frames(10);
