@@ -391,7 +391,7 @@ namespace Bellanor.Tests
         static void PressFusionSlot(int index)
         {
             CraftingSlotControl slot = Host.Find(Options).GetComponentsInChildren<CraftingSlotControl>().First(c => ((Slot)c.data).Index == index);
-            slot.button.onClick.Invoke();
+            Assert.True(Host.Click(GameSession.PathOf(slot.button)), "fusion slot " + index + " cannot be pressed");
         }
 
         const string Fusion = "WindowManager/stacksManager/fullscreenStack/stack/FusionControl";

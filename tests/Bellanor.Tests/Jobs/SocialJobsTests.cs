@@ -268,10 +268,10 @@ namespace Bellanor.Tests
                 game.Frames(30);
                 game.Click(Window + "RankingsControl/worldTab");
                 Assert.True(game.RunUntil(() => Sub(game, "worldListView").Contains("nameTxt \"Ana\""), 120), game.Tree());
-                // the rows share one name, so a path reaches only the first: press Ana's row's button as the player's touch would
+                // the rows share one name: the player picks Ana's by its place ("name#k")
                 var content = Player.Host.Find(Window + "RankingsControl/worldListView/Content");
                 var row = content.GetComponentsInChildren<RankingControl>().First(r => r.nameTxt.text == "Ana");
-                row.selectionButton.button.onClick.Invoke();
+                game.Click(GameSession.PathOf(row.selectionButton.button));
                 Assert.True(game.RunUntil(() => Sub(game, "DetailShopkeeperControl").Contains("playerNameTag \"Ana\""), 120), game.Tree());
                 string profile = Sub(game, "DetailShopkeeperControl");
                 Assert.Contains("worldMemberCityName \"Rivermoor\"", profile);
@@ -343,9 +343,9 @@ namespace Bellanor.Tests
                 game.Frames(30);
                 game.Click(Window + "SettingsControl/languageButton");
                 game.Frames(5);
-                // one row a language, all named alike: press the French row's button as the player's touch would
+                // one row a language, all named alike: the player picks the French row by its place ("name#k")
                 var list = Player.Host.Find(Window + "SettingsControl/languageChangeControl/contentPanel");
-                list.GetComponentsInChildren<LanguageButtonControl>().Single(l => l.language == "fr").languageButton.button.onClick.Invoke();
+                game.Click(GameSession.PathOf(list.GetComponentsInChildren<LanguageButtonControl>().Single(l => l.language == "fr").languageButton.button));
                 game.Frames(5);
                 Assert.Contains("The game needs to restart.", Sub(game, "AlertPopupControl"));
                 game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
