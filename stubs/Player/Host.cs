@@ -385,6 +385,28 @@ namespace Player
             return false;
         }
 
+        // Holds a finger on the control at path: its pointer-down handlers, frames for the given seconds, then its
+        // pointer-up handlers (a long press); false if there is no active control there that takes a press.
+        public static bool Hold(string path, float seconds)
+        {
+            GameObject go = Find(path);
+            if (go == null || !go.activeInHierarchy || go.GetComponent<UnityEngine.EventSystems.IPointerDownHandler>() == null)
+            {
+                return false;
+            }
+            var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+            foreach (var handler in go.GetComponents<UnityEngine.EventSystems.IPointerDownHandler>())
+            {
+                handler.OnPointerDown(data);
+            }
+            Frames((int)Math.Ceiling(seconds * 30f) + 1);
+            foreach (var handler in go.GetComponents<UnityEngine.EventSystems.IPointerUpHandler>())
+            {
+                handler.OnPointerUp(data);
+            }
+            return true;
+        }
+
         // Taps the world object at path as a finger does: the mouse on the screen point of its collider's centre (as the
         // iso world's camera, the game's IsoCamera.currentIsoCam, shows it), a frame with the button down, a frame with it
         // up; false if there is no active object with an enabled collider on the screen there.

@@ -134,6 +134,17 @@ namespace Player
                     }
                     break;
 
+                case "hold":
+                    if (parts.Length < 2)
+                    {
+                        Console.WriteLine("usage: hold <path>");
+                    }
+                    else
+                    {
+                        Console.WriteLine(Host.Hold(line.Substring(line.IndexOf(" ") + 1).Trim(), 1.5f) ? "ok" : "nothing to hold");
+                    }
+                    break;
+
                 case "type":
                     if (parts.Length < 3)
                     {
@@ -158,7 +169,7 @@ namespace Player
                     break;
 
                 default:
-                    Console.WriteLine("commands: tree, click <path>, tap <path>, type <path> <text>, frames <n>, quit");
+                    Console.WriteLine("commands: tree, click <path>, tap <path>, hold <path>, type <path> <text>, frames <n>, quit");
                     break;
             }
             return true;

@@ -98,6 +98,12 @@ namespace Bellanor.Tests
         }
 
         // Taps the world object at the path (as the player's `tap`: a press and a release on it through the game's input).
+        // A long press on the control at path (as the player's `hold`).
+        public void Hold(string path)
+        {
+            Assert.True(Host.Hold(path, 1.5f), "nothing to hold at " + path);
+        }
+
         public void Tap(string path)
         {
             Assert.True(Host.Tap(path), "nothing tappable at " + path + "\n" + Host.Tree());

@@ -66,9 +66,9 @@ namespace Bellanor.Tests
 				OpenHeroes(game);
 				Assert.Equal(2L, (long)ServerHero(game, "theor")["pvpPwr"]);
 
-				// the player holds the hero's card (a long press): HeroCardControl's onLongPress handler, OnInfo
+				// the player holds the hero's card (a long press), which opens its detail
 				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
-				typeof(HeroCardControl).GetMethod("OnInfo", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(card, null);
+				game.Hold(GameSession.PathOf(card));
 				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
 				Assert.Contains("heroName \"Theor\"", game.Tree());
 
@@ -178,9 +178,9 @@ namespace Bellanor.Tests
 		{
 			GoToTavern(game);
 			OpenHeroes(game);
-			// the player holds the hero's card (a long press): HeroCardControl's onLongPress handler, OnInfo
+			// the player holds the hero's card (a long press), which opens its detail
 			HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
-			typeof(HeroCardControl).GetMethod("OnInfo", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(card, null);
+			game.Hold(GameSession.PathOf(card));
 			Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
 			game.Frames(2);
 		}

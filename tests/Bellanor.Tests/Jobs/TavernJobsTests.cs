@@ -158,9 +158,9 @@ namespace Bellanor.Tests
 			GoToTavern(game);
 			game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
 			Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
-			// the player holds the hero's card (a long press): HeroCardControl's onLongPress handler, OnInfo
+			// the player holds the hero's card (a long press), which opens its detail
 			HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
-			typeof(HeroCardControl).GetMethod("OnInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(card, null);
+			game.Hold(GameSession.PathOf(card));
 			Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
 			game.Frames(2);
 			game.Click(Fullscreen + "DetailHeroControl/equipmentsContent/DetailHeroEquipmentControl0/EquipButtonwp");
@@ -218,7 +218,7 @@ namespace Bellanor.Tests
 				game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
 				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
-				typeof(HeroCardControl).GetMethod("OnInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(card, null);
+				game.Hold(GameSession.PathOf(card));
 				Assert.True(game.RunUntil(() => game.Tree().Contains("healButton [button]"), 60), game.Tree());
 				gems = (long)game.server.User["gems"];
 				game.Frames(2);
@@ -247,7 +247,7 @@ namespace Bellanor.Tests
 				game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
 				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
-				typeof(HeroCardControl).GetMethod("OnInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(card, null);
+				game.Hold(GameSession.PathOf(card));
 				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
 				game.Frames(2);
 				// the slot's button is named after its slot, or after what it holds once that changed
