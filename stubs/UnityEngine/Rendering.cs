@@ -367,7 +367,7 @@ namespace UnityEngine
 
     public sealed class PolygonCollider2D : Collider2D
     {
-        readonly List<Vector2[]> _paths = new List<Vector2[]> { new Vector2[0] };
+        List<Vector2[]> _paths = new List<Vector2[]> { new Vector2[0] }; // not readonly: a copy (Instantiate) takes the prefab's points
         public Vector2[] points { get { return _paths[0]; } set { _paths[0] = value ?? new Vector2[0]; } }
         public int pathCount
         {
