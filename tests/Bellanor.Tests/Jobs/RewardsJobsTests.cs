@@ -90,8 +90,8 @@ namespace Bellanor.Tests.Jobs
 				Press(Popup + "AlertPopupControl/positiveButton");
 				Assert.True(NoWindow(), game.Tree());
 
-				// the player presses the fountain in the shop (the press reaches its OnMouseUpWithThreshold)
-				UnityEngine.Object.FindObjectOfType<ShopFountain>().OnMouseUpWithThreshold();
+				// the player taps the fountain in the shop
+				game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectOfType<ShopFountain>()));
 				game.Frames(30);
 				Assert.Contains("packageName \"Handful of gems\"", game.Tree());
 				Press(Popup + "Package_offer0(Clone)/payButton");
@@ -178,7 +178,7 @@ namespace Bellanor.Tests.Jobs
 			{
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Any(x => x.CanClick), 3000), game.Tree());
 				var npc = UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Single();
-				npc.OnMouseUpWithThreshold(); // the player presses her in the shop
+				game.Tap(GameSession.PathOf(npc)); // the player taps her in the shop
 				game.Frames(30);
 				string tree = game.Tree();
 				Assert.Contains("InteractiveNPCControl", tree);
@@ -200,7 +200,7 @@ namespace Bellanor.Tests.Jobs
 				long gems = Game.instance.user.Gems;
 				var fountain = UnityEngine.Object.FindObjectOfType<ShopFountain>();
 				Assert.True(fountain.visualFull.gameObject.activeSelf);
-				fountain.OnMouseUpWithThreshold(); // the player presses the fountain
+				Assert.True(Host.Tap(GameSession.PathOf(fountain)), Host.Tree()); // the player taps the fountain
 				Host.Frames(30);
 				Press(Popup + "Package_offer0(Clone)/payButton");
 				Assert.DoesNotContain("锦鲤活动火热进行", Host.Tree());
@@ -337,7 +337,7 @@ namespace Bellanor.Tests.Jobs
 			{
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Any(x => x.CanClick), 3000), game.Tree());
 				Press(TopPanel + "buttonGems");
-				UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Single().OnMouseUpWithThreshold();
+				game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Single()));
 				game.Frames(30);
 				Assert.DoesNotContain("InteractiveNPCControl", game.Tree());
 				Assert.Single(UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>());
