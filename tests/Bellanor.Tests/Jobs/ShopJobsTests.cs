@@ -211,7 +211,8 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => (gm = UnityEngine.Object.FindObjectsOfType<GameModule>().FirstOrDefault(m => m.state == GameModule.State.New)) != null, 100), game.Tree());
 
                 // the player's drag moves it where the floor takes it (the input manager's drag sets its position); then the
-                // player taps the ground outside, which reaches the ground's InputBehaviour
+                // player taps the ground outside, which reaches the ground's InputBehaviour (not tapped: the new module follows
+                // the mouse until a release, and the drag is not played)
                 Vector2i place = FreePlace(gm);
                 gm.IsoPosition = place;
                 gm.UpdatePos();
@@ -234,7 +235,7 @@ namespace Bellanor.Tests
             return ((List<object>)game.server.User["modules"]).Cast<Dictionary<string, object>>().First(m => (string)m["id"] == id);
         }
 
-        // P15: the player taps the plant (the tap reaches its InputBehaviour), flips it with the options' flip (MoveModule o=1),
+        // P15: the player taps the plant, flips it with the options' flip (MoveModule o=1),
         // then drags it to a free place and taps the ground outside (MoveModule x, y).
         [Fact]
         public void ModuleIsFlippedAndMoved()
@@ -245,19 +246,19 @@ namespace Bellanor.Tests
                 GameModule plant = null;
                 Assert.True(game.RunUntil(() => (plant = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_7")) != null, 300));
 
-                plant.OnMouseUpWithThreshold();
+                game.Tap(GameSession.PathOf(plant));
                 game.Frames(10);
                 Press(game, ModuleOptions + "flipBtn");
                 Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_7")["o"] == 1L, 200), game.Tree());
 
-                plant.OnMouseUpWithThreshold();
+                game.Tap(GameSession.PathOf(plant));
                 game.Frames(10);
-                // the player's drag moves it (the input manager's drag sets its position); the tap on the ground reaches the grass's InputBehaviour
+                // the player's drag moves it (the input manager's drag sets its position); then the player taps the ground outside
                 Vector2i place = FreePlace(plant);
                 Assert.False(place.x == 1 && place.y == 9, "the plant's own place");
                 plant.IsoPosition = place;
                 plant.UpdatePos();
-                UnityEngine.Object.FindObjectOfType<Grass>().OnMouseUpWithThreshold();
+                game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectOfType<Grass>()));
 
                 Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_7")["x"] == place.x && (long)ServerModule(game, "module_7")["y"] == place.y, 200), game.Tree());
                 Assert.True(game.RunUntil(() => (long)game.user.FindModuleById("module_7").X.value == place.x, 100));
@@ -276,7 +277,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
                 long gold = game.user.Gold;
 
-                bench.OnMouseUpWithThreshold();
+                game.Tap(GameSession.PathOf(bench));
                 game.Frames(10);
                 Press(game, ModuleOptions + "upgradeBtn");
                 Press(game, Fullscreen + "DetailModuleControl/goldButton");
@@ -298,7 +299,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
                 long gems = game.user.Gems;
 
-                bench.OnMouseUpWithThreshold();
+                game.Tap(GameSession.PathOf(bench));
                 game.Frames(10);
                 Press(game, ModuleOptions + "upgradeBtn");
                 Press(game, Fullscreen + "DetailModuleControl/gemsButton");
@@ -322,7 +323,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
                 GameModule bench = null;
                 Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
-                bench.OnMouseUpWithThreshold();
+                game.Tap(GameSession.PathOf(bench));
                 game.Frames(10);
                 Press(game, ModuleOptions + "upgradeBtn");
                 Press(game, Fullscreen + "DetailModuleControl/goldButton");
