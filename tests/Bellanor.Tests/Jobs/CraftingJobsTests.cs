@@ -222,7 +222,7 @@ namespace Bellanor.Tests
             GameModule module = WorldModule(id);
             for (int i = 0; i < 3 && !Shown(Options); i++)
             {
-                module.OnMouseUpWithThreshold(); // what the player's tap on the module reaches
+                game.Tap(GameSession.PathOf(module));
                 game.Frames(30);
             }
             Assert.True(Shown(Options), game.Tree());
@@ -275,8 +275,8 @@ namespace Bellanor.Tests
             using (var game = GameSession.InShop())
             {
                 Resource iron = game.user.FindResourceByUid("iron");
+                SelectModule(game, "module_3"); // its bin's bubble is collected first
                 long stored = iron.Stored, gems = game.user.Gems;
-                SelectModule(game, "module_3");
                 Assert.True(iron.GemCost(iron.Storage - stored) > gems);
 
                 // too few gems: the game offers to buy some and sends nothing
@@ -291,8 +291,8 @@ namespace Bellanor.Tests
             {
                 GiveGems(game, 1000);
                 Resource iron = game.user.FindResourceByUid("iron");
-                long stored = iron.Stored;
                 SelectModule(game, "module_3");
+                long stored = iron.Stored;
                 // the confirmation's cancel: the button is back to a first press
                 game.Click(Options + "/refillBtn");
                 game.Frames(3);
