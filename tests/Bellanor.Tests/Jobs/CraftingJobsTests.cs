@@ -366,10 +366,10 @@ namespace Bellanor.Tests
                 game.Click("ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/tradeHouse");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("TradingSlotControl"), 100), game.Tree());
                 game.Frames(5);
-                // the market's second trade slot, locked (the slots share one name in the tree); the player presses it
+                // the market's second trade slot, locked (the slots share one name in the tree: "name#k"); the player presses it
                 TradingSlotControl slot = Host.Find("WindowManager/stacksManager/fullscreenStack/stack/TradeControl/contextContent/TradingSlotsControl/userContent")
                     .GetComponentsInChildren<TradingSlotControl>().First(t => ((Trade)t.data).Index == 1);
-                slot.button.onClick.Invoke();
+                game.Click(GameSession.PathOf(slot.button));
                 game.Frames(5);
                 Assert.Contains("Slot add trade", game.Tree());
                 // its gold price waits for level 8 (the player is 5)
