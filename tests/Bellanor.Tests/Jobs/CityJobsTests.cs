@@ -41,10 +41,10 @@ namespace Bellanor.Tests
             game.Frames(30);
         }
 
-        // A tap on a building of the city map: the InputManager calls the building's InputBehaviour.OnMouseUpWithThreshold.
+        // The player taps a building of the city map.
         static void PressBuilding(GameSession game, string family)
         {
-            UnityEngine.Object.FindObjectsOfType<GameCityObject>().First(o => o.name == "building_" + family).OnMouseUpWithThreshold();
+            game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<GameCityObject>().First(o => o.name == "building_" + family)));
             Assert.True(game.RunUntil(() => game.Tree().Contains("DetailBuildingControl"), 100), game.Tree());
             game.Frames(5);
         }
