@@ -21,21 +21,9 @@ namespace Bellanor.Tests
         }
 
         // As WorldJobsTests: the tutorial invest button opens the city, the city finder joins Rivermoor.
-        static void JoinRivermoor(GameSession game)
+        internal static void JoinRivermoor(GameSession game)
         {
-            GiveGold(game, 20000);
-            while (!game.user.UnlockedCity())
-            {
-                long before = game.user.TutorialInvest;
-                game.Click(Shop + "TutInvestButton");
-                Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100), "no TutorialInvestEvent");
-            }
-            game.Frames(2);
-            game.Click(Shop + "CityButton");
-            Assert.True(game.RunUntil(() => Bellanor.Game.instance.gameMachine.InIn<StateCity>() && !Bellanor.Game.instance.views.IsInTransition(), 600), "the city was not reached");
-            game.Click(CityNav + "cityFinder");
-            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200), game.Tree());
-            game.Frames(2);
+            OpenCityFinder(game);
             game.Click(Finder + "joinCityListView/Content/CityFinderItemControl/joinButton");
             Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200));
             game.Frames(30);

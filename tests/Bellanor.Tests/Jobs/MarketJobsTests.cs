@@ -322,29 +322,6 @@ namespace Bellanor.Tests
             }
         }
 
-        // As CityJobsTests: the tutorial invest button opens the city, the city finder joins Rivermoor; its navigation bar has the trade house.
-        static void JoinRivermoor(GameSession game)
-        {
-            const string Shop = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
-            game.server.User["gold"] = 20000L;
-            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 20000L } });
-            Assert.True(game.RunUntil(() => game.user.Gold == 20000, 100));
-            while (!game.user.UnlockedCity())
-            {
-                long before = game.user.TutorialInvest;
-                game.Click(Shop + "TutInvestButton");
-                Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100), "no TutorialInvestEvent");
-            }
-            game.Frames(2);
-            game.Click(Shop + "CityButton");
-            Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600), "the city was not reached");
-            game.Click(CityNav + "cityFinder");
-            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200), game.Tree());
-            game.Frames(2);
-            game.Click(Window + "CityFinderControl/joinCityListView/Content/CityFinderItemControl/joinButton");
-            Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200));
-            game.Frames(30);
-        }
 
         const string CityNav = "ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/";
 
@@ -354,7 +331,7 @@ namespace Bellanor.Tests
         {
             using (var game = GameSession.InShop())
             {
-                JoinRivermoor(game);
+                CityJobsTests.JoinRivermoor(game); // its navigation bar has the trade house
                 game.Click(CityNav + "tradeHouse");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("TradeControl"), 100), game.Tree());
                 game.Frames(5);

@@ -84,25 +84,8 @@ namespace Bellanor.Tests
         // Joins the city Rivermoor as the player does (the tutorial investments open the city, its finder joins it); the chat connects.
         static void JoinCity(GameSession game)
         {
-            game.server.User["gold"] = 20000L;
-            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 20000L } });
-            Assert.True(game.RunUntil(() => game.user.Gold == 20000, 100));
-            while (!game.user.UnlockedCity())
-            {
-                long before = game.user.TutorialInvest;
-                game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TutInvestButton");
-                Assert.True(game.RunUntil(() => game.user.TutorialInvest > before, 100));
-            }
-            game.Frames(2);
-            game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CityButton");
-            Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600));
-            game.Click(CityNav + "cityFinder");
-            Assert.True(game.RunUntil(() => game.Tree().Contains("CityFinderItemControl"), 200));
-            game.Frames(2);
-            game.Click(Window + "CityFinderControl/joinCityListView/Content/CityFinderItemControl/joinButton");
-            Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200));
+            CityJobsTests.JoinRivermoor(game);
             Assert.True(Game.instance.chat.isConnected);
-            game.Frames(5);
         }
 
         // A message of another player, as the server relays it to the chat (ChatEvent).
