@@ -309,6 +309,13 @@ namespace GameServer
 
         void EndQuest(Dictionary<string, object> quest, List<object> ev)
         {
+            // a story quest done (its first end; the stand-in's questers all come back alive) advances its leader's story: the result reads the story just done
+            var leader = S(Get(quest, "type")) == "story" && S(Get(quest, "state")) != "done" ? Hero(List(quest, "party").Select(S).FirstOrDefault()) : null;
+            if (leader != null)
+            {
+                leader["story"] = L(Get(leader, "story")) + 1;
+                ev.Add(Ev("HeroUpdateEvent", D("uid", S(leader["uid"]), "story", L(leader["story"]))));
+            }
             quest["state"] = "done";
             var status = new List<object>();
             foreach (string uid in List(quest, "party").Select(S))

@@ -160,6 +160,13 @@ namespace GameServer
             if (!Modifier.ContainsKey("pve_max")) Modifier["pve_max"] = 1L;
             foreach (object h in heroes)
                 if (!Modifier.ContainsKey("boost." + h)) Modifier["boost." + h] = 0.0;
+            // <hero>_max_level: the highest heroMaxLevel of the city improvements reached (amount invested in their family) that list the hero
+            var invested = Obj(UserCity(), "investments");
+            foreach (object h in heroes) Modifier[h + "_max_level"] = 0L;
+            foreach (Dictionary<string, object> imp in (Get(facts, "improvements") as Dictionary<string, object> ?? new Dictionary<string, object>()).Values.OfType<Dictionary<string, object>>())
+                if (L(Get(imp, "amount")) <= L(Get(invested, S(Get(imp, "family")) ?? "")))
+                    foreach (string h in (S(Get(imp, "hero")) ?? "").Split(',').Where(h => h != ""))
+                        Modifier[h + "_max_level"] = Math.Max(L(Get(Modifier, h + "_max_level")), L(Get(imp, "heroMaxLevel")));
             foreach (string k in new[] { "quest_multiplier", "boost.upgrade", "boost.quest", "boost.operation" })
                 if (!Modifier.ContainsKey(k)) Modifier[k] = 0.0;
         }
