@@ -152,6 +152,48 @@ namespace Bellanor.Tests
 			}
 		}
 
+		// P09, a story quest: Theor, whose next story quest is theor03, walks into the tavern; the player taps him, the quest
+		// screen shows his story quest; go (StartQuest), speed up, collect: his story advances and, the party resting, the
+		// result offers heal all: pressed and confirmed (ResetAllHeroesCooldown), Theor is ready again for gems; continue.
+		// (too few gems for its confirm button, ButtonControllerCurrencyConfirm: CraftingJobsTests.RefillNeedsTheGemsItCostsAndCanBeCancelled)
+		[Fact]
+		public void RunsAStoryQuestAndHealsAll()
+		{
+			using (var game = GameSession.InShop())
+			{
+				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
+				GoToTavern(game);
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<HeroQuestAI>().Any(h => h.hero == theor && h.CanClick()), 300), game.Tree());
+				game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<HeroQuestAI>().First(h => h.hero == theor)));
+				Assert.True(game.RunUntil(() => game.Tree().Contains("storyQuestTitle \"The lost axe\""), 60), game.Tree());
+				game.Frames(2);
+				game.Click(Quest + "actionButton");
+				Quest quest = game.user.Quests[0];
+				Assert.True(game.RunUntil(() => (string)quest.Uid == "theor03" && (string)quest.Type == "story" && !game.Tree().Contains("QuestControl"), 120), game.Tree());
+
+				SpeedUpAndCollect(game);
+				Assert.Equal(3L, (long)theor.Story);
+				Assert.Equal(3L, (long)ServerHero(game, "theor")["story"]);
+				Assert.False(theor.IsReady);
+
+				// heal all: pressed, then pressed again to confirm the gems it shows
+				Assert.True(game.RunUntil(() => game.Tree().Contains("healAllButton [button]"), 120), game.Tree());
+				long gems = (long)game.server.User["gems"], cost = theor.healDiscountedGemCost;
+				game.Click(Fullscreen + "QuestResultControl/healAllButton");
+				game.Frames(2);
+				game.Click(Fullscreen + "QuestResultControl/healAllButton");
+				Assert.True(game.RunUntil(() => theor.IsReady, 120), game.Tree());
+				Assert.Equal(0L, (long)ServerHero(game, "theor")["questAt"]);
+				Assert.Equal(gems - cost, (long)game.server.User["gems"]);
+
+				// continue (AcknowledgeQuest): the slot is free; the PvP power his third story quest unlocks is shown
+				game.Click(Fullscreen + "QuestResultControl/continueButton");
+				Assert.True(game.RunUntil(() => string.IsNullOrEmpty((string)quest.Uid) && !game.Tree().Contains("QuestResultControl"), 300), game.Tree());
+				Assert.True(game.RunUntil(() => game.Tree().Contains("skill \"Strike II\""), 60), game.Tree());
+				Assert.Equal(3L, (long)theor.Story);
+			}
+		}
+
 		// tavern -> heroes -> hold Theor's card (its detail) -> weapon slot -> the inventory -> a short sword (EquipHero) -> back
 		static void EquipTheorWithAShortSword(GameSession game)
 		{
