@@ -1,5 +1,5 @@
 // Stand-in for the Unity player: starts the game the way the player does (one GameObject "Bootstrap"
-// holding Bellanor.Bootstrap), runs frames, and is the screen and the touch (tree, click, tap, type).
+// holding Bellanor.Bootstrap), runs frames, and is the screen and the touch (tree, click, tap, hold, drag, type).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -412,24 +412,65 @@ namespace Player
         // up; false if there is no active object with an enabled collider on the screen there.
         public static bool Tap(string path)
         {
-            GameObject go = Find(path);
-            Collider2D collider = go != null && go.activeInHierarchy ? go.GetComponent<Collider2D>() : null;
-            Component isoCamera = (Component)GameType("Bellanor.IsoCamera").GetProperty("currentIsoCam").GetValue(null);
-            if (collider == null || !collider.enabled || isoCamera == null)
+            Vector3 point;
+            if (!ScreenPointOf(path, out point))
             {
                 return false;
             }
-            Camera camera = isoCamera.GetComponent<Camera>();
-            Vector3 point = camera.WorldToScreenPoint(collider.bounds.center);
-            if (point.x < 0 || point.y < 0 || point.x > camera.pixelWidth || point.y > camera.pixelHeight)
-            {
-                return false;
-            }
-            Engine.SetMouse(new Vector3(point.x, point.y, 0f), true);
+            Engine.SetMouse(point, true);
             Frame();
-            Engine.SetMouse(new Vector3(point.x, point.y, 0f), false);
+            Engine.SetMouse(point, false);
             Frame();
             return true;
+        }
+
+        // Drags the world object at path by (dx, dy) screen pixels as a finger does: pressed on its collider's centre (as
+        // Tap), moved there over frames, released; false as Tap, or if the end is off the screen.
+        public static bool Drag(string path, float dx, float dy)
+        {
+            Vector3 start;
+            Vector3 delta = new Vector3(dx, dy, 0f);
+            if (!ScreenPointOf(path, out start) || !OnScreen(start + delta))
+            {
+                return false;
+            }
+            const int steps = 10;
+            for (int i = 0; i <= steps; ++i)
+            {
+                Engine.SetMouse(start + delta * ((float)i / steps), true);
+                Frame();
+            }
+            Engine.SetMouse(start + delta, false);
+            Frame();
+            return true;
+        }
+
+        // The screen point of the centre of the collider of the active world object at path, if it is on the screen.
+        static bool ScreenPointOf(string path, out Vector3 point)
+        {
+            point = Vector3.zero;
+            GameObject go = Find(path);
+            Collider2D collider = go != null && go.activeInHierarchy ? go.GetComponent<Collider2D>() : null;
+            if (collider == null || !collider.enabled || IsoCamera() == null)
+            {
+                return false;
+            }
+            point = IsoCamera().WorldToScreenPoint(collider.bounds.center);
+            point.z = 0f;
+            return OnScreen(point);
+        }
+
+        static bool OnScreen(Vector3 point)
+        {
+            Camera camera = IsoCamera();
+            return point.x >= 0 && point.y >= 0 && point.x <= camera.pixelWidth && point.y <= camera.pixelHeight;
+        }
+
+        // The iso world's camera (the game's IsoCamera.currentIsoCam), or null.
+        static Camera IsoCamera()
+        {
+            Component isoCamera = (Component)GameType("Bellanor.IsoCamera").GetProperty("currentIsoCam").GetValue(null);
+            return isoCamera != null ? isoCamera.GetComponent<Camera>() : null;
         }
 
         // Types text into the input field at path; false if there is none.

@@ -1,9 +1,10 @@
 // Stand-in for the Unity player (console): starts the game and runs it at 30 frames a second, reading
-// typed lines: tree, click <path>, tap <path>, type <path> <text>, frames <n>, quit.
+// typed lines: tree, click <path>, tap <path>, hold <path>, drag <path> <dx> <dy>, type <path> <text>, frames <n>, quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 
@@ -145,6 +146,20 @@ namespace Player
                     }
                     break;
 
+                case "drag":
+                    float dx, dy;
+                    string[] drag = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (drag.Length != 4 || !float.TryParse(drag[2], NumberStyles.Float, CultureInfo.InvariantCulture, out dx)
+                        || !float.TryParse(drag[3], NumberStyles.Float, CultureInfo.InvariantCulture, out dy))
+                    {
+                        Console.WriteLine("usage: drag <path> <dx> <dy>");
+                    }
+                    else
+                    {
+                        Console.WriteLine(Host.Drag(drag[1], dx, dy) ? "ok" : "not draggable");
+                    }
+                    break;
+
                 case "type":
                     if (parts.Length < 3)
                     {
@@ -169,7 +184,7 @@ namespace Player
                     break;
 
                 default:
-                    Console.WriteLine("commands: tree, click <path>, tap <path>, hold <path>, type <path> <text>, frames <n>, quit");
+                    Console.WriteLine("commands: tree, click <path>, tap <path>, hold <path>, drag <path> <dx> <dy>, type <path> <text>, frames <n>, quit");
                     break;
             }
             return true;
