@@ -97,16 +97,22 @@ namespace Bellanor.Tests
             Assert.True(Host.Click(path), "no active button at " + path + "\n" + Host.Tree());
         }
 
-        // Taps the world object at the path (as the player's `tap`: a press and a release on it through the game's input).
         // A long press on the control at path (as the player's `hold`).
         public void Hold(string path)
         {
             Assert.True(Host.Hold(path, 1.5f), "nothing to hold at " + path);
         }
 
+        // Taps the world object at the path (as the player's `tap`: a press and a release on it through the game's input).
         public void Tap(string path)
         {
             Assert.True(Host.Tap(path), "nothing tappable at " + path + "\n" + Host.Tree());
+        }
+
+        // Drags the world object at the path by (dx, dy) screen pixels (as the player's `drag`: pressed on it, moved, released).
+        public void Drag(string path, float dx, float dy)
+        {
+            Assert.True(Host.Drag(path, dx, dy), "nothing to drag at " + path + " by " + dx + ", " + dy + "\n" + Host.Tree());
         }
 
         public void Type(string path, string text)

@@ -193,6 +193,19 @@ namespace Bellanor.Tests
             throw new Xunit.Sdk.XunitException("no free place in the shop");
         }
 
+        // The player drags the module to place: the finger moves by the place's offset on the floor as the iso camera shows
+        // it, again if it stopped short (the floor truncates the finger's place toward 0, so a drag from off the floor lags one).
+        static void DragTo(GameSession game, GameModule gm, Vector2i place)
+        {
+            var camera = IsoCamera.currentIsoCam.GetComponent<UnityEngine.Camera>();
+            for (int i = 0; i < 2 && (gm.IsoPosition.x != place.x || gm.IsoPosition.y != place.y); i++)
+            {
+                UnityEngine.Vector3 d = camera.WorldToScreenPoint((place.x - gm.IsoPosition.x) * Floor.xUnitVector + (place.y - gm.IsoPosition.y) * Floor.yUnitVector)
+                    - camera.WorldToScreenPoint(UnityEngine.Vector3.zero);
+                game.Drag(GameSession.PathOf(gm), d.x, d.y);
+            }
+        }
+
         // P15: the furniture screen, the workbench's card, its gold price; the new workbench is dragged to a free place and
         // the player taps the ground: it is installed (InstallModule) and paid.
         [Fact]
@@ -210,13 +223,10 @@ namespace Bellanor.Tests
                 GameModule gm = null;
                 Assert.True(game.RunUntil(() => (gm = UnityEngine.Object.FindObjectsOfType<GameModule>().FirstOrDefault(m => m.state == GameModule.State.New)) != null, 100), game.Tree());
 
-                // the player's drag moves it where the floor takes it (the input manager's drag sets its position); then the
-                // player taps the ground outside, which reaches the ground's InputBehaviour (not tapped: the new module follows
-                // the mouse until a release, and the drag is not played)
+                // the player drags it to a free place, then taps the ground outside to confirm it
                 Vector2i place = FreePlace(gm);
-                gm.IsoPosition = place;
-                gm.UpdatePos();
-                UnityEngine.Object.FindObjectOfType<Grass>().OnMouseUpWithThreshold();
+                DragTo(game, gm, place);
+                game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectOfType<Grass>()));
 
                 Assert.True(game.RunUntil(() => game.user.Modules.Count == modules + 1 && (game.user.Modules.Last().Id ?? "").StartsWith("m"), 300), game.Tree());
                 var server = ((List<object>)game.server.User["modules"]).Cast<Dictionary<string, object>>().Last();
@@ -253,11 +263,10 @@ namespace Bellanor.Tests
 
                 game.Tap(GameSession.PathOf(plant));
                 game.Frames(10);
-                // the player's drag moves it (the input manager's drag sets its position); then the player taps the ground outside
+                // the player drags it to a free place, then taps the ground outside
                 Vector2i place = FreePlace(plant);
                 Assert.False(place.x == 1 && place.y == 9, "the plant's own place");
-                plant.IsoPosition = place;
-                plant.UpdatePos();
+                DragTo(game, plant, place);
                 game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectOfType<Grass>()));
 
                 Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_7")["x"] == place.x && (long)ServerModule(game, "module_7")["y"] == place.y, 200), game.Tree());
