@@ -323,20 +323,24 @@ namespace GameServer
             });
             Register("ShopPurchaseCustomization", (c, ev) =>
             {
+                // the client's price: gems when it has a gems cost, else gold; owned ones are a string of their identifiers
                 string uid = S(Get(c, "customization"));
-                if (!Gold(-CustomizationCost(uid), ev)) { Refuse(ev, "not enough gold"); return; }
+                var row = Row("shopCustomizations", uid);
+                long gems = L(Get(row, "cost") ?? 0L);
+                if (gems > 0 ? !Gems(-gems, ev) : !Gold(-CustomizationCost(uid), ev)) { Refuse(ev, "cannot pay the customization"); return; }
                 var ctmz = Obj(User, "shopCtmz");
                 string key = CustomizationFamily(uid) == "wall" ? "wallUnlk" : "floorUnlk";
-                var owned = (S(Get(ctmz, key)) ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                if (!owned.Contains(uid)) owned.Add(uid);
-                ctmz[key] = string.Join(",", owned);
+                string owned = S(Get(ctmz, key)) ?? "", id = S(Get(row, "identifier")) ?? "";
+                if (!owned.Contains(id)) ctmz[key] = owned + id;
                 ev.Add(Ev("UpdateUserEvent", D("shopCtmz", ctmz)));
             });
             Register("ShopEditCustomization", (c, ev) =>
             {
                 var ctmz = Obj(User, "shopCtmz");
-                object tiles = Get(c, "tiles");
-                ctmz[B(Get(c, "isFloor")) ? "floor" : "wall"] = tiles as string ?? Json.Serialize(tiles);
+                bool floor = B(Get(c, "isFloor"));
+                string tiles = S(Get(c, "tiles")) ?? "", owned = S(Get(ctmz, floor ? "floorUnlk" : "wallUnlk")) ?? "";
+                if (tiles.Any(t => owned.IndexOf(t) < 0)) { Refuse(ev, "a tile is not owned"); return; }
+                ctmz[floor ? "floor" : "wall"] = tiles;
                 ev.Add(Ev("UpdateUserEvent", D("shopCtmz", ctmz)));
             });
             Register("UpdateShopkeeperCustomizations", (c, ev) =>
