@@ -55,14 +55,57 @@ namespace Bellanor.Tests
                 Assert.Equal(16, floor.Length);
                 Assert.Equal(15, floor.Count(t => t == 'a'));
                 Assert.Equal(floor, (string)ServerLooks(game)["floor"]);
+                Assert.Single(UnityEngine.Object.FindObjectsOfType<IsoMesh>(), m => m.textureName == "floor_tiles"); // the shop shows it
                 Assert.Contains("c", game.user.ShopCustomizations.UnlockedFloors.value);
                 Assert.Equal(gold - 500, (long)game.server.User["gold"]);
                 Assert.True(game.RunUntil(() => game.user.Gold == gold - 500, 100));
+
+                // the walls: the owned plain wall, flipped to the other side, is saved at once
+                Press(game, Editor + "toggleFloorWall");
+                Press(game, Editor + "wallContent/tile0/selectionButton");
+                Press(game, Editor + "rotateButton");
+                Press(game, Editor + "applyButton");
+                Assert.True(game.RunUntil(() => !string.IsNullOrEmpty(game.user.ShopCustomizations.Wall.value), 200), game.Tree());
+                Assert.Equal("aaaaaaaa", (string)ServerLooks(game)["wall"]);
 
                 Press(game, Editor + "exitButton");
                 Assert.Equal(ViewShop.ShopMode.eShopMode, Game.instance.views.GetLayoutView<ViewShop>().mode);
                 Assert.True(Game.instance.playerHud.isUIShown);
                 Assert.DoesNotContain("ShopEditorControl", game.Tree());
+            }
+        }
+
+        // P18 rules: a tile not owned is sold at its own price. With too little gold the tiles floor's gold price cannot be
+        // pressed and nothing is saved; the stone floor has a gems price: its popup asks gems and a confirmation, then the
+        // server takes the gems, not gold.
+        [Fact]
+        public void UnownedTileIsSoldAtItsOwnPrice()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.server.User["gold"] = 100L;
+                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 100L }, { "tGold", 100L } });
+                Assert.True(game.RunUntil(() => game.user.Gold == 100, 100));
+                long gems = (long)game.server.User["gems"];
+                OpenEditor(game, "floor_tiles");
+
+                Press(game, Editor + "applyButton");
+                Assert.False(Player.Host.Click(Popup + "goldButton"), "a 500 gold price was pressed with 100 gold");
+                Press(game, Popup + "negativeButton");
+                Assert.Equal("", (string)ServerLooks(game)["floor"]);
+                Assert.Equal("a", (string)ServerLooks(game)["floorUnlk"]);
+
+                Press(game, Editor + "floorContent/tile1/selectionButton"); // floor_stone: 20 gems
+                Press(game, Editor + "applyButton");
+                Press(game, Popup + "gemsButton");
+                Assert.Equal("", (string)ServerLooks(game)["floor"]);
+                Press(game, Popup + "gemsConfirm/confirmButton");
+
+                Assert.True(game.RunUntil(() => (game.user.ShopCustomizations.Floor.value ?? "").Contains("b"), 200), game.Tree());
+                Assert.Equal(game.user.ShopCustomizations.Floor.value, (string)ServerLooks(game)["floor"]);
+                Assert.Equal("ab", (string)ServerLooks(game)["floorUnlk"]);
+                Assert.Equal(gems - 20, (long)game.server.User["gems"]);
+                Assert.Equal(100L, (long)game.server.User["gold"]);
             }
         }
     }
