@@ -376,7 +376,27 @@ namespace GameServer
                 string p = S(Get(c, "promotion"));
                 if (!string.IsNullOrEmpty(p)) Obj(User, "promotions")[p] = L(Get(Obj(User, "promotions"), p)) + 1;
             });
-            Register("ClaimTutorialPackage", (c, ev) => { Obj(User, "promotions")["tutorial"] = 1L; });
+            Register("ClaimTutorialPackage", (c, ev) =>
+            {
+                // the free starter package "tutorial", once (its row's flag: StarterPackageData.hasBeenConsumed): its gold, items
+                // ("<item>:<quality>,N;..."), modules (uids ";", in limbo) and gems, sent as the package's GemsChangeEvent (the claim popup)
+                var row = Row("starterPackages", "tutorial");
+                long flag = L(Get(row, "flag"));
+                if (row == null || (L(Get(Obj(User, "flags"), "flag" + (flag / 32 + 1))) & (1L << (int)(flag % 32))) != 0) { Refuse(ev, "no tutorial package to claim"); return; }
+                SetBit("flags", D("flag", flag), ev);
+                if (L(Get(row, "gold")) > 0) Gold(L(Get(row, "gold")), ev);
+                foreach (var entry in (S(Get(row, "items")) ?? "").Split(';').Select(x => x.Split(',')).Where(x => x.Length == 2))
+                    AddItem(entry[0].Split(':')[0], entry[0].Contains(':') ? L(entry[0].Split(':')[1]) : 0L, L(entry[1]), ev);
+                var mods = List(User, "modules");
+                foreach (var module in (S(Get(row, "modules")) ?? "").Split(';').Where(x => x != "").Select(x => Row("modules", x)).Where(x => x != null))
+                {
+                    var mod = D("id", NewId("m", x => Find(mods, "id", x) != null), "family", S(Get(module, "family")), "level", Math.Max(1, L(Get(module, "level"))),
+                        "inLimbo", true, "x", 0L, "y", 0L, "o", 0L);
+                    mods.Add(mod);
+                    ev.Add(Ev("InstallModuleEvent", D("module", mod, "tryPlace", false)));
+                }
+                Gems(L(Get(row, "gems")), ev, "", "tutorial");
+            });
             Register("InitializeUA", (c, ev) => { User["uaAssigned"] = true; });
             Register("UpdateAdvertiserId", (c, ev) => { User["advId"] = S(Get(c, "advId")) ?? ""; });
             Register("CreateWatchId", (c, ev) =>
