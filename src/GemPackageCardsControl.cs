@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Bellanor
 {
 	/// <summary>
 	/// The list of gem package cards of the gem shop, filtered by GemPackagesControl.Mode
-	/// (Gems: plain gem packages, Packs: packages with a content description, Featured: packages with a priority).
+	/// (Gems: plain gem packages, Packs: packages with a content description and the starter packages on offer,
+	/// Featured: packages with a priority).
 	/// </summary>
 	public class GemPackageCardsControl : Control
 	{
@@ -38,6 +40,11 @@ namespace Bellanor
 				{
 					items.Add(data);
 				}
+			}
+			if (mode == GemPackagesControl.Mode.All || mode == GemPackagesControl.Mode.Packs)
+			{
+				// the starter packages still on offer (GemPackagesControl.OnObjectSelected takes them too)
+				items.AddRange(Game.instance.data.starterPackages.Values.Where(x => x.isValid && x.isValidTarget).Cast<object>());
 			}
 			listView.SwapData(items, true);
 		}

@@ -17,6 +17,7 @@ namespace Bellanor.Tests.Jobs
 		const string Navigation = "ViewManager/LayoutWorkshop/ViewNavigation/";
 		const string Fullscreen = "WindowManager/stacksManager/fullscreenStack/stack/";
 		const string Popup = "WindowManager/stacksManager/popupStack/stack/";
+		const string GemShop = Fullscreen + "GemPackagesControl/CardsListHalfControl/";
 
 		static int FreePort()
 		{
@@ -217,8 +218,10 @@ namespace Bellanor.Tests.Jobs
 
 		// P35: a player of level 10 whose starter offer is over and who never bought gems is offered the first-gems bonus
 		// once after sign-in (the server is told it was seen: SeenPromotion); its button opens the gem shop.
+		// P34: there a gem package's card asks the payment (unpaid: nothing given); in the packs the free tutorial package's
+		// card is claimed (ClaimTutorialPackage): the card is gone, its contents arrive, shown when the start-up ends.
 		[Fact]
-		public void FirstGemsOfferIsShownOnceAfterSignIn()
+		public void FirstGemsOfferOpensTheGemShopWhereACardBuysNothingAndTheTutorialPackageIsClaimed()
 		{
 			Play(user =>
 			{
@@ -232,6 +235,58 @@ namespace Bellanor.Tests.Jobs
 				Host.Frames(10);
 				Press(Popup + "Package_firstGems(Clone)/showButton");
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("GemPackagesControl"), 120), Host.Tree());
+
+				long gems = Game.instance.user.Gems, gold = Game.instance.user.Gold, chests = Game.instance.user.FindInventoryItemByUid("chest_wood").Q;
+				int requests = XGSDK2.instance.payRequests.Count;
+				Press(GemShop + "cardsPanel/GemPackageCardsControl/listView/Content/gemsmallCard/selectionButton");
+				Assert.Contains("body \"锦鲤活动火热进行。快来参与吧！\"", Host.Tree());
+				Press(Popup + "AlertPopupControl/positiveButton");
+				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
+
+				Press(GemShop + "contextPanel/GemPackageFiltersControl/toggleGroup/toggles/packs");
+				Assert.Contains("packageName \"Tutorial pack\"", Host.Tree());
+				Press(GemShop + "cardsPanel/GemPackageCardsControl/listView/Content/tutorialCard/selectionButton");
+				Assert.DoesNotContain("tutorialCard", Host.Tree());
+				Assert.True(Host.RunUntil(() => Game.instance.user.Gold == gold + 500, 300), "the package's gold did not arrive");
+				Press(GemShop + "contextPanel/GemPackageFiltersControl/toggleGroup/toggles/packs"); // listed again: claimed, it is not
+				Assert.DoesNotContain("tutorialCard", Host.Tree());
+				Assert.Contains("gemlargeCard", Host.Tree());
+				Press(GemShop + "exitButton");
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("topText \"Tutorial claim gems received\""), 300), Host.Tree());
+				Press(Popup + "EventPopupControl/positiveButton1");
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				Assert.Equal(gems + 50, (long)Game.instance.user.Gems);
+				Assert.Equal(chests + 1, (long)Game.instance.user.FindInventoryItemByUid("chest_wood").Q);
+				Assert.Contains(Game.instance.user.Modules, m => m.Family == "rackall" && m.inLimbo);
+				Assert.True(Game.instance.data.starterPackages["tutorial"].hasBeenConsumed);
+				Assert.Equal(gems + 50, (long)server.User["gems"]);
+				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
+			});
+		}
+
+		// P34 rule: a starter package other than the tutorial's needs the carpenter (tutorial hire_worker): without it its card
+		// shows the missing-tutorial popup and asks no payment.
+		[Fact]
+		public void StarterPackageWithoutTheCarpenterShowsTheMissingTutorial()
+		{
+			Play(user =>
+			{
+				user["whatsNew"] = new List<object> { News("Gems for you") };
+				// no carpenter hired yet: the hire_worker tutorial (index 4) is not done
+				((Dictionary<string, object>)((List<object>)user["employees"])[1])["uid"] = null;
+				((Dictionary<string, object>)user["tutorials"])["flag1"] = -1L & ~(1L << 4);
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("title \"Gems for you\""), 600), Host.Tree());
+				Host.Frames(10);
+				Press(Fullscreen + "PromotionsControl/listView/Content/PromotionControl/PromotionTemplatePatchNotes(Clone)/actionButton");
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("GemPackagesBannerControl"), 120), Host.Tree());
+				int requests = XGSDK2.instance.payRequests.Count;
+				Press(GemShop + "contextPanel/GemPackageFiltersControl/toggleGroup/toggles/packs");
+				Press(GemShop + "cardsPanel/GemPackageCardsControl/listView/Content/starterCard/selectionButton");
+				Assert.True(Host.Tree().Contains("title \"Missing tutorial\""), Host.Tree());
+				Assert.DoesNotContain("锦鲤活动火热进行", Host.Tree());
+				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
 			});
 		}
 
