@@ -75,6 +75,8 @@ namespace Bellanor.Tests
 				game.Click(Detail + "pvpPowersButton");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroPvpSkillControl1"), 60), game.Tree());
 				game.Frames(2);
+				// the third power is locked (story 2): it names the story quest that unlocks it (theor03)
+				Assert.Contains("unlockLevel \"Complete character mission III\"", game.Tree());
 				game.Click(Detail + "pvpPowersList/Content/DetailHeroPvpSkillControl1/selectionButton");
 
 				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
