@@ -173,8 +173,8 @@ namespace GameServer
             {
                 var e = Find(List(User, "employees"), "uid", Get(c, "worker"));
                 if (e == null) { Refuse(ev, "no such employee"); return; }
-                e["uid"] = "";
-                ev.Add(Ev("EmployeeUpdateEvent", D("index", L(e["index"]), "uid", "")));
+                e["uid"] = null; // an empty slot (as the starting user's)
+                ev.Add(Ev("EmployeeUpdateEvent", D("index", L(e["index"]), "uid", null)));
             });
             Register("SetWorkerDisciplines", (c, ev) =>
             {
