@@ -157,8 +157,12 @@ namespace Bellanor.Tests
                 Press(game, Popup + "AlertPopupControl/positiveButton");
 
                 Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.Employees[0].Uid), 200), game.Tree());
-                Assert.Equal("", (string)ServerEmployee(game, 0)["uid"]);
+                Assert.Null(ServerEmployee(game, 0)["uid"]);
                 Assert.Equal("carpenter", (string)game.user.Employees[1].Uid);
+                // the blacksmith walks out of the shop's world
+                ViewShop shop = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop;
+                Assert.True(game.RunUntil(() => shop.FindWorkerAi("blacksmith") == null, 900), "the blacksmith is still in the shop");
+                Assert.NotNull(shop.FindWorkerAi("carpenter"));
             }
         }
             // P17: the furniture screen's banner "upgrade shop", then the detail's gold price expand the shop.
@@ -178,6 +182,8 @@ namespace Bellanor.Tests
                 Assert.True(game.user.Gold < gold);
                 Assert.Equal(level + 1, (long)game.server.User["sLevel"]);
                 Assert.Equal(game.user.Gold, (long)game.server.User["gold"]);
+                // the shop's floor is rebuilt one tile wider and deeper (5x5 from 4x4)
+                Assert.NotNull(UnityEngine.GameObject.Find("tile_4_4"));
             }
         }
         const string ModuleCards = Fullscreen + "ModuleControl/CardsListHalfControl/cardsPanel/ModuleCardsControl/listView/Content/";
@@ -353,6 +359,8 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_2")["level"] == 2L, 200), game.Tree());
                 Assert.Equal(2L, (long)game.user.FindModuleById("module_2").Level);
                 Assert.True(string.IsNullOrEmpty((string)((Dictionary<string, object>)game.server.User["mUpgrade"])["type"]));
+                // the module shows its level-up effect
+                Assert.NotNull(bench.GetComponentInChildren<UnityEngine.ParticleSystemRenderer>());
             }
         }
 

@@ -217,6 +217,7 @@ namespace Bellanor.Tests.Jobs
 				game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "" || System.DateTime.UtcNow > deadline, 100000);
 				Assert.True((string)ServerVisitor(game, 0)["uid"] == "", "the server stand-in still has the customer");
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer did not leave the game's shop");
+				Assert.NotNull(Visitor("theor")); // he walks out to the street
 				Assert.True(game.RunUntil(() => Visitor("theor") == null, 900), "the customer is still in the shop's world");
 			}
 		}
