@@ -345,13 +345,24 @@ namespace GameServer
             });
             Register("UpdateShopkeeperCustomizations", (c, ev) =>
             {
+                // each change: {uid, useGems, gemsPrediction} equips a part or colour (a locked one that costs is paid in gems and
+                // unlocked), {family} takes a part off
                 var sk = Obj(User, "shopkeeper");
-                var changes = Get(c, "customizations");
-                if (changes is Dictionary<string, object> dict)
-                    foreach (var kv in dict) sk[kv.Key] = kv.Value;
-                else
-                    foreach (Dictionary<string, object> d in (changes as List<object> ?? new List<object>()).OfType<Dictionary<string, object>>())
-                        foreach (var kv in d) sk[kv.Key] = kv.Value;
+                var unlocks = sk.TryGetValue("unlocks", out var u) && u is List<object> ul ? ul : (List<object>)(sk["unlocks"] = new List<object>());
+                foreach (var d in (Get(c, "customizations") as List<object> ?? new List<object>()).OfType<Dictionary<string, object>>())
+                {
+                    string uid = S(Get(d, "uid"));
+                    if (uid == null) { sk[S(Get(d, "family")) ?? ""] = ""; continue; }
+                    var row = Row("shopkeeperCustomizationsData", uid);
+                    if (row == null) { Refuse(ev, "no customization " + uid); break; }
+                    long cost = L(Get(row, "cost"));
+                    if (cost > 0 && !unlocks.Contains(uid))
+                    {
+                        if (!B(Get(d, "useGems")) || !Gems(-cost, ev)) { Refuse(ev, "cannot pay the customization " + uid); break; }
+                        unlocks.Add(uid);
+                    }
+                    sk[S(Get(row, "family"))] = uid;
+                }
                 ev.Add(Ev("ShopkeeperUpdateEvent", sk));
             });
             Register("ChangeShopkeeperGender", (c, ev) =>
