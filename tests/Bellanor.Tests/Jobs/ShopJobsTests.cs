@@ -51,22 +51,70 @@ namespace Bellanor.Tests
             }
         }
 
-        // P19: the player's card, "customize", then the other gender's button changes the shopkeeper's gender.
+        // P19: the player's card, "customize"; the hair filter's paid colour and the face filter's paid face, bought with gems
+        // (the gems button, then its confirmation) and saved: the shop's shopkeeper wears them. Then the other gender's button.
         [Fact]
-        public void ShopkeeperGenderIsChanged()
+        public void ShopkeeperLooksAndGenderAreChanged()
         {
             using (var game = GameSession.InShop())
             {
+                const string Avatar = Fullscreen + "AvatarControl/";
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600), "the start-up popups did not end\n" + game.Tree());
                 string before = game.user.Shopkeeper.gender.value;
+                long gems = game.user.Gems;
 
                 Press(game, TopPanel + "buttonPlayer");
                 Press(game, Fullscreen + "DetailShopkeeperControl/skCustomizationsControl/customizeButton");
-                Press(game, Fullscreen + "AvatarControl/" + (before == "f" ? "maleButton" : "femaleButton"));
+                Press(game, Avatar + "filters/toggleGroup/toggles/filter_hair");
+                Press(game, Avatar + "cardsList/listView/Content/AvatarCardControl#1/selectionButton"); // the cards go by cost: #1 costs gems
+                Press(game, Avatar + "filters/toggleGroup/toggles/filter_face");
+                Press(game, Avatar + "cardsList/listView/Content/AvatarCardControl#1/selectionButton");
+                Press(game, Avatar + "applyChangesGemsButton");
+                Press(game, Avatar + "applyChangesGemsButton");
 
+                Assert.True(game.RunUntil(() => game.user.Shopkeeper.face == "face_f02", 200), game.Tree());
+                Assert.Equal("color_hair_f02", game.user.Shopkeeper.color_hair);
+                var sk = (Dictionary<string, object>)game.server.User["shopkeeper"];
+                Assert.Equal("face_f02", sk["face"]);
+                Assert.Equal("color_hair_f02", sk["color_hair"]);
+                Assert.Equal(new object[] { "face_f02", "color_hair_f02" }, ((List<object>)sk["unlocks"]).OrderByDescending(x => x));
+                Assert.Equal(gems - 20, (long)game.server.User["gems"]);
+                Assert.True(game.RunUntil(() => game.user.Gems == gems - 20, 300), "gems shown: " + game.user.Gems);
+                var face = UnityEngine.Object.FindObjectOfType<ShopKeeperAI>().GetComponentInChildren<ShopkeeperPartsContainer>().transform.Find("face");
+                Assert.True(game.RunUntil(() => face.childCount == 1 && face.GetChild(0).name == "face_f02_f(Clone)", 100), game.Tree());
+
+                Press(game, Avatar + (before == "f" ? "maleButton" : "femaleButton"));
                 Assert.True(game.RunUntil(() => game.user.Shopkeeper.gender.value != before, 200), game.Tree());
                 Assert.Equal(game.user.Shopkeeper.gender.value, ServerGender(game));
             }
         }
+
+        // P19 rule: a paid part the player has too few gems for is not bought: the gems button asks for gems; nothing is saved.
+        [Fact]
+        public void ShopkeeperPartWithTooFewGemsIsNotSaved()
+        {
+            using (var game = GameSession.InShop())
+            {
+                const string Avatar = Fullscreen + "AvatarControl/";
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600), "the start-up popups did not end\n" + game.Tree());
+                game.server.User["gems"] = 5L;
+                game.server.Push("GemsChangeEvent", new Dictionary<string, object> { { "gems", 5L }, { "package", "" }, { "platform", "" } });
+                Assert.True(game.RunUntil(() => game.user.Gems == 5, 100));
+
+                Press(game, TopPanel + "buttonPlayer");
+                Press(game, Fullscreen + "DetailShopkeeperControl/skCustomizationsControl/customizeButton");
+                Press(game, Avatar + "filters/toggleGroup/toggles/filter_face");
+                Press(game, Avatar + "cardsList/listView/Content/AvatarCardControl#1/selectionButton");
+                Press(game, Avatar + "applyChangesGemsButton");
+
+                Assert.Contains("title \"Not enough gems\"", game.Tree());
+                game.Frames(60);
+                Assert.Equal("face_f01", game.user.Shopkeeper.face);
+                Assert.Equal("face_f01", ((Dictionary<string, object>)game.server.User["shopkeeper"])["face"]);
+                Assert.Equal(5L, (long)game.server.User["gems"]);
+            }
+        }
+
             // P06 rules: a slot above the player's level has no gold price to press; it is bought with gems.
         [Fact]
         public void WorkerSlotAboveThePlayersLevelIsBoughtOnlyWithGems()
