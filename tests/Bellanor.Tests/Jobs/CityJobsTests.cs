@@ -46,6 +46,10 @@ namespace Bellanor.Tests
             {
                 JoinRivermoor(game);
                 Assert.Contains("building_sawmill", game.Tree());
+                // the sawmill's name stands over the building on the map
+                var label = UnityEngine.Object.FindObjectsOfType<ImprovementNameControl>().First(n => n.building.name == "building_sawmill");
+                Assert.Equal(label.building.buildingInstance.namePosition.x, label.improvementName.transform.position.x, 3);
+                Assert.Equal(label.building.buildingInstance.namePosition.y, label.improvementName.transform.position.y, 3);
 
                 PressBuilding(game, "sawmill");
                 Assert.Contains("buildingNameTxt \"Sawmill\"", game.Tree());
@@ -470,6 +474,8 @@ namespace Bellanor.Tests
                 var cards = UnityEngine.Object.FindObjectOfType<CityEditorCardsControl>().listView;
                 Assert.Equal(new[] { "statue01", "fountain01" }, cards.Items.Cast<CityCustomizationData>().Select(c => c.uid));
                 Assert.Contains("coinCostText \"100\"", game.Tree());
+                // each card shows its boost's kind: the statue's quest boost, the fountain's upgrade
+                Assert.Equal(new[] { "icon_adventure", "icon_upgrade" }, UnityEngine.Object.FindObjectsOfType<CityEditorCardControl>().Select(c => c.typeIcon.requestedImageName).OrderBy(n => n));
 
                 // the town filter keeps the town hall's
                 game.Click(Editor + "filters/toggleGroup/filter_town");
