@@ -129,6 +129,9 @@ namespace Bellanor.Tests
 				GoToPvP(game);
 				game.Click(PvPHud + "leagueImageButton");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("playerHonor \"" + (long)game.user.PvPElo + "\""), 60), game.Tree());
+				// the streak rewards of the honour level's coins (1 to 3 wins), and the ranks listed by tiers of 8
+				Assert.Contains("reward3 \"4\"", game.Tree());
+				Assert.Contains("tierRequiredElo \"1800+\"", game.Tree());
 
 				game.Click(Popups + "PvPRankingsControl/infoButton");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("PvpSeasonRankingControl"), 120), game.Tree());

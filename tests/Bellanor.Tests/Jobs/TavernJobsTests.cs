@@ -292,8 +292,8 @@ namespace Bellanor.Tests
 				game.Hold(GameSession.PathOf(card));
 				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
 				game.Frames(2);
-				// the slot's button is named after its slot, or after what it holds once that changed
-				game.Click(Fullscreen + "DetailHeroControl/equipmentsContent/DetailHeroEquipmentControl0/" + (game.Tree().Contains("Equipshortsword [button]") ? "Equipshortsword" : "EquipButtonwp"));
+				// the slot shows the broken sword: its button is named after what it holds
+				game.Click(Fullscreen + "DetailHeroControl/equipmentsContent/DetailHeroEquipmentControl0/Equipshortsword");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Broken items top\""), 60), game.Tree());
 				long gems = (long)game.server.User["gems"];
 				game.Frames(2);
