@@ -9,6 +9,13 @@ namespace Bellanor
 	{
 		public PvPGround ground;
 		public RectTransform uiPanel;
+		public PvPCamera pvpCamera;
+
+		void Awake()
+		{
+			// the ground moves the arena's camera (setup, search, battle) from its first state on
+			ground.pvpCamera = pvpCamera;
+		}
 
 		public void ActivateUI(bool value)
 		{
