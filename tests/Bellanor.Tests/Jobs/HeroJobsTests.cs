@@ -98,6 +98,10 @@ namespace Bellanor.Tests
 				game.Click(Navigation + "pvp");
 				Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StatePvP>() && Game.instance.views.IsIdle(), 300), game.Tree());
 				game.Frames(2);
+				// the ground places five attackers and five defenders; the team's first hero stands on the first attacker spot
+				PvPHero[] spots = UnityEngine.Object.FindObjectsOfType<PvPHero>();
+				Assert.Equal(10, spots.Length);
+				Assert.Contains(spots, h => h.heroType == PvPHero.HeroType.Attacker && h.index == 0 && h.hero != null && (string)h.hero.Uid == "theor");
 
 				long searches = (long)game.server.User["pvpSrch"];
 				game.Click(PvPHud + "rankedFreeMatchButton");
