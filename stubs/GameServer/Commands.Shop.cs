@@ -346,13 +346,13 @@ namespace GameServer
             Register("UpdateShopkeeperCustomizations", (c, ev) =>
             {
                 // each change: {uid, useGems, gemsPrediction} equips a part or colour (a locked one that costs is paid in gems and
-                // unlocked), {family} takes a part off
+                // unlocked), {family} takes a part off (none is null, as the client reads a hat)
                 var sk = Obj(User, "shopkeeper");
                 var unlocks = sk.TryGetValue("unlocks", out var u) && u is List<object> ul ? ul : (List<object>)(sk["unlocks"] = new List<object>());
                 foreach (var d in (Get(c, "customizations") as List<object> ?? new List<object>()).OfType<Dictionary<string, object>>())
                 {
                     string uid = S(Get(d, "uid"));
-                    if (uid == null) { sk[S(Get(d, "family")) ?? ""] = ""; continue; }
+                    if (uid == null) { sk[S(Get(d, "family")) ?? ""] = null; continue; }
                     var row = Row("shopkeeperCustomizationsData", uid);
                     if (row == null) { Refuse(ev, "no customization " + uid); break; }
                     long cost = L(Get(row, "cost"));
