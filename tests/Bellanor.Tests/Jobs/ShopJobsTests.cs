@@ -80,8 +80,9 @@ namespace Bellanor.Tests
                 Assert.Equal(new object[] { "face_f02", "color_hair_f02" }, ((List<object>)sk["unlocks"]).OrderByDescending(x => x));
                 Assert.Equal(gems - 20, (long)game.server.User["gems"]);
                 Assert.True(game.RunUntil(() => game.user.Gems == gems - 20, 300), "gems shown: " + game.user.Gems);
-                var face = UnityEngine.Object.FindObjectOfType<ShopKeeperAI>().GetComponentInChildren<ShopkeeperPartsContainer>().transform.Find("face");
-                Assert.True(game.RunUntil(() => face.childCount == 1 && face.GetChild(0).name == "face_f02_f(Clone)", 100), game.Tree());
+                // the shop's shopkeeper wears it (its front view: the back one shows no face)
+                var front = UnityEngine.Object.FindObjectOfType<ShopKeeperAI>().GetComponentsInChildren<ShopkeeperPartsContainer>(true).First(c => !c.isBack);
+                Assert.True(game.RunUntil(() => front.transform.Find("face").childCount == 1 && front.transform.Find("face").GetChild(0).name == "face_f02_f(Clone)", 100), game.Tree());
 
                 Press(game, Avatar + (before == "f" ? "maleButton" : "femaleButton"));
                 Assert.True(game.RunUntil(() => game.user.Shopkeeper.gender.value != before, 200), game.Tree());
