@@ -218,16 +218,27 @@ namespace GameServer
                 bool casual = B(Get(c, "isCasual"));
                 var target = Get(User, casual ? "pvpTrgtC" : "pvpTrgt") as Dictionary<string, object>;
                 if (target == null || string.IsNullOrEmpty(S(Get(target, "id")))) { Refuse(ev, "no target"); return; }
-                long mine = List(User, "pvpTeam").OfType<Dictionary<string, object>>().Select(m => Hero(S(Get(m, "uid")))).Where(h => h != null).Sum(h => L(Get(h, "level")) + L(Get(h, "pvpPwr")));
-                long theirs = List(target, "pvpTeam").OfType<Dictionary<string, object>>().Sum(h => L(Get(h, "level")) + L(Get(h, "pvpPwr")));
-                bool won = mine >= theirs;
+                // a plain battle log: slot by slot, the attacker wins its duel when its power (level + PvP power) beats the defender's
+                var mine = List(User, "pvpTeam").OfType<Dictionary<string, object>>().OrderBy(m => L(Get(m, "index"))).Select(m => Hero(S(Get(m, "uid")))).ToList();
+                var theirs = List(target, "pvpTeam").OfType<Dictionary<string, object>>().ToList();
+                var log = new List<object> { D("event", "BeginEvent", "data", D()) };
+                int duels = Math.Min(mine.Count, theirs.Count), wins = 0;
+                for (int i = 0; i < duels; i++)
+                {
+                    long att = L(Get(mine[i], "level")) + L(Get(mine[i], "pvpPwr")), def = L(Get(theirs[i], "level")) + L(Get(theirs[i], "pvpPwr"));
+                    if (att > def) wins++;
+                    log.Add(D("event", "PrepareAttackEvent", "data", D("index", (long)i)));
+                    log.Add(D("event", "AttackEvent", "data", D("index", (long)i, "success", att > def)));
+                }
+                bool won = wins * 2 > duels;
                 long delta = casual ? 0 : (won ? 10 : -10);
                 long elo = Math.Max(0, L(Get(User, "pvpElo")) + delta);
                 User["pvpElo"] = elo;
                 User[won ? "pvpWins" : "pvpLosses"] = L(Get(User, won ? "pvpWins" : "pvpLosses")) + 1;
                 User["pvpStrk"] = won ? L(Get(User, "pvpStrk")) + 1 : 0L;
-                ev.Add(Ev("PvpAttackResultEvent", D("events", new List<object> {
-                    D("event", "fightOver", "data", D("winner", won ? 0L : 1L, "power", mine, "targetPower", theirs)) })));
+                log.Add(D("event", "EndEvent", "data", D("winner", won ? 0L : 1L)));
+                log.Add(D("event", "fightOver", "data", D("winner", won ? 0L : 1L)));
+                ev.Add(Ev("PvpAttackResultEvent", D("events", log, "eloDelta", delta)));
                 ev.Add(Ev("PvpEloChangeEvent", D("elo", elo, "wins", L(Get(User, "pvpWins")), "losses", L(Get(User, "pvpLosses")), "delta", delta)));
             });
             Register("PvpPurchaseRun", (c, ev) =>
