@@ -920,6 +920,8 @@ namespace Bellanor
 							view.PlayAnimation(view._heroType == PvPHero.HeroType.Attacker ? "idle" : "injured", OnAnimationComplete);
 							break;
 						case FightStance.PreAttack:
+						case FightStance.Success:
+						case FightStance.Miss:
 						case FightStance.End:
 							_isAnimCompleted = true;
 							break;
