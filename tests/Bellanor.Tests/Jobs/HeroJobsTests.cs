@@ -111,6 +111,14 @@ namespace Bellanor.Tests
 				game.Click(PvPHud + "startFightButton");
 				long serverElo = 0;
 				Assert.True(game.RunUntil(() => (serverElo = (long)game.server.User["pvpElo"]) != elo && (long)game.user.PvPElo == serverElo, 300), game.Tree());
+				// the fight plays from the battle log (the ground's Fight mode) to the result popup: victory or defeat
+				PvPGround ground = UnityEngine.Object.FindObjectOfType<PvPGround>();
+				Assert.True(game.RunUntil(() => ground.mode == PvPGround.Mode.Fight, 60), game.Tree());
+				Assert.True(game.RunUntil(() => game.Tree().Contains("PvPResultPopupControl"), 3000), game.Tree());
+				Assert.Contains("title \"" + Game.instance.text.GetText(serverElo > elo ? "pvp_victory" : "pvp_defeat") + "\"", game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "PvPResultPopupControl/continueButton");
+				Assert.True(game.RunUntil(() => !game.Tree().Contains("PvPResultPopupControl") && ground.mode == PvPGround.Mode.Idle, 300), game.Tree());
 				Assert.True(game.RunUntil(() => game.Tree().Contains("trophiesAmount \"" + serverElo + "\""), 120), game.Tree());
 			}
 		}
