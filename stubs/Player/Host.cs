@@ -451,11 +451,12 @@ namespace Player
             point = Vector3.zero;
             GameObject go = Find(path);
             Collider2D collider = go != null && go.activeInHierarchy ? go.GetComponent<Collider2D>() : null;
-            if (collider == null || !collider.enabled || IsoCamera() == null)
+            Camera camera = IsoCamera();
+            if (collider == null || !collider.enabled || camera == null)
             {
                 return false;
             }
-            point = IsoCamera().WorldToScreenPoint(collider.bounds.center);
+            point = camera.WorldToScreenPoint(collider.bounds.center);
             point.z = 0f;
             return OnScreen(point);
         }

@@ -172,11 +172,25 @@ namespace Bellanor.Tests
         }
 
         // Another player (Cira, of Highgate) invites the player: the server pushes the player's invitations.
-        static void InvitedToHighgate(GameSession game)
+        // Invited to Highgate, the player opens the city finder's invitations tab.
+        static void OpenInvitationToHighgate(GameSession game)
         {
             game.server.User["invitations"] = new List<object> { "c2:Highgate:Cira:1765000000" };
             game.server.Push("UpdateCityInvitationsEvent", new Dictionary<string, object> { { "invitations", new List<object> { "c2:Highgate:Cira:1765000000" } } });
             Assert.True(game.RunUntil(() => game.user.invitations.Count == 1, 100));
+            OpenCityFinder(game);
+            game.Click(Finder + "invitationTabButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("acceptButton"), 100), game.Tree());
+            game.Frames(2);
+        }
+
+        // The invitation's accept button, then the confirmation popup's.
+        static void AcceptInvitation(GameSession game)
+        {
+            game.Click(Invitation + "acceptButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("AlertPopupControl"), 100), game.Tree());
+            game.Frames(2);
+            game.Click(Popup + "positiveButton");
         }
 
         const string Popup = "WindowManager/stacksManager/popupStack/stack/AlertPopupControl/";
@@ -187,15 +201,8 @@ namespace Bellanor.Tests
         {
             using (var game = GameSession.InShop())
             {
-                InvitedToHighgate(game);
-                OpenCityFinder(game);
-                game.Click(Finder + "invitationTabButton");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("acceptButton"), 100), game.Tree());
-                game.Frames(2);
-                game.Click(Invitation + "acceptButton");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("AlertPopupControl"), 100), game.Tree());
-                game.Frames(2);
-                game.Click(Popup + "positiveButton");
+                OpenInvitationToHighgate(game);
+                AcceptInvitation(game);
                 Assert.True(game.RunUntil(() => game.user.City.name == "Highgate", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
                 game.Frames(5);
 
@@ -211,11 +218,7 @@ namespace Bellanor.Tests
         {
             using (var game = GameSession.InShop())
             {
-                InvitedToHighgate(game);
-                OpenCityFinder(game);
-                game.Click(Finder + "invitationTabButton");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("acceptButton"), 100), game.Tree());
-                game.Frames(2);
+                OpenInvitationToHighgate(game);
                 game.Click(Invitation + "refuseButton");
                 Assert.True(game.RunUntil(() => game.user.invitations.Count == 0, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
                 game.Frames(5);
@@ -227,10 +230,7 @@ namespace Bellanor.Tests
                 game.server.Push("UpdateCityInvitationsEvent", new Dictionary<string, object> { { "invitations", new List<object> { "c2:Highgate:Cira:1765000000" } } });
                 Assert.True(game.RunUntil(() => game.Tree().Contains("acceptButton"), 100), game.Tree());
                 game.Frames(2);
-                game.Click(Invitation + "acceptButton");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("AlertPopupControl"), 100), game.Tree());
-                game.Frames(2);
-                game.Click(Popup + "positiveButton");
+                AcceptInvitation(game);
                 Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("city_invite_invalid_or_expired")), 200));
                 game.Frames(5);
                 Assert.Contains("\"Error city invite invalid or expired\"", game.Tree());

@@ -15,7 +15,7 @@ namespace Bellanor.Tests
 		const string Popups = "WindowManager/stacksManager/popupStack/stack/";
 		const string PvPHud = "ViewManager/LayoutPvP/ViewPvPHud/hudPanel/PvPHudControl/";
 
-		static void GoToTavern(GameSession game)
+		internal static void GoToTavern(GameSession game)
 		{
 			// the player looks at the shop until the start's own popups are through (StartUpManager): until then the game
 			// keeps gem changes and the season's end for that sequence instead of applying and showing them
@@ -24,13 +24,13 @@ namespace Bellanor.Tests
 			Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
 		}
 
-		static void OpenHeroes(GameSession game)
+		internal static void OpenHeroes(GameSession game)
 		{
 			game.Click(Navigation + "buttonsLayout/heroes");
 			Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
 		}
 
-		static Dictionary<string, object> ServerHero(GameSession game, string uid)
+		internal static Dictionary<string, object> ServerHero(GameSession game, string uid)
 		{
 			return ((List<object>)game.server.User["customers"]).Cast<Dictionary<string, object>>().First(h => (string)h["uid"] == uid);
 		}
@@ -66,10 +66,7 @@ namespace Bellanor.Tests
 				OpenHeroes(game);
 				Assert.Equal(2L, (long)ServerHero(game, "theor")["pvpPwr"]);
 
-				// the player holds the hero's card (a long press), which opens its detail
-				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
-				game.Hold(GameSession.PathOf(card));
-				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
+				HoldTheorCard(game);
 				Assert.Contains("heroName \"Theor\"", game.Tree());
 
 				game.Click(Detail + "pvpPowersButton");
@@ -195,7 +192,12 @@ namespace Bellanor.Tests
 		{
 			GoToTavern(game);
 			OpenHeroes(game);
-			// the player holds the hero's card (a long press), which opens its detail
+			HoldTheorCard(game);
+		}
+
+		// In the heroes list, the player holds Theor's card (a long press), which opens its detail.
+		internal static void HoldTheorCard(GameSession game)
+		{
 			HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
 			game.Hold(GameSession.PathOf(card));
 			Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());

@@ -209,6 +209,17 @@ namespace Bellanor.Tests
             game.Frames(5);
         }
 
+        // The trade house's "create request" for a longsword: its detail shows, and the price it asks is returned.
+        static long OpenLongswordRequest(GameSession game)
+        {
+            OpenTradeHouse(game);
+            game.Click(Detail + "creationPanel/creationRequestButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
+            game.Click(Cards + "longswordCard/selectionButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
+            return long.Parse(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().amount.text.Replace(",", ""));
+        }
+
         static TradeConfirmation OpenFirstOf(GameSession game, string tab)
         {
             OpenTradeHouse(game);
@@ -302,12 +313,7 @@ namespace Bellanor.Tests
         {
             using (var game = GameSession.InShop())
             {
-                OpenTradeHouse(game);
-                game.Click(Detail + "creationPanel/creationRequestButton");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
-                game.Click(Cards + "longswordCard/selectionButton");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
-                long price = long.Parse(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().amount.text.Replace(",", ""));
+                long price = OpenLongswordRequest(game);
 
                 // the request's gold is held by the server from the player's gold
                 game.Click(Detail + "detailPanel/createButton");
@@ -481,12 +487,7 @@ namespace Bellanor.Tests
         {
             using (var game = GameSession.InShop())
             {
-                OpenTradeHouse(game);
-                game.Click(Detail + "creationPanel/creationRequestButton");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("longswordCard"), 100), game.Tree());
-                game.Click(Cards + "longswordCard/selectionButton");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Create request\""), 100), game.Tree());
-                long price = long.Parse(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().amount.text.Replace(",", ""));
+                long price = OpenLongswordRequest(game);
 
                 // the player's gold falls below the price before the request is made
                 SetMoney(game, price - 1, 100);

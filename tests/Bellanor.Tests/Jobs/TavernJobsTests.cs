@@ -2,33 +2,19 @@ using System.Collections.Generic;
 using System.Linq;
 using Bellanor;
 using Xunit;
+using static Bellanor.Tests.HeroJobsTests;
 
 namespace Bellanor.Tests
 {
 	// Issue 12: recruit a hero, send heroes on a quest, repair after a quest (P07, P09, P10).
 	public class TavernJobsTests
 	{
-		const string TavernButton = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton";
 		const string Description = "WindowManager/stacksManager/fullscreenStack/stack/HeroDescriptionControl/";
 		const string Npcs = "ViewManager/LayoutTavern/ViewTavern/WorldRoot/NPCsRoot/";
 		const string Slot0 = "ViewManager/LayoutTavern/ViewTavernHud/contentPanel/TavernHudControl/QuestSlotsControl/content/QuestSlotControl0/button";
 		const string Fullscreen = "WindowManager/stacksManager/fullscreenStack/stack/";
 		const string Quest = Fullscreen + "QuestControl/";
 		const string Popups = "WindowManager/stacksManager/popupStack/stack/";
-
-		static void GoToTavern(GameSession game)
-		{
-			// the player looks at the shop until the start's own popups are through (StartUpManager): until then the game
-			// keeps gem changes and the season's end for that sequence instead of applying and showing them
-			Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 300), game.Tree());
-			game.Click(TavernButton);
-			Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
-		}
-
-		static Dictionary<string, object> ServerHero(GameSession game, string uid)
-		{
-			return ((List<object>)game.server.User["customers"]).Cast<Dictionary<string, object>>().First(h => (string)h["uid"] == uid);
-		}
 
 		// the tavern's world spawns the heroes the tavern offers as recruits walking in; the player taps one and its
 		// description opens with a recruit button priced from its data
@@ -198,13 +184,8 @@ namespace Bellanor.Tests
 		static void EquipTheorWithAShortSword(GameSession game)
 		{
 			GoToTavern(game);
-			game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
-			Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
-			// the player holds the hero's card (a long press), which opens its detail
-			HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
-			game.Hold(GameSession.PathOf(card));
-			Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
-			game.Frames(2);
+			OpenHeroes(game);
+			HoldTheorCard(game);
 			game.Click(Fullscreen + "DetailHeroControl/equipmentsContent/DetailHeroEquipmentControl0/EquipButtonwp");
 			Assert.True(game.RunUntil(() => game.Tree().Contains("shortswordCard"), 60), game.Tree());
 			game.Frames(2);
@@ -257,10 +238,8 @@ namespace Bellanor.Tests
 
 				// P08: back from the quest the hero rests; its detail heals it for gems (ResetHeroCooldown), pressed twice to confirm
 				Assert.False(theor.IsReady);
-				game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
-				Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
-				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
-				game.Hold(GameSession.PathOf(card));
+				OpenHeroes(game);
+				HoldTheorCard(game);
 				Assert.True(game.RunUntil(() => game.Tree().Contains("healButton [button]"), 60), game.Tree());
 				gems = (long)game.server.User["gems"];
 				game.Frames(2);
@@ -286,12 +265,8 @@ namespace Bellanor.Tests
 				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
 				Assert.True(game.RunUntil(() => (bool)theor.Weapon.broken, 60));
 
-				game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/buttonsLayout/heroes");
-				Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 120), game.Tree());
-				HeroCardControl card = UnityEngine.Object.FindObjectsOfType<HeroCardControl>().First(c => c.name == "theorCard");
-				game.Hold(GameSession.PathOf(card));
-				Assert.True(game.RunUntil(() => game.Tree().Contains("DetailHeroControl"), 60), game.Tree());
-				game.Frames(2);
+				OpenHeroes(game);
+				HoldTheorCard(game);
 				// the slot shows the broken sword: its button is named after what it holds
 				game.Click(Fullscreen + "DetailHeroControl/equipmentsContent/DetailHeroEquipmentControl0/Equipshortsword");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Broken items top\""), 60), game.Tree());
