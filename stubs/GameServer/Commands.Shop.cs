@@ -40,13 +40,15 @@ namespace GameServer
                 long now = Now, end = now + CraftTimeMs(uid);
                 slot["uid"] = uid;
                 slot["type"] = "item";
-                slot["quality"] = 0L;
+                slot["quality"] = CraftQuality(uid);
                 slot["begin"] = now;
                 slot["end"] = end;
                 slot["pausedAt"] = 0L;
                 slot["uAuto"] = B(Get(c, "useAuto"));
                 Item(uid, true)["lastCraft"] = now;
                 ev.Add(Ev("SlotCraftEvent", D("index", L(slot["index"]), "type", "item", "uid", uid, "begin", now, "end", end, "secondsCompletedIn", Remaining(end))));
+                // the slot's quality, which the client reads from the slot (SlotCraftEvent carries none)
+                ev.Add(Ev("SlotUpdateEvent", D("index", L(slot["index"]), "quality", L(slot["quality"]))));
             });
             Register("StoreItem", (c, ev) =>
             {
@@ -60,9 +62,11 @@ namespace GameServer
                 item["canCraft"] = true;
                 lastStored[L(slot["index"])] = new KeyValuePair<string, long>(uid, quality);
                 ClearSlot(slot);
-                ev.Add(Ev("StoreItemEvent", D("inventoryItem", item)));
+                // the exceptional quality's popup is the client's own (CraftingSlotControl queues its CraftHighQualityEvent)
+                ev.Add(Ev("StoreItemEvent", D("inventoryItem", Copy(item))));
                 ev.Add(Ev("SlotUpdateEvent", SlotState(slot)));
-                if (quality > 0) ev.Add(Ev("CraftHighQualityEvent", D("uid", uid, "qual", quality, "slot", L(slot["index"]))));
+                ItemLevelUp(item, ev);
+                DailyProgress("ci", uid, quality, ev);
                 Xp(CraftXp(uid), ev);
             });
             Register("UpgradeLastStoredItem", (c, ev) =>
@@ -189,7 +193,13 @@ namespace GameServer
             Register("OpenChest", (c, ev) => OpenLoot(c, ev, "OpenChestEvent"));
             Register("OpenBag", (c, ev) => OpenLoot(c, ev, "OpenBagEvent"));
             Register("GetChestChances", (c, ev) =>
-                ev.Add(Ev("GetChestChancesEvent", D("content", LootTable(S(Get(c, "itemUid"))).Select(x => (object)Copy((Dictionary<string, object>)x)).ToList()))));
+            {
+                // each row's chance (its weight over the table's), which the client shows as "w" (DetailLootDropRowControl)
+                var table = LootTable(S(Get(c, "itemUid"))).ToList();
+                double total = table.Sum(r => Math.Max(0, F(Get(r, "w") ?? 1L)));
+                var content = table.Select(r => { var row = Copy(r); row["w"] = total > 0 ? Math.Max(0, F(Get(r, "w") ?? 1L)) / total : 0.0; return (object)row; }).ToList();
+                ev.Add(Ev("GetChestChancesEvent", D("content", content)));
+            });
 
             // ---- resources
             Register("StoreResource", (c, ev) =>
@@ -463,19 +473,25 @@ namespace GameServer
             });
             Register("SpinRoulette", (c, ev) =>
             {
+                // a spin paid with gems costs the player's level's price plus the consecutive-spin increase (RouletteControl);
+                // the prize is drawn by weight from the wheel the client shows (RouletteWheel); each spin moves the streak,
+                // the consecutive spins and the wheel's seed
                 var r = Obj(User, "roulette");
                 if (B(Get(c, "useGems"))) { if (!Gems(-SpinGems(), ev)) { Refuse(ev, "not enough gems"); return; } }
-                else if (L(Get(r, "spins")) <= 0) { Refuse(ev, "no spin left"); return; }
-                else r["spins"] = L(Get(r, "spins")) - 1;
-                var prize = Pick(List(World, "roulette"));
-                string type = S(Get(prize, "type")) ?? "gold", uid = S(Get(prize, "uid")) ?? "";
-                long qty = Math.Max(1, L(Get(prize, "qty"))), qual = L(Get(prize, "qual"));
+                else if (L(Get(r, "spins")) > 0) r["spins"] = L(Get(r, "spins")) - 1;
+                else if (L(Get(r, "rSpins")) > 0) r["rSpins"] = L(Get(r, "rSpins")) - 1;
+                else { Refuse(ev, "no spin left"); return; }
+                var prize = Pick(RouletteWheel().Cast<object>());
+                string type = S(Get(prize, "type")), uid = S(Get(prize, "uid"));
+                long qty = L(Get(prize, "qty")), qual = L(Get(prize, "qual"));
                 ev.Add(Ev("SpinRouletteEvent", D("type", type, "uid", uid, "qty", qty, "qual", qual)));
-                Give(type, uid, qty, qual, ev);
                 r["cSpins"] = L(Get(r, "cSpins")) + 1;
+                r["streak"] = L(Get(r, "streak")) + 1;
+                r["seed"] = (long)random.Next(1, int.MaxValue);
                 r["last"] = Now;
+                Give(type, uid, qty, qual, ev);
                 ev.Add(Ev("UpdateRouletteEvent", D("spins", L(Get(r, "spins")), "cSpins", L(r["cSpins"]), "last", L(r["last"]),
-                    "streak", L(Get(r, "streak")), "rSpins", L(Get(r, "rSpins")), "seed", L(Get(r, "seed")), "secondsNextIn", L(Get(r, "secondsNextIn")))));
+                    "streak", L(r["streak"]), "rSpins", L(Get(r, "rSpins")), "seed", L(r["seed"]), "secondsNextIn", L(Get(r, "secondsNextIn")))));
             });
 
             // ---- visitors (selling)
@@ -504,6 +520,7 @@ namespace GameServer
                             var item = Item(req, false);
                             item["sold"] = L(Get(item, "sold")) + 1;
                             Gold(VisitorSellPrice(v), ev);
+                            DailyProgress("si", req, q, ev);
                             Xp(SellXp(req), ev);
                             VisitorLeaves(v, ev);
                             return;
@@ -592,6 +609,22 @@ namespace GameServer
         }
 
         // ---------------------------------------------------------------- shared pieces of the shop commands
+
+        /// <summary>An item crafted its next level's count (the item row's l&lt;n&gt;, at most level 5): its level rises and
+        /// ItemLevelUpEvent brings the new item (the client shows the unlock of the level it had before); a quality unlock raises
+        /// its minimum quality, a recipe unlock makes that recipe craftable.</summary>
+        void ItemLevelUp(Dictionary<string, object> item, List<object> ev)
+        {
+            string uid = S(item["uid"]);
+            long level = L(Get(item, "level"));
+            if (level >= 5 || ItemLevelCount(uid, level + 1) <= 0 || L(Get(item, "crafted")) < ItemLevelCount(uid, level + 1)) return;
+            item["level"] = level + 1;
+            string bonus = ItemLevelBonus(uid, level + 1);
+            if (bonus.StartsWith("quality+")) item["minQuality"] = L(Get(item, "minQuality")) + L(bonus.Substring(8));
+            ev.Add(Ev("ItemLevelUpEvent", D("inventoryItem", Copy(item))));
+            var recipe = Row("items", bonus) != null ? Item(bonus, true) : null;
+            if (recipe != null && !B(Get(recipe, "canCraft"))) Give("recipe", bonus, 1, 0, ev);
+        }
 
         void FinishModuleUpgrade(Dictionary<string, object> mu, List<object> ev)
         {
@@ -751,6 +784,10 @@ namespace GameServer
                     CompleteFusion(f, ev);
                     Push(ev);
                 }
+                var daily = new List<object>();
+                DailyGems(daily);
+                if (DailyGoalDay()) daily.Add(Ev("DailyGoalUpdateEvent", Copy(Obj(User, "daily"))));
+                if (daily.Count > 0) Push(daily);
                 if (VisitorEverySeconds <= 0 || Now < nextVisitorAt) return;
                 nextVisitorAt = Now + VisitorEverySeconds * 1000L;
                 var free = visitors.FirstOrDefault(v => !B(Get(v, "locked")) && string.IsNullOrEmpty(S(Get(v, "uid"))));
@@ -782,25 +819,69 @@ namespace GameServer
             Push("VisitorEnterEvent", Copy(visitor));
         }
 
-        /// <summary>A day's share of the gems bought through the daily bonus (dGems) is paid and pushed as DailyGemsEvent
-        /// (the client adds the gems itself when it shows them: PopupUtils.DailyGemsPopup).</summary>
-        public void DailyGems(long gems)
+        const long DayMs = 86400000L;
+
+        /// <summary>A day's share of the gems bought through the daily bonus (dGems, paid out until dGemsCompletedIn ends) is paid
+        /// once a day (the first at sign-in) as DailyGemsEvent; the client adds the gems itself when it shows them (PopupUtils.DailyGemsPopup).</summary>
+        void DailyGems(List<object> ev)
         {
-            lock (gate)
-            {
-                gems = Math.Min(gems, L(Get(User, "dGems")));
-                User["dGems"] = L(Get(User, "dGems")) - gems;
-                User["gems"] = L(Get(User, "gems")) + gems;
-            }
-            Push("DailyGemsEvent", D("gems", gems));
+            long left = L(Get(User, "dGems"));
+            if (!User.ContainsKey("dGemsEnd")) User["dGemsEnd"] = Now + L(Get(User, "dGemsCompletedIn")) * 1000;
+            if (left <= 0 || (User.ContainsKey("dGemsLast") && Now - L(User["dGemsLast"]) < DayMs)) return;
+            long days = Math.Max(1, (L(User["dGemsEnd"]) - Now + DayMs - 1) / DayMs);
+            long gems = left / days;
+            User["dGemsLast"] = Now;
+            User["dGems"] = left - gems;
+            User["gems"] = L(Get(User, "gems")) + gems;
+            User["dGemsCompletedIn"] = Remaining(L(User["dGemsEnd"]));
+            ev.Add(Ev("DailyGemsEvent", D("gems", gems)));
         }
 
-        /// <summary>The daily goal changes (a new goal, progress, or done: uid ""): kept in the user and pushed as DailyGoalUpdateEvent.</summary>
-        public void DailyGoalUpdate(Dictionary<string, object> daily)
+        /// <summary>The daily goal's day: a goal holds a day from its start; after it a new goal of the dailygoals table comes
+        /// (the streak of goals done goes on only when the last was done). True when a new goal came.</summary>
+        bool DailyGoalDay()
         {
-            lock (gate)
-                foreach (var kv in daily) Obj(User, "daily")[kv.Key] = kv.Value;
-            Push("DailyGoalUpdateEvent", Copy(daily));
+            var daily = Obj(User, "daily");
+            if (L(Get(daily, "start")) <= 0) daily["start"] = Now + L(Get(daily, "secondsEndsIn")) * 1000 - DayMs;
+            bool renew = Now >= L(daily["start"]) + DayMs;
+            if (renew)
+            {
+                var goals = (Get(facts, "dailygoals") as Dictionary<string, object> ?? new Dictionary<string, object>()).ToList();
+                var craftable = List(User, "inventory").OfType<Dictionary<string, object>>().Where(i => B(Get(i, "canCraft"))).Select(i => S(i["uid"])).ToList();
+                if (!string.IsNullOrEmpty(S(Get(daily, "uid")))) daily["streak"] = 0L;
+                if (goals.Count > 0 && craftable.Count > 0)
+                {
+                    var goal = goals[random.Next(goals.Count)];
+                    // the row's type in the client's codes (DailyGoal.TYPE_*)
+                    string type = S(Get(goal.Value as Dictionary<string, object>, "type"));
+                    daily["uid"] = goal.Key;
+                    daily["type"] = type == "craft" ? "ci" : type == "sell" ? "si" : type;
+                    daily["what"] = craftable[random.Next(craftable.Count)];
+                    daily["quan"] = Math.Max(1, L(Get(daily, "quan")));
+                    daily["ext"] = 0L;
+                    daily["curr"] = 0L;
+                }
+                daily["start"] = Now;
+            }
+            daily["secondsEndsIn"] = Remaining(L(daily["start"]) + DayMs);
+            return renew;
+        }
+
+        /// <summary>The daily goal's action was done (type "ci" a craft stored, "si" a sale) with this item: the goal moves; reached,
+        /// it is done (uid ""), the streak grows and its fragment (bpf) is given, with the mystery bag each seventh day (PopupUtils.DailyFragmentPopup).</summary>
+        void DailyProgress(string type, string item, long quality, List<object> ev)
+        {
+            var daily = Obj(User, "daily");
+            if (string.IsNullOrEmpty(S(Get(daily, "uid"))) || S(Get(daily, "type")) != type || S(Get(daily, "what")) != item || quality < L(Get(daily, "ext"))) return;
+            daily["curr"] = L(Get(daily, "curr")) + 1;
+            daily["secondsEndsIn"] = Remaining(L(Get(daily, "start")) + DayMs);
+            if (L(daily["curr"]) < L(Get(daily, "quan"))) { ev.Add(Ev("DailyGoalUpdateEvent", D("curr", L(daily["curr"])))); return; }
+            daily["uid"] = "";
+            daily["streak"] = L(Get(daily, "streak")) + 1;
+            Give("bpf", "bpf", 1, 0, ev);
+            long level = L(Get(User, "level"));
+            if (L(daily["streak"]) % 7 == 0) AddItem(level > 34 ? "bag_wondrous" : level > 24 ? "bag_mysterious" : "bag_treasure", 0, 1, ev);
+            ev.Add(Ev("DailyGoalUpdateEvent", Copy(daily)));
         }
     }
 }

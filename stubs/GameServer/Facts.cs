@@ -191,6 +191,122 @@ namespace GameServer
         long HeroXpForLevel(long level) { return L(Get(Level("heroLevels", level), "xp") ?? 100L * level); }
         long QuestTimeMs(string quest) { return Math.Max(Constant("minimumQuestTimeSeconds", 10), L(Get(Row("quests", quest), "duration") ?? 60L)) * 1000; }
         long QuestXp(string quest) { return 10L * Math.Max(1, L(Get(Row("quests", quest), "difficulty"))); }
-        long SpinGems() { return L(Get(Level("rouletteLevels", 0), "priceSpin") ?? 10L); }
+        long FameGems(long level) { return L(Get(Level("fameLevels", level - 1), "gems")); }
+
+        // ---- roulette: the player's level's row (the last for higher levels), as the client's Roulette.LevelData
+        Dictionary<string, object> RouletteLevel()
+        {
+            var rows = Get(facts, "rouletteLevels") as List<object> ?? new List<object>();
+            return Level("rouletteLevels", Math.Min(Math.Max(1, L(Get(User, "level"))) - 1, rows.Count - 1));
+        }
+
+        /// <summary>A spin's price in gems: the level's priceSpin plus rouletteConsecutivePriceIncrease a consecutive spin (RouletteControl.UpdateButton).</summary>
+        long SpinGems()
+        {
+            return L(Get(RouletteLevel(), "priceSpin") ?? 10L) + L(Get(Obj(User, "roulette"), "cSpins")) * Constant("rouletteConsecutivePriceIncrease", 0);
+        }
+
+        /// <summary>The wheel's items {type, uid, qty, qual, w} as the client builds them from the level's row, the streaks reached
+        /// and the roulette's seed (Roulette.Items / PrepareItem, RouletteLevelData.BuildItem, RouletteStreaks, PRNG).</summary>
+        List<Dictionary<string, object>> RouletteWheel()
+        {
+            var level = RouletteLevel();
+            var r = Obj(User, "roulette");
+            // the streaks reached
+            long spinQ = 0, itemMinQ = 1, itemMaxQ = 1, itemMinQual = 0, itemMaxQual = 0, siMinQ = 1, siMaxQ = 1, gemsAdd = 0, keyQ = 1, bpfQ = 1;
+            float goldMult = 1;
+            foreach (Dictionary<string, object> st in (Get(facts, "rouletteStreaks") as List<object> ?? new List<object>()).OfType<Dictionary<string, object>>())
+            {
+                if (L(Get(st, "streak")) > L(Get(r, "streak"))) break;
+                string effect = S(Get(st, "effect")) ?? "";
+                var vars = effect.Split('-');
+                long min = L(vars[0]), max = vars.Length > 1 ? L(vars[1]) : min;
+                switch (S(Get(st, "type")))
+                {
+                    case "spin_quantity": spinQ = L(effect); break;
+                    case "gold_mult": goldMult = (float)F(effect); break;
+                    case "item_quantity": itemMinQ = min; itemMaxQ = max; break;
+                    case "item_quality": itemMinQual = min; itemMaxQual = max; break;
+                    case "si_quantity": siMinQ = min; siMaxQ = max; break;
+                    case "gems_add": gemsAdd += L(effect); break;
+                    case "key_quantity": keyQ = L(effect); break;
+                    case "bpf_quantity": bpfQ = L(effect); break;
+                }
+            }
+            // the items a wheel may hold: rare below 3, by level then uid (StaticData.RouletteItems)
+            var all = (Get(facts, "items") as Dictionary<string, object> ?? new Dictionary<string, object>())
+                .Where(kv => L(Get(kv.Value as Dictionary<string, object>, "rare")) < 3)
+                .Select(kv => new { uid = kv.Key, type = S(Get(kv.Value as Dictionary<string, object>, "type")), level = L(Get(kv.Value as Dictionary<string, object>, "level")) })
+                .ToList();
+            all.Sort((a, b) => a.level != b.level ? a.level.CompareTo(b.level) : a.uid.CompareTo(b.uid));
+            long baseItem = L(Get(level, "item"));
+            var prng = new Prng(L(Get(r, "seed")));
+            var wheel = new List<Dictionary<string, object>>();
+            for (int i = 1; i <= 12; i++)
+            {
+                string str = S(Get(level, "roulette" + i)) ?? "", name = str;
+                float mult = 1;
+                long add = 0;
+                if (str.IndexOf('*') >= 0) { name = str.Split('*')[0]; mult = (float)F(str.Split('*')[1]); }
+                else if (str.IndexOf('-') >= 0) { name = str.Split('-')[0]; add = -L(str.Split('-')[1]); }
+                else if (str.IndexOf('+') > 0) { name = str.Split('+')[0]; add = L(str.Split('+')[1]); }
+                string uid = null;
+                long qty = 0, qual = 0;
+                Func<bool, List<string>> range = si => all.Where(x => (x.type == "si") == si && (si || x.type != "ch")
+                    && (add >= 0 ? x.level >= baseItem && x.level <= baseItem + add : x.level <= baseItem && x.level >= baseItem + add)).Select(x => x.uid).ToList();
+                switch (name)
+                {
+                    case "gems": qty = L(Get(level, "gems")) + add + gemsAdd; break;
+                    case "gold": qty = Convert.ToInt64(L(Get(level, "gold")) * mult * goldMult); break;
+                    case "item":
+                        var items = range(false);
+                        uid = items[(int)prng.NextRange(0, items.Count - 1)];
+                        qty = prng.NextRange(itemMinQ, itemMaxQ);
+                        qual = prng.NextRange(itemMinQual, itemMaxQual);
+                        if (qual == 5) qty = 1;
+                        else if (qual == 4) qty = Math.Min(2, qty);
+                        break;
+                    case "key": uid = S(Get(level, "key")); qty = keyQ; break;
+                    case "si":
+                        var sigils = range(true);
+                        uid = sigils[(int)prng.NextRange(0, sigils.Count - 1)];
+                        qty = prng.NextRange(siMinQ, siMaxQ);
+                        break;
+                    case "spin": qty = add + spinQ; break;
+                    case "bpf": qty = add + bpfQ; break;
+                    default: continue;
+                }
+                wheel.Add(D("type", name, "uid", uid, "qty", qty, "qual", qual, "w", L(Get(level, "w" + i))));
+            }
+            return wheel;
+        }
+
+        /// <summary>The client's seeded numbers (its PRNG: Park-Miller), so that the server draws the wheel the client shows.</summary>
+        class Prng
+        {
+            const long Modulus = 2147483647, Multiplier = 16807;
+            long seed;
+            public Prng(long s) { seed = s % Modulus; if (seed < 0) seed += Modulus; if (seed == 0) seed = 1; }
+            public long NextRange(long min, long max)
+            {
+                if (max <= min) return min;
+                seed = seed * Multiplier % Modulus;
+                long result = min + (long)((seed - 1) / (double)(Modulus - 1) * (max - min + 1));
+                return result > max ? max : result;
+            }
+        }
+
+        // ---- item mastery: the item row's l<n> is the count of crafts that reaches level n, l<n>B what it unlocks
+        long ItemLevelCount(string item, long level) { return L(Get(Row("items", item), "l" + level)); }
+        string ItemLevelBonus(string item, long level) { return S(Get(Row("items", item), "l" + level + "B")) ?? ""; }
+
+        /// <summary>A craft's quality: the item's minimum quality, one better with world.json "exceptionalCraftChance" (default 0.1), at most 16.</summary>
+        long CraftQuality(string item)
+        {
+            long quality = L(Get(Item(item, false), "minQuality"));
+            object chance = Get(World, "exceptionalCraftChance");
+            if (quality < 16 && random.NextDouble() < (chance != null ? F(chance) : 0.1)) quality++;
+            return quality;
+        }
     }
 }

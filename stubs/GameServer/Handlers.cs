@@ -41,13 +41,16 @@ namespace GameServer
             RefreshTimers();
             foreach (Dictionary<string, object> item in List(User, "inventory").OfType<Dictionary<string, object>>()) ItemFacts(item);
             ComputeModifier();
+            DailyGoalDay();
             ev.Add(Ev("SignInEvent", D(
-                "user", User,
+                "user", Copy(User),
                 "modifier", Modifier,
                 "city", UserCity(),
                 "secretKey", S(Get(World, "secretKey")) ?? ("local-" + S(Get(User, "id"))),
                 "serverVersion", "0.0.00000",
                 "serverDevelopment", true)));
+            // the day's share of the daily gems comes after the user it is taken from
+            DailyGems(ev);
         }
 
         /// <summary>Recomputes the seconds-from-now keys of the user from the absolute times kept.</summary>
@@ -208,6 +211,10 @@ namespace GameServer
             User["xp"] = xp;
             User["level"] = level;
             ev.Add(Ev("XpChangeEvent", D("xp", xp, "level", level, "levelDelta", level - start)));
+            // each level reached gives its gems (fameLevels, which the level-up popup shows)
+            long gems = 0;
+            for (long l = start + 1; l <= level; l++) gems += FameGems(l);
+            Gems(gems, ev);
         }
 
         void Energy(long value, List<object> ev)

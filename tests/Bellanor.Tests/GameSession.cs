@@ -15,12 +15,13 @@ namespace Bellanor.Tests
     {
         public readonly GameServer.Server server;
 
-        GameSession(bool startServer)
+        GameSession(bool startServer, Action<GameServer.Server> prepare = null)
         {
             int port = FreePort();
             if (startServer)
             {
                 server = new GameServer.Server(port, null);
+                if (prepare != null) prepare(server);
                 server.Start();
             }
             Host.Start(new[] { "--server", "ws://127.0.0.1:" + port });
@@ -29,7 +30,13 @@ namespace Bellanor.Tests
         // Starts the game and signs in up to the shop.
         public static GameSession InShop()
         {
-            var session = new GameSession(true);
+            return InShop(null);
+        }
+
+        // Starts the game and signs in up to the shop, the server's starting user and world first made for the job by `prepare`.
+        public static GameSession InShop(Action<GameServer.Server> prepare)
+        {
+            var session = new GameSession(true, prepare);
             Assert.True(session.RunUntil(() => session.InShopNow, 3000), "the shop was not reached");
             return session;
         }

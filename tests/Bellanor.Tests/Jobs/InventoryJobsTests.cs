@@ -59,18 +59,18 @@ namespace Bellanor.Tests
             }
         }
 
+        // P02: in a world where every craft comes out one quality better (exceptionalCraftChance 1), the craft collected shows the
+        // exceptional popup once; its upgrade for gems makes it one better again, and OK ends it (it does not open again).
         [Fact]
         public void UpgradeTheLastStoredItemOfExceptionalQuality()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(server => server.World["exceptionalCraftChance"] = 1.0))
             {
                 long great = game.user.FindInventoryItemByUid("shortsword").Q1;
                 PressSlot(1);
                 game.Frames(10);
                 game.Click(Cards + "/shortswordCard/selectionButton");
-                Assert.True(game.RunUntil(() => (string)ServerSlot(game, 1)["type"] == "item", 120), game.Tree());
-                ServerSlot(game, 1)["quality"] = 1L; // the server's roll: this craft came out of a better quality
-                game.Frames(5);
+                Assert.True(game.RunUntil(() => (long)game.user.FindSlotByIndex(1).Quality == 1, 120), game.Tree());
                 PressSlot(1);
                 game.Frames(5);
                 game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsButton");
@@ -90,8 +90,55 @@ namespace Bellanor.Tests
                 Assert.Equal(gems - 1, (long)game.server.User["gems"]); // a Great level-1 item: 1 gem
                 Assert.True(game.RunUntil(() => Host.Find(Event + "/positiveButton1") != null && Host.Find(Event + "/positiveButton1").activeInHierarchy, 300), game.Tree());
                 game.Click(Event + "/positiveButton1"); // OK: the popup ends, the events after it are read
+                game.Frames(60);
+                Assert.DoesNotContain("EventPopupControl", game.Tree());
                 Assert.Equal(1L, (long)ServerItem(game, "shortsword")["q2"]);
                 Assert.Equal(great, (long)ServerItem(game, "shortsword")["q1"]);
+            }
+        }
+
+        // P03: the short sword's detail shows its mastery's progress (4 of the 5 crafts of its first level); the fifth craft
+        // collected raises its level: the level's unlock is shown (+25% price), and the detail counts toward the next level.
+        [Fact]
+        public void TheFifthCraftOfAnItemRaisesItsMastery()
+        {
+            using (var game = GameSession.InShop())
+            {
+                PressSlot(1);
+                game.Frames(10);
+                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
+                game.Frames(10);
+                game.Click(Cards + "/shortswordCard/selectionButton");
+                game.Frames(10);
+                Assert.Contains("itemProgressText \"4/5\"", game.Tree());
+                game.Click(Detail + "/exitButton");
+                game.Frames(10);
+                PressSlot(1);
+                game.Frames(10);
+                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/crafting");
+                game.Frames(10);
+                game.Click(Cards + "/shortswordCard/selectionButton");
+                Assert.True(game.RunUntil(() => (string)game.user.FindSlotByIndex(1).Type == "item", 120), game.Tree());
+                PressSlot(1);
+                game.Frames(5);
+                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsButton");
+                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).Done, 120));
+                game.Frames(30);
+                PressSlot(1);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("middleDescription \"+25%\""), 300), game.Tree());
+                Assert.Contains("topText \"Item level up price description\"", game.Tree());
+                game.Click(Event + "/positiveButton1");
+                Assert.True(game.RunUntil(() => (long)game.user.FindInventoryItemByUid("shortsword").Level == 1, 120), game.Tree());
+                Assert.Equal(1L, (long)ServerItem(game, "shortsword")["level"]);
+
+                PressSlot(1);
+                game.Frames(10);
+                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
+                game.Frames(10);
+                game.Click(Cards + "/shortswordCard/selectionButton");
+                game.Frames(10);
+                Assert.Contains("itemProgressText \"0/5\"", game.Tree());
             }
         }
 

@@ -18,6 +18,7 @@ namespace Bellanor.Tests.Jobs
 		const string Fullscreen = "WindowManager/stacksManager/fullscreenStack/stack/";
 		const string Popup = "WindowManager/stacksManager/popupStack/stack/";
 		const string GemShop = Fullscreen + "GemPackagesControl/CardsListHalfControl/";
+		const string CraftSlot = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content/CraftingSlotControl";
 
 		static int FreePort()
 		{
@@ -136,38 +137,46 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P36: the server pays a day's share of the gems bought through the daily bonus: the game shows it, the fountain
-		// holds what is left; a new daily goal comes in and the HUD's daily button shows it.
+		static Dictionary<string, object> Daily(Dictionary<string, object> user)
+		{
+			return (Dictionary<string, object>)user["daily"];
+		}
+
+		// P36: at sign-in the server pays the day's share of the gems bought through the daily bonus (300 over three days): the
+		// start-up shows it, the fountain holds what is left; the last goal's day is over, so a new daily goal comes, which the
+		// HUD's daily button shows.
 		[Fact]
 		public void DailyGemsAndDailyGoalArrive()
 		{
 			Play(user =>
 			{
 				user["dGems"] = 300L;
+				user["dGemsCompletedIn"] = 3 * 86400L;
 				user["level"] = 6L;
+				var daily = Daily(user);
+				daily["uid"] = ""; // yesterday's goal was done: a streak of two days
+				daily["streak"] = 2L;
+				daily["start"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 36 * 3600 * 1000L;
 			}, server =>
 			{
-				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
-				long gems = Game.instance.user.Gems;
-				server.DailyGems(100);
-				Assert.True(Host.RunUntil(() => Host.Tree().Contains("middleDescription \"x100\""), 300), Host.Tree());
-				Assert.Equal(200L, (long)Game.instance.user.dailyGems);
+				long gems = (long)server.User["gems"] - 100;
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("middleDescription \"x100\""), 600), Host.Tree());
 				Press(Popup + "EventPopupControl/positiveButton1");
-				Assert.True(Host.RunUntil(() => Game.instance.user.Gems == gems + 100, 300), "gems: " + Game.instance.user.Gems.value);
-				Assert.Equal(gems + 100, (long)server.User["gems"]);
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				Assert.Equal(gems + 100, (long)Game.instance.user.Gems);
+				Assert.Equal(200L, (long)Game.instance.user.dailyGems);
 				Assert.Equal(200L, (long)server.User["dGems"]);
 
-				server.DailyGoalUpdate(new Dictionary<string, object> { { "uid", "sell_items" }, { "type", "si" }, { "what", "shortsword" }, { "quan", 3L },
-					{ "ext", 0L }, { "curr", 1L }, { "streak", 2L }, { "secondsEndsIn", 3600L } });
-				Assert.True(Host.RunUntil(() => Game.instance.user.dailyGoal.uid == "sell_items", 300));
+				string goal = (string)Daily(server.User)["uid"];
+				Assert.False(string.IsNullOrEmpty(goal));
+				Assert.Equal(goal, Game.instance.user.dailyGoal.uid);
 				Press(Navigation + "dailyHud/button");
 				string tree = Host.Tree();
-				Assert.Contains("dailyGoalText \"[daily_sell_items]\"", tree); // the goal's text key (no text for it in the language file)
-				Assert.Contains("bottomTimer \"Next goal in <sprite=0> 59m", tree);
+				Assert.Contains("dailyGoalText \"[daily_" + goal + "]\"", tree); // the goal's text key (no text for it in the language file)
+				Assert.Contains("bottomTimer \"Next goal in <sprite=0> 23h", tree);
 				Assert.Equal(2, tree.Split('\n').Count(l => l.Trim() == "check")); // a login streak of two days: two days checked
 				Press(Popup + "DailyStreakPopupControl/collectButton");
 				Assert.True(NoWindow(), Host.Tree());
-				Assert.Equal("sell_items", (string)((Dictionary<string, object>)server.User["daily"])["uid"]);
 			});
 		}
 
@@ -351,33 +360,41 @@ namespace Bellanor.Tests.Jobs
 		}
 
 		// P36 rules: the day's share that empties the fountain shows the fountain empty and offers its package again;
-		// a daily goal done (no goal uid) shows the fragment popup.
+		// the daily goal (craft a knife) moves as the player crafts one: done, it shows the fragment popup.
 		[Fact]
-		public void LastDailyGemsEmptyTheFountainAndADoneGoalShowsItsFragment()
+		public void LastDailyGemsEmptyTheFountainAndACraftDoesTheGoal()
 		{
 			Play(user =>
 			{
 				user["dGems"] = 100L;
 				user["level"] = 6L;
+				Daily(user)["what"] = "knife";
+				Daily(user)["quan"] = 1L;
 			}, server =>
 			{
-				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("middleDescription \"x100\""), 600), Host.Tree());
 				var fountain = UnityEngine.Object.FindObjectOfType<ShopFountain>();
-				server.DailyGems(100);
-				Assert.True(Host.RunUntil(() => Host.Tree().Contains("middleDescription \"x100\""), 300), Host.Tree());
 				Assert.True(fountain.visualEmpty.gameObject.activeSelf);
 				Assert.False(fountain.visualFull.gameObject.activeSelf);
 				Press(Popup + "EventPopupControl/positiveButton1");
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("Package_offer0(Clone)"), 300), Host.Tree());
 				Assert.Contains("alternativeBody", Host.Tree()); // the exclusive form of the offer
 				Press(Popup + "Package_offer0(Clone)/exitButton");
-				Assert.True(NoWindow(), Host.Tree());
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
 				Assert.Equal(0L, (long)server.User["dGems"]);
 
-				server.DailyGoalUpdate(new Dictionary<string, object> { { "uid", "" }, { "curr", 5L }, { "streak", 1L }, { "secondsEndsIn", 7200L } });
+				// the goal's knife crafted, sped up and collected
+				Press(CraftSlot + "#1/button");
+				Press(Fullscreen + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/knifeCard/selectionButton");
+				Assert.True(Host.RunUntil(() => (string)Game.instance.user.FindSlotByIndex(1).Type == "item", 120), Host.Tree());
+				Press(CraftSlot + "#1/button");
+				Press(Fullscreen + "AlertPopupControl/gemsButton");
+				Press(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
+				Assert.True(Host.RunUntil(() => Game.instance.user.FindSlotByIndex(1).Done, 120), Host.Tree());
+				Press(CraftSlot + "#1/button");
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("topText \"Fragment popup title\""), 300), Host.Tree());
 				Assert.Equal(1L, Game.instance.user.dailyGoal.streak);
-				Assert.Equal("", (string)((Dictionary<string, object>)server.User["daily"])["uid"]);
+				Assert.Equal("", (string)Daily(server.User)["uid"]);
 				Host.Frames(10);
 				Press(Popup + "EventPopupControl/positiveButton1");
 				Assert.True(NoWindow(), Host.Tree());
