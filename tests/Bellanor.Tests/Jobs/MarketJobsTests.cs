@@ -22,21 +22,42 @@ namespace Bellanor.Tests
             game.Frames(2);
         }
 
+        // P23: with no spin left and one spin already made, a spin costs the level's price and the consecutive increase (level 5:
+        // 30 + 2); bought with gems, the wheel stops on one of its own items, the server's prize; the streak and the
+        // consecutive spins move, and the next spin costs 2 more.
         [Fact]
-        public void SpinTheRouletteToItsEnd()
+        public void SpinTheRouletteWithGemsToItsEnd()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(server =>
+            {
+                var roulette = (Dictionary<string, object>)server.User["roulette"];
+                roulette["spins"] = 0L;
+                roulette["cSpins"] = 1L;
+            }))
             {
                 OpenRoulette(game);
                 var control = UnityEngine.Object.FindObjectOfType<RouletteControl>();
+                Assert.Equal("32", control.rollButtonGems.text);
+                var wheel = control.rouletteObjControl.items.Select(i => i.reward).Select(r => r.type + "," + r.uid + "," + r.quantity + "," + r.quality).ToList();
+                long gems = game.user.Gems;
                 game.Click(Roulette + "rollButton");
+                game.Frames(2);
+                game.Click(Roulette + "confirmControl/confirmButton");
                 // the wheel stops on the reward, shows it, and gives the exit back
                 Assert.True(game.RunUntil(() => control.exitButton.interactable && control.skipButton.gameObject.activeSelf, 900), game.Tree());
                 Assert.Contains(control.rewardWon.text, game.Tree());
-                Assert.False(string.IsNullOrEmpty(control.rewardWon.text));
+                var won = control.rouletteObjControl.items.Single(i => i.mode == RouletteItemControl.Mode.Won).reward;
+                Assert.Contains(won.type + "," + won.uid + "," + won.quantity + "," + won.quality, wheel);
+                Assert.Equal(gems - 32, (long)game.server.User["gems"]);
+                Assert.Equal(1L, (long)game.user.Roulette.Streak);
+                Assert.Equal(2L, (long)game.user.Roulette.ConsecutiveSpins);
+                game.Click(Roulette + "skipButton");
+                game.Click(Roulette + "skipButton");
+                Assert.True(game.RunUntil(() => control.rollButtonGems.text == "34", 300), control.rollButtonGems.text);
             }
         }
-            // The chest room is reached from the tavern's navigation bar.
+
+        // The chest room is reached from the tavern's navigation bar.
         static void OpenChestRoom(GameSession game)
         {
             game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
@@ -74,6 +95,8 @@ namespace Bellanor.Tests
                 Assert.Contains("{\"command\":\"GetChestChances\",\"itemUid\":\"chest_wood\"}", game.server.Frames().Select(f => f.Substring(2)));
                 Assert.Contains("DetailLootDropRateControl", game.Tree());
                 Assert.Contains("\"Wooden chest\"", game.Tree());
+                // the wooden chest holds the five items up to its level, one each: a chance of 20% each
+                Assert.Equal(5, game.Tree().Split('\n').Count(l => l.Trim() == "chanceText \"20.0%\""));
             }
         }
 

@@ -180,6 +180,34 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
+		// P38: a craft collected brings the xp that reaches the next level: the level-up popup promises the level's gems
+		// (fameLevels), and they are the player's.
+		[Fact]
+		public void ALevelReachedGivesItsGems()
+		{
+			Play(user => { user["xp"] = 3595L; }, server =>
+			{
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				Press(CraftSlot + "#1/button");
+				Press(Fullscreen + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/knifeCard/selectionButton");
+				Assert.True(Host.RunUntil(() => (string)Game.instance.user.FindSlotByIndex(1).Type == "item", 120), Host.Tree());
+				Press(CraftSlot + "#1/button");
+				Press(Fullscreen + "AlertPopupControl/gemsButton");
+				Press(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
+				Assert.True(Host.RunUntil(() => Game.instance.user.FindSlotByIndex(1).Done, 120), Host.Tree());
+				long gems = (long)server.User["gems"];
+				Press(CraftSlot + "#1/button"); // the knife's 8 xp: level 6
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("PlayerLevelUpPopupControl"), 120), Host.Tree());
+				Assert.Contains("gemsAmountText \"x1\"", Host.Tree());
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("OkButton [button]"), 300), Host.Tree());
+				Press(Fullscreen + "PlayerLevelUpPopupControl/OkButton");
+				Assert.True(Host.RunUntil(() => !Host.Tree().Contains("PlayerLevelUpPopupControl"), 120), Host.Tree());
+				Assert.Equal(6L, (long)Game.instance.user.Level);
+				Assert.Equal(gems + 1, (long)server.User["gems"]);
+				Assert.True(Host.RunUntil(() => Game.instance.user.Gems == gems + 1, 120), "gems: " + Game.instance.user.Gems.value);
+			});
+		}
+
 		// P39: the story NPC walks into the shop; the player presses her and talks to her; she leaves.
 		[Fact]
 		public void StoryNpcIsTalkedTo()
@@ -204,8 +232,10 @@ namespace Bellanor.Tests.Jobs
 		[Fact]
 		public void FountainOfferWithDailyGemsLeftIsConfirmedFirstAndGivesNothing()
 		{
-			Play(user => { user["dGems"] = 300L; }, server =>
+			Play(user => { user["dGems"] = 300L; user["dGemsCompletedIn"] = 3 * 86400L; }, server =>
 			{
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("middleDescription \"x100\""), 600), Host.Tree()); // today's share
+				Press(Popup + "EventPopupControl/positiveButton1");
 				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
 				long gems = Game.instance.user.Gems;
 				var fountain = UnityEngine.Object.FindObjectOfType<ShopFountain>();
@@ -220,8 +250,8 @@ namespace Bellanor.Tests.Jobs
 				Host.Frames(60);
 				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
 				Assert.Equal(gems, (long)Game.instance.user.Gems);
-				Assert.Equal(300L, (long)Game.instance.user.dailyGems);
-				Assert.Equal(300L, (long)server.User["dGems"]);
+				Assert.Equal(200L, (long)Game.instance.user.dailyGems);
+				Assert.Equal(200L, (long)server.User["dGems"]);
 			});
 		}
 

@@ -150,8 +150,7 @@ namespace Bellanor.Tests
                 var won = wheel.items.Single(i => i.mode == RouletteItemControl.Mode.Won).reward;
                 Assert.Contains("\"type\":\"" + won.type.ToString().ToLower() + "\"", game.server.Frames().Last(f => f.Contains("SpinRouletteEvent")));
 
-                // the stand-in's roulette gives 100 gold or 5 gems; the free spin is used up
-                Assert.True(game.user.Gold == 5100 || game.user.Gems == 105);
+                // the free spin is used up (the prize is one of the wheel's items: MarketJobsTests.SpinTheRouletteWithGemsToItsEnd)
                 var roulette = (Dictionary<string, object>)game.server.User["roulette"];
                 Assert.Equal(0L, (long)roulette["spins"]);
                 Assert.Equal(0L, (long)game.user.Roulette.TotalSpins);
