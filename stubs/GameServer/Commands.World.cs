@@ -19,11 +19,16 @@ namespace GameServer
             return Players().FirstOrDefault(p => S(Get(p, "id")) == idOrName || string.Equals(S(Get(p, "playername")), idOrName, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>The kept chat messages (World "chat") already sent to the player.</summary>
+        readonly HashSet<Dictionary<string, object>> chatSent = new HashSet<Dictionary<string, object>>();
+
         Dictionary<string, object> UserAsPlayer()
         {
             return D("id", S(Get(User, "id")) ?? "", "name", S(Get(User, "name")) ?? "", "playername", S(Get(User, "playername")) ?? "",
                 "level", L(Get(User, "level")), "xp", L(Get(User, "xp")), "vote", S(Get(User, "vote")) ?? "", "pvpElo", L(Get(User, "pvpElo")),
-                "shopkeeper", Obj(User, "shopkeeper"), "achStats", Obj(User, "achStats"), "signin", "", "signout", "",
+                "shopkeeper", Obj(User, "shopkeeper"), "achStats", Obj(User, "achStats"),
+                // the user is the one signed in now; it signed out last before (never, while no sign-out is kept)
+                "signin", DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"), "signout", S(Get(User, "signout")) ?? "1970-01-01T00:00:00Z",
                 "city", S(Get(User, "city")) ?? "", "pvpTeam", List(User, "pvpTeam"));
         }
 
@@ -33,6 +38,17 @@ namespace GameServer
                 "signin", S(Get(p, "signin")) ?? "", "signout", S(Get(p, "signout")) ?? "", "level", L(Get(p, "level")), "xp", L(Get(p, "xp")),
                 "vote", S(Get(p, "vote")) ?? "", "shopkeeper", Get(p, "shopkeeper") ?? new Dictionary<string, object>(),
                 "achStats", Get(p, "achStats") ?? new Dictionary<string, object>(), "pvpElo", L(Get(p, "pvpElo")));
+        }
+
+        /// <summary>The world as the server starts: a city's raid kept in seconds from the start ("pveStartIn", "pveEndIn") runs from now;
+        /// the user's city (the starting user's "city") lists the user among its members.</summary>
+        void StartWorld()
+        {
+            foreach (var city in Cities())
+                foreach (string k in new[] { "pveStart", "pveEnd" })
+                    if (city.ContainsKey(k + "In")) { city[k] = Now + L(city[k + "In"]) * 1000; city.Remove(k + "In"); }
+            var own = City(S(Get(User, "city")));
+            if (own != null && !List(own, "members").Any(m => S(m) == S(Get(User, "id")))) List(own, "members").Add(S(Get(User, "id")));
         }
 
         Dictionary<string, object> City(string id) { return string.IsNullOrEmpty(id) ? null : Cities().FirstOrDefault(c => S(Get(c, "_id")) == id); }
@@ -149,8 +165,9 @@ namespace GameServer
             Register("GetCities", (c, ev) =>
             {
                 string name = (S(Get(c, "name")) ?? "").ToLowerInvariant();
-                long minLevel = L(Get(c, "minLevel"));
-                var found = Cities().Where(x => (S(Get(x, "name")) ?? "").ToLowerInvariant().Contains(name) && L(Get(x, "minLevel")) <= Math.Max(minLevel, L(Get(User, "level"))))
+                // the cities asking at most the requested level (the player's own level when none is asked)
+                long minLevel = Get(c, "minLevel") != null ? L(c["minLevel"]) : L(Get(User, "level"));
+                var found = Cities().Where(x => (S(Get(x, "name")) ?? "").ToLowerInvariant().Contains(name) && L(Get(x, "minLevel")) <= minLevel)
                     .Select(x => { var v = CityView(x); v["_id"] = S(Get(x, "_id")); return (object)v; }).ToList();
                 ev.Add(Ev("GetCitiesEvent", D("candidates", found)));
             });
@@ -222,6 +239,9 @@ namespace GameServer
             {
                 User["vote"] = S(Get(c, "memberId")) ?? "";
                 ev.Add(Ev("VoteUpdateEvent", D("vote", User["vote"])));
+                // the members with their votes, which the cards count (City.VoteCount)
+                var city = City(S(Get(User, "city")));
+                if (city != null) ev.Add(Ev("UpdateCityMembersEvent", D("members", CityView(city)["members"])));
             });
             Register("SetCityMayorPick", (c, ev) => MayorSets("mayorPick", S(Get(c, "family")) ?? "", ev));
             Register("SetCityMinLevel", (c, ev) => MayorSets("minLevel", L(Get(c, "minLevel")), ev));
@@ -233,15 +253,28 @@ namespace GameServer
                 if (city == null) { Refuse(ev, "no city"); return; }
                 string imp = S(Get(c, "improvement")) ?? "";
                 long amount = L(Get(c, "amount"));
-                if (!Pay(c, amount, ev)) { Refuse(ev, "cannot pay the investment"); return; }
-                // the city keeps its investments and investors per building family (City.Investments, GetTopInvestors {family})
                 string family = S(Get(Row("improvements", imp), "family")) ?? imp;
+                // the mayor's pick costs the amount less the discount (constant cityMayorPickDiscount), as DetailBuildingControl shows it
+                long price = amount;
+                var pay = c;
+                if (S(Get(city, "mayorPick")) == family)
+                {
+                    price = (long)Math.Round(amount * (1 - Ratio("cityMayorPickDiscount", 0)), MidpointRounding.AwayFromZero);
+                    pay = D("useGems", B(Get(c, "useGems")), "gemsPrediction", (long)Math.Ceiling(price / 1000.0));
+                }
+                if (!Pay(pay, price, ev)) { Refuse(ev, "cannot pay the investment"); return; }
+                // the city keeps its investments and investors per building family (City.Investments, GetTopInvestors {family})
                 var inv = Obj(city, "investments");
                 inv[family] = L(Get(inv, family)) + amount;
                 var mine = Obj(Obj(city, "investors"), family);
                 mine[S(Get(User, "id"))] = L(Get(mine, S(Get(User, "id")))) + amount;
+                // each level of the family the investments reached is one of the city's improvements
+                var improvements = List(city, "improvements");
+                foreach (var row in Improvements().Where(kv => S(Get(kv.Value, "family")) == family && L(Get(kv.Value, "amount")) <= L(inv[family])).OrderBy(kv => L(Get(kv.Value, "level"))))
+                    if (!improvements.Contains(row.Key)) improvements.Add(row.Key);
                 ev.Add(Ev("CityInvestmentEvent", D("improvement", imp, "amount", amount, "total", L(inv[family]))));
-                ev.Add(Ev("UpdateCityEvent", D("investments", inv)));
+                ev.Add(Ev("UpdateCityEvent", D("investments", inv, "improvements", improvements)));
+                SendModifier(ev);
             });
             Register("GetTopInvestors", (c, ev) =>
             {
@@ -265,7 +298,7 @@ namespace GameServer
                 else if (reward[0] != "") AddItem(reward[0], 0, quantity, ev);
             });
             // ---- chat over the game connection: ChatMessage {text, target} -> ChatEvent to the sender (and kept in the world);
-            // ChatUpdate -> the population of the world (0) and city (1) channels
+            // ChatUpdate -> the kept messages not sent yet, and the population of the world (0) and city (1) channels
             Register("ChatMessage", (c, ev) =>
             {
                 long target = L(Get(c, "target"));
@@ -274,6 +307,7 @@ namespace GameServer
                     "text", S(Get(c, "text")) ?? "", "cityId", target == 1 ? S(Get(User, "city")) ?? "" : "",
                     "level", L(Get(User, "level")), "pvpRank", L(Get(User, "pvpRank")), "time", Now);
                 List(World, "chat").Add(msg);
+                chatSent.Add(msg);
                 ev.Add(Ev("ChatEvent", Copy(msg)));
             });
             // ReportChatMessage {senderId, senderName, text} (ChatReportPopupControl): the report is kept in the world's "reports"
@@ -283,6 +317,13 @@ namespace GameServer
             Register("ChatUpdate", (c, ev) =>
             {
                 var city = City(S(Get(User, "city")));
+                // the kept messages of the player's channels (world, and its city's) it was not sent yet, oldest first
+                foreach (var msg in List(World, "chat").OfType<Dictionary<string, object>>().Where(m => !chatSent.Contains(m)).ToList())
+                    if (L(Get(msg, "target")) == 0 || (city != null && L(Get(msg, "target")) == 1 && S(Get(msg, "cityId")) == S(Get(city, "_id"))))
+                    {
+                        chatSent.Add(msg);
+                        ev.Add(Ev("ChatEvent", Copy(msg)));
+                    }
                 ev.Add(Ev("ChatChannelEvent", D("type", 0L, "pop", (long)Players().Count() + 1)));
                 ev.Add(Ev("ChatChannelEvent", D("type", 1L, "pop", city != null ? (long)List(city, "members").Count : 0L)));
             });
@@ -417,13 +458,13 @@ namespace GameServer
             {
                 var p = Player(S(Get(c, "playername")));
                 if (p == null) { ev.Add(Ev("UpdateVisitingUser", D("isArchived", true))); return; }
-                // the visited shop: every key the user has (lists and objects empty, scalars zero), then the player's own
+                // the visited shop: every key the user has (lists and objects empty, scalars zero), then the player's own (its "shop": modules, level, customizations)
                 var data = new Dictionary<string, object>();
                 foreach (var kv in User)
                     data[kv.Key] = kv.Value is List<object> ? new List<object>() : kv.Value is Dictionary<string, object> ? new Dictionary<string, object>()
                         : kv.Value is string ? "" : kv.Value is bool ? (object)false : kv.Value is double ? (object)0.0 : 0L;
                 foreach (var kv in Member(p)) data[kv.Key] = kv.Value;
-                var shown = Get(p, "user") as Dictionary<string, object>;
+                var shown = Get(p, "shop") as Dictionary<string, object>;
                 if (shown != null) foreach (var kv in Copy(shown)) data[kv.Key] = kv.Value;
                 data["isArchived"] = B(Get(p, "archived"));
                 ev.Add(Ev("UpdateVisitingUser", data));

@@ -88,6 +88,13 @@ namespace GameServer
             return res;
         }
 
+        // ---- city improvements: the rows by uid
+        IEnumerable<KeyValuePair<string, Dictionary<string, object>>> Improvements()
+        {
+            return (Get(facts, "improvements") as Dictionary<string, object> ?? new Dictionary<string, object>())
+                .Where(kv => kv.Value is Dictionary<string, object>).Select(kv => new KeyValuePair<string, Dictionary<string, object>>(kv.Key, (Dictionary<string, object>)kv.Value));
+        }
+
         // ---- modules: the row of that family and level
         Dictionary<string, object> ModuleRow(string family, long level)
         {
@@ -157,16 +164,20 @@ namespace GameServer
                 Modifier[d + "_capacity"] = List(User, "modules").OfType<Dictionary<string, object>>().Where(m => !B(Get(m, "inLimbo")))
                     .Sum(m => L(Get(ModuleRow(S(Get(m, "family")), Math.Max(1, L(Get(m, "level")))), d)));
             }
-            if (!Modifier.ContainsKey("pve_max")) Modifier["pve_max"] = 1L;
             foreach (object h in heroes)
                 if (!Modifier.ContainsKey("boost." + h)) Modifier["boost." + h] = 0.0;
             // <hero>_max_level: the highest heroMaxLevel of the city improvements reached (amount invested in their family) that list the hero
+            // pve_max: the highest raid tier (pveMax) of the improvements reached (the town hall's)
             var invested = Obj(UserCity(), "investments");
             foreach (object h in heroes) Modifier[h + "_max_level"] = 0L;
-            foreach (Dictionary<string, object> imp in (Get(facts, "improvements") as Dictionary<string, object> ?? new Dictionary<string, object>()).Values.OfType<Dictionary<string, object>>())
+            Modifier["pve_max"] = 0L;
+            foreach (Dictionary<string, object> imp in Improvements().Select(kv => kv.Value))
                 if (L(Get(imp, "amount")) <= L(Get(invested, S(Get(imp, "family")) ?? "")))
+                {
                     foreach (string h in (S(Get(imp, "hero")) ?? "").Split(',').Where(h => h != ""))
                         Modifier[h + "_max_level"] = Math.Max(L(Get(Modifier, h + "_max_level")), L(Get(imp, "heroMaxLevel")));
+                    Modifier["pve_max"] = Math.Max(L(Modifier["pve_max"]), L(Get(imp, "pveMax")));
+                }
             foreach (string k in new[] { "quest_multiplier", "boost.upgrade", "boost.quest", "boost.operation" })
                 if (!Modifier.ContainsKey(k)) Modifier[k] = 0.0;
         }

@@ -83,6 +83,7 @@ namespace GameServer
                 if (World.ContainsKey("visitorEverySeconds")) VisitorEverySeconds = (int)L(World["visitorEverySeconds"]);
                 if (World.ContainsKey("visitorStaysSeconds")) VisitorStaysSeconds = (int)L(World["visitorStaysSeconds"]);
                 LoadFacts();
+                StartWorld();
                 ComputeModifier();
             }
         }
