@@ -165,9 +165,9 @@ namespace GameServer
             Register("GetCities", (c, ev) =>
             {
                 string name = (S(Get(c, "name")) ?? "").ToLowerInvariant();
-                // the cities asking at most the requested level (the player's own level when none is asked)
-                long minLevel = Get(c, "minLevel") != null ? L(c["minLevel"]) : L(Get(User, "level"));
-                var found = Cities().Where(x => (S(Get(x, "name")) ?? "").ToLowerInvariant().Contains(name) && L(Get(x, "minLevel")) <= minLevel)
+                // the cities asking at least the requested level (0: all); one asking more than the player's level shows its join button disabled (CityFinderItemControl)
+                long minLevel = L(Get(c, "minLevel"));
+                var found = Cities().Where(x => (S(Get(x, "name")) ?? "").ToLowerInvariant().Contains(name) && L(Get(x, "minLevel")) >= minLevel)
                     .Select(x => { var v = CityView(x); v["_id"] = S(Get(x, "_id")); return (object)v; }).ToList();
                 ev.Add(Ev("GetCitiesEvent", D("candidates", found)));
             });

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Bellanor;
 using Xunit;
@@ -104,6 +106,16 @@ namespace Bellanor.Tests
 
         const string Members = Window + "NeighbourControl/CardsListShortControl/cardsPanel/NeighbourCardsControl/listView/Content/";
 
+        // Closes the open profile, then opens the card of this member (by the name it shows).
+        static void OpenMemberCard(GameSession game, string name)
+        {
+            game.Click(Window + "DetailShopkeeperControl/exitButton");
+            Assert.True(game.RunUntil(() => !game.Tree().Contains("DetailShopkeeperControl"), 100), game.Tree());
+            game.Click(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<NeighbourCardControl>().First(c => c.playerName.text == name)) + "/selectionButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
+            game.Frames(5);
+        }
+
         [Fact]
         public void TheMembersWindowListsTheNeighboursAndTheirCardVotesForMayor()
         {
@@ -122,9 +134,17 @@ namespace Bellanor.Tests
                 game.Click(Members + "NeighbourCardControl/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
                 game.Frames(5);
+                Assert.Contains("vote \"0\"", game.Tree());
                 game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/voteButton");
                 Assert.True(game.RunUntil(() => (string)game.user.vote == "p2", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
                 Assert.Equal("p2", (string)game.server.User["vote"]);
+                // her card, opened again, counts the player's vote
+                OpenMemberCard(game, "ana");
+                Assert.Contains("vote \"1\"", game.Tree());
+
+                // the player's own card: online now (it signed in)
+                OpenMemberCard(game, "player1");
+                Assert.Contains("lastActive \"Online\"", game.Tree());
             }
         }
 
@@ -354,6 +374,19 @@ namespace Bellanor.Tests
                 game.Frames(5);
                 Assert.Equal(3L, (long)Rivermoor(game)["minLevel"]);
                 Assert.Equal(3L, game.user.City.minLevel.value);
+
+                // the picked building's next level costs the amount less the mayor's pick discount (cityMayorPickDiscount), as its button shows
+                string pick = game.user.City.mayorPick;
+                long amount = game.user.City.GetNextFamilyImprovementData(pick).amount;
+                long price = (long)System.Math.Round(amount * (1 - Game.instance.data.constants.cityMayorPickDiscount), System.MidpointRounding.AwayFromZero);
+                PressBuilding(game, pick);
+                Assert.Equal(price.ToString(), UnityEngine.Object.FindObjectOfType<DetailBuildingControl>().investmentGoldButton.buttonText.text);
+                long gold = game.user.Gold;
+                game.Click(Detail + "investmentGoldButton");
+                Assert.True(game.RunUntil(() => game.user.City.investments.GetInvestment(pick) == amount, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                game.Frames(2);
+                Assert.Equal(gold - price, game.user.Gold.value);
+                Assert.Equal(gold - price, (long)game.server.User["gold"]);
             }
         }
 
@@ -425,6 +458,12 @@ namespace Bellanor.Tests
                 Assert.True(Game.instance.gameMachine.InIn<StateVisit>());
                 Assert.Equal("p2", Game.instance.visitingUser.Id);
                 Assert.Same(Game.instance.visitingUser, Game.instance.currentShopUser);
+                // Ana's own shop: her five modules and her shopkeeper
+                var shop = game.Tree();
+                foreach (string module in new[] { "counter01root", "workbench01root", "rackws01root", "trunk01root", "plant01root" })
+                    Assert.Contains(module, shop);
+                Assert.DoesNotContain("ironbin01root", shop);
+                Assert.Contains("shop_keeper_female_front", shop);
 
                 // the visit's back button returns to the player's own shop
                 game.Click("ViewManager/LayoutVisit/ViewVisit/backButton");
@@ -463,9 +502,16 @@ namespace Bellanor.Tests
         {
             using (var game = GameSession.InShop())
             {
-                // Rivermoor has built its town hall and tavern
-                Rivermoor(game)["improvements"] = new List<object> { "townhall01", "tavern01" };
+                // the player builds Rivermoor's town hall and tavern to their second level
                 JoinRivermoor(game);
+                foreach (string family in new[] { "townhall", "tavern" })
+                {
+                    PressBuilding(game, family);
+                    game.Click(Detail + "investmentGoldButton");
+                    Assert.True(game.RunUntil(() => game.user.City.improvements.ContainsImprovement(family + "02"), 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                    game.Click(Detail + "exitButton");
+                    Assert.True(game.RunUntil(() => !game.Tree().Contains("DetailBuildingControl"), 200), game.Tree());
+                }
                 game.Click(CityNav + "cityUpgrade");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("CityEditorCardControl"), 200), game.Tree());
                 game.Frames(5);
@@ -543,6 +589,63 @@ namespace Bellanor.Tests
             }
         }
 
+        // A starting user made for a job: a copy of the server stand-in's, changed (in a folder of its own, so that the server reads its own world).
+        static string StartingUser(Action<Dictionary<string, object>> change)
+        {
+            string dir = AppContext.BaseDirectory, file = null;
+            for (int i = 0; i < 8 && dir != null && file == null; i++, dir = Path.GetDirectoryName(dir))
+                if (File.Exists(Path.Combine(dir, "stubs", "GameServer", "Data", "user.json"))) file = Path.Combine(dir, "stubs", "GameServer", "Data", "user.json");
+            var user = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(file));
+            change(user);
+            string own = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bellanor-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(own, "user.json"), MiniJSON.Json.Serialize(user));
+            return Path.Combine(own, "user.json");
+        }
+
+        // The raid of the city HUD: the progress since the player last looked (when there is some), then its window's rewards tab.
+        static void OpenRaidRewards(GameSession game)
+        {
+            game.Click(CityHud + "PveHudControl/content/button");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("PveProgressControl") || game.Tree().Contains("PveControl"), 100), game.Tree());
+            game.Frames(2);
+            if (game.Tree().Contains("PveProgressControl")) game.Click(Window + "PveProgressControl/continueButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("PveControl"), 200), game.Tree());
+            game.Frames(5);
+            game.Click(Window + "PveControl/toggles/rewardsTab");
+            game.Frames(5);
+        }
+
+        // P28 / P25: a member of Rivermoor since before its goblin raid began sees the raid running; the raid's second tier waits for
+        // the town hall's second level, which the player's investment reaches: the city lists it, and the tier opens.
+        [Fact]
+        public void InvestingInTheTownHallOpensTheRaidsSecondTier()
+        {
+            string file = StartingUser(u => { u["level"] = 6L; u["city"] = "c1"; u["lastJoin"] = 1L; u["tutInv"] = 10000L; u["gold"] = 20000L; });
+            using (var game = GameSession.InShop(file))
+            {
+                game.Click(Shop + "CityButton");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600), "the city was not reached");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"City raid\""), 100), game.Tree());
+                OpenRaidRewards(game);
+                Assert.Contains("pveName \"Goblin raid\"", game.Tree());
+                Assert.Contains("lockedText \"Pve locked invest\"", game.Tree());
+                game.Click(Window + "PveControl/exitButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("PveControl"), 200), game.Tree());
+
+                PressBuilding(game, "townhall");
+                Assert.Contains("buildingNextLevel \"2\"", game.Tree());
+                long gold = game.user.Gold;
+                game.Click(Detail + "investmentGoldButton");
+                Assert.True(game.RunUntil(() => game.user.City.improvements.ContainsImprovement("townhall02"), 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
+                Assert.Equal(gold - 5000, game.user.Gold.value);
+                game.Click(Detail + "exitButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("DetailBuildingControl"), 200), game.Tree());
+
+                OpenRaidRewards(game);
+                Assert.DoesNotContain("Pve locked invest", game.Tree());
+            }
+        }
+
         [Fact]
         public void ARaidRewardIsPaidOnceAndOnlyForATierTheMemberReached()
         {
@@ -567,16 +670,9 @@ namespace Bellanor.Tests
         [Fact]
         public void ARaidThatBeganBeforeThePlayerJoinedIsNotShownToThem()
         {
-            using (var game = GameSession.InShop())
+            // Rivermoor's goblin raid runs from the server's start; the player (level 6) joins after
+            using (var game = GameSession.InShop(StartingUser(u => u["level"] = 6L)))
             {
-                game.server.User["level"] = 6L;
-                game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "level", 6L } });
-                Assert.True(game.RunUntil(() => game.user.Level == 6, 100));
-                var rivermoor = Rivermoor(game);
-                rivermoor["pveUid"] = "goblin";
-                rivermoor["pveStart"] = GameServer.Server.Now - 3600000L;
-                rivermoor["pveEnd"] = GameServer.Server.Now + 3600000L;
-                rivermoor["pveItem"] = 500L;
                 JoinRivermoor(game);
                 Assert.Equal("goblin", (string)game.user.City.pveUid);
                 Assert.False(game.user.CanSeePve);

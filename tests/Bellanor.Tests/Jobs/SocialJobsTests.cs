@@ -88,13 +88,6 @@ namespace Bellanor.Tests
             Assert.True(Game.instance.chat.isConnected);
         }
 
-        // A message of another player, as the server relays it to the chat (ChatEvent).
-        static void PushMessage(GameSession game, long target, string text)
-        {
-            game.server.Push("ChatEvent", new Dictionary<string, object> { { "target", target }, { "senderId", "p2" }, { "senderName", "Ana#p2" },
-                { "text", text }, { "cityId", target == 1 ? "c1" : "" }, { "level", 7L }, { "pvpRank", 0L }, { "time", GameServer.Server.Now } });
-        }
-
         static void OpenChat(GameSession game)
         {
             game.Click(CityNav + "buttonsLayout/chat");
@@ -129,8 +122,8 @@ namespace Bellanor.Tests
             }
         }
 
-        // P30: another player's message is a row of its channel; pressing it offers the profile, which opens that
-        // player's profile (GetUserInfo) in place of the chat.
+        // P30: another player's message (Ana's, kept by the server) is a row of its channel once the chat opens; pressing it
+        // offers the profile, which opens that player's profile (GetUserInfo) in place of the chat.
         [Fact]
         public void ChatRowOpensTheSendersProfile()
         {
@@ -138,8 +131,7 @@ namespace Bellanor.Tests
             {
                 JoinCity(game);
                 OpenChat(game);
-                PushMessage(game, 0, "Hello Ava");
-                Assert.True(game.RunUntil(() => Sub(game, "chatContent").Contains("text \"Hello Ava\""), 60), game.Tree());
+                Assert.True(game.RunUntil(() => Sub(game, "chatContent").Contains("text \"Hello\""), 60), game.Tree());
                 game.Frames(2);
                 Assert.Contains("playerName \"Ana\"", Sub(game, "ChatPlayerControl"));
                 Assert.DoesNotContain("profileButton", Sub(game, "ChatPlayerControl"));
@@ -162,14 +154,13 @@ namespace Bellanor.Tests
             {
                 JoinCity(game);
                 OpenChat(game);
-                PushMessage(game, 0, "Buy gold at example dot com");
-                Assert.True(game.RunUntil(() => Sub(game, "chatContent").Contains("Buy gold"), 60), game.Tree());
+                Assert.True(game.RunUntil(() => Sub(game, "chatContent").Contains("text \"Hello\""), 60), game.Tree());
                 game.Frames(2);
                 game.Click(Row + "selectionButton");
                 const string popup = "WindowManager/stacksManager/systemStack/stack/ChatReportPopupControl/";
 
                 game.Click(Row + "optionsPanel/reportButton");
-                Assert.True(game.RunUntil(() => Sub(game, "ChatReportPopupControl").Contains("messageText \"Buy gold at example dot com\""), 30), game.Tree());
+                Assert.True(game.RunUntil(() => Sub(game, "ChatReportPopupControl").Contains("messageText \"Hello\""), 30), game.Tree());
                 game.Click(popup + "cancelButton");
                 game.Frames(10);
                 Assert.DoesNotContain("ChatReportPopupControl", game.Tree());
@@ -182,7 +173,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.server.World.ContainsKey("reports"), 60));
                 var report = ((List<object>)game.server.World["reports"]).Cast<Dictionary<string, object>>().Single();
                 Assert.Equal("p2", report["senderId"]);
-                Assert.Equal("Buy gold at example dot com", report["text"]);
+                Assert.Equal("Hello", report["text"]);
                 Assert.DoesNotContain("ChatReportPopupControl", game.Tree());
                 Assert.Contains("reportButton [button, disabled]", Sub(game, "optionsPanel"));
                 // pressed again, the row still keeps the sender reported
@@ -192,8 +183,9 @@ namespace Bellanor.Tests
             }
         }
 
-        // P30: back in the shop, a city member's message and a city notification (UpdateNotificationsEvent) show as
-        // notifications over the navigation bar; a world message does not. The chat's announcements tab lists the notification.
+        // P30: back in the shop, the chat opened from the navigation bar brings the kept messages: a city member's (Bram's)
+        // shows as a notification over the navigation bar, a world message (Ana's) and another city's (Cira's) do not.
+        // A city notification (UpdateNotificationsEvent) shows there too, and the chat's announcements tab lists it.
         [Fact]
         public void CityMessagesAndNotificationsShowInTheShop()
         {
@@ -203,21 +195,18 @@ namespace Bellanor.Tests
                 game.Click("ViewManager/LayoutCity/ViewCity/cityPanel/CityHudControl/back");
                 Assert.True(game.RunUntil(() => game.InShopNow, 600));
                 game.Frames(5);
-                PushMessage(game, 0, "Hello world");
-                PushMessage(game, 1, "Hello city");
-                Assert.True(game.RunUntil(() => Sub(game, "notificationsControl").Contains("Hello city"), 60), game.Tree());
+                game.Click(Nav + "buttonsLayout/chat");
+                Assert.True(game.RunUntil(() => Sub(game, "notificationsControl").Contains("Who invests in the sawmill?"), 60), game.Tree());
                 string toasts = Sub(game, "notificationsControl");
-                Assert.Contains("Ana : ", toasts);
-                Assert.DoesNotContain("Hello world", toasts);
+                Assert.Contains("Bram : ", toasts);
+                Assert.DoesNotContain("Hello", toasts);
+                Assert.DoesNotContain("Highgate", toasts);
 
                 game.server.Push("UpdateNotificationsEvent", new Dictionary<string, object> { { "notifications", new List<object> {
                     new Dictionary<string, object> { { "name", "Ana#p2" }, { "type", "city_trade_fulfill" }, { "score", GameServer.Server.Now }, { "data", new Dictionary<string, object>() } } } } });
                 Assert.True(game.RunUntil(() => Sub(game, "notificationsControl").Contains("City trade fulfill"), 60), game.Tree());
                 Assert.Single(game.user.City.notifications);
 
-                game.Click(Nav + "buttonsLayout/chat");
-                Assert.True(game.RunUntil(() => game.Tree().Contains("ChatControl"), 60));
-                game.Frames(2);
                 game.Click(ChatPanel + "cityAnnouncementButton");
                 Assert.True(game.RunUntil(() => Sub(game, "notificationContent").Contains("City trade fulfill"), 30), game.Tree());
             }

@@ -77,6 +77,16 @@ namespace Bellanor.Tests
             {
                 OpenCityFinder(game);
                 Assert.Contains("\"Rivermoor\"", game.Tree());
+                Assert.Contains("\"Highgate\"", game.Tree());
+                // the requested level keeps the cities asking at least that level: Highgate (5), not Rivermoor (0)
+                game.Type(Finder + "reqLevelInput", "5");
+                game.Click(Finder + "applyButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("\"Rivermoor\""), 200), game.Tree());
+                Assert.Contains("\"Highgate\"", game.Tree());
+                game.Type(Finder + "reqLevelInput", "0");
+                game.Click(Finder + "applyButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("\"Rivermoor\""), 200), game.Tree());
+                game.Frames(2);
 
                 game.Click(Finder + "joinCityListView/Content/CityFinderItemControl/joinButton");
                 Assert.True(game.RunUntil(() => game.user.City.name == "Rivermoor", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 6)));
