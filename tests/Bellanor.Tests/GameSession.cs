@@ -15,28 +15,32 @@ namespace Bellanor.Tests
     {
         public readonly GameServer.Server server;
 
-        GameSession(bool startServer, Action<GameServer.Server> prepare = null)
+        GameSession(bool startServer, string userFile = null, Action<GameServer.Server> prepare = null)
         {
             int port = FreePort();
             if (startServer)
             {
-                server = new GameServer.Server(port, null);
+                server = new GameServer.Server(port, userFile);
                 if (prepare != null) prepare(server);
                 server.Start();
             }
             Host.Start(new[] { "--server", "ws://127.0.0.1:" + port });
         }
 
-        // Starts the game and signs in up to the shop.
-        public static GameSession InShop()
+        // Starts the game and signs in up to the shop (the server starting from userFile, by default its own starting user).
+        public static GameSession InShop(string userFile = null)
         {
-            return InShop(null);
+            return Start(new GameSession(true, userFile));
         }
 
         // Starts the game and signs in up to the shop, the server's starting user and world first made for the job by `prepare`.
         public static GameSession InShop(Action<GameServer.Server> prepare)
         {
-            var session = new GameSession(true, prepare);
+            return Start(new GameSession(true, null, prepare));
+        }
+
+        static GameSession Start(GameSession session)
+        {
             Assert.True(session.RunUntil(() => session.InShopNow, 3000), "the shop was not reached");
             return session;
         }
