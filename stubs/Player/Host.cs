@@ -407,9 +407,9 @@ namespace Player
             return true;
         }
 
-        // Taps the world object at path as a finger does: the mouse on the screen point of its collider's centre (as the
-        // iso world's camera, the game's IsoCamera.currentIsoCam, shows it), a frame with the button down, a frame with it
-        // up; false if there is no active object with an enabled collider on the screen there.
+        // Taps the object at path as a finger does: the mouse on the screen point of its collider's centre (as the iso world's
+        // camera, the game's IsoCamera.currentIsoCam, shows it), over that object (Unity's mouse messages go to it), a frame with
+        // the button down, a frame with it up; false if there is no active object with an enabled collider on the screen there.
         public static bool Tap(string path)
         {
             Vector3 point;
@@ -417,9 +417,10 @@ namespace Player
             {
                 return false;
             }
-            Engine.SetMouse(point, true);
+            GameObject over = Find(path);
+            Engine.SetMouse(point, true, over);
             Frame();
-            Engine.SetMouse(point, false);
+            Engine.SetMouse(point, false, over);
             Frame();
             return true;
         }
@@ -435,12 +436,13 @@ namespace Player
                 return false;
             }
             const int steps = 10;
+            GameObject held = Find(path);
             for (int i = 0; i <= steps; ++i)
             {
-                Engine.SetMouse(start + delta * ((float)i / steps), true);
+                Engine.SetMouse(start + delta * ((float)i / steps), true, held);
                 Frame();
             }
-            Engine.SetMouse(start + delta, false);
+            Engine.SetMouse(start + delta, false, held);
             Frame();
             return true;
         }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine legacy Animation, AnimationClip, AnimationState and the Mecanim Animator:
-// they keep play state and timing (clip length) and animate nothing.
+// they keep play state and timing (clip length); a clip a prefab file describes sends its events and leaves its end values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,10 +13,41 @@ namespace UnityEngine
     {
         public AnimationClip() { }
         internal AnimationClip(string name, float length) { this.name = name; this.length = length; }
-        public float length { get; internal set; }
+        [System.Text.Json.Serialization.JsonInclude] public float length { get; internal set; }
         public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
         public bool legacy { get; set; } = true;
+
+        /// <summary>Stand-in only: the clip as a prefab file describes it ({"name","length","events":[{"functionName","time"}],
+        /// "values":[{"path","property","value"}]}): its animation events, and the values its curves end at (a property of the
+        /// Transform or of a component at path from the animated object, "" the object itself), set when the clip has played.</summary>
+        [System.Text.Json.Serialization.JsonInclude] internal AnimationEventData[] events;
+        [System.Text.Json.Serialization.JsonInclude] internal AnimationEndValue[] values;
+    }
+
+    /// <summary>Stand-in only: the value a clip's curve ends at: a property (localScale, localPosition, color, enabled...) of the
+    /// Transform or of a component of the object at path (from the animated object), and its end value as JSON.</summary>
+    internal sealed class AnimationEndValue
+    {
+        [System.Text.Json.Serialization.JsonInclude] internal string path;
+        [System.Text.Json.Serialization.JsonInclude] internal string property;
+        [System.Text.Json.Serialization.JsonInclude] internal System.Text.Json.JsonElement value;
+
+        internal void Apply(GameObject animated)
+        {
+            Transform at = animated.transform;
+            if (!string.IsNullOrEmpty(path))
+                foreach (var part in path.Split('/'))
+                    at = at?.m_Children.FirstOrDefault(x => x.gameObject.name == part);
+            if (at == null) return;
+            foreach (var c in at.gameObject.m_Components.ToArray())
+            {
+                var p = c.GetType().GetProperty(property);
+                if (p == null || !p.CanWrite) continue;
+                p.SetValue(c, System.Text.Json.JsonSerializer.Deserialize(value.GetRawText(), p.PropertyType, new System.Text.Json.JsonSerializerOptions { IncludeFields = true }));
+                return;
+            }
+        }
     }
 
     public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
@@ -27,6 +58,7 @@ namespace UnityEngine
         internal bool m_Enabled;
         internal float m_StartTime;
         internal float m_TimeAtStart;
+        internal int m_EventsSent;
 
         internal AnimationState(Animation owner, AnimationClip clip)
         {
@@ -64,7 +96,21 @@ namespace UnityEngine
                 return speed >= 0f ? t >= length : t <= 0f;
             }
         }
-        internal void Begin(float fromTime) { m_Enabled = true; m_TimeAtStart = fromTime; m_StartTime = Time.time; }
+        internal void Begin(float fromTime) { m_Enabled = true; m_TimeAtStart = fromTime; m_StartTime = Time.time; m_EventsSent = 0; }
+
+        /// <summary>Plays the clip up to now: sends the events it has reached to the animated object; at its end leaves its end values and stops.</summary>
+        internal void CatchUp()
+        {
+            if (!m_Enabled || (clip.events == null && clip.values == null)) return;
+            bool finished = Finished;
+            float t = finished && !Looping ? length : time;
+            var events = (clip.events ?? new AnimationEventData[0]).OrderBy(e => e.time).ToArray();
+            while (m_EventsSent < events.Length && events[m_EventsSent].time <= t)
+                m_Owner.gameObject.SendMessage(events[m_EventsSent++].functionName, null, SendMessageOptions.DontRequireReceiver);
+            if (!finished || !m_Enabled) return;
+            m_Enabled = false;
+            foreach (var v in clip.values ?? new AnimationEndValue[0]) v.Apply(m_Owner.gameObject);
+        }
     }
 
     public enum AnimationBlendMode { Blend = 0, Additive = 1 }
@@ -73,12 +119,23 @@ namespace UnityEngine
     {
         readonly List<AnimationState> _states = new List<AnimationState>();
         readonly Queue<string> _queue = new Queue<string>();
+        /// <summary>The clips a prefab file gives this Animation (Unity's serialized m_Animations).</summary>
+        [SerializeField] AnimationClip[] m_Animations;
+
+        /// <summary>Stand-in only: the Animations playing a clip of described events or values, played on each frame.</summary>
+        static readonly List<Animation> s_Playing = new List<Animation>();
 
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
 
-        AnimationState Find(string n) => _states.FirstOrDefault(s => s.name == n);
+        AnimationState Find(string n)
+        {
+            var s = _states.FirstOrDefault(x => x.name == n);
+            var c = s == null && m_Animations != null ? m_Animations.FirstOrDefault(x => x != null && x.name == n) : null;
+            if (c != null) { s = new AnimationState(this, c); _states.Add(s); }
+            return s;
+        }
 
         /// <summary>The state of a clip; a name with no clip gets a placeholder clip of length 0 (the stand-in ships no animation data).</summary>
         public AnimationState this[string name]
@@ -118,6 +175,8 @@ namespace UnityEngine
         {
             if (animation == null) return false;
             var s = this[animation];
+            CatchUp();
+            if (!s_Playing.Contains(this)) s_Playing.Add(this);
             foreach (var o in _states)
                 if (o != s && (mode == PlayMode.StopAll || o.layer == s.layer)) o.m_Enabled = false;
             _queue.Clear();
@@ -148,6 +207,7 @@ namespace UnityEngine
 
         void Advance()
         {
+            CatchUp();
             // a queued clip starts when the others are finished
             while (_queue.Count > 0 && !_states.Any(s => s.enabled))
             {
@@ -157,7 +217,20 @@ namespace UnityEngine
             }
         }
 
-        public void Stop() { foreach (var s in _states) s.m_Enabled = false; _queue.Clear(); }
+        void CatchUp() { foreach (var s in _states.ToArray()) s.CatchUp(); }
+
+        /// <summary>Stand-in only: each frame (after Update, as Unity animates), the playing clips of active Animations go on.</summary>
+        internal static void Frame()
+        {
+            s_Playing.RemoveAll(a => !a.IsAlive);
+            foreach (var a in s_Playing.ToArray())
+                if (a.enabled && a.gameObject.activeInHierarchy) a.Advance();
+            s_Playing.RemoveAll(a => !a.IsAlive || !a._states.Any(s => s.m_Enabled));
+        }
+
+        internal static void Reset() => s_Playing.Clear();
+
+        public void Stop() { CatchUp(); foreach (var s in _states) s.m_Enabled = false; _queue.Clear(); }
         public void Stop(string name) { var s = Find(name); if (s != null) s.m_Enabled = false; }
         public void Rewind() { foreach (var s in _states) s.time = 0f; }
         public void Rewind(string name) { var s = Find(name); if (s != null) s.time = 0f; }

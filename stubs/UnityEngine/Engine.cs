@@ -28,16 +28,18 @@ namespace UnityEngine
             PlayerPrefs.Reload();
         }
 
-        /// <summary>One frame: time, Start, Update, Invoke, coroutines, LateUpdate, OnWillRenderObject, OnGUI, end-of-frame coroutines, deferred Destroy.</summary>
+        /// <summary>One frame: time, mouse messages, Start, Update, Invoke, coroutines, legacy animations, LateUpdate, OnWillRenderObject, OnGUI, end-of-frame coroutines, deferred Destroy.</summary>
         public static void Frame(float deltaTime = 1f / 30f)
         {
             Time.Advance(deltaTime);
             Input.BeginFrame();
+            SendMouseEvents.DoSendMouseEvents();
             RunStarts();
             foreach (var mb in _behaviours.ToArray())
                 if (mb.m_Started && Ready(mb)) Messages.Call(mb, "Update");
             RunInvokes();
             StepCoroutines(false);
+            Animation.Frame();
             foreach (var mb in _behaviours.ToArray())
                 if (mb.m_Started && Ready(mb)) Messages.Call(mb, "LateUpdate");
             // rendering: every enabled renderer is in a camera's view, so its object's behaviours hear OnWillRenderObject
@@ -50,8 +52,9 @@ namespace UnityEngine
             ProcessDestroys();
         }
 
-        /// <summary>The player's mouse: where it is and whether its left button is held, from the next frame on.</summary>
-        public static void SetMouse(Vector3 position, bool pressed) { Input.Set(position, pressed); }
+        /// <summary>The player's mouse: where it is and whether its left button is held, from the next frame on; over: the object whose
+        /// collider the screen shows under it (the stand-in lays nothing out, so the screen says what a raycast would find), or null.</summary>
+        public static void SetMouse(Vector3 position, bool pressed, GameObject over) { Input.Set(position, pressed); SendMouseEvents.over = over; }
 
         /// <summary>Destroys every object and clears the engine's statics, so a test can start again.</summary>
         public static void Reset()
@@ -66,6 +69,8 @@ namespace UnityEngine
             QuitRequested = false;
             Time.Reset();
             Input.Reset();
+            SendMouseEvents.Reset();
+            Animation.Reset();
             Random.Reset();
             Caching.Reset();
             PlayerPrefs.Reload();

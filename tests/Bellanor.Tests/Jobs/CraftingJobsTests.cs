@@ -98,23 +98,29 @@ namespace Bellanor.Tests
             return ((List<object>)game.server.User["resources"]).Cast<Dictionary<string, object>>().First(r => (string)r["uid"] == uid);
         }
 
+        // P16: the bubble over the iron bin grows in (its clip BubbleResourceIn) and the player taps it: that bin goes into
+        // storage; then the player taps the hud's wood counter (Unity's OnMouseDown): the wood of the bins goes into storage.
         [Fact]
         public void CollectResourcesFromTheBinsIntoStorage()
         {
             using (var game = GameSession.InShop())
             {
-                Resource iron = game.user.FindResourceByUid("iron");
-                long stored = iron.Stored, inBins = iron.TotalAmount;
-                Assert.True(inBins > 0);
-                // the hud's resource counter: Unity calls OnMouseDown when the player presses it
-                ResourceQuantityControl counter = Host.Find("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl")
-                    .GetComponentsInChildren<ResourceQuantityControl>().First(r => ((Resource)r.data).Uid == "iron");
-                counter.OnMouseDown();
-                Assert.True(game.RunUntil(() => iron.Stored == stored + inBins, 120), game.Tree());
+                Resource iron = game.user.FindResourceByUid("iron"), wood = game.user.FindResourceByUid("wood");
+                long ironStored = iron.Stored, ironInBins = iron.TotalAmount, woodStored = wood.Stored, woodInBins = wood.TotalAmount;
+                Assert.True(ironInBins > 0 && woodInBins > 0);
+                game.Frames(15);
+                game.Tap("ViewManager/LayoutWorkshop/ViewShop/WorldRoot/ModulesRoot/ironbin01root/ironbin01/BubbleRoot/ModuleResourceBubble(Clone)");
+                Assert.True(game.RunUntil(() => iron.Stored == ironStored + ironInBins, 120), game.Tree());
                 Assert.Equal(0, iron.TotalAmount);
-                Assert.Equal(stored + inBins, (long)ServerResource(game, "iron")["stored"]);
+                Assert.Equal(ironStored + ironInBins, (long)ServerResource(game, "iron")["stored"]);
+
+                ResourceQuantityControl counter = Host.Find("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl")
+                    .GetComponentsInChildren<ResourceQuantityControl>().First(r => ((Resource)r.data).Uid == "wood");
+                game.Tap(GameSession.PathOf(counter));
+                Assert.True(game.RunUntil(() => wood.Stored == woodStored + woodInBins, 120), game.Tree());
+                Assert.Equal(woodStored + woodInBins, (long)ServerResource(game, "wood")["stored"]);
                 game.Frames(30);
-                Assert.Equal((stored + inBins).ToString(), counter.resourceQuantity.text);
+                Assert.Equal((woodStored + woodInBins).ToString(), counter.resourceQuantity.text);
             }
         }
 

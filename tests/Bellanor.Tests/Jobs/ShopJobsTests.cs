@@ -330,6 +330,27 @@ namespace Bellanor.Tests
             }
         }
 
+        // P15: the player taps the plant, the options' store, then confirms: the plant goes into limbo and leaves the shop
+        // (its clip module_toLimbo ends with GameModuleRoot.StoreModule).
+        [Fact]
+        public void ModuleIsStoredInLimbo()
+        {
+            using (var game = GameSession.InShop())
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                GameModule plant = null;
+                Assert.True(game.RunUntil(() => (plant = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_7")) != null, 300));
+                string root = GameSession.PathOf(plant.transform.parent);
+
+                game.Tap(GameSession.PathOf(plant));
+                game.Frames(10);
+                Press(game, ModuleOptions + "storeBtn");
+                Press(game, "WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
+                Assert.True(game.RunUntil(() => game.user.FindModuleById("module_7").inLimbo, 200), game.Tree());
+                Assert.True(game.RunUntil(() => Player.Host.Find(root) == null, 60), game.Tree());
+            }
+        }
+
         // P15: the player taps the workbench, its options' upgrade, then the detail's gold price: the upgrade is crafted (CraftUpgradeModule).
         [Fact]
         public void ModuleUpgradeIsStartedWithGold()
