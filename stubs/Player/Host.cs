@@ -1,5 +1,5 @@
 // Stand-in for the Unity player: starts the game the way the player does (one GameObject "Bootstrap"
-// holding Bellanor.Bootstrap), runs frames, and is the screen and the touch (tree, click, tap, hold, drag, type).
+// holding Bellanor.Bootstrap), runs frames, and is the screen and the touch (tree, click, tap, hold, drag, slide, type).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +22,7 @@ namespace Player
         public static bool started { get; private set; }
 
         // Arguments: --server <ws url>, --data <folder or file:// URL>, --data-root <game data root (src/Assets)>,
-        // --persistent <folder for PlayerPrefs>, --log (game log on the console).
+        // --persistent <folder for PlayerPrefs>, --log (game log on the console), --development (a development build).
         public static void Start(string[] args)
         {
             if (started)
@@ -70,8 +70,17 @@ namespace Player
 
             StartGameStatics();
             started = true;
+            // the scene's one object; its Bootstrap holds what the scene gives it (a development build: buildSettings.development)
+            // before it wakes
             GameObject bootstrap = new GameObject("Bootstrap");
-            bootstrap.AddComponent(GameType("Bellanor.Bootstrap"));
+            bootstrap.SetActive(false);
+            Component boot = bootstrap.AddComponent(GameType("Bellanor.Bootstrap"));
+            if (options.ContainsKey("--development"))
+            {
+                object buildSettings = boot.GetType().GetField("buildSettings").GetValue(boot);
+                buildSettings.GetType().GetField("development").SetValue(buildSettings, true);
+            }
+            bootstrap.SetActive(true);
         }
 
         // The game's static fields as a new process has them (its classes initialized, nothing run yet), taken at the
@@ -250,6 +259,11 @@ namespace Player
             {
                 sb.Append(" [input]");
             }
+            Slider slider = go.GetComponent<Slider>();
+            if (slider != null)
+            {
+                sb.Append(" [slider ").Append(slider.normalizedValue.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(']');
+            }
 
             foreach (Component component in go.GetComponents<Component>())
             {
@@ -259,12 +273,49 @@ namespace Player
                     sb.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
                 }
             }
+            foreach (Component component in go.GetComponents<Component>())
+            {
+                // (a blank part of a prefab shows art named after itself: nothing to tell)
+                string art = Art(component);
+                if (!string.IsNullOrEmpty(art) && art != go.name)
+                {
+                    sb.Append(" {").Append(art).Append('}');
+                }
+            }
             sb.Append('\n');
 
             for (int i = 0; i < t.childCount; ++i)
             {
                 AppendTree(sb, t.GetChild(i), depth + 1);
             }
+        }
+
+        // What an enabled image or renderer shows, by name: an image's or a sprite renderer's sprite, a raw image's texture, another
+        // renderer's material (the texture it draws, else the material's own name).
+        static string Art(Component component)
+        {
+            Image image = component as Image;
+            if (image != null)
+            {
+                return image.enabled && image.sprite != null ? image.sprite.name : null;
+            }
+            RawImage raw = component as RawImage;
+            if (raw != null)
+            {
+                return raw.enabled && raw.texture != null ? raw.texture.name : null;
+            }
+            SpriteRenderer sprite = component as SpriteRenderer;
+            if (sprite != null)
+            {
+                return sprite.enabled && sprite.sprite != null ? sprite.sprite.name : null;
+            }
+            Renderer renderer = component as Renderer;
+            if (renderer != null && renderer.enabled && renderer.sharedMaterial != null)
+            {
+                Material material = renderer.sharedMaterial;
+                return material.mainTexture != null ? material.mainTexture.name : material.name;
+            }
+            return null;
         }
 
         static string VisibleText(Component component)
@@ -476,6 +527,30 @@ namespace Player
             return isoCamera != null ? isoCamera.GetComponent<Camera>() : null;
         }
 
+        // Slides the UI slider at path as a finger does: pressed on its bar at the fraction `at` of its length from its minimum end
+        // (0 to 1), where the slider puts its handle (its value at that fraction of its range, sent to its listeners), and released;
+        // false if there is no active slider there that can be moved.
+        public static bool Slide(string path, float at)
+        {
+            GameObject go = Find(path);
+            Slider slider = go != null && go.activeInHierarchy ? go.GetComponent<Slider>() : null;
+            if (slider == null || !slider.interactable || at < 0f || at > 1f)
+            {
+                return false;
+            }
+            // as the event system does, an exception of the move is logged, not thrown at the player
+            try
+            {
+                slider.normalizedValue = at;
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+            Frame();
+            return true;
+        }
+
         // Types text into the input field at path; false if there is none.
         public static bool Type(string path, string text)
         {
@@ -511,7 +586,7 @@ namespace Player
                 {
                     options[arg.Substring(0, eq)] = arg.Substring(eq + 1);
                 }
-                else if (arg == "--log")
+                else if (arg == "--log" || arg == "--development")
                 {
                     options[arg] = "true";
                 }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity player (console): starts the game and runs it at 30 frames a second, reading
-// typed lines: tree, click <path>, tap <path>, hold <path>, drag <path> <dx> <dy>, type <path> <text>, frames <n>, quit.
+// typed lines: tree, click <path>, tap <path>, hold <path>, drag <path> <dx> <dy>, slide <path> <0..1>, type <path> [<text>], frames <n>, quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -160,14 +160,28 @@ namespace Player
                     }
                     break;
 
-                case "type":
-                    if (parts.Length < 3)
+                case "slide":
+                    float at;
+                    string[] slide = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (slide.Length != 3 || !float.TryParse(slide[2], NumberStyles.Float, CultureInfo.InvariantCulture, out at))
                     {
-                        Console.WriteLine("usage: type <path> <text>");
+                        Console.WriteLine("usage: slide <path> <0..1>");
                     }
                     else
                     {
-                        Console.WriteLine(Host.Type(parts[1], parts[2]) ? "ok" : "no input field");
+                        Console.WriteLine(Host.Slide(slide[1], at) ? "ok" : "no slider");
+                    }
+                    break;
+
+                case "type":
+                    // with no text after the path the field is emptied
+                    if (parts.Length < 2)
+                    {
+                        Console.WriteLine("usage: type <path> [<text>]");
+                    }
+                    else
+                    {
+                        Console.WriteLine(Host.Type(parts[1], parts.Length > 2 ? parts[2] : "") ? "ok" : "no input field");
                     }
                     break;
 
@@ -184,7 +198,7 @@ namespace Player
                     break;
 
                 default:
-                    Console.WriteLine("commands: tree, click <path>, tap <path>, hold <path>, drag <path> <dx> <dy>, type <path> <text>, frames <n>, quit");
+                    Console.WriteLine("commands: tree, click <path>, tap <path>, hold <path>, drag <path> <dx> <dy>, slide <path> <0..1>, type <path> [<text>], frames <n>, quit");
                     break;
             }
             return true;

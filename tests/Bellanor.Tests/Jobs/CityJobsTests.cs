@@ -343,6 +343,7 @@ namespace Bellanor.Tests
                 game.Click(Mayor + "cityEmblemApplyButton");
                 Assert.True(game.RunUntil(() => game.user.City.emblem == 2, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
                 Assert.Equal(2L, (long)Rivermoor(game)["emblem"]);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("cityEmblem {clan_emblem_03}"), 60), game.Tree()); // the window shows it
 
                 // no longer private: a minimum level of 3, sent as the window closes
                 game.Click(Mayor + "privateButton");

@@ -55,7 +55,7 @@ namespace Bellanor.Tests
                 Assert.Equal(16, floor.Length);
                 Assert.Equal(15, floor.Count(t => t == 'a'));
                 Assert.Equal(floor, (string)ServerLooks(game)["floor"]);
-                Assert.Single(UnityEngine.Object.FindObjectsOfType<IsoMesh>(), m => m.textureName == "floor_tiles"); // the shop shows it
+                Assert.Single(game.Tree().Split('\n'), l => l.Contains("{floor_tiles}")); // the shop shows it on the tile
                 Assert.Contains("c", game.user.ShopCustomizations.UnlockedFloors.value);
                 Assert.Equal(gold - 500, (long)game.server.User["gold"]);
                 Assert.True(game.RunUntil(() => game.user.Gold == gold - 500, 100));

@@ -314,6 +314,22 @@ namespace Bellanor.Tests
             }
         }
 
+        // P37: the player slides the settings' sound bar to a quarter: the bar shows it and the game's sounds play at that volume.
+        [Fact]
+        public void SoundVolumeIsSlidInTheSettings()
+        {
+            using (var game = GameSession.InShop())
+            {
+                game.Click(Hud + "buttonSettings");
+                game.Frames(30);
+                Assert.Contains("soundBar [slider 1]", Sub(game, "SettingsControl"));
+                Assert.True(Player.Host.Slide(Window + "SettingsControl/soundBar", 0.25f), game.Tree());
+                Assert.Contains("soundBar [slider 0.25]", Sub(game, "SettingsControl"));
+                Assert.Equal(0.25f, Game.instance.soundManager.soundVolume);
+                Assert.Equal(1f, Game.instance.soundManager.musicVolume);
+            }
+        }
+
         // P37: a language chosen in the settings is confirmed; the game takes its texts, signs in again and
         // comes back to the shop, where the settings show the chosen language's texts.
         [Fact]

@@ -63,8 +63,8 @@ namespace Bellanor.Tests
                 Assert.True(Bootstrap.instance.debugDisplay);
                 run.Frames(125);
                 Assert.True(Bootstrap.instance.GetComponent<FpsDisplay>().averagefps > 0);
-                // the console cannot be activated while it is not shown
-                Assert.False(DebugConsole.instance.Activate());
+                // the console's activation is not offered while it is not shown
+                Assert.False(run.Has("DebugConsole/activateButton"));
 
                 OpenCheats(run);
                 long gold = Game.instance.user.Gold.value;
@@ -96,7 +96,8 @@ namespace Bellanor.Tests
             Assert.True(DebugConsole.instance.Active);
             Assert.False(DebugConsole.Activated);
             // the console's user activates it there (the console's own activation)
-            Assert.True(DebugConsole.instance.Activate());
+            run.Click("DebugConsole/activateButton");
+            Assert.True(DebugConsole.Activated);
             Assert.True(Game.instance.allowCheats);
 
             run.Click("SettingsControl/exitButton");
@@ -297,9 +298,9 @@ namespace Bellanor.Tests
             {
                 server = new GameServer.Server(FreePort(), userFile);
                 server.Start();
-                Host.Start(new[] { "--server", "ws://127.0.0.1:" + (connectToServer ? server.Port : FreePort()) });
-                // the build's own setting (Unity's development build), as its scene holds it before the first frame
-                Bootstrap.instance.buildSettings.development = development;
+                // a development build is started with the player's --development
+                string url = "ws://127.0.0.1:" + (connectToServer ? server.Port : FreePort());
+                Host.Start(development ? new[] { "--server", url, "--development" } : new[] { "--server", url });
             }
 
             public bool InShop
@@ -327,6 +328,8 @@ namespace Bellanor.Tests
                     int cut = rest.IndexOf(" [", StringComparison.Ordinal);
                     int quote = rest.IndexOf(" \"", StringComparison.Ordinal);
                     if (cut < 0 || (quote >= 0 && quote < cut)) cut = quote;
+                    int art = rest.IndexOf(" {", StringComparison.Ordinal);
+                    if (cut < 0 || (art >= 0 && art < cut)) cut = art;
                     string name = cut >= 0 ? rest.Substring(0, cut) : rest;
                     while (stack.Count > depth) stack.RemoveAt(stack.Count - 1);
                     stack.Add(name);
