@@ -224,8 +224,11 @@ namespace UnityEngine
         {
             s_Playing.RemoveAll(a => !a.IsAlive);
             foreach (var a in s_Playing.ToArray())
-                if (a.enabled && a.gameObject.activeInHierarchy) a.Advance();
-            s_Playing.RemoveAll(a => !a.IsAlive || !a._states.Any(s => s.m_Enabled));
+            {
+                if (!a.enabled || !a.gameObject.activeInHierarchy) continue;
+                a.Advance();
+                if (!a._states.Any(s => s.enabled) && a._queue.Count == 0) s_Playing.Remove(a);
+            }
         }
 
         internal static void Reset() => s_Playing.Clear();
