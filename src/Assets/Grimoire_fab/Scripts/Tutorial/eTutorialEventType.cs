@@ -7,5 +7,6 @@ namespace Bellanor
 		UnlockItemGoal,
 		LevelUpWorkerGoal,
 		LevelUpPlayerGoal,
+		Click,
 	}
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Bellanor
 {
 	/// <summary>
-	/// Layout view that runs the tutorials: triggers wait in line; the first one that can start becomes currentTutorial
+	/// Layout view that runs the tutorials: triggers wait in line; the first in line becomes currentTutorial when it can start
 	/// until it reports finished.
 	/// </summary>
 	public class ViewTutorial : View
@@ -68,16 +68,13 @@ namespace Bellanor
 				return;
 			}
 
-			for (int i = 0; i < _triggers.Count; i++)
+			// in line: the next tutorial waits for the one before it to start (sell_item waits for its visitor)
+			TutorialChecker trigger = _triggers.Count > 0 ? _triggers[0] : null;
+			if (trigger != null && trigger.StartTutorial(_firstOfSession))
 			{
-				TutorialChecker trigger = _triggers[i];
-				if (trigger.StartTutorial(_firstOfSession))
-				{
-					_triggers.RemoveAt(i);
-					_firstOfSession = false;
-					currentTutorial = trigger;
-					break;
-				}
+				_triggers.Remove(trigger);
+				_firstOfSession = false;
+				currentTutorial = trigger;
 			}
 		}
 
