@@ -349,6 +349,7 @@ namespace UnityEngine
                     co.Stop();
                     return;
                 }
+                if (co.m_Done) return; // the step stopped its own coroutine (its owner was destroyed)
                 if (!moved)
                 {
                     co.m_Stack.Pop();

@@ -15,21 +15,21 @@ namespace Bellanor.Tests
     {
         public readonly GameServer.Server server;
 
-        GameSession(bool startServer)
+        GameSession(bool startServer, string userFile = null)
         {
             int port = FreePort();
             if (startServer)
             {
-                server = new GameServer.Server(port, null);
+                server = new GameServer.Server(port, userFile);
                 server.Start();
             }
             Host.Start(new[] { "--server", "ws://127.0.0.1:" + port });
         }
 
-        // Starts the game and signs in up to the shop.
-        public static GameSession InShop()
+        // Starts the game and signs in up to the shop (the server starting from userFile, by default its own starting user).
+        public static GameSession InShop(string userFile = null)
         {
-            var session = new GameSession(true);
+            var session = new GameSession(true, userFile);
             Assert.True(session.RunUntil(() => session.InShopNow, 3000), "the shop was not reached");
             return session;
         }
