@@ -64,6 +64,7 @@ namespace Bellanor.Tests
                 game.Frames(30);
                 game.Tap(Garreth);
                 game.Frames(30);
+                Assert.True(WindowManager.instance.inputBlocker.pointer.activeInHierarchy, "no pointer on Sell\n" + game.Tree());
                 game.Click(Dialog + "sellButton");
                 Assert.True(game.RunUntil(() => (ServerTutorials(game) & 2) != 0, 300), "sell_item not done " + ServerTutorials(game) + "\n" + game.Tree());
 
