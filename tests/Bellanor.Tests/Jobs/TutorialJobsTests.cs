@@ -35,21 +35,10 @@ namespace Bellanor.Tests
             return (long)((Dictionary<string, object>)game.server.User["tutorials"])["flag1"];
         }
 
-        // The tutorial that plays now, by its prefab's name, or null.
+        // The tutorials that play now, by their prefabs' names (one at a time: the next waits for the one before).
         static string Playing()
         {
-            Tutorial tutorial = UnityEngine.Object.FindObjectOfType<Tutorial>();
-            return tutorial != null ? tutorial.name : null;
-        }
-
-        // The info bubble of the tutorial shows the text; the player taps (here Garreth's place in the world: a tap
-        // anywhere closes it); then the pointer shows on the control at `target`.
-        static void ReadInfo(GameSession game, string text, string tapToClose)
-        {
-            Assert.True(game.RunUntil(() => game.Tree().Contains(text), 600), "no info \"" + text + "\"\n" + game.Tree());
-            game.Frames(30);
-            game.Tap(tapToClose);
-            game.Frames(30);
+            return string.Join(",", UnityEngine.Object.FindObjectsOfType<Tutorial>().Select(t => t.name));
         }
 
         [Fact]
