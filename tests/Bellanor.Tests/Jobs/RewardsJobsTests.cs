@@ -272,9 +272,9 @@ namespace Bellanor.Tests.Jobs
 			Play(user =>
 			{
 				user["whatsNew"] = new List<object> { News("Gems for you") };
-				// no carpenter hired yet: the hire_worker tutorial (index 4) is not done
+				// no carpenter hired yet: the hire_worker tutorial (index 5) is not done
 				((Dictionary<string, object>)((List<object>)user["employees"])[1])["uid"] = null;
-				((Dictionary<string, object>)user["tutorials"])["flag1"] = -1L & ~(1L << 4);
+				((Dictionary<string, object>)user["tutorials"])["flag1"] = -1L & ~(1L << 5);
 			}, server =>
 			{
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("title \"Gems for you\""), 600), Host.Tree());

@@ -168,7 +168,7 @@ namespace Bellanor.Tests
             {
                 user["playername"] = "";
                 user["level"] = 8L;
-                ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue; // bit 31 (name_player) clear
+                ((Dictionary<string, object>)user["tutorials"])["flag2"] = -1L & ~1L; // tutorial 32 (name_player): bit 0 of flag2 clear
             });
             try
             {
@@ -189,8 +189,8 @@ namespace Bellanor.Tests
                     Assert.Equal("Bjorn", run.server.User["playername"]);
                     var setTutorial = run.Received("SetTutorial");
                     Assert.Equal((long)index, Convert.ToInt64(setTutorial["flag"]));
-                    long flag1 = Convert.ToInt64(((Dictionary<string, object>)run.server.User["tutorials"])["flag1"]);
-                    Assert.NotEqual(0L, flag1 & (1L << index));
+                    long flag2 = Convert.ToInt64(((Dictionary<string, object>)run.server.User["tutorials"])["flag2"]);
+                    Assert.NotEqual(0L, flag2 & (1L << (index - 32)));
                     Assert.True(run.RunUntil(() => Game.instance.views.GetLayoutView<ViewTutorial>().currentTutorial == null, 120));
                 }
             }
@@ -207,7 +207,7 @@ namespace Bellanor.Tests
             string file = UserFileWith(user =>
             {
                 user["level"] = 8L;
-                ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue;
+                ((Dictionary<string, object>)user["tutorials"])["flag2"] = -1L & ~1L;
             });
             try
             {
