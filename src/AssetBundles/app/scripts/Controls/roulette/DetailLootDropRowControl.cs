@@ -60,7 +60,7 @@ namespace Bellanor
                     case "recipe":
                     case "item":
                         ItemData itemData = Game.instance.data.FindItem(itemChance.Uid);
-                        name = string.Format("{0}x {1} q:{2}", itemChance.Quantity, Utils.FormatTitle(Game.instance.text.GetText(itemData.name)), itemChance.Quality);
+                        name = string.Format("{0}x {1} q:{2}", itemChance.Quantity, Utils.FormatTitle(itemData.name), itemChance.Quality);
                         break;
                     case "gold":
                     case "goldAggregate":
