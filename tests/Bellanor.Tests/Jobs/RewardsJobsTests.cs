@@ -95,6 +95,7 @@ namespace Bellanor.Tests.Jobs
 				game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectOfType<ShopFountain>()));
 				game.Frames(30);
 				Assert.Contains("packageName \"Handful of gems\"", game.Tree());
+				Assert.Contains("\"¥6<size=-10>\"", game.Tree()); // its price, 600 fen
 				Press(Popup + "Package_offer0(Clone)/payButton");
 				Assert.Contains("锦鲤活动火热进行。快来参与吧！", game.Tree());
 				game.Frames(60);
@@ -130,7 +131,7 @@ namespace Bellanor.Tests.Jobs
 
 				Press(Navigation + "liveOpsHud/button");
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("LiveopsPopupControl"), 60), Host.Tree());
-				Assert.Contains("craft_time_mult", Host.Tree());
+				Assert.Contains("\"Quick crafting\"", Host.Tree());
 				Press(Popup + "LiveopsPopupControl/okButton");
 				Assert.True(NoWindow(), Host.Tree());
 			});
@@ -162,7 +163,7 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(Host.RunUntil(() => Game.instance.user.dailyGoal.uid == "sell_items", 300));
 				Press(Navigation + "dailyHud/button");
 				string tree = Host.Tree();
-				Assert.Contains("dailyGoalText \"[daily_sell_items]\"", tree); // the goal's text key (no text for it in the language file)
+				Assert.Contains("dailyGoalText \"Sell 2 Short sword\"", tree); // the goal's text, with what is left to sell
 				Assert.Contains("bottomTimer \"Next goal in <sprite=0> 59m", tree);
 				Assert.Equal(2, tree.Split('\n').Count(l => l.Trim() == "check")); // a login streak of two days: two days checked
 				Press(Popup + "DailyStreakPopupControl/collectButton");
@@ -184,6 +185,7 @@ namespace Bellanor.Tests.Jobs
 				string tree = game.Tree();
 				Assert.Contains("InteractiveNPCControl", tree);
 				Assert.Contains("visitorLevel \"55\"", tree);
+				Assert.Contains("visitorName \"Yue\"", tree);
 				Press(Fullscreen + "InteractiveNPCControl/okButton");
 				Assert.True(NoWindow(), game.Tree());
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Length == 0, 3000), "she did not leave the shop");
@@ -272,9 +274,9 @@ namespace Bellanor.Tests.Jobs
 			Play(user =>
 			{
 				user["whatsNew"] = new List<object> { News("Gems for you") };
-				// no carpenter hired yet: the hire_worker tutorial (index 4) is not done
+				// no carpenter hired yet: the hire_worker tutorial (index 5) is not done
 				((Dictionary<string, object>)((List<object>)user["employees"])[1])["uid"] = null;
-				((Dictionary<string, object>)user["tutorials"])["flag1"] = -1L & ~(1L << 4);
+				((Dictionary<string, object>)user["tutorials"])["flag1"] = -1L & ~(1L << 5);
 			}, server =>
 			{
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("title \"Gems for you\""), 600), Host.Tree());

@@ -31,6 +31,7 @@ namespace Bellanor.Tests
             Press(game, Nav + "modules");
             Press(game, Fullscreen + "ModuleControl/CardsListHalfControl/contextPanel/ModuleFiltersControl/toggleGroup/toggles/shopfloor");
             var card = UnityEngine.Object.FindObjectsOfType<ModuleCardControl>().First(c => (c.data as ShopCustomizationData)?.uid == uid);
+            Assert.DoesNotMatch("\"[^\"\\n]*\\[[a-z][a-z0-9_]*\\][^\"\\n]*\"", game.Tree()); // the cards show names, no text key in brackets
             Press(game, GameSession.PathOf(card.selectionButton));
             Assert.Equal(ViewShop.ShopMode.eEditMode, Game.instance.views.GetLayoutView<ViewShop>().mode);
             Assert.Contains("ShopEditorControl", game.Tree());

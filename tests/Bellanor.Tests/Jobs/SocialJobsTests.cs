@@ -401,7 +401,7 @@ namespace Bellanor.Tests
             var server = new GameServer.Server(port, null);
             server.User["playername"] = "";
             server.User["level"] = 8L;
-            ((Dictionary<string, object>)server.User["tutorials"])["flag1"] = (long)int.MaxValue; // tutorial 31, name_player, not done
+            ((Dictionary<string, object>)server.User["tutorials"])["flag2"] = -2L; // tutorial 32, name_player, not done
             server.Start();
             try
             {

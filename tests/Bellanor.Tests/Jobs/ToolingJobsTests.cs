@@ -168,7 +168,7 @@ namespace Bellanor.Tests
             {
                 user["playername"] = "";
                 user["level"] = 8L;
-                ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue; // bit 31 (name_player) clear
+                ((Dictionary<string, object>)user["tutorials"])["flag2"] = -2L; // bit 0 of flag2 (name_player, tutorial 32) clear
             });
             try
             {
@@ -189,8 +189,8 @@ namespace Bellanor.Tests
                     Assert.Equal("Bjorn", run.server.User["playername"]);
                     var setTutorial = run.Received("SetTutorial");
                     Assert.Equal((long)index, Convert.ToInt64(setTutorial["flag"]));
-                    long flag1 = Convert.ToInt64(((Dictionary<string, object>)run.server.User["tutorials"])["flag1"]);
-                    Assert.NotEqual(0L, flag1 & (1L << index));
+                    long flag2 = Convert.ToInt64(((Dictionary<string, object>)run.server.User["tutorials"])["flag2"]);
+                    Assert.NotEqual(0L, flag2 & (1L << (index % 32)));
                     Assert.True(run.RunUntil(() => Game.instance.views.GetLayoutView<ViewTutorial>().currentTutorial == null, 120));
                 }
             }
@@ -207,7 +207,7 @@ namespace Bellanor.Tests
             string file = UserFileWith(user =>
             {
                 user["level"] = 8L;
-                ((Dictionary<string, object>)user["tutorials"])["flag1"] = (long)int.MaxValue;
+                ((Dictionary<string, object>)user["tutorials"])["flag2"] = -2L;
             });
             try
             {
@@ -247,7 +247,7 @@ namespace Bellanor.Tests
                 var seen = new HashSet<int>();
                 foreach (TutorialData tutorial in data.tutorials.Values)
                 {
-                    Assert.InRange(tutorial.index, 0, 254);
+                    Assert.InRange(tutorial.index, 1, 254); // from 1: Tutorial.Finish sends no SetTutorial for flag 0
                     Assert.True(seen.Add(tutorial.index), "two tutorials share flag " + tutorial.index);
                     Type checker = typeof(Game).Assembly.GetType("Bellanor." + tutorial.uid);
                     Assert.True(checker != null && typeof(TutorialChecker).IsAssignableFrom(checker), "no checker for " + tutorial.uid);
