@@ -84,21 +84,25 @@ namespace Bellanor.Tests
             {
                 JoinRivermoor(game);
                 GiveGold(game, 500);
-                PressBuilding(game, "sawmill");
+                // the cathedral, at the map's left end: the player drags the map to it; its detail reads the level before the next (P25)
+                game.Drag(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<GameCityObject>().First(o => o.name == "building_tavern")), 300, 0);
+                game.Frames(30);
+                PressBuilding(game, "cathedral");
+                Assert.Contains("buildingNextLevel \"2\"", game.Tree());
                 Assert.False(UnityEngine.Object.FindObjectOfType<DetailBuildingControl>().investmentGoldButton.interactable);
                 game.Frames(10);
                 Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"CityInvestment\""));
-                Assert.Equal(0L, Game.instance.currentCity.investments.GetInvestment("sawmill"));
+                Assert.Equal(0L, Game.instance.currentCity.investments.GetInvestment("cathedral"));
                 Assert.Equal(500L, game.user.Gold.value);
 
                 // a command the server cannot pay leaves the city and the gold as they were
-                Game.instance.ServerSend("command", "CityInvestment", "improvement", "sawmill02", "amount", 1000L, "useGems", false, "gemsPrediction", 0, "isMaxed", false);
+                Game.instance.ServerSend("command", "CityInvestment", "improvement", "cathedral02", "amount", 1000L, "useGems", false, "gemsPrediction", 0, "isMaxed", false);
                 Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("\"CityInvestment\"")), 100));
                 game.Frames(10);
                 Assert.Equal(500L, (long)game.server.User["gold"]);
                 var rivermoor = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
-                Assert.False(((Dictionary<string, object>)rivermoor["investments"]).ContainsKey("sawmill"));
-                Assert.Equal(0L, Game.instance.currentCity.investments.GetInvestment("sawmill"));
+                Assert.False(((Dictionary<string, object>)rivermoor["investments"]).ContainsKey("cathedral"));
+                Assert.Equal(0L, Game.instance.currentCity.investments.GetInvestment("cathedral"));
             }
         }
 
@@ -531,6 +535,8 @@ namespace Bellanor.Tests
 
                 // the first tier's 1000 are gathered: its 100 gold can be claimed; the second tier waits for the town hall's next level
                 Assert.Contains("lockedText \"Pve locked invest\"", game.Tree());
+                Assert.Contains("lockedLevel \"3\"", game.Tree()); // the third tier's card: the town hall level that unlocks it (P28)
+                Assert.Contains("lockedLevel \"4\"", game.Tree());
                 long gold = game.user.Gold;
                 game.Click(Window + "PveControl/rewardsControl/listView/Content/PveRewardControl/claimButton");
                 Assert.True(game.RunUntil(() => game.user.Gold == gold + 100, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
