@@ -311,6 +311,14 @@ namespace Bellanor.Tests
                 var first = Sub(game, "SettingsGameOptionControl");
                 Assert.Contains("buttonText \"Enabled\"", first);
                 Assert.True(Game.instance.settingsManager.gameOptionToggles[SettingsManager.GameOption.Multicraft]);
+
+                // the other tabs, the push notifications and the accounts, show their texts, no text key in brackets
+                foreach (string tab in new[] { "notificationsTabButton", "connectionOptionsTabButton" })
+                {
+                    game.Click(Window + "SettingsControl/" + tab);
+                    game.Frames(10);
+                    Assert.DoesNotMatch("\"[^\"\\n]*\\[[a-z][a-z0-9_]*\\][^\"\\n]*\"", Sub(game, "SettingsControl"));
+                }
             }
         }
 
