@@ -113,6 +113,7 @@ namespace Bellanor.Tests
 				Assert.True(game.RunUntil(() => ground.mode == PvPGround.Mode.Fight, 60), game.Tree());
 				Assert.True(game.RunUntil(() => game.Tree().Contains("PvPResultPopupControl"), 3000), game.Tree());
 				Assert.Contains("title \"" + Game.instance.text.GetText(serverElo > elo ? "pvp_victory" : "pvp_defeat") + "\"", game.Tree());
+				Assert.DoesNotMatch("\"[^\"\\n]*\\[[a-z][a-z0-9_]*\\][^\"\\n]*\"", game.Tree()); // the league, rounds and skip show texts, no key in brackets
 				game.Frames(2);
 				game.Click(Popups + "PvPResultPopupControl/continueButton");
 				Assert.True(game.RunUntil(() => !game.Tree().Contains("PvPResultPopupControl") && ground.mode == PvPGround.Mode.Idle, 300), game.Tree());

@@ -106,6 +106,7 @@ namespace Bellanor.Tests.Jobs
 				game.Click(Dialog + "surchargePanel/surchargeButton");
 				game.Frames(10);
 				Assert.True(game.user.FindVisitorByIndex(0).HasBeenSurcharged);
+				Assert.DoesNotMatch("\"[^\"\\n]*\\[[a-z][a-z0-9_]*\\][^\"\\n]*\"", game.Tree()); // the customer answers in words, no text key in brackets
 				Assert.True(game.user.Energy < energy);
 				game.Click(Dialog + "sellButton");
 
