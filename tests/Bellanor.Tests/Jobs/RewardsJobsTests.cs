@@ -96,6 +96,7 @@ namespace Bellanor.Tests.Jobs
 				game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectOfType<ShopFountain>()));
 				game.Frames(30);
 				Assert.Contains("packageName \"Handful of gems\"", game.Tree());
+				Assert.Contains("\"¥6<size=-10>\"", game.Tree()); // its price, 600 fen
 				Press(Popup + "Package_offer0(Clone)/payButton");
 				Assert.Contains("锦鲤活动火热进行。快来参与吧！", game.Tree());
 				game.Frames(60);
@@ -131,7 +132,7 @@ namespace Bellanor.Tests.Jobs
 
 				Press(Navigation + "liveOpsHud/button");
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("LiveopsPopupControl"), 60), Host.Tree());
-				Assert.Contains("craft_time_mult", Host.Tree());
+				Assert.Contains("\"Quick crafting\"", Host.Tree());
 				Press(Popup + "LiveopsPopupControl/okButton");
 				Assert.True(NoWindow(), Host.Tree());
 			});
@@ -172,7 +173,8 @@ namespace Bellanor.Tests.Jobs
 				Assert.Equal(goal, Game.instance.user.dailyGoal.uid);
 				Press(Navigation + "dailyHud/button");
 				string tree = Host.Tree();
-				Assert.Contains("dailyGoalText \"[daily_" + goal + "]\"", tree); // the goal's text key (no text for it in the language file)
+				Assert.Contains("dailyGoalText \"", tree);
+				Assert.DoesNotContain("dailyGoalText \"[", tree); // the goal's text, not its key
 				Assert.Contains("bottomTimer \"Next goal in <sprite=0> 23h", tree);
 				Assert.Equal(2, tree.Split('\n').Count(l => l.Trim() == "check")); // a login streak of two days: two days checked
 				Press(Popup + "DailyStreakPopupControl/collectButton");
@@ -221,6 +223,7 @@ namespace Bellanor.Tests.Jobs
 				string tree = game.Tree();
 				Assert.Contains("InteractiveNPCControl", tree);
 				Assert.Contains("visitorLevel \"55\"", tree);
+				Assert.Contains("visitorName \"Yue\"", tree);
 				Press(Fullscreen + "InteractiveNPCControl/okButton");
 				Assert.True(NoWindow(), game.Tree());
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Length == 0, 3000), "she did not leave the shop");

@@ -300,6 +300,14 @@ namespace Bellanor.Tests
                 var first = Sub(game, "SettingsGameOptionControl");
                 Assert.Contains("buttonText \"Enabled\"", first);
                 Assert.True(Game.instance.settingsManager.gameOptionToggles[SettingsManager.GameOption.Multicraft]);
+
+                // the other tabs, the push notifications and the accounts, show their texts, no text key in brackets
+                foreach (string tab in new[] { "notificationsTabButton", "connectionOptionsTabButton" })
+                {
+                    game.Click(Window + "SettingsControl/" + tab);
+                    game.Frames(10);
+                    Assert.DoesNotMatch("\"[^\"\\n]*\\[[a-z][a-z0-9_]*\\][^\"\\n]*\"", Sub(game, "SettingsControl"));
+                }
             }
         }
 
@@ -406,7 +414,7 @@ namespace Bellanor.Tests
             var server = new GameServer.Server(port, null);
             server.User["playername"] = "";
             server.User["level"] = 8L;
-            ((Dictionary<string, object>)server.User["tutorials"])["flag2"] = -1L & ~1L; // tutorial 32, name_player, not done
+            ((Dictionary<string, object>)server.User["tutorials"])["flag2"] = -2L; // tutorial 32, name_player, not done
             server.Start();
             try
             {

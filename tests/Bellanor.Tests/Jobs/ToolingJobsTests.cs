@@ -169,7 +169,7 @@ namespace Bellanor.Tests
             {
                 user["playername"] = "";
                 user["level"] = 8L;
-                ((Dictionary<string, object>)user["tutorials"])["flag2"] = -1L & ~1L; // tutorial 32 (name_player): bit 0 of flag2 clear
+                ((Dictionary<string, object>)user["tutorials"])["flag2"] = -2L; // bit 0 of flag2 (name_player, tutorial 32) clear
             });
             try
             {
@@ -191,7 +191,7 @@ namespace Bellanor.Tests
                     var setTutorial = run.Received("SetTutorial");
                     Assert.Equal((long)index, Convert.ToInt64(setTutorial["flag"]));
                     long flag2 = Convert.ToInt64(((Dictionary<string, object>)run.server.User["tutorials"])["flag2"]);
-                    Assert.NotEqual(0L, flag2 & (1L << (index - 32)));
+                    Assert.NotEqual(0L, flag2 & (1L << (index % 32)));
                     Assert.True(run.RunUntil(() => Game.instance.views.GetLayoutView<ViewTutorial>().currentTutorial == null, 120));
                 }
             }
@@ -208,7 +208,7 @@ namespace Bellanor.Tests
             string file = UserFileWith(user =>
             {
                 user["level"] = 8L;
-                ((Dictionary<string, object>)user["tutorials"])["flag2"] = -1L & ~1L;
+                ((Dictionary<string, object>)user["tutorials"])["flag2"] = -2L;
             });
             try
             {
@@ -248,7 +248,7 @@ namespace Bellanor.Tests
                 var seen = new HashSet<int>();
                 foreach (TutorialData tutorial in data.tutorials.Values)
                 {
-                    Assert.InRange(tutorial.index, 0, 254);
+                    Assert.InRange(tutorial.index, 1, 254); // from 1: Tutorial.Finish sends no SetTutorial for flag 0
                     Assert.True(seen.Add(tutorial.index), "two tutorials share flag " + tutorial.index);
                     Type checker = typeof(Game).Assembly.GetType("Bellanor." + tutorial.uid);
                     Assert.True(checker != null && typeof(TutorialChecker).IsAssignableFrom(checker), "no checker for " + tutorial.uid);
