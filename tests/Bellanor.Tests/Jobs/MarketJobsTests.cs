@@ -308,6 +308,26 @@ namespace Bellanor.Tests
             }
         }
 
+        // P20 in the market: the own trade slot's upgrade (PremiumSlot_trades), paid and confirmed (UnlockPremiumSlot)
+        [Fact]
+        public void MakeATradeSlotPremium()
+        {
+            using (var game = GameSession.InShop())
+            {
+                const string Pay = "WindowManager/stacksManager/popupStack/stack/PremiumSlotsPopupControl(Clone)/payButton";
+                OpenTradeHouse(game);
+                game.Click(Detail + "upgradeSlotButton");
+                game.Frames(5);
+                game.Click(Pay);
+                game.Frames(3);
+                game.Click(Pay);
+                Assert.True(game.RunUntil(() => (bool)((List<object>)game.server.User["trades"]).Cast<Dictionary<string, object>>().First()["premium"], 120), game.Tree());
+                game.Frames(10);
+                Assert.True((bool)game.user.Trades[0].Premium.value);
+                Assert.False(UnityEngine.Object.FindObjectOfType<TradeDetailControl>().upgradeSlotButton.gameObject.activeInHierarchy);
+            }
+        }
+
         [Fact]
         public void CreateARequest()
         {

@@ -301,5 +301,29 @@ namespace Bellanor.Tests
 				Assert.True(string.IsNullOrEmpty((string)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["uid"]));
 			}
 		}
+
+		// P20: the quest list's banner offers its slot's premium upgrade (PremiumSlot_quests): pay and confirm
+		// (UnlockPremiumSlot): the slot is premium on the server and in the game, and the banner's button goes
+		[Fact]
+		public void MakesAQuestSlotPremiumFromTheQuestList()
+		{
+			using (var game = GameSession.InShop())
+			{
+				const string Banner = Fullscreen + "TavernControl/TavernBannerControl/upgradeButton";
+				const string Pay = Popups + "PremiumSlotsPopupControl(Clone)/payButton";
+				GoToTavern(game);
+				game.Click(Slot0);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
+				game.Click(Banner);
+				game.Frames(5);
+				game.Click(Pay);
+				game.Frames(3);
+				game.Click(Pay);
+				Assert.True(game.RunUntil(() => (bool)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["premium"], 120), game.Tree());
+				game.Frames(10);
+				Assert.True((bool)game.user.Quests[0].Premium.value);
+				Assert.False(UnityEngine.Object.FindObjectOfType<TavernBannerControl>().upgradeButton.gameObject.activeInHierarchy);
+			}
+		}
 	}
 }
