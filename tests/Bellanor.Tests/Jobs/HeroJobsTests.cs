@@ -162,6 +162,30 @@ namespace Bellanor.Tests
 			}
 		}
 
+		// P11, set the team: a tapped attacker leaves its spot, a second tap picks a hero for it (Mila, who leaves hers);
+		// her spot gets Garreth: the team is whole again and is sent (PvpSetTeam)
+		[Fact]
+		public void PvpSetsTheTeam()
+		{
+			using (var game = GameSession.InShop())
+			{
+				const string Attackers = "ViewManager/LayoutPvP/ViewPvP/ground/attackers/";
+				const string Cards = "WindowManager/stacksManager/fullscreenStack/stack/HeroControl/CardsListShortControl/cardsPanel/HeroCardsControl/listView/Content/";
+				GoToPvP(game);
+				foreach (var (spot, card) in new[] { ("attacker2", "PvPmilaCard"), ("attacker4", "PvPgarrethCard") })
+				{
+					game.Tap(Attackers + spot + "/PvPHero(Clone)/heroCollider");
+					game.Frames(5);
+					game.Tap(Attackers + spot + "/PvPHero(Clone)/heroCollider");
+					Assert.True(game.RunUntil(() => game.Tree().Contains(card), 60), game.Tree());
+					game.Click(Cards + card + "/selectionButton");
+					game.Frames(10);
+				}
+				Assert.True(game.RunUntil(() => string.Join(",", ((List<object>)game.server.User["pvpTeam"]).Cast<Dictionary<string, object>>().Select(m => (string)m["uid"])) == "theor,mila,melina,garreth,palash", 120), game.Tree());
+				Assert.Equal("mila", (string)game.user.PvPTeam[1].hero.Uid);
+			}
+		}
+
 		// P11: out of free runs (no lives) the arena offers a run for gems: confirm (PvpPurchaseRun): the gems of the honour
 		// level's run cost are paid, the lives are back, and the search for an opponent starts
 		[Fact]
