@@ -12,6 +12,7 @@ namespace Bellanor.Tests
         const string Hud = "ViewManager/LayoutWorkshop/ViewTopPanel/topPanel/PlayerHudControl/";
         const string Nav = "ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/";
         const string Window = "WindowManager/stacksManager/fullscreenStack/stack/";
+        const string Settings = "WindowManager/stacksManager/popupStack/stack/SettingsControl/";
 
         // The lines of the tree under the first node named so (the node included).
         static string Sub(GameSession game, string name)
@@ -50,7 +51,6 @@ namespace Bellanor.Tests
         [InlineData(Nav + "workers", "WorkerControl")]
         [InlineData(Nav + "modules", "ModuleControl")]
         [InlineData(Nav + "tradeHouse", "TradeControl")]
-        [InlineData(Hud + "buttonSettings", "SettingsControl")]
         [InlineData(Hud + "buttonRankings", "RankingsControl")]
         [InlineData(Hud + "buttonPlayer", "DetailShopkeeperControl")]
         public void HudAndNavigationButtonsOpenTheirScreens(string button, string screen)
@@ -294,7 +294,8 @@ namespace Bellanor.Tests
             }
         }
 
-        // P37: a game option pressed in the settings is shown switched and kept by the server (SaveSetting).
+        // P37: the settings open (the language list hidden); a game option pressed is shown switched and kept by the
+        // server (SaveSetting); one press of exit closes them.
         [Fact]
         public void GameOptionIsSwitchedAndSavedOnTheServer()
         {
@@ -303,7 +304,8 @@ namespace Bellanor.Tests
                 Assert.Equal(false, ((Dictionary<string, object>)game.server.User["settings"])["multicraft"]);
                 game.Click(Hud + "buttonSettings");
                 game.Frames(30);
-                string option = Window + "SettingsControl/gameOptionsControl/content/SettingsGameOptionControl/button";
+                Assert.DoesNotContain("languageChangeControl", Sub(game, "SettingsControl"));
+                string option = Settings + "gameOptionsControl/content/SettingsGameOptionControl/button";
                 Assert.Contains("Settings multicraft description", Sub(game, "gameOptionsControl"));
                 game.Click(option);
                 Assert.True(game.RunUntil(() => Equals(((Dictionary<string, object>)game.server.User["settings"])["multicraft"], true), 120));
@@ -311,6 +313,8 @@ namespace Bellanor.Tests
                 var first = Sub(game, "SettingsGameOptionControl");
                 Assert.Contains("buttonText \"Enabled\"", first);
                 Assert.True(Game.instance.settingsManager.gameOptionToggles[SettingsManager.GameOption.Multicraft]);
+                game.Click(Settings + "exitButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("SettingsControl"), 60), game.Tree());
             }
         }
 
@@ -324,10 +328,10 @@ namespace Bellanor.Tests
                 Assert.Equal("en", Game.instance.currentLanguage);
                 game.Click(Hud + "buttonSettings");
                 game.Frames(30);
-                game.Click(Window + "SettingsControl/languageButton");
+                game.Click(Settings + "languageButton");
                 game.Frames(5);
                 // one row a language, all named alike: the player picks the French row by its place ("name#k")
-                var list = Player.Host.Find(Window + "SettingsControl/languageChangeControl/contentPanel");
+                var list = Player.Host.Find(Settings + "languageChangeControl/contentPanel");
                 game.Click(GameSession.PathOf(list.GetComponentsInChildren<LanguageButtonControl>().Single(l => l.language == "fr").languageButton.button));
                 game.Frames(5);
                 Assert.Contains("The game needs to restart.", Sub(game, "AlertPopupControl"));

@@ -1,7 +1,7 @@
 namespace Bellanor
 {
 	/// <summary>
-	/// Opens SettingsControl as a fullscreen window; the view closes with it.
+	/// Opens SettingsControl as a popup window (its exit removes the current popup); the view closes with it.
 	/// </summary>
 	public class ViewSettings : View
 	{
@@ -17,12 +17,15 @@ namespace Bellanor
 		protected override void OnViewShow()
 		{
 			_control = Control.Clone<SettingsControl>(settingsPrefab, false);
-			WindowManager.instance.SetFullScreenWindow(_control);
+			WindowManager.instance.SetPopupWindow(_control);
 		}
 
 		protected override void OnViewShutdown()
 		{
-			RemoveFullScreenWindow(_control);
+			if (_control != null && WindowManager.instance != null && WindowManager.instance.stacksManager.popupStack.current == _control)
+			{
+				WindowManager.instance.RemovePopupWindow();
+			}
 			_control = null;
 		}
 	}
