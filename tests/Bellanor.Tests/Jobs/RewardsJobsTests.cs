@@ -128,7 +128,7 @@ namespace Bellanor.Tests.Jobs
 				Press(Fullscreen + "PromotionsControl/exitButton");
 				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
 
-				Press(Navigation + "liveOpsHud/button");
+				Press(Navigation + "liveOpsHud/content/button");
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("LiveopsPopupControl"), 60), Host.Tree());
 				Assert.Contains("craft_time_mult", Host.Tree());
 				Press(Popup + "LiveopsPopupControl/okButton");
@@ -332,7 +332,8 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P35 rule: news whose time is over are not shown; the start-up goes on to its end without the news window.
+		// P35 rule: news whose time is over are not shown; the start-up goes on to its end without the news window, and
+		// with no live-ops event the HUD shows no live-ops button.
 		[Fact]
 		public void NewsWhoseTimeIsOverAreNotShown()
 		{
@@ -346,7 +347,7 @@ namespace Bellanor.Tests.Jobs
 			{
 				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
 				Assert.DoesNotContain("PromotionsControl", Host.Tree());
-				Assert.DoesNotContain("liveOpsHud/", Host.Tree());
+				Assert.False(UnityEngine.Object.FindObjectOfType<LiveOpsHudControl>().button.gameObject.activeInHierarchy); // no live-ops event under way
 			});
 		}
 
