@@ -540,6 +540,11 @@ namespace Bellanor.Tests
                 Assert.Equal(1L, (long)member["claimed"]);
                 Assert.True(game.user.City.pveMembers.Single().IsRewardClaimed(0));
                 Assert.DoesNotContain("claimButton", game.Tree());
+
+                // the participants tab lists the raid's members by what they gathered: the player, 1,200
+                game.Click(Window + "PveControl/toggles/participantsTab");
+                game.Frames(5);
+                Assert.Contains("pveMemberItems \"1,200\"", game.Tree());
             }
         }
 
