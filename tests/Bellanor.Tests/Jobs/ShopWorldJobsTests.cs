@@ -94,7 +94,8 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: the player surcharges the customer, then sells: the customer pays the surcharged price (surchargeRatio 1.25 of 30) on both sides.
+		// P05: the player surcharges the customer, then sells: the customer pays the surcharged price (surchargeRatio 1.25
+		// of 30) on both sides; the top panel shows the energy left.
 		[Fact]
 		public void CustomerIsSurchargedThenSold()
 		{
@@ -112,6 +113,8 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "" && (long)game.server.User["gold"] == gold + 38, 300), "server gold " + game.server.User["gold"]);
 				Assert.True(game.RunUntil(() => game.user.Gold == gold + 38, 300), "gold shown " + game.user.Gold);
 				Assert.Equal(2L, ServerQuantity(game, "shortsword"));
+				// back in the shop, the top panel shows the energy the surcharge cost
+				Assert.True(game.RunUntil(() => game.Tree().Contains("energyText \"" + (long)game.user.Energy + "<#"), 120), game.Tree());
 			}
 		}
 
