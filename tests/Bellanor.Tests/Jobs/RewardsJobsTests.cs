@@ -108,6 +108,28 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
+		// P34: a class package offer under way (its promotion started now) is shown at the start (Package_classic); its pay
+		// button goes to Payments.Purchase, which answers with its notice popup: nothing is paid for or given.
+		[Fact]
+		public void ClassicPackageIsOfferedAtTheStart()
+		{
+			Play(user =>
+			{
+				((Dictionary<string, object>)user["promotions"])["classic"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("packageName \"Classic pack\""), 600), Host.Tree());
+				long gems = Game.instance.user.Gems;
+				int requests = XGSDK2.instance.payRequests.Count;
+				Host.Frames(10);
+				Press(Popup + "PackagePopupControl(Clone)/payButton");
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("锦鲤活动火热进行。快来参与吧！"), 120), Host.Tree());
+				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
+				Assert.Equal(gems, (long)Game.instance.user.Gems);
+				Assert.Equal(gems, (long)server.User["gems"]);
+			});
+		}
+
 		// P35: the news the server holds for the player are shown after sign-in; the live-ops event under way is on the
 		// HUD, and its button shows what it is about.
 		[Fact]
