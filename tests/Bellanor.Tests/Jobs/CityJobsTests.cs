@@ -122,7 +122,7 @@ namespace Bellanor.Tests
                 game.Click(Members + "NeighbourCardControl/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
                 game.Frames(5);
-                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/voteButton");
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/voteButton");
                 Assert.True(game.RunUntil(() => (string)game.user.vote == "p2", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
                 Assert.Equal("p2", (string)game.server.User["vote"]);
             }
@@ -143,7 +143,7 @@ namespace Bellanor.Tests
                 game.Click(Members + "NeighbourCardControl/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
                 game.Frames(5);
-                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/kickButton");
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/kickButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("AlertPopupControl"), 100), game.Tree());
                 game.Frames(2);
                 game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
@@ -306,7 +306,7 @@ namespace Bellanor.Tests
 
         const string Editor = Window + "CityEditorControl/";
         const string Chat = "WindowManager/UIHudContent/ChatControl/";
-        const string Mayor = Window + "DetailShopkeeperControl/mayorTab/DetailShopkeeperMayorControl/";
+        const string Mayor = Window + "DetailShopkeeperControl/userPanel/mayorTab/DetailShopkeeperMayorControl/";
 
         // The mayor's own card (the player button of the top panel), its mayor tab.
         static void OpenMayorTab(GameSession game)
@@ -316,7 +316,7 @@ namespace Bellanor.Tests
             game.Click("ViewManager/LayoutCity/ViewTopPanel/topPanel/PlayerHudControl/buttonPlayer");
             Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 100), game.Tree());
             game.Frames(2);
-            game.Click(Window + "DetailShopkeeperControl/mayorTabButton");
+            game.Click(Window + "DetailShopkeeperControl/userPanel/toggles/mayorTabButton");
             Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperMayorControl"), 100), game.Tree());
             game.Frames(2);
         }
@@ -417,7 +417,7 @@ namespace Bellanor.Tests
                 game.Click(Members + "NeighbourCardControl/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
                 game.Frames(5);
-                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/visitButton");
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/visitButton");
                 Assert.True(game.RunUntil(() => Game.instance.views.IsInReadyLayout<LayoutVisit>(), 600), game.Tree());
                 game.Frames(5);
 
@@ -447,7 +447,7 @@ namespace Bellanor.Tests
                 game.Click(Members + "NeighbourCardControl/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
                 game.Frames(5);
-                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/visitButton");
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/visitButton");
                 Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("UpdateVisitingUser")), 200));
                 game.Frames(30);
 

@@ -260,11 +260,17 @@ namespace Bellanor.Tests
                 Assert.Contains("worldMemberCityName \"Rivermoor\"", profile);
                 Assert.Contains("progressText \"1,200", profile);
                 Assert.Contains("Big>5\"", profile);
+                // another player's profile: their city panel, none of the viewer's own tabs (achievements, mayor's controls)
+                Assert.Contains("skCityMemberControl", profile);
+                Assert.DoesNotContain("achievementsControl", profile);
+                Assert.DoesNotContain("mayorTabButton", profile);
+                Assert.DoesNotContain("DetailShopkeeperMayorControl", profile);
             }
         }
 
         // P32: the player's profile (HUD) shows its achievements tab with the unlocked achievements' rewards; claiming one
-        // (ClaimReward) gives its gems, marks it claimed, and its card moves on to the family's next achievement.
+        // (ClaimReward) gives its gems, marks it claimed, and its card moves on to the family's next achievement; its info
+        // tab then shows the player's stats (P31).
         [Fact]
         public void AchievementRewardIsClaimedFromTheProfile()
         {
@@ -274,8 +280,8 @@ namespace Bellanor.Tests
                 Assert.Equal(100L, (long)game.user.Gems);
                 game.Click(Hud + "buttonPlayer");
                 game.Frames(30);
-                game.Click(Window + "DetailShopkeeperControl/achievementsTabButton");
-                const string card = Window + "DetailShopkeeperControl/achievementTab/achievementsControl/listView/Content/DetailShopkeeperAchievementControl";
+                game.Click(Window + "DetailShopkeeperControl/userPanel/toggles/achievementsTabButton");
+                const string card = Window + "DetailShopkeeperControl/userPanel/achievementTab/achievementsControl/listView/Content/DetailShopkeeperAchievementControl";
                 Assert.True(game.RunUntil(() => Sub(game, "DetailShopkeeperAchievementControl").Contains("claimButton [button]"), 30), game.Tree());
                 string first = Sub(game, "DetailShopkeeperAchievementControl");
                 Assert.Contains("achievementName \"Blade Master\"", first);
@@ -291,6 +297,14 @@ namespace Bellanor.Tests
                 Assert.Contains("claimButton [button, disabled]", next);
                 Assert.Contains("achievementProgressText \"0/50\"", next);
                 Assert.Contains("gemsReward \"10\"", next);
+
+                // P31: the info tab shows the player's own stats in place of the achievements
+                game.Click(Window + "DetailShopkeeperControl/userPanel/toggles/infoTabButton");
+                game.Frames(5);
+                string info = Sub(game, "DetailShopkeeperControl");
+                Assert.Contains("lastActive \"Online\"", info);
+                Assert.Contains("networth \"1K\"", info);
+                Assert.DoesNotContain("achievementsControl", info);
             }
         }
 
