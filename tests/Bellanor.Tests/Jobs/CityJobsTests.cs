@@ -140,7 +140,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
                 game.Frames(5);
                 Assert.Contains("vote \"0\"", game.Tree());
-                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/voteButton");
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/voteButton");
                 Assert.True(game.RunUntil(() => (string)game.user.vote == "p2", 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
                 Assert.Equal("p2", (string)game.server.User["vote"]);
                 // her card, opened again, counts the player's vote
@@ -168,7 +168,7 @@ namespace Bellanor.Tests
                 game.Click(Members + "NeighbourCardControl/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
                 game.Frames(5);
-                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/kickButton");
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/kickButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("AlertPopupControl"), 100), game.Tree());
                 game.Frames(2);
                 game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
@@ -331,7 +331,7 @@ namespace Bellanor.Tests
 
         const string Editor = Window + "CityEditorControl/";
         const string Chat = "WindowManager/UIHudContent/ChatControl/";
-        const string Mayor = Window + "DetailShopkeeperControl/mayorTab/DetailShopkeeperMayorControl/";
+        const string Mayor = Window + "DetailShopkeeperControl/userPanel/mayorTab/DetailShopkeeperMayorControl/";
 
         // The mayor's own card (the player button of the top panel), its mayor tab.
         static void OpenMayorTab(GameSession game)
@@ -341,7 +341,7 @@ namespace Bellanor.Tests
             game.Click("ViewManager/LayoutCity/ViewTopPanel/topPanel/PlayerHudControl/buttonPlayer");
             Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 100), game.Tree());
             game.Frames(2);
-            game.Click(Window + "DetailShopkeeperControl/mayorTabButton");
+            game.Click(Window + "DetailShopkeeperControl/userPanel/toggles/mayorTabButton");
             Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperMayorControl"), 100), game.Tree());
             game.Frames(2);
         }
@@ -456,7 +456,7 @@ namespace Bellanor.Tests
                 game.Click(Members + "NeighbourCardControl/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
                 game.Frames(5);
-                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/visitButton");
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/visitButton");
                 Assert.True(game.RunUntil(() => Game.instance.views.IsInReadyLayout<LayoutVisit>(), 600), game.Tree());
                 game.Frames(5);
 
@@ -492,7 +492,7 @@ namespace Bellanor.Tests
                 game.Click(Members + "NeighbourCardControl/selectionButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
                 game.Frames(5);
-                game.Click(Window + "DetailShopkeeperControl/skCityMemberControl/visitButton");
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/visitButton");
                 Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("UpdateVisitingUser")), 200));
                 game.Frames(30);
 
@@ -594,6 +594,11 @@ namespace Bellanor.Tests
                 Assert.Equal(1L, (long)member["claimed"]);
                 Assert.True(game.user.City.pveMembers.Single().IsRewardClaimed(0));
                 Assert.DoesNotContain("claimButton", game.Tree());
+
+                // the participants tab lists the raid's members by what they gathered: the player, 1,200
+                game.Click(Window + "PveControl/toggles/participantsTab");
+                game.Frames(5);
+                Assert.Contains("pveMemberItems \"1,200\"", game.Tree());
             }
         }
 

@@ -12,6 +12,7 @@ namespace Bellanor.Tests
         const string Hud = "ViewManager/LayoutWorkshop/ViewTopPanel/topPanel/PlayerHudControl/";
         const string Nav = "ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/";
         const string Window = "WindowManager/stacksManager/fullscreenStack/stack/";
+        const string Settings = "WindowManager/stacksManager/popupStack/stack/SettingsControl/";
 
         // The lines of the tree under the first node named so (the node included).
         static string Sub(GameSession game, string name)
@@ -50,7 +51,6 @@ namespace Bellanor.Tests
         [InlineData(Nav + "workers", "WorkerControl")]
         [InlineData(Nav + "modules", "ModuleControl")]
         [InlineData(Nav + "tradeHouse", "TradeControl")]
-        [InlineData(Hud + "buttonSettings", "SettingsControl")]
         [InlineData(Hud + "buttonRankings", "RankingsControl")]
         [InlineData(Hud + "buttonPlayer", "DetailShopkeeperControl")]
         public void HudAndNavigationButtonsOpenTheirScreens(string button, string screen)
@@ -249,11 +249,17 @@ namespace Bellanor.Tests
                 Assert.Contains("worldMemberCityName \"Rivermoor\"", profile);
                 Assert.Contains("progressText \"1,200", profile);
                 Assert.Contains("Big>5\"", profile);
+                // another player's profile: their city panel, none of the viewer's own tabs (achievements, mayor's controls)
+                Assert.Contains("skCityMemberControl", profile);
+                Assert.DoesNotContain("achievementsControl", profile);
+                Assert.DoesNotContain("mayorTabButton", profile);
+                Assert.DoesNotContain("DetailShopkeeperMayorControl", profile);
             }
         }
 
         // P32: the player's profile (HUD) shows its achievements tab with the unlocked achievements' rewards; claiming one
-        // (ClaimReward) gives its gems, marks it claimed, and its card moves on to the family's next achievement.
+        // (ClaimReward) gives its gems, marks it claimed, and its card moves on to the family's next achievement; its info
+        // tab then shows the player's stats (P31).
         [Fact]
         public void AchievementRewardIsClaimedFromTheProfile()
         {
@@ -263,8 +269,8 @@ namespace Bellanor.Tests
                 Assert.Equal(100L, (long)game.user.Gems);
                 game.Click(Hud + "buttonPlayer");
                 game.Frames(30);
-                game.Click(Window + "DetailShopkeeperControl/achievementsTabButton");
-                const string card = Window + "DetailShopkeeperControl/achievementTab/achievementsControl/listView/Content/DetailShopkeeperAchievementControl";
+                game.Click(Window + "DetailShopkeeperControl/userPanel/toggles/achievementsTabButton");
+                const string card = Window + "DetailShopkeeperControl/userPanel/achievementTab/achievementsControl/listView/Content/DetailShopkeeperAchievementControl";
                 Assert.True(game.RunUntil(() => Sub(game, "DetailShopkeeperAchievementControl").Contains("claimButton [button]"), 30), game.Tree());
                 string first = Sub(game, "DetailShopkeeperAchievementControl");
                 Assert.Contains("achievementName \"Blade Master\"", first);
@@ -280,10 +286,19 @@ namespace Bellanor.Tests
                 Assert.Contains("claimButton [button, disabled]", next);
                 Assert.Contains("achievementProgressText \"0/50\"", next);
                 Assert.Contains("gemsReward \"10\"", next);
+
+                // P31: the info tab shows the player's own stats in place of the achievements
+                game.Click(Window + "DetailShopkeeperControl/userPanel/toggles/infoTabButton");
+                game.Frames(5);
+                string info = Sub(game, "DetailShopkeeperControl");
+                Assert.Contains("lastActive \"Online\"", info);
+                Assert.Contains("networth \"1K\"", info);
+                Assert.DoesNotContain("achievementsControl", info);
             }
         }
 
-        // P37: a game option pressed in the settings is shown switched and kept by the server (SaveSetting).
+        // P37: the settings open (the language list hidden); a game option pressed is shown switched and kept by the
+        // server (SaveSetting); one press of exit closes them.
         [Fact]
         public void GameOptionIsSwitchedAndSavedOnTheServer()
         {
@@ -292,7 +307,8 @@ namespace Bellanor.Tests
                 Assert.Equal(false, ((Dictionary<string, object>)game.server.User["settings"])["multicraft"]);
                 game.Click(Hud + "buttonSettings");
                 game.Frames(30);
-                string option = Window + "SettingsControl/gameOptionsControl/content/SettingsGameOptionControl/button";
+                Assert.DoesNotContain("languageChangeControl", Sub(game, "SettingsControl"));
+                string option = Settings + "gameOptionsControl/content/SettingsGameOptionControl/button";
                 Assert.Contains("Settings multicraft description", Sub(game, "gameOptionsControl"));
                 game.Click(option);
                 Assert.True(game.RunUntil(() => Equals(((Dictionary<string, object>)game.server.User["settings"])["multicraft"], true), 120));
@@ -304,10 +320,12 @@ namespace Bellanor.Tests
                 // the other tabs, the push notifications and the accounts, show their texts, no text key in brackets
                 foreach (string tab in new[] { "notificationsTabButton", "connectionOptionsTabButton" })
                 {
-                    game.Click(Window + "SettingsControl/" + tab);
+                    game.Click(Settings + tab);
                     game.Frames(10);
                     Assert.DoesNotMatch("\"[^\"\\n]*\\[[a-z][a-z0-9_]*\\][^\"\\n]*\"", Sub(game, "SettingsControl"));
                 }
+                game.Click(Settings + "exitButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("SettingsControl"), 60), game.Tree());
             }
         }
 
@@ -320,7 +338,7 @@ namespace Bellanor.Tests
                 game.Click(Hud + "buttonSettings");
                 game.Frames(30);
                 Assert.Contains("soundBar [slider 1]", Sub(game, "SettingsControl"));
-                Assert.True(Player.Host.Slide(Window + "SettingsControl/soundBar", 0.25f), game.Tree());
+                Assert.True(Player.Host.Slide(Settings + "soundBar", 0.25f), game.Tree());
                 Assert.Contains("soundBar [slider 0.25]", Sub(game, "SettingsControl"));
                 Assert.Equal(0.25f, Game.instance.soundManager.soundVolume);
                 Assert.Equal(1f, Game.instance.soundManager.musicVolume);
@@ -337,10 +355,10 @@ namespace Bellanor.Tests
                 Assert.Equal("en", Game.instance.currentLanguage);
                 game.Click(Hud + "buttonSettings");
                 game.Frames(30);
-                game.Click(Window + "SettingsControl/languageButton");
+                game.Click(Settings + "languageButton");
                 game.Frames(5);
                 // one row a language, all named alike: the player picks the French row by its place ("name#k")
-                var list = Player.Host.Find(Window + "SettingsControl/languageChangeControl/contentPanel");
+                var list = Player.Host.Find(Settings + "languageChangeControl/contentPanel");
                 game.Click(GameSession.PathOf(list.GetComponentsInChildren<LanguageButtonControl>().Single(l => l.language == "fr").languageButton.button));
                 game.Frames(5);
                 Assert.Contains("The game needs to restart.", Sub(game, "AlertPopupControl"));
