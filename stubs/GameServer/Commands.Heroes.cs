@@ -126,9 +126,10 @@ namespace GameServer
             {
                 var quest = Find(List(User, "quests"), "index", L(Get(c, "quest")));
                 if (quest == null || S(Get(quest, "state")) != "done") { Refuse(ev, "quest not done"); return; }
+                // a hero's first loot is his; a second one (an adventure's extra roll) only where it was drawn (s)
                 foreach (Dictionary<string, object> st in List(quest, "status").OfType<Dictionary<string, object>>())
-                    foreach (Dictionary<string, object> loot in List(st, "l").OfType<Dictionary<string, object>>())
-                        Give(S(Get(loot, "t")) ?? "item", S(Get(loot, "u")), Math.Max(1, L(Get(loot, "a"))), L(Get(loot, "q")), ev);
+                    foreach (Dictionary<string, object> loot in List(st, "l").OfType<Dictionary<string, object>>().Where((l, i) => i == 0 || B(Get(l, "s"))))
+                        if (L(Get(loot, "a")) > 0) Give(S(Get(loot, "t")) ?? "item", S(Get(loot, "u")), L(Get(loot, "a")), L(Get(loot, "q")), ev);
                 foreach (string uid in List(quest, "party").Select(S))
                 {
                     var hero = Hero(uid);
@@ -139,15 +140,15 @@ namespace GameServer
                     hero["level"] = level;
                     ev.Add(Ev("HeroUpdateEvent", D("uid", uid, "xp", xp, "level", level)));
                 }
-                quest["uid"] = "";
-                quest["type"] = "";
-                quest["state"] = "";
+                // the slot is free (null, as the starting user's free slots: User.FindFreeQuest); the client frees its own
+                // quest when its result closes (QuestResultControl: Quest.Reset), so no QuestUpdateEvent comes after it
+                quest["uid"] = null;
+                quest["type"] = null;
+                quest["state"] = null;
                 quest["begin"] = 0L;
                 quest["end"] = 0L;
                 quest["party"] = new List<object>();
                 quest["status"] = new List<object>();
-                // the slot is free here; the client holds the quest as acknowledged until its result closes (Quest.Reset)
-                ev.Add(Ev("QuestUpdateEvent", D("index", L(Get(quest, "index")), "state", "ack")));
             });
 
             // ---- workers
@@ -240,6 +241,12 @@ namespace GameServer
                 log.Add(D("event", "fightOver", "data", D("winner", won ? 0L : 1L)));
                 ev.Add(Ev("PvpAttackResultEvent", D("events", log, "eloDelta", delta)));
                 ev.Add(Ev("PvpEloChangeEvent", D("elo", elo, "wins", L(Get(User, "pvpWins")), "losses", L(Get(User, "pvpLosses")), "delta", delta)));
+                // a ranked loss takes one of the run's lives (the result popup counts it from the lives before the fight: PvPResultPopupControl)
+                if (!casual && !won)
+                {
+                    User["pvpLives"] = Math.Max(0, L(Get(User, "pvpLives")) - 1);
+                    ev.Add(Ev("UpdateUserEvent", D("pvpLives", L(User["pvpLives"]))));
+                }
             });
             Register("PvpPurchaseRun", (c, ev) =>
             {
@@ -259,6 +266,28 @@ namespace GameServer
                 foreach (var uid in List(c, "team")) team.Add(D("index", i++, "uid", S(uid) ?? ""));
                 User["pvpTeam"] = team;
             });
+        }
+
+        /// <summary>Once a second (VisitorsTick): a season of the world (world.json "pvpSeason": {season, end in ms}) whose end
+        /// has passed ends; the next one ends on the first of the month after (the client's rule: PvPRankingControl). A user
+        /// still in an ended season gets its end: an honour above the season's reset honour goes back to it (pvpSeasonResetElo),
+        /// sent as PvpSeasonEndEvent.</summary>
+        void PvpSeasonTick()
+        {
+            var season = Get(World, "pvpSeason") as Dictionary<string, object>;
+            if (season == null) return;
+            long end = L(Get(season, "end"));
+            if (end > 0 && end <= Now)
+            {
+                var next = DateTimeOffset.FromUnixTimeMilliseconds(Now).UtcDateTime;
+                season["season"] = L(Get(season, "season")) + 1;
+                season["end"] = new DateTimeOffset(next.Year, next.Month, 1, 0, 0, 0, TimeSpan.Zero).AddMonths(1).ToUnixTimeMilliseconds();
+            }
+            if (L(Get(User, "pvpSeason")) >= L(Get(season, "season"))) return;
+            long elo = Math.Min(L(Get(User, "pvpElo")), Constant("pvpSeasonResetElo", 1000));
+            User["pvpElo"] = elo;
+            User["pvpSeason"] = L(Get(season, "season"));
+            Push("PvpSeasonEndEvent", D("elo", elo, "season", L(User["pvpSeason"])));
         }
 
         static readonly string[] Disciplines = { "metalworking", "woodworking", "textileworking", "alchemy", "channeling", "weaponcrafting",
@@ -352,6 +381,23 @@ namespace GameServer
                 }
                 if (broken.Count > 1) ev.Add(Ev("HeroUpdateEvent", broken));
                 status.Add(st);
+            }
+            // an adventure: each hero back alive finds its reward item, as many as the row's q<boss> range ("1-2") of the
+            // adventure's status allows (StaticData.BuildQuestAdventureRewards); an extra roll of the same, drawn for one of them
+            var adventure = Row("adventures", S(Get(quest, "uid")));
+            if (adventure != null)
+            {
+                long boss = L(Get(Find(List(User, "advStatuses"), "uid", S(Get(quest, "uid"))), "boss"));
+                var range = (S(Get(adventure, "q" + boss)) ?? "0-0").Split('-');
+                long min = L(range[0]), max = range.Length > 1 ? L(range[1]) : min;
+                string item = S(Get(adventure, "reward")) ?? "";
+                var alive = status.OfType<Dictionary<string, object>>().Where(x => B(Get(x, "liv"))).ToList();
+                int drawn = alive.Count > 0 ? random.Next(alive.Count) : -1;
+                for (int i = 0; i < alive.Count; i++)
+                {
+                    List(alive[i], "l").Add(D("t", "item", "u", item, "q", 0L, "a", min + random.Next((int)(max - min + 1)), "s", false));
+                    List(alive[i], "l").Add(D("t", "item", "u", item, "q", 0L, "a", min + random.Next((int)(max - min + 1)), "s", i == drawn));
+                }
             }
             // the reward of the quest row: "gold:100", "item:chest_wood,1", "recipe:handaxe"
             string reward = S(Get(Row("quests", S(Get(quest, "uid"))), "reward"));

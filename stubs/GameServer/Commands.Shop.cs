@@ -751,6 +751,7 @@ namespace GameServer
                     CompleteFusion(f, ev);
                     Push(ev);
                 }
+                PvpSeasonTick();
                 if (VisitorEverySeconds <= 0 || Now < nextVisitorAt) return;
                 nextVisitorAt = Now + VisitorEverySeconds * 1000L;
                 var free = visitors.FirstOrDefault(v => !B(Get(v, "locked")) && string.IsNullOrEmpty(S(Get(v, "uid"))));

@@ -189,8 +189,10 @@ namespace GameServer
         // xp is the progress within a level; going from level n to n+1 takes fameLevels[n].xp (the client's GetFameLevel(n + 1))
         long XpForLevel(long level) { return L(Get(Level("fameLevels", level), "xp") ?? 1000L * level); }
         long HeroXpForLevel(long level) { return L(Get(Level("heroLevels", level), "xp") ?? 100L * level); }
-        long QuestTimeMs(string quest) { return Math.Max(Constant("minimumQuestTimeSeconds", 10), L(Get(Row("quests", quest), "duration") ?? 60L)) * 1000; }
-        long QuestXp(string quest) { return 10L * Math.Max(1, L(Get(Row("quests", quest), "difficulty"))); }
+        // a quest's row, or an adventure's (both have duration and difficulty)
+        Dictionary<string, object> QuestRow(string quest) { return Row("quests", quest) ?? Row("adventures", quest); }
+        long QuestTimeMs(string quest) { return Math.Max(Constant("minimumQuestTimeSeconds", 10), L(Get(QuestRow(quest), "duration") ?? 60L)) * 1000; }
+        long QuestXp(string quest) { return 10L * Math.Max(1, L(Get(QuestRow(quest), "difficulty"))); }
         long SpinGems() { return L(Get(Level("rouletteLevels", 0), "priceSpin") ?? 10L); }
     }
 }

@@ -15,12 +15,12 @@ namespace Bellanor.Tests
     {
         public readonly GameServer.Server server;
 
-        GameSession(bool startServer)
+        GameSession(bool startServer, string userFile = null)
         {
             int port = FreePort();
             if (startServer)
             {
-                server = new GameServer.Server(port, null);
+                server = new GameServer.Server(port, userFile);
                 server.Start();
             }
             Host.Start(new[] { "--server", "ws://127.0.0.1:" + port });
@@ -30,6 +30,23 @@ namespace Bellanor.Tests
         public static GameSession InShop()
         {
             var session = new GameSession(true);
+            Assert.True(session.RunUntil(() => session.InShopNow, 3000), "the shop was not reached");
+            return session;
+        }
+
+        // The same against a starting user and world made for a job: the shipped ones (the server's Data folder), changed,
+        // written to a folder of their own (the server's --user file, with its world.json beside it).
+        public static GameSession InShop(Action<System.Collections.Generic.Dictionary<string, object>> user, Action<System.Collections.Generic.Dictionary<string, object>> world = null)
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bellanor-start-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            foreach (var file in new[] { Tuple.Create("user.json", user), Tuple.Create("world.json", world) })
+            {
+                var data = (System.Collections.Generic.Dictionary<string, object>)MiniJSON.Json.Deserialize(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", file.Item1)));
+                if (file.Item2 != null) file.Item2(data);
+                System.IO.File.WriteAllText(System.IO.Path.Combine(dir, file.Item1), MiniJSON.Json.Serialize(data));
+            }
+            var session = new GameSession(true, System.IO.Path.Combine(dir, "user.json"));
             Assert.True(session.RunUntil(() => session.InShopNow, 3000), "the shop was not reached");
             return session;
         }

@@ -128,16 +128,28 @@ namespace Bellanor.Tests
 			game.Frames(2);
 		}
 
-		// P12: the arena's league -> the ranks (honour held) -> the season (GetPvPRanks: the top players are listed);
-		// then the season ends (PvpSeasonEndEvent pushed): the new honour and season are held.
+		// P12: a season of the world has ended (its end has passed) for a player of 1500 honour: the server sends its end
+		// (PvpSeasonEndEvent): shown (PvpHonorChangedControl) with the honour back at the season's reset (1000), the new
+		// season held; then the arena's league -> the ranks (honour held) -> the season (GetPvPRanks: the top players listed)
 		[Fact]
 		public void PvpSeasonShowsRanksAndItsEnd()
 		{
-			using (var game = GameSession.InShop())
+			long ended = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1000L;
+			using (var game = GameSession.InShop(u => u["pvpElo"] = 1500L,
+				w => w["pvpSeason"] = new Dictionary<string, object> { { "season", 1L }, { "end", ended } }))
 			{
+				Assert.True(game.RunUntil(() => game.Tree().Contains("PvpHonorChangedControl"), 600), game.Tree());
+				Assert.Contains("amountText \"1000\"", game.Tree());
+				Assert.Equal(1000L, (long)game.user.PvPElo);
+				Assert.Equal(2L, (long)game.user.PvPSeason);
+				Assert.Equal(2L, (long)game.server.User["pvpSeason"]);
+				game.Frames(2);
+				game.Click(Popups + "PvpHonorChangedControl/continueButton");
+				Assert.True(game.RunUntil(() => !game.Tree().Contains("PvpHonorChangedControl"), 60), game.Tree());
+
 				GoToPvP(game);
 				game.Click(PvPHud + "leagueImageButton");
-				Assert.True(game.RunUntil(() => game.Tree().Contains("playerHonor \"" + (long)game.user.PvPElo + "\""), 60), game.Tree());
+				Assert.True(game.RunUntil(() => game.Tree().Contains("playerHonor \"1000\""), 60), game.Tree());
 				// the streak rewards of the honour level's coins (1 to 3 wins), and the ranks listed by tiers of 8
 				Assert.Contains("reward3 \"4\"", game.Tree());
 				Assert.Contains("tierRequiredElo \"1800+\"", game.Tree());
@@ -145,35 +157,47 @@ namespace Bellanor.Tests
 				game.Click(Popups + "PvPRankingsControl/infoButton");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("PvpSeasonRankingControl"), 120), game.Tree());
 				Assert.Contains("rank \"1.\"", game.Tree());
-				game.Frames(2);
-				game.Click(Popups + "PvpSeasonControl/okButton");
-				game.Click(Popups + "PvPRankingsControl/exitButton");
-				Assert.True(game.RunUntil(() => !game.Tree().Contains("PvPRankingsControl"), 60), game.Tree());
-
-				game.server.Push("PvpSeasonEndEvent", new Dictionary<string, object> { { "elo", 800L }, { "season", 2L } });
-				Assert.True(game.RunUntil(() => (long)game.user.PvPElo == 800, 120), "honour not changed: " + (long)game.user.PvPElo);
-				Assert.Equal(2L, (long)game.user.PvPSeason);
-				// the season's end is shown (PvpHonorChangedControl) with the new honour; continue closes it
-				Assert.True(game.RunUntil(() => game.Tree().Contains("PvpHonorChangedControl"), 60), game.Tree());
-				Assert.Contains("amountText \"800\"", game.Tree());
-				game.Frames(2);
-				game.Click(Popups + "PvpHonorChangedControl/continueButton");
-				Assert.True(game.RunUntil(() => !game.Tree().Contains("PvpHonorChangedControl"), 60), game.Tree());
 			}
 		}
 
-		// P11: out of free runs (no lives) the arena offers a run for gems: confirm (PvpPurchaseRun): the gems of the honour
-		// level's run cost are paid, the lives are back, and the search for an opponent starts
+		// P11: on the run's last life (a starting user whose heroes have no PvP power: every duel is lost), a ranked fight is
+		// lost: the server takes the life (PvpAttackTarget); out of free runs the arena offers a run for gems: confirm
+		// (PvpPurchaseRun): the gems of the honour level's run cost are paid, the lives are back, and the search starts
 		[Fact]
 		public void PvpBuysAnExtraRunForGems()
 		{
-			using (var game = GameSession.InShop())
+			using (var game = GameSession.InShop(u =>
 			{
-				game.server.User["pvpLives"] = 0L;
-				game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "pvpLives", 0L } });
-				Assert.True(game.RunUntil(() => (long)game.user.PvPLives == 0, 60));
-				long gems = (long)game.user.Gems, searches = (long)game.server.User["pvpSrch"];
+				u["pvpLives"] = 1L;
+				foreach (Dictionary<string, object> h in (List<object>)u["customers"]) h["pvpPwr"] = 0L;
+			}))
+			{
 				GoToPvP(game);
+				game.Click(PvPHud + "rankedFreeMatchButton");
+				Assert.True(game.RunUntil(() => (long)game.server.User["pvpSrch"] == 1, 120), game.Tree());
+				game.Frames(90); // the opponent is shown (DisplayOpponent) before the fight can start
+				game.Click(PvPHud + "startFightButton");
+				// the fight is skipped to its result (a lost fight's replay does not end here: noted in the report)
+				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<PvPGround>().mode == PvPGround.Mode.Fight, 300), game.Tree());
+				game.Frames(30);
+				game.Click(PvPHud + "skipMatchButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("PvPResultPopupControl"), 600), game.Tree());
+				Assert.Contains("title \"" + Game.instance.text.GetText("pvp_defeat") + "\"", game.Tree());
+				Assert.Equal(0L, (long)game.server.User["pvpLives"]);
+				Assert.Equal(0L, (long)game.user.PvPLives);
+				game.Frames(2);
+				game.Click(Popups + "PvPResultPopupControl/continueButton");
+				// the run is over: its coins are shown (none won): collect
+				Assert.True(game.RunUntil(() => game.Tree().Contains("topText \"Pvp coins reward\""), 300), game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "EventPopupControl/positiveButton1");
+				// the honour lost is shown (PvpHonorChangedControl): continue
+				Assert.True(game.RunUntil(() => game.Tree().Contains("PvpHonorChangedControl"), 300), game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "PvpHonorChangedControl/continueButton");
+				Assert.True(game.RunUntil(() => !game.Tree().Contains("PvpHonorChangedControl"), 60), game.Tree());
+				game.Frames(2);
+				long gems = (long)game.user.Gems, searches = (long)game.server.User["pvpSrch"];
 
 				Assert.Contains("rankedMatchButton [button]", game.Tree());
 				Assert.DoesNotContain("rankedFreeMatchButton [button]", game.Tree());
@@ -257,14 +281,9 @@ namespace Bellanor.Tests
 		[Fact]
 		public void PvpExtraRunNeedsItsGems()
 		{
-			using (var game = GameSession.InShop())
+			// a starting user out of free runs, with 4 gems
+			using (var game = GameSession.InShop(u => { u["pvpLives"] = 0L; u["gems"] = 4L; }))
 			{
-				Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 300), game.Tree());
-				game.server.User["pvpLives"] = 0L;
-				game.server.User["gems"] = 4L;
-				game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "pvpLives", 0L } });
-				game.server.Push("GemsChangeEvent", new Dictionary<string, object> { { "gems", 4L } });
-				Assert.True(game.RunUntil(() => (long)game.user.PvPLives == 0 && (long)game.user.Gems == 4, 60));
 				GoToPvP(game);
 
 				game.Click(PvPHud + "rankedMatchButton");

@@ -113,8 +113,10 @@ namespace Bellanor.Tests
 			Assert.True(game.RunUntil(() => (string)quest.State == "done", 120), game.Tree());
 		}
 
-		// P09: start a quest with a hero, speed it up with gems (FinishQuest), collect it (CompleteQuest): its result is shown;
-		// continue (AcknowledgeQuest): the hero is back with the quest's xp and the slot is free again
+		// P09: start the forest adventure with a hero, speed it up with gems (FinishQuest), collect it (CompleteQuest): the hero
+		// brings elvenwood (the adventure's 1-2); collect: the extra roll is drawn and, the hero resting, heal all is offered:
+		// pressed and confirmed (ResetAllHeroesCooldown); continue (AcknowledgeQuest): the elvenwood and the quest's xp are
+		// the player's, the slot is free, and a second quest starts from it with the same hero
 		[Fact]
 		public void SendsAHeroOnAQuestAndCollectsIt()
 		{
@@ -122,19 +124,35 @@ namespace Bellanor.Tests
 			{
 				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
 				long xp = (long)theor.Xp, level = (long)theor.Level, gems = (long)game.user.Gems;
+				long wood = game.user.FindInventoryItemByUid("elvenwood").TotalQuantity();
 				StartForestQuest(game);
 				Quest quest = game.user.Quests[0];
 
 				SpeedUpAndCollect(game);
 				Assert.True((long)game.server.User["gems"] < gems);
 				Assert.Contains("QuesterResultControl", game.Tree());
+				QuestReward loot = quest.Status[0].loot[0];
+				Assert.Equal("elvenwood", loot.rewardUid);
+				Assert.InRange(loot.amount, 1L, 2L);
+				long found = loot.amount + (quest.Status[0].loot[1].selected ? quest.Status[0].loot[1].amount : 0L);
+
+				game.Click(Fullscreen + "QuestResultControl/continueButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("healAllButton [button]"), 600), game.Tree());
+				game.Click(Fullscreen + "QuestResultControl/healAllButton");
+				game.Frames(2);
+				game.Click(Fullscreen + "QuestResultControl/healAllButton");
+				Assert.True(game.RunUntil(() => theor.IsReady, 120), game.Tree());
 
 				game.Click(Fullscreen + "QuestResultControl/continueButton");
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty((string)quest.Uid) && !game.Tree().Contains("QuestResultControl"), 300), game.Tree());
-				Assert.True((long)theor.Level > level || (long)theor.Xp > xp, "no quest xp: " + (long)theor.Xp);
+				Assert.True(game.RunUntil(() => (long)theor.Level > level || (long)theor.Xp > xp, 120), "no quest xp: " + (long)theor.Xp);
 				Assert.Equal((long)theor.Xp, (long)ServerHero(game, "theor")["xp"]);
-				Assert.Empty((List<object>)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["party"]);
+				Assert.True(game.RunUntil(() => game.user.FindInventoryItemByUid("elvenwood").TotalQuantity() == wood + found, 120), "elvenwood " + game.user.FindInventoryItemByUid("elvenwood").TotalQuantity());
 				Assert.True(game.RunUntil(() => (long)game.user.Gems == (long)game.server.User["gems"], 120), "gems " + (long)game.user.Gems);
+
+				game.Frames(30);
+				Assert.Null(quest.State.value);
+				StartForestQuest(game, true);
 			}
 		}
 
@@ -214,6 +232,10 @@ namespace Bellanor.Tests
 				Assert.True((bool)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["b"]);
 				Assert.Contains("brokenAmountText \"1\"", game.Tree());
 
+				// collect the adventure's loot (its extra roll drawn), then continue
+				game.Click(Fullscreen + "QuestResultControl/continueButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("titleText \"Quest special loot\"") && game.Tree().Contains("continueButton [button]"), 600), game.Tree());
+				game.Frames(2);
 				game.Click(Fullscreen + "QuestResultControl/continueButton");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("RepairDetailControl"), 60), game.Tree());
 				game.Frames(2);
