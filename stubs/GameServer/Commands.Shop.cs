@@ -752,23 +752,59 @@ namespace GameServer
                     Push(ev);
                 }
                 PvpSeasonTick();
+                BulkTick();
                 if (VisitorEverySeconds <= 0 || Now < nextVisitorAt) return;
                 nextVisitorAt = Now + VisitorEverySeconds * 1000L;
                 var free = visitors.FirstOrDefault(v => !B(Get(v, "locked")) && string.IsNullOrEmpty(S(Get(v, "uid"))));
-                var heroes = List(User, "customers").OfType<Dictionary<string, object>>().ToList();
-                var stock = List(User, "inventory").OfType<Dictionary<string, object>>()
+                // a hero not in the shop already (the client finds a visitor by its hero: VisitorAI), asking for an item of the
+                // player's stock that the shop makes (a recipe it knows)
+                var heroes = List(User, "customers").OfType<Dictionary<string, object>>().Where(h => !visitors.Any(v => S(Get(v, "uid")) == S(Get(h, "uid")))).ToList();
+                var stock = List(User, "inventory").OfType<Dictionary<string, object>>().Where(it => B(Get(it, "canCraft")))
                     .SelectMany(it => it.Where(kv => kv.Key == "q" || (kv.Key.Length > 1 && kv.Key[0] == 'q' && char.IsDigit(kv.Key[1])))
                         .Where(kv => L(kv.Value) > 0).Select(kv => new { uid = S(it["uid"]), q = kv.Key == "q" ? 0L : L(kv.Key.Substring(1)) })).ToList();
                 if (free == null || heroes.Count == 0 || stock.Count == 0) return;
                 var hero = heroes[random.Next(heroes.Count)];
                 var want = stock[random.Next(stock.Count)];
-                long leaveAt = Now + VisitorStaysSeconds * 1000L;
-                var visitor = D("index", L(free["index"]), "locked", false, "uid", S(hero["uid"]), "type", random.Next(4) == 0 ? "seller" : "buyer",
+                // a customer who takes the last free place does not wait: he leaves after VisitorStaysSeconds (and pays the
+                // impatient price: Visitor.GetSellPrice); the others wait to be served
+                bool last = visitors.Count(v => !B(Get(v, "locked")) && string.IsNullOrEmpty(S(Get(v, "uid")))) == 1;
+                long leaveAt = last ? Now + VisitorStaysSeconds * 1000L : 0L;
+                var visitor = D("index", L(free["index"]), "locked", false, "uid", S(hero["uid"]), "type", random.NextDouble() < Ratio("visitorPercentageToBeSeller", 0.25) ? "seller" : "buyer",
                     "level", Math.Max(1, L(Get(hero, "level"))), "reqUid", want.uid, "reqQual", want.q, "seed", (long)random.Next(1000000),
                     "isCom", false, "isDis", false, "isSur", false, "bargain", 0L, "surcharge", 0L, "discount", 0L, "cCh", 0L, "racks", "",
-                    "leaveAt", leaveAt, "secondsLeaveIn", (long)VisitorStaysSeconds);
+                    "leaveAt", leaveAt, "secondsLeaveIn", last ? (long)VisitorStaysSeconds : 0L);
                 VisitorEnter(visitor);
             }
+        }
+
+        /// <summary>Seconds from the end of a bulk order (or the start) to the next bulk merchant's visit (0: none; world.json "bulkEverySeconds", default 120).</summary>
+        public int BulkEverySeconds = 120;
+        long nextBulkAt;
+
+        /// <summary>Once a second: with no bulk order on, BulkEverySeconds later a bulk merchant visits with an order of the static
+        /// data (a bulks row of the player's level or under) for bulkVisitDuration seconds; not taken by then, he leaves.
+        /// Each is pushed as UpdateBulkEvent.</summary>
+        void BulkTick()
+        {
+            var bulk = Obj(User, "bulk");
+            long state = L(Get(bulk, "state"));
+            if (state == 1L && L(Get(bulk, "end")) > 0 && L(Get(bulk, "end")) <= Now)
+            {
+                foreach (var kv in D("uid", null, "state", 0L, "start", 0L, "end", 0L, "item1", false, "item2", false, "item3", false, "secondsEndsIn", 0L)) bulk[kv.Key] = kv.Value;
+                Push("UpdateBulkEvent", Copy(bulk));
+                return;
+            }
+            if (state != 0L || BulkEverySeconds <= 0) return;
+            if (nextBulkAt == 0) nextBulkAt = Now + BulkEverySeconds * 1000L;
+            if (Now < nextBulkAt) return;
+            nextBulkAt = 0;
+            var rows = (Get(facts, "bulks") as Dictionary<string, object> ?? new Dictionary<string, object>())
+                .Where(kv => L(Get(kv.Value as Dictionary<string, object>, "level")) <= L(Get(User, "level"))).Select(kv => kv.Key).ToList();
+            if (rows.Count == 0) return;
+            long stays = Constant("bulkVisitDuration", 600);
+            foreach (var kv in D("uid", rows[random.Next(rows.Count)], "state", 1L, "start", Now, "end", Now + stays * 1000L,
+                "item1", false, "item2", false, "item3", false, "secondsEndsIn", stays)) bulk[kv.Key] = kv.Value;
+            Push("UpdateBulkEvent", Copy(bulk));
         }
 
         /// <summary>A visitor enters the shop: kept in the user and pushed (isLoop) as VisitorEnterEvent.</summary>

@@ -82,6 +82,7 @@ namespace GameServer
                 lastStored.Clear();
                 if (World.ContainsKey("visitorEverySeconds")) VisitorEverySeconds = (int)L(World["visitorEverySeconds"]);
                 if (World.ContainsKey("visitorStaysSeconds")) VisitorStaysSeconds = (int)L(World["visitorStaysSeconds"]);
+                if (World.ContainsKey("bulkEverySeconds")) BulkEverySeconds = (int)L(World["bulkEverySeconds"]);
                 LoadFacts();
                 ComputeModifier();
             }

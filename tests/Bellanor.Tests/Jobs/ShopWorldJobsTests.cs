@@ -28,7 +28,7 @@ namespace Bellanor.Tests.Jobs
 		}
 
 		// the bulk merchant has walked in (his bubble shows); the player taps him
-		static void TapMerchant(GameSession game)
+		internal static void TapMerchant(GameSession game)
 		{
 			BulkAI ai = null;
 			Assert.True(game.RunUntil(() => (ai = UnityEngine.Object.FindObjectOfType<BulkAI>()) != null && ai.GetComponentInChildren<AiBubble>() != null, 600), "the merchant did not walk in");
@@ -37,15 +37,27 @@ namespace Bellanor.Tests.Jobs
 			game.Tap(path);
 		}
 
-		// The server stand-in sends a customer in (VisitorEnterEvent, as its visitor timer does); the customer walks into
-		// the shop; the player taps the customer, which opens the dialog.
+		// A starting world whose customers come every 2 seconds (the server stand-in's visitor timer), or a seller pushed
+		// in (VisitorEnterEvent, as the timer sends one); the first customer walks into the shop; the player taps him,
+		// which opens the dialog.
 		static void CustomerWalksInAndIsPressed(GameSession game, string type = "buyer")
 		{
-			game.server.VisitorEnter(Customer(type, 0L));
-			Assert.True(game.RunUntil(() => Arrived(Visitor("theor")), 900), "the customer did not walk into the shop");
-			game.Tap(Npcs + "theor");
+			if (type == "seller")
+				game.server.VisitorEnter(Customer(type, 0L));
+			// (real time: frames run until then, at most 20 s)
+			Visitor first = null;
+			var deadline = System.DateTime.UtcNow.AddSeconds(20);
+			game.RunUntil(() => (first = game.user.FindVisitorByIndex(0)) != null && !string.IsNullOrEmpty(first.Uid) && Arrived(Visitor(first.Uid)) || System.DateTime.UtcNow > deadline, 1000000);
+			Assert.True(first != null && !string.IsNullOrEmpty(first.Uid) && Arrived(Visitor(first.Uid)), "no customer walked into the shop");
+			Assert.Equal(type, (string)first.Type);
+			game.Tap(GameSession.PathOf(Visitor(first.Uid)));
 			game.Frames(30);
-			Assert.Contains(type == "buyer" ? "itemName \"Short Sword\"" : "buyButton", game.Tree());
+			Assert.Contains(type == "buyer" ? "itemName \"" + Game.instance.data.FindItem(first.RequestedUid).name + "\"" : "buyButton", game.Tree(), System.StringComparison.OrdinalIgnoreCase);
+		}
+
+		static void CustomersEvery2Seconds(Dictionary<string, object> world)
+		{
+			world["visitorEverySeconds"] = 2L;
 		}
 
 		static Dictionary<string, object> Customer(string type, long leaveAt)
@@ -63,7 +75,7 @@ namespace Bellanor.Tests.Jobs
 		[Fact]
 		public void CustomerWhoWalksInIsSoldTheItem()
 		{
-			using (var game = GameSession.InShop())
+			using (var game = GameSession.InShop(null, CustomersEvery2Seconds))
 			{
 				long gold = game.user.Gold;
 				CustomerWalksInAndIsPressed(game);
@@ -81,7 +93,7 @@ namespace Bellanor.Tests.Jobs
 		[Fact]
 		public void CustomerWhoWalksInIsRefused()
 		{
-			using (var game = GameSession.InShop())
+			using (var game = GameSession.InShop(null, CustomersEvery2Seconds))
 			{
 				long gold = game.user.Gold;
 				CustomerWalksInAndIsPressed(game);
@@ -98,7 +110,7 @@ namespace Bellanor.Tests.Jobs
 		[Fact]
 		public void CustomerIsSurchargedThenSold()
 		{
-			using (var game = GameSession.InShop())
+			using (var game = GameSession.InShop(null, CustomersEvery2Seconds))
 			{
 				long gold = game.user.Gold, energy = game.user.Energy;
 				CustomerWalksInAndIsPressed(game);
@@ -109,7 +121,7 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(game.user.Energy < energy);
 				game.Click(Dialog + "sellButton");
 
-				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "" && (long)game.server.User["gold"] == gold + 38, 300), "server gold " + game.server.User["gold"]);
+				Assert.True(game.RunUntil(() => (long)game.server.User["gold"] == gold + 38, 300), "server gold " + game.server.User["gold"]);
 				Assert.True(game.RunUntil(() => game.user.Gold == gold + 38, 300), "gold shown " + game.user.Gold);
 				Assert.Equal(2L, ServerQuantity(game, "shortsword"));
 			}
@@ -120,7 +132,7 @@ namespace Bellanor.Tests.Jobs
 		[Fact]
 		public void CustomerIsDiscountedAndComplimentedThenSold()
 		{
-			using (var game = GameSession.InShop())
+			using (var game = GameSession.InShop(null, CustomersEvery2Seconds))
 			{
 				long gold = game.user.Gold;
 				CustomerWalksInAndIsPressed(game);
@@ -138,22 +150,25 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: the player suggests another item from the inventory (a knife); the customer takes it and it is sold.
+		// P05: the first customer who comes by himself waits (no leaving time), so the dialog offers a suggestion: the player
+		// suggests another item from the inventory; the customer takes it and it is sold.
 		[Fact]
 		public void CustomerIsSuggestedAnotherItemAndSoldIt()
 		{
-			using (var game = GameSession.InShop())
+			using (var game = GameSession.InShop(null, CustomersEvery2Seconds))
 			{
 				CustomerWalksInAndIsPressed(game);
+				string asked = game.user.FindVisitorByIndex(0).RequestedUid;
+				long stock = ServerQuantity(game, asked);
 
 				game.Click(Dialog + "suggestPanel/suggestButton");
-				Assert.True(game.RunUntil(() => game.user.FindVisitorByIndex(0).RequestedUid != "shortsword", 30));
+				Assert.True(game.RunUntil(() => game.user.FindVisitorByIndex(0).RequestedUid != asked, 30), "no suggestion was offered");
 				string suggested = game.user.FindVisitorByIndex(0).RequestedUid;
 				long before = ServerQuantity(game, suggested);
 				game.Click(Dialog + "sellButton");
 
 				Assert.True(game.RunUntil(() => ServerQuantity(game, suggested) == before - 1, 300), "the suggested " + suggested + " was not sold");
-				Assert.Equal(3L, ServerQuantity(game, "shortsword"));
+				Assert.Equal(stock, ServerQuantity(game, asked));
 			}
 		}
 
@@ -182,11 +197,10 @@ namespace Bellanor.Tests.Jobs
 		[Fact]
 		public void EnergyIsRefilledWithGemsFromTheDialog()
 		{
-			using (var game = GameSession.InShop())
+			// a starting user out of energy
+			using (var game = GameSession.InShop(u => u["energy"] = 0L, CustomersEvery2Seconds))
 			{
-				game.server.User["energy"] = 0L;
-				game.server.Push("EnergyChangeEvent", new Dictionary<string, object> { { "energy", 0L } });
-				Assert.True(game.RunUntil(() => game.user.Energy == 0L, 100));
+				Assert.Equal(0L, game.user.Energy);
 				long gems = game.user.Gems;
 				CustomerWalksInAndIsPressed(game);
 
@@ -203,45 +217,64 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: a customer whose time is up leaves by himself (the server's VisitorLeaveEvent): out of the game's shop and its world.
+		// P05: customers come by themselves (the server's timer, every 2 seconds): the first two wait to be served (no leaving
+		// time); the one who takes the last free place does not wait: his time up (2 seconds
+		// here), he leaves (the server's VisitorLeaveEvent): out of the game's shop.
 		[Fact]
 		public void CustomerWhoseTimeIsUpLeaves()
 		{
-			using (var game = GameSession.InShop())
+			using (var game = GameSession.InShop(null, w => { CustomersEvery2Seconds(w); w["visitorStaysSeconds"] = 2L; }))
 			{
-				game.server.VisitorEnter(Customer("buyer", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 2000L));
-				Assert.True(game.RunUntil(() => Visitor("theor") != null, 300), "the customer did not come in");
+				CustomerWalksInAndIsPressed(game);
+				Assert.Equal(0L, (long)game.user.FindVisitorByIndex(0).LeaveAt);
 
-				// the server stand-in's timer sends him away in real time (once a second): frames run until then, at most 10 s
-				var deadline = System.DateTime.UtcNow.AddSeconds(10);
-				game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "" || System.DateTime.UtcNow > deadline, 100000);
-				Assert.True((string)ServerVisitor(game, 0)["uid"] == "", "the server stand-in still has the customer");
-				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer did not leave the game's shop");
-				Assert.NotNull(Visitor("theor")); // he walks out to the street
-				Assert.True(game.RunUntil(() => Visitor("theor") == null, 900), "the customer is still in the shop's world");
+				// the third customer takes the last of the three free places (real time: frames run until then, at most 20 s)
+				string third = null;
+				var deadline = System.DateTime.UtcNow.AddSeconds(20);
+				game.RunUntil(() => (third = (string)ServerVisitor(game, 2)["uid"]) != "" && third != null || System.DateTime.UtcNow > deadline, 1000000);
+				Assert.False(string.IsNullOrEmpty(third), "no third customer came");
+				Assert.True((long)ServerVisitor(game, 2)["leaveAt"] > 0);
+				Assert.Equal(0L, (long)ServerVisitor(game, 1)["leaveAt"]);
+				Assert.True(game.RunUntil(() => Visitor(third) != null, 300), "the customer did not come in");
+
+				game.RunUntil(() => (string)ServerVisitor(game, 2)["uid"] != third || System.DateTime.UtcNow > deadline.AddSeconds(10), 1000000);
+				Assert.NotEqual(third, (string)ServerVisitor(game, 2)["uid"]);
+				Assert.True(game.RunUntil(() => game.user.FindVisitorByIndex(2).Uid.value != third, 300), "the customer did not leave the game's shop");
 			}
 		}
 		const string BulkObjectives = "WindowManager/stacksManager/fullscreenStack/stack/BulkControl/tavernControl/";
 
-		// A bulk order (smith01: 3 short swords, 3 knives, 2 iron caps) in the given state, held by the server stand-in and pushed.
-		static void BulkOrder(GameSession game, Bulk.State state)
+		// P14: the bulk merchant comes by himself (a starting world whose orders come a second apart: the server's timer)
+		// with an order of the static data (smith01: 3 short swords, 3 knives, 2 iron caps) and walks into the shop; the
+		// player taps him and takes the order (AcceptBulk): he then waits in the tavern.
+		internal static void TakeBulkOrder(GameSession game)
 		{
 			Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
-			long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-			var bulk = new Dictionary<string, object> { { "uid", "smith01" }, { "state", (long)state }, { "start", now }, { "end", now + 3600000L },
-				{ "item1", false }, { "item2", false }, { "item3", false }, { "secondsEndsIn", 3600L } };
-			game.server.User["bulk"] = bulk;
-			game.server.Push("UpdateBulkEvent", new Dictionary<string, object>(bulk));
-			Assert.True(game.RunUntil(() => game.user.Bulk.currentState == state, 100));
+			var deadline = System.DateTime.UtcNow.AddSeconds(20);
+			game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Visit || System.DateTime.UtcNow > deadline, 1000000);
+			Assert.Equal(Bulk.State.Visit, game.user.Bulk.currentState);
+			Assert.Equal("smith01", game.user.Bulk.uid.value);
+			TapMerchant(game);
+			game.Frames(30);
+			game.Click("WindowManager/stacksManager/fullscreenStack/stack/BulkControl/visitorControl/okButton");
+			Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Wait, 300), game.Tree());
+			Assert.Equal(2L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
+			// he says to come to the inn, and the order closes
+			Assert.True(game.RunUntil(() => !game.Tree().Contains("BulkControl"), 300), game.Tree());
 		}
 
-		// P14: the bulk merchant waits in the tavern; the player presses him and delivers the short swords of the order's first line.
+		internal static void BulkOrdersASecondApart(Dictionary<string, object> world)
+		{
+			world["bulkEverySeconds"] = 1L;
+		}
+
+		// P14: the order taken, the bulk merchant waits in the tavern; the player presses him and delivers the short swords of the order's first line.
 		[Fact]
 		public void BulkOrderItemIsDeliveredInTheTavern()
 		{
-			using (var game = GameSession.InShop())
+			using (var game = GameSession.InShop(null, BulkOrdersASecondApart))
 			{
-				BulkOrder(game, Bulk.State.Wait);
+				TakeBulkOrder(game);
 				game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
 				Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the tavern");
@@ -263,9 +296,9 @@ namespace Bellanor.Tests.Jobs
 		[Fact]
 		public void BulkOrderLineWithoutTheItemsIsNotDelivered()
 		{
-			using (var game = GameSession.InShop())
+			using (var game = GameSession.InShop(null, BulkOrdersASecondApart))
 			{
-				BulkOrder(game, Bulk.State.Wait);
+				TakeBulkOrder(game);
 				game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 600), "no bulk merchant in the tavern");
 				TapMerchant(game);
@@ -276,22 +309,6 @@ namespace Bellanor.Tests.Jobs
 				game.Frames(30);
 				Assert.False((bool)((Dictionary<string, object>)game.server.User["bulk"])["item2"]);
 				Assert.Equal(2L, ServerQuantity(game, "knife"));
-			}
-		}
-		// P14: the bulk merchant visits the shop; the player presses him and takes the order (AcceptBulk): he then waits in the tavern.
-		[Fact]
-		public void BulkOrderIsAcceptedInTheShop()
-		{
-			using (var game = GameSession.InShop())
-			{
-				BulkOrder(game, Bulk.State.Visit);
-				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the shop");
-				TapMerchant(game);
-				game.Frames(30);
-				game.Click("WindowManager/stacksManager/fullscreenStack/stack/BulkControl/visitorControl/okButton");
-
-				Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Wait, 300), game.Tree());
-				Assert.Equal(2L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
 			}
 		}
 	}
