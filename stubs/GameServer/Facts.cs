@@ -147,7 +147,6 @@ namespace GameServer
             Modifier["appeal_score"] = appeal;
             Modifier["heroes"] = heroes;
             Modifier["pvp_hero"] = owned;
-            Modifier["workers"] = List(User, "workers").OfType<Dictionary<string, object>>().Select(w => (object)S(Get(w, "uid"))).ToList();
             Modifier["adventures"] = List(User, "advStatuses").OfType<Dictionary<string, object>>().Select(a => (object)S(Get(a, "uid"))).ToList();
             // each discipline: the points of the employed workers, and the capacity the installed modules give (their row's discipline value)
             var employed = List(User, "employees").OfType<Dictionary<string, object>>().Select(e => S(Get(e, "uid"))).Where(u => !string.IsNullOrEmpty(u)).ToList();
@@ -167,6 +166,16 @@ namespace GameServer
                 if (L(Get(imp, "amount")) <= L(Get(invested, S(Get(imp, "family")) ?? "")))
                     foreach (string h in (S(Get(imp, "hero")) ?? "").Split(',').Where(h => h != ""))
                         Modifier[h + "_max_level"] = Math.Max(L(Get(Modifier, h + "_max_level")), L(Get(imp, "heroMaxLevel")));
+            // workers: those the city improvements reached list (Worker.isUnlocked), each up to the highest workerMaxLevel of them
+            var workers = new List<object>();
+            foreach (Dictionary<string, object> imp in (Get(facts, "improvements") as Dictionary<string, object> ?? new Dictionary<string, object>()).Values.OfType<Dictionary<string, object>>())
+                if (L(Get(imp, "amount")) <= L(Get(invested, S(Get(imp, "family")) ?? "")))
+                    foreach (string w in (S(Get(imp, "worker")) ?? "").Split(',').Where(w => w != ""))
+                    {
+                        if (!workers.Contains(w)) workers.Add(w);
+                        Modifier[w + "_max_level"] = Math.Max(L(Get(Modifier, w + "_max_level")), L(Get(imp, "workerMaxLevel")));
+                    }
+            Modifier["workers"] = workers;
             foreach (string k in new[] { "quest_multiplier", "boost.upgrade", "boost.quest", "boost.operation" })
                 if (!Modifier.ContainsKey(k)) Modifier[k] = 0.0;
         }

@@ -31,7 +31,9 @@ namespace Bellanor.Tests
             return (string)((Dictionary<string, object>)game.server.User["shopkeeper"])["gender"];
         }
 
-        // P06: the workers' screen, its banner's "add slot", and the popup's gold button unlock the next worker slot.
+        // P06: the workers' screen lists the workers to hire: the tailor (his city building reached) and the druid, locked (his
+        // building's next level not reached: its card says so). The banner's "add slot" and the popup's gold button unlock the
+        // next worker slot; the tailor's card, its detail's hire and the gold confirmation hire him into it.
         [Fact]
         public void WorkerSlotIsUnlockedWithGold()
         {
@@ -48,6 +50,19 @@ namespace Bellanor.Tests
                 Assert.True(game.user.Gold < gold);
                 Assert.False((bool)ServerEmployee(game, 2)["locked"]);
                 Assert.Equal(game.user.Gold, (long)game.server.User["gold"]);
+
+                const string Cards = Fullscreen + "WorkerControl/CardsListShortControl/cardsPanel/WorkerCardsControl/listView/Content/";
+                Assert.True(game.RunUntil(() => game.Tree().Contains("druidCardControl"), 60), game.Tree());
+                Assert.False(game.user.FindWorkerByUid("druid").isUnlocked);
+                Assert.Contains("unavailableText \"", game.Tree().Substring(game.Tree().IndexOf("druidCardControl")));
+                gold = game.user.Gold;
+                Press(game, Cards + "tailorCardControl/selectionButton");
+                Press(game, Fullscreen + "DetailWorkerControl/hireButton");
+                Press(game, Fullscreen + "DetailWorkerControl/hireConfirm");
+
+                Assert.True(game.RunUntil(() => (string)game.user.Employees[2].Uid == "tailor", 200), game.Tree());
+                Assert.Equal("tailor", (string)ServerEmployee(game, 2)["uid"]);
+                Assert.Equal(gold - 1000, (long)game.server.User["gold"]);
             }
         }
 
@@ -159,32 +174,34 @@ namespace Bellanor.Tests
                 Assert.Equal(0L, (long)game.server.User["gold"]);
             }
         }
-            // P14: the bulk merchant visits the shop; once his three items are delivered (the server's Ack), pressing him completes the order.
+            // P14: the bulk merchant comes by himself and his order is taken (ShopWorldJobsTests.TakeBulkOrder); with a starting
+            // stock that fills it (3 knives, 2 iron caps), the player delivers its three lines in the tavern: the order is
+            // completed (CompleteBulk) and its rewards paid.
         [Fact]
         public void DeliveredBulkOrderIsCompleted()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(u =>
             {
-                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
-                long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                var bulk = new Dictionary<string, object> { { "uid", "smith01" }, { "state", (long)Bulk.State.Visit }, { "start", now }, { "end", now + 3600000L },
-                    { "item1", false }, { "item2", false }, { "item3", false }, { "secondsEndsIn", 3600L } };
-                game.server.User["bulk"] = bulk;
-                game.server.Push("UpdateBulkEvent", new Dictionary<string, object>(bulk));
-                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the shop");
-
-                bulk["state"] = (long)Bulk.State.Ack;
-                bulk["item1"] = bulk["item2"] = bulk["item3"] = true;
-                game.server.Push("UpdateBulkEvent", new Dictionary<string, object>(bulk));
-                Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Ack, 100));
+                foreach (Dictionary<string, object> item in (List<object>)u["inventory"])
+                    if ((string)item["uid"] == "knife") item["q"] = 3L;
+                    else if ((string)item["uid"] == "ironcap") item["q"] = 2L;
+            }, Jobs.ShopWorldJobsTests.BulkOrdersASecondApart))
+            {
+                Jobs.ShopWorldJobsTests.TakeBulkOrder(game);
                 long gold = game.user.Gold, gems = (long)game.server.User["gems"];
+                game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
+                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 600), "no bulk merchant in the tavern");
+                Jobs.ShopWorldJobsTests.TapMerchant(game);
+                game.Frames(30);
+                for (int i = 1; i <= 3; i++)
+                {
+                    game.Click("WindowManager/stacksManager/fullscreenStack/stack/BulkControl/tavernControl/objective" + i + "/deliverButton");
+                    Assert.True(game.RunUntil(() => (bool)((Dictionary<string, object>)game.server.User["bulk"])["item" + i], 300), "line " + i + " was not delivered\n" + game.Tree());
+                    game.Frames(30);
+                }
 
-                // the merchant has walked in (his bubble shows); the player taps him
-                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>().GetComponentInChildren<AiBubble>() != null, 600), "the merchant did not walk in");
-                game.Tap("ViewManager/LayoutWorkshop/ViewShop/WorldRoot/NPCsRoot/smith01");
-
-                Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.Bulk.uid.value) && game.user.Gold > gold, 300), "gold " + game.user.Gold + " bulk " + game.user.Bulk.uid.value + "\n" + game.Tree());
-                Assert.Equal(0L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
+                Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.Bulk.uid.value) && game.user.Gold > gold, 600), "gold " + game.user.Gold + " bulk " + game.user.Bulk.uid.value + "\n" + game.Tree());
                 Assert.Equal(game.user.Gold, (long)game.server.User["gold"]);
                 // smith01's rewards: gold,500 / gems,5 / chest_wood:0,1
                 Assert.Equal(gold + 500, game.user.Gold);
