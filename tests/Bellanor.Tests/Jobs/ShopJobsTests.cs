@@ -109,13 +109,12 @@ namespace Bellanor.Tests
         [Fact]
         public void ShopkeeperPartWithTooFewGemsIsNotSaved()
         {
-            using (var game = GameSession.InShop())
+            // a starting user with 5 gems
+            using (var game = GameSession.InShop(u => u["gems"] = 5L))
             {
                 const string Avatar = Fullscreen + "AvatarControl/";
                 Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600), "the start-up popups did not end\n" + game.Tree());
-                game.server.User["gems"] = 5L;
-                game.server.Push("GemsChangeEvent", new Dictionary<string, object> { { "gems", 5L }, { "package", "" }, { "platform", "" } });
-                Assert.True(game.RunUntil(() => game.user.Gems == 5, 100));
+                Assert.Equal(5L, game.user.Gems);
 
                 Press(game, TopPanel + "buttonPlayer");
                 Press(game, Fullscreen + "DetailShopkeeperControl/skCustomizationsControl/customizeButton");
@@ -434,12 +433,11 @@ namespace Bellanor.Tests
         [Fact]
         public void ModuleAboveThePlayersGoldCannotBeBoughtWithGold()
         {
-            using (var game = GameSession.InShop())
+            // a starting user with 100 gold
+            using (var game = GameSession.InShop(u => u["gold"] = 100L))
             {
                 Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
-                game.server.User["gold"] = 100L;
-                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 100L } });
-                Assert.True(game.RunUntil(() => game.user.Gold == 100L, 100));
+                Assert.Equal(100L, game.user.Gold);
                 int modules = ((List<object>)game.server.User["modules"]).Count;
 
                 Press(game, Nav + "modules");

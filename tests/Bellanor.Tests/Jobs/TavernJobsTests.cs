@@ -52,11 +52,10 @@ namespace Bellanor.Tests
 		[Fact]
 		public void TooLittleGoldCannotRecruit()
 		{
-			using (var game = GameSession.InShop())
+			// a starting user with 900 gold
+			using (var game = GameSession.InShop(u => u["gold"] = 900L))
 			{
-				game.server.User["gold"] = 900L;
-				game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 900L } });
-				Assert.True(game.RunUntil(() => (long)game.user.Gold == 900, 60));
+				Assert.Equal(900L, (long)game.user.Gold);
 				OpenRecruit(game, "minh");
 
 				Assert.False(UnityEngine.Object.FindObjectOfType<HeroDescriptionControl>().recruitButton.interactable);
