@@ -154,7 +154,6 @@ namespace GameServer
             Modifier["appeal_score"] = appeal;
             Modifier["heroes"] = heroes;
             Modifier["pvp_hero"] = owned;
-            Modifier["workers"] = List(User, "workers").OfType<Dictionary<string, object>>().Select(w => (object)S(Get(w, "uid"))).ToList();
             Modifier["adventures"] = List(User, "advStatuses").OfType<Dictionary<string, object>>().Select(a => (object)S(Get(a, "uid"))).ToList();
             // each discipline: the points of the employed workers, and the capacity the installed modules give (their row's discipline value)
             var employed = List(User, "employees").OfType<Dictionary<string, object>>().Select(e => S(Get(e, "uid"))).Where(u => !string.IsNullOrEmpty(u)).ToList();
@@ -178,6 +177,16 @@ namespace GameServer
                         Modifier[h + "_max_level"] = Math.Max(L(Get(Modifier, h + "_max_level")), L(Get(imp, "heroMaxLevel")));
                     Modifier["pve_max"] = Math.Max(L(Modifier["pve_max"]), L(Get(imp, "pveMax")));
                 }
+            // workers: those the city improvements reached list (Worker.isUnlocked), each up to the highest workerMaxLevel of them
+            var workers = new List<object>();
+            foreach (Dictionary<string, object> imp in (Get(facts, "improvements") as Dictionary<string, object> ?? new Dictionary<string, object>()).Values.OfType<Dictionary<string, object>>())
+                if (L(Get(imp, "amount")) <= L(Get(invested, S(Get(imp, "family")) ?? "")))
+                    foreach (string w in (S(Get(imp, "worker")) ?? "").Split(',').Where(w => w != ""))
+                    {
+                        if (!workers.Contains(w)) workers.Add(w);
+                        Modifier[w + "_max_level"] = Math.Max(L(Get(Modifier, w + "_max_level")), L(Get(imp, "workerMaxLevel")));
+                    }
+            Modifier["workers"] = workers;
             foreach (string k in new[] { "quest_multiplier", "boost.upgrade", "boost.quest", "boost.operation" })
                 if (!Modifier.ContainsKey(k)) Modifier[k] = 0.0;
         }
@@ -200,8 +209,10 @@ namespace GameServer
         // xp is the progress within a level; going from level n to n+1 takes fameLevels[n].xp (the client's GetFameLevel(n + 1))
         long XpForLevel(long level) { return L(Get(Level("fameLevels", level), "xp") ?? 1000L * level); }
         long HeroXpForLevel(long level) { return L(Get(Level("heroLevels", level), "xp") ?? 100L * level); }
-        long QuestTimeMs(string quest) { return Math.Max(Constant("minimumQuestTimeSeconds", 10), L(Get(Row("quests", quest), "duration") ?? 60L)) * 1000; }
-        long QuestXp(string quest) { return 10L * Math.Max(1, L(Get(Row("quests", quest), "difficulty"))); }
+        // a quest's row, or an adventure's (both have duration and difficulty)
+        Dictionary<string, object> QuestRow(string quest) { return Row("quests", quest) ?? Row("adventures", quest); }
+        long QuestTimeMs(string quest) { return Math.Max(Constant("minimumQuestTimeSeconds", 10), L(Get(QuestRow(quest), "duration") ?? 60L)) * 1000; }
+        long QuestXp(string quest) { return 10L * Math.Max(1, L(Get(QuestRow(quest), "difficulty"))); }
         long FameGems(long level) { return L(Get(Level("fameLevels", level - 1), "gems")); }
 
         // ---- roulette: the player's level's row (the last for higher levels), as the client's Roulette.LevelData
