@@ -207,7 +207,7 @@ namespace Bellanor
 		}
 
 		// Piecewise-linear curve through (0,0) and the points (value -> target), in increasing value;
-		// past the last point it goes on at `unit` per step (or the last slope when unit is 0).
+		// past the last point it goes on at one per `unit` of input (or the last slope when unit is 0).
 		public static double applySegmentedCurve(List<CurveData> curve, long input)
 		{
 			if (curve == null || curve.Count == 0 || input <= 0)
@@ -227,7 +227,7 @@ namespace Bellanor
 				prevTarget = point.target;
 			}
 			var last = curve[curve.Count - 1];
-			double slope = last.unit;
+			double slope = last.unit > 0.0 ? 1.0 / last.unit : 0.0; // `unit`: input per one of the target
 			if (slope <= 0.0)
 			{
 				double before = curve.Count > 1 ? curve[curve.Count - 2].value : 0.0;

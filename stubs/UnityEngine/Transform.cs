@@ -100,6 +100,7 @@ namespace UnityEngine
         {
             if (m_GameObject == null || m_Destroyed) return;
             if (ReferenceEquals(p, m_Parent)) return;
+            if (ReferenceEquals(p, this)) return; // as Unity: a transform made its own parent stays where it is, unreported (ViewShop, ViewTavern do it)
             if (p != null && (p == this || p.IsChildOf(this)))
             {
                 Debug.LogError("Cannot make a transform a child of itself or of its children.");

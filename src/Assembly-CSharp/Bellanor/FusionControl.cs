@@ -101,6 +101,7 @@ namespace Bellanor
 			}
 
 			Game.instance.ServerSend("command", "CollectFusion", "slot", slot.Index);
+			slot.EndCrafting();
 			WindowManager.instance.RemoveCurrentFullScreenWindow();
 		}
 

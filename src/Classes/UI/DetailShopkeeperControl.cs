@@ -10,7 +10,7 @@ public class DetailShopkeeperControl : Control {
     public enum Mode {
         User,
         CityMember,
-        _Self,
+        _Self = User, // the player's own profile
     }
     public Mode mode {get; set;}
     public CityMember cMember {

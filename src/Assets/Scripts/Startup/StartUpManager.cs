@@ -651,7 +651,7 @@ namespace Bellanor
 			{
 				if (WindowManager.instance.currentLayer == WindowStacksManager.UILayer.None)
 				{
-					return Result.Stop;
+					return Result.TransitionTo<CheckLiveOpsState>();
 				}
 				
 				return Result.Continue;

@@ -44,7 +44,7 @@ namespace Bellanor
 		{
 			get
 			{
-				if (_buttonCache == null)
+				if (ReferenceEquals(_buttonCache, null)) // a Button destroyed with its window is still driven, as in Unity
 				{
 					_buttonCache = GetComponent<Button>();
 					if (_buttonCache == null)

@@ -51,7 +51,11 @@ namespace Bellanor
 						{
 							pooled.transform.SetParent(null, false);
 							pooled.gameObject.SetActive(true);
-							pooled.InitializeOnce();
+							Control[] parts = pooled.GetComponentsInChildren<Control>(true);
+							for (int i = parts.Length - 1; i >= 0; i--)
+							{
+								parts[i].InitializeOnce();
+							}
 							return pooled;
 						}
 					}
@@ -86,7 +90,12 @@ namespace Bellanor
 				return;
 			}
 
-			control.ShutdownOnce();
+			// the controls built into it first (they may still read their owner), then the control itself
+			Control[] controls = control.GetComponentsInChildren<Control>(true);
+			for (int i = controls.Length - 1; i >= 0; i--)
+			{
+				controls[i].ShutdownOnce();
+			}
 
 			if (ControlPoolEnabled && control._poolKey != 0)
 			{

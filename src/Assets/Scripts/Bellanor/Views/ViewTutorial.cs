@@ -11,7 +11,7 @@ namespace Bellanor
 	{
 		readonly List<TutorialChecker> _triggers = new List<TutorialChecker>();
 		bool _firstOfSession = true;
-		bool _queued;
+		long _queuedLevel = -1; // the player's level when the tutorials were last queued
 
 		public TutorialChecker currentTutorial { get; private set; }
 
@@ -53,7 +53,7 @@ namespace Bellanor
 				return;
 			}
 
-			if (!_queued && Game.instance.data != null)
+			if (Game.instance.data != null && _queuedLevel != Game.instance.user.Level.value)
 			{
 				QueueTutorials();
 			}
@@ -82,19 +82,20 @@ namespace Bellanor
 		}
 
 		/// <summary>
-		/// The tutorials of the static data that the player has not done yet and has the level for, in their order:
+		/// The tutorials of the static data that the player has not done yet and has the level for (those a level gained brings), in their order:
 		/// each one's checker is the class named after it (as Tutorial.InstantiateOutroTutorial finds them).
 		/// </summary>
 		void QueueTutorials()
 		{
-			_queued = true;
+			long queuedBefore = _queuedLevel;
+			_queuedLevel = Game.instance.user.Level.value;
 
 			List<TutorialData> tutorials = new List<TutorialData>(Game.instance.data.tutorials.Values);
 			tutorials.Sort((a, b) => a.order.CompareTo(b.order));
 
 			foreach (TutorialData data in tutorials)
 			{
-				if (Game.instance.user.Tutorials.HasFlag(data.index) || Game.instance.user.Level.value < data.level)
+				if (Game.instance.user.Tutorials.HasFlag(data.index) || Game.instance.user.Level.value < data.level || data.level <= queuedBefore)
 				{
 					continue;
 				}
@@ -120,7 +121,7 @@ namespace Bellanor
 				currentTutorial = null;
 			}
 			_triggers.Clear();
-			_queued = false;
+			_queuedLevel = -1;
 		}
 	}
 }

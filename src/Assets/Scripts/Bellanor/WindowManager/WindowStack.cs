@@ -8,6 +8,7 @@ namespace Bellanor
   public class WindowStack : Control
   {
     private Stack<Control> _stack = new Stack<Control> ();
+    private int _pushFrame = -1;
 
     public Control current
     {
@@ -31,6 +32,7 @@ namespace Bellanor
       {
         AddChild (control);
         _stack.Push (control);
+        _pushFrame = Time.frameCount;
         Utils.Fire (onPush);
       }
     }
@@ -39,7 +41,16 @@ namespace Bellanor
     {
       if (current != null)
       {
-        Control.Destroy (_stack.Pop());
+        Control top = _stack.Pop ();
+        // a window pushed in this frame (by an action of the one below, which then closes) stays: the one below goes
+        if (_pushFrame == Time.frameCount && _stack.Count > 0)
+        {
+          Control below = _stack.Pop ();
+          _stack.Push (top);
+          top = below;
+          _pushFrame = -1;
+        }
+        Control.Destroy (top);
         Utils.Fire (onPop);
       }
 

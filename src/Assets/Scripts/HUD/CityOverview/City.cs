@@ -210,7 +210,8 @@ namespace Bellanor
 
 		public ImprovementData GetImprovementData(string family)
 		{
-			return Game.instance.data.FindImprovementLevel(family, investments.GetInvestment(family));
+			// a level is reached at its amount (as GetNextFamilyImprovementData counts); FindImprovementLevel counts it above
+			return Game.instance.data.FindImprovementLevel(family, investments.GetInvestment(family) + 1);
 		}
 
 		List<ImprovementData> GetFamily(string family)

@@ -3,7 +3,7 @@ using TMPro;
 namespace Bellanor
 {
 	/// <summary>
-	/// The bulk order visitor's request in the bulk window: the player takes the order now (ok) or later. Either answer sends
+	/// The bulk order visitor's request and its order lines in the bulk window: the player takes the order now (ok) or later. Either answer sends
 	/// AcceptBulk {later}; the bulk then waits at the tavern (state Wait), which the bulk window follows.
 	/// </summary>
 	public class BulkVisitorControl : ObjectControl
@@ -11,6 +11,7 @@ namespace Bellanor
 		public ButtonController okButton;
 		public ButtonController laterButton;
 		public TextMeshProUGUI requestText;
+		public BulkItemControl[] objectives; // the order's lines, in the bulk window's visitorObjectivesPanel
 
 		public bool isLater { get; private set; }
 
@@ -44,6 +45,11 @@ namespace Bellanor
 			if (requestText != null)
 			{
 				requestText.text = b != null && b.data != null ? Game.instance.text.GetBulksText(b.data) : string.Empty;
+			}
+
+			for (int i = 0; i < objectives.Length; i++)
+			{
+				objectives[i].data = b != null && b.data != null && i < b.data.requirements.Count ? b.data.requirements[i] : null;
 			}
 		}
 
