@@ -15,21 +15,22 @@ namespace Bellanor.Tests
     {
         public readonly GameServer.Server server;
 
-        GameSession(bool startServer)
+        GameSession(bool startServer, Action<System.Collections.Generic.Dictionary<string, object>> prepare = null)
         {
             int port = FreePort();
             if (startServer)
             {
                 server = new GameServer.Server(port, null);
+                if (prepare != null) prepare(server.User); // a starting user made for a job
                 server.Start();
             }
             Host.Start(new[] { "--server", "ws://127.0.0.1:" + port });
         }
 
-        // Starts the game and signs in up to the shop.
-        public static GameSession InShop()
+        // Starts the game and signs in up to the shop (the server's starting user first changed by `prepare`, if given).
+        public static GameSession InShop(Action<System.Collections.Generic.Dictionary<string, object>> prepare = null)
         {
-            var session = new GameSession(true);
+            var session = new GameSession(true, prepare);
             Assert.True(session.RunUntil(() => session.InShopNow, 3000), "the shop was not reached");
             return session;
         }

@@ -67,6 +67,12 @@ namespace Bellanor.Tests
                 Assert.Null(Game.instance.currentCity.GetNextFamilyImprovementData("sawmill")); // the last level is paid
                 var rivermoor = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
                 Assert.Equal(1000L, (long)((Dictionary<string, object>)rivermoor["investments"])["sawmill"]);
+                // paid to its last level, the building opens again on it
+                game.Click(Detail + "exitButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("DetailBuildingControl"), 100), game.Tree());
+                PressBuilding(game, "sawmill");
+                Assert.Contains("buildingLevel \"2\"", game.Tree());
+                game.Click(Detail + "buildingTopInvestorsButton");
 
                 // the list now ranks the player (the top investors tab stays open)
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailBuildingInvestorControl"), 100), game.Tree());
@@ -210,6 +216,10 @@ namespace Bellanor.Tests
                 Assert.Empty((List<object>)game.server.User["invitations"]);
                 Assert.Equal(0, game.user.invitations.Count);
                 Assert.DoesNotContain("CityFinderControl", game.Tree());
+                // the game goes on sending the player's commands: an investment in Highgate's sawmill
+                PressBuilding(game, "sawmill");
+                game.Click(Detail + "investmentGoldButton");
+                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("\"CityInvestment\"")), 100), game.Tree());
             }
         }
 

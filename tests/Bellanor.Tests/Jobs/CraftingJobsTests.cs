@@ -13,6 +13,8 @@ namespace Bellanor.Tests
         const string Slots = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content";
         const string Popup = "WindowManager/stacksManager/popupStack/stack/AlertPopupControl";
         const string FullPopup = "WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl";
+        const string Inventory = "WindowManager/stacksManager/fullscreenStack/stack/InventoryControl";
+        const string Cards = Inventory + "/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content";
 
         // The shop hud's control of crafting slot `index` (the slots share one name in the tree); the player presses its button.
         static CraftingSlotControl SlotControl(int index)
@@ -51,14 +53,19 @@ namespace Bellanor.Tests
             }
         }
 
-        // Starts crafting `item` in slot `index` the way a card press in the crafting inventory does (ViewInventory.CraftItem).
-        // The inventory screen itself cannot be shown: its filters read toggles and filter controls that only its prefab held.
+        // The player presses the free crafting slot `index`: the inventory screen opens on the recipes, whose card of `item`
+        // starts crafting it there.
+        static void PressRecipe(GameSession game, int index, string item)
+        {
+            PressSlot(index);
+            game.Frames(10);
+            game.Click(Cards + "/" + item + "Card/selectionButton");
+        }
+
         static void StartCraft(GameSession game, int index, string item)
         {
-            ViewInventory inventory = Game.instance.views.ViewCreate<ViewInventory>();
-            inventory.contextObject = game.user.FindSlotByIndex(index);
-            inventory.CraftItem(game.user.FindInventoryItemByUid(item));
-            Assert.True(game.RunUntil(() => (string)ServerSlot(game, index)["type"] == "item", 120), "CraftItem was not taken");
+            PressRecipe(game, index, item);
+            Assert.True(game.RunUntil(() => (string)ServerSlot(game, index)["type"] == "item", 120), "the craft was not taken");
             game.Frames(5);
         }
 
@@ -69,6 +76,14 @@ namespace Bellanor.Tests
             {
                 long gems = game.user.Gems;
                 long stored = game.user.FindInventoryItemByUid("shortsword").Q;
+                // the inventory screen opened from the slot and closed again: it goes without a crash report to the server
+                PressSlot(0);
+                game.Frames(10);
+                game.Click(Inventory + "/CardsListControl/CardsListExitButton");
+                game.Frames(10);
+                Assert.DoesNotContain("InventoryControl", game.Tree());
+                Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"ReportError\""));
+
                 StartCraft(game, 0, "shortsword");
                 Assert.Equal("shortsword", (string)game.user.FindSlotByIndex(0).Uid);
                 Assert.False(game.user.FindSlotByIndex(0).Done);
@@ -196,9 +211,7 @@ namespace Bellanor.Tests
             {
                 // the server's iron is gone (spent on another device); the client still shows its old stock
                 ServerResource(game, "iron")["stored"] = 0L;
-                ViewInventory inventory = Game.instance.views.ViewCreate<ViewInventory>();
-                inventory.contextObject = game.user.FindSlotByIndex(0);
-                inventory.CraftItem(game.user.FindInventoryItemByUid("shortsword"));
+                PressRecipe(game, 0, "shortsword");
                 Assert.Equal("shortsword", (string)game.user.FindSlotByIndex(0).Uid);
 
                 Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Out of sync\""), 120), game.Tree());
@@ -461,6 +474,12 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => sword.GetQuantityField(q + 1) == better + 1, 120), game.Tree());
                 Assert.Equal(better + 1, (long)ServerItem(game, "shortsword")["q" + (q + 1)]);
                 Assert.Equal(total, sword.TotalQuantity());
+
+                // the slot is free again: a second fusion starts from it
+                Assert.True(game.RunUntil(() => game.user.FindFusionByIndex(0).IsFree, 60), game.Tree());
+                SelectModule(game, "module_8");
+                StartFusion(game, 0);
+                Assert.Equal(total - 1, sword.TotalQuantity());
             }
         }
 

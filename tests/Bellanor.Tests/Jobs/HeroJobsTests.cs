@@ -204,6 +204,24 @@ namespace Bellanor.Tests
 			game.Frames(2);
 		}
 
+		// P08: a hero resting for a day more (back from a long quest): its detail offers the heal for the gems of the heal
+		// curve (20 for the first hour, then one per 180 s: 480)
+		[Fact]
+		public void HealOfAHeroRestingADayCostsTheCurvesGems()
+		{
+			using (var game = GameSession.InShop(user =>
+			{
+				var theor = ((List<object>)user["customers"]).Cast<Dictionary<string, object>>().First(h => (string)h["uid"] == "theor");
+				theor["questAt"] = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 86400000L;
+				theor["secondsToQuest"] = 86400L;
+			}))
+			{
+				OpenTheorDetail(game);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("healButton [button]"), 60), game.Tree());
+				Assert.Matches("healButton \\[button\\]\\s+buttonText \"480\"", game.Tree());
+			}
+		}
+
 		// P08: the hero's quest set: weapon slot -> the inventory -> a short sword (EquipHero); press it again (UnequipHero):
 		// back in the inventory; equip it again, then the PvP set: copy the quest weapon (EquipPvpHeroCopySlot)
 		[Fact]

@@ -209,10 +209,28 @@ namespace Bellanor.Tests.Jobs
 				int requests = XGSDK2.instance.payRequests.Count;
 				Press(Popup + "AlertPopupControl/positiveButton");
 				Host.Frames(60);
+				Assert.Contains("锦鲤活动火热进行", Host.Tree()); // the purchase's notice, opened by the confirmation it replaces
 				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
 				Assert.Equal(gems, (long)Game.instance.user.Gems);
 				Assert.Equal(300L, (long)Game.instance.user.dailyGems);
 				Assert.Equal(300L, (long)server.User["dGems"]);
+			});
+		}
+
+		// P35: a live event runs as the player signs in (crafting faster, for the hour around now): once the start's own
+		// popups are done, the game shows it.
+		[Fact]
+		public void LiveEventRunningAtSignInIsShown()
+		{
+			Play(user =>
+			{
+				var bonuses = (Dictionary<string, object>)((Dictionary<string, object>)user["liveOps"])["bonuses"];
+				bonuses["craft_time_mult"] = new Dictionary<string, object> { { "value", 0.5 }, { "begin", -1800L }, { "end", 1800L } };
+			}, server =>
+			{
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("LiveopsPopupControl"), 900), Host.Tree());
+				Host.Frames(10);
+				Assert.Contains("craft_time_mult", Host.Tree());
 			});
 		}
 

@@ -290,6 +290,13 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<BulkAI>() != null, 300), "no bulk merchant in the shop");
 				TapMerchant(game);
 				game.Frames(30);
+				// his visit shows the order's lines: held / asked of each item (short swords, knives, iron caps)
+				string lines = game.Tree();
+				lines = lines.Substring(lines.IndexOf("visitorObjectivesPanel"));
+				Assert.Contains("objective1", lines);
+				Assert.Contains("qty \"4/3\"", lines);
+				Assert.Contains("qty \"2/3\"", lines);
+				Assert.Contains("qty \"1/2\"", lines);
 				game.Click("WindowManager/stacksManager/fullscreenStack/stack/BulkControl/visitorControl/okButton");
 
 				Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Wait, 300), game.Tree());

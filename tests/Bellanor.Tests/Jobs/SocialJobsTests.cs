@@ -274,7 +274,7 @@ namespace Bellanor.Tests
                 Assert.Equal(100L, (long)game.user.Gems);
                 game.Click(Hud + "buttonPlayer");
                 game.Frames(30);
-                game.Click(Window + "DetailShopkeeperControl/achievementsTabButton");
+                // an achievement's reward waits: the profile opens on its achievements tab, filled
                 const string card = Window + "DetailShopkeeperControl/achievementTab/achievementsControl/listView/Content/DetailShopkeeperAchievementControl";
                 Assert.True(game.RunUntil(() => Sub(game, "DetailShopkeeperAchievementControl").Contains("claimButton [button]"), 30), game.Tree());
                 string first = Sub(game, "DetailShopkeeperAchievementControl");
@@ -388,8 +388,9 @@ namespace Bellanor.Tests
             }
         }
 
-        // P38: a player the server knows without a name yet (level 8, the name_player tutorial not done) is asked for one in the
-        // shop: a name too short or taken by another player is not accepted; a free one is sent (RenamePlayer) and becomes theirs.
+        // P38: a player the server knows without a name yet (level 7, the name_player tutorial of level 8 not done) collects a
+        // craft whose xp brings level 8: past the level-up popup, the game asks for a name in the shop: a name too short or
+        // taken by another player is not accepted; a free one is sent (RenamePlayer) and becomes theirs.
         [Fact]
         public void PlayerWithoutANameNamesThemself()
         {
@@ -400,12 +401,35 @@ namespace Bellanor.Tests
             // GameSession's start, with the server's starting user changed first
             var server = new GameServer.Server(port, null);
             server.User["playername"] = "";
-            server.User["level"] = 8L;
+            server.User["level"] = 7L;
+            server.User["xp"] = 6395L; // 5 short of level 8 (fameLevels[7]: 6400); a short sword's craft gives 10
             ((Dictionary<string, object>)server.User["tutorials"])["flag1"] = (long)int.MaxValue; // tutorial 31, name_player, not done
             server.Start();
             try
             {
                 Player.Host.Start(new[] { "--server", "ws://127.0.0.1:" + port });
+                Assert.True(Player.Host.RunUntil(() => Game.instance != null && Game.instance.user != null && Game.instance.gameMachine.InIn<StateWorkshop>()
+                    && Game.instance.startUpManager.isFinished, 3000), Player.Host.Tree());
+                Player.Host.Frames(60);
+                Assert.DoesNotContain("Ask name title", Player.Host.Tree());
+                // a short sword from the first crafting slot, sped up with gems and collected
+                const string slot = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content/CraftingSlotControl#0/button";
+                Assert.True(Player.Host.Click(slot));
+                Player.Host.Frames(10);
+                Assert.True(Player.Host.Click(Window + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/shortswordCard/selectionButton"));
+                Assert.True(Player.Host.RunUntil(() => Game.instance.user.FindSlotByIndex(0).Uid.value == "shortsword", 120), Player.Host.Tree());
+                Player.Host.Frames(10);
+                Assert.True(Player.Host.Click(slot));
+                Player.Host.Frames(5);
+                Assert.True(Player.Host.Click(Window + "AlertPopupControl/gemsButton"));
+                Assert.True(Player.Host.Click(Window + "AlertPopupControl/gemsConfirm/confirmButton"));
+                Assert.True(Player.Host.RunUntil(() => Game.instance.user.FindSlotByIndex(0).Done, 120), Player.Host.Tree());
+                Player.Host.Frames(30);
+                Assert.True(Player.Host.Click(slot));
+                Assert.True(Player.Host.RunUntil(() => Sub(null, "PlayerLevelUpPopupControl").Contains("OkButton [button]"), 600), Player.Host.Tree());
+                Assert.Equal(8L, (long)Game.instance.user.Level);
+                Assert.True(Player.Host.Click(Window + "PlayerLevelUpPopupControl/OkButton"));
+
                 const string popup = Window + "AlertPopupControl/";
                 Assert.True(Player.Host.RunUntil(() => Sub(null, "AlertPopupControl").Contains("title \"Ask name title\""), 3000), Player.Host.Tree());
                 Assert.Equal("", (string)Game.instance.user.PlayerName);

@@ -31,6 +31,9 @@ namespace Bellanor.Tests
                 string tree = game.Tree();
                 Assert.Equal(game.user.Gold.value.ToString(), Shown(tree, "textGold"));
                 Assert.Equal(game.user.Gems.value.ToString(), Shown(tree, "textGems"));
+                // entering the shop logs no error, which the crash handler would report to the server
+                game.Frames(30);
+                Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"ReportError\""));
             }
         }
 
