@@ -183,6 +183,7 @@ namespace Bellanor.Tests
         {
             using (var game = GameSession.InShop())
             {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 1200)); // the start's own gem changes are read until then
                 // the player has spent nearly all gold elsewhere
                 game.server.User["gold"] = 100L;
                 game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 100L } });
@@ -285,7 +286,7 @@ namespace Bellanor.Tests
         [Fact]
         public void RefillNeedsTheGemsItCostsAndCanBeCancelled()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(user => user["gems"] = 0L)) // a player who spent all gems
             {
                 Resource iron = game.user.FindResourceByUid("iron");
                 SelectModule(game, "module_3"); // its bin's bubble is collected first

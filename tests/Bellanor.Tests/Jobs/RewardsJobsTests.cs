@@ -108,8 +108,8 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P35: the news the server holds for the player are shown after sign-in; the live-ops event under way is on the
-		// HUD, and its button shows what it is about.
+		// P35: the news the server holds for the player are shown after sign-in, then the live-ops event under way (the start
+		// shows it by itself); it stays on the HUD, whose button shows what it is about.
 		[Fact]
 		public void NewsAndLiveOpsEventAreShownAfterSignIn()
 		{
@@ -126,6 +126,11 @@ namespace Bellanor.Tests.Jobs
 				Host.Frames(10);
 				Assert.Contains("\"The fountain is open\"", Host.Tree());
 				Press(Fullscreen + "PromotionsControl/exitButton");
+				// then the start shows the live event by itself, and ends once it is closed
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("LiveopsPopupControl"), 600), Host.Tree());
+				Host.Frames(10);
+				Assert.Contains("craft_time_mult", Host.Tree());
+				Press(Popup + "LiveopsPopupControl/okButton");
 				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
 
 				Press(Navigation + "liveOpsHud/button");
@@ -214,23 +219,6 @@ namespace Bellanor.Tests.Jobs
 				Assert.Equal(gems, (long)Game.instance.user.Gems);
 				Assert.Equal(300L, (long)Game.instance.user.dailyGems);
 				Assert.Equal(300L, (long)server.User["dGems"]);
-			});
-		}
-
-		// P35: a live event runs as the player signs in (crafting faster, for the hour around now): once the start's own
-		// popups are done, the game shows it.
-		[Fact]
-		public void LiveEventRunningAtSignInIsShown()
-		{
-			Play(user =>
-			{
-				var bonuses = (Dictionary<string, object>)((Dictionary<string, object>)user["liveOps"])["bonuses"];
-				bonuses["craft_time_mult"] = new Dictionary<string, object> { { "value", 0.5 }, { "begin", -1800L }, { "end", 1800L } };
-			}, server =>
-			{
-				Assert.True(Host.RunUntil(() => Host.Tree().Contains("LiveopsPopupControl"), 900), Host.Tree());
-				Host.Frames(10);
-				Assert.Contains("craft_time_mult", Host.Tree());
 			});
 		}
 
@@ -409,11 +397,12 @@ namespace Bellanor.Tests.Jobs
 			using (var game = GameSession.InShop())
 			{
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Any(x => x.CanClick), 3000), game.Tree());
+				string npc = GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Single());
 				Press(TopPanel + "buttonGems");
-				game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Single()));
+				Assert.False(Host.Tap(npc)); // behind the window the shop's world waits, not shown
 				game.Frames(30);
 				Assert.DoesNotContain("InteractiveNPCControl", game.Tree());
-				Assert.Single(UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>());
+				Assert.Single(Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.GetComponentsInChildren<InteractiveNPCAI>(true));
 			}
 		}
 	}

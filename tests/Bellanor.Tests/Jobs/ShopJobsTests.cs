@@ -80,8 +80,9 @@ namespace Bellanor.Tests
                 Assert.Equal(new object[] { "face_f02", "color_hair_f02" }, ((List<object>)sk["unlocks"]).OrderByDescending(x => x));
                 Assert.Equal(gems - 20, (long)game.server.User["gems"]);
                 Assert.True(game.RunUntil(() => game.user.Gems == gems - 20, 300), "gems shown: " + game.user.Gems);
-                // the shop's shopkeeper wears it (its front view: the back one shows no face)
-                var front = UnityEngine.Object.FindObjectOfType<ShopKeeperAI>().GetComponentsInChildren<ShopkeeperPartsContainer>(true).First(c => !c.isBack);
+                // the shop's shopkeeper wears it (its front view: the back one shows no face; the shop's world waits behind the window)
+                var front = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.GetComponentsInChildren<ShopKeeperAI>(true).Single()
+                    .GetComponentsInChildren<ShopkeeperPartsContainer>(true).First(c => !c.isBack);
                 Assert.True(game.RunUntil(() => front.transform.Find("face").childCount == 1 && front.transform.Find("face").GetChild(0).name == "face_f02_f(Clone)", 100), game.Tree());
 
                 Press(game, Avatar + (before == "f" ? "maleButton" : "femaleButton"));
@@ -208,7 +209,9 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.Employees[0].Uid), 200), game.Tree());
                 Assert.Null(ServerEmployee(game, 0)["uid"]);
                 Assert.Equal("carpenter", (string)game.user.Employees[1].Uid);
-                // the blacksmith walks out of the shop's world
+                // back in the shop (the windows closed), the blacksmith walks out of its world
+                Press(game, Fullscreen + "DetailWorkerControl/exitButton");
+                Press(game, Fullscreen + "WorkerControl/CardsListShortControl/CardsListShortExitButton");
                 ViewShop shop = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop;
                 Assert.True(game.RunUntil(() => shop.FindWorkerAi("blacksmith") == null, 900), "the blacksmith is still in the shop");
                 Assert.NotNull(shop.FindWorkerAi("carpenter"));
