@@ -74,8 +74,10 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(game.RunUntil(() => game.user.Gold > gold && (long)game.server.User["gold"] == game.user.Gold, 300), "no gold for the sale");
 				Assert.Equal(2L, (long)((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == "shortsword")["q"]);
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer is still in the game's shop");
-				// served, he walks out of the shop's world
-				Assert.True(game.RunUntil(() => Visitor("theor") == null, 1200), "the customer stays in the shop's world\n" + game.Tree());
+				// served, he walks out of the shop's world (shown again once the dialog closed)
+				Assert.True(game.RunUntil(() => WindowManager.instance.currentLayer == WindowStacksManager.UILayer.None
+					&& !Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.GetComponentsInChildren<VisitorAI>(true).Any(v => v.aiName == "theor"), 1200),
+					"the customer stays in the shop's world\n" + game.Tree());
 			}
 		}
 
