@@ -132,8 +132,8 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P35: the news the server holds for the player are shown after sign-in; the live-ops event under way is on the
-		// HUD, and its button shows what it is about.
+		// P35: the news the server holds for the player are shown after sign-in, then the live-ops event under way (the start
+		// shows it by itself); it stays on the HUD, whose button shows what it is about.
 		[Fact]
 		public void NewsAndLiveOpsEventAreShownAfterSignIn()
 		{
@@ -150,6 +150,11 @@ namespace Bellanor.Tests.Jobs
 				Host.Frames(10);
 				Assert.Contains("\"The fountain is open\"", Host.Tree());
 				Press(Fullscreen + "PromotionsControl/exitButton");
+				// then the start shows the live event by itself, and ends once it is closed
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("LiveopsPopupControl"), 600), Host.Tree());
+				Host.Frames(10);
+				Assert.Contains("craft_time_mult", Host.Tree());
+				Press(Popup + "LiveopsPopupControl/okButton");
 				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
 
 				Press(Navigation + "liveOpsHud/content/button");
@@ -273,6 +278,7 @@ namespace Bellanor.Tests.Jobs
 				int requests = XGSDK2.instance.payRequests.Count;
 				Press(Popup + "AlertPopupControl/positiveButton");
 				Host.Frames(60);
+				Assert.Contains("锦鲤活动火热进行", Host.Tree()); // the purchase's notice, opened by the confirmation it replaces
 				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
 				Assert.Equal(gems, (long)Game.instance.user.Gems);
 				Assert.Equal(200L, (long)Game.instance.user.dailyGems);
@@ -464,11 +470,12 @@ namespace Bellanor.Tests.Jobs
 			using (var game = GameSession.InShop())
 			{
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Any(x => x.CanClick), 3000), game.Tree());
+				string npc = GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Single());
 				Press(TopPanel + "buttonGems");
-				game.Tap(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>().Single()));
+				Assert.False(Host.Tap(npc)); // behind the window the shop's world waits, not shown
 				game.Frames(30);
 				Assert.DoesNotContain("InteractiveNPCControl", game.Tree());
-				Assert.Single(UnityEngine.Object.FindObjectsOfType<InteractiveNPCAI>());
+				Assert.Single(Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.GetComponentsInChildren<InteractiveNPCAI>(true));
 			}
 		}
 	}

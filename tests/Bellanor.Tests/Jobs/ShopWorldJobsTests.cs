@@ -86,6 +86,10 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(game.RunUntil(() => game.user.Gold > gold && (long)game.server.User["gold"] == game.user.Gold, 300), "no gold for the sale");
 				Assert.Equal(2L, (long)((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == "shortsword")["q"]);
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer is still in the game's shop");
+				// served, he walks out of the shop's world (shown again once the dialog closed)
+				Assert.True(game.RunUntil(() => WindowManager.instance.currentLayer == WindowStacksManager.UILayer.None
+					&& !Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.GetComponentsInChildren<VisitorAI>(true).Any(v => v.aiName == "theor"), 1200),
+					"the customer stays in the shop's world\n" + game.Tree());
 			}
 		}
 
@@ -260,6 +264,10 @@ namespace Bellanor.Tests.Jobs
 			Assert.Equal("smith01", game.user.Bulk.uid.value);
 			TapMerchant(game);
 			game.Frames(30);
+			// his visit shows the order's lines: held / asked of each item (short swords, knives, iron caps)
+			string lines = game.Tree();
+			lines = lines.Substring(lines.IndexOf("visitorObjectivesPanel"));
+			Assert.Matches("objective3[^\n]*\n[^\n]*qty \"\\d+/2\"", lines);
 			game.Click("WindowManager/stacksManager/fullscreenStack/stack/BulkControl/visitorControl/okButton");
 			Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Wait, 300), game.Tree());
 			Assert.Equal(2L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
