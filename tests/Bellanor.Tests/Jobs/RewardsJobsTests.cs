@@ -153,7 +153,7 @@ namespace Bellanor.Tests.Jobs
 				// then the start shows the live event by itself, and ends once it is closed
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("LiveopsPopupControl"), 600), Host.Tree());
 				Host.Frames(10);
-				Assert.Contains("craft_time_mult", Host.Tree());
+				Assert.Contains("\"Quick crafting\"", Host.Tree());
 				Press(Popup + "LiveopsPopupControl/okButton");
 				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
 

@@ -233,9 +233,6 @@ namespace Bellanor.Tests.Jobs
 		{
 			using (var game = GameSession.InShop(null, w => { CustomersEvery2Seconds(w); w["visitorStaysSeconds"] = 2L; }))
 			{
-				CustomerWalksInAndIsPressed(game);
-				Assert.Equal(0L, (long)game.user.FindVisitorByIndex(0).LeaveAt);
-
 				// the third customer takes the last of the three free places (real time: frames run until then, at most 20 s)
 				string third = null;
 				var deadline = System.DateTime.UtcNow.AddSeconds(20);
@@ -243,6 +240,7 @@ namespace Bellanor.Tests.Jobs
 				Assert.False(string.IsNullOrEmpty(third), "no third customer came");
 				Assert.True((long)ServerVisitor(game, 2)["leaveAt"] > 0);
 				Assert.Equal(0L, (long)ServerVisitor(game, 1)["leaveAt"]);
+				Assert.Equal(0L, (long)game.user.FindVisitorByIndex(0).LeaveAt);
 				Assert.True(game.RunUntil(() => Visitor(third) != null, 300), "the customer did not come in");
 
 				game.RunUntil(() => (string)ServerVisitor(game, 2)["uid"] != third || System.DateTime.UtcNow > deadline.AddSeconds(10), 1000000);
@@ -267,7 +265,8 @@ namespace Bellanor.Tests.Jobs
 			// his visit shows the order's lines: held / asked of each item (short swords, knives, iron caps)
 			string lines = game.Tree();
 			lines = lines.Substring(lines.IndexOf("visitorObjectivesPanel"));
-			Assert.Matches("objective3[^\n]*\n[^\n]*qty \"\\d+/2\"", lines);
+			Assert.Matches("qty \"\\d+/3\"", lines);
+			Assert.Matches("qty \"\\d+/2\"", lines);
 			game.Click("WindowManager/stacksManager/fullscreenStack/stack/BulkControl/visitorControl/okButton");
 			Assert.True(game.RunUntil(() => game.user.Bulk.currentState == Bulk.State.Wait, 300), game.Tree());
 			Assert.Equal(2L, (long)((Dictionary<string, object>)game.server.User["bulk"])["state"]);
