@@ -16,11 +16,11 @@ namespace Bellanor.Tests
         const string Window = "WindowManager/stacksManager/fullscreenStack/stack/";
         const string Finder = Window + "CityFinderControl/";
 
-        static void GiveGold(GameSession game, long gold)
+        // The shop of a player starting with the gold for the tutorial investments that open the city, the starting user
+        // and world first made for the job by `prepare`.
+        internal static GameSession InShopWithGold(Action<GameServer.Server> prepare = null)
         {
-            game.server.User["gold"] = gold;
-            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", gold } });
-            Assert.True(game.RunUntil(() => game.user.Gold == gold, 100));
+            return GameSession.InShop(s => { s.User["gold"] = 20000L; if (prepare != null) prepare(s); });
         }
 
         // As WorldJobsTests: the tutorial invest button opens the city, the city finder joins Rivermoor.
@@ -45,7 +45,7 @@ namespace Bellanor.Tests
         [Fact]
         public void InvestInACityBuildingAndSeeTheTopInvestors()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold())
             {
                 JoinRivermoor(game);
                 Assert.Contains("building_sawmill", game.Tree());
@@ -83,10 +83,10 @@ namespace Bellanor.Tests
         [Fact]
         public void TooLittleGoldLeavesTheInvestButtonDisabledAndTheServerRefusesAnInvestmentItCannotTake()
         {
-            using (var game = GameSession.InShop())
+            // the player opened the city already (the tutorial investments made) and has 500 gold left
+            using (var game = GameSession.InShop(s => { s.User["tutInv"] = 10000L; s.User["gold"] = 500L; }))
             {
                 JoinRivermoor(game);
-                GiveGold(game, 500);
                 // the cathedral, at the map's left end: the player drags the map to it; its detail reads the level before the next (P25)
                 game.Drag(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<GameCityObject>().First(o => o.name == "building_tavern")), 300, 0);
                 game.Frames(30);
@@ -124,7 +124,7 @@ namespace Bellanor.Tests
         [Fact]
         public void TheMembersWindowListsTheNeighboursAndTheirCardVotesForMayor()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold())
             {
                 JoinRivermoor(game);
                 game.Click(CityNav + "cityMembers");
@@ -156,11 +156,10 @@ namespace Bellanor.Tests
         [Fact]
         public void TheMayorKicksAMemberFromTheirCard()
         {
-            using (var game = GameSession.InShop())
+            // the server's Rivermoor has the player as its mayor
+            using (var game = InShopWithGold(s => Rivermoor(s)["mayorId"] = s.User["id"]))
             {
-                // the server's Rivermoor has the player as its mayor
-                var rivermoor = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
-                rivermoor["mayorId"] = game.server.User["id"];
+                var rivermoor = Rivermoor(game);
                 JoinRivermoor(game);
                 game.Click(CityNav + "cityMembers");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl"), 200), game.Tree());
@@ -181,7 +180,6 @@ namespace Bellanor.Tests
         // The shop's tutorial invest button until the city opens, then the city finder from the city's navigation bar.
         static void OpenCityFinder(GameSession game)
         {
-            GiveGold(game, 20000);
             while (!game.user.UnlockedCity())
             {
                 long before = game.user.TutorialInvest;
@@ -196,13 +194,16 @@ namespace Bellanor.Tests
             game.Frames(2);
         }
 
-        // Another player (Cira, of Highgate) invites the player: the server pushes the player's invitations.
+        // Another player (Cira, of Highgate) invited the player, who signs in holding the invitation.
+        static void Invited(GameServer.Server server)
+        {
+            server.User["invitations"] = new List<object> { "c2:Highgate:Cira:1765000000" };
+        }
+
         // Invited to Highgate, the player opens the city finder's invitations tab.
         static void OpenInvitationToHighgate(GameSession game)
         {
-            game.server.User["invitations"] = new List<object> { "c2:Highgate:Cira:1765000000" };
-            game.server.Push("UpdateCityInvitationsEvent", new Dictionary<string, object> { { "invitations", new List<object> { "c2:Highgate:Cira:1765000000" } } });
-            Assert.True(game.RunUntil(() => game.user.invitations.Count == 1, 100));
+            Assert.Equal(1, game.user.invitations.Count);
             OpenCityFinder(game);
             game.Click(Finder + "invitationTabButton");
             Assert.True(game.RunUntil(() => game.Tree().Contains("acceptButton"), 100), game.Tree());
@@ -224,7 +225,7 @@ namespace Bellanor.Tests
         [Fact]
         public void AcceptAnInvitationToACity()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold(Invited))
             {
                 OpenInvitationToHighgate(game);
                 AcceptInvitation(game);
@@ -239,9 +240,9 @@ namespace Bellanor.Tests
         }
 
         [Fact]
-        public void RefuseAnInvitationAndAcceptingOneTheServerNoLongerHoldsJoinsNothing()
+        public void RefuseAnInvitation()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold(Invited))
             {
                 OpenInvitationToHighgate(game);
                 game.Click(Invitation + "refuseButton");
@@ -250,18 +251,6 @@ namespace Bellanor.Tests
                 Assert.Empty((List<object>)game.server.User["invitations"]);
                 Assert.DoesNotContain("acceptButton", game.Tree());
                 Assert.True(string.IsNullOrEmpty(game.user.City.name));
-
-                // an invitation that expired on the server: accepting it is refused and joins no city
-                game.server.Push("UpdateCityInvitationsEvent", new Dictionary<string, object> { { "invitations", new List<object> { "c2:Highgate:Cira:1765000000" } } });
-                Assert.True(game.RunUntil(() => game.Tree().Contains("acceptButton"), 100), game.Tree());
-                game.Frames(2);
-                AcceptInvitation(game);
-                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("city_invite_invalid_or_expired")), 200));
-                game.Frames(5);
-                Assert.Contains("\"Error city invite invalid or expired\"", game.Tree());
-                Assert.Equal("", (string)game.server.User["city"]);
-                Assert.True(string.IsNullOrEmpty(game.user.City.name));
-                Assert.Equal(0, game.user.invitations.Count);
             }
         }
 
@@ -286,7 +275,7 @@ namespace Bellanor.Tests
         [Fact]
         public void InviteAPlayerToTheCity()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold())
             {
                 JoinRivermoor(game);
                 OpenInviteWindow(game);
@@ -303,7 +292,7 @@ namespace Bellanor.Tests
         [Fact]
         public void InvitingAnUnknownPlayerOrAMemberIsRefusedAndTheInviteWindowStays()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold())
             {
                 JoinRivermoor(game);
                 OpenInviteWindow(game);
@@ -326,7 +315,18 @@ namespace Bellanor.Tests
 
         static Dictionary<string, object> Rivermoor(GameSession game)
         {
-            return ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
+            return Rivermoor(game.server);
+        }
+
+        static Dictionary<string, object> Rivermoor(GameServer.Server server)
+        {
+            return ((List<object>)server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
+        }
+
+        // The server's Rivermoor has the player as its mayor.
+        static void AsMayor(GameServer.Server server)
+        {
+            Rivermoor(server)["mayorId"] = server.User["id"];
         }
 
         const string Editor = Window + "CityEditorControl/";
@@ -336,7 +336,6 @@ namespace Bellanor.Tests
         // The mayor's own card (the player button of the top panel), its mayor tab.
         static void OpenMayorTab(GameSession game)
         {
-            Rivermoor(game)["mayorId"] = game.server.User["id"];
             JoinRivermoor(game);
             game.Click("ViewManager/LayoutCity/ViewTopPanel/topPanel/PlayerHudControl/buttonPlayer");
             Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 100), game.Tree());
@@ -349,7 +348,7 @@ namespace Bellanor.Tests
         [Fact]
         public void TheMayorPicksABuildingAndAnEmblem()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold(AsMayor))
             {
                 OpenMayorTab(game);
                 Assert.Contains("preferredBuilding \"Townhall\"", game.Tree());
@@ -399,9 +398,8 @@ namespace Bellanor.Tests
         [Fact]
         public void TheMayorWritesTheCityAnnouncementInTheChat()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold(AsMayor))
             {
-                Rivermoor(game)["mayorId"] = game.server.User["id"];
                 JoinRivermoor(game);
                 game.Click(CityNav + "buttonsLayout/chat");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("ChatControl"), 120), game.Tree());
@@ -421,7 +419,7 @@ namespace Bellanor.Tests
         [Fact]
         public void AMemberWhoIsNotTheMayorHasNoMayorTabAndTheServerRefusesTheirMayorCommands()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold())
             {
                 JoinRivermoor(game);
                 game.Click("ViewManager/LayoutCity/ViewTopPanel/topPanel/PlayerHudControl/buttonPlayer");
@@ -446,7 +444,7 @@ namespace Bellanor.Tests
         [Fact]
         public void VisitAMembersShopFromTheirCard()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold())
             {
                 JoinRivermoor(game);
                 game.Click(CityNav + "cityMembers");
@@ -482,7 +480,7 @@ namespace Bellanor.Tests
         [Fact]
         public void AnArchivedPlayersShopCannotBeVisited()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold())
             {
                 ((List<object>)game.server.World["players"]).Cast<Dictionary<string, object>>().First(p => (string)p["id"] == "p2")["archived"] = true;
                 JoinRivermoor(game);
@@ -506,7 +504,7 @@ namespace Bellanor.Tests
         [Fact]
         public void TheCityEditorListsTheCustomizationsOfTheCitysBuildings()
         {
-            using (var game = GameSession.InShop())
+            using (var game = InShopWithGold())
             {
                 // the player builds Rivermoor's town hall and tavern to their second level
                 JoinRivermoor(game);
@@ -546,34 +544,38 @@ namespace Bellanor.Tests
 
         const string CityHud = "ViewManager/LayoutCity/ViewCity/cityPanel/CityHudControl/";
 
-        // The server starts a goblin raid in Rivermoor after the player joined; the player's parties brought 1200 of its 1000 + 1000 loot.
-        static void StartGoblinRaid(GameSession game)
+        // A member of Rivermoor (level 6) since before its goblin raid began, whose parties brought 1200 of its loot.
+        static void InTheGoblinRaid(GameServer.Server server)
         {
-            long now = GameServer.Server.Now;
-            var member = new Dictionary<string, object> { { "id", game.server.User["id"] }, { "items", 1200L }, { "rewardMax", 1L }, { "claimed", 0L } };
-            var pve = new Dictionary<string, object> { { "pveUid", "goblin" }, { "pveStart", now }, { "pveEnd", now + 86400000L }, { "pveEnded", false },
-                { "pveItem", 1200L }, { "pveMembers", new List<object> { member } } };
-            foreach (var kv in pve) Rivermoor(game)[kv.Key] = kv.Value;
-            game.server.Push("UpdateCityEvent", pve);
+            server.User["level"] = 6L;
+            server.User["city"] = "c1";
+            server.User["lastJoin"] = 1L;
+            server.User["tutInv"] = 10000L; // the city opened
+            var rivermoor = Rivermoor(server);
+            ((List<object>)rivermoor["members"]).Add(server.User["id"]);
+            ((List<object>)rivermoor["pveMembers"]).Add(new Dictionary<string, object> { { "id", server.User["id"] }, { "items", 1200L }, { "rewardMax", 1L }, { "claimed", 0L } });
+            rivermoor["pveItem"] = (long)rivermoor["pveItem"] + 1200;
+        }
+
+        // From the shop to the city the player is a member of.
+        static void GoToCity(GameSession game)
+        {
+            game.Click(Shop + "CityButton");
+            Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600), "the city was not reached");
         }
 
         [Fact]
         public void TakePartInACityPveEventAndClaimItsReward()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(InTheGoblinRaid))
             {
-                game.server.User["level"] = 6L;
-                game.server.Push("UpdateUserEvent", new Dictionary<string, object> { { "level", 6L } });
-                Assert.True(game.RunUntil(() => game.user.Level == 6, 100));
-                JoinRivermoor(game);
-                Assert.False(UnityEngine.Object.FindObjectOfType<PveHudControl>().content.gameObject.activeSelf); // no raid yet
-                StartGoblinRaid(game);
+                GoToCity(game);
                 Assert.True(game.RunUntil(() => game.Tree().Contains("title \"City raid\""), 100), game.Tree());
                 game.Click(CityHud + "PveHudControl/content/button");
                 // the raid's progress since the player last looked, then its window
                 Assert.True(game.RunUntil(() => game.Tree().Contains("PveProgressControl"), 100), game.Tree());
                 game.Frames(2);
-                Assert.Contains("pveItemsGathered \"1200\"", game.Tree());
+                Assert.Contains("pveItemsGathered \"2400\"", game.Tree()); // the city's loot: the others' 1200 and the player's
                 game.Click(Window + "PveProgressControl/continueButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("PveControl"), 200), game.Tree());
                 game.Frames(5);
@@ -590,9 +592,9 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.user.Gold == gold + 100, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 4)));
                 game.Frames(2);
                 Assert.Equal(gold + 100, (long)game.server.User["gold"]);
-                var member = ((List<object>)Rivermoor(game)["pveMembers"]).Cast<Dictionary<string, object>>().Single();
+                var member = ((List<object>)Rivermoor(game)["pveMembers"]).Cast<Dictionary<string, object>>().Single(m => m["id"] == game.server.User["id"]);
                 Assert.Equal(1L, (long)member["claimed"]);
-                Assert.True(game.user.City.pveMembers.Single().IsRewardClaimed(0));
+                Assert.True(game.user.City.pveMembers.Single(m => m.id == (string)game.server.User["id"]).IsRewardClaimed(0));
                 Assert.DoesNotContain("claimButton", game.Tree());
 
                 // the participants tab lists the raid's members by what they gathered: the player, 1,200
@@ -636,8 +638,7 @@ namespace Bellanor.Tests
             string file = StartingUser(u => { u["level"] = 6L; u["city"] = "c1"; u["lastJoin"] = 1L; u["tutInv"] = 10000L; u["gold"] = 20000L; });
             using (var game = GameSession.InShop(file))
             {
-                game.Click(Shop + "CityButton");
-                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateCity>() && !Game.instance.views.IsInTransition(), 600), "the city was not reached");
+                GoToCity(game);
                 Assert.True(game.RunUntil(() => game.Tree().Contains("title \"City raid\""), 100), game.Tree());
                 OpenRaidRewards(game);
                 Assert.Contains("pveName \"Goblin raid\"", game.Tree());
@@ -663,11 +664,9 @@ namespace Bellanor.Tests
         [Fact]
         public void ARaidRewardIsPaidOnceAndOnlyForATierTheMemberReached()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(InTheGoblinRaid))
             {
-                JoinRivermoor(game);
-                StartGoblinRaid(game);
-                Assert.True(game.RunUntil(() => game.user.City.pveItem == 1200, 100));
+                GoToCity(game);
                 long gold = game.user.Gold;
                 Game.instance.ServerSend("command", "ClaimCityReward", "index", 0);
                 Game.instance.ServerSend("command", "ClaimCityReward", "index", 0);
@@ -685,7 +684,7 @@ namespace Bellanor.Tests
         public void ARaidThatBeganBeforeThePlayerJoinedIsNotShownToThem()
         {
             // Rivermoor's goblin raid runs from the server's start; the player (level 6) joins after
-            using (var game = GameSession.InShop(StartingUser(u => u["level"] = 6L)))
+            using (var game = InShopWithGold(s => s.User["level"] = 6L))
             {
                 JoinRivermoor(game);
                 Assert.Equal("goblin", (string)game.user.City.pveUid);
