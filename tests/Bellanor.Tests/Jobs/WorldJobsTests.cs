@@ -17,18 +17,9 @@ namespace Bellanor.Tests
 
         static string Log = "";
 
-        // The server hands the player gold (as a sale would), pushed like its other gold changes.
-        static void GiveGold(GameSession game, long gold)
-        {
-            game.server.User["gold"] = gold;
-            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", gold } });
-            Assert.True(game.RunUntil(() => game.user.Gold == gold, 100));
-        }
-
         // The shop's tutorial invest button, pressed until the city opens (cityUnlockInvestTotal).
         static void UnlockCity(GameSession game)
         {
-            GiveGold(game, 20000);
             while (!game.user.UnlockedCity())
             {
                 long before = game.user.TutorialInvest;
@@ -56,7 +47,7 @@ namespace Bellanor.Tests
         [Fact]
         public void TutorialInvestmentsUnlockTheCity()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 Assert.DoesNotContain("CityButton", game.Tree());
                 UnlockCity(game);
@@ -73,7 +64,7 @@ namespace Bellanor.Tests
         [Fact]
         public void JoinACityFromTheCityFinder()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 OpenCityFinder(game);
                 Assert.Contains("\"Rivermoor\"", game.Tree());
@@ -100,7 +91,7 @@ namespace Bellanor.Tests
         [Fact]
         public void CreateACity()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 OpenCityFinder(game);
                 game.Click(Finder + "createCityTabButton");
@@ -118,7 +109,7 @@ namespace Bellanor.Tests
         [Fact]
         public void ACityNameAlreadyTakenIsRefused()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 OpenCityFinder(game);
                 game.Click(Finder + "createCityTabButton");
@@ -211,7 +202,7 @@ namespace Bellanor.Tests
         [Fact]
         public void VisitACityFromTheCityFinder()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 OpenCityFinder(game);
                 game.Click(Finder + "joinCityListView/Content/CityFinderItemControl/visitButton");
