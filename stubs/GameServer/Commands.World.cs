@@ -414,6 +414,11 @@ namespace GameServer
                 string uid = S(Get(c, "itemUid")) ?? S(Get(m, "itemUid"));
                 if (!AddItem(uid, L(Get(c, "usedItemQuality")), -1, ev)) { Refuse(ev, "item not in inventory"); return; }
                 m["count"] = L(m["count"]) - 1;
+                // the city hears of it: a notification its members keep (UpdateNotificationsEvent)
+                var note = D("name", (S(Get(User, "playername")) ?? "") + "#" + S(Get(User, "id")), "type", "city_trade_fulfill", "score", Now, "data", D());
+                var city = City(S(Get(User, "city")));
+                if (city != null) List(city, "notifications").Add(note);
+                ev.Add(Ev("UpdateNotificationsEvent", D("notifications", new List<object> { note })));
             });
 
             // ---- rankings, other players, visits

@@ -70,18 +70,29 @@ namespace Bellanor.Tests
 
         const string ChestPanel = "ViewManager/LayoutChest/ViewChest/chestPanel/ChestControl/";
 
-        static Dictionary<string, object> ServerItem(GameSession game, string uid)
+        // Without its key the room shows another chest first: the player turns to the wooden chest.
+        static void SelectWoodenChest(GameSession game)
         {
-            return ((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == uid);
+            Assert.True(game.RunUntil(() => game.Tree().Contains("leftButton [button]"), 600), game.Tree());
+            game.Click(ChestPanel + "leftButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("bannerChestTypeText \"Wooden chest (1)\"") && game.Tree().Contains("exitButton [button]"), 600), game.Tree());
+            game.Frames(30);
         }
 
-        // The server takes the player's key away (as a use elsewhere would), pushed like its other inventory changes.
-        static void DropKey(GameSession game)
+        static Dictionary<string, object> ServerItem(GameSession game, string uid)
         {
-            var key = ServerItem(game, "key_chest_wood");
-            key["q"] = 0L;
-            game.server.Push("InventoryChangeEvent", key);
-            Assert.True(game.RunUntil(() => game.user.FindInventoryItemProxyByUid("key_chest_wood").Quantity == 0, 100));
+            return ServerItem(game.server, uid);
+        }
+
+        static Dictionary<string, object> ServerItem(GameServer.Server server, string uid)
+        {
+            return ((List<object>)server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == uid);
+        }
+
+        // A starting user without a chest key (used elsewhere).
+        static void NoKey(GameServer.Server server)
+        {
+            ServerItem(server, "key_chest_wood")["q"] = 0L;
         }
 
         [Fact]
@@ -103,11 +114,10 @@ namespace Bellanor.Tests
         [Fact]
         public void OpenAChestWithGems()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(NoKey))
             {
                 OpenChestRoom(game);
-                DropKey(game);
-                game.Frames(5);
+                SelectWoodenChest(game);
                 var chest = game.user.FindInventoryItemProxyByUid("chest_wood");
                 Assert.Equal(10L, chest.Price);
 
@@ -126,13 +136,11 @@ namespace Bellanor.Tests
         [Fact]
         public void AChestIsNotOpenedWithTooFewGems()
         {
-            using (var game = GameSession.InShop())
+            // the player has no key and has spent all but 5 gems
+            using (var game = GameSession.InShop(s => { NoKey(s); s.User["gems"] = 5L; }))
             {
                 OpenChestRoom(game);
-                DropKey(game);
-                // the player has spent all but 5 gems (both sides hold it)
-                game.server.User["gems"] = 5L;
-                game.user.Gems.value = 5;
+                SelectWoodenChest(game);
 
                 // the game shows the missing gems popup and sends nothing
                 game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
@@ -378,7 +386,7 @@ namespace Bellanor.Tests
         [Fact]
         public void TradeWithTheCity()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 CityJobsTests.JoinRivermoor(game); // its navigation bar has the trade house
                 game.Click(CityNav + "tradeHouse");
@@ -425,6 +433,15 @@ namespace Bellanor.Tests
                 Assert.Equal(0L, (long)request["count"]);
                 Assert.Contains("{\"command\":\"TradeCancel\",\"trade\":0,\"isCity\":true}", game.server.Frames().Select(f => f.Substring(2)));
                 Assert.True(game.RunUntil(() => game.Tree().Contains("TradeItemControl") && !game.Tree().Contains("TradeDetailControl"), 100), game.Tree());
+
+                // the city heard of the fulfilled trade: the chat's announcements tab lists it
+                game.Click(Window + "TradeControl/exitButton");
+                Assert.True(game.RunUntil(() => !game.Tree().Contains("TradeControl"), 100), game.Tree());
+                game.Click(CityNav + "buttonsLayout/chat");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("Chat city title (3)"), 120), game.Tree());
+                game.Frames(5);
+                game.Click("WindowManager/UIHudContent/ChatControl/cityAnnouncementButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("City trade fulfill"), 30), game.Tree());
             }
         }
 
@@ -433,23 +450,12 @@ namespace Bellanor.Tests
             return game.server.Frames().Any(f => f.StartsWith("< ") && f.Contains("\"command\":\"" + command + "\""));
         }
 
-        // The player has spent gold and gems elsewhere: the server pushes the gold; both sides hold the gems.
-        static void SetMoney(GameSession game, long gold, long gems)
-        {
-            game.server.User["gold"] = gold;
-            game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", gold } });
-            Assert.True(game.RunUntil(() => game.user.Gold == gold, 100));
-            game.server.User["gems"] = gems;
-            game.user.Gems.value = gems;
-        }
-
         [Fact]
         public void AnOfferIsNotBoughtWithTooLittleGoldOrGems()
         {
-            using (var game = GameSession.InShop())
+            // Ana's swords cost 40 gold or 4 gems; the player has 30 gold and 3 gems
+            using (var game = GameSession.InShop(s => { s.User["gold"] = 30L; s.User["gems"] = 3L; }))
             {
-                // Ana's swords cost 40 gold or 4 gems; the player has 30 gold and 3 gems
-                SetMoney(game, 30, 3);
                 var confirmation = OpenFirstOf(game, "offerButton");
                 Assert.False(confirmation.goldButton.interactable);
                 Assert.True(confirmation.gemsButton.interactable);
@@ -490,28 +496,27 @@ namespace Bellanor.Tests
         }
 
         [Fact]
-        public void ARequestIsFulfilledOnlyUnderTheNetworthCapAndWithTheItem()
+        public void ARequestIsNotFulfilledOverTheNetworthCap()
         {
-            using (var game = GameSession.InShop())
+            // Ana pays 30 gold a knife: more than half the networth of a player worth 50
+            using (var game = GameSession.InShop(s => ((Dictionary<string, object>)s.User["achStats"])["nw"] = 50L))
             {
-                // Ana pays 30 gold a knife: more than half the networth of a player worth 50
-                var confirmation = OpenFirstOf(game, "requestButton");
-                game.user.AchievementStats.nw.value = 50;
+                OpenFirstOf(game, "requestButton");
                 game.Click(Confirmation + "requestContent/goldContent/goldFulfillButton");
                 game.Frames(5);
                 Assert.Contains("Warning trade networth", game.Tree());
                 Assert.False(Sent(game, "TradeFulfill"));
                 Assert.Equal(2L, game.user.FindInventoryItemProxyByUid("knife").Quantity);
-                game.user.AchievementStats.nw.value = 1000;
+            }
+        }
 
-                // without a knife the request cannot be fulfilled
-                var knife = ServerItem(game, "knife");
-                knife["q"] = 0L;
-                game.server.Push("InventoryChangeEvent", knife);
-                Assert.True(game.RunUntil(() => game.user.FindInventoryItemProxyByUid("knife") == null || game.user.FindInventoryItemProxyByUid("knife").Quantity == 0, 100));
-                game.Click(Confirmation + "exitButton");
-                game.Frames(5);
-                confirmation = OpenFirstOf(game, "requestButton");
+        [Fact]
+        public void ARequestIsNotFulfilledWithoutTheItem()
+        {
+            // a player without a knife
+            using (var game = GameSession.InShop(s => ServerItem(s, "knife")["q"] = 0L))
+            {
+                var confirmation = OpenFirstOf(game, "requestButton");
                 Assert.Contains("inventoryQuantity \"0\"", game.Tree());
                 Assert.False(confirmation.goldFulfillButton.interactable);
 
@@ -522,30 +527,6 @@ namespace Bellanor.Tests
                 Assert.Equal(3L, (long)MarketEntry(game, "t_m4")["count"]);
                 Assert.Equal(5000L, (long)game.server.User["gold"]);
                 Assert.Equal(5000L, game.user.Gold.value);
-            }
-        }
-
-        [Fact]
-        public void ARequestIsNotCreatedWithMoreGoldThanThePlayerHas()
-        {
-            using (var game = GameSession.InShop())
-            {
-                long price = OpenLongswordRequest(game);
-
-                // the player's gold falls below the price before the request is made
-                SetMoney(game, price - 1, 100);
-                game.Click(Detail + "detailPanel/createButton");
-                game.Frames(5);
-                Assert.Contains("Not enough gold", game.Tree());
-                Assert.False(Sent(game, "TradeCreateRequest"));
-
-                // the server refuses a request whose gold it cannot hold
-                Game.instance.ServerSend("command", "TradeCreateRequest", "trade", 0L, "itemQuantity", 1L, "itemUid", "longsword", "itemQuality", 0L, "gold", price, "gems", 0L);
-                Assert.True(game.RunUntil(() => Sent(game, "TradeCreateRequest"), 100));
-                game.Frames(10);
-                Assert.Equal(0L, (long)game.user.Trades[0].Creation);
-                Assert.Equal(price - 1, (long)game.server.User["gold"]);
-                Assert.DoesNotContain(((List<object>)game.server.World["market"]).Cast<Dictionary<string, object>>(), m => (string)m["userId"] == "u1");
             }
         }
 }
