@@ -204,26 +204,43 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P38: a craft collected brings the xp that reaches the next level: the level-up popup promises the level's gems
-		// (fameLevels), and they are the player's.
+		// P38: a craft collected whose xp stays below the next level shows no popup; the next one reaches the level: the level-up
+		// popup counts up to it as its animation plays, offers OK only once it ended, promises the level's gems (fameLevels), and
+		// they are the player's.
 		[Fact]
 		public void ALevelReachedGivesItsGems()
 		{
-			Play(user => { user["xp"] = 3595L; }, server =>
+			Play(user => { user["xp"] = 3587L; }, server =>
 			{
 				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
-				Press(CraftSlot + "#1/button");
-				Press(Fullscreen + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/knifeCard/selectionButton");
-				Assert.True(Host.RunUntil(() => (string)Game.instance.user.FindSlotByIndex(1).Type == "item", 120), Host.Tree());
-				Press(CraftSlot + "#1/button");
-				Press(Fullscreen + "AlertPopupControl/gemsButton");
-				Press(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
-				Assert.True(Host.RunUntil(() => Game.instance.user.FindSlotByIndex(1).Done, 120), Host.Tree());
+				Action craftAKnife = () =>
+				{
+					Press(CraftSlot + "#1/button");
+					Press(Fullscreen + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/knifeCard/selectionButton");
+					Assert.True(Host.RunUntil(() => (string)Game.instance.user.FindSlotByIndex(1).Type == "item", 120), Host.Tree());
+					Press(CraftSlot + "#1/button");
+					Press(Fullscreen + "AlertPopupControl/gemsButton");
+					Press(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
+					Assert.True(Host.RunUntil(() => Game.instance.user.FindSlotByIndex(1).Done, 120), Host.Tree());
+				};
+				craftAKnife();
+				Press(CraftSlot + "#1/button"); // the knife's 8 xp: 3595, still level 5
+				Assert.True(Host.RunUntil(() => (long)Game.instance.user.Xp == 3595L, 120));
+				Host.Frames(30);
+				Assert.DoesNotContain("PlayerLevelUpPopupControl", Host.Tree());
+				Assert.Equal(5L, (long)Game.instance.user.Level);
+
+				craftAKnife();
 				long gems = (long)server.User["gems"];
-				Press(CraftSlot + "#1/button"); // the knife's 8 xp: level 6
+				Press(CraftSlot + "#1/button"); // the next knife's 8 xp: level 6
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("PlayerLevelUpPopupControl"), 120), Host.Tree());
 				Assert.Contains("gemsAmountText \"x1\"", Host.Tree());
+				Assert.Contains("playerLevel \"5\"", Host.Tree());
+				Assert.DoesNotContain("OkButton", Host.Tree());
+				Press(Fullscreen + "PlayerLevelUpPopupControl/exitPanel"); // beside the popup before the animation ends: it stays
+				Assert.Contains("PlayerLevelUpPopupControl", Host.Tree());
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("OkButton [button]"), 300), Host.Tree());
+				Assert.Contains("playerLevel \"6\"", Host.Tree());
 				Press(Fullscreen + "PlayerLevelUpPopupControl/OkButton");
 				Assert.True(Host.RunUntil(() => !Host.Tree().Contains("PlayerLevelUpPopupControl"), 120), Host.Tree());
 				Assert.Equal(6L, (long)Game.instance.user.Level);

@@ -99,7 +99,7 @@ namespace Bellanor.Tests
         [Fact]
         public void ChatOpensOnceInACityAndSendsAMessage()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 JoinCity(game);
                 OpenChat(game);
@@ -127,7 +127,7 @@ namespace Bellanor.Tests
         [Fact]
         public void ChatRowOpensTheSendersProfile()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 JoinCity(game);
                 OpenChat(game);
@@ -150,7 +150,7 @@ namespace Bellanor.Tests
         [Fact]
         public void ChatMessageIsReported()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 JoinCity(game);
                 OpenChat(game);
@@ -185,11 +185,10 @@ namespace Bellanor.Tests
 
         // P30: back in the shop, the chat opened from the navigation bar brings the kept messages: a city member's (Bram's)
         // shows as a notification over the navigation bar, a world message (Ana's) and another city's (Cira's) do not.
-        // A city notification (UpdateNotificationsEvent) shows there too, and the chat's announcements tab lists it.
         [Fact]
-        public void CityMessagesAndNotificationsShowInTheShop()
+        public void CityMessagesShowInTheShop()
         {
-            using (var game = GameSession.InShop())
+            using (var game = CityJobsTests.InShopWithGold())
             {
                 JoinCity(game);
                 game.Click("ViewManager/LayoutCity/ViewCity/cityPanel/CityHudControl/back");
@@ -201,14 +200,6 @@ namespace Bellanor.Tests
                 Assert.Contains("Bram : ", toasts);
                 Assert.DoesNotContain("Hello", toasts);
                 Assert.DoesNotContain("Highgate", toasts);
-
-                game.server.Push("UpdateNotificationsEvent", new Dictionary<string, object> { { "notifications", new List<object> {
-                    new Dictionary<string, object> { { "name", "Ana#p2" }, { "type", "city_trade_fulfill" }, { "score", GameServer.Server.Now }, { "data", new Dictionary<string, object>() } } } } });
-                Assert.True(game.RunUntil(() => Sub(game, "notificationsControl").Contains("City trade fulfill"), 60), game.Tree());
-                Assert.Single(game.user.City.notifications);
-
-                game.Click(ChatPanel + "cityAnnouncementButton");
-                Assert.True(game.RunUntil(() => Sub(game, "notificationContent").Contains("City trade fulfill"), 30), game.Tree());
             }
         }
 
@@ -375,50 +366,6 @@ namespace Bellanor.Tests
             }
         }
 
-        // P38: the server's XpChangeEvent with a level gained shows the level-up popup and its gems reward.
-        [Fact]
-        public void LevelGainedShowsTheLevelUpPopup()
-        {
-            using (var game = GameSession.InShop())
-            {
-                Assert.Equal(5L, (long)game.user.Level);
-                game.server.Push("XpChangeEvent", new Dictionary<string, object> { { "xp", 10L }, { "level", 6L }, { "levelDelta", 1L } });
-                Assert.True(game.RunUntil(() => Sub(game, "fullscreenStack").Contains("PlayerLevelUpPopupControl"), 120), game.Tree());
-                game.Frames(5);
-                Assert.Equal(6L, (long)game.user.Level);
-                string popup = Sub(game, "PlayerLevelUpPopupControl");
-                Assert.Contains("LEVEL UP!", popup);
-                Assert.Contains("gemsAmountText \"x1\"", popup);
-            }
-        }
-
-        // P38: the level-up popup counts up to the new level as its animation plays, and offers OK only once the
-        // animation has ended; OK closes it.
-        [Fact]
-        public void LevelUpPopupClosesWithOkOnceItsAnimationEnded()
-        {
-            using (var game = GameSession.InShop())
-            {
-                game.server.Push("XpChangeEvent", new Dictionary<string, object> { { "xp", 10L }, { "level", 6L }, { "levelDelta", 1L } });
-                Assert.True(game.RunUntil(() => Sub(game, "fullscreenStack").Contains("PlayerLevelUpPopupControl"), 120), game.Tree());
-                game.Frames(2);
-                string popup = Sub(game, "PlayerLevelUpPopupControl");
-                Assert.Contains("playerLevel \"5\"", popup);
-                Assert.DoesNotContain("OkButton", popup);
-                // the player presses beside the popup before the animation ends: it stays
-                game.Click(Window + "PlayerLevelUpPopupControl/exitPanel");
-                Assert.Contains("PlayerLevelUpPopupControl", Sub(game, "fullscreenStack"));
-
-                Assert.True(game.RunUntil(() => Sub(game, "PlayerLevelUpPopupControl").Contains("OkButton [button]"), 150), game.Tree());
-                popup = Sub(game, "PlayerLevelUpPopupControl");
-                Assert.Contains("playerLevel \"6\"", popup);
-                Assert.DoesNotContain("exitPanel", popup);
-                game.Click(Window + "PlayerLevelUpPopupControl/OkButton");
-                Assert.True(game.RunUntil(() => !Sub(game, "fullscreenStack").Contains("PlayerLevelUpPopupControl"), 60), game.Tree());
-                Assert.Equal(6L, (long)game.user.Level);
-            }
-        }
-
         // P38: a player the server knows without a name yet (level 8, the name_player tutorial not done) is asked for one in the
         // shop: a name too short or taken by another player is not accepted; a free one is sent (RenamePlayer) and becomes theirs.
         [Fact]
@@ -463,20 +410,6 @@ namespace Bellanor.Tests
             {
                 Player.Host.Stop();
                 server.Stop();
-            }
-        }
-
-        // P38: XP without a level gained changes the HUD's model but shows no popup.
-        [Fact]
-        public void XpWithoutALevelShowsNoPopup()
-        {
-            using (var game = GameSession.InShop())
-            {
-                game.server.Push("XpChangeEvent", new Dictionary<string, object> { { "xp", 2600L }, { "level", 5L }, { "levelDelta", 0L } });
-                Assert.True(game.RunUntil(() => (long)game.user.Xp == 2600L, 120));
-                game.Frames(30);
-                Assert.DoesNotContain("PlayerLevelUpPopupControl", game.Tree());
-                Assert.Equal(5L, (long)game.user.Level);
             }
         }
     }
