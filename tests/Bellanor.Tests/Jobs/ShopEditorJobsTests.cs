@@ -82,11 +82,8 @@ namespace Bellanor.Tests
         [Fact]
         public void UnownedTileIsSoldAtItsOwnPrice()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(s => s.User["gold"] = 100L))
             {
-                game.server.User["gold"] = 100L;
-                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 100L }, { "tGold", 100L } });
-                Assert.True(game.RunUntil(() => game.user.Gold == 100, 100));
                 long gems = (long)game.server.User["gems"];
                 OpenEditor(game, "floor_tiles");
 
