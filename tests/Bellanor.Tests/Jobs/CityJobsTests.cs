@@ -480,9 +480,9 @@ namespace Bellanor.Tests
         [Fact]
         public void AnArchivedPlayersShopCannotBeVisited()
         {
-            using (var game = InShopWithGold())
+            // Ana (p2) no longer plays: her account is archived
+            using (var game = InShopWithGold(s => ((List<object>)s.World["players"]).Cast<Dictionary<string, object>>().First(p => (string)p["id"] == "p2")["archived"] = true))
             {
-                ((List<object>)game.server.World["players"]).Cast<Dictionary<string, object>>().First(p => (string)p["id"] == "p2")["archived"] = true;
                 JoinRivermoor(game);
                 game.Click(CityNav + "cityMembers");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl"), 200), game.Tree());
