@@ -187,13 +187,9 @@ namespace Bellanor.Tests
         [Fact]
         public void TooLittleGoldLeavesTheSlotToGems()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(user => user["gold"] = 100L)) // a player who spent nearly all gold
             {
                 Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 1200)); // the start's own gem changes are read until then
-                // the player has spent nearly all gold elsewhere
-                game.server.User["gold"] = 100L;
-                game.server.Push("GoldChangeEvent", new Dictionary<string, object> { { "gold", 100L } });
-                Assert.True(game.RunUntil(() => game.user.Gold == 100, 60));
                 long gems = game.user.Gems;
 
                 PressSlot(2);
@@ -229,13 +225,6 @@ namespace Bellanor.Tests
 
         const string Options = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/ModuleOptionsControl";
 
-        // the player has bought gems (both sides hold them)
-        static void GiveGems(GameSession game, long gems)
-        {
-            game.server.User["gems"] = gems;
-            game.user.Gems.value = gems;
-        }
-
         // The player presses a module of the shop (once its bin bubble is gone, a press selects it): its options show in the hud.
         static void SelectModule(GameSession game, string id)
         {
@@ -265,9 +254,8 @@ namespace Bellanor.Tests
         [Fact]
         public void RefillAResourceBinWithGems()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(user => user["gems"] = 1000L)) // a player who bought gems
             {
-                GiveGems(game, 1000);
                 Resource iron = game.user.FindResourceByUid("iron");
                 long storage = iron.Storage;
                 Assert.True(iron.Stored < storage);
@@ -307,9 +295,8 @@ namespace Bellanor.Tests
                 Assert.Equal(stored, (long)ServerResource(game, "iron")["stored"]);
                 Assert.Equal(gems, (long)game.server.User["gems"]);
             }
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(user => user["gems"] = 1000L))
             {
-                GiveGems(game, 1000);
                 Resource iron = game.user.FindResourceByUid("iron");
                 SelectModule(game, "module_3");
                 long stored = iron.Stored;
@@ -358,11 +345,8 @@ namespace Bellanor.Tests
         [Fact]
         public void TooFewGemsForAQuestSlotSendNothing()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(user => user["gems"] = 5L)) // a player who spent all but 5 gems
             {
-                // the player has spent all but 5 gems (both sides hold it)
-                game.server.User["gems"] = 5L;
-                game.user.Gems.value = 5;
                 GoToTavern(game);
                 game.Click(QuestSlots + "QuestSlotControl1/button");
                 game.Frames(5);
