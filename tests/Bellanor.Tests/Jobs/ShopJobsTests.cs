@@ -157,17 +157,19 @@ namespace Bellanor.Tests
             }
         }
 
-        // P06 error path: the server refuses a slot the player cannot pay; the slot stays locked on both sides.
+        // P06 rules: a player without gold cannot press the slot's gold price; nothing is sent and the slot stays locked on both sides.
         [Fact]
-        public void WorkerSlotRefusedByTheServerStaysLocked()
+        public void WorkerSlotAboveThePlayersGoldCannotBeBoughtWithGold()
         {
-            using (var game = GameSession.InShop())
+            using (var game = GameSession.InShop(u => u["gold"] = 0L)) // a starting user with no gold
             {
-                game.server.User["gold"] = 0L;
                 Press(game, Nav + "workers");
                 Press(game, Fullscreen + "WorkerControl/CardsListShortControl/WorkerBannerControl/addButton");
-                Press(game, Popup + "AlertPopupControl/goldAdvanced");
+                Assert.Contains("goldAdvanced [button, disabled]", game.Tree());
+                Assert.False(Player.Host.Click(Popup + "AlertPopupControl/goldAdvanced"));
                 game.Frames(60);
+
+                Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"UnlockNextSlot\""));
 
                 Assert.True((bool)game.user.Employees[2].Locked);
                 Assert.True((bool)ServerEmployee(game, 2)["locked"]);
@@ -417,29 +419,22 @@ namespace Bellanor.Tests
             }
         }
 
-        // P15: a module upgrade whose time is up: the player taps the module, then the options' upgrade slot: the upgrade is
+        // P15: a module upgrade whose time comes up while the player plays: the completion popup's deploy: the upgrade is
         // deployed (UpgradeModule) and the module is one level up on both sides.
         [Fact]
         public void FinishedModuleUpgradeIsDeployed()
         {
-            using (var game = GameSession.InShop())
+            // a starting user whose workbench upgrade (started with gold a minute ago) ends 10 seconds after the start
+            long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            using (var game = GameSession.InShop(u => u["mUpgrade"] = new Dictionary<string, object> { { "index", -1L }, { "uid", "module_2" }, { "type", "module" },
+                { "quality", 0L }, { "locked", false }, { "premium", false }, { "uAuto", false }, { "begin", now - 60000L }, { "end", now + 10000L }, { "pausedAt", 0L } }))
             {
-                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                Assert.False(game.user.ModuleUpgrade.Done);
                 GameModule bench = null;
                 Assert.True(game.RunUntil(() => (bench = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.FindGameModule("module_2")) != null, 300));
-                game.Tap(GameSession.PathOf(bench));
-                game.Frames(10);
-                Press(game, ModuleOptions + "upgradeBtn");
-                Press(game, Fullscreen + "DetailModuleControl/goldButton");
-                Assert.True(game.RunUntil(() => (string)((Dictionary<string, object>)game.server.User["mUpgrade"])["uid"] == "module_2", 200));
-
-                // the upgrade's time is up (the server stand-in's craft ends now)
-                long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1000L;
-                var mu = (Dictionary<string, object>)game.server.User["mUpgrade"];
-                mu["begin"] = now - 60000L;
-                mu["end"] = now;
-                game.server.Push("SlotCraftEvent", new Dictionary<string, object> { { "index", -1L }, { "type", "module" }, { "uid", "module_2" }, { "begin", now - 60000L }, { "end", now }, { "secondsCompletedIn", 0L } });
-                Assert.True(game.RunUntil(() => game.user.ModuleUpgrade.Done, 200), "the upgrade is not done");
+                // (real time: frames run until its end, at most 20 s)
+                var deadline = System.DateTime.UtcNow.AddSeconds(20);
+                Assert.True(game.RunUntil(() => game.user.ModuleUpgrade.Done || System.DateTime.UtcNow > deadline, 1000000) && game.user.ModuleUpgrade.Done, "the upgrade is not done");
 
                 // the game shows the upgrade's completion popup, offering to deploy it
                 Assert.True(game.RunUntil(() => game.Tree().Contains("buttonText \"Call to action deploy\""), 120), game.Tree());
