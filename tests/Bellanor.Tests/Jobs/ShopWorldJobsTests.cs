@@ -37,13 +37,10 @@ namespace Bellanor.Tests.Jobs
 			game.Tap(path);
 		}
 
-		// A starting world whose customers come every 2 seconds (the server stand-in's visitor timer), or a seller pushed
-		// in (VisitorEnterEvent, as the timer sends one); the first customer walks into the shop; the player taps him,
-		// which opens the dialog.
+		// A starting world whose customers come every 2 seconds (the server stand-in's visitor timer), or a starting user
+		// whose first customer is in the shop; the first customer walks into the shop; the player taps him, which opens the dialog.
 		static void CustomerWalksInAndIsPressed(GameSession game, string type = "buyer")
 		{
-			if (type == "seller")
-				game.server.VisitorEnter(Customer(type, 0L));
 			// (real time: frames run until then, at most 20 s)
 			Visitor first = null;
 			var deadline = System.DateTime.UtcNow.AddSeconds(20);
@@ -184,7 +181,8 @@ namespace Bellanor.Tests.Jobs
 		[Fact]
 		public void SellerIsBargainedWithThenBoughtFrom()
 		{
-			using (var game = GameSession.InShop())
+			// a starting user whose first customer, a seller of a short sword, is in the shop
+			using (var game = GameSession.InShop(u => ((List<object>)u["visitors"])[0] = Customer("seller", 0L)))
 			{
 				long gold = game.user.Gold;
 				CustomerWalksInAndIsPressed(game, "seller");
