@@ -18,7 +18,7 @@ namespace GameServer
                 if (!Gold(-HeroCost(uid), ev)) { Refuse(ev, "not enough gold"); return; }
                 if (hero == null)
                 {
-                    hero = D("uid", uid, "level", 1L, "xp", 0L, "served", 0L, "story", 0L, "pvpPwr", 0L, "questAt", 0L, "inj", false);
+                    hero = D("uid", uid, "level", 1L, "xp", 0L, "served", 0L, "story", 0L, "pvpPwr", 1L, "questAt", 0L, "inj", false);
                     foreach (string k in EquipKeys) { hero[k] = new Dictionary<string, object>(); hero["p_" + k] = new Dictionary<string, object>(); }
                     List(User, "customers").Add(hero);
                 }

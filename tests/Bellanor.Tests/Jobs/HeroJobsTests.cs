@@ -185,8 +185,9 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P11: on the run's last life (a starting user whose heroes have no PvP power: every duel is lost), a ranked fight is
-		// lost: the server takes the life (PvpAttackTarget); out of free runs the arena offers a run for gems: confirm
+		// P11: on the run's last life (a starting user whose heroes are all of level 1: every duel is lost; Minh, recruited,
+		// on the team's last spot with the PvP power he starts with), a ranked fight is lost and plays through to its result:
+		// the server takes the life (PvpAttackTarget); out of free runs the arena offers a run for gems: confirm
 		// (PvpPurchaseRun): the gems of the honour level's run cost are paid, the lives are back, and the search starts
 		[Fact]
 		public void PvpBuysAnExtraRunForGems()
@@ -194,7 +195,8 @@ namespace Bellanor.Tests
 			using (var game = GameSession.InShop(u =>
 			{
 				u["pvpLives"] = 1L;
-				foreach (Dictionary<string, object> h in (List<object>)u["customers"]) h["pvpPwr"] = 0L;
+				foreach (Dictionary<string, object> h in (List<object>)u["customers"]) { h["level"] = 1L; h["locked"] = false; }
+				((Dictionary<string, object>)((List<object>)u["pvpTeam"])[4])["uid"] = "minh";
 			}))
 			{
 				GoToPvP(game);
@@ -202,11 +204,9 @@ namespace Bellanor.Tests
 				Assert.True(game.RunUntil(() => (long)game.server.User["pvpSrch"] == 1, 120), game.Tree());
 				game.Frames(90); // the opponent is shown (DisplayOpponent) before the fight can start
 				game.Click(PvPHud + "startFightButton");
-				// the fight is skipped to its result (a lost fight's replay does not end here: noted in the report)
+				// the lost fight plays from the battle log (the ground's Fight mode) through to its result popup
 				Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<PvPGround>().mode == PvPGround.Mode.Fight, 300), game.Tree());
-				game.Frames(30);
-				game.Click(PvPHud + "skipMatchButton");
-				Assert.True(game.RunUntil(() => game.Tree().Contains("PvPResultPopupControl"), 600), game.Tree());
+				Assert.True(game.RunUntil(() => game.Tree().Contains("PvPResultPopupControl"), 3000), game.Tree());
 				Assert.Contains("title \"" + Game.instance.text.GetText("pvp_defeat") + "\"", game.Tree());
 				Assert.Equal(0L, (long)game.server.User["pvpLives"]);
 				Assert.Equal(0L, (long)game.user.PvPLives);
