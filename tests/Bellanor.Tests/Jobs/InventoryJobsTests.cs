@@ -34,6 +34,17 @@ namespace Bellanor.Tests
             return ((List<object>)game.server.User["slots"]).Cast<Dictionary<string, object>>().First(s => (long)s["index"] == index);
         }
 
+        // the item's detail, from the inventory screen that a slot's button opens (its inventory mode)
+        static void OpenItemDetail(GameSession game, string uid)
+        {
+            PressSlot(1);
+            game.Frames(10);
+            game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
+            game.Frames(10);
+            game.Click(Cards + "/" + uid + "Card/selectionButton");
+            game.Frames(10);
+        }
+
         static Dictionary<string, object> ServerItem(GameSession game, string uid)
         {
             return ((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == uid);
@@ -104,12 +115,7 @@ namespace Bellanor.Tests
         {
             using (var game = GameSession.InShop())
             {
-                PressSlot(1);
-                game.Frames(10);
-                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
-                game.Frames(10);
-                game.Click(Cards + "/shortswordCard/selectionButton");
-                game.Frames(10);
+                OpenItemDetail(game, "shortsword");
                 Assert.Contains("itemProgressText \"4/5\"", game.Tree());
                 game.Click(Detail + "/exitButton");
                 game.Frames(10);
@@ -132,12 +138,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => (long)game.user.FindInventoryItemByUid("shortsword").Level == 1, 120), game.Tree());
                 Assert.Equal(1L, (long)ServerItem(game, "shortsword")["level"]);
 
-                PressSlot(1);
-                game.Frames(10);
-                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
-                game.Frames(10);
-                game.Click(Cards + "/shortswordCard/selectionButton");
-                game.Frames(10);
+                OpenItemDetail(game, "shortsword");
                 Assert.Contains("itemProgressText \"0/5\"", game.Tree());
             }
         }
@@ -147,13 +148,7 @@ namespace Bellanor.Tests
         {
             using (var game = GameSession.InShop())
             {
-                PressSlot(1);
-                game.Frames(10);
-                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
-                game.Frames(10);
-                Assert.Contains("\"Inventory\"", game.Tree());
-                game.Click(Cards + "/shortswordCard/selectionButton");
-                game.Frames(10);
+                OpenItemDetail(game, "shortsword");
                 Assert.Contains("itemNameTxt \"Short Sword\"", game.Tree());
 
                 game.Click(Detail + "/favButton");
@@ -174,12 +169,7 @@ namespace Bellanor.Tests
             using (var game = GameSession.InShop())
             {
                 long stored = game.user.FindInventoryItemByUid("shortsword").Q;
-                PressSlot(1);
-                game.Frames(10);
-                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
-                game.Frames(10);
-                game.Click(Cards + "/shortswordCard/selectionButton");
-                game.Frames(10);
+                OpenItemDetail(game, "shortsword");
                 game.Click(Detail + "/trashButton");
                 game.Frames(5);
                 game.Click("WindowManager/stacksManager/popupStack/stack/AlertPopupControl/positiveButton");
@@ -202,12 +192,7 @@ namespace Bellanor.Tests
             using (var game = GameSession.InShop())
             {
                 const string Confirm = "WindowManager/stacksManager/popupStack/stack/AlertPopupControl";
-                PressSlot(1);
-                game.Frames(10);
-                game.Click(Inventory + "/CardsListControl/contextPanel/InventoryFiltersControl/modeToggleGroup/toggles/inventory");
-                game.Frames(10);
-                game.Click(Cards + "/ironcapCard/selectionButton");
-                game.Frames(10);
+                OpenItemDetail(game, "ironcap");
 
                 // a cancelled confirmation trashes nothing, and the next press asks again
                 game.Click(Detail + "/trashButton");

@@ -57,6 +57,18 @@ namespace Bellanor.Tests.Jobs
 			Host.Frames(30);
 		}
 
+		// a knife from the second crafting slot, sped up with gems (done, not collected)
+		static void CraftAKnife()
+		{
+			Press(CraftSlot + "#1/button");
+			Press(Fullscreen + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/knifeCard/selectionButton");
+			Assert.True(Host.RunUntil(() => (string)Game.instance.user.FindSlotByIndex(1).Type == "item", 120), Host.Tree());
+			Press(CraftSlot + "#1/button");
+			Press(Fullscreen + "AlertPopupControl/gemsButton");
+			Press(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
+			Assert.True(Host.RunUntil(() => Game.instance.user.FindSlotByIndex(1).Done, 120), Host.Tree());
+		}
+
 		static bool NoWindow()
 		{
 			return WindowManager.instance.currentLayer == WindowStacksManager.UILayer.None;
@@ -218,24 +230,14 @@ namespace Bellanor.Tests.Jobs
 			Play(user => { user["xp"] = 3587L; }, server =>
 			{
 				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
-				Action craftAKnife = () =>
-				{
-					Press(CraftSlot + "#1/button");
-					Press(Fullscreen + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/knifeCard/selectionButton");
-					Assert.True(Host.RunUntil(() => (string)Game.instance.user.FindSlotByIndex(1).Type == "item", 120), Host.Tree());
-					Press(CraftSlot + "#1/button");
-					Press(Fullscreen + "AlertPopupControl/gemsButton");
-					Press(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
-					Assert.True(Host.RunUntil(() => Game.instance.user.FindSlotByIndex(1).Done, 120), Host.Tree());
-				};
-				craftAKnife();
+				CraftAKnife();
 				Press(CraftSlot + "#1/button"); // the knife's 8 xp: 3595, still level 5
 				Assert.True(Host.RunUntil(() => (long)Game.instance.user.Xp == 3595L, 120));
 				Host.Frames(30);
 				Assert.DoesNotContain("PlayerLevelUpPopupControl", Host.Tree());
 				Assert.Equal(5L, (long)Game.instance.user.Level);
 
-				craftAKnife();
+				CraftAKnife();
 				long gems = (long)server.User["gems"];
 				Press(CraftSlot + "#1/button"); // the next knife's 8 xp: level 6
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("PlayerLevelUpPopupControl"), 120), Host.Tree());
@@ -463,13 +465,7 @@ namespace Bellanor.Tests.Jobs
 				Assert.Equal(0L, (long)server.User["dGems"]);
 
 				// the goal's knife crafted, sped up and collected
-				Press(CraftSlot + "#1/button");
-				Press(Fullscreen + "InventoryControl/CardsListControl/cardsPanel/InventoryCardsControl/listView/Content/knifeCard/selectionButton");
-				Assert.True(Host.RunUntil(() => (string)Game.instance.user.FindSlotByIndex(1).Type == "item", 120), Host.Tree());
-				Press(CraftSlot + "#1/button");
-				Press(Fullscreen + "AlertPopupControl/gemsButton");
-				Press(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
-				Assert.True(Host.RunUntil(() => Game.instance.user.FindSlotByIndex(1).Done, 120), Host.Tree());
+				CraftAKnife();
 				Press(CraftSlot + "#1/button");
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("topText \"Fragment popup title\""), 300), Host.Tree());
 				Assert.Equal(1L, Game.instance.user.dailyGoal.streak);
