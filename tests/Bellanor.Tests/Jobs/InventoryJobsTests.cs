@@ -89,13 +89,14 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).Done, 120));
                 game.Frames(30);
                 PressSlot(1);
-                Assert.True(game.RunUntil(() => game.Tree().Contains("gemsBannerTitle \"Upgrade to\""), 120), game.Tree());
+                Assert.True(game.RunUntil(() => game.Tree().Contains("gemsBannerTitle \"Upgrade to\"") && game.Tree().Contains("gemsButton [button]"), 300), game.Tree());
                 long gems = game.user.Gems;
                 Assert.Equal(great + 1, (long)ServerItem(game, "shortsword")["q1"]);
-                game.Click(Event + "/gemsButton");
+                game.Click(Event + "/gemsButtonContent/gemsButton");
                 game.Frames(3);
                 if (Host.Find(Event + "/gemsConfirm/confirmButton").activeInHierarchy) game.Click(Event + "/gemsConfirm/confirmButton");
                 Assert.True(game.RunUntil(() => (long)game.user.FindInventoryItemByUid("shortsword").Q2 == 1, 120), game.Tree());
+                Assert.DoesNotContain("gemsButton [button]", game.Tree()); // upgraded: its gems button goes with its content
                 InventoryItem sword = game.user.FindInventoryItemByUid("shortsword");
                 Assert.Equal(great, (long)sword.Q1);
                 Assert.Equal(gems - 1, (long)game.server.User["gems"]); // a Great level-1 item: 1 gem
