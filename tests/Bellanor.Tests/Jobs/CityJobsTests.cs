@@ -152,6 +152,7 @@ namespace Bellanor.Tests
                 // her card, opened again, counts the player's vote
                 OpenMemberCard(game, "ana");
                 Assert.Contains("vote \"1\"", game.Tree());
+                Assert.Matches("lastActive \"[0-9][^\"]* ago\"", game.Tree()); // when she was last seen
 
                 // the player's own card: online now (it signed in)
                 OpenMemberCard(game, "player1");
