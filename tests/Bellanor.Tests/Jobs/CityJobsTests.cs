@@ -363,6 +363,7 @@ namespace Bellanor.Tests
             {
                 OpenMayorTab(game);
                 Assert.Contains("preferredBuilding \"Townhall\"", game.Tree());
+                Assert.Contains("percentOffInvestments \"90% off investments\"", game.Tree());
                 game.Click(Mayor + "rightArrowButton");
                 game.Frames(2);
                 game.Click(Mayor + "confirmButton");
@@ -591,6 +592,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.Tree().Contains("PveControl"), 200), game.Tree());
                 game.Frames(5);
                 Assert.Contains("pveName \"Goblin raid\"", game.Tree());
+                Assert.Contains("bottomStatusTextInfo \"Rivermoor needs your help\"", game.Tree());
                 game.Click(Window + "PveControl/toggles/rewardsTab");
                 game.Frames(5);
 

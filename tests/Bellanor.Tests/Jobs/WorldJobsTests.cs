@@ -74,6 +74,7 @@ namespace Bellanor.Tests
                 game.Click(Finder + "applyButton");
                 Assert.True(game.RunUntil(() => !game.Tree().Contains("\"Rivermoor\""), 200), game.Tree());
                 Assert.Contains("\"Highgate\"", game.Tree());
+                Assert.Contains("cityLevelReq \"Level 5\"", game.Tree());
                 game.Type(Finder + "reqLevelInput", "0");
                 game.Click(Finder + "applyButton");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("\"Rivermoor\""), 200), game.Tree());
