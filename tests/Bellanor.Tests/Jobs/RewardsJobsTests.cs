@@ -136,6 +136,7 @@ namespace Bellanor.Tests.Jobs
 				long gems = Game.instance.user.Gems;
 				int requests = XGSDK2.instance.payRequests.Count;
 				Host.Frames(10);
+				Assert.Matches("packageDescription \"Ends in [0-9]", Host.Tree()); // the offer's time left
 				Press(Popup + "PackagePopupControl(Clone)/payButton");
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("锦鲤活动火热进行。快来参与吧！"), 120), Host.Tree());
 				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);
