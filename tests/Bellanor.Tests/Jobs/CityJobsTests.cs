@@ -152,6 +152,7 @@ namespace Bellanor.Tests
                 // her card, opened again, counts the player's vote
                 OpenMemberCard(game, "ana");
                 Assert.Contains("vote \"1\"", game.Tree());
+                Assert.Matches("lastActive \"[0-9][^\"]* ago\"", game.Tree()); // when she was last seen
 
                 // the player's own card: online now (it signed in)
                 OpenMemberCard(game, "player1");
@@ -362,6 +363,7 @@ namespace Bellanor.Tests
             {
                 OpenMayorTab(game);
                 Assert.Contains("preferredBuilding \"Townhall\"", game.Tree());
+                Assert.Contains("percentOffInvestments \"90% off investments\"", game.Tree());
                 game.Click(Mayor + "rightArrowButton");
                 game.Frames(2);
                 game.Click(Mayor + "confirmButton");
@@ -590,6 +592,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.Tree().Contains("PveControl"), 200), game.Tree());
                 game.Frames(5);
                 Assert.Contains("pveName \"Goblin raid\"", game.Tree());
+                Assert.Contains("bottomStatusTextInfo \"Rivermoor needs your help\"", game.Tree());
                 game.Click(Window + "PveControl/toggles/rewardsTab");
                 game.Frames(5);
 
