@@ -29,6 +29,8 @@ namespace Bellanor.Tests
         {
             Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
             Press(game, Nav + "modules");
+            Press(game, Fullscreen + "ModuleControl/CardsListHalfControl/contextPanel/ModuleFiltersControl/toggleGroup/toggles/resource");
+            Assert.Contains("moduleSpecName \"Herb\"", game.Tree()); // each bin's card names its resource (from the city building that yields it)
             Press(game, Fullscreen + "ModuleControl/CardsListHalfControl/contextPanel/ModuleFiltersControl/toggleGroup/toggles/shopfloor");
             var card = UnityEngine.Object.FindObjectsOfType<ModuleCardControl>().First(c => (c.data as ShopCustomizationData)?.uid == uid);
             Assert.DoesNotMatch("\"[^\"\\n]*\\[[a-z][a-z0-9_]*\\][^\"\\n]*\"", game.Tree()); // the cards show names, no text key in brackets
