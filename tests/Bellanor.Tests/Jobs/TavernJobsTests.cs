@@ -77,6 +77,8 @@ namespace Bellanor.Tests
 			}
 			game.Click(Slot0);
 			Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
+			game.Click(Fullscreen + "TavernControl/CardsListHalfControl/contextPanel/TavernFiltersControl/toggleGroup/toggles/normal");
+			Assert.True(game.RunUntil(() => game.Tree().Contains("bannerFilterText \"All\""), 60), game.Tree()); // the filter's name on the banner
 			game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/forestCard/selectionButton");
 			Assert.True(game.RunUntil(() => game.Tree().Contains("QuestControl"), 60), game.Tree());
 			game.Frames(2);
