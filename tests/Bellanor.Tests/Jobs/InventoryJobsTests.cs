@@ -34,6 +34,17 @@ namespace Bellanor.Tests
             return ((List<object>)game.server.User["slots"]).Cast<Dictionary<string, object>>().First(s => (long)s["index"] == index);
         }
 
+        // the second slot's craft, sped up with gems to done
+        static void SpeedUpSlot(GameSession game)
+        {
+            PressSlot(1);
+            game.Frames(5);
+            game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsButton");
+            game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsConfirm/confirmButton");
+            Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).Done, 120));
+            game.Frames(30);
+        }
+
         // the item's detail, from the inventory screen that a slot's button opens (its inventory mode)
         static void OpenItemDetail(GameSession game, string uid)
         {
@@ -82,12 +93,7 @@ namespace Bellanor.Tests
                 game.Frames(10);
                 game.Click(Cards + "/shortswordCard/selectionButton");
                 Assert.True(game.RunUntil(() => (long)game.user.FindSlotByIndex(1).Quality == 1, 120), game.Tree());
-                PressSlot(1);
-                game.Frames(5);
-                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsButton");
-                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsConfirm/confirmButton");
-                Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).Done, 120));
-                game.Frames(30);
+                SpeedUpSlot(game);
                 PressSlot(1);
                 Assert.True(game.RunUntil(() => game.Tree().Contains("gemsBannerTitle \"Upgrade to\"") && game.Tree().Contains("gemsButton [button]"), 300), game.Tree());
                 long gems = game.user.Gems;
@@ -126,12 +132,7 @@ namespace Bellanor.Tests
                 game.Frames(10);
                 game.Click(Cards + "/shortswordCard/selectionButton");
                 Assert.True(game.RunUntil(() => (string)game.user.FindSlotByIndex(1).Type == "item", 120), game.Tree());
-                PressSlot(1);
-                game.Frames(5);
-                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsButton");
-                game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsConfirm/confirmButton");
-                Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).Done, 120));
-                game.Frames(30);
+                SpeedUpSlot(game);
                 PressSlot(1);
                 Assert.True(game.RunUntil(() => game.Tree().Contains("middleDescription \"+25%\""), 300), game.Tree());
                 Assert.Contains("topText \"Item level up price description\"", game.Tree());
