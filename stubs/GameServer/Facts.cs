@@ -167,25 +167,23 @@ namespace GameServer
                 if (!Modifier.ContainsKey("boost." + h)) Modifier["boost." + h] = 0.0;
             // <hero>_max_level: the highest heroMaxLevel of the city improvements reached (amount invested in their family) that list the hero
             // pve_max: the highest raid tier (pveMax) of the improvements reached (the town hall's)
+            // workers: those the improvements reached list (Worker.isUnlocked), each up to the highest workerMaxLevel of them
             var invested = Obj(UserCity(), "investments");
             foreach (object h in heroes) Modifier[h + "_max_level"] = 0L;
             Modifier["pve_max"] = 0L;
+            var workers = new List<object>();
             foreach (Dictionary<string, object> imp in Improvements().Select(kv => kv.Value))
                 if (L(Get(imp, "amount")) <= L(Get(invested, S(Get(imp, "family")) ?? "")))
                 {
                     foreach (string h in (S(Get(imp, "hero")) ?? "").Split(',').Where(h => h != ""))
                         Modifier[h + "_max_level"] = Math.Max(L(Get(Modifier, h + "_max_level")), L(Get(imp, "heroMaxLevel")));
                     Modifier["pve_max"] = Math.Max(L(Modifier["pve_max"]), L(Get(imp, "pveMax")));
-                }
-            // workers: those the city improvements reached list (Worker.isUnlocked), each up to the highest workerMaxLevel of them
-            var workers = new List<object>();
-            foreach (Dictionary<string, object> imp in (Get(facts, "improvements") as Dictionary<string, object> ?? new Dictionary<string, object>()).Values.OfType<Dictionary<string, object>>())
-                if (L(Get(imp, "amount")) <= L(Get(invested, S(Get(imp, "family")) ?? "")))
                     foreach (string w in (S(Get(imp, "worker")) ?? "").Split(',').Where(w => w != ""))
                     {
                         if (!workers.Contains(w)) workers.Add(w);
                         Modifier[w + "_max_level"] = Math.Max(L(Get(Modifier, w + "_max_level")), L(Get(imp, "workerMaxLevel")));
                     }
+                }
             Modifier["workers"] = workers;
             foreach (string k in new[] { "quest_multiplier", "boost.upgrade", "boost.quest", "boost.operation" })
                 if (!Modifier.ContainsKey(k)) Modifier[k] = 0.0;
