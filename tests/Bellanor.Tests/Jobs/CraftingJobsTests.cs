@@ -42,14 +42,14 @@ namespace Bellanor.Tests
                 long gold = game.user.Gold;
                 PressSlot(2);
                 game.Frames(5);
-                Assert.Contains("Slot add craft", game.Tree());
+                Assert.Contains("Add crafting slot", game.Tree());
 
                 game.Click(Popup + "/goldAdvanced");
                 Assert.True(game.RunUntil(() => !game.user.FindSlotByIndex(2).Locked.value, 300), game.Tree());
                 Assert.Equal(gold - 500, (long)game.user.Gold);
                 Assert.False((bool)ServerSlot(game, 2)["locked"]);
                 Assert.Equal(gold - 500, (long)game.server.User["gold"]);
-                Assert.DoesNotContain("Slot add craft", game.Tree());
+                Assert.DoesNotContain("Add crafting slot", game.Tree());
             }
         }
 
@@ -334,7 +334,7 @@ namespace Bellanor.Tests
                 GoToTavern(game);
                 game.Click(QuestSlots + "QuestSlotControl1/button");
                 game.Frames(5);
-                Assert.Contains("Slot add quest", game.Tree());
+                Assert.Contains("Add quest slot", game.Tree());
                 game.Click(Popup + "/goldAdvanced");
                 Assert.True(game.RunUntil(() => !(bool)ServerQuest(game, 1)["locked"], 120), game.Tree());
                 Assert.True(game.RunUntil(() => !game.user.FindQuestByIndex(1).Locked.value && game.user.Gold == gold - 1000, 120), game.Tree());
@@ -375,7 +375,7 @@ namespace Bellanor.Tests
                     .GetComponentsInChildren<TradingSlotControl>().First(t => ((Trade)t.data).Index == 1);
                 game.Click(GameSession.PathOf(slot.button));
                 game.Frames(5);
-                Assert.Contains("Slot add trade", game.Tree());
+                Assert.Contains("Add trade slot", game.Tree());
                 // its gold price waits for level 8 (the player is 5)
                 Assert.Contains("goldAdvanced [button, disabled]", game.Tree());
                 game.Click(Popup + "/BuyWithGemsButton");
@@ -427,7 +427,7 @@ namespace Bellanor.Tests
             SelectModule(game, "module_8");
             PressFusionSlot(0);
             game.Frames(5);
-            Assert.Contains("Slot add fusion", game.Tree());
+            Assert.Contains("Add fusion slot", game.Tree());
             game.Click(Popup + "/gemsAdvanced");
             Host.Click(Popup + "/gemsAdvancedCurrency");
             Assert.True(game.RunUntil(() => !game.user.FindFusionByIndex(0).Locked.value, 120), game.Tree());
