@@ -247,13 +247,21 @@ namespace GameServer
                     User["pvpLives"] = Math.Max(0, L(Get(User, "pvpLives")) - 1);
                     ev.Add(Ev("UpdateUserEvent", D("pvpLives", L(User["pvpLives"]))));
                 }
+                // a ranked win counts towards the arena's bag: at pvpArenaBagWins times the bags won plus one (the client's
+                // PvPBagsToWin) the bag of the honour level is given and the count starts again (pvpBag 0: PvPRewardProgressControl)
+                if (!casual && won)
+                {
+                    long bag = L(Get(User, "pvpBag")) + 1, bagsWon = L(Get(User, "pvpBagsWon"));
+                    if (bag >= Constant("pvpArenaBagWins", 5) * (bagsWon + 1)) { AddItem(S(Get(PvpLevel(), "bag")), 0, 1, ev); bag = 0; bagsWon++; }
+                    User["pvpBag"] = bag;
+                    User["pvpBagsWon"] = bagsWon;
+                    ev.Add(Ev("UpdateUserEvent", D("pvpBag", bag, "pvpBagsWon", bagsWon)));
+                }
             });
             Register("PvpPurchaseRun", (c, ev) =>
             {
-                // a run costs the runCost gems of the player's honour level (the last pvpEloLevels row at or under the honour)
-                var levels = (Get(facts, "pvpEloLevels") as List<object> ?? new List<object>()).OfType<Dictionary<string, object>>().ToList();
-                var level = levels.LastOrDefault(r => L(Get(r, "elo")) <= L(Get(User, "pvpElo"))) ?? levels.FirstOrDefault();
-                if (!Gems(-L(Get(level, "runCost")), ev)) { Refuse(ev, "not enough gems"); return; }
+                // a run costs the runCost gems of the player's honour level
+                if (!Gems(-L(Get(PvpLevel(), "runCost")), ev)) { Refuse(ev, "not enough gems"); return; }
                 User["pvpRuns"] = L(Get(User, "pvpRuns")) + 1;
                 User["pvpLives"] = Math.Max(L(Get(User, "pvpLives")), 3L);
                 ev.Add(Ev("UpdateUserEvent", D("pvpRuns", L(User["pvpRuns"]), "pvpLives", L(User["pvpLives"]))));
@@ -266,6 +274,13 @@ namespace GameServer
                 foreach (var uid in List(c, "team")) team.Add(D("index", i++, "uid", S(uid) ?? ""));
                 User["pvpTeam"] = team;
             });
+        }
+
+        /// <summary>The player's honour level: the last pvpEloLevels row at or under the honour (User.GetPvpRankByElo).</summary>
+        Dictionary<string, object> PvpLevel()
+        {
+            var levels = (Get(facts, "pvpEloLevels") as List<object> ?? new List<object>()).OfType<Dictionary<string, object>>().ToList();
+            return levels.LastOrDefault(r => L(Get(r, "elo")) <= L(Get(User, "pvpElo"))) ?? levels.FirstOrDefault();
         }
 
         /// <summary>Once a second (VisitorsTick): a season of the world (world.json "pvpSeason": {season, end in ms}) whose end
