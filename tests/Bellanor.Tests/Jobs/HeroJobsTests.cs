@@ -237,6 +237,40 @@ namespace Bellanor.Tests
 			}
 		}
 
+		// P11: a ranked win (Theor, Garreth and Melina of level 6 win their duels) that is the bag's fifth (pvpBag 4): the
+		// league reward shows the bag's wins full (5 / 5), then the bag of the honour level (the wooden chest) is given,
+		// collected into the inventory, and the arena's prize counter starts again towards the next bag (0/10)
+		[Fact]
+		public void PvpRankedWinsFillTheArenasBag()
+		{
+			using (var game = GameSession.InShop(u =>
+			{
+				u["pvpBag"] = 4L;
+				foreach (Dictionary<string, object> h in (List<object>)u["customers"]) if (new[] { "theor", "garreth", "melina" }.Contains((string)h["uid"])) h["level"] = 6L;
+			}))
+			{
+				long chests = (long)game.user.FindInventoryItemByUid("chest_wood").Q;
+				GoToPvP(game);
+				game.Click(PvPHud + "rankedFreeMatchButton");
+				Assert.True(game.RunUntil(() => (long)game.server.User["pvpSrch"] == 1, 120), game.Tree());
+				game.Frames(90); // the opponent is shown (DisplayOpponent) before the fight can start
+				game.Click(PvPHud + "startFightButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("PvPResultPopupControl"), 3000), game.Tree());
+				Assert.Contains("title \"" + Game.instance.text.GetText("pvp_victory") + "\"", game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "PvPResultPopupControl/continueButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("progressText \"5 <#B0B0B0>/ 5\""), 300), game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "EventPopupControl/positiveButton1");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("middleDescription \"Wooden chest\""), 300), game.Tree());
+				game.Frames(2);
+				game.Click(Popups + "EventPopupControl/positiveButton1");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("PvpHonorChangedControl"), 300), game.Tree());
+				Assert.Equal(chests + 1, (long)game.user.FindInventoryItemByUid("chest_wood").Q);
+				Assert.Contains("prizeGoal \"0/10\"", game.Tree());
+			}
+		}
+
 		static void OpenTheorDetail(GameSession game)
 		{
 			GoToTavern(game);
