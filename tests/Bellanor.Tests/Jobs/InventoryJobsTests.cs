@@ -188,6 +188,20 @@ namespace Bellanor.Tests
             }
         }
 
+        // the detail's first resource tooltip shows the resource's name, placed on the HUD without a crash report to the server
+        [Fact]
+        public void AResourceTooltipOfTheItemDetailShowsItsName()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenItemDetail(game, "shortsword");
+                game.Click(Detail + "/resourcesContent/DetailItemElementControl#0/tooltipButton");
+                game.Frames(30);
+                Assert.Contains("tooltip \"Iron\"", game.Tree());
+                Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"ReportError\""));
+            }
+        }
+
         [Fact]
         public void TrashAsksUntilConfirmedAndStopsAtTheLastItem()
         {
