@@ -211,7 +211,7 @@ namespace Bellanor.Tests.Jobs
 				string goal = (string)Daily(server.User)["uid"];
 				Assert.False(string.IsNullOrEmpty(goal));
 				Assert.Equal(goal, Game.instance.user.dailyGoal.uid);
-				Press(Navigation + "dailyHud/button");
+				Press(Navigation + "dailyHud/content/button");
 				string tree = Host.Tree();
 				Assert.Contains("dailyGoalText \"", tree);
 				Assert.DoesNotContain("dailyGoalText \"[", tree); // the goal's text, not its key
@@ -220,6 +220,18 @@ namespace Bellanor.Tests.Jobs
 				Press(Popup + "DailyStreakPopupControl/collectButton");
 				Assert.True(NoWindow(), Host.Tree());
 			});
+		}
+
+		// P36: below the daily goal's level (the starting user's 5) the HUD's daily button is hidden and cannot be pressed.
+		[Fact]
+		public void DailyButtonIsHiddenBelowItsLevel()
+		{
+			using (var game = GameSession.InShop())
+			{
+				DailyHudControl daily = Host.Find(Navigation + "dailyHud").GetComponent<DailyHudControl>();
+				Assert.False(Host.Click(GameSession.PathOf(daily.button)), Host.Tree());
+				Assert.DoesNotContain("\"Daily goal\"", Host.Tree());
+			}
 		}
 
 		// P38: a craft collected whose xp stays below the next level shows no popup; the next one reaches the level: the level-up
