@@ -98,9 +98,10 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.Tree().Contains("gemsBannerTitle \"Upgrade to\"") && game.Tree().Contains("gemsButton [button]"), 300), game.Tree());
                 long gems = game.user.Gems;
                 Assert.Equal(great + 1, (long)ServerItem(game, "shortsword")["q1"]);
+                Assert.DoesNotContain("gemsConfirm", game.Tree()); // its Confirm shows only once the gems button is pressed
                 game.Click(Event + "/gemsButtonContent/gemsButton");
                 game.Frames(3);
-                if (Host.Find(Event + "/gemsConfirm/confirmButton").activeInHierarchy) game.Click(Event + "/gemsConfirm/confirmButton");
+                game.Click(Event + "/gemsConfirm/confirmButton");
                 Assert.True(game.RunUntil(() => (long)game.user.FindInventoryItemByUid("shortsword").Q2 == 1, 120), game.Tree());
                 Assert.DoesNotContain("gemsButton [button]", game.Tree()); // upgraded: its gems button goes with its content
                 InventoryItem sword = game.user.FindInventoryItemByUid("shortsword");
