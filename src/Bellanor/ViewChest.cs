@@ -73,7 +73,7 @@ namespace Bellanor
 		// The chest room's prefab held one button (count, glow, key icon) per chest of the static data.
 		private void AddChestButtons()
 		{
-			int count = Game.instance.data.Chests.Count;
+			int count = Game.instance.data.Chests.FindAll(x => !x.uid.StartsWith("key")).Count;
 			if (this._chestControl.chestsButtons.Length != 0)
 			{
 				return;

@@ -95,6 +95,23 @@ namespace Bellanor.Tests
             ServerItem(server, "key_chest_wood")["q"] = 0L;
         }
 
+        // P22: the room's arrows go chest to chest past the keys: from the wooden chest (its key held), right to the treasure bag, then back.
+        [Fact]
+        public void TurnTheChestRoomsArrows()
+        {
+            using (var game = GameSession.InShop())
+            {
+                System.Func<string, bool> shows = chest => game.Tree().Contains("bannerChestTypeText \"" + chest + "\"") && game.Tree().Contains("rightButton [button]");
+                OpenChestRoom(game);
+                Assert.True(game.RunUntil(() => shows("Wooden chest (1)"), 600), game.Tree());
+                game.Click(ChestPanel + "rightButton");
+                Assert.True(game.RunUntil(() => shows("Treasure bag (1)"), 600), game.Tree());
+                game.Frames(30);
+                game.Click(ChestPanel + "rightButton");
+                Assert.True(game.RunUntil(() => shows("Wooden chest (1)"), 600), game.Tree());
+            }
+        }
+
         [Fact]
         public void SeeTheLootChancesOfAChest()
         {
