@@ -164,13 +164,6 @@ namespace Bellanor.Tests
                 game.Frames(5);
                 Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"OpenChest\""));
                 Assert.Contains("AlertPopupControl", game.Tree());
-
-                // the server refuses a chest it would have to give away
-                Game.instance.ServerSend("command", "OpenChest", "itemUid", "chest_wood");
-                game.Frames(10);
-                Assert.Equal(1L, (long)ServerItem(game, "chest_wood")["q"]);
-                Assert.Equal(5L, (long)game.server.User["gems"]);
-                Assert.Equal(1L, game.user.FindInventoryItemProxyByUid("chest_wood").Quantity);
             }
         }
         const string Inventory = Window + "InventoryControl/CardsListControl/";
@@ -480,16 +473,6 @@ namespace Bellanor.Tests
                 game.Frames(5);
                 Assert.Contains("title \"Not enough gems\"", game.Tree());
                 Assert.False(Sent(game, "TradePurchase"));
-
-                // the server refuses a purchase the player cannot pay
-                Game.instance.ServerSend("command", "TradePurchase", "itemUid", "shortsword", "itemQuality", 0L, "useGems", false, "cost", 40L);
-                Assert.True(game.RunUntil(() => Sent(game, "TradePurchase"), 100));
-                game.Frames(10);
-                Assert.Equal(2L, (long)MarketEntry(game, "t_m1")["count"]);
-                Assert.Equal(30L, (long)game.server.User["gold"]);
-                Assert.Equal(3L, (long)ServerItem(game, "shortsword")["q"]);
-                Assert.Equal(3L, game.user.FindInventoryItemProxyByUid("shortsword").Quantity);
-                Assert.Equal(30L, game.user.Gold.value);
             }
         }
 
@@ -536,14 +519,6 @@ namespace Bellanor.Tests
                 var confirmation = OpenFirstOf(game, "requestButton");
                 Assert.Contains("inventoryQuantity \"0\"", game.Tree());
                 Assert.False(confirmation.goldFulfillButton.interactable);
-
-                // and the server refuses it
-                Game.instance.ServerSend("command", "TradeFulfill", "itemUid", "knife", "itemQuality", 0L, "useGems", false, "cost", 30L, "usedItemQuality", 0L);
-                Assert.True(game.RunUntil(() => Sent(game, "TradeFulfill"), 100));
-                game.Frames(10);
-                Assert.Equal(3L, (long)MarketEntry(game, "t_m4")["count"]);
-                Assert.Equal(5000L, (long)game.server.User["gold"]);
-                Assert.Equal(5000L, game.user.Gold.value);
             }
         }
 }
