@@ -207,7 +207,7 @@ namespace GameServer
         {
             if (delta <= 0) return;
             long xp = L(Get(User, "xp")) + delta, level = Math.Max(1, L(Get(User, "level"))), start = level;
-            while (xp >= XpForLevel(level)) { xp -= XpForLevel(level); level++; }
+            while (level < Constant("maximumFameLevel", long.MaxValue) && xp >= XpForLevel(level)) { xp -= XpForLevel(level); level++; }
             User["xp"] = xp;
             User["level"] = level;
             ev.Add(Ev("XpChangeEvent", D("xp", xp, "level", level, "levelDelta", level - start)));
