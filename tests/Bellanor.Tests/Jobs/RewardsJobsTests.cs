@@ -257,6 +257,28 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
+		// P38, P35: a level past 10 (17 to 18) is reached with its popup and gems (fameLevels to 30); closed, it offers the
+		// advanced shop fare pack (the server told: SeenPromotion).
+		[Fact]
+		public void LevelEighteenIsReachedThenOffersTheAdvancedShopFare()
+		{
+			Play(user => { user["level"] = 17L; user["xp"] = 32392L; }, server =>
+			{
+				Assert.True(Host.RunUntil(() => Game.instance.startUpManager.isFinished, 600), Host.Tree());
+				CraftAKnife();
+				long gems = (long)server.User["gems"];
+				Press(CraftSlot + "#1/button"); // the knife's 8 xp: level 18
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("OkButton [button]"), 400), Host.Tree());
+				Assert.Contains("playerLevel \"18\"", Host.Tree());
+				Assert.Contains("gemsAmountText \"x1\"", Host.Tree());
+				Press(Fullscreen + "PlayerLevelUpPopupControl/OkButton");
+				Assert.True(Host.RunUntil(() => Host.Tree().Contains("packageName \"Advanced shop fare pack\""), 120), Host.Tree());
+				Assert.Equal(18L, (long)server.User["level"]);
+				Assert.Equal(gems + 1, (long)server.User["gems"]);
+				Assert.True(Host.RunUntil(() => (long)((Dictionary<string, object>)server.User["promotions"])["advancedshopfare"] == 1L, 120));
+			});
+		}
+
 		// P39: the story NPC walks into the shop; the player presses her and talks to her; she leaves.
 		[Fact]
 		public void StoryNpcIsTalkedTo()

@@ -235,6 +235,27 @@ namespace Bellanor.Tests
                 Assert.NotNull(shop.FindWorkerAi("carpenter"));
             }
         }
+            // P06, P35: at level 11 the first fire offers the jack pack (the server told: SeenPromotion); closed, the fire asks
+        // its confirmation and the blacksmith goes.
+        [Fact]
+        public void WorkerIsFiredAtLevel11AfterTheJackOffer()
+        {
+            using (var game = GameSession.InShop(u => u["level"] = 11L))
+            {
+                Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600));
+                Press(game, Nav + "workers");
+                Press(game, Fullscreen + "WorkerControl/CardsListShortControl/cardsPanel/WorkerCardsControl/listView/Content/blacksmithCardControl/selectionButton");
+                Press(game, Fullscreen + "DetailWorkerControl/fireButton");
+                Assert.Contains("packageName \"Jack of all trades pack\"", game.Tree());
+                Assert.True(game.RunUntil(() => (long)((Dictionary<string, object>)game.server.User["promotions"])["jack"] == 1L, 200));
+
+                Press(game, Popup + "PackagePopupControl(Clone)/exitButton");
+                Press(game, Fullscreen + "DetailWorkerControl/fireButton");
+                Press(game, Popup + "AlertPopupControl/positiveButton");
+                Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.Employees[0].Uid), 200), game.Tree());
+                Assert.Null(ServerEmployee(game, 0)["uid"]);
+            }
+        }
             // P17: the furniture screen's banner "upgrade shop", then the detail's gold price expand the shop.
         [Fact]
         public void ShopIsExpandedWithGold()
