@@ -9,7 +9,8 @@ namespace Bellanor
 	// that is itself a NetworkObject (ChildCallbackArg). Changes between context.BeginUpdate and EndUpdate
 	// are reported at EndUpdate.
 	// UpdateFrom (server data) updates the elements in place by position, adds the new ones at the end
-	// and removes those past the end of the data.
+	// and removes those past the end of the data, then reports the update in onChange (CallbackUpdatedFromArg), as
+	// NetworkObject.UpdateFrom does for an object.
 	public class FieldList<T> : IFieldList, IEnumerable<T>, ICallbackSource
 	{
 		private readonly List<T> _items = new List<T>();
@@ -138,6 +139,7 @@ namespace Bellanor
 				}
 				while (_items.Count > src.Count)
 					RemoveAt(_items.Count - 1);
+				Fire(new CallbackUpdatedFromArg());
 			}
 			finally
 			{
