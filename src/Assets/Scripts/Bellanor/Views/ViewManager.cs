@@ -206,7 +206,17 @@ namespace Bellanor
 
 		void Update()
 		{
-			if (_step != TransitionStep.None)
+			if (_step != TransitionStep.None && _step != TransitionStep.Unload)
+			{
+				StepTransition();
+			}
+		}
+
+		// The old layout goes after the frame's Update calls: each object of it has its Update of the frame while its view
+		// is still shown (a BaseAI drawn the frame before ends its loading there, which it cannot do pooled inactive).
+		void LateUpdate()
+		{
+			if (_step == TransitionStep.Unload)
 			{
 				StepTransition();
 			}
