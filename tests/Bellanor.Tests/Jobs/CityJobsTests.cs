@@ -127,6 +127,33 @@ namespace Bellanor.Tests
             game.Frames(5);
         }
 
+        // The members window from the city's navigation bar, then Ana's card.
+        static void OpenAnasCard(GameSession game)
+        {
+            game.Click(CityNav + "cityMembers");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("NeighbourCardControl"), 200), game.Tree());
+            game.Frames(5);
+            game.Click(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<NeighbourCardControl>().First(c => c.playerName.text == "ana")) + "/selectionButton");
+            Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 200), game.Tree());
+            game.Frames(5);
+        }
+
+        // The card open while the player votes for Ana counts the vote at once (issue 35).
+        [Fact]
+        public void TheOpenCardCountsTheVoteAtOnce()
+        {
+            using (var game = GameSession.InShop(InTheGoblinRaid))
+            {
+                GoToCity(game);
+                OpenAnasCard(game);
+                Assert.Contains("vote \"0\"", game.Tree());
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/voteButton");
+                Assert.True(game.RunUntil(() => (string)game.user.vote == "p2", 200));
+                game.Frames(2);
+                Assert.Contains("vote \"1\"", game.Tree());
+            }
+        }
+
         [Fact]
         public void TheMembersWindowListsTheNeighboursAndTheirCardVotesForMayor()
         {
@@ -486,6 +513,24 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.InShopNow, 600), game.Tree());
                 Assert.Null(Game.instance.visitingUser);
                 Assert.Same(game.user, Game.instance.currentShopUser);
+            }
+        }
+
+        // The player leaves the shop in the frame after a pass-by customer (one every 10 s) is first drawn, then visits Ana:
+        // her shop gets ready and its back button comes home (issue 35).
+        [Fact]
+        public void AVisitBegunJustAfterAPassByIsDrawnComesBack()
+        {
+            using (var game = GameSession.InShop(InTheGoblinRaid))
+            {
+                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<VisitorAI>().Any(v => v.passBy), 600), "no one passed by");
+                game.Frames(1); // drawn
+                GoToCity(game);
+                OpenAnasCard(game);
+                game.Click(Window + "DetailShopkeeperControl/cityMemberPanel/skCityMemberControl/visitButton");
+                Assert.True(game.RunUntil(() => Game.instance.views.IsInReadyLayout<LayoutVisit>(), 600), game.Tree());
+                game.Click("ViewManager/LayoutVisit/ViewVisit/backButton");
+                Assert.True(game.RunUntil(() => game.InShopNow, 600), game.Tree());
             }
         }
 
