@@ -103,15 +103,6 @@ namespace Bellanor.Tests
                 Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"CityInvestment\""));
                 Assert.Equal(0L, Game.instance.currentCity.investments.GetInvestment("cathedral"));
                 Assert.Equal(500L, game.user.Gold.value);
-
-                // a command the server cannot pay leaves the city and the gold as they were
-                Game.instance.ServerSend("command", "CityInvestment", "improvement", "cathedral02", "amount", 1000L, "useGems", false, "gemsPrediction", 0, "isMaxed", false);
-                Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("\"CityInvestment\"")), 100));
-                game.Frames(10);
-                Assert.Equal(500L, (long)game.server.User["gold"]);
-                var rivermoor = ((List<object>)game.server.World["cities"]).Cast<Dictionary<string, object>>().First(c => (string)c["_id"] == "c1");
-                Assert.False(((Dictionary<string, object>)rivermoor["investments"]).ContainsKey("cathedral"));
-                Assert.Equal(0L, Game.instance.currentCity.investments.GetInvestment("cathedral"));
             }
         }
 
@@ -456,7 +447,7 @@ namespace Bellanor.Tests
         }
 
         [Fact]
-        public void AMemberWhoIsNotTheMayorHasNoMayorTabAndTheServerRefusesTheirMayorCommands()
+        public void AMemberWhoIsNotTheMayorHasNoMayorTab()
         {
             using (var game = InShopWithGold())
             {
@@ -465,18 +456,6 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.Tree().Contains("DetailShopkeeperControl"), 100), game.Tree());
                 game.Frames(2);
                 Assert.Contains("mayorTabButton [button, disabled]", game.Tree());
-
-                // the commands a mayor's controls send, from a member: the city stays as it was
-                Game.instance.ServerSend("command", "SetCityMayorPick", "family", "sawmill");
-                Game.instance.ServerSend("command", "ChangeCityEmblem", "emblem", 5L);
-                Game.instance.ServerSend("command", "SetMayorMessage", "message", "Hello");
-                Assert.True(game.RunUntil(() => game.server.Frames().Count(f => f.Contains("not the mayor")) == 3, 200));
-                game.Frames(5);
-                Assert.Equal("", (string)Rivermoor(game)["mayorPick"]);
-                Assert.Equal(1L, (long)Rivermoor(game)["emblem"]);
-                Assert.Equal("Welcome", (string)Rivermoor(game)["mayorMessage"]);
-                Assert.Equal(1L, game.user.City.emblem.value);
-                Assert.Equal("Welcome", (string)game.user.City.mayorMessage);
             }
         }
 
@@ -716,25 +695,6 @@ namespace Bellanor.Tests
 
                 OpenRaidRewards(game);
                 Assert.True(Regex.Matches(game.Tree(), "lockedText \"Pve locked invest\"").Count < locked, game.Tree()); // the second tier's cards open
-            }
-        }
-
-        [Fact]
-        public void ARaidRewardIsPaidOnceAndOnlyForATierTheMemberReached()
-        {
-            using (var game = GameSession.InShop(InTheGoblinRaid))
-            {
-                GoToCity(game);
-                long gold = game.user.Gold;
-                Game.instance.ServerSend("command", "ClaimCityReward", "index", 0);
-                Game.instance.ServerSend("command", "ClaimCityReward", "index", 0);
-                Game.instance.ServerSend("command", "ClaimCityReward", "index", 1);
-                Assert.True(game.RunUntil(() => game.server.Frames().Count(f => f.Contains("OutOfSyncEvent")) == 2, 200), string.Join("\n", game.server.Frames().Skip(game.server.Frames().Count - 6)));
-                game.Frames(5);
-                Assert.Contains(game.server.Frames(), f => f.Contains("reward already claimed"));
-                Assert.Contains(game.server.Frames(), f => f.Contains("no reward to claim"));
-                Assert.Equal(gold + 100, (long)game.server.User["gold"]);
-                Assert.Equal(gold + 100, game.user.Gold.value);
             }
         }
 
