@@ -377,8 +377,19 @@ namespace GameServer
             });
             Register("ChangeShopkeeperGender", (c, ev) =>
             {
+                // the parts are each gender's own (shopkeeperCustomizationsData's gender): a part of the gender left becomes
+                // the other gender's free one of its family
                 var sk = Obj(User, "shopkeeper");
-                sk["gender"] = S(Get(sk, "gender")) == "f" ? "m" : "f";
+                string gender = S(Get(sk, "gender")) == "f" ? "m" : "f";
+                sk["gender"] = gender;
+                var parts = (Dictionary<string, object>)Get(facts, "shopkeeperCustomizationsData");
+                foreach (var family in sk.Keys.ToList())
+                {
+                    var worn = Row("shopkeeperCustomizationsData", sk[family] as string);
+                    if (worn == null || S(Get(worn, "gender")) == gender) continue;
+                    sk[family] = parts.FirstOrDefault(p => p.Value is Dictionary<string, object> r && S(Get(r, "family")) == family
+                        && S(Get(r, "gender")) == gender && L(Get(r, "cost")) == 0).Key;
+                }
                 ev.Add(Ev("ShopkeeperUpdateEvent", sk));
             });
 

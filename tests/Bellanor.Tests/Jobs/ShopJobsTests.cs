@@ -75,7 +75,6 @@ namespace Bellanor.Tests
             {
                 const string Avatar = Fullscreen + "AvatarControl/";
                 Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 600), "the start-up popups did not end\n" + game.Tree());
-                string before = game.user.Shopkeeper.gender.value;
                 long gems = game.user.Gems;
 
                 Press(game, TopPanel + "buttonPlayer");
@@ -95,14 +94,21 @@ namespace Bellanor.Tests
                 Assert.Equal(new object[] { "face_f02", "color_hair_f02" }, ((List<object>)sk["unlocks"]).OrderByDescending(x => x));
                 Assert.Equal(gems - 20, (long)game.server.User["gems"]);
                 Assert.True(game.RunUntil(() => game.user.Gems == gems - 20, 300), "gems shown: " + game.user.Gems);
-                // the shop's shopkeeper wears it (its front view: the back one shows no face; the shop's world waits behind the window)
+
+                // the window closed, the shop's shopkeeper wears the face (its front view: the back one shows no face; the shop's
+                // world waits behind the window)
+                Press(game, Avatar + "exitButton");
                 var front = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.GetComponentsInChildren<ShopKeeperAI>(true).Single()
                     .GetComponentsInChildren<ShopkeeperPartsContainer>(true).First(c => !c.isBack);
                 Assert.True(game.RunUntil(() => front.transform.Find("face").childCount == 1 && front.transform.Find("face").GetChild(0).name == "face_f02_f(Clone)", 100), game.Tree());
 
-                Press(game, Avatar + (before == "f" ? "maleButton" : "femaleButton"));
-                Assert.True(game.RunUntil(() => game.user.Shopkeeper.gender.value != before, 200), game.Tree());
-                Assert.Equal(game.user.Shopkeeper.gender.value, ServerGender(game));
+                // the other gender wears its own free face
+                Press(game, TopPanel + "buttonPlayer");
+                Press(game, Fullscreen + "DetailShopkeeperControl/skCustomizationsControl/customizeButton");
+                Press(game, Avatar + "maleButton");
+                Assert.True(game.RunUntil(() => game.user.Shopkeeper.gender.value == "m", 200), game.Tree());
+                Assert.Equal("m", ServerGender(game));
+                Assert.True(game.RunUntil(() => game.Tree().Contains("face_m01(Clone)"), 100), game.Tree());
             }
         }
 
