@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace Bellanor
 {
 	/// <summary>
-	/// Layout view that runs the tutorials: triggers wait in line; the first in line becomes currentTutorial when it can start
-	/// until it reports finished.
+	/// Layout view that runs the tutorials: triggers wait in line, in the static data's order; the first in line becomes currentTutorial
+	/// when it can start until it reports finished.
 	/// </summary>
 	public class ViewTutorial : View
 	{
@@ -24,13 +24,14 @@ namespace Bellanor
 		}
 
 		/// <summary>
-		/// Queues a tutorial after the others.
+		/// Queues a tutorial in the static data's order: before the first waiting one that comes after it (after the others when it has no row).
 		/// </summary>
 		public void AddTutorialTrigger(TutorialChecker trigger)
 		{
 			if (trigger != null && !_triggers.Contains(trigger))
 			{
-				_triggers.Add(trigger);
+				int at = trigger.data == null ? -1 : _triggers.FindIndex(t => t.data != null && t.data.order > trigger.data.order);
+				_triggers.Insert(at < 0 ? _triggers.Count : at, trigger);
 			}
 		}
 
