@@ -398,8 +398,9 @@ namespace GameServer
             });
             Register("SeenPromotion", (c, ev) =>
             {
+                // the time it was seen, in ms since 1970 (a limited:<promotion> offer runs from it: StarterPackageData, Utils.FromUnixTime)
                 string p = S(Get(c, "promotion"));
-                if (!string.IsNullOrEmpty(p)) Obj(User, "promotions")[p] = L(Get(Obj(User, "promotions"), p)) + 1;
+                if (!string.IsNullOrEmpty(p)) Obj(User, "promotions")[p] = Now;
             });
             Register("ClaimTutorialPackage", (c, ev) =>
             {

@@ -287,7 +287,7 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("packageName \"Advanced shop fare pack\""), 120), Host.Tree());
 				Assert.Equal(18L, (long)server.User["level"]);
 				Assert.Equal(gems + 1, (long)server.User["gems"]);
-				Assert.True(Host.RunUntil(() => (long)((Dictionary<string, object>)server.User["promotions"])["advancedshopfare"] == 1L, 120));
+				Assert.True(Host.RunUntil(() => (long)((Dictionary<string, object>)server.User["promotions"])["advancedshopfare"] != 0L, 120));
 			});
 		}
 
@@ -354,7 +354,7 @@ namespace Bellanor.Tests.Jobs
 			}, server =>
 			{
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("Package_firstGems(Clone)"), 600), Host.Tree());
-				Assert.True(Host.RunUntil(() => (long)((Dictionary<string, object>)server.User["promotions"])["firstGems"] == 1L, 300), "SeenPromotion did not reach the server");
+				Assert.True(Host.RunUntil(() => (long)((Dictionary<string, object>)server.User["promotions"])["firstGems"] != 0L, 300), "SeenPromotion did not reach the server");
 				Assert.Equal(1L, Game.instance.user.Promotions.firstGems);
 				Host.Frames(10);
 				Press(Popup + "Package_firstGems(Clone)/showButton");

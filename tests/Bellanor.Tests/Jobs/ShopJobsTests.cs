@@ -247,7 +247,7 @@ namespace Bellanor.Tests
                 Press(game, Fullscreen + "WorkerControl/CardsListShortControl/cardsPanel/WorkerCardsControl/listView/Content/blacksmithCardControl/selectionButton");
                 Press(game, Fullscreen + "DetailWorkerControl/fireButton");
                 Assert.Contains("packageName \"Jack of all trades pack\"", game.Tree());
-                Assert.True(game.RunUntil(() => (long)((Dictionary<string, object>)game.server.User["promotions"])["jack"] == 1L, 200));
+                Assert.True(game.RunUntil(() => (long)((Dictionary<string, object>)game.server.User["promotions"])["jack"] != 0L, 200));
 
                 Press(game, Popup + "PackagePopupControl(Clone)/exitButton");
                 Press(game, Fullscreen + "DetailWorkerControl/fireButton");
