@@ -398,9 +398,10 @@ namespace GameServer
             });
             Register("SeenPromotion", (c, ev) =>
             {
-                // the time it was seen, in ms since 1970 (a limited:<promotion> offer runs from it: StarterPackageData, Utils.FromUnixTime)
+                // the time it was first seen, in ms since 1970 (a limited:<promotion> offer runs from it: StarterPackageData, Utils.FromUnixTime;
+                // the start-up popup that shows it again while it runs sends it again)
                 string p = S(Get(c, "promotion"));
-                if (!string.IsNullOrEmpty(p)) Obj(User, "promotions")[p] = Now;
+                if (!string.IsNullOrEmpty(p) && L(Get(Obj(User, "promotions"), p)) == 0) Obj(User, "promotions")[p] = Now;
             });
             Register("ClaimTutorialPackage", (c, ev) =>
             {
