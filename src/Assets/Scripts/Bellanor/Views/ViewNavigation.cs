@@ -17,6 +17,15 @@ namespace Bellanor
 		public LiveOpsHudControl liveOpsHud;
 		public DailyHudControl dailyHud;
 
+		/// <summary>
+		/// Kept between layouts (NavigationControl updates its buttons on each new layout), and with it the tutorial its
+		/// tutorialController follows.
+		/// </summary>
+		public override bool poolView
+		{
+			get { return true; }
+		}
+
 		public NavigationControl GetNavigationControl()
 		{
 			return _control;
