@@ -132,6 +132,130 @@ namespace Bellanor.Tests
             }
         }
 
+        // Issue 33: a player at level 5 (the earlier tutorials done but the starter offer's, the town hall repaired, no fusion altar,
+        // 10 xp short of level 6) closes the starter offer, does the level-5 tutorials' tasks (a quest to the caves, its result, the chest, the city), collects the short sword into
+        // level 6, then those of level 6 (a city named, an investment in its iron mine, the market) and is told to fuse items.
+        [Fact]
+        public void PlayerAtLevel5DoesTheLevel5And6TutorialsAndIsToldToFuse()
+        {
+            var user = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(NewPlayer()));
+            user["level"] = 5L;
+            user["xp"] = 3590L;
+            user["gold"] = 20000L;
+            user["tutInv"] = 10000L;
+            ((List<object>)user["modules"]).RemoveAll(m => (string)((Dictionary<string, object>)m)["family"] == "fusion");
+            ((Dictionary<string, object>)user["tutorials"])["flag1"] = 131070L;
+            string own = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bellanor-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(own, "user.json"), MiniJSON.Json.Serialize(user));
+            const string Slot = "ViewManager/LayoutTavern/ViewTavernHud/contentPanel/TavernHudControl/QuestSlotsControl/content/QuestSlotControl0/button";
+            const string Hud = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
+            const string Back = "ViewManager/LayoutCity/ViewCity/cityPanel/CityHudControl/back";
+            using (var game = GameSession.InShop(Path.Combine(own, "user.json")))
+            {
+                // the starter offer first, closed (start_quest takes the player to the tavern once no window is open); the start
+                // shows the running offer again
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.True(game.RunUntil(() => game.Tree().Contains("packageName \"Starter pack\""), 600), game.Tree());
+                    game.Frames(30);
+                    game.Click("WindowManager/stacksManager/popupStack/stack/PackagePopupControl(Clone)/exitButton");
+                }
+
+                // start_quest, in the tavern: the quest slot, the caves, the leader slot, Theor, Go
+                Assert.True(game.RunUntil(() => Playing() == "TutorialStartQuest" && game.Tree().Contains("Send Theor on a quest"), 900), "start_quest did not start\n" + game.Tree());
+                game.Click(Slot);
+                game.Frames(30);
+                game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/cavesCard/selectionButton");
+                game.Frames(30);
+                game.Click(Fullscreen + "QuestControl/questersContent/QuestersControl/questersContent/QuesterControl/heroSelectionButton");
+                game.Frames(30);
+                game.Click(Fullscreen + "HeroControl/CardsListShortControl/cardsPanel/HeroCardsControl/listView/Content/theorCard/selectionButton");
+                game.Frames(30);
+                game.Click(Fullscreen + "QuestControl/actionButton");
+                Assert.True(game.RunUntil(() => (ServerTutorials(game) & (1 << 17)) != 0, 300), "start_quest not done\n" + game.Tree());
+
+                // finish_quest: the quest sped up for gems, its slot, Continue
+                Assert.True(game.RunUntil(() => Playing() == "TutorialFinishQuest" && game.Tree().Contains("When the quest is done"), 600), "finish_quest did not start\n" + game.Tree());
+                game.Click(Slot);
+                game.Frames(30);
+                game.Click(Fullscreen + "AlertPopupControl/gemsButton");
+                game.Click(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => (string)game.user.Quests[0].State == "done", 120), game.Tree());
+                game.Click(Slot);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("continueButton [button]"), 300), game.Tree());
+                game.Click(Fullscreen + "QuestResultControl/continueButton");
+                Assert.True(game.RunUntil(() => (ServerTutorials(game) & (1 << 18)) != 0, 300), "finish_quest not done\n" + game.Tree());
+                for (int i = 0; i < 4 && game.Tree().Contains("QuestResultControl"); i++)
+                {
+                    game.Frames(60);
+                    game.Click(Fullscreen + "QuestResultControl/continueButton");
+                    game.RunUntil(() => !game.Tree().Contains("QuestResultControl"), 120);
+                }
+
+                // open_chest: Chests, then the chest room's open button; its prize shown, back to the tavern and the shop
+                Assert.True(game.RunUntil(() => Playing() == "TutorialOpenChest" && game.Tree().Contains("Open your wooden chest"), 600), "open_chest did not start\n" + game.Tree());
+                game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/chests");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("gemsButton [button]"), 600), game.Tree());
+                game.Frames(30);
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                Assert.True(game.RunUntil(() => (ServerTutorials(game) & (1 << 19)) != 0, 300), "open_chest not done\n" + game.Tree());
+                Assert.True(game.RunUntil(() => game.Tree().Contains("EventPopupControl"), 600), game.Tree());
+                game.Frames(30);
+                game.Click(Fullscreen + "EventPopupControl/positiveButton1");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("ChestControl\n          exitButton [button]\n"), 600), game.Tree());
+                game.Click("ViewManager/LayoutChest/ViewChest/chestPanel/ChestControl/exitButton");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 600), game.Tree());
+                game.Click("ViewManager/LayoutTavern/ViewTavernHud/contentPanel/TavernHudControl/shop");
+                Assert.True(game.RunUntil(() => game.InShopNow, 600), game.Tree());
+
+                // go_in_city: its text closed by a tap, then City
+                Assert.True(game.RunUntil(() => Playing() == "TutorialGoInCity" && game.Tree().Contains("Repair the town hall"), 600), "go_in_city did not start\n" + game.Tree());
+                game.Frames(30);
+                game.Tap("ViewManager/LayoutWorkshop/ViewShop/WorldRoot/EnvironmentRoot/ShopGround0(Clone)/grass");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("CityButton [button]\n"), 300), game.Tree());
+                game.Frames(10);
+                game.Click(Hud + "CityButton");
+                Assert.True(game.RunUntil(() => (ServerTutorials(game) & (1 << 20)) != 0 && Game.instance.gameMachine.InIn<StateCity>() && Game.instance.views.IsIdle(), 600), "go_in_city not done\n" + game.Tree());
+
+                // back in the shop, the short sword collected: level 6, its popup closed
+                game.Click(Back);
+                Assert.True(game.RunUntil(() => game.InShopNow, 600), game.Tree());
+                PressSlot(game, 0);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("playerLevel \"6\"") && game.Tree().Contains("OkButton [button]"), 300), game.Tree());
+                game.Click(Fullscreen + "PlayerLevelUpPopupControl/OkButton");
+                game.Frames(30);
+
+                // name_city, in the city: the city finder's create tab, a name
+                game.Click(Hud + "CityButton");
+                Assert.True(game.RunUntil(() => Playing() == "TutorialNameCity" && game.Tree().Contains("createCityButton"), 900), "name_city did not start\n" + game.Tree());
+                game.Frames(30);
+                game.Click(Fullscreen + "CityFinderControl/createCityTabButton");
+                game.Type(Fullscreen + "CityFinderControl/createCityNameInput", "Stonebridge");
+                game.Click(Fullscreen + "CityFinderControl/createCityButton");
+                Assert.True(game.RunUntil(() => (ServerTutorials(game) & (1 << 22)) != 0, 300), "name_city not done\n" + game.Tree());
+
+                // invest_city: the iron mine, its gold investment
+                Assert.True(game.RunUntil(() => Playing() == "TutorialCityInvest" && Player.Host.Find("ViewManager/LayoutCity/ViewCityMap/root/city/building_ironmine") != null, 600), "invest_city did not start\n" + game.Tree());
+                game.Frames(30);
+                game.Tap("ViewManager/LayoutCity/ViewCityMap/root/city/building_ironmine");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("DetailBuildingControl"), 100), game.Tree());
+                game.Frames(30);
+                game.Click(Fullscreen + "DetailBuildingControl/investmentGoldButton");
+                Assert.True(game.RunUntil(() => (ServerTutorials(game) & (1 << 23)) != 0, 300), "invest_city not done\n" + game.Tree());
+                game.Click(Fullscreen + "DetailBuildingControl/exitButton");
+
+                // go_in_trade: the market; then back to the shop, where the fusion tutorial plays
+                Assert.True(game.RunUntil(() => Playing() == "TutorialGoInTrade" && game.Tree().Contains("Buy and sell items"), 600), "go_in_trade did not start\n" + game.Tree());
+                game.Frames(30);
+                game.Click("ViewManager/LayoutCity/ViewNavigation/navigationPanel/NavigationControl/tradeHouse");
+                Assert.True(game.RunUntil(() => (ServerTutorials(game) & (1 << 24)) != 0 && game.Tree().Contains("TradeControl"), 300), "go_in_trade not done\n" + game.Tree());
+                game.Click(Fullscreen + "TradeControl/exitButton");
+                game.Frames(30);
+                game.Click(Back);
+                Assert.True(game.RunUntil(() => Playing() == "TutorialFusion" && game.Tree().Contains("You can now fuse items"), 900), "no fusion tutorial\n" + game.Tree());
+            }
+        }
+
         static void PressSlot(GameSession game, int index)
         {
             GameObject content = Player.Host.Find(Slots);
