@@ -123,8 +123,8 @@ namespace Bellanor.Tests
                 Assert.Contains("{\"command\":\"GetChestChances\",\"itemUid\":\"chest_wood\"}", game.server.Frames().Select(f => f.Substring(2)));
                 Assert.Contains("DetailLootDropRateControl", game.Tree());
                 Assert.Contains("\"Wooden chest\"", game.Tree());
-                // the wooden chest holds the five items up to its level, one each: a chance of 20% each
-                Assert.Equal(5, game.Tree().Split('\n').Count(l => l.Trim() == "chanceText \"20.0%\""));
+                // the wooden chest holds the six items up to its level, one each: a chance of 16.7% each
+                Assert.Equal(6, game.Tree().Split('\n').Count(l => l.Trim() == "chanceText \"16.7%\""));
             }
         }
 
