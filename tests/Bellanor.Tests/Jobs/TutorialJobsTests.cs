@@ -33,6 +33,16 @@ namespace Bellanor.Tests
             throw new FileNotFoundException("tests/Bellanor.Tests/Data/new_player.json");
         }
 
+        // A copy of the new player's starting user, changed by `change`; its file.
+        static string NewPlayer(Action<Dictionary<string, object>> change)
+        {
+            var user = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(NewPlayer()));
+            change(user);
+            string own = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bellanor-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(own, "user.json"), MiniJSON.Json.Serialize(user));
+            return Path.Combine(own, "user.json");
+        }
+
         static long ServerTutorials(GameSession game)
         {
             return (long)((Dictionary<string, object>)game.server.User["tutorials"])["flag1"];
@@ -86,13 +96,13 @@ namespace Bellanor.Tests
         [Fact]
         public void NewPlayerDoesTheLevel2TutorialsAndIsOfferedTheStarterPack()
         {
-            var user = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(NewPlayer()));
-            user["level"] = 2L;
-            user["xp"] = 890L;
-            ((Dictionary<string, object>)user["tutorials"])["flag1"] = 30L;
-            string own = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bellanor-" + Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllText(Path.Combine(own, "user.json"), MiniJSON.Json.Serialize(user));
-            using (var game = GameSession.InShop(Path.Combine(own, "user.json")))
+            string file = NewPlayer(user =>
+            {
+                user["level"] = 2L;
+                user["xp"] = 890L;
+                ((Dictionary<string, object>)user["tutorials"])["flag1"] = 30L;
+            });
+            using (var game = GameSession.InShop(file))
             {
                 // collect_resource: the iron bin's bubble
                 string bubble = Modules + "ironbin01root/ironbin01/BubbleRoot/ModuleResourceBubble(Clone)";
@@ -138,19 +148,19 @@ namespace Bellanor.Tests
         [Fact]
         public void PlayerAtLevel5DoesTheLevel5And6TutorialsAndIsToldToFuse()
         {
-            var user = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(NewPlayer()));
-            user["level"] = 5L;
-            user["xp"] = 3590L;
-            user["gold"] = 20000L;
-            user["tutInv"] = 10000L;
-            ((List<object>)user["modules"]).RemoveAll(m => (string)((Dictionary<string, object>)m)["family"] == "fusion");
-            ((Dictionary<string, object>)user["tutorials"])["flag1"] = 131070L;
-            string own = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bellanor-" + Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllText(Path.Combine(own, "user.json"), MiniJSON.Json.Serialize(user));
+            string file = NewPlayer(user =>
+            {
+                user["level"] = 5L;
+                user["xp"] = 3590L;
+                user["gold"] = 20000L;
+                user["tutInv"] = 10000L;
+                ((List<object>)user["modules"]).RemoveAll(m => (string)((Dictionary<string, object>)m)["family"] == "fusion");
+                ((Dictionary<string, object>)user["tutorials"])["flag1"] = 131070L;
+            });
             const string Slot = "ViewManager/LayoutTavern/ViewTavernHud/contentPanel/TavernHudControl/QuestSlotsControl/content/QuestSlotControl0/button";
             const string Hud = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
             const string Back = "ViewManager/LayoutCity/ViewCity/cityPanel/CityHudControl/back";
-            using (var game = GameSession.InShop(Path.Combine(own, "user.json")))
+            using (var game = GameSession.InShop(file))
             {
                 // the starter offer first, closed (start_quest takes the player to the tavern once no window is open); the start
                 // shows the running offer again
