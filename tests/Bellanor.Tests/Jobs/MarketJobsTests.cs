@@ -24,7 +24,8 @@ namespace Bellanor.Tests
 
         // P23: with no spin left and one spin already made, a spin costs the level's price and the consecutive increase (level 5:
         // 30 + 2); bought with gems, the wheel stops on one of its own items, the server's prize; the streak and the
-        // consecutive spins move, and the next spin costs 2 more.
+        // consecutive spins move, and the next spin costs 2 more, which the 8 gems left do not pay: the confirmation
+        // is gone and the roll button tells the player so.
         [Fact]
         public void SpinTheRouletteWithGemsToItsEnd()
         {
@@ -33,6 +34,7 @@ namespace Bellanor.Tests
                 var roulette = (Dictionary<string, object>)server.User["roulette"];
                 roulette["spins"] = 0L;
                 roulette["cSpins"] = 1L;
+                server.User["gems"] = 40L;
             }))
             {
                 OpenRoulette(game);
@@ -54,6 +56,41 @@ namespace Bellanor.Tests
                 game.Click(Roulette + "skipButton");
                 game.Click(Roulette + "skipButton");
                 Assert.True(game.RunUntil(() => control.rollButtonGems.text == "34", 300), control.rollButtonGems.text);
+                Assert.False(control.confirmControl.gameObject.activeInHierarchy);
+                game.Click(Roulette + "rollButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Not enough gems\""), 100), game.Tree());
+                Assert.False(control.confirmControl.gameObject.activeInHierarchy);
+                Assert.Equal(8L, (long)game.user.Gems);
+            }
+        }
+
+        // P23: the wheel's spin slot pays a free spin: the player spins his free spins (no visitor comes meanwhile) until the
+        // wheel stops on it, and has one spin more than he would have had.
+        [Fact]
+        public void ASpinWonOnTheWheelIsAFreeSpin()
+        {
+            using (var game = GameSession.InShop(server =>
+            {
+                ((Dictionary<string, object>)server.User["roulette"])["spins"] = 12L;
+                server.VisitorEverySeconds = 0;
+            }))
+            {
+                OpenRoulette(game);
+                var control = UnityEngine.Object.FindObjectOfType<RouletteControl>();
+                for (long left = 11; left >= 0; left--)
+                {
+                    Assert.True(game.RunUntil(() => game.Tree().Contains("rollButton [button]"), 300), game.Tree());
+                    game.Click(Roulette + "rollButton");
+                    Assert.True(game.RunUntil(() => control.skipButton.gameObject.activeSelf && control.exitButton.interactable, 900), game.Tree());
+                    var won = control.rouletteObjControl.items.Single(i => i.mode == RouletteItemControl.Mode.Won).reward;
+                    game.Click(Roulette + "skipButton");
+                    game.Click(Roulette + "skipButton");
+                    if (won.type != RouletteLevelData.Item.Type.Spin) continue;
+                    Assert.True(game.RunUntil(() => control.freeSpinsText.text == "Spin x" + (left + 1), 300), control.freeSpinsText.text);
+                    Assert.Equal(left + 1, (long)game.user.Roulette.TotalSpins);
+                    return;
+                }
+                Assert.Fail("the wheel never stopped on its spin slot");
             }
         }
 
