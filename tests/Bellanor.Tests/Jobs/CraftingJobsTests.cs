@@ -312,6 +312,38 @@ namespace Bellanor.Tests
             }
         }
 
+        // P02/P16: a craft short of iron opens Missing components; its refill asks in the row (hidden until then): the click
+        // catcher around the confirmation cancels it and nothing is bought; Confirm refills the iron once, for its gem
+        [Fact]
+        public void RefillAMissingComponentOnceConfirmed()
+        {
+            using (var game = GameSession.InShop(user => { user["gems"] = 99L; ((List<object>)user["resources"]).Cast<Dictionary<string, object>>().First(r => (string)r["uid"] == "iron")["stored"] = 0L; }))
+            {
+                const string Iron = "WindowManager/stacksManager/fullscreenStack/stack/MissingComponentsControl/itemContent/MissingComponentControl/";
+                PressSlot(1);
+                game.Frames(10);
+                game.Click(Cards + "/shortswordCard/selectionButton");
+                game.Frames(10);
+                Assert.Contains("componentQuantity \"0 / 3\"", game.Tree());
+                Assert.DoesNotContain("refillConfirm", game.Tree());
+                game.Click(Iron + "refillButton");
+                game.Frames(3);
+                game.Click(Iron + "refillConfirm/exitButton");
+                game.Frames(30);
+                Assert.DoesNotContain("refillConfirm", game.Tree());
+                Assert.Equal(0L, (long)ServerResource(game, "iron")["stored"]);
+                Assert.Equal(99L, (long)game.server.User["gems"]);
+                game.Click(Iron + "refillButton");
+                game.Frames(3);
+                game.Click(Iron + "refillConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("componentQuantity \"3 / 3\"") && (long)game.server.User["gems"] == 98, 120), game.Tree());
+                Assert.DoesNotContain("refillConfirm", game.Tree());
+                Assert.False(Host.Click(Iron + "refillConfirm/confirmButton"));
+                game.Frames(30);
+                Assert.Equal(98L, (long)game.server.User["gems"]);
+            }
+        }
+
         static void GoToTavern(GameSession game)
         {
             game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");

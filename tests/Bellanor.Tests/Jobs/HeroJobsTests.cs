@@ -200,6 +200,7 @@ namespace Bellanor.Tests
 			}))
 			{
 				GoToPvP(game);
+				Assert.DoesNotContain("speedHold", game.Tree()); // shown in a fight only
 				game.Click(PvPHud + "rankedFreeMatchButton");
 				Assert.True(game.RunUntil(() => (long)game.server.User["pvpSrch"] == 1, 120), game.Tree());
 				game.Frames(90); // the opponent is shown (DisplayOpponent) before the fight can start
@@ -226,14 +227,26 @@ namespace Bellanor.Tests
 
 				Assert.Contains("rankedMatchButton [button]", game.Tree());
 				Assert.DoesNotContain("rankedFreeMatchButton [button]", game.Tree());
+				Assert.DoesNotContain("confirmControl", game.Tree());
+				// the confirmation asks in the arena: the click catcher around it cancels it, nothing bought
 				game.Click(PvPHud + "rankedMatchButton");
 				Assert.True(game.RunUntil(() => game.Tree().Contains("confirmControl"), 30), game.Tree());
+				game.Frames(2);
+				game.Click(PvPHud + "confirmControl/exitButton");
+				game.Frames(30);
+				Assert.DoesNotContain("confirmControl", game.Tree());
+				Assert.Equal(0L, (long)game.server.User["pvpRuns"]);
+				game.Click(PvPHud + "rankedMatchButton");
 				game.Frames(2);
 				game.Click(PvPHud + "confirmControl/confirmButton");
 
 				Assert.True(game.RunUntil(() => (long)game.server.User["pvpRuns"] == 1 && (long)game.user.PvPLives == 3, 120), game.Tree());
 				Assert.Equal(gems - 5, (long)game.server.User["gems"]);
 				Assert.True(game.RunUntil(() => (long)game.user.Gems == gems - 5 && (long)game.server.User["pvpSrch"] == searches + 1, 120), "gems " + (long)game.user.Gems);
+				// confirmed once: the confirmation is hidden, no second run bought
+				Assert.False(Player.Host.Click(PvPHud + "confirmControl/confirmButton"));
+				game.Frames(30);
+				Assert.Equal(1L, (long)game.server.User["pvpRuns"]);
 			}
 		}
 
