@@ -75,7 +75,7 @@ namespace GameServer
                 if (!lastStored.TryGetValue(L(Get(c, "slot")), out last)) { Refuse(ev, "nothing stored from this slot"); return; }
                 if (!Gems(-L(Get(c, "gemsPrediction")), ev)) { Refuse(ev, "not enough gems"); return; }
                 lastStored.Remove(L(Get(c, "slot")));
-                AddItem(last.Key, last.Value, -1, null);
+                AddItem(last.Key, last.Value, -1, ev);
                 AddItem(last.Key, last.Value + 1, 1, ev);
             });
             Register("FinishSlotCraft", (c, ev) =>
@@ -624,7 +624,7 @@ namespace GameServer
         // ---------------------------------------------------------------- shared pieces of the shop commands
 
         /// <summary>An item crafted its next level's count (the item row's l&lt;n&gt;, at most level 5): its level rises and
-        /// ItemLevelUpEvent brings the new item (the client shows the unlock of the level it had before); a quality unlock raises
+        /// ItemLevelUpEvent brings its uid and level fields (the client shows the unlock of the level it had before); a quality unlock raises
         /// its minimum quality, a recipe unlock makes that recipe craftable.</summary>
         void ItemLevelUp(Dictionary<string, object> item, List<object> ev)
         {
@@ -634,7 +634,7 @@ namespace GameServer
             item["level"] = level + 1;
             string bonus = ItemLevelBonus(uid, level + 1);
             if (bonus.StartsWith("quality+")) item["minQuality"] = L(Get(item, "minQuality")) + L(bonus.Substring(8));
-            ev.Add(Ev("ItemLevelUpEvent", D("inventoryItem", Copy(item))));
+            ev.Add(Ev("ItemLevelUpEvent", D("inventoryItem", D("uid", uid, "level", level + 1, "minQuality", L(Get(item, "minQuality"))))));
             var recipe = Row("items", bonus) != null ? Item(bonus, true) : null;
             if (recipe != null && !B(Get(recipe, "canCraft"))) Give("recipe", bonus, 1, 0, ev);
         }

@@ -391,9 +391,9 @@ namespace GameServer
                 bool gems = B(Get(c, "useGems"));
                 if (gems ? !Gems(-L(Get(m, "gems")), ev) : !Gold(-L(Get(m, "gold")), ev)) { Refuse(ev, "cannot pay the trade"); return; }
                 m["count"] = L(m["count"]) - 1;
+                AddItem(uid, q, 1, ev);
                 var item = Item(uid, true);
                 item["traded"] = L(Get(item, "traded")) + 1;
-                AddItem(uid, q, 1, ev);
             });
             Register("TradeFulfill", (c, ev) =>
             {

@@ -259,13 +259,15 @@ namespace GameServer
         /// <summary>Adds delta of the item at this quality; false when there are too few.</summary>
         bool AddItem(string uid, long quality, long delta, List<object> ev)
         {
+            bool known = Item(uid, false) != null;
             var it = Item(uid, delta > 0);
             if (it == null) return false;
             string k = QKey(quality);
             long have = L(Get(it, k));
             if (have + delta < 0) return false;
             it[k] = have + delta;
-            if (ev != null) ev.Add(Ev("InventoryChangeEvent", it));
+            // the count it changed; an item new to the client comes whole
+            if (ev != null) ev.Add(Ev("InventoryChangeEvent", known ? D("uid", uid, k, it[k]) : it));
             return true;
         }
 

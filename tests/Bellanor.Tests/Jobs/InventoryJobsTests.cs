@@ -82,7 +82,8 @@ namespace Bellanor.Tests
         }
 
         // P02: in a world where every craft comes out one quality better (exceptionalCraftChance 1), the craft collected shows the
-        // exceptional popup once; its upgrade for gems makes it one better again, and OK ends it (it does not open again).
+        // exceptional popup once; its upgrade for gems makes it one better again, and OK ends it (it does not open again); the
+        // level up of that fifth craft follows (level 1's unlock) and the client keeps the upgraded item.
         [Fact]
         public void UpgradeTheLastStoredItemOfExceptionalQuality()
         {
@@ -108,9 +109,13 @@ namespace Bellanor.Tests
                 Assert.Equal(great, (long)sword.Q1);
                 Assert.Equal(gems - 1, (long)game.server.User["gems"]); // a Great level-1 item: 1 gem
                 Assert.True(game.RunUntil(() => Host.Find(Event + "/positiveButton1") != null && Host.Find(Event + "/positiveButton1").activeInHierarchy, 300), game.Tree());
-                game.Click(Event + "/positiveButton1"); // OK: the popup ends, the events after it are read
+                game.Click(Event + "/positiveButton1"); // OK: the popup ends, the events after it are read: the fifth craft's level up
+                Assert.True(game.RunUntil(() => game.Tree().Contains("middleDescription \"+25%\""), 300), game.Tree()); // level 1's unlock
+                game.Click(Event + "/positiveButton1");
                 game.Frames(60);
                 Assert.DoesNotContain("EventPopupControl", game.Tree());
+                Assert.Equal(1L, (long)sword.Q2); // the client keeps the upgrade
+                Assert.Equal(great, (long)sword.Q1);
                 Assert.Equal(1L, (long)ServerItem(game, "shortsword")["q2"]);
                 Assert.Equal(great, (long)ServerItem(game, "shortsword")["q1"]);
             }
