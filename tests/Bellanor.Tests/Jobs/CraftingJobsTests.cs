@@ -92,6 +92,7 @@ namespace Bellanor.Tests
                 game.Frames(5);
                 Assert.Contains("Speed up item", game.Tree());
                 game.Click(FullPopup + "/gemsButton");
+                game.Frames(2);
                 game.Click(FullPopup + "/gemsConfirm/confirmButton");
                 Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(0).Done, 120));
                 game.Frames(30); // the server's answer
@@ -198,7 +199,7 @@ namespace Bellanor.Tests
                 Assert.False(Host.Click(Popup + "/goldAdvanced"));
 
                 game.Click(Popup + "/BuyWithGemsCraftSlotButton");
-                game.Click(Popup + "/gemsAdvancedCurrency");
+                game.Click(Popup + "/BuyWithGemsCraftSlotButton"); // the gems price asks for a second press
                 Assert.True(game.RunUntil(() => !game.user.FindSlotByIndex(2).Locked.value, 120), game.Tree());
                 Assert.Equal(gems - 10, (long)game.user.Gems);
                 Assert.Equal(gems - 10, (long)game.server.User["gems"]);
@@ -379,7 +380,7 @@ namespace Bellanor.Tests
                 // its gold price waits for level 8 (the player is 5)
                 Assert.Contains("goldAdvanced [button, disabled]", game.Tree());
                 game.Click(Popup + "/BuyWithGemsButton");
-                game.Click(Popup + "/gemsAdvancedCurrency");
+                game.Click(Popup + "/BuyWithGemsButton"); // the gems price asks for a second press
                 Assert.True(game.RunUntil(() => !game.user.findTradeByIndex(1).Locked.value && game.user.Gems == gems - 20, 300), game.Tree());
                 Assert.False((bool)((List<object>)game.server.User["trades"]).Cast<Dictionary<string, object>>().First(t => (long)t["index"] == 1)["locked"]);
                 Assert.Equal(gems - 20, (long)game.server.User["gems"]);
@@ -429,7 +430,6 @@ namespace Bellanor.Tests
             game.Frames(5);
             Assert.Contains("Add fusion slot", game.Tree());
             game.Click(Popup + "/gemsAdvanced");
-            Host.Click(Popup + "/gemsAdvancedCurrency");
             Assert.True(game.RunUntil(() => !game.user.FindFusionByIndex(0).Locked.value, 120), game.Tree());
             Assert.False((bool)ServerFusion(game, 0)["locked"]);
             game.Frames(10);
@@ -454,6 +454,7 @@ namespace Bellanor.Tests
                 PressFusionSlot(0);
                 game.Frames(5);
                 game.Click(FullPopup + "/gemsButton");
+                game.Frames(2);
                 game.Click(FullPopup + "/gemsConfirm/confirmButton");
                 Assert.True(game.RunUntil(() => game.user.FindFusionByIndex(0).Done, 120), game.Tree());
                 // (the popup's buttons are wired at its Start: wait for their texts, as the player waits to see them)

@@ -40,6 +40,7 @@ namespace Bellanor.Tests
             PressSlot(1);
             game.Frames(5);
             game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsButton");
+            game.Frames(2);
             game.Click("WindowManager/stacksManager/fullscreenStack/stack/AlertPopupControl/gemsConfirm/confirmButton");
             Assert.True(game.RunUntil(() => game.user.FindSlotByIndex(1).Done, 120));
             game.Frames(30);

@@ -151,10 +151,17 @@ namespace Bellanor.Tests
                 long gems = game.user.Gems;
 
                 Press(game, Fullscreen + "WorkerControl/CardsListShortControl/WorkerBannerControl/addButton");
+                // the alert shows only the buttons of its config (its two prices) and its exit
+                Assert.Equal(new[] { "BuyWithGemsWorkerSlotButton", "exitButton", "goldAdvanced", "inputInfoClickCatcher" }, Player.Host.Find(Popup + "AlertPopupControl")
+                    .GetComponentsInChildren<ButtonController>().Select(b => b.name).OrderBy(n => n, System.StringComparer.Ordinal));
                 Assert.False(Player.Host.Click(Popup + "AlertPopupControl/goldAdvanced"), "the gold price of a level 10 slot was pressed");
+                // the gems price asks for a second press of itself (its title Confirm, beside its cancel); cancelled, it asks again
                 Press(game, Popup + "AlertPopupControl/BuyWithGemsWorkerSlotButton");
+                Press(game, Popup + "AlertPopupControl/BuyWithGemsWorkerSlotButton/cancelButton");
+                Press(game, Popup + "AlertPopupControl/BuyWithGemsWorkerSlotButton");
+                Assert.Contains("titleText \"Confirm\"", game.Tree());
                 Assert.Equal(gems, game.user.Gems);
-                Press(game, Popup + "AlertPopupControl/gemsAdvancedCurrency"); // the gems price asks for a second press
+                Press(game, Popup + "AlertPopupControl/BuyWithGemsWorkerSlotButton");
 
                 Assert.True(game.RunUntil(() => !game.user.Employees[3].Locked, 200), game.Tree());
                 Assert.Equal(gems - 80, (long)game.server.User["gems"]);

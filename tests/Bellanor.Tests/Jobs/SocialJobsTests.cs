@@ -400,6 +400,7 @@ namespace Bellanor.Tests
                 Assert.True(Player.Host.Click(slot));
                 Player.Host.Frames(5);
                 Assert.True(Player.Host.Click(Window + "AlertPopupControl/gemsButton"));
+                Player.Host.Frames(2);
                 Assert.True(Player.Host.Click(Window + "AlertPopupControl/gemsConfirm/confirmButton"));
                 Assert.True(Player.Host.RunUntil(() => Game.instance.user.FindSlotByIndex(0).Done, 120), Player.Host.Tree());
                 Player.Host.Frames(30);

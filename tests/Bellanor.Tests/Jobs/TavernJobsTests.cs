@@ -110,6 +110,7 @@ namespace Bellanor.Tests
 			game.Click(Slot0);
 			Assert.True(game.RunUntil(() => game.Tree().Contains("title \"Speed up quest\""), 60), game.Tree());
 			game.Click(Fullscreen + "AlertPopupControl/gemsButton");
+			game.Frames(2); // the confirmation shows (its buttons are wired at its Start)
 			game.Click(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
 			Assert.True(game.RunUntil(() => (string)quest.State == "done", 120), game.Tree());
 		}
@@ -250,6 +251,7 @@ namespace Bellanor.Tests
 				Assert.True(game.RunUntil(() => game.Tree().Contains("body \"Repair selected\""), 60), game.Tree());
 				game.Frames(2);
 				game.Click(Popups + "AlertPopupControl/gemsButton");
+				game.Frames(2);
 				game.Click(Popups + "AlertPopupControl/gemsConfirm/confirmButton");
 
 				Assert.True(game.RunUntil(() => !theor.Weapon.broken, 120), game.Tree());
@@ -296,6 +298,7 @@ namespace Bellanor.Tests
 				long gems = (long)game.server.User["gems"];
 				game.Frames(2);
 				game.Click(Popups + "RepairButton/gemsButton");
+				game.Frames(2);
 				game.Click(Popups + "RepairButton/gemsConfirm/confirmButton");
 
 				Assert.True(game.RunUntil(() => !(bool)((Dictionary<string, object>)ServerHero(game, "theor")["wp"])["b"], 120), game.Tree());

@@ -189,6 +189,7 @@ namespace Bellanor.Tests
                 game.Click(Slot);
                 game.Frames(30);
                 game.Click(Fullscreen + "AlertPopupControl/gemsButton");
+                game.Frames(2);
                 game.Click(Fullscreen + "AlertPopupControl/gemsConfirm/confirmButton");
                 Assert.True(game.RunUntil(() => (string)game.user.Quests[0].State == "done", 120), game.Tree());
                 game.Click(Slot);
