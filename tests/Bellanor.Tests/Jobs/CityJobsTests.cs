@@ -99,10 +99,26 @@ namespace Bellanor.Tests
                 PressBuilding(game, "cathedral");
                 Assert.Contains("buildingNextLevel \"2\"", game.Tree());
                 Assert.False(UnityEngine.Object.FindObjectOfType<DetailBuildingControl>().investmentGoldButton.interactable);
+                // the gems would pay (3 for the 3,000 gold): a press beside their confirmation cancels it, hidden
+                game.Click(Detail + "investGemsButton");
+                game.Click(Detail + "investmentGemsButton");
+                game.Frames(2);
+                Assert.Contains("confirmButton [button]", game.Tree());
+                game.Click(Detail + "confirmControl/exitButton");
                 game.Frames(10);
+                Assert.DoesNotContain("confirmButton", game.Tree());
                 Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"CityInvestment\""));
                 Assert.Equal(0L, Game.instance.currentCity.investments.GetInvestment("cathedral"));
                 Assert.Equal(500L, game.user.Gold.value);
+                // asked again, the confirm invests the gems once and the confirmation is gone
+                game.Click(Detail + "investmentGemsButton");
+                game.Frames(2);
+                game.Click(Detail + "confirmControl/confirmButton");
+                Assert.True(game.RunUntil(() => Game.instance.currentCity.investments.GetInvestment("cathedral") == 3000, 100), game.Tree());
+                game.Frames(5);
+                Assert.Single(game.server.Frames(), f => f.Contains("\"CityInvestment\""));
+                Assert.Equal(97L, (long)game.server.User["gems"]);
+                Assert.DoesNotContain("confirmButton", game.Tree());
             }
         }
 

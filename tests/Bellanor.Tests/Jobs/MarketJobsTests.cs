@@ -175,12 +175,23 @@ namespace Bellanor.Tests
                 var chest = game.user.FindInventoryItemProxyByUid("chest_wood");
                 Assert.Equal(10L, chest.Price);
 
-                // without a key the open button asks to confirm the gems, then opens
+                // without a key the open button asks to confirm the gems (the room's own confirmation, none of the chest's);
+                // a press beside it cancels: hidden, nothing bought
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                game.Frames(2);
+                Assert.Single(game.Tree().Split('\n'), l => l.Trim() == "confirmButton [button]");
+                game.Click("ViewManager/LayoutChest/ViewChest/confirmControl/exitButton");
+                game.Frames(2);
+                Assert.DoesNotContain("confirmButton", game.Tree());
+                Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"OpenChest\""));
+                // asked again, the confirm opens the chest once and the confirmation is gone
                 game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
                 game.Frames(2);
                 game.Click("ViewManager/LayoutChest/ViewChest/confirmControl/confirmButton");
                 Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("OpenChestEvent")), 200), game.Tree());
                 Assert.True(game.RunUntil(() => chest.Quantity == 0, 100));
+                Assert.Single(game.server.Frames(), f => f.Contains("\"OpenChest\""));
+                Assert.DoesNotContain("confirmButton", game.Tree());
                 Assert.Contains(game.server.Frames(), f => f.Contains("GemsChangeEvent") && f.Contains("\"gems\":90"));
                 Assert.Equal(90L, (long)game.server.User["gems"]);
                 Assert.Equal(0L, (long)ServerItem(game, "chest_wood")["q"]);
