@@ -96,6 +96,7 @@ namespace GameServer
                 long now = Now, end = now + QuestTimeMs(uid);
                 quest["uid"] = uid;
                 quest["type"] = S(Get(c, "type")) ?? "adventure";
+                quest["boss"] = B(Get(c, "isBoss"));
                 quest["state"] = "";
                 quest["begin"] = now;
                 quest["end"] = end;
@@ -365,7 +366,8 @@ namespace GameServer
         void EndQuest(Dictionary<string, object> quest, List<object> ev)
         {
             // a story quest done (its first end; the stand-in's questers all come back alive) advances its leader's story: the result reads the story just done
-            var leader = S(Get(quest, "type")) == "story" && S(Get(quest, "state")) != "done" ? Hero(List(quest, "party").Select(S).FirstOrDefault()) : null;
+            bool first = S(Get(quest, "state")) != "done";
+            var leader = S(Get(quest, "type")) == "story" && first ? Hero(List(quest, "party").Select(S).FirstOrDefault()) : null;
             if (leader != null)
             {
                 leader["story"] = L(Get(leader, "story")) + 1;
@@ -402,7 +404,8 @@ namespace GameServer
             var adventure = Row("adventures", S(Get(quest, "uid")));
             if (adventure != null)
             {
-                long boss = L(Get(Find(List(User, "advStatuses"), "uid", S(Get(quest, "uid"))), "boss"));
+                var adv = Find(List(User, "advStatuses"), "uid", S(Get(quest, "uid")));
+                long boss = L(Get(adv, "boss"));
                 var range = (S(Get(adventure, "q" + boss)) ?? "0-0").Split('-');
                 long min = L(range[0]), max = range.Length > 1 ? L(range[1]) : min;
                 string item = S(Get(adventure, "reward")) ?? "";
@@ -412,6 +415,15 @@ namespace GameServer
                 {
                     List(alive[i], "l").Add(D("t", "item", "u", item, "q", 0L, "a", min + random.Next((int)(max - min + 1)), "s", false));
                     List(alive[i], "l").Add(D("t", "item", "u", item, "q", 0L, "a", min + random.Next((int)(max - min + 1)), "s", i == drawn));
+                }
+                // won (its first end, a hero back alive): a clear toward the adventure's next boss (AdventureStatus.threshold);
+                // the boss fight won raises the boss, and the clears toward the next one start again
+                if (first && alive.Count > 0)
+                {
+                    adv["boss"] = boss + (B(Get(quest, "boss")) ? 1 : 0);
+                    adv["clears"] = B(Get(quest, "boss")) ? 0L : L(Get(adv, "clears")) + 1;
+                    adv["last"] = Now;
+                    ev.Add(Ev("AdventureStatusUpdateEvent", Copy(adv)));
                 }
             }
             // the reward of the quest row: "gold:100", "item:chest_wood,1", "recipe:handaxe"

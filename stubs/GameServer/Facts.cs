@@ -168,6 +168,7 @@ namespace GameServer
             // <hero>_max_level: the highest heroMaxLevel of the city improvements reached (amount invested in their family) that list the hero
             // pve_max: the highest raid tier (pveMax) of the improvements reached (the town hall's)
             // workers: those the improvements reached list (Worker.isUnlocked), each up to the highest workerMaxLevel of them
+            // <adventure>_max_boss: the highest adventureMaxBoss of the improvements reached that list the adventure
             var invested = Obj(UserCity(), "investments");
             foreach (object h in heroes) Modifier[h + "_max_level"] = 0L;
             Modifier["pve_max"] = 0L;
@@ -178,6 +179,8 @@ namespace GameServer
                     foreach (string h in (S(Get(imp, "hero")) ?? "").Split(',').Where(h => h != ""))
                         Modifier[h + "_max_level"] = Math.Max(L(Get(Modifier, h + "_max_level")), L(Get(imp, "heroMaxLevel")));
                     Modifier["pve_max"] = Math.Max(L(Modifier["pve_max"]), L(Get(imp, "pveMax")));
+                    foreach (string a in (S(Get(imp, "adventure")) ?? "").Split(',').Where(a => a != ""))
+                        Modifier[a + "_max_boss"] = Math.Max(L(Get(Modifier, a + "_max_boss")), L(Get(imp, "adventureMaxBoss")));
                     foreach (string w in (S(Get(imp, "worker")) ?? "").Split(',').Where(w => w != ""))
                     {
                         if (!workers.Contains(w)) workers.Add(w);
