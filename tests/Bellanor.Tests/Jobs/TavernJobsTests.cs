@@ -68,8 +68,9 @@ namespace Bellanor.Tests
 		}
 
 		// tavern -> the free quest slot -> the quests it can start (an adventure card) -> the quest screen -> leader: a hero
-		// -> go (StartQuest): the hero is away on the quest, on the server and in the game, and the list closes
-		static void StartForestQuest(GameSession game, bool inTavern = false)
+		// -> go (StartQuest): the hero is away on the quest, on the server and in the game, and the list closes;
+		// card: what the forest card shows; boss: what pressing the quest's boss toggle shows
+		static void StartForestQuest(GameSession game, bool inTavern = false, string card = null, string boss = null)
 		{
 			if (!inTavern)
 			{
@@ -79,9 +80,15 @@ namespace Bellanor.Tests
 			Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
 			game.Click(Fullscreen + "TavernControl/CardsListHalfControl/contextPanel/TavernFiltersControl/toggleGroup/toggles/normal");
 			Assert.True(game.RunUntil(() => game.Tree().Contains("bannerFilterText \"All\""), 60), game.Tree()); // the filter's name on the banner
+			if (card != null) Assert.Contains("adventureProgressText \"" + card + "\"", game.Tree());
 			game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/forestCard/selectionButton");
 			Assert.True(game.RunUntil(() => game.Tree().Contains("QuestControl"), 60), game.Tree());
 			game.Frames(2);
+			if (boss != null)
+			{
+				game.Click(Quest + "questDetail/adventureBossButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains(boss), 60), game.Tree());
+			}
 			game.Click(Quest + "questersContent/QuestersControl/questersContent/QuesterControl/heroSelectionButton");
 			Assert.True(game.RunUntil(() => game.Tree().Contains("theorCard"), 60), game.Tree());
 			game.Click(Fullscreen + "HeroControl/CardsListShortControl/cardsPanel/HeroCardsControl/listView/Content/theorCard/selectionButton");
@@ -154,6 +161,38 @@ namespace Bellanor.Tests
 				game.Frames(30);
 				Assert.Null(quest.State.value);
 				StartForestQuest(game, true);
+			}
+		}
+
+		// issue 43: the forest one clear short of its first boss: its boss toggle warns and an exploration goes; won (a clear),
+		// the card shows the boss ready, the toggle is taken and the fight goes (isBoss); won, the forest's boss is 1
+		[Fact]
+		public void AWonAdventureReadiesItsBossAndTheBossWonRaisesIt()
+		{
+			using (var game = GameSession.InShop())
+			{
+				AdventureStatus forest = game.user.FindAdventureStatusByUid("forest");
+				Customer theor = game.user.Customers.First(c => (string)c.Uid == "theor");
+				StartForestQuest(game, false, null, "line1 \"Warning boss unavailable\"");
+				Assert.False((bool)game.user.Quests[0].IsBoss);
+				SpeedUpAndCollect(game);
+				Assert.Equal(1L, (long)forest.clears);
+				game.Click(Fullscreen + "QuestResultControl/continueButton");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("healAllButton [button]"), 600), game.Tree());
+				game.Click(Fullscreen + "QuestResultControl/healAllButton");
+				game.Frames(2);
+				game.Click(Fullscreen + "QuestResultControl/healAllButton");
+				Assert.True(game.RunUntil(() => theor.IsReady, 120), game.Tree());
+				game.Click(Fullscreen + "QuestResultControl/continueButton");
+				Assert.True(game.RunUntil(() => !game.Tree().Contains("QuestResultControl"), 300), game.Tree());
+
+				StartForestQuest(game, true, "Quest preparation fight", "buttonText \"Quest preparation fight\"");
+				Assert.True((bool)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["boss"]);
+				SpeedUp(game);
+				game.Click(Slot0);
+				Assert.True(game.RunUntil(() => game.Tree().Contains("titleText \"Quest success boss\""), 120), game.Tree());
+				Assert.Equal(1L, (long)forest.boss);
+				Assert.Equal(0L, (long)forest.clears);
 			}
 		}
 
