@@ -300,7 +300,8 @@ namespace Bellanor.Tests
                 Resource iron = game.user.FindResourceByUid("iron");
                 SelectModule(game, "module_3");
                 long stored = iron.Stored;
-                // the confirmation's cancel: the button is back to a first press
+                // the confirmation's cancel, shown once pressed: the button is back to a first press
+                Assert.False(Host.Click(Options + "/refillBtn/cancelButton"));
                 game.Click(Options + "/refillBtn");
                 game.Frames(3);
                 game.Click(Options + "/refillBtn/cancelButton");

@@ -317,6 +317,12 @@ namespace Bellanor.Tests
                 var confirmation = OpenFirstOf(game, "offerButton");
                 var sword = game.user.FindInventoryItemProxyByUid("shortsword");
                 Assert.Equal(3L, sword.Quantity);
+                // the gems price asks for a confirmation in the view, hidden until then; its cancel hides it and buys nothing
+                Assert.False(confirmation.confirmControl.gameObject.activeSelf);
+                game.Click(Confirmation + "offerContent/gemsButton");
+                game.Frames(2);
+                game.Click(Confirmation + "confirmControl/exitButton");
+                Assert.False(confirmation.confirmControl.gameObject.activeSelf);
 
                 game.Click(Confirmation + "offerContent/goldButton");
                 Assert.True(game.RunUntil(() => game.user.Gold == 4960 && sword.Quantity == 4, 100), game.Tree());
@@ -326,6 +332,7 @@ namespace Bellanor.Tests
                 Assert.Equal(1L, (long)MarketEntry(game, "t_m1")["count"]);
                 Assert.Equal(4L, (long)ServerItem(game, "shortsword")["q"]);
                 Assert.Equal(4960L, (long)game.server.User["gold"]);
+                Assert.Equal(100L, (long)game.server.User["gems"]);
             }
         }
 

@@ -109,6 +109,7 @@ namespace Bellanor.Tests.Jobs
 				game.Frames(30);
 				Assert.Contains("packageName \"Handful of gems\"", game.Tree());
 				Assert.Contains("\"¥6<size=-10>\"", game.Tree()); // its price, 600 fen
+				Assert.DoesNotContain("kongKredImg", game.Tree()); // a price in kreds only inside Kongregate
 				Press(Popup + "Package_offer0(Clone)/payButton");
 				Assert.Contains("锦鲤活动火热进行。快来参与吧！", game.Tree());
 				game.Frames(60);
@@ -137,6 +138,7 @@ namespace Bellanor.Tests.Jobs
 				int requests = XGSDK2.instance.payRequests.Count;
 				Host.Frames(10);
 				Assert.Matches("packageDescription \"Ends in [0-9]", Host.Tree()); // the offer's time left
+				Assert.DoesNotContain("kongKredImg", Host.Tree());
 				Press(Popup + "PackagePopupControl(Clone)/payButton");
 				Assert.True(Host.RunUntil(() => Host.Tree().Contains("锦鲤活动火热进行。快来参与吧！"), 120), Host.Tree());
 				Assert.Equal(requests, XGSDK2.instance.payRequests.Count);

@@ -83,6 +83,7 @@ namespace Bellanor.Tests
                 Press(game, Avatar + "cardsList/listView/Content/AvatarCardControl#1/selectionButton"); // the cards go by cost: #1 costs gems
                 Press(game, Avatar + "filters/toggleGroup/toggles/filter_face");
                 Press(game, Avatar + "cardsList/listView/Content/AvatarCardControl#1/selectionButton");
+                Assert.False(Player.Host.Click(Avatar + "applyChangesGemsButton/cancelButton")); // shown once asked
                 Press(game, Avatar + "applyChangesGemsButton");
                 Press(game, Avatar + "applyChangesGemsButton");
 
@@ -435,6 +436,7 @@ namespace Bellanor.Tests
                 game.Tap(GameSession.PathOf(bench));
                 game.Frames(10);
                 Press(game, ModuleOptions + "upgradeBtn");
+                Assert.False(Player.Host.Click(Fullscreen + "DetailModuleControl/confirmControl/cancelButton")); // shown once asked
                 Press(game, Fullscreen + "DetailModuleControl/gemsButton");
                 Assert.Equal(1L, (long)ServerModule(game, "module_2")["level"]);
                 Press(game, Fullscreen + "DetailModuleControl/confirmControl");

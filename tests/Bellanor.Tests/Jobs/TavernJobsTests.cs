@@ -184,6 +184,7 @@ namespace Bellanor.Tests
 				// heal all: pressed, then pressed again to confirm the gems it shows
 				Assert.True(game.RunUntil(() => game.Tree().Contains("healAllButton [button]"), 120), game.Tree());
 				long gems = (long)game.server.User["gems"], cost = theor.healDiscountedGemCost;
+				Assert.False(Player.Host.Click(Fullscreen + "QuestResultControl/healAllButton/cancelButton")); // shown once asked
 				game.Click(Fullscreen + "QuestResultControl/healAllButton");
 				game.Frames(2);
 				game.Click(Fullscreen + "QuestResultControl/healAllButton");
@@ -339,6 +340,7 @@ namespace Bellanor.Tests
 				Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
 				game.Click(Banner);
 				game.Frames(5);
+				Assert.False(Player.Host.Click(Pay + "/cancelButton")); // shown once asked
 				game.Click(Pay);
 				game.Frames(3);
 				game.Click(Pay);

@@ -67,6 +67,7 @@ namespace Bellanor.Tests
             using (var game = CityJobsTests.InShopWithGold())
             {
                 OpenCityFinder(game);
+                Assert.False(Player.Host.Click(Finder + "clickCatcher")); // the tutorial's click catcher is not there
                 Assert.Contains("\"Rivermoor\"", game.Tree());
                 Assert.Contains("\"Highgate\"", game.Tree());
                 // the requested level keeps the cities asking at least that level: Highgate (5), not Rivermoor (0)
