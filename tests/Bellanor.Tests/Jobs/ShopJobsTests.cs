@@ -443,10 +443,10 @@ namespace Bellanor.Tests
                 game.Tap(GameSession.PathOf(bench));
                 game.Frames(10);
                 Press(game, ModuleOptions + "upgradeBtn");
-                Assert.False(Player.Host.Click(Fullscreen + "DetailModuleControl/confirmControl/cancelButton")); // shown once asked
+                Assert.False(Player.Host.Click(Fullscreen + "DetailModuleControl/gemsButton/cancelButton")); // shown once asked
                 Press(game, Fullscreen + "DetailModuleControl/gemsButton");
                 Assert.Equal(1L, (long)ServerModule(game, "module_2")["level"]);
-                Press(game, Fullscreen + "DetailModuleControl/confirmControl");
+                Press(game, Fullscreen + "DetailModuleControl/gemsButton"); // the price asks, its second press confirms
 
                 Assert.True(game.RunUntil(() => (long)ServerModule(game, "module_2")["level"] == 2L, 200), game.Tree());
                 Assert.True(game.RunUntil(() => game.user.FindModuleById("module_2").Level == 2L, 200));
