@@ -177,7 +177,7 @@ namespace Bellanor.Tests
 
                 // without a key the open button asks to confirm the gems (the room's own confirmation, none of the chest's);
                 // a press beside it cancels: hidden, nothing bought
-                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButtonPanel/gemsButton");
                 game.Frames(2);
                 Assert.Single(game.Tree().Split('\n'), l => l.Trim() == "confirmButton [button]");
                 game.Click("ViewManager/LayoutChest/ViewChest/confirmControl/exitButton");
@@ -185,13 +185,14 @@ namespace Bellanor.Tests
                 Assert.DoesNotContain("confirmButton", game.Tree());
                 Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"OpenChest\""));
                 // asked again, the confirm opens the chest once and the confirmation is gone
-                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButtonPanel/gemsButton");
                 game.Frames(2);
                 game.Click("ViewManager/LayoutChest/ViewChest/confirmControl/confirmButton");
                 Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("OpenChestEvent")), 200), game.Tree());
                 Assert.True(game.RunUntil(() => chest.Quantity == 0, 100));
                 Assert.Single(game.server.Frames(), f => f.Contains("\"OpenChest\""));
                 Assert.DoesNotContain("confirmButton", game.Tree());
+                Assert.DoesNotContain("gemsButton [button", game.Tree()); // hidden with its panel, old price and all
                 Assert.Contains(game.server.Frames(), f => f.Contains("GemsChangeEvent") && f.Contains("\"gems\":90"));
                 Assert.Equal(90L, (long)game.server.User["gems"]);
                 Assert.Equal(0L, (long)ServerItem(game, "chest_wood")["q"]);
@@ -208,7 +209,7 @@ namespace Bellanor.Tests
                 SelectWoodenChest(game);
 
                 // the game shows the missing gems popup and sends nothing
-                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButtonPanel/gemsButton");
                 game.Frames(5);
                 Assert.DoesNotContain(game.server.Frames(), f => f.Contains("\"OpenChest\""));
                 Assert.Contains("AlertPopupControl", game.Tree());

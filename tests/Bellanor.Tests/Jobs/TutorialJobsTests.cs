@@ -208,7 +208,7 @@ namespace Bellanor.Tests
                 game.Click("ViewManager/LayoutTavern/ViewNavigation/navigationPanel/NavigationControl/chests");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("gemsButton [button]"), 600), game.Tree());
                 game.Frames(30);
-                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButtonPanel/gemsButton");
                 Assert.True(game.RunUntil(() => (ServerTutorials(game) & (1 << 19)) != 0, 300), "open_chest not done\n" + game.Tree());
                 Assert.True(game.RunUntil(() => game.Tree().Contains("EventPopupControl"), 600), game.Tree());
                 game.Frames(30);

@@ -190,7 +190,7 @@ namespace Bellanor.Tests
                 long gems = game.user.Gems;
 
                 // with a key the open button uses it (no gems)
-                game.Click("ViewManager/LayoutChest/ViewChest/gemsButton");
+                game.Click("ViewManager/LayoutChest/ViewChest/gemsButtonPanel/gemsButton");
                 Assert.True(game.RunUntil(() => game.server.Frames().Any(f => f.Contains("OpenChestEvent")), 200), "no OpenChest");
                 Assert.True(game.RunUntil(() => chest.Quantity == 0 && key.Quantity == 0, 100));
 
