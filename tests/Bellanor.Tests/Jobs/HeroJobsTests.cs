@@ -227,6 +227,7 @@ namespace Bellanor.Tests
 
 				Assert.Contains("rankedMatchButton [button]", game.Tree());
 				Assert.DoesNotContain("rankedFreeMatchButton [button]", game.Tree());
+				Assert.DoesNotMatch("speedButton|loss[123]", game.Tree()); // the fight's speed and the run's loss markers: hidden
 				Assert.DoesNotContain("confirmControl", game.Tree());
 				// the confirmation asks in the arena: the click catcher around it cancels it, nothing bought
 				game.Click(PvPHud + "rankedMatchButton");
