@@ -267,6 +267,39 @@ namespace Bellanor.Tests
             }
         }
 
+        // Issue 44: a player past start_quest whose forest boss is ready (a clear) opens the forest's quest screen: boss_quest tells of
+        // its boss; the boss toggle, a hero and the start send the boss fight (isBoss), and the tutorial is done on the server
+        [Fact]
+        public void PlayerWithAReadyBossIsToldToFightItAndStartsTheBossFight()
+        {
+            string file = NewPlayer(user =>
+            {
+                user["level"] = 5L;
+                ((Dictionary<string, object>)user["tutorials"])["flag1"] = -1L;
+                ((Dictionary<string, object>)user["tutorials"])["flag2"] = -1L & ~(1L << 12);
+                ((Dictionary<string, object>)((List<object>)user["advStatuses"])[0])["clears"] = 1L;
+            });
+            const string Quest = Fullscreen + "QuestControl/";
+            using (var game = GameSession.InShop(file))
+            {
+                game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
+                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
+                game.Click("ViewManager/LayoutTavern/ViewTavernHud/contentPanel/TavernHudControl/QuestSlotsControl/content/QuestSlotControl0/button");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
+                game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/forestCard/selectionButton");
+                Assert.True(game.RunUntil(() => Playing() == "TutorialBossQuest" && game.Tree().Contains("The boss of this"), 300), "boss_quest did not start\n" + game.Tree());
+                game.Click(Quest + "questDetail/adventureBossButton");
+                game.Frames(30);
+                game.Click(Quest + "questersContent/QuestersControl/questersContent/QuesterControl/heroSelectionButton");
+                game.Frames(30);
+                game.Click(Fullscreen + "HeroControl/CardsListShortControl/cardsPanel/HeroCardsControl/listView/Content/theorCard/selectionButton");
+                game.Frames(30);
+                game.Click(Quest + "actionButton");
+                Assert.True(game.RunUntil(() => ((long)((Dictionary<string, object>)game.server.User["tutorials"])["flag2"] & (1L << 12)) != 0, 300), "boss_quest not done\n" + game.Tree());
+                Assert.True((bool)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["boss"]);
+            }
+        }
+
         static void PressSlot(GameSession game, int index)
         {
             GameObject content = Player.Host.Find(Slots);
