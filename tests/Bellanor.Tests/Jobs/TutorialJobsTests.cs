@@ -267,6 +267,37 @@ namespace Bellanor.Tests
             }
         }
 
+        // Issue 44: a player past equip_hero (every tutorial done but story_quest) whose Theor, no story begun, a short sword on, idles
+        // in the tavern: the story-quest tutorial names him; tap him (his story quest's screen), a tap closes his text, Go: done.
+        [Fact]
+        public void StoryQuestTutorialNamesTheHeroAndEndsWithHisStoryQuest()
+        {
+            string file = NewPlayer(user =>
+            {
+                user["level"] = 4L;
+                var flags = (Dictionary<string, object>)user["tutorials"];
+                foreach (string key in flags.Keys.ToList()) flags[key] = -1L;
+                flags["flag2"] = -1L & ~(1L << (43 % 32));
+                foreach (Dictionary<string, object> hero in (List<object>)user["customers"]) hero["story"] = 0L;
+                ((Dictionary<string, object>)((Dictionary<string, object>)((List<object>)user["customers"])[0])["wp"])["u"] = "shortsword";
+            });
+            const string Theor = "ViewManager/LayoutTavern/ViewTavern/WorldRoot/NPCsRoot/theor";
+            using (var game = GameSession.InShop(file))
+            {
+                HeroJobsTests.GoToTavern(game);
+                Assert.True(game.RunUntil(() => Playing() == "TutorialStoryQuest" && game.Tree().Contains("Theor has a story to"), 900), "story_quest did not start\n" + game.Tree());
+                game.Frames(30);
+                game.Tap(Theor);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("Tap Theor in the tavern") && game.Tree().Contains("storyQuestTitle \"A first errand\""), 120), game.Tree());
+                game.Frames(30);
+                game.Tap(Theor);
+                game.Frames(30);
+                game.Click(Fullscreen + "QuestControl/actionButton");
+                Assert.True(game.RunUntil(() => ((long)((Dictionary<string, object>)game.server.User["tutorials"])["flag2"] & (1L << 11)) != 0 && (string)game.user.Quests[0].Uid == "theor01", 300), "story_quest not done\n" + game.Tree());
+                Assert.Equal("", Playing());
+            }
+        }
+
         static void PressSlot(GameSession game, int index)
         {
             GameObject content = Player.Host.Find(Slots);
