@@ -76,6 +76,7 @@ namespace Bellanor.Tests.Jobs
 			{
 				long gold = game.user.Gold;
 				CustomerWalksInAndIsPressed(game);
+				VisitorAI served = Visitor("theor");
 
 				game.Click(Dialog + "sellButton");
 				Assert.True(game.RunUntil(() => (string)ServerVisitor(game, 0)["uid"] == "", 300), "the sale did not reach the server stand-in");
@@ -85,7 +86,7 @@ namespace Bellanor.Tests.Jobs
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty(game.user.FindVisitorByIndex(0).Uid), 300), "the customer is still in the game's shop");
 				// served, he walks out of the shop's world (shown again once the dialog closed)
 				Assert.True(game.RunUntil(() => WindowManager.instance.currentLayer == WindowStacksManager.UILayer.None
-					&& !Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.GetComponentsInChildren<VisitorAI>(true).Any(v => v.aiName == "theor"), 1200),
+					&& served == null, 1200), // (this one: the next customer, every 2 s, may be theor again)
 					"the customer stays in the shop's world\n" + game.Tree());
 			}
 		}
