@@ -102,6 +102,18 @@ namespace Bellanor.Tests
 			Assert.True(game.RunUntil(() => !game.Tree().Contains("TavernControl") && !game.Tree().Contains("QuestControl"), 60), game.Tree());
 		}
 
+		// the result's Continue, then its heal all (its price asks, a second press heals) until the hero is ready, then Continue
+		static void HealAllAndContinue(GameSession game, Customer hero)
+		{
+			game.Click(Fullscreen + "QuestResultControl/continueButton");
+			Assert.True(game.RunUntil(() => game.Tree().Contains("healAllButton [button]"), 600), game.Tree());
+			game.Click(Fullscreen + "QuestResultControl/healAllButton");
+			game.Frames(2);
+			game.Click(Fullscreen + "QuestResultControl/healAllButton");
+			Assert.True(game.RunUntil(() => hero.IsReady, 120), game.Tree());
+			game.Click(Fullscreen + "QuestResultControl/continueButton");
+		}
+
 		// the running slot: speed up for gems (FinishQuest); the finished slot: collect (CompleteQuest): its result shows
 		static void SpeedUpAndCollect(GameSession game)
 		{
@@ -145,14 +157,7 @@ namespace Bellanor.Tests
 				Assert.InRange(loot.amount, 1L, 2L);
 				long found = loot.amount + (quest.Status[0].loot[1].selected ? quest.Status[0].loot[1].amount : 0L);
 
-				game.Click(Fullscreen + "QuestResultControl/continueButton");
-				Assert.True(game.RunUntil(() => game.Tree().Contains("healAllButton [button]"), 600), game.Tree());
-				game.Click(Fullscreen + "QuestResultControl/healAllButton");
-				game.Frames(2);
-				game.Click(Fullscreen + "QuestResultControl/healAllButton");
-				Assert.True(game.RunUntil(() => theor.IsReady, 120), game.Tree());
-
-				game.Click(Fullscreen + "QuestResultControl/continueButton");
+				HealAllAndContinue(game, theor);
 				Assert.True(game.RunUntil(() => string.IsNullOrEmpty((string)quest.Uid) && !game.Tree().Contains("QuestResultControl"), 300), game.Tree());
 				Assert.True(game.RunUntil(() => (long)theor.Level > level || (long)theor.Xp > xp, 120), "no quest xp: " + (long)theor.Xp);
 				Assert.Equal((long)theor.Xp, (long)ServerHero(game, "theor")["xp"]);
@@ -178,13 +183,7 @@ namespace Bellanor.Tests
 				Assert.False((bool)game.user.Quests[0].IsBoss);
 				SpeedUpAndCollect(game);
 				Assert.Equal(1L, (long)forest.clears);
-				game.Click(Fullscreen + "QuestResultControl/continueButton");
-				Assert.True(game.RunUntil(() => game.Tree().Contains("healAllButton [button]"), 600), game.Tree());
-				game.Click(Fullscreen + "QuestResultControl/healAllButton");
-				game.Frames(2);
-				game.Click(Fullscreen + "QuestResultControl/healAllButton");
-				Assert.True(game.RunUntil(() => theor.IsReady, 120), game.Tree());
-				game.Click(Fullscreen + "QuestResultControl/continueButton");
+				HealAllAndContinue(game, theor);
 				Assert.True(game.RunUntil(() => !game.Tree().Contains("QuestResultControl"), 300), game.Tree());
 
 				StartForestQuest(game, true, "Quest preparation fight", "buttonText \"Quest preparation fight\"");
