@@ -301,7 +301,8 @@ namespace Bellanor.Tests
         }
 
         // Issue 44: a player past equip_hero (every tutorial done but story_quest) whose Theor, no story begun, a short sword on, idles
-        // in the tavern: the story-quest tutorial names him; tap him (his story quest's screen), a tap closes his text, Go: done.
+        // in the tavern: the story-quest tutorial names him; a tap on another hero moves its text on and opens nothing; tap him
+        // (his story quest's screen), Go: done.
         [Fact]
         public void StoryQuestTutorialNamesTheHeroAndEndsWithHisStoryQuest()
         {
@@ -320,10 +321,13 @@ namespace Bellanor.Tests
                 HeroJobsTests.GoToTavern(game);
                 Assert.True(game.RunUntil(() => Playing() == "TutorialStoryQuest" && game.Tree().Contains("Theor has a story to"), 900), "story_quest did not start\n" + game.Tree());
                 game.Frames(30);
-                game.Tap(Theor);
-                Assert.True(game.RunUntil(() => game.Tree().Contains("Tap Theor in the tavern") && game.Tree().Contains("storyQuestTitle \"A first errand\""), 120), game.Tree());
+                // issue 47: the highlight on Theor holds the input, so a tap on Garreth only moves the text on and opens no quest screen
+                game.Tap("ViewManager/LayoutTavern/ViewTavern/WorldRoot/NPCsRoot/garreth");
                 game.Frames(30);
+                Assert.Contains("Tap Theor in the tavern", game.Tree());
+                Assert.DoesNotContain("storyQuestTitle", game.Tree());
                 game.Tap(Theor);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("storyQuestTitle \"A first errand\""), 120), game.Tree());
                 game.Frames(30);
                 game.Click(Fullscreen + "QuestControl/actionButton");
                 Assert.True(game.RunUntil(() => ((long)((Dictionary<string, object>)game.server.User["tutorials"])["flag2"] & (1L << 11)) != 0 && (string)game.user.Quests[0].Uid == "theor01", 300), "story_quest not done\n" + game.Tree());
