@@ -177,11 +177,7 @@ namespace Bellanor.Tests
                 game.Frames(30);
                 game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/cavesCard/selectionButton");
                 game.Frames(30);
-                game.Click(Fullscreen + "QuestControl/questersContent/QuestersControl/questersContent/QuesterControl/heroSelectionButton");
-                game.Frames(30);
-                game.Click(Fullscreen + "HeroControl/CardsListShortControl/cardsPanel/HeroCardsControl/listView/Content/theorCard/selectionButton");
-                game.Frames(30);
-                game.Click(Fullscreen + "QuestControl/actionButton");
+                SendTheor(game);
                 Assert.True(game.RunUntil(() => (ServerTutorials(game) & (1 << 17)) != 0, 300), "start_quest not done\n" + game.Tree());
 
                 // finish_quest: the quest sped up for gems, its slot, Continue
@@ -290,11 +286,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => Playing() == "TutorialBossQuest" && game.Tree().Contains("The boss of this"), 300), "boss_quest did not start\n" + game.Tree());
                 game.Click(Quest + "questDetail/adventureBossButton");
                 game.Frames(30);
-                game.Click(Quest + "questersContent/QuestersControl/questersContent/QuesterControl/heroSelectionButton");
-                game.Frames(30);
-                game.Click(Fullscreen + "HeroControl/CardsListShortControl/cardsPanel/HeroCardsControl/listView/Content/theorCard/selectionButton");
-                game.Frames(30);
-                game.Click(Quest + "actionButton");
+                SendTheor(game);
                 Assert.True(game.RunUntil(() => ((long)((Dictionary<string, object>)game.server.User["tutorials"])["flag2"] & (1L << 12)) != 0, 300), "boss_quest not done\n" + game.Tree());
                 Assert.True((bool)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["boss"]);
             }
@@ -333,6 +325,16 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => ((long)((Dictionary<string, object>)game.server.User["tutorials"])["flag2"] & (1L << 11)) != 0 && (string)game.user.Quests[0].Uid == "theor01", 300), "story_quest not done\n" + game.Tree());
                 Assert.Equal("", Playing());
             }
+        }
+
+        // On a quest's screen: its leader slot, Theor, then Go
+        static void SendTheor(GameSession game)
+        {
+            game.Click(Fullscreen + "QuestControl/questersContent/QuestersControl/questersContent/QuesterControl/heroSelectionButton");
+            game.Frames(30);
+            game.Click(Fullscreen + "HeroControl/CardsListShortControl/cardsPanel/HeroCardsControl/listView/Content/theorCard/selectionButton");
+            game.Frames(30);
+            game.Click(Fullscreen + "QuestControl/actionButton");
         }
 
         static void PressSlot(GameSession game, int index)
