@@ -6,6 +6,7 @@ namespace Bellanor
 
 		protected override void TransitionIn(State previous)
 		{
+			GameModule.UnselectCurrent(true);
 			Game.instance.views.SetLayout<LayoutTavern>();
 			Game.instance.KeepAlive();
 		}

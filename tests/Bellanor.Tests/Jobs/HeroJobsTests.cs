@@ -56,6 +56,21 @@ namespace Bellanor.Tests
 			}
 		}
 
+		// Issue 50: a piece of furniture left selected in the shop is unselected on the way to the tavern, so the
+		// tavern's first window is built whole: its hero list shows the cards at the first press.
+		[Fact]
+		public void FurnitureSelectedInTheShopLeavesTheTavernHeroListWhole()
+		{
+			using (var game = GameSession.InShop())
+			{
+				Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 300), game.Tree());
+				game.Tap("ViewManager/LayoutWorkshop/ViewShop/WorldRoot/ModulesRoot/plant01root/plant01");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("ModuleOptionsControl"), 60), game.Tree());
+				GoToTavern(game);
+				OpenHeroes(game);
+			}
+		}
+
 		// P08: a hero's detail, PvP powers tab, pick the first PvP power (PvpSetHeroPower): the server and the game hold it.
 		[Fact]
 		public void HeroDetailPicksAPvpPower()
