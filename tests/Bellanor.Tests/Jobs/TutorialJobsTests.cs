@@ -43,9 +43,9 @@ namespace Bellanor.Tests
             return Path.Combine(own, "user.json");
         }
 
-        static long ServerTutorials(GameSession game)
+        static long ServerTutorials(GameSession game, int flag = 1)
         {
-            return (long)((Dictionary<string, object>)game.server.User["tutorials"])["flag1"];
+            return (long)((Dictionary<string, object>)game.server.User["tutorials"])["flag" + flag];
         }
 
         // The tutorials that play now, by their prefabs' names (one at a time: the next waits for the one before).
@@ -278,8 +278,7 @@ namespace Bellanor.Tests
             const string Quest = Fullscreen + "QuestControl/";
             using (var game = GameSession.InShop(file))
             {
-                game.Click("ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton");
-                Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateTavern>() && Game.instance.views.IsIdle(), 300), game.Tree());
+                HeroJobsTests.GoToTavern(game);
                 game.Click("ViewManager/LayoutTavern/ViewTavernHud/contentPanel/TavernHudControl/QuestSlotsControl/content/QuestSlotControl0/button");
                 Assert.True(game.RunUntil(() => game.Tree().Contains("forestCard"), 60), game.Tree());
                 game.Click(Fullscreen + "TavernControl/CardsListHalfControl/cardsPanel/TavernCardsControl/listView/Content/forestCard/selectionButton");
@@ -287,7 +286,7 @@ namespace Bellanor.Tests
                 game.Click(Quest + "questDetail/adventureBossButton");
                 game.Frames(30);
                 SendTheor(game);
-                Assert.True(game.RunUntil(() => ((long)((Dictionary<string, object>)game.server.User["tutorials"])["flag2"] & (1L << 12)) != 0, 300), "boss_quest not done\n" + game.Tree());
+                Assert.True(game.RunUntil(() => (ServerTutorials(game, 2) & (1L << 12)) != 0, 300), "boss_quest not done\n" + game.Tree());
                 Assert.True((bool)((List<object>)game.server.User["quests"]).Cast<Dictionary<string, object>>().First()["boss"]);
             }
         }
@@ -322,7 +321,7 @@ namespace Bellanor.Tests
                 Assert.True(game.RunUntil(() => game.Tree().Contains("storyQuestTitle \"A first errand\""), 120), game.Tree());
                 game.Frames(30);
                 game.Click(Fullscreen + "QuestControl/actionButton");
-                Assert.True(game.RunUntil(() => ((long)((Dictionary<string, object>)game.server.User["tutorials"])["flag2"] & (1L << 11)) != 0 && (string)game.user.Quests[0].Uid == "theor01", 300), "story_quest not done\n" + game.Tree());
+                Assert.True(game.RunUntil(() => (ServerTutorials(game, 2) & (1L << 11)) != 0 && (string)game.user.Quests[0].Uid == "theor01", 300), "story_quest not done\n" + game.Tree());
                 Assert.Equal("", Playing());
             }
         }
