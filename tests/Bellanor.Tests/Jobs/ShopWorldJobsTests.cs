@@ -321,5 +321,34 @@ namespace Bellanor.Tests.Jobs
 				Assert.Equal(2L, ServerQuantity(game, "knife"));
 			}
 		}
+
+		// P31, P06 (issue 53): with no free spin, the player's own shopkeeper, tapped in the shop, opens her detail; closed,
+		// the blacksmith, tapped, opens his worker detail.
+		[Fact]
+		public void ShopkeeperAndWorkerTappedOpenTheirDetails()
+		{
+			using (var game = GameSession.InShop(user => ((Dictionary<string, object>)user["roulette"])["spins"] = 0L))
+			{
+				Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 300), game.Tree());
+				game.Tap(Npcs + "baseShopKeeper");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("playerName \"player1\""), 100), game.Tree());
+				game.Click("WindowManager/stacksManager/fullscreenStack/stack/DetailShopkeeperControl/exitButton");
+				Assert.True(game.RunUntil(() => !game.Tree().Contains("DetailShopkeeperControl"), 100), game.Tree());
+				game.Tap(Npcs + "blacksmith");
+				Assert.True(game.RunUntil(() => game.Tree().Contains("workerNameTxt \"Blacksmith\""), 100), game.Tree());
+			}
+		}
+
+		// P23 (issue 53): with a free spin (the starting user's), the shopkeeper's tap leads to the roulette.
+		[Fact]
+		public void ShopkeeperWithAFreeSpinLeadsToTheRoulette()
+		{
+			using (var game = GameSession.InShop())
+			{
+				Assert.True(game.RunUntil(() => Game.instance.startUpManager.isFinished, 300), game.Tree());
+				game.Tap(Npcs + "baseShopKeeper");
+				Assert.True(game.RunUntil(() => Game.instance.gameMachine.InIn<StateRoulette>(), 300), game.Tree());
+			}
+		}
 	}
 }
