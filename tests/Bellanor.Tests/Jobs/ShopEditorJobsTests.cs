@@ -12,6 +12,7 @@ namespace Bellanor.Tests
         const string Fullscreen = "WindowManager/stacksManager/fullscreenStack/stack/";
         const string Popup = Fullscreen + "AlertPopupControl/"; // the editor's price popups are fullscreen
         const string Editor = "WindowManager/UIHudContent/ShopEditorControl/";
+        const string Painters = "ViewManager/LayoutWorkshop/ViewShop/WorldRoot/";
 
         static void Press(GameSession game, string path)
         {
@@ -75,6 +76,33 @@ namespace Bellanor.Tests
                 Assert.Equal(ViewShop.ShopMode.eShopMode, Game.instance.views.GetLayoutView<ViewShop>().mode);
                 Assert.True(Game.instance.playerHud.isUIShown);
                 Assert.DoesNotContain("ShopEditorControl", game.Tree());
+            }
+        }
+
+        // Issue 56: the painters follow the player's drags. The floor painter, dragged off the middle tile and widened by a
+        // handle, paints the two tiles under it; the wall painter's right handle, dragged along the wall, makes it two segments.
+        [Fact]
+        public void PaintersAreMovedAndSizedByDrags()
+        {
+            using (var game = GameSession.InShop())
+            {
+                OpenEditor(game, "floor_wood");
+                Press(game, Editor + "floorContent/tile2/selectionButton"); // floor_tiles
+                game.Drag(Painters + "FloorPainter(Clone)", -150, 0); // tile (2,2) to (3,1)
+                game.Drag(Painters + "FloorPainter(Clone)/upController", 120, -70); // one more tile towards x = 0
+                Press(game, Editor + "applyButton");
+                Press(game, Popup + "goldButton");
+                Assert.True(game.RunUntil(() => ((string)ServerLooks(game)["floor"]).Contains("c"), 200), game.Tree());
+                Assert.Equal("aaaaaaaaacaaacaa", (string)ServerLooks(game)["floor"]); // tiles (2,1) and (3,1), column by column
+
+                Press(game, Editor + "toggleFloorWall");
+                Press(game, Editor + "wallContent/tile1/selectionButton"); // wall_brick: 20 gems
+                game.Drag(Painters + "WallPainter(Clone)/rightController", 60, 35);
+                Press(game, Editor + "applyButton");
+                Press(game, Popup + "gemsButton");
+                Press(game, Popup + "gemsConfirm/confirmButton");
+                Assert.True(game.RunUntil(() => ((string)ServerLooks(game)["wall"]).Contains("b"), 200), game.Tree());
+                Assert.Equal("aaaaabba", (string)ServerLooks(game)["wall"]); // it starts beside the last press, at y = 1: segments (4,1) and (4,2)
             }
         }
 

@@ -18,6 +18,10 @@ namespace Bellanor
 
 		public ViewShop viewShop;
 		public IsoPlacementGfxTile placement;
+		public IsoPlacementGfxTile upController;
+		public IsoPlacementGfxTile downController;
+		public IsoPlacementGfxTile leftController;
+		public IsoPlacementGfxTile rightController;
 
 		private FloorPainterMode _mode = FloorPainterMode.eIdleMode;
 		private readonly Dictionary<long, PickableMesh> _tiles = new Dictionary<long, PickableMesh>();
@@ -172,6 +176,23 @@ namespace Bellanor
 				Mathf.Clamp(placement.isoPos.x, min.x, max.x - placement.sizeX),
 				Mathf.Clamp(placement.isoPos.y, min.y, max.y - placement.sizeY));
 			placement.PlaceFromIsoPos();
+			Vector3 sideX = placement.sizeX * Floor.xGraphicUnitVector;
+			Vector3 sideY = placement.sizeY * Floor.yGraphicUnitVector;
+			GetComponent<PolygonCollider2D>().points = new Vector2[] { Vector2.zero, sideX, sideX + sideY, sideY };
+			UpdateControllers();
+		}
+
+		// Each handle stands on the tile beside the middle of the side that it moves.
+		private void UpdateControllers()
+		{
+			upController.isoPos = new Vector2i(-1, placement.sizeY / 2);
+			downController.isoPos = new Vector2i(placement.sizeX / 2, -1);
+			leftController.isoPos = new Vector2i(placement.sizeX / 2, placement.sizeY);
+			rightController.isoPos = new Vector2i(placement.sizeX, placement.sizeY / 2);
+			upController.PlaceFromIsoPos();
+			downController.PlaceFromIsoPos();
+			leftController.PlaceFromIsoPos();
+			rightController.PlaceFromIsoPos();
 		}
 
 		override protected void OnInputMouseUpAsButton()
