@@ -176,9 +176,10 @@ namespace Bellanor
 				Mathf.Clamp(placement.isoPos.x, min.x, max.x - placement.sizeX),
 				Mathf.Clamp(placement.isoPos.y, min.y, max.y - placement.sizeY));
 			placement.PlaceFromIsoPos();
-			Vector3 sideX = placement.sizeX * Floor.xGraphicUnitVector;
-			Vector3 sideY = placement.sizeY * Floor.yGraphicUnitVector;
-			GetComponent<PolygonCollider2D>().points = new Vector2[] { Vector2.zero, sideX, sideX + sideY, sideY };
+			IsoMesh area = GetComponent<IsoMesh>();
+			area.sizeX = placement.sizeX;
+			area.sizeY = placement.sizeY;
+			area.UpdateMeshAndCollider();
 			UpdateControllers();
 		}
 
