@@ -355,7 +355,7 @@ namespace Bellanor
                 control = gemsAdvanced;
                 control.onClick.AddListener(() =>
                 {
-                    if (Game.instance.user.Gems >= btn.gemsCost)
+                    if (btn.gemsCost == 0)
                     {
                         _hasInteracted = true;
                     }
@@ -373,6 +373,8 @@ namespace Bellanor
                     {
                         gemsAdvancedCurrency.Activate(ButtonControllerCurrencyConfirm.Type.Gems, btn.gemsCost, () =>
                          {
+                             _hasInteracted = true;
+
                              if (btn.action != null)
                              {
                                  btn.action();
