@@ -16,6 +16,7 @@ public class VertexHandler : MonoBehaviour
 		this.mesh = new Mesh();
 		Vector2[] points = base.GetComponentInParent<PolygonCollider2D>().points;
 		this.verts = new Vector3[points.Length + 1];
+		this.handles = new GameObject[points.Length + 1];
 		Vector3 vector = new Vector3();
 		int num = 0;
 		foreach (Vector2 vector2 in points)
@@ -24,6 +25,7 @@ public class VertexHandler : MonoBehaviour
 			gameObject.transform.parent = base.transform;
 			gameObject.transform.localPosition = vector2;
 			gameObject.tag = "handle";
+			this.handles[num] = gameObject;
 			this.verts[num++] = new Vector3(vector2.x, vector2.y);
 			vector += this.verts[num - 1];
 		}
@@ -34,6 +36,7 @@ public class VertexHandler : MonoBehaviour
 		gameObject2.transform.parent = base.transform;
 		gameObject2.transform.localPosition = vector;
 		gameObject2.tag = "handle";
+		this.handles[num2] = gameObject2;
 		List<int> list = new List<int>();
 		num = 0;
 		while (num < num2 - 1)
@@ -99,7 +102,7 @@ public class VertexHandler : MonoBehaviour
 
 	private void OnDisable()
 	{
-		GameObject[] array = GameObject.FindGameObjectsWithTag("handle");
+		GameObject[] array = this.handles;
 		GameObject[] array2 = array;
 		for (int i = 0; i < array2.Length; i++)
 		{
@@ -110,7 +113,6 @@ public class VertexHandler : MonoBehaviour
 
 	private void Update()
 	{
-		this.handles = GameObject.FindGameObjectsWithTag("handle");
 		for (int i = 0; i < this.verts.Length; i++)
 		{
 			this.verts[i] = this.handles[i].transform.localPosition;
