@@ -277,6 +277,8 @@ namespace Bellanor
 							// the new building is still spawning so it was LEVEL UP
 							// so hard reset the instance with the new building with no fx called
 							viewCityMap.UnspawnInstance(this);
+							_isUpgraded = false;
+							_upgrade = null;
 							viewCityMap.SpawnInstance(this);
 							bSpawnOrUnspawnThisBuilding = true;
 							if (!init)
@@ -569,6 +571,7 @@ namespace Bellanor
 				
 			Debug.Assert(!instance.isSpawned);
 
+			instance.OnLoaded -= OnBuildingLoaded;
 			instance.OnLoaded += OnBuildingLoaded;
 			instance.LoadAsync();
 		}
@@ -635,6 +638,11 @@ namespace Bellanor
 				cloneImprovementNameControl.building = gameCityObject;
 				WindowManager.instance.AddWorldHudControl(cloneImprovementNameControl);
 				_improvementNames.Add(info.family, cloneImprovementNameControl);
+
+				if (info != null && info.family == focusBuilding)
+				{
+					FocusOnBuilding(focusBuilding);
+				}
 			}
 		}
 
@@ -700,6 +708,7 @@ namespace Bellanor
 			if(!buildingInfo.isSpawned)
 			{
 				SpawnInstance(buildingInfo);
+				return;
 			}
 			
 			if(buildingInfo.upgrade != null)
