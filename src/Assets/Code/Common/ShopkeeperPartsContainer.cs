@@ -194,7 +194,7 @@ namespace Bellanor
 			ChangePantsColor(tempShopkeeper.color_pants);
 			ChangeEyesColor(tempShopkeeper.color_eyes);
 
-			ShopkeeperCustomizationData hatCustomizationData = tempShopkeeper.hat == null ? null : Game.instance.data.shopkeeperCustomizationsData [tempShopkeeper.hat];
+			ShopkeeperCustomizationData hatCustomizationData = tempShopkeeper.hat == null || !Game.instance.data.shopkeeperCustomizationsData.ContainsKey(tempShopkeeper.hat) ? null : Game.instance.data.shopkeeperCustomizationsData [tempShopkeeper.hat];
             if (hatCustomizationData == null) {
                 UpdateVisibleHead(true);
             } else {
