@@ -40,7 +40,10 @@ namespace Bellanor
 					vn.notificationsControl.Register();
 				}
 
-				Game.instance.views.GetLayoutView<ViewNavigation>().GetNavigationControl().UpdateVisibility();
+				if(vn != null)
+				{
+					vn.GetNavigationControl().UpdateVisibility();
+				}
 				
 				string str = Game.instance.gameCookie.GetString("FIRST_CITY_CREATE", string.Empty);
 				if(string.IsNullOrEmpty(str))
