@@ -669,6 +669,18 @@ namespace Bellanor
             }
         }
 
+        private static void MoveFallbackFontToFront(Predicate<TMP_FontAsset> match)
+        {
+            List<TMP_FontAsset> fonts = TMP_Settings.fallbackFontAssets;
+            int index = fonts.FindIndex(x => x != null && match(x));
+            if (index <= 0)
+                return;
+
+            TMP_FontAsset previous = fonts[0];
+            fonts[0] = fonts[index];
+            fonts[index] = previous;
+        }
+
         private void LoadLanguage(string lang)
         {
             if (_currentLanguage == lang)
@@ -706,16 +718,16 @@ namespace Bellanor
                 switch (currentLanguage)
                 {
                     case "ko":
-                        TMP_Settings.fallbackFontAssets[0] = TMP_Settings.fallbackFontAssets.FirstOrDefault(x => x != null && x.name.StartsWith("ko"));
+                        MoveFallbackFontToFront(x => x.name.StartsWith("ko"));
                         break;
                     case "ja":
-                        TMP_Settings.fallbackFontAssets[0] = TMP_Settings.fallbackFontAssets.FirstOrDefault(x => x != null && x.name.StartsWith("ja"));
+                        MoveFallbackFontToFront(x => x.name.StartsWith("ja"));
                         break;
                     case "zh":
-                        TMP_Settings.fallbackFontAssets[0] = TMP_Settings.fallbackFontAssets.FirstOrDefault(x => x != null && x.name.StartsWith("zh"));
+                        MoveFallbackFontToFront(x => x.name.StartsWith("zh"));
                         break;
                     case "tw":
-                        TMP_Settings.fallbackFontAssets[0] = TMP_Settings.fallbackFontAssets.FirstOrDefault(x => x != null && x.name.Contains("tw"));
+                        MoveFallbackFontToFront(x => x.name.Contains("tw"));
                         break;
                     default:
                         break;
