@@ -288,7 +288,7 @@ namespace Bellanor
                 currentMusic = MasterAudio.PlaySound(_ambianceMusicBanks[id]);
                 currentPriority = priority;
             }
-            else
+            else if (currentMusic == null || !currentMusic.ActingVariation.IsPlaying)
             {
                 currentMusic = MasterAudio.PlaySound(_ambianceMusicBanks[id]);
                 currentPriority = priority;
