@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Bellanor
 {
@@ -78,7 +79,7 @@ public class TutorialEvent
 			string[] param = s.Split( '=' );
 			if( param[0] == "a" )
 			{
-				float.TryParse( param[1] , out _alpha );
+				float.TryParse( param[1] , NumberStyles.Float, CultureInfo.InvariantCulture, out _alpha );
 			}
 			else if (param[0] == "anim")
 			{
