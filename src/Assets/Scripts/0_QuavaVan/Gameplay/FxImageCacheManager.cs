@@ -55,7 +55,7 @@ public class FxImageCacheManager : MonoBehaviour
 	public RenderTexture UpdateCache(string imageId, Material mat, Sprite sprite)
 	{
 		_imagesToRender.Add(new RenderInfo(imageId, mat, sprite));
-		return renderTextures[0];
+		return renderTextures[(_currentCacheId + _imagesToRender.Count) % renderTextures.Length];
 	}
 	
 }
