@@ -53,7 +53,7 @@ public class LightMapScript : MonoBehaviour
 		if(renderersInfo == null || renderersInfo.Length == 0)
 			return;
 		
-		LightmapData[] lightmapDatas = new LightmapData[LightmapSettings.lightmaps.Length];
+		LightmapData[] lightmapDatas = new LightmapData[Mathf.Max(LightmapSettings.lightmaps.Length, lightmaps.Length)];
 		LightmapSettings.lightmaps.CopyTo(lightmapDatas, 0);
 		
 		for (int i = 0; i < lightmaps.Length; i++) {
