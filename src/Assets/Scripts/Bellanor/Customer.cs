@@ -767,7 +767,7 @@ namespace Bellanor
     {
       get  
       { 
-        long lvl = (oldLevel == Game.instance.data.Constants.maximumHeroLevel) ? Game.instance.data.Constants.maximumHeroLevel : oldLevel; 
+        long lvl = (oldLevel + 1 >= Game.instance.data.Constants.maximumHeroLevel) ? Game.instance.data.Constants.maximumHeroLevel : oldLevel + 1; 
         return Game.instance.data.GetHeroLevel(lvl).xp;
       }
     }
@@ -964,7 +964,7 @@ namespace Bellanor
       (
         ;
         (gainedXp > nNextLevelXp) && (Level + nLevelUp < Game.instance.data.Constants.maximumHeroLevel);
-        nLevelUp += 1, gainedXp -= nNextLevelXp, nNextLevelXp = Game.instance.data.GetHeroLevel(Level + nLevelUp).xp
+        nLevelUp += 1, gainedXp -= nNextLevelXp, nNextLevelXp = Game.instance.data.GetHeroLevel(Math.Min(Level.value + nLevelUp + 1, Game.instance.data.Constants.maximumHeroLevel)).xp
       ) {}
 
       return nLevelUp;
@@ -1099,7 +1099,8 @@ namespace Bellanor
     public WeaponInfo GetWeaponAdequacy(InventoryItem ii)
     {
       string itemType = ii.itemData.type;
-      if (!_weaponAdequacies.ContainsKey(itemType))
+      string cacheKey = itemType + "_" + ii.itemData.level + "_" + this.Level.value;
+      if (!_weaponAdequacies.ContainsKey(cacheKey))
       {
         string prof     = GetProficiencyForType(itemType);
         if (!string.IsNullOrEmpty(prof))
@@ -1135,10 +1136,10 @@ namespace Bellanor
           color         = CUSTOMER_PROFICIENCY_D_COLOR;
         }
 
-        _weaponAdequacies.Add(itemType, new WeaponInfo(prof, value, color));
+        _weaponAdequacies.Add(cacheKey, new WeaponInfo(prof, value, color));
       }
 
-      return _weaponAdequacies[itemType];
+      return _weaponAdequacies[cacheKey];
     }
 
     public float GetItemBreakChance(float adequacy, int quality)
