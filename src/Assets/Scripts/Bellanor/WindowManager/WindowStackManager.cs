@@ -176,6 +176,10 @@ namespace Bellanor
 
     public void RemoveAllWindow (int toKeep = 0)
     {
+      if (toKeep == 0)
+      {
+        _ignoreBlurControls.Clear ();
+      }
       stack.PopAll (toKeep);
     }
 
