@@ -363,6 +363,9 @@ namespace Bellanor
 
 			void OnSpinRouletteEvent( object sender, NetworkEventDispatcher.EventArgs e )
 			{
+				Game.instance.serverEventDispatcher.RemoveListener<SpinRouletteEvent>( OnSpinRouletteEvent );
+				if( _roulette == null ) // the screen has been destroyed while waiting for the reply
+					return;
 				SpinRouletteEvent evt = e.evt as SpinRouletteEvent;
 
 				//find the index of the item we won
