@@ -30,7 +30,8 @@ namespace Bellanor
             addButton.onClick.AddListener(OnAddSlot);
             addButton.text = Game.instance.text.GetText("slot_add");
 
-            OnEmployeeChange(null, null);
+            if (Game.instance.user != null)
+                OnEmployeeChange(null, null);
         }
 
         public override void Detach()
