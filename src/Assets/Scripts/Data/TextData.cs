@@ -397,8 +397,8 @@ namespace Bellanor
             {
                 if (text.IndexOf('{') != -1 && _textParamsRx.IsMatch(text))
                 {
-                    Match m = _textParamsRx.Match(text);
-                    foreach (Group g in m.Groups)
+                    MatchCollection m = _textParamsRx.Matches(text);
+                    foreach (Match g in m)
                     {
                         if(_repacableTexts.ContainsKey(g.Value))
                         {
