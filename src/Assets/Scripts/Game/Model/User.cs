@@ -1270,7 +1270,7 @@ namespace Bellanor
 
         public TimeSpan TimePlayed {
             get {
-                return _loginLocalTime - DateTime.Now;
+                return DateTime.Now - _loginLocalTime;
             }
         }
 
