@@ -38,7 +38,7 @@ namespace Bellanor
 		//---Methods
 		public void Init()
 		{
-			_tavernLvl = Game.instance.user.City.GetImprovementData("tavern").level;
+			_tavernLvl = GetPrefabLevel(Game.instance.user.City.GetImprovementData("tavern"));
 			Game.instance.user.Modifier.onChange += OnModifierChange;
 		}
 
@@ -53,6 +53,7 @@ namespace Bellanor
 		{
 			ImprovementData tavern = Game.instance.user.City.GetImprovementData("tavern");
 			if (_tavernLvl != GetPrefabLevel(tavern)) {
+				_tavernLvl = GetPrefabLevel(tavern);
 				if (_heroesInfo != null)
 					_heroesInfo.Clear();
 				if (_tavernCustomersInfo != null)
