@@ -36,6 +36,8 @@ namespace Bellanor
             base.OnDestroy();
             if (_bubble != null)
                 _bubble.OnClick -= OnInputMouseUpAsButton;
+            if (hero != null)
+                hero.QuestAt.onChange -= OnQuestAtChangeHero;
         }
 
         protected override eFloorId GetDefaultFloor()
