@@ -29,6 +29,8 @@ namespace Bellanor
             base.OnDestroy();
             if (_bubble != null)
                 _bubble.OnClick -= OnInputMouseUpAsButton;
+            if (hero != null)
+                hero.Locked.onChange -= OnRecruitedHero;
         }
 
         protected override eFloorId GetDefaultFloor()
