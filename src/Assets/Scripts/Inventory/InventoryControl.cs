@@ -254,7 +254,7 @@ namespace Bellanor
             base.Shutdown();
         }
 
-        private void OnEnabled()
+        protected override void OnEnable()
         {
             if (willRefreshFilters)
             {
@@ -270,7 +270,7 @@ namespace Bellanor
 
         private void OnInventoryChange(object sender, CallbackArg e)
         {
-            if (gameObject.activeInHierarchy == false)
+            if (gameObject.activeInHierarchy)
             {
                 inventoryFilters.RefreshFilters();
             }
