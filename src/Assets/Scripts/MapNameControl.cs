@@ -121,6 +121,7 @@ public class ImprovementNameControl : Control {
 			improvementName.fontSize = normalSize;
 			if (_impData.family == "townhall") {
 				maxAlpha = 1f;
+				Game.instance.currentCity.name.onChange -= OnNameChange;
 				Game.instance.currentCity.name.onChange += OnNameChange;
 				if (!string.IsNullOrEmpty(Game.instance.currentCity.name)) {
 					improvementName.textMeshProUGUI.richText = false;
