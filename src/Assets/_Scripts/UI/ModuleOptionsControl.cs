@@ -79,7 +79,7 @@ namespace Bellanor
 						    _resource.callbackContext.onChanges += OnResourceChange;
 					    }
 
-					    _bin = _resource.Bins.SingleOrDefault (x => x.Id == newGameModule.module.Id);
+					    _bin = _resource != null ? _resource.Bins.SingleOrDefault (x => x.Id == newGameModule.module.Id) : null;
 					    if (_bin != null) {
 						    _bin.callbackContext.onChanges += OnResourceChange;
 					    }
