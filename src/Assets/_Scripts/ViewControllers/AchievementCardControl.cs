@@ -168,7 +168,7 @@ namespace Bellanor {
         }
 
         private void OnClaim() {
-            if (unclaimedRewards.Count > 0) {
+            if (unclaimedRewards.Count > 0 && !_command.isInCall) {
                 _command.onServerResponseEvent += OnRewardClaimed;
 
                 _command.Send("command", "ClaimReward", "uid", unclaimedRewards[0].uid);
