@@ -283,6 +283,11 @@ namespace Bellanor
 			if (item != null)
 			{
 				_selected = item;
+				if (item.control != null && !item.control.selected)
+				{
+					item.control.selected = true;
+					return; // the control's OnControlSelected has selected it and fired onObjectSelected
+				}
 				if (onObjectSelected != null)
 				{
 					onObjectSelected();
@@ -375,7 +380,7 @@ namespace Bellanor
 
 		public bool HasItem(Func<object, bool> find)
 		{
-			return _objects.Keys.SingleOrDefault(x => find(x)) != null;
+			return _objects.Keys.Any(x => find(x));
 		}
 
 		public void SortItems(Func<object, object, int> sort)
@@ -742,6 +747,10 @@ namespace Bellanor
 								r = new Rect(-scrollRect.content.anchoredPosition.x, -scrollRect.content.rect.height + (-scrollRect.content.anchoredPosition.y - _scrollRectransform.rect.height), _scrollRectransform.rect.width, _scrollRectransform.rect.height);
 							}
 						}
+						else
+						{
+							r = new Rect(scrollRect.content.rect.width - scrollRect.content.anchoredPosition.x, -scrollRect.content.anchoredPosition.y - _scrollRectransform.rect.height, _scrollRectransform.rect.width, _scrollRectransform.rect.height);
+						}
 						break;
 				}
 				_lastVisibleRect = r;
@@ -809,7 +818,13 @@ namespace Bellanor
 
 		public void FocusStop()
 		{
+			if (_focusItem != null)
+			{
+				scrollRect.inertia = true;
+			}
 			_focusItem = null;
+			_focusToX = 0;
+			_focusToY = 0;
 		}
 
 		public void FocusOnMiddleItem()
