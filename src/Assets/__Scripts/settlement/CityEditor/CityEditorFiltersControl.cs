@@ -34,8 +34,8 @@ namespace Bellanor
             filters = new Dictionary<string, CityEditorFilterControl>();
             filters.Add("all", toggleGroup.toggles[0].GetComponent<CityEditorFilterControl>());
             filters.Add("town", toggleGroup.toggles[1].GetComponent<CityEditorFilterControl>());
-            filters.Add("heroes", toggleGroup.toggles[2].GetComponent<CityEditorFilterControl>());
-            filters.Add("workers", toggleGroup.toggles[3].GetComponent<CityEditorFilterControl>());
+            filters.Add("heroes", toggleGroup.toggles[3].GetComponent<CityEditorFilterControl>());
+            filters.Add("workers", toggleGroup.toggles[2].GetComponent<CityEditorFilterControl>());
             filters.Add("resources", toggleGroup.toggles[4].GetComponent<CityEditorFilterControl>());
         }
 
