@@ -105,6 +105,7 @@ namespace Bellanor
 	                mayorChoicePanel.gameObject.SetActive(true);
 
 	                _mayorPickData = Game.instance.user.City.GetNextFamilyImprovementData(Game.instance.user.City.mayorPick);
+	                _isMaxed = false;
 	                if (_mayorPickData == null)
 	                {
 	                    _isMaxed = true;
