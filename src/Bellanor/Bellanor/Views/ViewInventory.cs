@@ -332,7 +332,7 @@ namespace Bellanor {
 				_command.onServerResponseEvent += OnDisableItem;
 				_command.Send ("command", "DisableItem",
 					"itemUid", iip.Uid,
-					"disable", !iip.IsQualityDisabled,
+					"disable", iip.IsQualityDisabled,
 					"quality", iip.Quality
 				);
 			}
