@@ -526,6 +526,11 @@ namespace Bellanor
             switch (_clTypeCounter)
             {
                 case 0:
+                    if (_clRecipes.Length == 0)
+                    {
+                        break;
+                    }
+
                     if (_clRecipesIndex >= _clRecipes.Length)
                     {
                         _clRecipesIndex = 0;
@@ -537,6 +542,11 @@ namespace Bellanor
                     _clRecipesIndex++;
                     break;
                 case 1:
+                    if (_clItems.Length == 0)
+                    {
+                        break;
+                    }
+
                     if (_clItemsIndex >= _clItems.Length)
                     {
                         _clItemsIndex = 0;
@@ -552,6 +562,11 @@ namespace Bellanor
                     _clItemsIndex++;
                     break;
                 case 2:
+                    if (_clSpecialItems.Length == 0)
+                    {
+                        break;
+                    }
+
                     if (_clSpecialItemsIndex >= _clSpecialItems.Length)
                     {
                         _clSpecialItemsIndex = 0;
@@ -795,7 +810,10 @@ namespace Bellanor
 					context.gemsText.text = string.Empty;
 				}
 
-				chest.anim.Play(chest.idleAnim.name);
+				if (chest != null)
+				{
+					chest.anim.Play(chest.idleAnim.name);
+				}
 
 				if (isKey || Game.instance.user.FreeChest || (context.inventoryChest != null && context.inventoryChest.Price == 0))
 				{
@@ -832,7 +850,7 @@ namespace Bellanor
                     }
                 }
 
-                if (!chest.anim.isPlaying || chest.anim[chest.idleAnim.name].normalizedTime >= 1)
+                if (chest != null && (!chest.anim.isPlaying || chest.anim[chest.idleAnim.name].normalizedTime >= 1))
                 {
                     chest.anim.Play(chest.idleAnim.name);
                 }

@@ -165,6 +165,22 @@ namespace Bellanor.Tests
             }
         }
 
+        // A priced chest shows its possible prizes in turn, blueprints, items and special items: the leather chest has no special items at its levels
+        [Fact]
+        public void AChestWithoutSpecialItemsShowsItsPossiblePrizes()
+        {
+            using (var game = GameSession.InShop(s => ((List<object>)s.User["inventory"]).Add(new Dictionary<string, object>(ServerItem(s, "chest_wood")) { ["uid"] = "chest_leather", ["level"] = 3L })))
+            {
+                OpenChestRoom(game);
+                Assert.True(game.RunUntil(() => game.Tree().Contains("leftButton [button]"), 600), game.Tree());
+                game.Frames(30);
+                game.Click(ChestPanel + "rightButton");
+                Assert.True(game.RunUntil(() => game.Tree().Contains("bannerChestTypeText \"Leather chest (1)\""), 600), game.Tree());
+                game.Frames(600);
+                Assert.DoesNotContain(game.server.Frames(), f => f.Contains("ReportError"));
+            }
+        }
+
         [Fact]
         public void OpenAChestWithGems()
         {
