@@ -762,7 +762,7 @@ namespace Bellanor {
 
                     eValidateTileId ret = ValidateModuleOnTile(module, _layoutFloor.tiles[curIsoX, curIsoY]);
                     if (ret == eValidateTileId.eValid) {
-                        FloorTile flooreTile = _layoutFloor.tiles[module.IsoPosition.x, module.IsoPosition.y];
+                        FloorTile flooreTile = _layoutFloor.tiles[curIsoX, curIsoY];
                         if (flooreTile.wallOrienttaion == eWallOrientation.eX || flooreTile.wallOrienttaion == eWallOrientation.eY) {
                             return flooreTile.wallOrienttaion;
                         }
