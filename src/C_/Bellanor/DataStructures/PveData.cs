@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -118,7 +119,7 @@ namespace Bellanor
                 bonuses.Add(new PveBonusData()
                     {
                         uid = props[0],
-                        rewardMultiplier = Convert.ToSingle(props[1])
+                        rewardMultiplier = Convert.ToSingle(props[1], CultureInfo.InvariantCulture)
                     });
             }
         }
