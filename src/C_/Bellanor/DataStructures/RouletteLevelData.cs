@@ -93,7 +93,7 @@ namespace Bellanor
             {
                 string[] strs = str.Split('*');
                 str2 = strs[0];
-                item.mult = Convert.ToSingle(strs[1]);
+                item.mult = Convert.ToSingle(strs[1], System.Globalization.CultureInfo.InvariantCulture);
             }
             else if (str.IndexOf('-') >= 0)
             {
