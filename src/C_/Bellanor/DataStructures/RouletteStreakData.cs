@@ -39,7 +39,7 @@ namespace Bellanor
                     break;
                 case "gold_mult":
                     streakType = StreakType.GoldMultiplier;
-                    mult = Convert.ToSingle(effect);
+                    mult = Convert.ToSingle(effect, System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case "item_quantity":
                     streakType = StreakType.ItemQuantity;
