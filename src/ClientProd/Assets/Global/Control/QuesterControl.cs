@@ -793,8 +793,10 @@ namespace Bellanor {
 				else if(_bodyReference != null && _saturateBody && !hero.isLocked && hero.QuestAt >= 0 && hero.LocalNextQuestAt <= DateTime.Now) {
 					_saturateBody = false;
 
-					var changer = _bodyMeshRenderer.GetComponent<SpineSaturateMaterialChanger>();
-					Game.Destroy(changer);
+					if(_bodyMeshRenderer != null) {
+						var changer = _bodyMeshRenderer.GetComponent<SpineSaturateMaterialChanger>();
+						Game.Destroy(changer);
+					}
 				}
 
 				UpdateQuestXP();
