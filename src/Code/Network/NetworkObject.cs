@@ -42,7 +42,9 @@ namespace Bellanor
 						if (nullValue)
 							oldValue = Reflection.CreateInstance( field.FieldType );
 						var networkObject = oldValue as NetworkObject;
-						networkObject.UpdateFrom( it.Value as Dictionary<string, object> );
+						var nestedSrc = it.Value as Dictionary<string, object>;
+						if ( nestedSrc != null )
+							networkObject.UpdateFrom( nestedSrc );
 						if (nullValue)
 							field.SetValue( this, oldValue);
 					}
