@@ -90,6 +90,12 @@ namespace Bellanor
 					_WorkerUnlocks[key] = _WorkerUnlocks[key].OrderBy(x => x.maxLevel).ToList();
 				}
 
+				var heroKeys = _HeroUnlocks.Keys.ToList();
+				foreach (var key in heroKeys)
+				{
+					_HeroUnlocks[key] = _HeroUnlocks[key].OrderBy(x => x.maxLevel).ToList();
+				}
+
 				_storeFrontLayouts = new LayoutData(layoutsStoreFront);
 
 				city.Initialize(_ImprovementFamilies);
@@ -658,7 +664,7 @@ namespace Bellanor
 					if (!_ImprovementMaxResourceRates.ContainsKey(improvementData.resource))
 						_ImprovementMaxResourceRates.Add(improvementData.resource, new List<long>());
 
-					_ImprovementMaxResourceRates[improvementData.resource].Add(_ImprovementMaxResourceRates[improvementData.resource].Sum(x => x) + improvementData.resourceRate);
+					_ImprovementMaxResourceRates[improvementData.resource].Add(_ImprovementMaxResourceRates[improvementData.resource].LastOrDefault() + improvementData.resourceRate);
 				}
 
 				foreach (var parentsConfig in parentsList)
@@ -812,19 +818,19 @@ namespace Bellanor
 				if (!string.IsNullOrEmpty(fData) && regExArch.IsMatch(fData))
 				{
 					var match = regExArch.Match(fData);
-					if (match.Groups[0].Value == Achievement.UNLOCK_WORKER)
+					if (match.Groups[1].Value == Achievement.UNLOCK_WORKER)
 					{
-						var fUid = match.Groups[1].Value;
-						var level = match.Groups[2].Value.Replace(",", string.Empty);
+						var fUid = match.Groups[2].Value;
+						var level = match.Groups[3].Value.Replace(",", string.Empty);
 
 						var data = new WorkerUnlockData(WorkerUnlockData.Type.Achievement, Convert.ToInt64(level), achievement);
 
 						Utils.AddValueToList(_WorkerUnlocks, fUid, data);
 					}
-					else if (match.Groups[0].Value == Achievement.UNLOCK_HERO)
+					else if (match.Groups[1].Value == Achievement.UNLOCK_HERO)
 					{
-						var fUid = match.Groups[1].Value;
-						var level = match.Groups[2].Value.Replace(",", string.Empty);
+						var fUid = match.Groups[2].Value;
+						var level = match.Groups[3].Value.Replace(",", string.Empty);
 
 						var data = new HeroUnlockData(HeroUnlockData.Type.Achievement, Convert.ToInt64(level), achievement);
 
