@@ -233,7 +233,7 @@ namespace Bellanor
         {
             get
             {
-                if (previousImprovementData.level < 10)
+                if (previousImprovementData == null || previousImprovementData.level < 10)
                     return Convert.ToInt64(Math.Max(1, Utils.RealRound(maxInvestment * Game.instance.data.Constants.minimumInvestment1)));
                 else if (previousImprovementData.level < 20)
                     return Convert.ToInt64(Math.Max(1, Utils.RealRound(maxInvestment * Game.instance.data.Constants.minimumInvestment2)));
