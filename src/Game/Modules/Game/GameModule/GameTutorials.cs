@@ -536,6 +536,7 @@ namespace Bellanor
             if (hasDoneTradeTuto || Game.instance.user.Tutorials.HasFlag(tradeTuto.index))
             {
                 hasDoneTradeTuto = true;
+                equipmentIndex = -1;
                 int index = 0;
                 foreach (KeyValuePair<Customer.EquipmentType, CustomerEquipment> pair in theor.equipments)
                 {
