@@ -249,6 +249,8 @@ namespace Bellanor
           _updateAsync = false;
         }
 
+        bundle.OnAsyncResult -= OnBundleAsyncLoaded;
+
         _asset = null;
         _state = LoadingHandle.HandleState.Unloaded;
 
@@ -303,6 +305,9 @@ namespace Bellanor
         {
           _asset = _assetBundleRequest.asset;
           EndProfile( false );
+
+          _updateAsync = false;
+          LoadingManager.instance.OnUpdateHandleAsyncLoading -= UpdateAsync;
 
           _state = LoadingHandle.HandleState.Loaded;
         }
