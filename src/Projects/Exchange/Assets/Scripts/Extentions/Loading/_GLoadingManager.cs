@@ -286,6 +286,11 @@ namespace Bellanor
             _levelBundles.Clear();
 
             _loadingBundle = null;
+            if (_loadingBundleWWW != null)
+            {
+                _loadingBundleWWW.Dispose();
+                _loadingBundleWWW = null;
+            }
             _requestedBundles.Clear();
 
             _currentLoadLevel = -1;
