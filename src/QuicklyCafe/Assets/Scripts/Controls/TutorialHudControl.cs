@@ -116,6 +116,7 @@ namespace Bellanor
 
         private void UpdateUI()
         {
+            _currentSpecificObjective = null;
             content.gameObject.SetActive(tutorial != null && !tutorial.IgnoreObjective && !string.IsNullOrEmpty(tutorial.description));
 
             if (tutorial != null && !tutorial.IgnoreObjective && !string.IsNullOrEmpty(tutorial.description))
