@@ -154,7 +154,7 @@ namespace Bellanor
 
             foreach (ImprovementLink childNodeLink in rootNode.childs)
             {
-                CreateUIFromNodes(childNodeLink.node, depth + 1, width++);
+                width = CreateUIFromNodes(childNodeLink.node, depth + 1, width);
             }
 
             if(rootNode.childs.Count > 0)
@@ -169,7 +169,7 @@ namespace Bellanor
                 }
             }
 
-            return width;
+            return rootNode.childs.Count > 0 ? width : width + 1;
         }
         
         public void OnClose()
