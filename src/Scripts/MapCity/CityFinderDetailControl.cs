@@ -64,6 +64,7 @@ namespace Bellanor
             exitButton.onClick.RemoveListener(OnExit);
             visitButton.onClick.RemoveListener(OnVisit);
             joinButton.onClick.RemoveListener(OnJoin);
+            Game.instance.serverEventDispatcher.RemoveListener<GetCityInfoEvent>(OnCityInfoEvent);
 
             Game.instance.playerHud.shortMenu--;
             Game.instance.playerHud.showGoldMode--;
