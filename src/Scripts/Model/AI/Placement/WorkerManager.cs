@@ -217,7 +217,7 @@ namespace Bellanor
                         itemId = child.Uid;
                         InventoryItem item = _currentUser.FindInventoryItemByUid(itemId);
                         if (item == null)
-                            return;
+                            continue;
 
                         foreach (var discipBonus in item.itemData.disciplines)
                         {
