@@ -111,6 +111,7 @@ namespace Bellanor
         }
 
         private ItemData _iData;
+        private object _iDataSource;
         private ItemData iData
         {
             get
@@ -126,8 +127,11 @@ namespace Bellanor
                 if (data is TradeItemData)
                 {
                     // Cache because of performance problems in FindItem(TradeItemData.ItemUid)
-                    if (_iData == null)
+                    if (_iData == null || _iDataSource != data)
+                    {
                         _iData = Game.instance.data.FindItem((data as TradeItemData).ItemUid);
+                        _iDataSource = data;
+                    }
                     return _iData;
                 }
 
