@@ -350,6 +350,27 @@ namespace Bellanor
                     cardsListShort.buttonAnimator.SetTrigger("BubbleOut");
                 }
             }
+            else if (_latestAdventureUid != null)
+            {
+                if (!string.IsNullOrEmpty(dialog) && dialog[0] != '[')
+                {
+                    cardsListHalf.contextTextContainer.gameObject.SetActive(true);
+                    cardsListHalf.animator.SetTrigger("BubbleIn");
+                    cardsListHalf.contextText.text = dialog;
+                    cardsListHalf.nextBubbleArrow.gameObject.SetActive(nextBubble);
+
+                    if (Game.instance.views.IsIdle())
+                    {
+                        Game.instance.soundManager.PlaySound(eSoundId.eSFX_Bubble);
+                    }
+                }
+                else
+                {
+                    cardsListHalf.animator.ResetTrigger("BubbleIn");
+                    cardsListHalf.animator.SetTrigger("BubbleOut");
+                    cardsListHalf.contextText.text = string.Empty;
+                }
+            }
         }
 
         string GetCurrentDialog(int delta = 0)
