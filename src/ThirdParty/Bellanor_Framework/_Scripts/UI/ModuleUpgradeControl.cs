@@ -20,6 +20,7 @@ namespace Bellanor
         private TimeSpan    _timeToCraft;
 	
 	    Slot _fusionSlot;
+	    Slot _subscribedFusionSlot;
 	    bool _update;
 	    
 	    private Slot slot
@@ -57,7 +58,8 @@ namespace Bellanor
 	            _timeToCraft = TimeSpan.FromMilliseconds (levelTimeMS);
 	            slot.callbackContext.onChanges += OnModuleUpgradeChange;
             } else {
-	            slot.callbackContext.onChanges += OnModuleUpgradeChange;
+	            _subscribedFusionSlot = slot;
+	            _subscribedFusionSlot.callbackContext.onChanges += OnModuleUpgradeChange;
 	            foreach (var f in Game.instance.user.Fusions) {
 		            f.callbackContext.onChanges += OnModuleUpgradeChange;
 	            }
@@ -69,7 +71,10 @@ namespace Bellanor
         protected override void OnDestroy ()
         {
 	        base.OnDestroy ();
-	        slot.callbackContext.onChanges -= OnModuleUpgradeChange;
+	        Slot subscribedSlot = isFusion ? _subscribedFusionSlot : slot;
+	        if (subscribedSlot != null) {
+		        subscribedSlot.callbackContext.onChanges -= OnModuleUpgradeChange;
+	        }
 	        if (isFusion) {
 		        foreach (var f in Game.instance.user.Fusions) {
 			        f.callbackContext.onChanges -= OnModuleUpgradeChange;
