@@ -10,6 +10,7 @@ namespace Bellanor
         private RoundTimer _roundTimer;
         private bool _isTimerStarted;
         private float _deltaTime;
+        private bool _isLongPressFired;
 
         #endregion
 
@@ -50,16 +51,18 @@ namespace Bellanor
         protected override void OnInputMouseUpAsButton()
         {
             base.OnInputMouseUpAsButton();
-            if (_deltaTime < timerDuration)
+            if (_deltaTime < timerDuration && !_isLongPressFired)
             {
                 Utils.Fire(onClick);
             }
+            _isLongPressFired = false;
             StopRoundTimer();
         }
 
         protected override void OnInputMouseDown()
         {
             base.OnInputMouseDown();
+            _isLongPressFired = false;
             if (canShowTimer)
             {
                 _isTimerStarted = true;
@@ -92,6 +95,7 @@ namespace Bellanor
                 if (_deltaTime >= timerDuration)
                 {
                     _isTimerStarted = false;
+                    _isLongPressFired = true;
                     Utils.Fire(hero.onLongPress);
                     StopRoundTimer();
                     return;
