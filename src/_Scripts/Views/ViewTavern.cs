@@ -224,7 +224,7 @@ namespace Bellanor
 				
 				var heroQuestData = hero.availableQuestData;
 
-				if ( heroQuestData != null && ! _heroesInTavern.ContainsKey(hero.data.miniAsset) && ! hero.isRecruitable && hero.IsReady && ! users.Contains(hero.Uid) && ! hero.isCurrentBulk )
+				if ( heroQuestData != null && ! _heroesInTavern.ContainsKey(hero.data.uid) && ! hero.isRecruitable && hero.IsReady && ! users.Contains(hero.Uid) && ! hero.isCurrentBulk )
 				{
 					heroCount++;
 					
