@@ -240,8 +240,9 @@ namespace Bellanor
 					else
 					{
 						this.goldText.text = (mData.cost == 0) ? Game.instance.text.GetText("free") : Utils.FormatNumber(mData.cost, ',');
-						this.goldText.SetMaterial(mData.costGold > Game.instance.user.Gold ? "red" : "normal");
-						this.goldImage.gameObject.SetActive(true);
+						this.goldText.SetMaterial("normal");
+						this.goldImage.gameObject.SetActive(false);
+						this.gemImage.gameObject.SetActive(true);
 					}
 				}
 			}
@@ -272,7 +273,7 @@ namespace Bellanor
 			this.moduleSpecName.gameObject.SetActive(true);
 			this.moduleSpecNumeric.gameObject.SetActive(true);
 			this.moduleSpecNumericHeart.gameObject.SetActive(false);
-			this.inventoryImage.gameObject.SetActive(false);
+			this.inventoryImage.gameObject.SetActive(isLimboSale);
 			this.wallRoot.gameObject.SetActive(mData.type == "wall");
 
 			this.moduleSpecImage.gameObject.SetActive(false);
