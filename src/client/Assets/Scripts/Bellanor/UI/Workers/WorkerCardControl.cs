@@ -194,7 +194,7 @@ namespace Bellanor
 			EmployeeUpdateEvent evt = e.evt as EmployeeUpdateEvent;
 			string uid = evt.data["uid"] as string;
 			
-			if (uid == worker.Uid)
+			if (worker != null && uid == worker.Uid)
 			{
 				UpdateUI();
 			}
