@@ -106,6 +106,7 @@ namespace Bellanor
         {
             if(trade != null)
             {
+                trade.callbackContext.onChanges -= OnTradeChanges;
                 trade.callbackContext.onChanges += OnTradeChanges;
             }
             UpdateUI();
@@ -113,7 +114,7 @@ namespace Bellanor
 
         protected override void OnDisable()
         {
-            trade.callbackContext.onChanges -= OnTradeChanges;
+            if (trade != null) trade.callbackContext.onChanges -= OnTradeChanges;
             button.isToggled = false;
         }
 
