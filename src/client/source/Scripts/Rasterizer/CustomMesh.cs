@@ -21,6 +21,7 @@ namespace Bellanor
 			MeshFilter meshFilter = gameObject.GetComponent<MeshFilter>();
 			Mesh mesh = meshFilter.mesh;
 	
+			mesh.Clear();
 			mesh.vertices = vertices;
 			mesh.triangles = tris;
 			mesh.uv = uvs;
