@@ -110,6 +110,12 @@ namespace Bellanor
 					hero.onEquipmentChanges -= OnHeroEquipmentChange;
 				}
 
+				if(_quest != null)
+				{
+					_quest.callbackContext.onChanges -= onQuestChange;
+					_quest = null;
+				}
+
 				base.data = value;
 
 				if(data != null)
