@@ -182,6 +182,8 @@ namespace Bellanor
             Game.instance.user.PvPLives.onChange -= OnLivesChange;
             Game.instance.serverEventDispatcher.RemoveListener<PvpSeasonEndEvent>(OnSeasonEnd);
 
+            Game.instance.gameScheduler.UnregisterUpdate(UpdateFsm);
+
             _machine.Stop();
 
             Game.instance.playerHud.shortMenu--;
