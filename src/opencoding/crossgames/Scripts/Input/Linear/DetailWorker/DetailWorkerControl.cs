@@ -172,7 +172,7 @@ namespace Bellanor
                 && x.isUnlocked).ToList();
 
             var workerIndex = workerList.IndexOf(worker);
-            var nextWorker  = workerIndex == 0 
+            var nextWorker  = workerIndex <= 0 
                 ? workerList.Last()
                 : workerList.ElementAt(workerIndex - 1);
 
