@@ -190,7 +190,7 @@ namespace Bellanor
 
         private void OnRemoveDiscipline()
         {
-            if (currentDiscipline >= _startingDiscipline)
+            if (currentDiscipline > _startingDiscipline)
             {
                 _currentDiscipline--;
                 Utils.Fire(onDisciplineRemove);
