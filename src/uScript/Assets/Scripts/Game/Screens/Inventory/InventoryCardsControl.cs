@@ -200,7 +200,7 @@ namespace Bellanor
                         foreach (var item in Game.instance.user.GenerateHeroItemsList(string.Empty).Where(x => !x.hero.IsBusy))
                         {
                             ItemData ii = item.iip.ItemData;
-                            if ((hero.CanUseItemType(ii.type) && itemTypes.Count > 0 ? itemTypes.Contains(ii.type) : (!String.IsNullOrEmpty(itemRestriction) ? ii.uid == itemRestriction : true)))
+                            if (hero.CanUseItemType(ii.type) && (itemTypes.Count > 0 ? itemTypes.Contains(ii.type) : (!String.IsNullOrEmpty(itemRestriction) ? ii.uid == itemRestriction : true)))
                             {
                                 if (item.hero == hero)
                                 {
