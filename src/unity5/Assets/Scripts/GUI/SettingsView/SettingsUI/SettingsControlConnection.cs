@@ -13,13 +13,13 @@ namespace Bellanor
 		
 		public void UpdateToggledConnection()
 		{
-			for(int i = 0; i < connectionContainer.childCount; i++) {
-				var settingsControlAuth = connectionContainer.GetChild(i).gameObject.GetComponent<SettingsControlAuth>();
+			for(int i = 0; i < authContainer.childCount; i++) {
+				var settingsControlAuth = authContainer.GetChild(i).gameObject.GetComponent<SettingsControlAuth>();
 				if(settingsControlAuth != null) {
 					Destroy(settingsControlAuth);
 				}
 				
-				var settingsControlAuthInstall = connectionContainer.GetChild(i).gameObject.GetComponent<SettingsControlAuthInstall>();
+				var settingsControlAuthInstall = authContainer.GetChild(i).gameObject.GetComponent<SettingsControlAuthInstall>();
 				if(settingsControlAuthInstall != null) {
 					Destroy(settingsControlAuthInstall);
 				}
