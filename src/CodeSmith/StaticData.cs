@@ -951,15 +951,15 @@ namespace Bellanor
 							if (matchGroups1Value == "price")
 							{
 								itemUnlockData.type = ItemUnlockData.Type.Price;
-								itemUnlockData.bonus = Mathf.Round((Convert.ToSingle(matchGroups3Value) - 1f) * 100f).ToString();
+								itemUnlockData.bonus = Mathf.Round((Convert.ToSingle(matchGroups3Value, System.Globalization.CultureInfo.InvariantCulture) - 1f) * 100f).ToString();
 							}
 							else if (matchGroups1Value == "time")
 							{
 								itemUnlockData.type = ItemUnlockData.Type.Time;
 								if (matchGroups2Value == "*")
-									itemUnlockData.bonus = Mathf.Round((Convert.ToSingle(matchGroups3Value) - 1f) * -100f).ToString();
+									itemUnlockData.bonus = Mathf.Round((Convert.ToSingle(matchGroups3Value, System.Globalization.CultureInfo.InvariantCulture) - 1f) * -100f).ToString();
 								else
-									itemUnlockData.bonus = Mathf.Round(Convert.ToSingle(matchGroups3Value) * 100f).ToString();
+									itemUnlockData.bonus = Mathf.Round(Convert.ToSingle(matchGroups3Value, System.Globalization.CultureInfo.InvariantCulture) * 100f).ToString();
 							}
 							else if (matchGroups1Value == "power")
 							{
