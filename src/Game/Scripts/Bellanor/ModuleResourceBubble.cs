@@ -80,7 +80,7 @@ namespace Bellanor
 						_resource = Game.instance.user.FindResourceByUid(module.Data.resource);
 					}
 
-					_bin = module.Id != string.Empty ? _resource.Bins.SingleOrDefault(x => x.Id == module.Id) : null;
+					_bin = module.Id != string.Empty && _resource != null ? _resource.Bins.SingleOrDefault(x => x.Id == module.Id) : null;
 
 					if (_bin != null)
 					{
