@@ -410,6 +410,8 @@ namespace Bellanor
 				_bodyReference.OnAsyncResult -= OnHeroBodyLoad;
 				_bodyReference.Unload();
 				_bodyReference = null;
+				if(_heroBody != null)
+					Destroy(_heroBody);
 				_heroBody = null;
 				_skeletonAnim = null;
 			}
