@@ -92,6 +92,8 @@ namespace Bellanor
             visitButton.onClick.RemoveListener(OnVisitCity);
             acceptButton.onClick.RemoveListener(OnAccept);
             refuseButton.onClick.RemoveListener(OnRefuse);
+            Game.instance.serverEventDispatcher.RemoveListener<GetCityInfoEvent>(OnInvitationCityInfoEvent);
+            Game.instance.serverEventDispatcher.RemoveListener<GetCityInfoEvent>(OnCityInfoEvent);
         }
 
         protected override void OnUpdateUI()

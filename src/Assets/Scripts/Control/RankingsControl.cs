@@ -141,6 +141,7 @@ namespace Bellanor
 
             worldListView.listView.onObjectSelected -= OnSelectedObjectChange;
             cityListView.onObjectSelected -= OnSelectedObjectChange;
+            Game.instance.serverEventDispatcher.RemoveListener<GetCityInfoEvent>(OnInvitationCityInfoEvent);
 
 			ViewRankings view = Game.instance.views.GetView<ViewRankings>();
 
