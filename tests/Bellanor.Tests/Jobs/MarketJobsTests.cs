@@ -184,7 +184,8 @@ namespace Bellanor.Tests
         [Fact]
         public void OpenAChestWithGems()
         {
-            using (var game = GameSession.InShop(NoKey))
+            // its prize: the recipe of the leather vest, which the player has not yet
+            using (var game = GameSession.InShop(s => { NoKey(s); ((Dictionary<string, object>)s.World["chests"])["chest_wood"] = new List<object> { new Dictionary<string, object> { { "uid", "leathervest" }, { "type", "recipe" }, { "c", 1L }, { "w", 1L } } }; }))
             {
                 OpenChestRoom(game);
                 SelectWoodenChest(game);
@@ -212,6 +213,10 @@ namespace Bellanor.Tests
                 Assert.Contains(game.server.Frames(), f => f.Contains("GemsChangeEvent") && f.Contains("\"gems\":90"));
                 Assert.Equal(90L, (long)game.server.User["gems"]);
                 Assert.Equal(0L, (long)ServerItem(game, "chest_wood")["q"]);
+                // a new blueprint, not a duplicate's crafts
+                Assert.True(game.RunUntil(() => game.Tree().Contains("topText \"Blueprint discovered\""), 200), game.Tree());
+                Assert.DoesNotContain("Duplicate blueprint", game.Tree());
+                Assert.True(game.user.FindInventoryItemByUid("leathervest").CanCraft.value);
             }
         }
 
