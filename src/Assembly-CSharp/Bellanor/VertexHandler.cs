@@ -17,97 +17,94 @@ public class VertexHandler : MonoBehaviour
 		Vector2[] points = base.GetComponentInParent<PolygonCollider2D>().points;
 		this.verts = new Vector3[points.Length + 1];
 		this.handles = new GameObject[points.Length + 1];
-		Vector3 vector = new Vector3();
-		int num = 0;
-		foreach (Vector2 vector2 in points)
+		Vector3 center = new Vector3();
+		int index = 0;
+		foreach (Vector2 point in points)
 		{
-			GameObject gameObject = new GameObject("handle");
-			gameObject.transform.parent = base.transform;
-			gameObject.transform.localPosition = vector2;
-			gameObject.tag = "handle";
-			this.handles[num] = gameObject;
-			this.verts[num++] = new Vector3(vector2.x, vector2.y);
-			vector += this.verts[num - 1];
+			GameObject handle = new GameObject("handle");
+			handle.transform.parent = base.transform;
+			handle.transform.localPosition = point;
+			handle.tag = "handle";
+			this.handles[index] = handle;
+			this.verts[index++] = new Vector3(point.x, point.y);
+			center += this.verts[index - 1];
 		}
-		vector /= (float)points.Length;
-		int num2 = points.Length;
-		this.verts[num2] = vector;
-		GameObject gameObject2 = new GameObject("handle");
-		gameObject2.transform.parent = base.transform;
-		gameObject2.transform.localPosition = vector;
-		gameObject2.tag = "handle";
-		this.handles[num2] = gameObject2;
-		List<int> list = new List<int>();
-		num = 0;
-		while (num < num2 - 1)
+		center /= points.Length;
+		int centerIndex = points.Length;
+		this.verts[centerIndex] = center;
+		GameObject centerHandle = new GameObject("handle");
+		centerHandle.transform.parent = base.transform;
+		centerHandle.transform.localPosition = center;
+		centerHandle.tag = "handle";
+		this.handles[centerIndex] = centerHandle;
+		List<int> triangles = new List<int>();
+		index = 0;
+		while (index < centerIndex - 1)
 		{
-			list.Add(num2);
-			list.Add(num + 1);
-			list.Add(num);
-			num++;
+			triangles.Add(centerIndex);
+			triangles.Add(index + 1);
+			triangles.Add(index);
+			index++;
 		}
-		list.Add(num2);
-		list.Add(0);
-		list.Add(num2 - 1);
+		triangles.Add(centerIndex);
+		triangles.Add(0);
+		triangles.Add(centerIndex - 1);
 		base.GetComponent<MeshFilter>().mesh = this.mesh;
 		this.mesh.vertices = this.verts;
-		this.mesh.triangles = list.ToArray();
-		Vector3[] array = new Vector3[num2 + 1];
-		num = 0;
-		while (num < num2)
+		this.mesh.triangles = triangles.ToArray();
+		Vector3[] normals = new Vector3[centerIndex + 1];
+		index = 0;
+		while (index < centerIndex)
 		{
-			Vector3 vector3;
-			Vector3 vector4;
-			if (num == 0)
+			Vector3 toPrevious;
+			Vector3 toNext;
+			if (index == 0)
 			{
-				vector3 = (this.verts[num2 - 1] - this.verts[0]).normalized;
-				vector4 = (this.verts[1] - this.verts[0]).normalized;
+				toPrevious = (this.verts[centerIndex - 1] - this.verts[0]).normalized;
+				toNext = (this.verts[1] - this.verts[0]).normalized;
 			}
-			else if (num == num2 - 1)
+			else if (index == centerIndex - 1)
 			{
-				vector3 = (this.verts[num2 - 2] - this.verts[num2 - 1]).normalized;
-				vector4 = (this.verts[0] - this.verts[num2 - 1]).normalized;
+				toPrevious = (this.verts[centerIndex - 2] - this.verts[centerIndex - 1]).normalized;
+				toNext = (this.verts[0] - this.verts[centerIndex - 1]).normalized;
 			}
 			else
 			{
-				vector3 = (this.verts[num - 1] - this.verts[num]).normalized;
-				vector4 = (this.verts[num + 1] - this.verts[num]).normalized;
+				toPrevious = (this.verts[index - 1] - this.verts[index]).normalized;
+				toNext = (this.verts[index + 1] - this.verts[index]).normalized;
 			}
-			Vector3 vector5 = ((vector3 + vector4) / 2f).normalized;
-			Vector3 lhs = this.verts[num] - vector;
-			bool flag = Vector3.Dot(vector5, lhs) < 0f;
-			if (flag)
+			Vector3 normal = ((toPrevious + toNext) / 2f).normalized;
+			Vector3 fromCenter = this.verts[index] - center;
+			bool pointsInward = Vector3.Dot(normal, fromCenter) < 0f;
+			if (pointsInward)
 			{
-				vector5.Scale(new Vector3(-1f, -1f, -1f));
+				normal.Scale(new Vector3(-1f, -1f, -1f));
 			}
-			array[num] = vector5;
-			num++;
+			normals[index] = normal;
+			index++;
 		}
-		this.mesh.normals = array;
-		Vector2[] array2 = new Vector2[num2 + 1];
-		array2[num2] = new Vector2(0.5f, 0.5f);
-		num = 0;
-		while (num < num2)
+		this.mesh.normals = normals;
+		Vector2[] uvs = new Vector2[centerIndex + 1];
+		uvs[centerIndex] = new Vector2(0.5f, 0.5f);
+		index = 0;
+		while (index < centerIndex)
 		{
-			Vector2 a = new Vector2(this.verts[num].x * 10f, this.verts[num].y * 10f);
-			array2[num] = a + array2[num2];
-			array2[num].x = Mathf.Clamp(array2[num].x, 0f, 1f);
-			array2[num].y = Mathf.Clamp(array2[num].y, 0f, 1f);
-			Vector3 vector6 = this.verts[num] * 0.396f + new Vector3(0.5f, 0.5f, 0.5f);
-			array2[num] = vector6;
-			num++;
+			Vector2 scaledVert = new Vector2(this.verts[index].x * 10f, this.verts[index].y * 10f);
+			uvs[index] = scaledVert + uvs[centerIndex];
+			uvs[index].x = Mathf.Clamp(uvs[index].x, 0f, 1f);
+			uvs[index].y = Mathf.Clamp(uvs[index].y, 0f, 1f);
+			Vector3 uv = this.verts[index] * 0.396f + new Vector3(0.5f, 0.5f, 0.5f);
+			uvs[index] = uv;
+			index++;
 		}
-		this.mesh.uv = array2;
+		this.mesh.uv = uvs;
 	}
 
 	private void OnDisable()
 	{
-		GameObject[] array = this.handles;
-		GameObject[] array2 = array;
-		for (int i = 0; i < array2.Length; i++)
+		foreach (GameObject handle in this.handles)
 		{
-			GameObject obj = array2[i];
-			UnityEngine.Object.DestroyImmediate(obj);
+			UnityEngine.Object.DestroyImmediate(handle);
 		}
 	}
 
