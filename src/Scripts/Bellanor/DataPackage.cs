@@ -47,17 +47,17 @@ namespace Bellanor
 
       _dataAssets.Sort(_assetComparison);
 
-      List<DataAsset> list = new List<DataAsset>();
-      Dictionary<string, DataBundle> dictionary = new Dictionary<string, DataBundle>();
+      List<DataAsset> unbundledAssets = new List<DataAsset>();
+      Dictionary<string, DataBundle> specificBundles = new Dictionary<string, DataBundle>();
       foreach (DataAsset dataAsset in _dataAssets)
       {
         if (dataAsset.specificBundle != null)
         {
           DataBundle dataBundle;
-          if (!dictionary.TryGetValue(dataAsset.specificBundle, out dataBundle))
+          if (!specificBundles.TryGetValue(dataAsset.specificBundle, out dataBundle))
           {
             dataBundle = new DataBundle(this, dataAsset.specificBundle);
-            dictionary.Add(dataAsset.specificBundle, dataBundle);
+            specificBundles.Add(dataAsset.specificBundle, dataBundle);
             dataBundles.Add(dataBundle);
             dataBundle.loadLevel = dataAsset.loadLevel;
           }
@@ -71,68 +71,68 @@ namespace Bellanor
         }
         else
         {
-          list.Add(dataAsset);
+          unbundledAssets.Add(dataAsset);
         }
       }
 
-      if (list.Count != 0)
+      if (unbundledAssets.Count != 0)
       {
-        int num = 0;
+        int bundleIndex = 0;
         int i = 0;
 
-        DataBundle dataBundle2 = new DataBundle(this, string.Format("{0}_{1:D2}", packageName, num));
-        dataBundle2.loadLevel = list[0].loadLevel;
-        dataBundles.Add(dataBundle2);
+        DataBundle currentBundle = new DataBundle(this, string.Format("{0}_{1:D2}", packageName, bundleIndex));
+        currentBundle.loadLevel = unbundledAssets[0].loadLevel;
+        dataBundles.Add(currentBundle);
 
-        int num2 = (assetPerBundleNumber.Count > 0) ? assetPerBundleNumber[0] : int.MaxValue;
-        int num3 = 0;
-        for (; i < list.Count; i++)
+        int spritesPerBundle = (assetPerBundleNumber.Count > 0) ? assetPerBundleNumber[0] : int.MaxValue;
+        int spriteCount = 0;
+        for (; i < unbundledAssets.Count; i++)
         {
-          if (num3 == num2)
+          if (spriteCount == spritesPerBundle)
           {
-            num++;
-            dataBundle2 = new DataBundle(this, string.Format("{0}_{1:D2}", packageName, num));
-            dataBundle2.loadLevel = list[i].loadLevel;
-            dataBundles.Add(dataBundle2);
-            if (num < assetPerBundleNumber.Count)
+            bundleIndex++;
+            currentBundle = new DataBundle(this, string.Format("{0}_{1:D2}", packageName, bundleIndex));
+            currentBundle.loadLevel = unbundledAssets[i].loadLevel;
+            dataBundles.Add(currentBundle);
+            if (bundleIndex < assetPerBundleNumber.Count)
             {
-              num2 = assetPerBundleNumber[num];
+              spritesPerBundle = assetPerBundleNumber[bundleIndex];
             }
 
-            num3 = 0;
+            spriteCount = 0;
           }
 
-          DataAsset dataAsset2 = list[i];
-          dataBundle2.dataAssets.Add(dataAsset2);
-          if (dataAsset2.type == typeof(Sprite))
+          DataAsset asset = unbundledAssets[i];
+          currentBundle.dataAssets.Add(asset);
+          if (asset.type == typeof(Sprite))
           {
-            num3++;
+            spriteCount++;
           }
         }
       }
 
-      foreach (DataBundle dataBundle3 in dataBundles)
+      foreach (DataBundle bundle in dataBundles)
       {
-        foreach (DataAsset dataAsset3 in dataBundle3.dataAssets)
+        foreach (DataAsset asset in bundle.dataAssets)
         {
-          if (dataAsset3.useAtlas && !(dataAsset3.name == "invisible"))
+          if (asset.useAtlas && !(asset.name == "invisible"))
           {
-            if (dataBundle3.bundleType == LoadingBundle.BundleType.Dynamic)
+            if (bundle.bundleType == LoadingBundle.BundleType.Dynamic)
             {
-              dataAsset3.SetAtlasTag(dataBundle3.filename);
+              asset.SetAtlasTag(bundle.filename);
             }
-            else if (dataAsset3.specificBundle != null || dataAsset3.customDataPackage != null)
+            else if (asset.specificBundle != null || asset.customDataPackage != null)
             {
-              dataAsset3.SetAtlasTag(dataBundle3.filename);
+              asset.SetAtlasTag(bundle.filename);
             }
             else
             {
-              dataAsset3.SetAtlasTag("Static");
+              asset.SetAtlasTag("Static");
             }
           }
           else
           {
-            dataAsset3.SetAtlasTag(string.Empty);
+            asset.SetAtlasTag(string.Empty);
           }
         }
       }
