@@ -33,18 +33,18 @@ namespace Bellanor
 		{
 			this._staticNodes.Clear();
 			this._sortDepth = 0;
-			foreach (IsoSorting current in Bootstrap.instance.GetObjects(Bootstrap.ObjectCacheType.ActiveIsoSorting))
+			foreach (IsoSorting isoSorting in Bootstrap.instance.GetObjects(Bootstrap.ObjectCacheType.ActiveIsoSorting))
 			{
-				if (current.CanSort && current.ForceSortingOrder == 0 && !current.IsAi() && current.CanSort)
+				if (isoSorting.CanSort && isoSorting.ForceSortingOrder == 0 && !isoSorting.IsAi() && isoSorting.CanSort)
 				{
-					this._staticNodes.Add(current);
+					this._staticNodes.Add(isoSorting);
 				}
 			}
 			this.FindNodesBehind(this._staticNodes, this._staticNodes, true);
 			this._sortedNodes.Clear();
-			foreach (IsoSorting current2 in this._staticNodes)
+			foreach (IsoSorting node in this._staticNodes)
 			{
-				this.VisitNode(current2, this._sortedNodes, true);
+				this.VisitNode(node, this._sortedNodes, true);
 			}
 			this._sortedNodes.Reverse();
 		}
@@ -67,47 +67,47 @@ namespace Bellanor
 			}
 			else
 			{
-				foreach (IsoSorting current in Bootstrap.instance.GetObjects(Bootstrap.ObjectCacheType.ActiveIsoSorting))
+				foreach (IsoSorting isoSorting in Bootstrap.instance.GetObjects(Bootstrap.ObjectCacheType.ActiveIsoSorting))
 				{
-					if (current.CanSort && current.IsAi())
+					if (isoSorting.CanSort && isoSorting.IsAi())
 					{
-						this._childsToSort.Add(current);
+						this._childsToSort.Add(isoSorting);
 						if (this._dirty)
 						{
-							current.isoDepth = 0;
+							isoSorting.isoDepth = 0;
 						}
 					}
 				}
 			}
-			List<IsoSorting> list = new List<IsoSorting>();
+			List<IsoSorting> sortedAis = new List<IsoSorting>();
 			this.FindNodesBehind(this._childsToSort, this._childsToSort, true);
-			foreach (IsoSorting current2 in this._childsToSort)
+			foreach (IsoSorting ai in this._childsToSort)
 			{
-				this.VisitNode(current2, list, false);
+				this.VisitNode(ai, sortedAis, false);
 			}
-			int[] array = new int[this._sortedNodes.Count + 1];
-			foreach (IsoSorting current3 in list)
+			int[] layerByDepth = new int[this._sortedNodes.Count + 1];
+			foreach (IsoSorting ai in sortedAis)
 			{
-				if (current3.HasMoved() || this._dirty || current3.isoDepth == 0)
+				if (ai.HasMoved() || this._dirty || ai.isoDepth == 0)
 				{
-					foreach (IsoSorting current4 in this._sortedNodes)
+					foreach (IsoSorting staticNode in this._sortedNodes)
 					{
-						if (this.IsBehind(current4, current3))
+						if (this.IsBehind(staticNode, ai))
 						{
-							current3.isoDepth = current4.isoDepth;
+							ai.isoDepth = staticNode.isoDepth;
 							break;
 						}
 					}
 				}
-				if (current3.isoDepth < array.Length)
+				if (ai.isoDepth < layerByDepth.Length)
 				{
-					array[current3.isoDepth] += 5;
-					current3.layer = array[current3.isoDepth];
-					if (current3.isShopKeeper)
+					layerByDepth[ai.isoDepth] += 5;
+					ai.layer = layerByDepth[ai.isoDepth];
+					if (ai.isShopKeeper)
 					{
-						array[current3.isoDepth] += 20;
+						layerByDepth[ai.isoDepth] += 20;
 					}
-					current3.UpdateSorting();
+					ai.UpdateSorting();
 				}
 			}
 			this._childsToSort.Clear();
@@ -137,24 +137,23 @@ namespace Bellanor
 		{
 			for (int i = 0; i < nodesA.Count; i++)
 			{
-				IsoSorting isoSorting = nodesA[i];
+				IsoSorting node = nodesA[i];
 				if (clear)
 				{
-					isoSorting._nodesBehind.Clear();
+					node._nodesBehind.Clear();
 				}
 				for (int j = 0; j < nodesB.Count; j++)
 				{
-					IsoSorting isoSorting2 = nodesB[j];
-					if (!(isoSorting == isoSorting2))
+					IsoSorting other = nodesB[j];
+					if (node != other)
 					{
-						bool flag = this.IsBehind(isoSorting2, isoSorting);
-						if (flag)
+						if (this.IsBehind(other, node))
 						{
-							isoSorting._nodesBehind.Add(isoSorting2);
+							node._nodesBehind.Add(other);
 						}
 					}
 				}
-				isoSorting.visited = false;
+				node.visited = false;
 			}
 		}
 
