@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // P24 invitations, P25 city investments, P26 governing the city, P27 the city editor, P28 city PvE, P29 visits (issue 15).
+    // Invitations, city investments, governing the city, the city editor, city PvE, visits.
     public class CityJobsTests
     {
         const string Shop = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
@@ -93,7 +93,7 @@ namespace Bellanor.Tests
             using (var game = GameSession.InShop(s => { s.User["tutInv"] = 10000L; s.User["gold"] = 500L; }))
             {
                 JoinRivermoor(game);
-                // the cathedral, at the map's left end: the player drags the map to it; its detail reads the level before the next (P25)
+                // the cathedral, at the map's left end: the player drags the map to it; its detail reads the level before the next
                 game.Drag(GameSession.PathOf(UnityEngine.Object.FindObjectsOfType<GameCityObject>().First(o => o.name == "building_tavern")), 300, 0);
                 game.Frames(30);
                 PressBuilding(game, "cathedral");
@@ -145,7 +145,7 @@ namespace Bellanor.Tests
             game.Frames(5);
         }
 
-        // The card open while the player votes for Ana counts the vote at once (issue 35).
+        // The card open while the player votes for Ana counts the vote at once.
         [Fact]
         public void TheOpenCardCountsTheVoteAtOnce()
         {
@@ -512,7 +512,7 @@ namespace Bellanor.Tests
         }
 
         // The player leaves the shop in the frame after a pass-by customer (one every 10 s) is first drawn, then visits Ana:
-        // her shop gets ready and its back button comes home (issue 35).
+        // her shop gets ready and its back button comes home.
         [Fact]
         public void AVisitBegunJustAfterAPassByIsDrawnComesBack()
         {
@@ -638,7 +638,7 @@ namespace Bellanor.Tests
 
                 // the first tier's 1000 are gathered: its 100 gold can be claimed; the second tier waits for the town hall's next level
                 Assert.Contains("lockedText \"Pve locked invest\"", game.Tree());
-                Assert.Contains("lockedLevel \"3\"", game.Tree()); // the third tier's card: the town hall level that unlocks it (P28)
+                Assert.Contains("lockedLevel \"3\"", game.Tree()); // the third tier's card: the town hall level that unlocks it
                 Assert.Contains("lockedLevel \"4\"", game.Tree());
                 long gold = game.user.Gold;
                 game.Click(Window + "PveControl/rewardsControl/listView/Content/PveRewardControl/claimButton");
@@ -683,7 +683,7 @@ namespace Bellanor.Tests
             game.Frames(5);
         }
 
-        // P28 / P25: a member of Rivermoor since before its goblin raid began sees the raid running; the raid's second tier waits for
+        // A member of Rivermoor since before its goblin raid began sees the raid running; the raid's second tier waits for
         // the town hall's second level, which the player's investment reaches: the city lists it, and the tier opens.
         [Fact]
         public void InvestingInTheTownHallOpensTheRaidsSecondTier()

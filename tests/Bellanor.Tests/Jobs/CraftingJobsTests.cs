@@ -7,7 +7,7 @@ using Player;
 
 namespace Bellanor.Tests
 {
-    // Issue 9: crafting (P02), recipes (P03), item detail (P04), resources (P16), slots (P20), fusion (P21).
+    // Crafting, recipes, item detail, resources, slots, fusion.
     public class CraftingJobsTests
     {
         const string Slots = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content";
@@ -114,7 +114,7 @@ namespace Bellanor.Tests
             return ((List<object>)game.server.User["resources"]).Cast<Dictionary<string, object>>().First(r => (string)r["uid"] == uid);
         }
 
-        // P16: the bubble over the iron bin grows in (its clip BubbleResourceIn) and the player taps it: that bin goes into
+        // The bubble over the iron bin grows in (its clip BubbleResourceIn) and the player taps it: that bin goes into
         // storage; then the player taps the hud's wood counter (Unity's OnMouseDown): the wood of the bins goes into storage.
         [Fact]
         public void CollectResourcesFromTheBinsIntoStorage()
@@ -314,7 +314,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P02/P16: a craft short of iron opens Missing components; its refill asks in the row (hidden until then): the click
+        // A craft short of iron opens Missing components; its refill asks in the row (hidden until then): the click
         // catcher around the confirmation cancels it and nothing is bought; Confirm refills the iron once, for its gem
         [Fact]
         public void RefillAMissingComponentOnceConfirmed()

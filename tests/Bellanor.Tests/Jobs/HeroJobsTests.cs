@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-	// Issues 12 and 13: heroes, quests, repairs, PvP, from the shop through the tavern.
+	// Heroes, quests, repairs, PvP, from the shop through the tavern.
 	public class HeroJobsTests
 	{
 		const string TavernButton = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/TavernButton";
@@ -35,7 +35,7 @@ namespace Bellanor.Tests
 			return ((List<object>)game.server.User["customers"]).Cast<Dictionary<string, object>>().First(h => (string)h["uid"] == uid);
 		}
 
-		// P07/P08 entry: shop -> tavern -> heroes: the owned heroes are listed as cards; the hero the tavern offers for
+		// Entry: shop -> tavern -> heroes: the owned heroes are listed as cards; the hero the tavern offers for
 		// recruiting is held as recruitable (locked, offered by the modifier) and is not in the owned list.
 		[Fact]
 		public void TavernHeroesListsOwnedHeroesAndHoldsTheRecruit()
@@ -56,7 +56,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// Issue 50: a piece of furniture left selected in the shop is unselected on the way to the tavern, so the
+		// A piece of furniture left selected in the shop is unselected on the way to the tavern, so the
 		// tavern's first window is built whole: its hero list shows the cards at the first press.
 		[Fact]
 		public void FurnitureSelectedInTheShopLeavesTheTavernHeroListWhole()
@@ -71,7 +71,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P08: a hero's detail, PvP powers tab, pick the first PvP power (PvpSetHeroPower): the server and the game hold it.
+		// A hero's detail, PvP powers tab, pick the first PvP power (PvpSetHeroPower): the server and the game hold it.
 		[Fact]
 		public void HeroDetailPicksAPvpPower()
 		{
@@ -97,7 +97,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P11: tavern -> PvP arena -> ranked match (PvpFindTarget) -> start the fight (PvpAttackTarget): the honour
+		// Tavern -> PvP arena -> ranked match (PvpFindTarget) -> start the fight (PvpAttackTarget): the honour
 		// (elo) the server gives is held by the game and shown on the hud.
 		[Fact]
 		public void PvpBattleFindsAnOpponentAndFights()
@@ -144,7 +144,7 @@ namespace Bellanor.Tests
 			game.Frames(2);
 		}
 
-		// P12: a season of the world has ended (its end has passed) for a player of 1500 honour: the server sends its end
+		// A season of the world has ended (its end has passed) for a player of 1500 honour: the server sends its end
 		// (PvpSeasonEndEvent): shown (PvpHonorChangedControl) with the honour back at the season's reset (1000), the new
 		// season held; then the arena's league -> the ranks (honour held) -> the season (GetPvPRanks: the top players listed)
 		[Fact]
@@ -176,7 +176,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P11, set the team: a tapped attacker leaves its spot, a second tap picks a hero for it (Mila, who leaves hers);
+		// Set the team: a tapped attacker leaves its spot, a second tap picks a hero for it (Mila, who leaves hers);
 		// her spot gets Garreth: the team is whole again and is sent (PvpSetTeam)
 		[Fact]
 		public void PvpSetsTheTeam()
@@ -200,7 +200,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P11: on the run's last life (a starting user whose heroes are all of level 1: every duel is lost; Minh, recruited,
+		// On the run's last life (a starting user whose heroes are all of level 1: every duel is lost; Minh, recruited,
 		// on the team's last spot with the PvP power he starts with), a ranked fight is lost and plays through to its result:
 		// the server takes the life (PvpAttackTarget); out of free runs the arena offers a run for gems: confirm
 		// (PvpPurchaseRun): the gems of the honour level's run cost are paid, the lives are back, and the search starts
@@ -266,7 +266,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P11: a ranked win (Theor, Garreth and Melina of level 6 win their duels) that is the bag's fifth (pvpBag 4): the
+		// A ranked win (Theor, Garreth and Melina of level 6 win their duels) that is the bag's fifth (pvpBag 4): the
 		// league reward shows the bag's wins full (5 / 5), then the bag of the honour level (the wooden chest) is given,
 		// collected into the inventory, and the arena's prize counter starts again towards the next bag (0/10)
 		[Fact]
@@ -316,7 +316,7 @@ namespace Bellanor.Tests
 			game.Frames(2);
 		}
 
-		// P08: a hero resting for a day more (back from a long quest): its detail offers the heal for the gems of the heal
+		// A hero resting for a day more (back from a long quest): its detail offers the heal for the gems of the heal
 		// curve (20 for the first hour, then one per 180 s: 480)
 		[Fact]
 		public void HealOfAHeroRestingADayCostsTheCurvesGems()
@@ -334,7 +334,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P08: the hero's quest set: weapon slot -> the inventory -> a short sword (EquipHero); press it again (UnequipHero):
+		// The hero's quest set: weapon slot -> the inventory -> a short sword (EquipHero); press it again (UnequipHero):
 		// back in the inventory; equip it again, then the PvP set: copy the quest weapon (EquipPvpHeroCopySlot)
 		[Fact]
 		public void HeroDetailEquipsUnequipsAndCopiesToThePvpSet()
@@ -382,7 +382,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P11 rule: with fewer gems than the run costs, the extra run is not offered for confirmation: the missing-gems
+		// Rule: with fewer gems than the run costs, the extra run is not offered for confirmation: the missing-gems
 		// popup shows and nothing is bought
 		[Fact]
 		public void PvpExtraRunNeedsItsGems()

@@ -7,7 +7,7 @@ using Player;
 
 namespace Bellanor.Tests
 {
-    // Issue 9 through the inventory screen: P02 craft from a free slot, the exceptional-quality upgrade; P04 the item detail.
+    // Through the inventory screen: craft from a free slot, the exceptional-quality upgrade; the item detail.
     public class InventoryJobsTests
     {
         const string Slots = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/CraftingSlotsControl/content";
@@ -82,7 +82,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P02: in a world where every craft comes out one quality better (exceptionalCraftChance 1), the craft collected shows the
+        // In a world where every craft comes out one quality better (exceptionalCraftChance 1), the craft collected shows the
         // exceptional popup once; its upgrade for gems makes it one better again, and OK ends it (it does not open again); the
         // level up of that fifth craft follows (level 1's unlock) and the client keeps the upgraded item.
         [Fact]
@@ -122,7 +122,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P03: the short sword's detail shows its mastery's progress (4 of the 5 crafts of its first level); the fifth craft
+        // The short sword's detail shows its mastery's progress (4 of the 5 crafts of its first level); the fifth craft
         // collected raises its level: the level's unlock is shown (+25% price), and the detail counts toward the next level.
         [Fact]
         public void TheFifthCraftOfAnItemRaisesItsMastery()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // P23 the roulette to its end, P22 bags and chests opened with gems, P13 the trade market (issue 14).
+    // The roulette to its end, bags and chests opened with gems, the trade market.
     public class MarketJobsTests
     {
         const string Window = "WindowManager/stacksManager/fullscreenStack/stack/";
@@ -22,7 +22,7 @@ namespace Bellanor.Tests
             game.Frames(2);
         }
 
-        // P23: with no spin left and one spin already made, a spin costs the level's price and the consecutive increase (level 5:
+        // With no spin left and one spin already made, a spin costs the level's price and the consecutive increase (level 5:
         // 30 + 2); bought with gems, the wheel stops on one of its own items, the server's prize; the streak and the
         // consecutive spins move, and the next spin costs 2 more, which the 8 gems left do not pay: the confirmation
         // is gone and the roll button tells the player so.
@@ -64,7 +64,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P23: the wheel's spin slot pays a free spin: the player spins his free spins (no visitor comes meanwhile) until the
+        // The wheel's spin slot pays a free spin: the player spins his free spins (no visitor comes meanwhile) until the
         // wheel stops on it, and has one spin more than he would have had.
         [Fact]
         public void ASpinWonOnTheWheelIsAFreeSpin()
@@ -132,7 +132,7 @@ namespace Bellanor.Tests
             ServerItem(server, "key_chest_wood")["q"] = 0L;
         }
 
-        // P22: the room's arrows go chest to chest past the keys: from the wooden chest (its key held), right to the treasure bag, then back.
+        // The room's arrows go chest to chest past the keys: from the wooden chest (its key held), right to the treasure bag, then back.
         [Fact]
         public void TurnTheChestRoomsArrows()
         {
@@ -426,7 +426,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P20 in the market: the own trade slot's upgrade (PremiumSlot_trades), paid and confirmed (UnlockPremiumSlot)
+        // In the market: the own trade slot's upgrade (PremiumSlot_trades), paid and confirmed (UnlockPremiumSlot)
         [Fact]
         public void MakeATradeSlotPremium()
         {

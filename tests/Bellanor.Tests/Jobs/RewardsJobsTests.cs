@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Bellanor.Tests.Jobs
 {
-	// Issue 17: gems and packages (P34), promotions and live-ops (P35), daily rewards (P36), the story NPC (P39),
+	// Gems and packages, promotions and live-ops, daily rewards, the story NPC,
 	// each from Bootstrap against the server stand-in.
 	public class RewardsJobsTests
 	{
@@ -88,7 +88,7 @@ namespace Bellanor.Tests.Jobs
 			return (Dictionary<string, object>)((Dictionary<string, object>)((Dictionary<string, object>)user["liveOps"])["bonuses"])[name];
 		}
 
-		// P34: the gems button of the HUD, then the shop's fountain and its offer's pay button: the purchase goes to
+		// The gems button of the HUD, then the shop's fountain and its offer's pay button: the purchase goes to
 		// Payments.Purchase, which answers with its notice popup; nothing is paid for and nothing is given.
 		[Fact]
 		public void GemsButtonAndFountainOfferGiveNothingUnpaid()
@@ -123,7 +123,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P34: a class package offer under way (its promotion started now) is shown at the start (Package_classic); its pay
+		// A class package offer under way (its promotion started now) is shown at the start (Package_classic); its pay
 		// button goes to Payments.Purchase, which answers with its notice popup: nothing is paid for or given.
 		[Fact]
 		public void ClassicPackageIsOfferedAtTheStart()
@@ -147,7 +147,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P35: the news the server holds for the player are shown after sign-in, then the live-ops event under way (the start
+		// The news the server holds for the player are shown after sign-in, then the live-ops event under way (the start
 		// shows it by itself); it stays on the HUD, whose button shows what it is about.
 		[Fact]
 		public void NewsAndLiveOpsEventAreShownAfterSignIn()
@@ -185,7 +185,7 @@ namespace Bellanor.Tests.Jobs
 			return (Dictionary<string, object>)user["daily"];
 		}
 
-		// P36: at sign-in the server pays the day's share of the gems bought through the daily bonus (300 over three days): the
+		// At sign-in the server pays the day's share of the gems bought through the daily bonus (300 over three days): the
 		// start-up shows it, the fountain holds what is left; the last goal's day is over, so a new daily goal comes, which the
 		// HUD's daily button shows.
 		[Fact]
@@ -224,7 +224,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P36: below the daily goal's level (the starting user's 5) the HUD's daily button is hidden and cannot be pressed.
+		// Below the daily goal's level (the starting user's 5) the HUD's daily button is hidden and cannot be pressed.
 		[Fact]
 		public void DailyButtonIsHiddenBelowItsLevel()
 		{
@@ -236,7 +236,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P38: a craft collected whose xp stays below the next level shows no popup; the next one reaches the level: the level-up
+		// A craft collected whose xp stays below the next level shows no popup; the next one reaches the level: the level-up
 		// popup counts up to it as its animation plays, offers OK only once it ended, promises the level's gems (fameLevels), and
 		// they are the player's.
 		[Fact]
@@ -271,7 +271,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P38, P35: a level past 10 (17 to 18) is reached with its popup and gems (fameLevels to 30); closed, it offers the
+		// A level past 10 (17 to 18) is reached with its popup and gems (fameLevels to 30); closed, it offers the
 		// advanced shop fare pack (the server told: SeenPromotion).
 		[Fact]
 		public void LevelEighteenIsReachedThenOffersTheAdvancedShopFare()
@@ -293,7 +293,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P39: the story NPC walks into the shop; the player presses her and talks to her; she leaves.
+		// The story NPC walks into the shop; the player presses her and talks to her; she leaves.
 		[Fact]
 		public void StoryNpcIsTalkedTo()
 		{
@@ -313,7 +313,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P34 rule: while the fountain still holds daily gems, its offer asks for a confirmation before the purchase;
+		// Rule: while the fountain still holds daily gems, its offer asks for a confirmation before the purchase;
 		// confirmed, the purchase reaches no payment and gives nothing.
 		[Fact]
 		public void FountainOfferWithDailyGemsLeftIsConfirmedFirstAndGivesNothing()
@@ -342,9 +342,9 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P35: a player of level 10 whose starter offer is over and who never bought gems is offered the first-gems bonus
+		// A player of level 10 whose starter offer is over and who never bought gems is offered the first-gems bonus
 		// once after sign-in (the server is told it was seen: SeenPromotion); its button opens the gem shop.
-		// P34: there a gem package's card asks the payment (unpaid: nothing given); in the packs the free tutorial package's
+		// There a gem package's card asks the payment (unpaid: nothing given); in the packs the free tutorial package's
 		// card is claimed (ClaimTutorialPackage): the card is gone, its contents arrive, shown when the start-up ends.
 		[Fact]
 		public void FirstGemsOfferOpensTheGemShopWhereACardBuysNothingAndTheTutorialPackageIsClaimed()
@@ -390,7 +390,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P34 rule: a starter package other than the tutorial's needs the carpenter (tutorial hire_worker): without it its card
+		// Rule: a starter package other than the tutorial's needs the carpenter (tutorial hire_worker): without it its card
 		// shows the missing-tutorial popup and asks no payment.
 		[Fact]
 		public void StarterPackageWithoutTheCarpenterShowsTheMissingTutorial()
@@ -416,7 +416,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P35/P34: a news' button opens the menu it names, here the gem shop (PromotionTemplateControl.OpenMenu); closed,
+		// A news' button opens the menu it names, here the gem shop (PromotionTemplateControl.OpenMenu); closed,
 		// the news are shown again, and closing them ends the start-up.
 		[Fact]
 		public void NewsButtonOpensTheGemShop()
@@ -438,7 +438,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P35/P34 rule: gems given while the start-up runs (here a gift from support) are shown by the start-up's transaction
+		// Rule: gems given while the start-up runs (here a gift from support) are shown by the start-up's transaction
 		// popup, and the game then holds the server's total (StartUpManager.TransactionCompleteState).
 		[Fact]
 		public void GemsGivenDuringTheStartUpAreShownAndKept()
@@ -458,7 +458,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P35 rule: news whose time is over are not shown; the start-up goes on to its end without the news window, and
+		// Rule: news whose time is over are not shown; the start-up goes on to its end without the news window, and
 		// with no live-ops event the HUD shows no live-ops button.
 		[Fact]
 		public void NewsWhoseTimeIsOverAreNotShown()
@@ -477,7 +477,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P36 rules: the day's share that empties the fountain shows the fountain empty and offers its package again;
+		// Rules: the day's share that empties the fountain shows the fountain empty and offers its package again;
 		// the daily goal (craft a knife) moves as the player crafts one: done, it shows the fragment popup.
 		[Fact]
 		public void LastDailyGemsEmptyTheFountainAndACraftDoesTheGoal()
@@ -513,7 +513,7 @@ namespace Bellanor.Tests.Jobs
 			});
 		}
 
-		// P39 rule: the story NPC cannot be talked to while a window is open.
+		// Rule: the story NPC cannot be talked to while a window is open.
 		[Fact]
 		public void StoryNpcIsNotTalkedToWhileAWindowIsOpen()
 		{

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // Issue 11, P18: decorating the shop's floor and walls with the shop editor, from Bootstrap against the server stand-in.
+    // Decorating the shop's floor and walls with the shop editor, from Bootstrap against the server stand-in.
     public class ShopEditorJobsTests
     {
         const string Nav = "ViewManager/LayoutWorkshop/ViewNavigation/navigationPanel/NavigationControl/";
@@ -40,7 +40,7 @@ namespace Bellanor.Tests
             Assert.Contains("ShopEditorControl", game.Tree());
         }
 
-        // P18: from the owned wood floor's card, the player picks the tiles floor (500 gold) in the editor's list, applies it
+        // From the owned wood floor's card, the player picks the tiles floor (500 gold) in the editor's list, applies it
         // and pays with the popup's gold: the tile under the painter is bought and the floor saved on both sides; exit returns to the shop.
         [Fact]
         public void FloorIsDecoratedWithABoughtTile()
@@ -79,7 +79,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // Issue 56: the painters follow the player's drags. The floor painter, dragged off the middle tile and widened by a
+        // The painters follow the player's drags. The floor painter, dragged off the middle tile and widened by a
         // handle, paints the two tiles under it; the wall painter's right handle, dragged along the wall, makes it two segments.
         [Fact]
         public void PaintersAreMovedAndSizedByDrags()
@@ -106,7 +106,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P18 rules: a tile not owned is sold at its own price. With too little gold the tiles floor's gold price cannot be
+        // Rules: a tile not owned is sold at its own price. With too little gold the tiles floor's gold price cannot be
         // pressed and nothing is saved; the stone floor has a gems price: its popup asks gems and a confirmation, then the
         // server takes the gems, not gold.
         [Fact]

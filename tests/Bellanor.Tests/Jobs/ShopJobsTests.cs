@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // Issues 10 and 11: the shop's jobs (customers, workers, bulk orders, furnishing, expanding, decorating,
+    // The shop's jobs (customers, workers, bulk orders, furnishing, expanding, decorating,
     // the shopkeeper's looks), each from Bootstrap against the server stand-in.
     public class ShopJobsTests
     {
@@ -31,7 +31,7 @@ namespace Bellanor.Tests
             return (string)((Dictionary<string, object>)game.server.User["shopkeeper"])["gender"];
         }
 
-        // P06: the workers' screen lists the workers to hire: the tailor (his city building reached) and the druid, locked (his
+        // The workers' screen lists the workers to hire: the tailor (his city building reached) and the druid, locked (his
         // building's next level not reached: its card says so). The banner's "add slot" and the popup's gold button unlock the
         // next worker slot; the tailor's card, its detail's hire and the gold confirmation hire him into it.
         [Fact]
@@ -66,7 +66,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P19: the player's card, "customize"; the hair filter's paid colour and the face filter's paid face, bought with gems
+        // The player's card, "customize"; the hair filter's paid colour and the face filter's paid face, bought with gems
         // (the gems button, then its confirmation) and saved: the shop's shopkeeper wears them. Then the other gender's button.
         [Fact]
         public void ShopkeeperLooksAndGenderAreChanged()
@@ -113,7 +113,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P19 rule: a paid part the player has too few gems for is not bought: the gems button asks for gems; nothing is saved.
+        // Rule: a paid part the player has too few gems for is not bought: the gems button asks for gems; nothing is saved.
         [Fact]
         public void ShopkeeperPartWithTooFewGemsIsNotSaved()
         {
@@ -138,7 +138,7 @@ namespace Bellanor.Tests
             }
         }
 
-            // P06 rules: a slot above the player's level has no gold price to press; it is bought with gems.
+            // Rules: a slot above the player's level has no gold price to press; it is bought with gems.
         [Fact]
         public void WorkerSlotAboveThePlayersLevelIsBoughtOnlyWithGems()
         {
@@ -171,7 +171,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P06 rules: a player without gold cannot press the slot's gold price; nothing is sent and the slot stays locked on both sides.
+        // Rules: a player without gold cannot press the slot's gold price; nothing is sent and the slot stays locked on both sides.
         [Fact]
         public void WorkerSlotAboveThePlayersGoldCannotBeBoughtWithGold()
         {
@@ -190,7 +190,7 @@ namespace Bellanor.Tests
                 Assert.Equal(0L, (long)game.server.User["gold"]);
             }
         }
-            // P14: the bulk merchant comes by himself and his order is taken (ShopWorldJobsTests.TakeBulkOrder); with a starting
+            // The bulk merchant comes by himself and his order is taken (ShopWorldJobsTests.TakeBulkOrder); with a starting
             // stock that fills it (3 knives, 2 iron caps), the player delivers its three lines in the tavern: the order is
             // completed (CompleteBulk) and its rewards paid.
         [Fact]
@@ -224,7 +224,7 @@ namespace Bellanor.Tests
                 Assert.Equal(gems + 5, (long)game.server.User["gems"]);
             }
         }
-            // P06: the workers' screen, the blacksmith's card, its detail's "fire" and the confirmation fire the blacksmith.
+            // The workers' screen, the blacksmith's card, its detail's "fire" and the confirmation fire the blacksmith.
         [Fact]
         public void WorkerIsFired()
         {
@@ -249,7 +249,7 @@ namespace Bellanor.Tests
                 Assert.NotNull(shop.FindWorkerAi("carpenter"));
             }
         }
-            // P06, P35: at level 11 the first fire offers the jack pack (the server told: SeenPromotion); closed, the fire asks
+            // At level 11 the first fire offers the jack pack (the server told: SeenPromotion); closed, the fire asks
         // its confirmation and the blacksmith goes.
         [Fact]
         public void WorkerIsFiredAtLevel11AfterTheJackOffer()
@@ -270,7 +270,7 @@ namespace Bellanor.Tests
                 Assert.Null(ServerEmployee(game, 0)["uid"]);
             }
         }
-            // P17: the furniture screen's banner "upgrade shop", then the detail's gold price expand the shop.
+            // The furniture screen's banner "upgrade shop", then the detail's gold price expand the shop.
         [Fact]
         public void ShopIsExpandedWithGold()
         {
@@ -317,7 +317,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P15: the furniture screen, the workbench's card, its gold price; the new workbench is dragged to a free place and
+        // The furniture screen, the workbench's card, its gold price; the new workbench is dragged to a free place and
         // the player taps the ground: it is installed (InstallModule) and paid.
         [Fact]
         public void ModuleIsBoughtAndPlaced()
@@ -356,7 +356,7 @@ namespace Bellanor.Tests
             return ((List<object>)game.server.User["modules"]).Cast<Dictionary<string, object>>().First(m => (string)m["id"] == id);
         }
 
-        // P15: the player taps the plant, flips it with the options' flip (MoveModule o=1),
+        // The player taps the plant, flips it with the options' flip (MoveModule o=1),
         // then drags it to a free place and taps the ground outside (MoveModule x, y).
         [Fact]
         public void ModuleIsFlippedAndMoved()
@@ -386,7 +386,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P15: the player taps the plant, the options' store, then confirms: the plant goes into limbo and leaves the shop
+        // The player taps the plant, the options' store, then confirms: the plant goes into limbo and leaves the shop
         // (its clip module_toLimbo ends with GameModuleRoot.StoreModule).
         [Fact]
         public void ModuleIsStoredInLimbo()
@@ -407,7 +407,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P15: the player taps the workbench, its options' upgrade, then the detail's gold price: the upgrade is crafted (CraftUpgradeModule).
+        // The player taps the workbench, its options' upgrade, then the detail's gold price: the upgrade is crafted (CraftUpgradeModule).
         [Fact]
         public void ModuleUpgradeIsStartedWithGold()
         {
@@ -429,7 +429,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P15: the same upgrade bought at once with gems: the detail's gems price, then its confirmation (InstantUpgradeModule).
+        // The same upgrade bought at once with gems: the detail's gems price, then its confirmation (InstantUpgradeModule).
         [Fact]
         public void ModuleIsUpgradedAtOnceWithGems()
         {
@@ -455,7 +455,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P15: a module upgrade whose time comes up while the player plays: the completion popup's deploy: the upgrade is
+        // A module upgrade whose time comes up while the player plays: the completion popup's deploy: the upgrade is
         // deployed (UpgradeModule) and the module is one level up on both sides.
         [Fact]
         public void FinishedModuleUpgradeIsDeployed()
@@ -484,7 +484,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P15 rules: with less gold than the workbench's price its gold button cannot be pressed, and nothing is placed or sent.
+        // Rules: with less gold than the workbench's price its gold button cannot be pressed, and nothing is placed or sent.
         [Fact]
         public void ModuleAboveThePlayersGoldCannotBeBoughtWithGold()
         {

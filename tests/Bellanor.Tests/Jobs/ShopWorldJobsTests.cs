@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Bellanor.Tests.Jobs
 {
-	// Issues 9, 10, 11: the jobs done in the shop's iso world (its modules, its visitors), from Bootstrap against the server stand-in.
+	// The jobs done in the shop's iso world (its modules, its visitors), from Bootstrap against the server stand-in.
 	public class ShopWorldJobsTests
 	{
 		const string Dialog = "WindowManager/stacksManager/fullscreenStack/stack/DialogControl/";
@@ -68,7 +68,7 @@ namespace Bellanor.Tests.Jobs
 			return (long)((List<object>)game.server.User["inventory"]).Cast<Dictionary<string, object>>().First(i => (string)i["uid"] == uid)["q"];
 		}
 
-		// P05: a customer who walks in asks for a short sword; the player sells it.
+		// A customer who walks in asks for a short sword; the player sells it.
 		[Fact]
 		public void CustomerWhoWalksInIsSoldTheItem()
 		{
@@ -91,7 +91,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: the player refuses the customer: no sale, the customer leaves.
+		// The player refuses the customer: no sale, the customer leaves.
 		[Fact]
 		public void CustomerWhoWalksInIsRefused()
 		{
@@ -108,7 +108,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: the player surcharges the customer, then sells: the customer pays the surcharged price (surchargeRatio 1.25
+		// The player surcharges the customer, then sells: the customer pays the surcharged price (surchargeRatio 1.25
 		// of 30) on both sides; the top panel shows the energy left.
 		[Fact]
 		public void CustomerIsSurchargedThenSold()
@@ -133,7 +133,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: the player discounts (the customer pays half: discountRatio 0.5) and compliments the customer; both answers
+		// The player discounts (the customer pays half: discountRatio 0.5) and compliments the customer; both answers
 		// are stacked and reach the server with the sale.
 		[Fact]
 		public void CustomerIsDiscountedAndComplimentedThenSold()
@@ -156,7 +156,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: the first customer who comes by himself waits (no leaving time), so the dialog offers a suggestion: the player
+		// The first customer who comes by himself waits (no leaving time), so the dialog offers a suggestion: the player
 		// suggests another item from the inventory; the customer takes it and it is sold.
 		[Fact]
 		public void CustomerIsSuggestedAnotherItemAndSoldIt()
@@ -178,7 +178,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: a customer who sells: the player bargains once, then buys the item at the bargained price.
+		// A customer who sells: the player bargains once, then buys the item at the bargained price.
 		[Fact]
 		public void SellerIsBargainedWithThenBoughtFrom()
 		{
@@ -200,7 +200,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: out of energy, a surcharge asks to refill energy with gems; the gems button refills it (RefillEnergy).
+		// Out of energy, a surcharge asks to refill energy with gems; the gems button refills it (RefillEnergy).
 		[Fact]
 		public void EnergyIsRefilledWithGemsFromTheDialog()
 		{
@@ -224,7 +224,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P05: customers come by themselves (the server's timer, every 2 seconds): the first two wait to be served (no leaving
+		// Customers come by themselves (the server's timer, every 2 seconds): the first two wait to be served (no leaving
 		// time); the one who takes the last free place does not wait: his time up (2 seconds
 		// here), he leaves (the server's VisitorLeaveEvent): out of the game's shop.
 		[Fact]
@@ -249,7 +249,7 @@ namespace Bellanor.Tests.Jobs
 		}
 		const string BulkObjectives = "WindowManager/stacksManager/fullscreenStack/stack/BulkControl/tavernControl/";
 
-		// P14: the bulk merchant comes by himself (a starting world whose orders come a second apart: the server's timer)
+		// The bulk merchant comes by himself (a starting world whose orders come a second apart: the server's timer)
 		// with an order of the static data (smith01: 3 short swords, 3 knives, 2 iron caps) and walks into the shop; the
 		// player taps him and takes the order (AcceptBulk): he then waits in the tavern.
 		internal static void TakeBulkOrder(GameSession game)
@@ -278,7 +278,7 @@ namespace Bellanor.Tests.Jobs
 			world["bulkEverySeconds"] = 1L;
 		}
 
-		// P14: the order taken, the bulk merchant waits in the tavern; the player presses him and delivers the short swords of the order's first line.
+		// The order taken, the bulk merchant waits in the tavern; the player presses him and delivers the short swords of the order's first line.
 		[Fact]
 		public void BulkOrderItemIsDeliveredInTheTavern()
 		{
@@ -302,7 +302,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P14 rules: a line the inventory cannot fill (3 knives, 2 held; 2 iron caps, 1 held) has no deliver to press.
+		// Rules: a line the inventory cannot fill (3 knives, 2 held; 2 iron caps, 1 held) has no deliver to press.
 		[Fact]
 		public void BulkOrderLineWithoutTheItemsIsNotDelivered()
 		{
@@ -322,7 +322,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P31, P06 (issue 53): with no free spin, the player's own shopkeeper, tapped in the shop, opens her detail; closed,
+		// With no free spin, the player's own shopkeeper, tapped in the shop, opens her detail; closed,
 		// the blacksmith, tapped, opens his worker detail.
 		[Fact]
 		public void ShopkeeperAndWorkerTappedOpenTheirDetails()
@@ -339,7 +339,7 @@ namespace Bellanor.Tests.Jobs
 			}
 		}
 
-		// P23 (issue 53): with a free spin (the starting user's), the shopkeeper's tap leads to the roulette.
+		// With a free spin (the starting user's), the shopkeeper's tap leads to the roulette.
 		[Fact]
 		public void ShopkeeperWithAFreeSpinLeadsToTheRoulette()
 		{

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // Issues 16 and 17: rankings, profiles, settings, level-up and navigation, run from Bootstrap against the server stand-in.
+    // Rankings, profiles, settings, level-up and navigation, run from Bootstrap against the server stand-in.
     public class SocialJobsTests
     {
         const string Hud = "ViewManager/LayoutWorkshop/ViewTopPanel/topPanel/PlayerHudControl/";
@@ -26,7 +26,7 @@ namespace Bellanor.Tests
             return string.Join("\n", sub);
         }
 
-        // P40: the shop HUD's tavern button, then the navigation bar's PvP button.
+        // The shop HUD's tavern button, then the navigation bar's PvP button.
         [Fact]
         public void NavigationGoesFromTheShopToTheTavernAndOnToPvP()
         {
@@ -46,7 +46,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P40: each button of the HUD and of the shop's navigation bar opens its screen.
+        // Each button of the HUD and of the shop's navigation bar opens its screen.
         [Theory]
         [InlineData(Nav + "workers", "WorkerControl")]
         [InlineData(Nav + "modules", "ModuleControl")]
@@ -63,7 +63,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P40 / P30: the chat button stays disabled while the player has no city (the chat connects with a city).
+        // The chat button stays disabled while the player has no city (the chat connects with a city).
         [Fact]
         public void ChatIsUnavailableWithoutACity()
         {
@@ -94,7 +94,7 @@ namespace Bellanor.Tests
             Assert.True(game.RunUntil(() => Sub(game, "ChatControl").Contains("Chat city title (3)"), 120), game.Tree());
         }
 
-        // P30: with a city joined the chat connects; the navigation bar's chat opens it with the channels' populations
+        // With a city joined the chat connects; the navigation bar's chat opens it with the channels' populations
         // (ChatUpdate), and a typed message goes to the server's world channel and comes back as a row of the chat.
         [Fact]
         public void ChatOpensOnceInACityAndSendsAMessage()
@@ -122,7 +122,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P30: another player's message (Ana's, kept by the server) is a row of its channel once the chat opens; pressing it
+        // Another player's message (Ana's, kept by the server) is a row of its channel once the chat opens; pressing it
         // offers the profile, which opens that player's profile (GetUserInfo) in place of the chat.
         [Fact]
         public void ChatRowOpensTheSendersProfile()
@@ -145,7 +145,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P30: a message is reported from its row: the report popup shows it; Cancel sends nothing, Report sends it to the
+        // A message is reported from its row: the report popup shows it; Cancel sends nothing, Report sends it to the
         // server (ReportChatMessage) and the sender can no longer be reported from the chat.
         [Fact]
         public void ChatMessageIsReported()
@@ -183,7 +183,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P30: back in the shop, the chat opened from the navigation bar brings the kept messages: a city member's (Bram's)
+        // Back in the shop, the chat opened from the navigation bar brings the kept messages: a city member's (Bram's)
         // shows as a notification over the navigation bar, a world message (Ana's) and another city's (Cira's) do not.
         [Fact]
         public void CityMessagesShowInTheShop()
@@ -203,7 +203,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P33: the world tab of the rankings lists the players by networth, from the server's GetRankings.
+        // The world tab of the rankings lists the players by networth, from the server's GetRankings.
         [Fact]
         public void RankingsListThePlayersOfTheWorldByNetworth()
         {
@@ -221,7 +221,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P31: a row of the rankings opens that player's profile (GetUserInfo): name, level, xp and city.
+        // A row of the rankings opens that player's profile (GetUserInfo): name, level, xp and city.
         [Fact]
         public void RankingRowOpensThatPlayersProfile()
         {
@@ -248,9 +248,9 @@ namespace Bellanor.Tests
             }
         }
 
-        // P32: the player's profile (HUD) shows its achievements tab with the unlocked achievements' rewards; claiming one
+        // The player's profile (HUD) shows its achievements tab with the unlocked achievements' rewards; claiming one
         // (ClaimReward) gives its gems, marks it claimed, and its card moves on to the family's next achievement; its info
-        // tab then shows the player's stats (P31).
+        // tab then shows the player's stats.
         [Fact]
         public void AchievementRewardIsClaimedFromTheProfile()
         {
@@ -278,7 +278,7 @@ namespace Bellanor.Tests
                 Assert.Contains("achievementProgressText \"0/50\"", next);
                 Assert.Contains("gemsReward \"10\"", next);
 
-                // P31: the info tab shows the player's own stats in place of the achievements
+                // The info tab shows the player's own stats in place of the achievements
                 game.Click(Window + "DetailShopkeeperControl/userPanel/toggles/infoTabButton");
                 game.Frames(5);
                 string info = Sub(game, "DetailShopkeeperControl");
@@ -288,7 +288,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P37: the settings open (the language list hidden); a game option pressed is shown switched and kept by the
+        // The settings open (the language list hidden); a game option pressed is shown switched and kept by the
         // server (SaveSetting); one press of exit closes them.
         [Fact]
         public void GameOptionIsSwitchedAndSavedOnTheServer()
@@ -320,7 +320,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P37: the player slides the settings' sound bar to a quarter: the bar shows it and the game's sounds play at that volume.
+        // The player slides the settings' sound bar to a quarter: the bar shows it and the game's sounds play at that volume.
         [Fact]
         public void SoundVolumeIsSlidInTheSettings()
         {
@@ -336,7 +336,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P37: a language chosen in the settings is confirmed; the game takes its texts, signs in again and
+        // A language chosen in the settings is confirmed; the game takes its texts, signs in again and
         // comes back to the shop, where the settings show the chosen language's texts.
         [Fact]
         public void LanguageChosenInTheSettingsChangesTheTexts()
@@ -366,7 +366,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // P38: a player the server knows without a name yet (level 7, the name_player tutorial of level 8 not done) collects a
+        // A player the server knows without a name yet (level 7, the name_player tutorial of level 8 not done) collects a
         // craft whose xp brings level 8: past the level-up popup, the game asks for a name in the shop: a name too short or
         // taken by another player is not accepted; a free one is sent (RenamePlayer) and becomes theirs.
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // P01 / issue 6: from Bootstrap to the shop, and the connection error when no server answers.
+    // From Bootstrap to the shop, and the connection error when no server answers.
     public class StartTests
     {
         // The number a HUD text of the tree shows ("5,000" -> "5000").
@@ -46,7 +46,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // Issue 7: a data server without settings.json ends on the client's own code for it (4100) and its popup.
+        // A data server without settings.json ends on the client's own code for it (4100) and its popup.
         [Fact]
         public void MissingSettingsFileEndsOnItsLoadingErrorCode()
         {

@@ -6,7 +6,7 @@ using static Bellanor.Tests.HeroJobsTests;
 
 namespace Bellanor.Tests
 {
-	// Issue 12: recruit a hero, send heroes on a quest, repair after a quest (P07, P09, P10).
+	// Recruit a hero, send heroes on a quest, repair after a quest.
 	public class TavernJobsTests
 	{
 		const string Description = "WindowManager/stacksManager/fullscreenStack/stack/HeroDescriptionControl/";
@@ -27,7 +27,7 @@ namespace Bellanor.Tests
 			game.Frames(2);
 		}
 
-		// P07: tavern -> tap the recruit -> Recruit (RecruitHero): the hero is the player's, the gold is paid, on the
+		// Tavern -> tap the recruit -> Recruit (RecruitHero): the hero is the player's, the gold is paid, on the
 		// server and in the game, and the gold shown drops
 		[Fact]
 		public void RecruitsAHeroInTheTavern()
@@ -48,7 +48,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P07 rule: with less gold than the recruit's price the recruit button cannot be pressed and nothing is sent
+		// Rule: with less gold than the recruit's price the recruit button cannot be pressed and nothing is sent
 		[Fact]
 		public void TooLittleGoldCannotRecruit()
 		{
@@ -134,7 +134,7 @@ namespace Bellanor.Tests
 			Assert.True(game.RunUntil(() => (string)quest.State == "done", 120), game.Tree());
 		}
 
-		// P09: start the forest adventure with a hero, speed it up with gems (FinishQuest), collect it (CompleteQuest): the hero
+		// Start the forest adventure with a hero, speed it up with gems (FinishQuest), collect it (CompleteQuest): the hero
 		// brings elvenwood (the adventure's 1-2); collect: the extra roll is drawn and, the hero resting, heal all is offered:
 		// pressed and confirmed (ResetAllHeroesCooldown); continue (AcknowledgeQuest): the elvenwood and the quest's xp are
 		// the player's, the slot is free, and a second quest starts from it with the same hero
@@ -170,7 +170,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// issue 43: the forest one clear short of its first boss: its boss toggle warns and an exploration goes; won (a clear),
+		// The forest one clear short of its first boss: its boss toggle warns and an exploration goes; won (a clear),
 		// the card shows the boss ready, the toggle is taken and the fight goes (isBoss); won, the forest's boss is 1
 		[Fact]
 		public void AWonAdventureReadiesItsBossAndTheBossWonRaisesIt()
@@ -196,7 +196,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P09, a story quest: Theor, whose next story quest is theor03, walks into the tavern; the player taps him, the quest
+		// A story quest: Theor, whose next story quest is theor03, walks into the tavern; the player taps him, the quest
 		// screen shows his story quest; go (StartQuest), speed up, collect: his story advances and, the party resting, the
 		// result offers heal all: pressed and confirmed (ResetAllHeroesCooldown), Theor is ready again for gems; continue.
 		// (too few gems for its confirm button, ButtonControllerCurrencyConfirm: CraftingJobsTests.RefillNeedsTheGemsItCostsAndCanBeCancelled)
@@ -258,7 +258,7 @@ namespace Bellanor.Tests
 			Assert.True(game.RunUntil(() => !game.Tree().Contains("HeroControl"), 60), game.Tree());
 		}
 
-		// P10: a hero's weapon breaks on a quest; collecting it offers the repair (RepairControl): the broken weapon is
+		// A hero's weapon breaks on a quest; collecting it offers the repair (RepairControl): the broken weapon is
 		// picked and repaired for gems (RepairItems): it is whole again, on the server and in the game
 		[Fact]
 		public void RepairsEquipmentBrokenOnAQuest()
@@ -300,7 +300,7 @@ namespace Bellanor.Tests
 				Assert.True(game.RunUntil(() => !game.Tree().Contains("RepairControl") && !game.Tree().Contains("QuestResultControl"), 120), game.Tree());
 				Assert.True(string.IsNullOrEmpty((string)game.user.Quests[0].Uid));
 
-				// P08: back from the quest the hero rests; its detail heals it for gems (ResetHeroCooldown), pressed twice to confirm
+				// Back from the quest the hero rests; its detail heals it for gems (ResetHeroCooldown), pressed twice to confirm
 				Assert.False(theor.IsReady);
 				OpenHeroes(game);
 				HoldTheorCard(game);
@@ -316,7 +316,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P08: a weapon broken on a quest (the quest done, not yet collected): the hero's detail, the broken weapon's slot
+		// A weapon broken on a quest (the quest done, not yet collected): the hero's detail, the broken weapon's slot
 		// -> repair for gems (RepairItem): whole again, on the server and in the game
 		[Fact]
 		public void RepairsABrokenWeaponFromTheHeroDetail()
@@ -348,7 +348,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P09 rule: a quest cannot start without a hero (the go button is off): nothing is sent
+		// Rule: a quest cannot start without a hero (the go button is off): nothing is sent
 		[Fact]
 		public void AQuestNeedsAFreeHero()
 		{
@@ -367,7 +367,7 @@ namespace Bellanor.Tests
 			}
 		}
 
-		// P20: the quest list's banner offers its slot's premium upgrade (PremiumSlot_quests): pay and confirm
+		// The quest list's banner offers its slot's premium upgrade (PremiumSlot_quests): pay and confirm
 		// (UnlockPremiumSlot): the slot is premium on the server and in the game, and the banner's button goes
 		[Fact]
 		public void MakesAQuestSlotPremiumFromTheQuestList()

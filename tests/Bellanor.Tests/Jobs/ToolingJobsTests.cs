@@ -12,8 +12,8 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // Issue 18: the dev options and cheats (N02), the crash handler (N03), the tutorials (N05) and the
-    // static data tooling (N01), each from the start as the player runs the program.
+    // The dev options and cheats, the crash handler, the tutorials and the
+    // static data tooling, each from the start as the player runs the program.
     public class ToolingJobsTests
     {
         [Fact]

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // Issue 29: a new player's first tutorials (level 1: sell_item, crafting_knife, collect_shortsword,
-    // crafting_walkingstick) run to done, each pointing at the control that its step presses. Issue 33: those of level 2, then the starter pack.
+    // A new player's first tutorials (level 1: sell_item, crafting_knife, collect_shortsword,
+    // crafting_walkingstick) run to done, each pointing at the control that its step presses. Those of level 2, then the starter pack.
     public class TutorialJobsTests
     {
         const string Garreth = "ViewManager/LayoutWorkshop/ViewShop/WorldRoot/NPCsRoot/garreth";
@@ -91,7 +91,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // Issue 33: a new player at level 2 (the level-1 tutorials done, 10 xp short of level 3) does the level-2 tutorials' tasks
+        // A new player at level 2 (the level-1 tutorials done, 10 xp short of level 3) does the level-2 tutorials' tasks
         // (hire_worker is done: the carpenter works there), levels up and is offered the starter pack.
         [Fact]
         public void NewPlayerDoesTheLevel2TutorialsAndIsOfferedTheStarterPack()
@@ -142,7 +142,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // Issue 33: a player at level 5 (the earlier tutorials done but the starter offer's, the town hall repaired, no fusion altar,
+        // A player at level 5 (the earlier tutorials done but the starter offer's, the town hall repaired, no fusion altar,
         // 10 xp short of level 6) closes the starter offer, does the level-5 tutorials' tasks (a quest to the caves, its result, the chest, the city), collects the short sword into
         // level 6, then those of level 6 (a city named, an investment in its iron mine, the market) and is told to fuse items.
         [Fact]
@@ -263,7 +263,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // Issue 44: a player past start_quest whose forest boss is ready (a clear) opens the forest's quest screen: boss_quest tells of
+        // A player past start_quest whose forest boss is ready (a clear) opens the forest's quest screen: boss_quest tells of
         // its boss; the boss toggle, a hero and the start send the boss fight (isBoss), and the tutorial is done on the server
         [Fact]
         public void PlayerWithAReadyBossIsToldToFightItAndStartsTheBossFight()
@@ -291,7 +291,7 @@ namespace Bellanor.Tests
             }
         }
 
-        // Issue 44: a player past equip_hero (every tutorial done but story_quest) whose Theor, no story begun, a short sword on, idles
+        // A player past equip_hero (every tutorial done but story_quest) whose Theor, no story begun, a short sword on, idles
         // in the tavern: the story-quest tutorial names him; a tap on another hero moves its text on and opens nothing; tap him
         // (his story quest's screen), Go: done.
         [Fact]
@@ -312,7 +312,7 @@ namespace Bellanor.Tests
                 HeroJobsTests.GoToTavern(game);
                 Assert.True(game.RunUntil(() => Playing() == "TutorialStoryQuest" && game.Tree().Contains("Theor has a story to"), 900), "story_quest did not start\n" + game.Tree());
                 game.Frames(30);
-                // issue 47: the highlight on Theor holds the input, so a tap on Garreth only moves the text on and opens no quest screen
+                // The highlight on Theor holds the input, so a tap on Garreth only moves the text on and opens no quest screen
                 game.Tap("ViewManager/LayoutTavern/ViewTavern/WorldRoot/NPCsRoot/garreth");
                 game.Frames(30);
                 Assert.Contains("Tap Theor in the tavern", game.Tree());

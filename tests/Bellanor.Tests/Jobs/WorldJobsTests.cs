@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Bellanor.Tests
 {
-    // P13 trade market, P22 chests, P23 roulette, P24-P29 the city (issues 14 and 15).
+    // Trade market, chests, roulette, the city.
     public class WorldJobsTests
     {
         const string Shop = "ViewManager/LayoutWorkshop/ViewWorkshop/workshopPanel/ShopHudControl/";
