@@ -11,7 +11,7 @@ writes  src/Assets/StreamingAssets/bundles/win/high/staticdata/staticdata.bytes
         src/Assets/Resources/Languages/<lang>.bytes for each texts.<lang>.json
 
 The files are in the .NET BinaryReader form that StaticData.DeSerialize
-(src/CodeSmith/StaticData.cs) and TextData.DeSerialize
+(src/Bellanor/StaticData.cs) and TextData.DeSerialize
 (src/Assets/Scripts/Data/TextData.cs) read: little-endian numbers, bool as one
 byte, strings as UTF-8 with a 7-bit-encoded length prefix, dictionaries and
 lists as a UInt16 count followed by the entries (dictionaries: the key string,
@@ -145,7 +145,7 @@ def write_row_checked(w, write_row, row):
 # One writer per *Data class, fields in the order of its DeSerialize.
 # ---------------------------------------------------------------------------
 
-# src/Scripts/Bellanor.Awee/LocalData/AchievementData.cs
+# src/Bellanor/LocalData/AchievementData.cs
 def write_AchievementData(w, r):
     w.string(r, "uid")
     w.string(r, "parent")
@@ -245,7 +245,7 @@ def write_CityCustomizationData(w, r):
     w.string(r, "hash")
 
 
-# src/Scripts/Bellanor.Awee/LocalData/ConstantsData.cs
+# src/Bellanor/LocalData/ConstantsData.cs
 def write_ConstantsData(w, r):
     w.int32(r, "startingGold")
     w.string(r, "startingModules")
@@ -583,7 +583,7 @@ def write_ConstantsData(w, r):
     w.int32(r, "promotionStarterFReplay")
 
 
-# src/Scripts/Bellanor.Awee/LocalData/CurveData.cs
+# src/Bellanor/LocalData/CurveData.cs
 def write_CurveData(w, r):
     w.int64(r, "value")
     w.int64(r, "target")
@@ -650,7 +650,7 @@ def write_CustomerData(w, r):
     w.string(r, "hash")
 
 
-# src/Scripts/Bellanor.Awee/LocalData/DailyGoalData.cs
+# src/Bellanor/LocalData/DailyGoalData.cs
 def write_DailyGoalData(w, r):
     w.string(r, "uid")
     w.string(r, "type")
@@ -789,7 +789,7 @@ def write_LayoutRawData(w, r):
     w.string_byte_dict(r, "origin")
 
 
-# src/C_/Bellanor/DataStructures/ModuleData.cs
+# src/Bellanor/DataStructures/ModuleData.cs
 def write_ModuleData(w, r):
     w.string(r, "uid")
     w.string(r, "family")
@@ -834,7 +834,7 @@ def write_ModuleData(w, r):
     w.int32(r, "extraSlots")
 
 
-# src/Scripts/1-Data/PowerData.cs
+# src/Bellanor/PowerData.cs
 def write_PowerData(w, r):
     w.string(r, "uid")
     w.string(r, "target")
@@ -848,7 +848,7 @@ def write_ProfanityData(w, r):
     w.string_list(r, "bannedWords")
 
 
-# src/C_/Bellanor/DataStructures/PveData.cs
+# src/Bellanor/DataStructures/PveData.cs
 def write_PveData(w, r):
     w.string(r, "uid")
     w.string(r, "loot")
@@ -906,7 +906,7 @@ def write_PveLevelData(w, r):
     w.int64(r, "mLevel")
 
 
-# src/C_/Bellanor/DataStructures/PvPCoinLevelData.cs
+# src/Bellanor/DataStructures/PvPCoinLevelData.cs
 def write_PvPCoinLevelData(w, r):
     w.int32(r, "coin0")
     w.int32(r, "coin1")
@@ -936,7 +936,7 @@ def write_PvPEloLevelData(w, r):
     w.string(r, "league")
 
 
-# src/C_/Bellanor/DataStructures/PvpPowerData.cs
+# src/Bellanor/DataStructures/PvpPowerData.cs
 def write_PvpPowerData(w, r):
     w.string(r, "uid")
     w.single(r, "probability")
@@ -957,7 +957,7 @@ def write_PvPSeasonRewards(w, r):
     w.string(r, "iconName")
 
 
-# src/C_/Bellanor/DataStructures/QuestData.cs
+# src/Bellanor/DataStructures/QuestData.cs
 def write_QuestData(w, r):
     w.string(r, "uid")
     w.byte(r, "index")
@@ -985,7 +985,7 @@ def write_QuestData(w, r):
     w.string(r, "reward")
 
 
-# src/C_/Bellanor/DataStructures/RouletteLevelData.cs
+# src/Bellanor/DataStructures/RouletteLevelData.cs
 def write_RouletteLevelData(w, r):
     w.int64(r, "level")
     w.int64(r, "priceSpin")
@@ -1019,14 +1019,14 @@ def write_RouletteLevelData(w, r):
     w.int64(r, "w12")
 
 
-# src/C_/Bellanor/DataStructures/RouletteStreakData.cs
+# src/Bellanor/DataStructures/RouletteStreakData.cs
 def write_RouletteStreakData(w, r):
     w.int64(r, "streak")
     w.string(r, "type")
     w.string(r, "effect")
 
 
-# src/C_/Bellanor/DataStructures/ShopCustomizationData.cs
+# src/Bellanor/DataStructures/ShopCustomizationData.cs
 def write_ShopCustomizationData(w, r):
     w.string(r, "uid")
     w.string(r, "family")
@@ -1066,7 +1066,7 @@ def write_SlotData(w, r):
     w.int32(r, "premium")
 
 
-# src/Scripts/1-Data/StarterPackageData.cs
+# src/Bellanor/StarterPackageData.cs
 def write_StarterPackageData(w, r):
     w.string(r, "uid")
     w.int32(r, "priority")
@@ -1106,7 +1106,7 @@ def write_TemporaryPowerData(w, r):
     w.string(r, "hash")
 
 
-# src/Scripts/1-Data/TutorialData.cs
+# src/Bellanor/TutorialData.cs
 def write_TutorialData(w, r):
     w.string(r, "uid")
     w.int64(r, "level")
@@ -1122,7 +1122,7 @@ def write_WorkerLevelData(w, r):
     w.int64(r, "xp")
 
 
-# src/Scripts/1-Data/WorkerData.cs
+# src/Bellanor/WorkerData.cs
 def write_WorkerData(w, r):
     w.string(r, "uid")
     w.int32(r, "flag")
@@ -1148,7 +1148,7 @@ def write_WorkerData(w, r):
 
 
 # ---------------------------------------------------------------------------
-# StaticData.DeSerialize (src/CodeSmith/StaticData.cs): the tables in order.
+# StaticData.DeSerialize (src/Bellanor/StaticData.cs): the tables in order.
 # ("dict": UInt16 count + (uid, row)*; "list": UInt16 count + row*; "one": a row)
 # ---------------------------------------------------------------------------
 
