@@ -711,13 +711,14 @@ namespace GameServer
             string uid = S(Get(prize, "uid")) ?? "";
             bool recipe = S(Get(prize, "type")) == "recipe";
             // a recipe already known comes as a duplicate, its count added to its crafts; a new one with a count of 0 (OpenChestEvent)
-            bool known = recipe && B(Get(Item(uid, false), "canCraft"));
+            var blueprint = recipe ? Item(uid, false) : null;
+            bool known = B(Get(blueprint, "canCraft"));
             long count = recipe && !known ? 0L : Math.Max(1, L(Get(prize, "c"))), q = L(Get(prize, "q"));
             var content = D("u", uid, "c", count, "q", q);
             if (eventName == "OpenChestEvent") content["r"] = recipe;
             ev.Add(Ev("InventoryChangeEvent", Item(chest, false)));
             if (eventName == "OpenBagEvent" && uid == "bpf") User["bpf"] = L(Get(User, "bpf")) + count;
-            else if (known) Item(uid, true)["crafted"] = L(Get(Item(uid, true), "crafted")) + count;
+            else if (known) blueprint["crafted"] = L(Get(blueprint, "crafted")) + count;
             else if (recipe) Item(uid, true)["canCraft"] = true;
             else AddItem(uid, q, count, null);
             ev.Add(Ev(eventName, D("content", content)));
