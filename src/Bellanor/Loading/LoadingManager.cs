@@ -266,7 +266,7 @@ namespace Bellanor
             Logger.Log(LogCategory.Loading, "LoadingManager settingPath = {0}", settingsPath);
 
             _settingsWWW = new WWW(settingsPath);
-            _serverLocationWWW = new WWW(string.Format("http://status.example:8888/whereami/{0}", Bootstrap.instance.buildSettings.GetWhereAmIVersion()));
+            _serverLocationWWW = new WWW(string.Format("https://status.example:8888/whereami/{0}", Bootstrap.instance.buildSettings.GetWhereAmIVersion()));
         }
 
         public void Shutdown(ushort code)
