@@ -62,13 +62,13 @@ namespace Bellanor
 			{
 				return s;
 			}
-			s = LoadAsset(defaultName, typeof(Sprite)) as Sprite;
+			s = Resources.Load<Sprite>(TexturePath + name);
 			if (s != null)
 			{
 				return s;
 			}
 
-			s = Resources.Load<Sprite>(TexturePath + name);
+			s = LoadAsset(defaultName, typeof(Sprite)) as Sprite;
 			if (s != null)
 			{
 				return s;
