@@ -80,9 +80,6 @@ public class ImprovementCardControl : CardControl {
 				ImprovementData previous = Game.instance.user.City.GetPreviousImprovementData(improvementData);
 				levelProgress.minValue = 0;
 				levelProgress.maxValue = (previous == null) ? improvementData.amount : improvementData.amount - previous.amount;
-				float progressGold = Mathf.Round(levelProgress.maxValue * .02f);
-				progressGold = (levelProgress.value + progressGold > levelProgress.maxValue) ? levelProgress.maxValue - levelProgress.value : progressGold;
-				goldText.text = Utils.FormatNumber(Mathf.RoundToInt(progressGold));
 
 				Utils.DestroyChildren(improvementContent);
 				var unlocksData = Game.instance.data.FindImprovementUnlocks(improvementData);
@@ -105,6 +102,9 @@ public class ImprovementCardControl : CardControl {
 					levelProgress.value = 0;
 				}
 
+				float progressGold = Mathf.Round(levelProgress.maxValue * .02f);
+				progressGold = (levelProgress.value + progressGold > levelProgress.maxValue) ? levelProgress.maxValue - levelProgress.value : progressGold;
+				goldText.text = Utils.FormatNumber(Mathf.RoundToInt(progressGold));
 				levelProgressText.text = (improvementData.level - 1).ToString();
 			}
 			else {
