@@ -83,9 +83,9 @@ namespace Bellanor
 		protected override void OnDestroy()
 		{
 			base.OnDestroy();
+            data = null;
 			UnregisterDisciplineSelectors();
             resetSkills.onClick.RemoveListener(ResetWorkerDisciplines);
-            data = null;
 		}
 		
 		protected override void OnUpdateUI() {
