@@ -636,9 +636,9 @@ namespace Bellanor
 				{
 					if (view._hasNavTargetChanged)
 					{
+						view._hasNavTargetChanged = false;
 						if (view.navTarget != NavTarget.Fight && view._oldNavTarget != NavTarget.Fight)
 						{
-							view._hasNavTargetChanged = false;
 							view.PlayAnimation("walking");
 						}
 
