@@ -24,11 +24,11 @@ namespace Bellanor
 			customMesh.gameObject.AddComponent<MeshRenderer>();
 			customMesh.gameObject.AddComponent<MeshFilter>();
 
-			customMesh.UpdateMesh();
-
 			meshObject.transform.parent = transform;
 			meshObject.transform.localPosition = pos;
 			meshObject.transform.localScale = Vector3.one;
+
+			customMesh.UpdateMesh();
 
 		}
 
