@@ -395,6 +395,8 @@ namespace Bellanor
                 _currentUser.Employees.onChildChange -= OnEmployeeChange;
                 _currentUser.Modules.onChildChange -= OnModulesChange;
             }
+
+            Game.instance.serverEventDispatcher.RemoveListener<InstallModuleEvent>(OnModuleInstalled);
         }
     }
 }
