@@ -409,6 +409,7 @@ namespace Bellanor
 			{
 				return null;
 			}
+			view.gameObject.SetActive(false); // ViewShow shows it
 
 			_views.RemoveAll(v => v == null || v.isClosed);
 			_views.Add(view);
